@@ -1,0 +1,34 @@
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Plugin.SEM.Model.Project;
+using Maps.Plugin.SEM.API.Services.Interfaces;
+using Maps.Plugins.Interfaces;
+using Plugin.SEM.API.Model.Project;
+using Plugin.SEM.Datastructures;
+
+namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
+{
+    /// <summary>
+    /// Read-only view of a tile layer's frame count, dwell time and tile width limits, copied once
+    /// at construction.
+    /// </summary>
+    public class SemApiTileLayerLimits : ISemTileLayerLimits
+    {
+        public SemApiTileLayerLimits(ITileLayerLimits tileLayerLimits)
+        {
+            // The argument must be a SemTileLayerLimits; any other type makes the cast yield null
+            // and the next line throws.
+            SemTileLayerLimits sem = tileLayerLimits as SemTileLayerLimits;
+
+            this.NumberOfFramesLimits = new Limits<uint>(sem.NumberOfFramesMin, sem.NumberOfFramesMax);
+            this.DwellTimeSecondsLimits = new Limits<double>(sem.DwellTimeMinSeconds, sem.DwellTimeMaxSeconds);
+            // Tile width limits are stored as plain meter values.
+            this.TileHfwLimits = new Limits<double>(sem.TileHfwMin.Meters, sem.TileHfwMax.Meters);
+        }
+
+        public Limits<uint> NumberOfFramesLimits { get; }
+
+        public Limits<double> DwellTimeSecondsLimits { get; }
+
+        public Limits<double> TileHfwLimits { get; }
+    }
+}
