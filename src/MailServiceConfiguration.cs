@@ -72,7 +72,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public MailServiceConfiguration()
         {
             DefaultConfigFileFullPath = SenderConfigurator.GetSettingsFileName();
-            Load(SenderConfigurator.GetDefaultSettings());
+            Load(loadedSenderSettings = SenderConfigurator.GetDefaultSettings());
         }
 
         /// <summary>

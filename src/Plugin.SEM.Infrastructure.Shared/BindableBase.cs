@@ -1,0 +1,59 @@
+namespace Plugin.SEM.Infrastructure.Shared
+{
+    using System.Collections.Generic;
+    using System.ComponentModel;
+    using System.Runtime.CompilerServices;
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// Keeps property values by name and raises PropertyChanged when one changes; a change inside
+    /// a bindable value is raised again under the name of the property that holds it.
+    /// </summary>
+    [DataContract]
+    public abstract class BindableBase : INotifyPropertyChanged
+    {
+        private Dictionary<string, object> values;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private Dictionary<string, object> Values => values ?? (values = new Dictionary<string, object>());
+
+        /// <summary>The stored value, or null when none was set.</summary>
+        protected dynamic Get([CallerMemberName] string propertyName = null) => Values.TryGetValue(propertyName, out var value) ? value : null;
+
+        protected void Set(object value, [CallerMemberName] string propertyName = null)
+        {
+            Values.TryGetValue(propertyName, out var old);
+            if (Equals(old, value))
+            {
+                return;
+            }
+
+            if (old is INotifyPropertyChanged oldChild)
+            {
+                oldChild.PropertyChanged -= ChildChanged;
+            }
+            if (value is INotifyPropertyChanged child)
+            {
+                child.PropertyChanged += ChildChanged;
+            }
+
+            Values[propertyName] = value;
+            RaisePropertyChanged(propertyName);
+        }
+
+        private void ChildChanged(object sender, PropertyChangedEventArgs e)
+        {
+            foreach (var entry in new List<KeyValuePair<string, object>>(Values))
+            {
+                if (ReferenceEquals(entry.Value, sender))
+                {
+                    RaisePropertyChanged(entry.Key);
+                }
+            }
+        }
+
+        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) =>
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+}

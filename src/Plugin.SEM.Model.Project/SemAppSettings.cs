@@ -1,0 +1,113 @@
+namespace Plugin.SEM.Model.Project
+{
+    using System.Runtime.Serialization;
+    using Plugin.SEM.Infrastructure.Shared;
+
+    /// <summary>
+    /// The SEM application settings as the host stores them; each group starts with its defaults,
+    /// and a value missing from the stored file keeps its default.
+    /// </summary>
+    [DataContract]
+    public class SemAppSettings : BindableBase
+    {
+        public SemAppSettings()
+        {
+            CreateGroups();
+        }
+
+        [DataMember]
+        public InstrumentSettings Instrument { get => Get(); set => Set(value); }
+
+        [DataMember]
+        public AcquisitionSettings Acquisition { get => Get(); set => Set(value); }
+
+        [DataMember]
+        public StageSettings Stage { get => Get(); set => Set(value); }
+
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            CreateGroups();
+        }
+
+        private void CreateGroups()
+        {
+            Instrument = new InstrumentSettings();
+            Acquisition = new AcquisitionSettings();
+            Stage = new StageSettings();
+        }
+    }
+
+    [DataContract]
+    public class InstrumentSettings : BindableBase
+    {
+        [DataMember]
+        public bool TurnOffBeamsWhenDone { get => Get() ?? false; set => Set(value); }
+
+        [DataMember]
+        public bool RetractDetectorsWhenDone { get => Get() ?? false; set => Set(value); }
+
+        [DataMember]
+        public bool MicroscopeSleepWhenDone { get => Get() ?? false; set => Set(value); }
+
+        [DataMember]
+        public bool PumpWhenDone { get => Get() ?? false; set => Set(value); }
+
+        [DataMember]
+        public bool CanChangeBeamMode { get => Get() ?? true; set => Set(value); }
+
+        [DataMember]
+        public bool IsEdtAvailableInSbfi { get => Get() ?? false; set => Set(value); }
+
+        /// <summary>Null when the instrument decides whether the navigation camera is external.</summary>
+        [DataMember]
+        public bool? NavCamIsExternal { get => Get(); set => Set(value); }
+
+        [DataMember]
+        public int ElectronBeamWakeUpTime_s { get => Get() ?? 60; set => Set(value); }
+    }
+
+    [DataContract]
+    public class AcquisitionSettings : BindableBase
+    {
+        [DataMember]
+        public bool FilterSquareResolutions { get => Get() ?? true; set => Set(value); }
+
+        [DataMember]
+        public bool EnableOversizedResolutions { get => Get() ?? false; set => Set(value); }
+
+        [DataMember]
+        public bool FocusUseDegauss { get => Get() ?? false; set => Set(value); }
+
+        [DataMember]
+        public int SettlingTime_ms { get => Get() ?? 100; set => Set(value); }
+
+        [DataMember]
+        public int DelayAfterOpticalSlicing_ms { get => Get() ?? 1000; set => Set(value); }
+    }
+
+    [DataContract]
+    public class StageSettings : BindableBase
+    {
+        [DataMember]
+        public double XAxisPrecision_m { get => Get() ?? 1e-6; set => Set(value); }
+
+        [DataMember]
+        public double YAxisPrecision_m { get => Get() ?? 1e-6; set => Set(value); }
+
+        [DataMember]
+        public double ZAxisPrecision_m { get => Get() ?? 1e-6; set => Set(value); }
+
+        [DataMember]
+        public double RPrecision_deg { get => Get() ?? 0.1; set => Set(value); }
+
+        [DataMember]
+        public double ATPrecision_deg { get => Get() ?? 0.1; set => Set(value); }
+
+        [DataMember]
+        public double BTPrecision_deg { get => Get() ?? 0.1; set => Set(value); }
+
+        [DataMember]
+        public double ScanRotationPrecision_deg { get => Get() ?? 0.1; set => Set(value); }
+    }
+}
