@@ -117,3 +117,26 @@ namespace Maps.Plugins.Interfaces
     {
     }
 }
+
+namespace Maps.Plugins.Interfaces
+{
+    public enum MicroscopeMessageSeverity
+    {
+        Info,
+        Warning,
+        Error
+    }
+
+    /// <summary>A message about the microscope's state shown to the user.</summary>
+    public class MicroscopeMessage
+    {
+        public MicroscopeMessage(MicroscopeMessageSeverity severity, string message)
+        {
+            Severity = severity;
+            Message = message;
+        }
+
+        public MicroscopeMessageSeverity Severity { get; }
+        public string Message { get; }
+    }
+}

@@ -13,3 +13,17 @@ namespace Rendario.Types
         public double Y { get; set; }
     }
 }
+
+namespace Rendario.Types
+{
+    /// <summary>A dwell time in seconds.</summary>
+    public class Dwell
+    {
+        public Dwell(double seconds)
+        {
+            RawValue = seconds;
+        }
+
+        public double RawValue { get; }
+    }
+}

@@ -1,8 +1,27 @@
-// Stand-in for the instrument layer (Rendario.Applications.SAL): a simulated microscope's types.
+// Stand-in for the instrument layer (Rendario.Applications.SAL.*): a plain simulated microscope.
+// Values that are set read back and raise their change events, the stage moves to where it is
+// sent, images come back in the asked size, and the instrument is described by the SAL
+// configuration files that the plug-in loads.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.Linq;
+using System.Xml;
+using Rendario.Applications.SAL.Beams;
+using Rendario.Applications.SAL.Imaging;
+using Rendario.Applications.SAL.Infrastructure;
+using Rendario.Applications.SAL.RetractableDevices;
+using Rendario.Applications.SAL.Vacuum;
+using Rendario.Common.Metadata;
+using Rendario.Common.Quantities;
+
 namespace Rendario.Applications.SAL
 {
     public struct ScanResolution
     {
+        public static readonly ScanResolution NULL = new ScanResolution(0, 0);
+
         public ScanResolution(int width, int height)
         {
             Width = width;
@@ -20,7 +39,8 @@ namespace Rendario.Applications.SAL
         None, TLD, SED, CDEM, DualBSD, QuadBSD, STEM, IR, Optical, Mix, BSD, LFD, GBSD, GSED, ETD, CLPMT, External, IR2,
         STEM3, GAD, LVD, CRD, TLD2, InColumnBSD, LVSED, SingleBSD, ABS, SESections, IrCameraTemperatureCtrl, NOC,
         HiResOptical, HiResOpticalLowMag, ICE, MirrorDetector, STEM3_GMode, GAD2, SICD, TrinityT1, TrinityT2, TrinityT3,
-        VsABS, VsCBS, LmCBS, LmABS, CLD, LmCBS2, LmABS2, VsGAD, STEM4, SlicerCamera
+        VsABS, VsCBS, LmCBS, LmABS, CLD, LmCBS2, LmABS2, VsGAD, STEM4, SlicerCamera, ValleyExternalStem, ValleyInternalStem,
+        NavCam
     }
 
     public enum DetectorMode
@@ -29,6 +49,819 @@ namespace Rendario.Applications.SAL
         SegmentA, SegmentB, ZContrast, Topography, CathodoLuminescence, Mix, BrightField, DarkField, Angular,
         AngularPartial, AngularPartialComplement, Custom2, Custom3, AplusB, AminusB, BeamDeceleration, LowAngle,
         HighAngle, AnularB, AnularC, AnularA, InnerMinusOuter, All, AnularD, Scintillation, DarkField1, DarkField2,
-        DarkField3, DarkField4, Custom4, Custom5
+        DarkField3, DarkField4, Custom4, Custom5, FluorescentFarRed, FluorescentGreen, FluorescentRed
+    }
+
+    public enum ScanMode
+    {
+        Full,
+        ReducedArea,
+        Incident
+    }
+
+    public enum VacuumMode
+    {
+        HighVacuum,
+        LowVacuum
+    }
+
+    public enum VacuumState
+    {
+        Unknown,
+        Pumped,
+        Pumping,
+        Venting,
+        Vented
+    }
+
+    public enum PositioningCoordinateSystem
+    {
+        Stage,
+        Current,
+        RawMoveCorrectly,
+        RawMoveCorrectlyTiltedAndRotated,
+        IntegratedUnlinked
+    }
+
+    public class Detector
+    {
+        public DetectorType DetType { get; set; }
+        public DetectorMode Detectormode { get; set; }
+        public string Name { get; set; }
+        public double? Gain { get; set; }
+        public double? Offset { get; set; }
+    }
+
+    public enum BeamMode
+    {
+        Standard,
+        Immersion,
+        HighResolution
+    }
+
+    public class BeamModeDescriptor
+    {
+        public BeamModeDescriptor(BeamMode beamMode, string userString)
+        {
+            BeamMode = beamMode;
+            UserString = userString;
+        }
+
+        public BeamMode BeamMode { get; }
+        public string UserString { get; }
+    }
+
+    /// <summary>A stage position in meters and radians; an axis without a value is not given.</summary>
+    public class Position
+    {
+        public double? X { get; set; }
+        public double? Y { get; set; }
+        public double? Z { get; set; }
+        public double? R { get; set; }
+        public double? AT { get; set; }
+        public double? BT { get; set; }
+
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "X={0} Y={1} Z={2} R={3} AT={4} BT={5}", X, Y, Z, R, AT, BT);
+    }
+
+    /// <summary>One value of the instrument: the target is taken at once as the actual value.</summary>
+    public class Value<T>
+    {
+        private T actualValue;
+        private Limits<T> logicalLimits;
+        private bool isControllable = true;
+
+        public Value(T initial, Limits<T> limits = null, bool isAvailable = true)
+        {
+            actualValue = initial;
+            logicalLimits = limits;
+            IsAvailable = isAvailable;
+        }
+
+        public event EventHandler<EventArgs<T>> ActualValueChanged;
+        public event EventHandler<EventArgs<T>> TargetValueChanged;
+        public event EventHandler<EventArgs<Limits<T>>> LogicalLimitsChanged;
+        public event EventHandler<EventArgs<bool>> ControllableChanged;
+
+        public bool IsAvailable { get; set; }
+        public bool IsApplied { get; set; } = true;
+
+        public bool IsControllable
+        {
+            get => isControllable;
+            set
+            {
+                isControllable = value;
+                ControllableChanged?.Invoke(this, new EventArgs<bool>(value));
+            }
+        }
+
+        public T ActualValue
+        {
+            get => actualValue;
+            set => Set(value);
+        }
+
+        public T TargetValue
+        {
+            get => actualValue;
+            set => Set(value);
+        }
+
+        public T TargetValueNoDegauss
+        {
+            get => actualValue;
+            set => Set(value);
+        }
+
+        public Limits<T> LogicalLimits
+        {
+            get => logicalLimits;
+            set
+            {
+                logicalLimits = value;
+                LogicalLimitsChanged?.Invoke(this, new EventArgs<Limits<T>>(value));
+            }
+        }
+
+        private void Set(T value)
+        {
+            if (!IsAvailable)
+            {
+                throw new NotSupportedException("The value is not available on this instrument.");
+            }
+            bool changed = !EqualityComparer<T>.Default.Equals(actualValue, value);
+            actualValue = value;
+            if (changed)
+            {
+                TargetValueChanged?.Invoke(this, new EventArgs<T>(value));
+                ActualValueChanged?.Invoke(this, new EventArgs<T>(value));
+            }
+        }
+    }
+
+    public interface IConnection
+    {
+        bool IsLocked { get; }
+        void SetClientAppName(string name);
+        void LockSession();
+        void UnlockSession();
+    }
+
+    public interface IMicroscope
+    {
+        Beams.Beams Beams { get; }
+        Imaging.Imaging Imaging { get; }
+        Vacuum.Vacuum Vacuum { get; }
+        RetractableDevices.RetractableDevices RetractableDevices { get; }
+        Instrument Instrument { get; }
+        InstrumentServices.InstrumentServices InstrumentServices { get; }
+        Positioning.Positioning Positioning { get; }
+    }
+
+    public interface IMicroscopeAlignments
+    {
+        Alignments.IAlignments Alignments { get; }
+    }
+
+    public class Instrument
+    {
+        public Instrument(SimulatedMicroscope microscope)
+        {
+            this.microscope = microscope;
+        }
+
+        readonly SimulatedMicroscope microscope;
+
+        public Action SleepAction { get; } = new Action();
+
+        public bool IsSleeping { get; private set; }
+
+        public void Sleep()
+        {
+            IsSleeping = true;
+            foreach (var beam in microscope.Beams.AvailableBeams)
+            {
+                microscope.Beams[beam].IsOn.TargetValue = false;
+            }
+        }
+
+        public class Action
+        {
+            public bool IsStartable { get; set; } = true;
+        }
+    }
+
+    /// <summary>The simulated instrument, set up from the SAL configuration.</summary>
+    public class SimulatedMicroscope : IMicroscope, IMicroscopeAlignments, IConnection
+    {
+        public SimulatedMicroscope(SALConfiguration config)
+        {
+            Beams = new Beams.Beams(config.Beams);
+            Imaging = new Imaging.Imaging(this, config);
+            Vacuum = new Vacuum.Vacuum();
+            RetractableDevices = new RetractableDevices.RetractableDevices(config.RetractableDevices);
+            Instrument = new Instrument(this);
+            InstrumentServices = new InstrumentServices.InstrumentServices(config);
+            Positioning = new Positioning.Positioning();
+        }
+
+        public Beams.Beams Beams { get; }
+        public Imaging.Imaging Imaging { get; }
+        public Vacuum.Vacuum Vacuum { get; }
+        public RetractableDevices.RetractableDevices RetractableDevices { get; }
+        public Instrument Instrument { get; }
+        public InstrumentServices.InstrumentServices InstrumentServices { get; }
+        public Positioning.Positioning Positioning { get; }
+        public Alignments.IAlignments Alignments { get; } = new Alignments.Alignments();
+
+        public string ClientAppName { get; private set; }
+        public bool IsLocked { get; private set; }
+
+        public void SetClientAppName(string name) => ClientAppName = name;
+        public void LockSession() => IsLocked = true;
+        public void UnlockSession() => IsLocked = false;
+    }
+}
+
+namespace Rendario.Applications.SAL.Infrastructure
+{
+    /// <summary>
+    /// The SAL configuration: an XML file whose Microscope element describes the instrument
+    /// (attributes SystemType, ServerVersion, ElectronFinalLens, Beams, RetractableDevices and,
+    /// per beam, a Detectors attribute). A second file applied with Deserialize overrides the
+    /// attributes it names.
+    /// </summary>
+    public class SALConfiguration
+    {
+        readonly Dictionary<string, string> values = new Dictionary<string, string>();
+
+        public static SALConfiguration CreateFromXMLFile(string fileName)
+        {
+            var document = new XmlDocument();
+            document.Load(fileName);
+            var config = new SALConfiguration();
+            config.Deserialize(document.DocumentElement);
+            return config;
+        }
+
+        public void Deserialize(XmlElement element)
+        {
+            foreach (XmlElement microscope in element.SelectNodes("descendant-or-self::Microscope"))
+            {
+                foreach (XmlAttribute attribute in microscope.Attributes)
+                {
+                    values[attribute.Name] = attribute.Value;
+                }
+            }
+        }
+
+        public string this[string name] => values.TryGetValue(name, out var value) ? value : null;
+
+        public string SystemType => this["SystemType"] ?? "Simulated SEM";
+        public string ServerVersion => this["ServerVersion"] ?? "1.0";
+        public string ElectronFinalLens => this["ElectronFinalLens"] ?? "Elstar";
+
+        public IList<BeamType> Beams => List("Beams", "Electron").Select(b => (BeamType)Enum.Parse(typeof(BeamType), b)).ToList();
+
+        public IList<RetractableDeviceType> RetractableDevices =>
+            List("RetractableDevices", "").Select(d => (RetractableDeviceType)Enum.Parse(typeof(RetractableDeviceType), d)).ToList();
+
+        public IList<DetectorType> Detectors(BeamType beam) =>
+            List(beam + "Detectors", "ETD").Select(d => (DetectorType)Enum.Parse(typeof(DetectorType), d)).ToList();
+
+        IEnumerable<string> List(string name, string fallback) =>
+            (this[name] ?? fallback).Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+    }
+}
+
+namespace Rendario.Applications.SAL.Beams
+{
+    public interface IBeam
+    {
+        Value<bool> IsOn { get; }
+        Value<Length> HorizontalFieldWidth { get; }
+        Value<Length> WorkingDistance { get; }
+        Value<Angle> ScanRotation { get; }
+        Value<Voltage> HighVoltage { get; }
+        Value<Current> BeamCurrent { get; }
+        Scanning Scanning { get; }
+    }
+
+    public class Beam : IBeam
+    {
+        public BeamType Type { get; set; }
+        public Value<bool> IsOn { get; } = new Value<bool>(true);
+        public Value<Length> HorizontalFieldWidth { get; } = new Value<Length>(new Length(100e-6), new Limits<Length>(new Length(1e-6), new Length(3e-3)));
+        public Value<Length> WorkingDistance { get; } = new Value<Length>(new Length(4e-3), new Limits<Length>(new Length(1e-3), new Length(50e-3)));
+        public Value<Angle> ScanRotation { get; } = new Value<Angle>(new Angle(0, AngleUnit.Radians), new Limits<Angle>(new Angle(-Math.PI, AngleUnit.Radians), new Angle(Math.PI, AngleUnit.Radians)));
+        public Value<Voltage> HighVoltage { get; } = new Value<Voltage>(new Voltage(5000), new Limits<Voltage>(new Voltage(200), new Voltage(30000)));
+        public Value<Current> BeamCurrent { get; } = new Value<Current>(new Current(100e-12), new Limits<Current>(new Current(1e-12), new Current(100e-9)));
+        public Scanning Scanning { get; } = new Scanning();
+    }
+
+    public class ElectronBeam : Beam
+    {
+        public BeamModeControl BeamModeControl { get; } = new BeamModeControl();
+    }
+
+    public class BeamModeControl
+    {
+        private BeamModeDescriptor currentMode;
+
+        public BeamModeControl()
+        {
+            AllowedModes = new List<BeamModeDescriptor>
+            {
+                new BeamModeDescriptor(BeamMode.Standard, "Standard"),
+                new BeamModeDescriptor(BeamMode.Immersion, "Immersion")
+            };
+            currentMode = AllowedModes[0];
+        }
+
+        public event EventHandler AllowedModesChanged;
+
+        public bool IsAvailable { get; set; } = true;
+        public bool IsControllable { get; set; } = true;
+        public IList<BeamModeDescriptor> AllowedModes { get; private set; }
+        public string DescriptionString => currentMode.UserString;
+
+        public BeamModeDescriptor CurrentMode
+        {
+            get => currentMode;
+            set => currentMode = value;
+        }
+
+        public void SetAllowedModes(IList<BeamModeDescriptor> modes)
+        {
+            AllowedModes = modes;
+            AllowedModesChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public class Scanning
+    {
+        public IList<ScanResolution> Resolutions { get; set; } = new List<ScanResolution>
+        {
+            new ScanResolution(512, 442), new ScanResolution(768, 512), new ScanResolution(1024, 884),
+            new ScanResolution(1536, 1024), new ScanResolution(2048, 1768), new ScanResolution(3072, 2048),
+            new ScanResolution(4096, 3536), new ScanResolution(6144, 4096)
+        };
+
+        public ScanResolution Resolution { get; set; } = new ScanResolution(1536, 1024);
+        public Value<Time> DwellTime { get; } = new Value<Time>(new Time(1, SIPrefix.Micro), new Limits<Time>(new Time(25, SIPrefix.Nano), new Time(25, SIPrefix.Milli)));
+        public BeamScanStrategy BeamScanStrategy { get; } = new BeamScanStrategy();
+        public ScanModeControl ScanMode { get; } = new ScanModeControl();
+    }
+
+    public class BeamScanStrategy
+    {
+        public Value<int> LineIntegration { get; } = new Value<int>(1, new Limits<int>(1, 255));
+        public Value<int> ScanInterlacing { get; } = new Value<int>(1, new Limits<int>(1, 8));
+    }
+
+    public class ScanModeControl
+    {
+        public ScanMode Mode { get; set; } = ScanMode.Full;
+    }
+
+    public class Beams
+    {
+        readonly Dictionary<BeamType, Beam> beams = new Dictionary<BeamType, Beam>();
+
+        public Beams(IEnumerable<BeamType> available)
+        {
+            foreach (var beam in available)
+            {
+                beams[beam] = beam == BeamType.Electron ? new ElectronBeam { Type = beam } : new Beam { Type = beam };
+            }
+        }
+
+        public IList<BeamType> AvailableBeams => beams.Keys.ToList();
+
+        public Beam this[BeamType beamType] =>
+            beams.TryGetValue(beamType, out var beam) ? beam : throw new NotSupportedException("Beam not available: " + beamType);
+
+        public ElectronBeam ElectronBeam => (ElectronBeam)this[BeamType.Electron];
+    }
+}
+
+namespace Rendario.Applications.SAL.Imaging
+{
+    public enum ImageDataSourceState
+    {
+        Stopped,
+        Scanning
+    }
+
+    public enum DciStrategy
+    {
+        None,
+        Active,
+        CorrectEveryTime
+    }
+
+    public class DriftCorrectionSettings
+    {
+    }
+
+    public class ScanSettings
+    {
+        public ScanResolution ScanResolution { get; set; }
+        public Time DwellTime { get; set; }
+        public int NumberOfFrames { get; set; } = 1;
+        public Rendario.Common.Types.FilterType Filter { get; set; }
+        public int LineIntegration { get; set; } = 1;
+        public int ScanInterlacing { get; set; } = 1;
+    }
+
+    public class ImageGrabSettings
+    {
+        public ImageGrabSettings()
+        {
+        }
+
+        public ImageGrabSettings(ScanResolution scanResolution, Time dwellTime, int numberOfFrames)
+        {
+            ScanResolution = scanResolution;
+            DwellTime = dwellTime;
+            NumberOfFrames = numberOfFrames;
+        }
+
+        public ScanResolution ScanResolution { get; set; }
+        public Time DwellTime { get; set; }
+        public int NumberOfFrames { get; set; } = 1;
+        public int LineIntegration { get; set; } = 1;
+        public int ScanInterlacing { get; set; } = 1;
+        public int ColorDepth { get; set; } = 8;
+        public DciStrategy DciStrategy { get; set; }
+        public DriftCorrectionSettings DriftCorrectionSettings { get; set; }
+        public System.Windows.Rect ReducedAreaRegion { get; set; } = System.Windows.Rect.Empty;
+    }
+
+    public class DetectorManager
+    {
+        readonly Dictionary<BeamType, IList<DetectorType>> available = new Dictionary<BeamType, IList<DetectorType>>();
+        readonly Dictionary<(BeamType, int), Detector> attached = new Dictionary<(BeamType, int), Detector>();
+
+        public DetectorManager(SALConfiguration config, IEnumerable<BeamType> beams)
+        {
+            foreach (var beam in beams)
+            {
+                available[beam] = config.Detectors(beam);
+            }
+        }
+
+        public IList<DetectorType> AvailableDetectorTypes(BeamType beam) =>
+            available.TryGetValue(beam, out var types) ? types.ToList() : new List<DetectorType>();
+
+        public IList<Detector> AvailableDetectors(BeamType beam) =>
+            AvailableDetectorTypes(beam).Select(type => new Detector { DetType = type, Name = type.ToString() }).ToList();
+
+        public void AttachDetector(BeamType beam, DetectorType detectorType, int quad) =>
+            SetDetector(beam, new Detector { DetType = detectorType, Name = detectorType.ToString() }, quad);
+
+        public Detector GetAttachedDetector(BeamType beam, int quad)
+        {
+            if (!attached.TryGetValue((beam, quad), out var detector))
+            {
+                var type = AvailableDetectorTypes(beam).FirstOrDefault();
+                detector = new Detector { DetType = type, Name = type.ToString(), Gain = 0.5, Offset = 0.5 };
+            }
+            return new Detector { DetType = detector.DetType, Detectormode = detector.Detectormode, Name = detector.Name, Gain = detector.Gain, Offset = detector.Offset };
+        }
+
+        public void SetDetector(BeamType beam, Detector detector, int quad)
+        {
+            if (!AvailableDetectorTypes(beam).Contains(detector.DetType))
+            {
+                throw new NotSupportedException($"Detector {detector.DetType} is not available for the {beam} beam.");
+            }
+            attached[(beam, quad)] = detector;
+        }
+    }
+
+    public class ImageDataSource
+    {
+        readonly Beams.Beam beam;
+
+        public ImageDataSource(Beams.Beam beam)
+        {
+            this.beam = beam;
+        }
+
+        public ImageDataSourceState State { get; private set; }
+        public int FilterFrames { get; private set; } = 1;
+
+        public ImageDataSourceState GetState() => State;
+        public void StartAcquiring() => State = ImageDataSourceState.Scanning;
+        public void StopAcquiring() => State = ImageDataSourceState.Stopped;
+
+        public void SetFilterSetting(Rendario.Common.Types.FilterType filterType, int value) => FilterFrames = value;
+
+        public ScanSettings ReadFullFrameScanSettings() => ReadCurrentScanSettings();
+
+        public ScanSettings ReadCurrentScanSettings() => new ScanSettings
+        {
+            ScanResolution = beam.Scanning.Resolution,
+            DwellTime = beam.Scanning.DwellTime.ActualValue,
+            NumberOfFrames = FilterFrames,
+            LineIntegration = beam.Scanning.BeamScanStrategy.LineIntegration.ActualValue,
+            ScanInterlacing = beam.Scanning.BeamScanStrategy.ScanInterlacing.ActualValue
+        };
+
+        public void ApplyCurrentScanSettings(ScanSettings settings)
+        {
+            beam.Scanning.Resolution = settings.ScanResolution;
+            beam.Scanning.DwellTime.ActualValue = settings.DwellTime;
+            FilterFrames = settings.NumberOfFrames;
+            beam.Scanning.BeamScanStrategy.LineIntegration.ActualValue = settings.LineIntegration;
+            beam.Scanning.BeamScanStrategy.ScanInterlacing.ActualValue = settings.ScanInterlacing;
+        }
+
+        /// <summary>The image last scanned, as the instrument's display holds it.</summary>
+        public ImageAcquisition AdornedImageAcquisition { get; } = new ImageAcquisition();
+
+        /// <summary>Scans one image of the asked size; the scan leaves the source stopped.</summary>
+        public Rendario.Imaging.AdornedImage GrabImage(ImageGrabSettings settings)
+        {
+            var image = new Rendario.Imaging.RawImage(settings.ScanResolution.Width, settings.ScanResolution.Height, settings.ColorDepth);
+            StopAcquiring();
+            var metadata = new ImageMetadata { Acquisition = new AcquisitionMetadata { BeamType = beam.Type } };
+            return AdornedImageAcquisition.Current = new Rendario.Imaging.AdornedImage(image, null, metadata, null);
+        }
+
+        public Rendario.Imaging.AdornedImage GetImageCopy()
+        {
+            var current = AdornedImageAcquisition.Current;
+            var size = new Rectangle(0, 0, current.Image.Descriptor.Width, current.Image.Descriptor.Height);
+            return new Rendario.Imaging.AdornedImage(current.Image.Crop(size), current.Context, current.Metadata, current.ContextAsString);
+        }
+    }
+
+    public class ImageAcquisition
+    {
+        public Rendario.Imaging.AdornedImage Current { get; set; }
+
+        public ImageMetadata GetCurrentImageContextAsMetadata() =>
+            Current?.Metadata as ImageMetadata ?? new ImageMetadata { Acquisition = new AcquisitionMetadata() };
+    }
+
+    public class ImageMetadata
+    {
+        public AcquisitionMetadata Acquisition { get; set; }
+    }
+
+    public class AcquisitionMetadata
+    {
+        public BeamType? BeamType { get; set; }
+    }
+
+    public class ImageDataSourceManager
+    {
+        readonly Dictionary<BeamType, ImageDataSource> sources = new Dictionary<BeamType, ImageDataSource>();
+        readonly Beams.Beams beams;
+
+        public ImageDataSourceManager(Beams.Beams beams)
+        {
+            this.beams = beams;
+        }
+
+        public ImageDataSource GetDefaultImageDataSource(BeamType beam)
+        {
+            if (!sources.TryGetValue(beam, out var source))
+            {
+                sources[beam] = source = new ImageDataSource(beams[beam]);
+            }
+            return source;
+        }
+
+        public ImageDataSource GetImageDataSource(BeamType beam, int quad) => GetDefaultImageDataSource(beam);
+
+        public ImageDataSource GetActiveImageDataSourceInQuad(int quad) => GetDefaultImageDataSource(quad == 2 && beams.AvailableBeams.Contains(BeamType.Ion) ? BeamType.Ion : BeamType.Electron);
+    }
+
+    public class Imaging
+    {
+        public Imaging(SimulatedMicroscope microscope, SALConfiguration config)
+        {
+            DetectorManager = new DetectorManager(config, microscope.Beams.AvailableBeams);
+            ImageDataSourceManager = new ImageDataSourceManager(microscope.Beams);
+        }
+
+        public DetectorManager DetectorManager { get; }
+        public ImageDataSourceManager ImageDataSourceManager { get; }
+    }
+
+    /// <summary>The image operations used on grabbed images.</summary>
+    public class RIPL : IDisposable
+    {
+        public Operations Conversions { get; } = new Operations();
+
+        public void Dispose()
+        {
+        }
+
+        public class Operations
+        {
+            public Rendario.Imaging.RawImage Copy(Rendario.Imaging.RawImage image, Rectangle region) => image.Crop(region);
+        }
+    }
+}
+
+namespace Rendario.Applications.SAL.Vacuum
+{
+    public interface IVacuumCompartment
+    {
+        string Name { get; }
+        Value<VacuumState> State { get; }
+    }
+
+    public class Compartment : IVacuumCompartment
+    {
+        public string Name { get; set; }
+        public Value<VacuumState> State { get; } = new Value<VacuumState>(VacuumState.Pumped);
+    }
+
+    public class Chamber : Compartment
+    {
+        public Chamber()
+        {
+            Name = "Chamber";
+        }
+
+        public Value<VacuumMode> VacuumMode { get; } = new Value<VacuumMode>(SAL.VacuumMode.HighVacuum);
+        public VacuumState ChamberState => State.ActualValue;
+    }
+
+    public class Vacuum
+    {
+        public Chamber Chamber { get; } = new Chamber();
+    }
+}
+
+namespace Rendario.Applications.SAL.RetractableDevices
+{
+    public enum RetractableDeviceType
+    {
+        Bsed,
+        Ebsd,
+        Eds,
+        CLDetector,
+        Other
+    }
+
+    public interface IRetractableDevice
+    {
+        RetractableDeviceType DeviceType { get; }
+        Value<bool> CanRetract { get; }
+        void Retract();
+    }
+
+    public class RetractableDevice : IRetractableDevice
+    {
+        public RetractableDevice(RetractableDeviceType deviceType)
+        {
+            DeviceType = deviceType;
+        }
+
+        public RetractableDeviceType DeviceType { get; }
+        public Value<bool> CanRetract { get; } = new Value<bool>(true);
+        public bool IsRetracted { get; private set; }
+        public void Retract() => IsRetracted = true;
+    }
+
+    public class RetractableDevices
+    {
+        public RetractableDevices(IEnumerable<RetractableDeviceType> devices)
+        {
+            RetractableDeviceManager = new Manager { DeviceList = devices.Select(d => (IRetractableDevice)new RetractableDevice(d)).ToList() };
+        }
+
+        public Manager RetractableDeviceManager { get; }
+
+        public class Manager
+        {
+            public IList<IRetractableDevice> DeviceList { get; set; }
+        }
+    }
+}
+
+namespace Rendario.Applications.SAL.InstrumentServices
+{
+    public interface IInstrumentInfo
+    {
+        string SystemType { get; }
+        string ElectronFinalLens { get; }
+        string InstrumentServerVersion { get; }
+    }
+
+    public class InstrumentServices
+    {
+        public InstrumentServices(SALConfiguration config)
+        {
+            InstrumentInfo = new Info { SystemType = config.SystemType, ElectronFinalLens = config.ElectronFinalLens, InstrumentServerVersion = config.ServerVersion };
+        }
+
+        public IInstrumentInfo InstrumentInfo { get; }
+
+        class Info : IInstrumentInfo
+        {
+            public string SystemType { get; set; }
+            public string ElectronFinalLens { get; set; }
+            public string InstrumentServerVersion { get; set; }
+        }
+    }
+}
+
+namespace Rendario.Applications.SAL.Positioning
+{
+    /// <summary>The stage: it moves at once to where it is sent and raises its moved events.</summary>
+    public class Positioning
+    {
+        readonly Position position = new Position { X = 0, Y = 0, Z = 0.01, R = 0, AT = 0, BT = 0 };
+
+        public event EventHandler<EventArgs<Position>> StageMoved;
+        public event EventHandler StageMoveCompleted;
+
+        public Position RawPosition => GetPosition(PositioningCoordinateSystem.Stage);
+
+        public Position GetPosition(PositioningCoordinateSystem coordinateSystem) => new Position
+        {
+            X = position.X, Y = position.Y, Z = position.Z, R = position.R, AT = position.AT, BT = position.BT
+        };
+
+        public void Move(Position target, PositioningCoordinateSystem coordinateSystem)
+        {
+            position.X = target.X ?? position.X;
+            position.Y = target.Y ?? position.Y;
+            position.Z = target.Z ?? position.Z;
+            position.R = target.R ?? position.R;
+            position.AT = target.AT ?? position.AT;
+            position.BT = target.BT ?? position.BT;
+            StageMoved?.Invoke(this, new EventArgs<Position>(GetPosition(coordinateSystem)));
+            StageMoveCompleted?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
+
+namespace Rendario.Applications.SAL.Alignments
+{
+    public interface IAlignments
+    {
+    }
+
+    public class Alignments : IAlignments
+    {
+    }
+}
+
+namespace Rendario.Imaging
+{
+    /// <summary>An 8 or 16 bit grey image.</summary>
+    public class RawImage
+    {
+        public RawImage(int width, int height, int bitsPerPixel)
+        {
+            Descriptor = new ImageDescriptor { Width = width, Height = height, BitsPerPixel = bitsPerPixel };
+            Pixels = new ushort[width * height];
+        }
+
+        public ImageDescriptor Descriptor { get; }
+        public ushort[] Pixels { get; }
+
+        public RawImage Crop(Rectangle region)
+        {
+            var result = new RawImage(region.Width, region.Height, Descriptor.BitsPerPixel);
+            for (int y = 0; y < region.Height; y++)
+            {
+                Array.Copy(Pixels, (region.Y + y) * Descriptor.Width + region.X, result.Pixels, y * region.Width, region.Width);
+            }
+            return result;
+        }
+    }
+
+    public class ImageDescriptor
+    {
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public int BitsPerPixel { get; set; }
+    }
+
+    /// <summary>An image with the acquisition context and metadata it was taken with.</summary>
+    public class AdornedImage
+    {
+        public AdornedImage(RawImage image, object context, object metadata, string contextAsString)
+        {
+            Image = image;
+            Context = context;
+            Metadata = metadata;
+            ContextAsString = contextAsString;
+        }
+
+        public RawImage Image { get; }
+        public object Context { get; }
+        public object Metadata { get; }
+        public string ContextAsString { get; }
     }
 }

@@ -34,7 +34,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Helpers
                 return false;
 
             // Leave out Everhart-Thornleys
-            if (!useETD && DetectorType.ET == detector.DetType)
+            if (!useETD && DetectorType.ETD == detector.DetType)
                 return false;
 
             // Now check availability
@@ -106,7 +106,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Helpers
                     continue;
 
                 // Allowed (only on request and microscope capable ETH is calculated)
-                if (atype == DetectorType.ET && !useEdt)
+                if (atype == DetectorType.ETD && !useEdt)
                     continue;
 
                 // We add it

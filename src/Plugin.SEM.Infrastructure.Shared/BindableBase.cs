@@ -39,7 +39,7 @@ namespace Plugin.SEM.Infrastructure.Shared
             }
 
             Values[propertyName] = value;
-            RaisePropertyChanged(propertyName);
+            OnPropertyChanged(propertyName);
         }
 
         private void ChildChanged(object sender, PropertyChangedEventArgs e)
@@ -48,12 +48,12 @@ namespace Plugin.SEM.Infrastructure.Shared
             {
                 if (ReferenceEquals(entry.Value, sender))
                 {
-                    RaisePropertyChanged(entry.Key);
+                    OnPropertyChanged(entry.Key);
                 }
             }
         }
 
-        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) =>
+        protected void OnPropertyChanged([CallerMemberName] string propertyName = null) =>
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }

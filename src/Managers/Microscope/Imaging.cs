@@ -119,7 +119,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 		{
 			// EDT detectors are excluded only for tileset jobs, and only when the instrument
 			// setting does not allow them.
-			var edtAvail = jobType != JobType.Tileset || semAppSettingsService.Settings.Instrument.IsEdtAvailableInSbfi;
+			var edtAvail = jobType != JobType.Bulk || semAppSettingsService.Settings.Instrument.IsEdtAvailableInSbfi;
 			var val = DetectorHelper.GetSEMDetectors(true, microscopeManager, beamType, edtAvail, quadIndex);
 
 			return val;

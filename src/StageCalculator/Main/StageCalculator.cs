@@ -9,6 +9,7 @@ using Maps.LoggingService;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Infrastructure.Shared;
 using Maps.Common.Extensions;
+using Position = Rendario.Applications.Perseus.Base.Types.Position;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.StageCalculator.Main
 {

@@ -118,9 +118,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.StageCalculator.Main
         {
             if (rotationCenter != null)
             {
-                return new Rotation(rotationCenter.Value, axis);
+                return new Rotation(rotationCenter.Value, axis, 0);
             }
-            return new Rotation(axis);
+            return new Rotation(axis, 0);
         }
 
         private ITranslation CreateTranslation(AxisName axis = AxisName.X)

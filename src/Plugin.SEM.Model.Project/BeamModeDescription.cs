@@ -1,0 +1,39 @@
+namespace Plugin.SEM.Model.Project
+{
+    using Plugin.SEM.Interfaces;
+    using Rendario.Applications.SAL;
+
+    /// <summary>
+    /// A beam mode of the microscope with the name the microscope shows for it.
+    /// </summary>
+    public class BeamModeDescription : IBeamModeDescription
+    {
+        public BeamModeDescription(string userString, BeamMode beamMode)
+        {
+            UserString = userString;
+            BeamMode = beamMode;
+        }
+
+        public string UserString { get; }
+        public BeamMode BeamMode { get; }
+    }
+
+    /// <summary>
+    /// A reduced area as fractions of the full field, from its left-top to its right-bottom corner.
+    /// </summary>
+    public class ReducedAreaLoc : IReducedAreaLoc
+    {
+        public ReducedAreaLoc(double left, double top, double right, double bottom)
+        {
+            Left = left;
+            Top = top;
+            Right = right;
+            Bottom = bottom;
+        }
+
+        public double Left { get; }
+        public double Top { get; }
+        public double Right { get; }
+        public double Bottom { get; }
+    }
+}

@@ -1,0 +1,34 @@
+// Stand-in for the acquisition engine that runs jobs on the instrument
+// (Rendario.Applications.Perseus.Plugin.SEM.MEA*): scripted scanning, off unless a script is set.
+using System;
+using Rendario.Applications.SAL.Imaging;
+using Rendario.Imaging;
+
+namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Helpers
+{
+    public static class PythonScanning
+    {
+        public enum ScanSequence
+        {
+            Sequential,
+            ParallelWhileSaving
+        }
+
+        public static bool Enabled { get; set; }
+
+        public static ScanSequence Sequence { get; set; }
+
+        /// <summary>The script's grab; with no script set, no image.</summary>
+        public static Func<ImageGrabSettings, AdornedImage> Grab { get; set; }
+
+        public static event Action<ImageGrabSettings> ImageGrabbing;
+
+        public static event Action<string> ImageSaved;
+
+        public static AdornedImage GrabImage(ImageGrabSettings settings) => Grab?.Invoke(settings);
+
+        public static void BeforeImageGrabbed(ImageGrabSettings settings) => ImageGrabbing?.Invoke(settings);
+
+        public static void AfterImageSaved(string path) => ImageSaved?.Invoke(path);
+    }
+}

@@ -1,0 +1,132 @@
+// Stand-in for the host's base types (Rendario.Applications.Perseus.Base.Types): lengths, angles,
+// limits and stage positions as the host's screens use them.
+using System;
+
+namespace Rendario.Applications.Perseus.Base.Types
+{
+    public struct Length : IComparable<Length>
+    {
+        public enum LengthUnit
+        {
+            meter,
+            Micrometer
+        }
+
+        public Length(double value, LengthUnit unit)
+        {
+            Meters = unit == LengthUnit.Micrometer ? value * 1e-6 : value;
+        }
+
+        public double Meters { get; }
+        public double Micrometers => Meters * 1e6;
+        public double Value => Meters;
+
+        public static Length FromMeters(double meters) => new Length(meters, LengthUnit.meter);
+        public static Length FromMicrometers(double micrometers) => new Length(micrometers, LengthUnit.Micrometer);
+
+        public static Length operator +(Length a, Length b) => FromMeters(a.Meters + b.Meters);
+        public static Length operator -(Length a, Length b) => FromMeters(a.Meters - b.Meters);
+        public static Length operator *(Length a, double b) => FromMeters(a.Meters * b);
+        public static Length operator /(Length a, double b) => FromMeters(a.Meters / b);
+        public static bool operator ==(Length a, Length b) => a.Meters == b.Meters;
+        public static bool operator !=(Length a, Length b) => a.Meters != b.Meters;
+        public static bool operator <(Length a, Length b) => a.Meters < b.Meters;
+        public static bool operator >(Length a, Length b) => a.Meters > b.Meters;
+        public static bool operator <=(Length a, Length b) => a.Meters <= b.Meters;
+        public static bool operator >=(Length a, Length b) => a.Meters >= b.Meters;
+
+        public int CompareTo(Length other) => Meters.CompareTo(other.Meters);
+        public override bool Equals(object obj) => obj is Length other && this == other;
+        public override int GetHashCode() => Meters.GetHashCode();
+        public override string ToString() => $"{Micrometers} um";
+    }
+
+    public struct Angle
+    {
+        public enum AngleUnit
+        {
+            Radians,
+            Degrees
+        }
+
+        public Angle(double value, AngleUnit unit)
+        {
+            Radians = unit == AngleUnit.Degrees ? value * Math.PI / 180 : value;
+        }
+
+        public double Radians { get; }
+        public double Degrees => Radians * 180 / Math.PI;
+
+        public static Angle FromDegrees(double degrees) => new Angle(degrees, AngleUnit.Degrees);
+        public static Angle FromRadians(double radians) => new Angle(radians, AngleUnit.Radians);
+
+        public static Angle operator +(Angle a, Angle b) => FromRadians(a.Radians + b.Radians);
+        public static Angle operator -(Angle a, Angle b) => FromRadians(a.Radians - b.Radians);
+        public static bool operator ==(Angle a, Angle b) => a.Radians == b.Radians;
+        public static bool operator !=(Angle a, Angle b) => a.Radians != b.Radians;
+        public static bool operator <(Angle a, Angle b) => a.Radians < b.Radians;
+        public static bool operator >(Angle a, Angle b) => a.Radians > b.Radians;
+
+        public override bool Equals(object obj) => obj is Angle other && this == other;
+        public override int GetHashCode() => Radians.GetHashCode();
+        public override string ToString() => $"{Degrees} deg";
+    }
+
+    public struct Limits<T>
+    {
+        public Limits(T min, T max)
+        {
+            Min = min;
+            Max = max;
+        }
+
+        public T Min { get; set; }
+        public T Max { get; set; }
+    }
+
+    public class EventArgs<T> : System.EventArgs
+    {
+        public EventArgs(T value)
+        {
+            Value = value;
+        }
+
+        public T Value { get; }
+    }
+
+    /// <summary>A stage position; an axis without a value is not given.</summary>
+    public class Position
+    {
+        public Position()
+        {
+        }
+
+        public Position(Length? x, Length? y, Length? z, Angle? r, Angle? at, Angle? bt)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+            R = r;
+            AT = at;
+            BT = bt;
+        }
+
+        /// <summary>Axes in meters and radians.</summary>
+        public Position(double? x, double? y, double? z, double? r, double? at, double? bt)
+            : this(Meters(x), Meters(y), Meters(z), Radians(r), Radians(at), Radians(bt))
+        {
+        }
+
+        public Length? X { get; set; }
+        public Length? Y { get; set; }
+        public Length? Z { get; set; }
+        public Angle? R { get; set; }
+        public Angle? AT { get; set; }
+        public Angle? BT { get; set; }
+
+        static Length? Meters(double? value) => value.HasValue ? Length.FromMeters(value.Value) : (Length?)null;
+        static Angle? Radians(double? value) => value.HasValue ? Angle.FromRadians(value.Value) : (Angle?)null;
+
+        public override string ToString() => $"X={X} Y={Y} Z={Z} R={R} AT={AT} BT={BT}";
+    }
+}
