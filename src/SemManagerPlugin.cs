@@ -1,6 +1,8 @@
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
     using global::Plugin.SEM.Interfaces;
+    using Maps.Host;
+    using Maps.Plugins.Interfaces;
     using Unity;
 
     /// <summary>
@@ -11,8 +13,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     {
         public void Initialize(IUnityContainer container)
         {
+            container.RegisterInstance<IPluginDescriptor>(new PluginDescriptor(PluginGuidHolder.Guid));
             container.RegisterSingleton<ISemSettingsService, SemSettingsService>();
             container.RegisterSingleton<IMailService, MailService>();
+            container.RegisterSingleton<SemMicroscopeManager>();
+            container.RegisterType<ISemMicroscopeManager, SemMicroscopeManager>();
+            container.RegisterType<ISemManager, SemMicroscopeManager>();
+            container.RegisterType<IMicroscopeManager, SemMicroscopeManager>();
         }
     }
 }

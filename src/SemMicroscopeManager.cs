@@ -5,45 +5,22 @@ using Rendario.Applications.Perseus.Plugin.SEM.MEA;
 using Rendario.Applications.SAL;
 using Rendario.Applications.SAL.Alignments;
 using Rendario.Applications.SAL.Beams;
-using Rendario.Applications.SAL.Detectors;
-using Rendario.Applications.SAL.Exceptions;
 using Rendario.Applications.SAL.InstrumentServices;
-using Rendario.Applications.SAL.Movement;
 using Rendario.Applications.SAL.Positioning;
 using Rendario.Common.Types;
 using Rendario.Imaging.RawImage;
-using Maps.Catalog;
 using Maps.Common;
-using Maps.Common.Configuration;
 using Maps.Common.Extensions;
-using Maps.Common.Messages;
-using Maps.Common.Services;
-using Maps.Common.StopWatchs;
 using Maps.Common.TilingMath;
-using Maps.Common.Various;
 using Maps.LoggingService;
 using Maps.Plugins.DataTypes;
-using Maps.Plugins.DataTypes.Services.LocalizationServices.OptionServices;
 using Maps.Plugins.Interfaces;
-using Maps.Plugins.Interfaces.Acquisition;
-using Maps.Plugins.Interfaces.Events;
-using Maps.Plugins.Interfaces.FileIO;
-using Maps.Plugins.Interfaces.Implementation;
-using Maps.Plugins.Interfaces.Search;
 using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Interfaces.Services.DataManagement;
-using Maps.Plugins.Interfaces.Services.DateTimeService;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogService;
-using Maps.Plugins.Interfaces.Services.LocalizationService;
 using Maps.Plugins.Services.Layers.DataCache;
-using Maps.Proxies;
-using ProcessingService.TaskDefinitions;
-using ProcessingService.TaskDefinitions.Arguments;
 using Plugin.SEM.Datastructures;
-using Plugin.SEM.Datastructures.SamScores;
-using Plugin.SEM.Datastructures.Services.SeamlessPreparation;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -57,15 +34,7 @@ using Rendario.Imaging.RawImage.Export;
 using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.Enums;
-using Plugin.SEM.Interfaces.Services;
 using Plugin.SEM.Model.Project;
-using Plugin.SEM.Projects.Extensions;
-using Plugin.SEM.Properties.SemSettings;
-using Plugin.SEM.Services.Implementation;
-using Plugin.SEM.Services.Implementation.Api;
-using Plugin.SEM.SubFrameAveraging;
-using Plugin.SEM.TiledSetAcquisition;
-using Plugin.SEM.UIExtensionInterfaces;
 using Color = System.Drawing.Color;
 using Image = System.Drawing.Image;
 using ISemAcquisitionParameters = Plugin.SEM.Interfaces.ISemAcquisitionParameters;
@@ -75,27 +44,13 @@ using SalScanResolution = Rendario.Applications.SAL.ScanResolution;
 using SemPositioningCoordinateSystem = Rendario.Applications.SAL.PositioningCoordinateSystem;
 using VsAcquisitionParameters = Plugin.SEM.Model.Project.VsAcquisitionParameters;
 using VacuumMode = Plugin.SEM.Datastructures.Enums.VacuumMode;
-using Plugin.SEM.Datastructures.ParameterTransportInterfaces;
 using Rect = System.Windows.Rect;
 using Common.SimpleImageProcessing;
 using Plugin.SEM.Extensions;
-using Plugin.SEM.Infrastructure.PluginCommunication;
-using Plugin.SEM.Infrastructure.PluginCommunication.PluginParametersCommunication;
 using Plugin.SEM.Interfaces.EventArgs;
-using Plugin.SEM.Services.Implementation.SerialSections;
 using System.Diagnostics;
 using Rendario.Applications.SAL.Imaging;
-using Rendario.DummyPlugin.Infrastructure.Extensions;
 using Maps.Common.IoC;
-using Maps.Plugins.DataTypes.Services.LocalizationServices.TranslationService;
-using Maps.Plugins.DataTypes.Services.StringTranslators;
-using Maps.Plugins.Interfaces.ExperimentalPlans;
-using Maps.Plugins.Interfaces.ViewModels;
-using Maps.Plugins.ViewModels;
-using Maps.Plugins.Services.CrossLayerSelection;
-using Plugin.SEM.Infrastructure.SystemInformation;
-using Plugin.SEM.PluginInformationController;
-using Plugin.SEM.ScanframeRotation;
 using System.Windows.Media;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
@@ -1421,7 +1376,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     double YPosLow = 0.5 - YResLow / 2;
 
                     using (System.Drawing.Bitmap image = SalMicroscope.Imaging.GrabImage(Rendario.Common.Metadata.BeamType.Electron, new ImageGrabSettings(scanResolution,
-                        new Time(3, SIPrefix.milli),
+                        new Time(3, SIPrefix.Milli),
                         1, DciStrategy.CorrectEveryTime,
                         new System.Windows.Rect(new System.Windows.Point(XPosLow, YPosLow), new System.Windows.Size(XResLow, YResLow)),
                         System.Windows.Rect.Empty,
@@ -1469,7 +1424,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 double YPos = reducedAreaCenter.Y - YRes / 2;
 
                 using (var image = SalMicroscope.Imaging.GrabImage(Rendario.Common.Metadata.BeamType.Electron, new ImageGrabSettings(new ScanResolution(resolution.Width, resolution.Height),
-                                                                                                     new Time(dwellTime.TotalMilliseconds, SIPrefix.milli),
+                                                                                                     new Time(dwellTime.TotalMilliseconds, SIPrefix.Milli),
                                                                                                      1, DciStrategy.CorrectEveryTime,
                                                                                                      new System.Windows.Rect(
                                                                                                          new System.Windows.Point(XPos, YPos),
@@ -1816,7 +1771,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     stageDiameter = maxX - minX;
                 else
                 {
-                    stageDiameter = new Length(100, SIPrefix.milli);
+                    stageDiameter = new Length(100, SIPrefix.Milli);
                     Log.Warning(this, "Cannot retrieve RawStagePositionLimits, defaulting stage diameter to 100mm");
                 }
                 // StageGeometryChanged fires before StageDiameter is assigned, so a handler
@@ -2150,7 +2105,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// </summary>
         public bool SetWorkingDistance(Rendario.Common.Metadata.BeamType beamType, Length workingDistance, bool useSettleTime = true)
         {
-            Log.Info(this, $"Setting working distance to {workingDistance.GetValue(SIPrefix.milli)}mm");
+            Log.Info(this, $"Setting working distance to {workingDistance.GetValue(SIPrefix.Milli)}mm");
             ThrowIfBeamNotAvailable(beamType);
 
             if (!Utils.DoublesAreCloseEnough(SalMicroscope.Beams[beamType].WorkingDistance.ActualValue.Value, workingDistance.Value))
@@ -2565,9 +2520,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 var semVacuumMode = SalMicroscope.Vacuum.Chamber.VacuumMode.TargetValue;
                 switch (semVacuumMode)
                 {
-                    case Rendario.Common.Metadata.VacuumMode.High:
+                    case Rendario.Common.Metadata.VacuumMode.HighVacuum:
                         return VacuumMode.High;
-                    case Rendario.Common.Metadata.VacuumMode.Low:
+                    case Rendario.Common.Metadata.VacuumMode.LowVacuum:
                         return VacuumMode.Low;
                     case Rendario.Common.Metadata.VacuumMode.AtmosphericGas:
                     default:
@@ -2651,8 +2606,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             switch (detectorType)
             {
-                case DetectorType.T1:
-                case DetectorType.T2:
+                case DetectorType.TrinityT1:
+                case DetectorType.TrinityT2:
                     return true;
                 default:
                     return false;

@@ -7,7 +7,6 @@ using Rendario.Applications.Perseus.Plugin.SEM.Infrastructure;
 using Rendario.Applications.SAL;
 using Rendario.Common.Metadata;
 using Rendario.Common.Quantities;
-using Rendario.Common.Structures;
 using Maps.Common.Extensions;
 using Maps.Plugins.Interfaces;
 using Plugin.SEM.Interfaces;

@@ -353,7 +353,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
 
             var samplePosOld = this.MechanicalToStage(CurrentMechanicalPosition);
-            var wdOld = microscopeManager.GetWorkingDistance().ToBaseType();
+            var wdOld = microscopeManager.GetWorkingDistance(microscopeManager.CurrentBeamType).ToBaseType();
 
             var samplePosNew = this.MechanicalToStage(position);
 
@@ -508,9 +508,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             var counter = 0;
             const int maxCount = 100;
             Position currentCorrectedPos;
+            bool movementIsCorrected;
             do
             {
-                bool movementIsCorrected = false;
+                movementIsCorrected = false;
                 foreach (var constraint in constraints)
                 {
                     if (!constraint.TryCorrectMovement(startPos, correctedPos, out currentCorrectedPos))
@@ -554,38 +555,38 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             var posOptions = salMicroscope.Positioning.PositioningOptions;
             var unavailableAxes = posOptions.UnavailableAxes.IsAvailable ? posOptions.UnavailableAxes.ActualValue : StageAxisMask.None;
-            var writableAxes = posOptions.WritableAxes.IsAvailable ? posOptions.WritableAxes.ActualValue : StageAxisMask.AllAxes;
+            var writableAxes = posOptions.WritableAxes.IsAvailable ? posOptions.WritableAxes.ActualValue : StageAxisMask.All;
 
             var currentPos = CurrentStagePosition.ToSal();
 
-            if (unavailableAxes.HasFlag(StageAxisMask.AxisX) || !writableAxes.HasFlag(StageAxisMask.AxisX))
+            if (unavailableAxes.HasFlag(StageAxisMask.XAxis) || !writableAxes.HasFlag(StageAxisMask.XAxis))
             {
                 position.X = this.CheckIsWithinPrecision(nameof(position.X), position.X, currentPos.X, new QuantityLength(semSettingsService.Settings.Stage.XAxisPrecision_m));
             }
 
-            if (unavailableAxes.HasFlag(StageAxisMask.AxisY) || !writableAxes.HasFlag(StageAxisMask.AxisY))
+            if (unavailableAxes.HasFlag(StageAxisMask.YAxis) || !writableAxes.HasFlag(StageAxisMask.YAxis))
             {
                 position.Y = this.CheckIsWithinPrecision(nameof(position.Y), position.Y, currentPos.Y, new QuantityLength(semSettingsService.Settings.Stage.YAxisPrecision_m));
             }
 
-            if (unavailableAxes.HasFlag(StageAxisMask.AxisZ) || !writableAxes.HasFlag(StageAxisMask.AxisZ))
+            if (unavailableAxes.HasFlag(StageAxisMask.ZAxis) || !writableAxes.HasFlag(StageAxisMask.ZAxis))
             {
                 position.Z = this.CheckIsWithinPrecision(nameof(position.Z), position.Z, currentPos.Z, new QuantityLength(semSettingsService.Settings.Stage.ZAxisPrecision_m));
             }
 
-            if (unavailableAxes.HasFlag(StageAxisMask.AxisR) || !writableAxes.HasFlag(StageAxisMask.AxisR))
+            if (unavailableAxes.HasFlag(StageAxisMask.RotationAxis) || !writableAxes.HasFlag(StageAxisMask.RotationAxis))
             {
-                position.R = this.CheckIsWithinPrecision(nameof(position.R), NormalizedAngle(position.R), NormalizedAngle(currentPos.R), new QuantityAngle(semSettingsService.Settings.Stage.RPrecision_deg, AngleUnit.Degree));
+                position.R = this.CheckIsWithinPrecision(nameof(position.R), NormalizedAngle(position.R), NormalizedAngle(currentPos.R), new QuantityAngle(semSettingsService.Settings.Stage.RPrecision_deg, AngleUnit.Degrees));
             }
 
-            if (unavailableAxes.HasFlag(StageAxisMask.AxisAT) || !writableAxes.HasFlag(StageAxisMask.AxisAT))
+            if (unavailableAxes.HasFlag(StageAxisMask.TiltAxis) || !writableAxes.HasFlag(StageAxisMask.TiltAxis))
             {
-                position.AT = this.CheckIsWithinPrecision(nameof(position.AT), NormalizedAngle(position.AT), NormalizedAngle(currentPos.AT), new QuantityAngle(semSettingsService.Settings.Stage.ATPrecision_deg, AngleUnit.Degree));
+                position.AT = this.CheckIsWithinPrecision(nameof(position.AT), NormalizedAngle(position.AT), NormalizedAngle(currentPos.AT), new QuantityAngle(semSettingsService.Settings.Stage.ATPrecision_deg, AngleUnit.Degrees));
             }
 
-            if (unavailableAxes.HasFlag(StageAxisMask.AxisBT) || !writableAxes.HasFlag(StageAxisMask.AxisBT))
+            if (unavailableAxes.HasFlag(StageAxisMask.BetaTiltAxis) || !writableAxes.HasFlag(StageAxisMask.BetaTiltAxis))
             {
-                position.BT = this.CheckIsWithinPrecision(nameof(position.BT), NormalizedAngle(position.BT), NormalizedAngle(currentPos.BT), new QuantityAngle(semSettingsService.Settings.Stage.BTPrecision_deg, AngleUnit.Degree));
+                position.BT = this.CheckIsWithinPrecision(nameof(position.BT), NormalizedAngle(position.BT), NormalizedAngle(currentPos.BT), new QuantityAngle(semSettingsService.Settings.Stage.BTPrecision_deg, AngleUnit.Degrees));
             }
 
             return position;
@@ -1123,7 +1124,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             Position targetMechanicalPos =
                 new Position(
-                    currentMechanicalPos.X ,
+                    currentMechanicalPos.X + Length.FromMicrometers(mechanicalMovementVector.X),
                     currentMechanicalPos.Y + Length.FromMicrometers(mechanicalMovementVector.Y),
                     currentMechanicalPos.Z + Length.FromMicrometers(mechanicalMovementVector.Z));
 

@@ -1,12 +1,73 @@
 // Stand-in for the host's conversions (Maps.Common.Extensions) between the instrument's
-// quantities and the host's base types.
+// quantities, the maker's value types and the host's base types.
 using Rendario.Applications.Perseus.Base.Types;
+using Quantities = Rendario.Common.Quantities;
 
 namespace Maps.Common.Extensions
 {
     public static class ConversionExtensions
     {
-        public static Position ToBaseType(this Rendario.Applications.SAL.Position position) =>
-            new Position(position.X, position.Y, position.Z, position.R, position.AT, position.BT);
+        public static Length ToBaseType(this Quantities.Length length) => Length.FromMeters(length.Value);
+
+        public static Angle ToBaseType(this Quantities.Angle angle) => Angle.FromRadians(angle.Value);
+
+        public static Quantities.Length ToQuantity(this Length length) => new Quantities.Length(length.Meters);
+
+        public static Quantities.Angle ToQuantity(this Angle angle) => new Quantities.Angle(angle.Radians);
+
+        public static Position ToBaseType(this Rendario.Applications.SAL.Position position) => new Position(
+            position.X?.ToBaseType(), position.Y?.ToBaseType(), position.Z?.ToBaseType(),
+            position.R?.ToBaseType(), position.AT?.ToBaseType(), position.BT?.ToBaseType());
+
+        public static Length ToBaseType(this Maps.Plugins.DataTypes.PluginLength length) => Length.FromMeters(length.Meters);
+
+        public static Maps.Plugins.DataTypes.PluginLength ToPluginType(this Length length) => new Maps.Plugins.DataTypes.PluginLength(length.Meters);
+
+        public static Rendario.Types.Length ToRendarioType(this Maps.Plugins.DataTypes.PluginLength length) => new Rendario.Types.Length(length.Meters);
+
+        public static Rendario.Types.Length ToRendarioType(this Length length) => new Rendario.Types.Length(length.Meters);
+
+        public static Rendario.Types.Length ToRendarioType(this Quantities.Length length) => new Rendario.Types.Length(length.Value);
+
+        public static Rendario.Types.Dwell ToRendarioType(this Quantities.Time time) => new Rendario.Types.Dwell(time.Value);
+
+        public static Quantities.Length ToQuantity(this Rendario.Types.Length length) => new Quantities.Length(length.Meters);
+
+        public static Quantities.Time ToQuantity(this Rendario.Types.Dwell dwell) => new Quantities.Time(dwell.RawValue);
+
+        public static Quantities.Voltage ToQuantity(this Rendario.Types.Volt volt) => new Quantities.Voltage(volt.Volts);
+
+        public static Quantities.Current ToQuantity(this Rendario.Types.Ampere ampere) => new Quantities.Current(ampere.Amperes);
+
+        public static Rendario.Applications.SAL.Position ToSal(this Position position) => new Rendario.Applications.SAL.Position
+        {
+            X = position.X?.ToQuantity(), Y = position.Y?.ToQuantity(), Z = position.Z?.ToQuantity(),
+            R = position.R?.ToQuantity(), AT = position.AT?.ToQuantity(), BT = position.BT?.ToQuantity()
+        };
+    }
+}
+
+namespace Maps.Common.Utils
+{
+    using System;
+    using System.Globalization;
+    using System.Threading;
+
+    /// <summary>Runs a block of code under the invariant culture.</summary>
+    public static class CultureBlock
+    {
+        public static IDisposable UseInvariantCulture() => new Block(CultureInfo.InvariantCulture);
+
+        sealed class Block : IDisposable
+        {
+            readonly CultureInfo previous = Thread.CurrentThread.CurrentCulture;
+
+            public Block(CultureInfo culture)
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            public void Dispose() => Thread.CurrentThread.CurrentCulture = previous;
+        }
     }
 }

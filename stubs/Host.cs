@@ -6,7 +6,11 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Xml;
 using Maps.Common.IoC;
+using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Maps.Plugins.Services.Layers.DataCache;
 using Unity;
 
 namespace Maps.Common.IoC
@@ -36,9 +40,14 @@ namespace Maps.Host
     {
         public HostApplication(string dataFolder)
         {
+            MapsServices.Locator = this;
             Container.RegisterInstance<IServiceLocator>(this);
             Container.RegisterInstance<IConfigurationProvider>(new ConfigurationStore(dataFolder));
             Container.RegisterInstance<DataContractResolver>(new TypeNameResolver());
+            Container.RegisterSingleton(typeof(ILayerDataCache<>), typeof(LayerDataCache<>));
+            Container.RegisterSingleton<ISystemLockService, SystemLockService>();
+            Container.RegisterSingleton<IViewerService, ViewerService>();
+            Container.RegisterSingleton<IDialogService, DialogService>();
         }
 
         public IUnityContainer Container { get; } = new UnityContainer();
@@ -91,6 +100,123 @@ namespace Maps.Host
             new FileStream(SettingsFile(pluginGuid), FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
     }
 
+    /// <summary>The identity of a loaded plug-in.</summary>
+    public class PluginDescriptor : IPluginDescriptor
+    {
+        public PluginDescriptor(Guid pluginGuid)
+        {
+            PluginGuid = pluginGuid;
+        }
+
+        public Guid PluginGuid { get; }
+    }
+
+    /// <summary>Each layer's parameters, created on first use and kept in memory.</summary>
+    public class LayerDataCache<T> : ILayerDataCache<T> where T : class, new()
+    {
+        readonly Dictionary<Guid, T> parameters = new Dictionary<Guid, T>();
+
+        public T GetParameters(ITileLayer layer)
+        {
+            lock (parameters)
+            {
+                return parameters.TryGetValue(layer.Guid, out var value) ? value : null;
+            }
+        }
+
+        public T GetOrCreateParameters(ITileLayer layer)
+        {
+            lock (parameters)
+            {
+                if (!parameters.TryGetValue(layer.Guid, out var value))
+                {
+                    parameters[layer.Guid] = value = new T();
+                }
+                return value;
+            }
+        }
+    }
+
+    /// <summary>One holder at a time: another holder waits until the lock is disposed; a holder may lock again.</summary>
+    public class SystemLockService : ISystemLockService
+    {
+        readonly object gate = new object();
+        object holder;
+        int depth;
+
+        public IDisposable Lock(object key)
+        {
+            lock (gate)
+            {
+                while (holder != null && !Equals(holder, key))
+                {
+                    System.Threading.Monitor.Wait(gate);
+                }
+                holder = key;
+                depth++;
+            }
+            return new Release(this);
+        }
+
+        void Unlock()
+        {
+            lock (gate)
+            {
+                if (--depth == 0)
+                {
+                    holder = null;
+                    System.Threading.Monitor.PulseAll(gate);
+                }
+            }
+        }
+
+        sealed class Release : IDisposable
+        {
+            SystemLockService service;
+
+            public Release(SystemLockService service)
+            {
+                this.service = service;
+            }
+
+            public void Dispose()
+            {
+                service?.Unlock();
+                service = null;
+            }
+        }
+    }
+
+    /// <summary>The viewer: not shown here, it keeps the label it is given.</summary>
+    public class ViewerService : IViewerService
+    {
+        public event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<bool>> ViewerIsInitializedChanged;
+
+        public bool ViewerIsInitialized { get; private set; }
+
+        public string FovLabel { get; private set; }
+
+        public void SetFovLabel(string label, System.Drawing.Color textColor, System.Drawing.Color backgroundColor) => FovLabel = label;
+
+        public void Initialize()
+        {
+            ViewerIsInitialized = true;
+            ViewerIsInitializedChanged?.Invoke(this, new Rendario.Applications.Perseus.Base.Types.EventArgs<bool>(true));
+        }
+    }
+
+    /// <summary>Message dialogs, written to the console and kept, as no one is there to close them.</summary>
+    public class DialogService : IDialogService
+    {
+        public List<string> Messages { get; } = new List<string>();
+
+        public void ShowMessage(string title, string message, ButtonPreset buttons, DialogIcon icon)
+        {
+            Messages.Add(title + ": " + message);
+            Console.WriteLine($"[{icon}] {title}: {message}");
+        }
+    }
+
     /// <summary>Resolves data contract types by their full name and assembly.</summary>
     public class TypeNameResolver : DataContractResolver
     {
@@ -113,8 +239,191 @@ namespace Maps.Host
 
 namespace Maps.Plugins.Interfaces
 {
+    /// <summary>A layer of tiles in the project: its grid, its field of view and its scan size.</summary>
     public interface ITileLayer
     {
+        Guid Guid { get; }
+        string DisplayName { get; }
+        uint Columns { get; }
+        uint Rows { get; }
+        double HorizontalOverlap { get; }
+        Maps.Plugins.DataTypes.PluginLength TileHfw { get; set; }
+        Maps.Plugins.DataTypes.PluginLength TotalHfw { get; set; }
+        int TilePixelWidth { get; }
+        int TilePixelHeight { get; }
+
+        void SetScanResolution(int width, int height);
+        void GetScanResolution(out int width, out int height);
+    }
+
+    public interface IPluginDescriptor
+    {
+        Guid PluginGuid { get; }
+    }
+
+    /// <summary>The acquisition parameters that a plug-in keeps for a layer.</summary>
+    public interface IAcquisitionParameters
+    {
+    }
+
+    public interface ITileLayerLimits
+    {
+        uint TilesMax { get; }
+    }
+
+    public enum MicroscopeConnectionState
+    {
+        Disconnected,
+        Connected
+    }
+
+    public class StagePositionChangedEventArgs : EventArgs
+    {
+        public StagePositionChangedEventArgs(Rendario.Applications.Perseus.Base.Types.Position newPosition)
+        {
+            NewPosition = newPosition;
+        }
+
+        public Rendario.Applications.Perseus.Base.Types.Position NewPosition { get; }
+    }
+
+    public class HfwChangedEventArgs : EventArgs
+    {
+        public HfwChangedEventArgs(Rendario.Applications.Perseus.Base.Types.Length hfw)
+        {
+            Hfw = hfw;
+        }
+
+        public Rendario.Applications.Perseus.Base.Types.Length Hfw { get; }
+    }
+
+    public interface IFovRectangle
+    {
+        Maps.Plugins.DataTypes.PluginLength Width { get; }
+        Maps.Plugins.DataTypes.PluginLength Height { get; }
+    }
+
+    /// <summary>The microscope as the host drives it.</summary>
+    public interface IMicroscopeManager
+    {
+    }
+
+    /// <summary>What a plug-in offers other plug-ins.</summary>
+    public interface IPluginInteroperability
+    {
+    }
+
+    public interface IMicroscopeFocus
+    {
+    }
+
+    public interface IStageGeometry
+    {
+    }
+
+    public interface IStageDiameterGeometry
+    {
+    }
+
+    public interface ISnapshot
+    {
+    }
+
+    public interface IScanRotation
+    {
+    }
+}
+
+namespace Maps.Plugins.DataTypes
+{
+    /// <summary>A length as the host's layers keep it.</summary>
+    public struct PluginLength
+    {
+        public PluginLength(double meters)
+        {
+            Meters = meters;
+        }
+
+        public double Meters { get; }
+    }
+}
+
+namespace Maps.Plugins.Interfaces.Services
+{
+    /// <summary>Grants one holder at a time the right to drive the microscope.</summary>
+    public interface ISystemLockService
+    {
+        IDisposable Lock(object key);
+    }
+
+    /// <summary>The host's viewer of the project.</summary>
+    public interface IViewerService
+    {
+        event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<bool>> ViewerIsInitializedChanged;
+
+        bool ViewerIsInitialized { get; }
+
+        void SetFovLabel(string label, System.Drawing.Color textColor, System.Drawing.Color backgroundColor);
+    }
+
+    /// <summary>The host's global focal reference plane: a focus for each stage position.</summary>
+    public interface IFocalReferencePlaneService
+    {
+        bool IsReferencePlaneSet { get; }
+
+        Rendario.Applications.Perseus.Base.Types.Length GetFocus(Rendario.Applications.Perseus.Base.Types.Position position,
+            Rendario.Applications.Perseus.Base.Types.Position fixedFocusPosition, Rendario.Applications.Perseus.Base.Types.Length fixedFocusValue);
+    }
+}
+
+namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog
+{
+    public enum ButtonPreset
+    {
+        Ok,
+        OkCancel,
+        YesNo
+    }
+
+    public enum DialogIcon
+    {
+        None,
+        Information,
+        Warning,
+        Error
+    }
+}
+
+namespace Maps.Plugins.Interfaces.Services.DialogService
+{
+    using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+
+    public interface IDialogService
+    {
+        void ShowMessage(string title, string message, ButtonPreset buttons, DialogIcon icon);
+    }
+}
+
+namespace Maps.Plugins.Services.Layers.DataCache
+{
+    using Maps.Plugins.Interfaces;
+
+    /// <summary>The parameters that a plug-in keeps for each of its layers.</summary>
+    public interface ILayerDataCache<T> where T : class
+    {
+        T GetParameters(ITileLayer layer);
+        T GetOrCreateParameters(ITileLayer layer);
+    }
+}
+
+namespace Maps.Common.IoC
+{
+    /// <summary>The host's services, for code that is not handed them.</summary>
+    public static class MapsServices
+    {
+        public static IServiceLocator Locator { get; set; }
+
+        public static T GetService<T>() => Locator.GetService<T>();
     }
 }
 

@@ -21,6 +21,8 @@ namespace Rendario.Applications.Perseus.Base.Types
         public double Micrometers => Meters * 1e6;
         public double Value => Meters;
 
+        public static Length Empty => default(Length);
+
         public static Length FromMeters(double meters) => new Length(meters, LengthUnit.meter);
         public static Length FromMicrometers(double micrometers) => new Length(micrometers, LengthUnit.Micrometer);
 
@@ -84,6 +86,27 @@ namespace Rendario.Applications.Perseus.Base.Types
         public T Max { get; set; }
     }
 
+    /// <summary>A field of view: its centre and size on the stage, the stage rotation and the scan rotation.</summary>
+    public struct FovRectangle : Maps.Plugins.Interfaces.IFovRectangle
+    {
+        public FovRectangle(Length x, Length y, Length width, Length height, Angle stageRotation, Angle scanRotation)
+        {
+            X = x;
+            Y = y;
+            Width = new Maps.Plugins.DataTypes.PluginLength(width.Meters);
+            Height = new Maps.Plugins.DataTypes.PluginLength(height.Meters);
+            StageRotation = stageRotation;
+            ScanRotation = scanRotation;
+        }
+
+        public Length X { get; }
+        public Length Y { get; }
+        public Maps.Plugins.DataTypes.PluginLength Width { get; }
+        public Maps.Plugins.DataTypes.PluginLength Height { get; }
+        public Angle StageRotation { get; }
+        public Angle ScanRotation { get; }
+    }
+
     public class EventArgs<T> : System.EventArgs
     {
         public EventArgs(T value)
@@ -101,7 +124,7 @@ namespace Rendario.Applications.Perseus.Base.Types
         {
         }
 
-        public Position(Length? x, Length? y, Length? z, Angle? r, Angle? at, Angle? bt)
+        public Position(Length? x, Length? y, Length? z, Angle? r = null, Angle? at = null, Angle? bt = null)
         {
             X = x;
             Y = y;

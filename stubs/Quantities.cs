@@ -23,7 +23,17 @@ namespace Rendario.Common.Metadata
         Electron,
         Ion,
         FIB,
-        Navigation
+        Navigation,
+        Light,
+        Xray
+    }
+
+    public enum VacuumMode
+    {
+        HighVacuum,
+        LowVacuum,
+        AtmosphericGas,
+        Nmv
     }
 }
 
@@ -66,6 +76,8 @@ namespace Rendario.Common.Quantities
         public double Value { get; }
 
         public double RawValue => Value;
+
+        public double GetValue(SIPrefix prefix) => Value / Math.Pow(10, (int)prefix);
 
         public static implicit operator double(Quantity quantity) => quantity.Value;
 
@@ -152,6 +164,10 @@ namespace Rendario.Common.Quantities
     /// <summary>An angle, kept in radians; an Unknown unit is taken as radians.</summary>
     public class Angle : Quantity<Angle>
     {
+        public Angle(double radians) : this(radians, AngleUnit.Radians)
+        {
+        }
+
         public Angle(double value, AngleUnit unit) : base(unit == AngleUnit.Degrees ? value * Math.PI / 180 : value)
         {
         }

@@ -27,3 +27,57 @@ namespace Rendario.Types
         public double RawValue { get; }
     }
 }
+
+namespace Rendario.Types
+{
+    public enum VoltUnit
+    {
+        Volts
+    }
+
+    public enum AmpereUnit
+    {
+        Ampere
+    }
+
+    /// <summary>A length in meters.</summary>
+    public class Length
+    {
+        public Length(double meters)
+        {
+            Meters = meters;
+        }
+
+        public double Meters { get; }
+    }
+
+    public class Volt
+    {
+        public Volt(double value, VoltUnit unit)
+        {
+            Volts = value;
+        }
+
+        public double Volts { get; }
+    }
+
+    public class Ampere
+    {
+        public Ampere(double value, AmpereUnit unit)
+        {
+            Amperes = value;
+        }
+
+        public double Amperes { get; }
+    }
+
+    public class Percentage
+    {
+        public Percentage(double percent)
+        {
+            Percent = percent;
+        }
+
+        public double Percent { get; }
+    }
+}

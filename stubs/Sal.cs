@@ -13,6 +13,7 @@ using Rendario.Applications.SAL.Imaging;
 using Rendario.Applications.SAL.Infrastructure;
 using Rendario.Applications.SAL.RetractableDevices;
 using Rendario.Applications.SAL.Vacuum;
+using Rendario.Imaging.RawImage;
 using Rendario.Common.Metadata;
 using Rendario.Common.Quantities;
 
@@ -59,12 +60,6 @@ namespace Rendario.Applications.SAL
         Incident
     }
 
-    public enum VacuumMode
-    {
-        HighVacuum,
-        LowVacuum
-    }
-
     public enum VacuumState
     {
         Unknown,
@@ -72,6 +67,45 @@ namespace Rendario.Applications.SAL
         Pumping,
         Venting,
         Vented
+    }
+
+    [Flags]
+    public enum StageAxisMask
+    {
+        None = 0,
+        XAxis = 1,
+        YAxis = 2,
+        ZAxis = 4,
+        RotationAxis = 8,
+        TiltAxis = 16,
+        BetaTiltAxis = 32,
+        All = XAxis | YAxis | ZAxis | RotationAxis | TiltAxis | BetaTiltAxis
+    }
+
+    public enum StageNavigationViewType
+    {
+        Electron,
+        Ion,
+        Light,
+        Xray
+    }
+
+    public enum SightPosition
+    {
+        EbicView,
+        FibView
+    }
+
+    public enum PositioningMoveMode
+    {
+        Shortest,
+        Direct
+    }
+
+    public enum ElectronBeamLensMode
+    {
+        FieldFree,
+        Immersion
     }
 
     public enum PositioningCoordinateSystem
@@ -101,6 +135,8 @@ namespace Rendario.Applications.SAL
 
     public class BeamModeDescriptor
     {
+        public static BeamModeDescriptor FromBeamMode(BeamMode beamMode) => new BeamModeDescriptor(beamMode, beamMode.ToString());
+
         public BeamModeDescriptor(BeamMode beamMode, string userString)
         {
             BeamMode = beamMode;
@@ -111,17 +147,39 @@ namespace Rendario.Applications.SAL
         public string UserString { get; }
     }
 
-    /// <summary>A stage position in meters and radians; an axis without a value is not given.</summary>
+    /// <summary>A stage position; an axis without a value is not given.</summary>
     public class Position
     {
-        public double? X { get; set; }
-        public double? Y { get; set; }
-        public double? Z { get; set; }
-        public double? R { get; set; }
-        public double? AT { get; set; }
-        public double? BT { get; set; }
+        public Length X { get; set; }
+        public Length Y { get; set; }
+        public Length Z { get; set; }
+        public Angle R { get; set; }
+        public Angle AT { get; set; }
+        public Angle BT { get; set; }
+
+        /// <summary>The axes that have a value.</summary>
+        public StageAxisMask AvailableAxes =>
+            (X != null ? StageAxisMask.XAxis : 0) | (Y != null ? StageAxisMask.YAxis : 0) | (Z != null ? StageAxisMask.ZAxis : 0) |
+            (R != null ? StageAxisMask.RotationAxis : 0) | (AT != null ? StageAxisMask.TiltAxis : 0) | (BT != null ? StageAxisMask.BetaTiltAxis : 0);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "X={0} Y={1} Z={2} R={3} AT={4} BT={5}", X, Y, Z, R, AT, BT);
+    }
+
+    /// <summary>Two values of one kind, such as a beam shift or a stigmator setting.</summary>
+    public class Point<T>
+    {
+        public Point(T x, T y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public T X { get; }
+        public T Y { get; }
+
+        public static explicit operator System.Windows.Point(Point<T> point) => new System.Windows.Point(ToDouble(point.X), ToDouble(point.Y));
+
+        static double ToDouble(T value) => value is Quantity quantity ? quantity.Value : Convert.ToDouble(value, CultureInfo.InvariantCulture);
     }
 
     /// <summary>One value of the instrument: the target is taken at once as the actual value.</summary>
@@ -216,7 +274,33 @@ namespace Rendario.Applications.SAL
         RetractableDevices.RetractableDevices RetractableDevices { get; }
         Instrument Instrument { get; }
         InstrumentServices.InstrumentServices InstrumentServices { get; }
-        Positioning.Positioning Positioning { get; }
+        Positioning.IPositioning Positioning { get; }
+        OptionalDevices.OptionalDevices OptionalDevices { get; }
+        NavigationDevices.NavigationDevices NavigationDevices { get; }
+    }
+
+    /// <summary>
+    /// The entry to the instrument: the configuration it is described by, and the one microscope
+    /// and connection built from it.
+    /// </summary>
+    public static class Microscope
+    {
+        static SimulatedMicroscope microscope;
+
+        public static SALConfiguration Config { get; set; }
+
+        public static IMicroscope GetMicroscopeInterface() => Simulated();
+
+        public static IConnection GetConnectionInterface() => Simulated();
+
+        static SimulatedMicroscope Simulated()
+        {
+            if (Config == null)
+            {
+                throw new InvalidOperationException("The SAL configuration is not set.");
+            }
+            return microscope ?? (microscope = new SimulatedMicroscope(Config));
+        }
     }
 
     public interface IMicroscopeAlignments
@@ -242,7 +326,7 @@ namespace Rendario.Applications.SAL
             IsSleeping = true;
             foreach (var beam in microscope.Beams.AvailableBeams)
             {
-                microscope.Beams[beam].IsOn.TargetValue = false;
+                microscope.Beams[beam].BeamIsOn.TargetValue = false;
             }
         }
 
@@ -263,7 +347,10 @@ namespace Rendario.Applications.SAL
             RetractableDevices = new RetractableDevices.RetractableDevices(config.RetractableDevices);
             Instrument = new Instrument(this);
             InstrumentServices = new InstrumentServices.InstrumentServices(config);
-            Positioning = new Positioning.Positioning();
+            var stage = new Positioning.Positioning();
+            Positioning = stage;
+            OptionalDevices = new OptionalDevices.OptionalDevices(config["Slicer"] == "true");
+            NavigationDevices = new NavigationDevices.NavigationDevices(stage, config["BulkStage"] == "true");
         }
 
         public Beams.Beams Beams { get; }
@@ -272,7 +359,9 @@ namespace Rendario.Applications.SAL
         public RetractableDevices.RetractableDevices RetractableDevices { get; }
         public Instrument Instrument { get; }
         public InstrumentServices.InstrumentServices InstrumentServices { get; }
-        public Positioning.Positioning Positioning { get; }
+        public Positioning.IPositioning Positioning { get; }
+        public OptionalDevices.OptionalDevices OptionalDevices { get; }
+        public NavigationDevices.NavigationDevices NavigationDevices { get; }
         public Alignments.IAlignments Alignments { get; } = new Alignments.Alignments();
 
         public string ClientAppName { get; private set; }
@@ -337,38 +426,101 @@ namespace Rendario.Applications.SAL.Infrastructure
 
 namespace Rendario.Applications.SAL.Beams
 {
+    public class SALBeamsException : Exception
+    {
+        public SALBeamsException(string message, Exception inner = null) : base(message, inner)
+        {
+        }
+    }
+
     public interface IBeam
     {
-        Value<bool> IsOn { get; }
+        Value<bool> BeamIsOn { get; }
         Value<Length> HorizontalFieldWidth { get; }
+        Value<double> PixelRatioWidthOverHeight { get; }
         Value<Length> WorkingDistance { get; }
         Value<Angle> ScanRotation { get; }
         Value<Voltage> HighVoltage { get; }
         Value<Current> BeamCurrent { get; }
+        Value<Point<Length>> BeamShift { get; }
+        Value<Point<Voltage>> Stigmator { get; }
+        Value<double> BeamSpot { get; }
+        Apertures Apertures { get; }
+        IList<Voltage> PredefinedVoltages { get; }
         Scanning Scanning { get; }
+        IEnumerable<Current> GetBeamCurrents(Voltage highVoltage);
+        Current GetExpectedBeamCurrent(Voltage highVoltage, double spot, int apertureIndex);
+    }
+
+    public interface IBeamDeceleration
+    {
+        bool IsAvailable { get; }
+        Value<Voltage> LandingEnergy { get; }
+        Value<bool> BeamDecelerationEnabled { get; }
+    }
+
+    public class Apertures
+    {
+        public int SelectedIndex { get; set; }
     }
 
     public class Beam : IBeam
     {
         public BeamType Type { get; set; }
-        public Value<bool> IsOn { get; } = new Value<bool>(true);
+        public Value<bool> BeamIsOn { get; } = new Value<bool>(true);
         public Value<Length> HorizontalFieldWidth { get; } = new Value<Length>(new Length(100e-6), new Limits<Length>(new Length(1e-6), new Length(3e-3)));
+        public Value<double> PixelRatioWidthOverHeight { get; } = new Value<double>(1);
         public Value<Length> WorkingDistance { get; } = new Value<Length>(new Length(4e-3), new Limits<Length>(new Length(1e-3), new Length(50e-3)));
         public Value<Angle> ScanRotation { get; } = new Value<Angle>(new Angle(0, AngleUnit.Radians), new Limits<Angle>(new Angle(-Math.PI, AngleUnit.Radians), new Angle(Math.PI, AngleUnit.Radians)));
         public Value<Voltage> HighVoltage { get; } = new Value<Voltage>(new Voltage(5000), new Limits<Voltage>(new Voltage(200), new Voltage(30000)));
         public Value<Current> BeamCurrent { get; } = new Value<Current>(new Current(100e-12), new Limits<Current>(new Current(1e-12), new Current(100e-9)));
+        public Value<Point<Length>> BeamShift { get; } = new Value<Point<Length>>(new Point<Length>(new Length(0), new Length(0)),
+            new Limits<Point<Length>>(new Point<Length>(new Length(-50e-6), new Length(-50e-6)), new Point<Length>(new Length(50e-6), new Length(50e-6))));
+        public Value<Point<Voltage>> Stigmator { get; } = new Value<Point<Voltage>>(new Point<Voltage>(new Voltage(0), new Voltage(0)));
+        public Value<double> BeamSpot { get; } = new Value<double>(3, new Limits<double>(1, 10));
+        public Apertures Apertures { get; } = new Apertures();
+        public IList<Voltage> PredefinedVoltages { get; } = new List<Voltage> { new Voltage(1000), new Voltage(2000), new Voltage(5000), new Voltage(10000), new Voltage(30000) };
         public Scanning Scanning { get; } = new Scanning();
+
+        /// <summary>The currents the beam offers at a voltage, one per spot size.</summary>
+        public IEnumerable<Current> GetBeamCurrents(Voltage highVoltage) =>
+            Enumerable.Range((int)BeamSpot.LogicalLimits.Min, (int)BeamSpot.LogicalLimits.Max).Select(spot => GetExpectedBeamCurrent(highVoltage, spot, Apertures.SelectedIndex));
+
+        /// <summary>The simulated current grows with the voltage and doubles with each spot size step.</summary>
+        public Current GetExpectedBeamCurrent(Voltage highVoltage, double spot, int apertureIndex) =>
+            new Current(1e-12 * highVoltage.Value / 1000 * Math.Pow(2, spot) / (apertureIndex + 1));
     }
 
-    public class ElectronBeam : Beam
+    public class ElectronBeam : Beam, IBeamDeceleration
     {
         public BeamModeControl BeamModeControl { get; } = new BeamModeControl();
+        public LensModeControl LensModeControl { get; } = new LensModeControl();
+        public Value<Length> EucentricWorkingDistance { get; } = new Value<Length>(new Length(4e-3));
+        public Value<bool> ATubeOvercurrentProtectionIsActivated { get; } = new Value<bool>(false);
+
+        public bool IsAvailable { get; set; }
+        public Value<Voltage> LandingEnergy { get; } = new Value<Voltage>(new Voltage(5000), new Limits<Voltage>(new Voltage(20), new Voltage(30000)));
+        public Value<bool> BeamDecelerationEnabled { get; } = new Value<bool>(false);
+    }
+
+    public class LensModeControl
+    {
+        public bool IsAvailable { get; set; }
+        public ElectronBeamLensMode? LensMode { get; set; }
+    }
+
+    public class AllowedModesChangedEventArgs : EventArgs
+    {
+        public AllowedModesChangedEventArgs(IList<BeamModeDescriptor> allowedModes)
+        {
+            AllowedModes = allowedModes;
+        }
+
+        public IList<BeamModeDescriptor> AllowedModes { get; }
     }
 
     public class BeamModeControl
     {
-        private BeamModeDescriptor currentMode;
-
         public BeamModeControl()
         {
             AllowedModes = new List<BeamModeDescriptor>
@@ -376,31 +528,56 @@ namespace Rendario.Applications.SAL.Beams
                 new BeamModeDescriptor(BeamMode.Standard, "Standard"),
                 new BeamModeDescriptor(BeamMode.Immersion, "Immersion")
             };
-            currentMode = AllowedModes[0];
+            CurrentMode = AllowedModes[0];
         }
 
-        public event EventHandler AllowedModesChanged;
+        public event EventHandler<AllowedModesChangedEventArgs> AllowedModesChanged;
 
         public bool IsAvailable { get; set; } = true;
         public bool IsControllable { get; set; } = true;
         public IList<BeamModeDescriptor> AllowedModes { get; private set; }
-        public string DescriptionString => currentMode.UserString;
-
-        public BeamModeDescriptor CurrentMode
-        {
-            get => currentMode;
-            set => currentMode = value;
-        }
+        public BeamModeDescriptor CurrentMode { get; set; }
+        public string DescriptionString => CurrentMode.UserString;
 
         public void SetAllowedModes(IList<BeamModeDescriptor> modes)
         {
             AllowedModes = modes;
-            AllowedModesChanged?.Invoke(this, EventArgs.Empty);
+            AllowedModesChanged?.Invoke(this, new AllowedModesChangedEventArgs(modes));
+        }
+    }
+
+    public class ScanResolutionChangedEventArgs : EventArgs
+    {
+        public ScanResolutionChangedEventArgs(ScanResolution newValue)
+        {
+            NewValue = newValue;
+        }
+
+        public ScanResolution NewValue { get; }
+    }
+
+    public class ReducedAreaScanSettings
+    {
+        System.Windows.Rect area = new System.Windows.Rect(0, 0, 1, 1);
+
+        public void SetScanArea(System.Windows.Rect rectangle) => area = rectangle;
+
+        /// <summary>The scan area's edges as fractions of the full frame.</summary>
+        public void GetScanArea(out double left, out double right, out double top, out double bottom)
+        {
+            left = area.Left;
+            right = area.Right;
+            top = area.Top;
+            bottom = area.Bottom;
         }
     }
 
     public class Scanning
     {
+        ScanResolution resolution = new ScanResolution(1536, 1024);
+
+        public event EventHandler<ScanResolutionChangedEventArgs> ScanResolutionChanged;
+
         public IList<ScanResolution> Resolutions { get; set; } = new List<ScanResolution>
         {
             new ScanResolution(512, 442), new ScanResolution(768, 512), new ScanResolution(1024, 884),
@@ -408,10 +585,24 @@ namespace Rendario.Applications.SAL.Beams
             new ScanResolution(4096, 3536), new ScanResolution(6144, 4096)
         };
 
-        public ScanResolution Resolution { get; set; } = new ScanResolution(1536, 1024);
+        public ScanResolution Resolution
+        {
+            get => resolution;
+            set
+            {
+                bool changed = !resolution.Equals(value);
+                resolution = value;
+                if (changed)
+                {
+                    ScanResolutionChanged?.Invoke(this, new ScanResolutionChangedEventArgs(value));
+                }
+            }
+        }
+
         public Value<Time> DwellTime { get; } = new Value<Time>(new Time(1, SIPrefix.Micro), new Limits<Time>(new Time(25, SIPrefix.Nano), new Time(25, SIPrefix.Milli)));
         public BeamScanStrategy BeamScanStrategy { get; } = new BeamScanStrategy();
         public ScanModeControl ScanMode { get; } = new ScanModeControl();
+        public ReducedAreaScanSettings ReducedAreaScanSettings { get; } = new ReducedAreaScanSettings();
     }
 
     public class BeamScanStrategy
@@ -488,6 +679,14 @@ namespace Rendario.Applications.SAL.Imaging
             NumberOfFrames = numberOfFrames;
         }
 
+        public ImageGrabSettings(ScanResolution scanResolution, Time dwellTime, int numberOfFrames, DciStrategy dciStrategy,
+                                 System.Windows.Rect reducedAreaRegion, System.Windows.Rect driftCorrectionRegion, bool useTemporaryBuffer)
+            : this(scanResolution, dwellTime, numberOfFrames)
+        {
+            DciStrategy = dciStrategy;
+            ReducedAreaRegion = reducedAreaRegion;
+        }
+
         public ScanResolution ScanResolution { get; set; }
         public Time DwellTime { get; set; }
         public int NumberOfFrames { get; set; } = 1;
@@ -520,6 +719,10 @@ namespace Rendario.Applications.SAL.Imaging
 
         public void AttachDetector(BeamType beam, DetectorType detectorType, int quad) =>
             SetDetector(beam, new Detector { DetType = detectorType, Name = detectorType.ToString() }, quad);
+
+        public Detector GetAttachedDetector(BeamType beam) => GetAttachedDetector(beam, 1);
+
+        public void SetDetector(BeamType beam, Detector detector) => SetDetector(beam, detector, 1);
 
         public Detector GetAttachedDetector(BeamType beam, int quad)
         {
@@ -585,7 +788,7 @@ namespace Rendario.Applications.SAL.Imaging
         /// <summary>Scans one image of the asked size; the scan leaves the source stopped.</summary>
         public Rendario.Imaging.AdornedImage GrabImage(ImageGrabSettings settings)
         {
-            var image = new Rendario.Imaging.RawImage(settings.ScanResolution.Width, settings.ScanResolution.Height, settings.ColorDepth);
+            var image = new Rendario.Imaging.RawImage.GrayImage(settings.ScanResolution.Width, settings.ScanResolution.Height, settings.ColorDepth);
             StopAcquiring();
             var metadata = new ImageMetadata { Acquisition = new AcquisitionMetadata { BeamType = beam.Type } };
             return AdornedImageAcquisition.Current = new Rendario.Imaging.AdornedImage(image, null, metadata, null);
@@ -651,6 +854,9 @@ namespace Rendario.Applications.SAL.Imaging
 
         public DetectorManager DetectorManager { get; }
         public ImageDataSourceManager ImageDataSourceManager { get; }
+
+        public Rendario.Imaging.AdornedImage GrabImage(BeamType beam, ImageGrabSettings settings) =>
+            ImageDataSourceManager.GetDefaultImageDataSource(beam).GrabImage(settings);
     }
 
     /// <summary>The image operations used on grabbed images.</summary>
@@ -664,7 +870,7 @@ namespace Rendario.Applications.SAL.Imaging
 
         public class Operations
         {
-            public Rendario.Imaging.RawImage Copy(Rendario.Imaging.RawImage image, Rectangle region) => image.Crop(region);
+            public Rendario.Imaging.RawImage.GrayImage Copy(Rendario.Imaging.RawImage.GrayImage image, Rectangle region) => image.Crop(region);
         }
     }
 }
@@ -690,13 +896,24 @@ namespace Rendario.Applications.SAL.Vacuum
             Name = "Chamber";
         }
 
-        public Value<VacuumMode> VacuumMode { get; } = new Value<VacuumMode>(SAL.VacuumMode.HighVacuum);
+        public Value<VacuumMode> VacuumMode { get; } = new Value<VacuumMode>(Rendario.Common.Metadata.VacuumMode.HighVacuum);
         public VacuumState ChamberState => State.ActualValue;
     }
 
     public class Vacuum
     {
+        public Vacuum()
+        {
+            Compartments = new CompartmentList { Compartments = new List<IVacuumCompartment> { Chamber } };
+        }
+
         public Chamber Chamber { get; } = new Chamber();
+        public CompartmentList Compartments { get; }
+
+        public class CompartmentList
+        {
+            public IList<IVacuumCompartment> Compartments { get; set; }
+        }
     }
 }
 
@@ -776,22 +993,96 @@ namespace Rendario.Applications.SAL.InstrumentServices
 
 namespace Rendario.Applications.SAL.Positioning
 {
-    /// <summary>The stage: it moves at once to where it is sent and raises its moved events.</summary>
-    public class Positioning
+    public interface IAutoZeroBeamShift
     {
-        readonly Position position = new Position { X = 0, Y = 0, Z = 0.01, R = 0, AT = 0, BT = 0 };
+        bool IsAvailable { get; }
+        bool ActualValue { get; set; }
+    }
+
+    public class MoveSettings
+    {
+        public MoveSettings(Position position, PositioningMoveMode moveMode, PositioningCoordinateSystem coordinateSystem)
+        {
+            Position = position;
+            MoveMode = moveMode;
+            CoordinateSystem = coordinateSystem;
+        }
+
+        public Position Position { get; }
+        public PositioningMoveMode MoveMode { get; }
+        public PositioningCoordinateSystem CoordinateSystem { get; }
+    }
+
+    public class PositioningOptions
+    {
+        public Value<StageAxisMask> UnavailableAxes { get; } = new Value<StageAxisMask>(StageAxisMask.None);
+        public Value<StageAxisMask> WritableAxes { get; } = new Value<StageAxisMask>(StageAxisMask.All);
+        public IAutoZeroBeamShift AutoZeroBeamShift { get; } = new AutoZeroBeamShiftFlag();
+        public bool IsZPosLinkedToFreeWorkingDistance { get; private set; }
+
+        public void LinkZPosToFreeWorkingDistance() => IsZPosLinkedToFreeWorkingDistance = true;
+        public void UnlinkZPosToFreeWorkingDistance() => IsZPosLinkedToFreeWorkingDistance = false;
+
+        class AutoZeroBeamShiftFlag : IAutoZeroBeamShift
+        {
+            public bool IsAvailable => true;
+            public bool ActualValue { get; set; }
+        }
+    }
+
+    public class SightPositioning
+    {
+        SightPosition current = SightPosition.EbicView;
+
+        public bool IsAvailable { get; set; }
+        public SightPosition GetCurrentSightPosition() => current;
+        public void MoveStageToSightPosition(SightPosition position) => current = position;
+    }
+
+    public interface IPositioning
+    {
+        event EventHandler<EventArgs<Position>> StageMoved;
+        event EventHandler StageMoveCompleted;
+
+        Position RawPosition { get; }
+        Limits<Position> RawStagePositionLimits { get; }
+        PositioningOptions PositioningOptions { get; }
+        SightPositioning SightPositioning { get; }
+
+        Position GetPosition(PositioningCoordinateSystem coordinateSystem);
+        bool IsCoordinateSystemSupported(PositioningCoordinateSystem coordinateSystem);
+        void Move(StageNavigationViewType viewType, Position position, PositioningMoveMode moveMode, PositioningCoordinateSystem coordinateSystem);
+        void Move(StageNavigationViewType viewType, MoveSettings moveSettings);
+    }
+
+    /// <summary>The stage: it moves at once to where it is sent and raises its moved events.</summary>
+    public class Positioning : IPositioning
+    {
+        readonly Position position = new Position
+        {
+            X = new Length(0), Y = new Length(0), Z = new Length(0.01), R = new Angle(0, AngleUnit.Radians), AT = new Angle(0, AngleUnit.Radians), BT = new Angle(0, AngleUnit.Radians)
+        };
 
         public event EventHandler<EventArgs<Position>> StageMoved;
         public event EventHandler StageMoveCompleted;
 
         public Position RawPosition => GetPosition(PositioningCoordinateSystem.Stage);
 
+        public Limits<Position> RawStagePositionLimits { get; } = new Limits<Position>(
+            new Position { X = new Length(-0.05), Y = new Length(-0.05), Z = new Length(0) },
+            new Position { X = new Length(0.05), Y = new Length(0.05), Z = new Length(0.05) });
+
+        public PositioningOptions PositioningOptions { get; } = new PositioningOptions();
+        public SightPositioning SightPositioning { get; } = new SightPositioning();
+
         public Position GetPosition(PositioningCoordinateSystem coordinateSystem) => new Position
         {
             X = position.X, Y = position.Y, Z = position.Z, R = position.R, AT = position.AT, BT = position.BT
         };
 
-        public void Move(Position target, PositioningCoordinateSystem coordinateSystem)
+        public bool IsCoordinateSystemSupported(PositioningCoordinateSystem coordinateSystem) => true;
+
+        public void Move(StageNavigationViewType viewType, Position target, PositioningMoveMode moveMode, PositioningCoordinateSystem coordinateSystem)
         {
             position.X = target.X ?? position.X;
             position.Y = target.Y ?? position.Y;
@@ -802,26 +1093,165 @@ namespace Rendario.Applications.SAL.Positioning
             StageMoved?.Invoke(this, new EventArgs<Position>(GetPosition(coordinateSystem)));
             StageMoveCompleted?.Invoke(this, EventArgs.Empty);
         }
+
+        public void Move(StageNavigationViewType viewType, MoveSettings moveSettings) =>
+            Move(viewType, moveSettings.Position, moveSettings.MoveMode, moveSettings.CoordinateSystem);
+    }
+}
+
+namespace Rendario.Applications.SAL.NavigationDevices
+{
+    public class NavigationSystem
+    {
+        public NavigationSystem(PositioningCoordinateSystem coordinateSystem, StageNavigationViewType viewType)
+        {
+            CoordinateSystem = coordinateSystem;
+            ViewType = viewType;
+        }
+
+        public PositioningCoordinateSystem CoordinateSystem { get; }
+        public StageNavigationViewType ViewType { get; }
+    }
+
+    public class NavigationPosition
+    {
+        public NavigationPosition(Position position, NavigationSystem system)
+        {
+            Position = position;
+            System = system;
+        }
+
+        public Position Position { get; }
+        public NavigationSystem System { get; }
+    }
+
+    public class NavigationStrategy
+    {
+        public bool ResetBeamShiftToZero { get; set; }
+    }
+
+    /// <summary>The stage driven through the navigation service; it moves the same stage.</summary>
+    public class BulkStage
+    {
+        readonly Positioning.Positioning stage;
+
+        public BulkStage(Positioning.Positioning stage, bool isAvailable)
+        {
+            this.stage = stage;
+            IsAvailable = isAvailable;
+        }
+
+        public bool IsAvailable { get; }
+
+        public bool IsCoordinateSystemAvailable(PositioningCoordinateSystem coordinateSystem) => IsAvailable;
+
+        public void Move(NavigationPosition position, NavigationStrategy strategy) =>
+            stage.Move(position.System.ViewType, position.Position, PositioningMoveMode.Shortest, position.System.CoordinateSystem);
+    }
+
+    public class NavigationDevices
+    {
+        public NavigationDevices(Positioning.Positioning stage, bool bulkStageAvailable)
+        {
+            BulkStage = new BulkStage(stage, bulkStageAvailable);
+        }
+
+        public BulkStage BulkStage { get; }
+    }
+}
+
+namespace Rendario.Applications.SAL.OptionalDevices
+{
+    public enum SlicerAxisState
+    {
+        None,
+        Ready,
+        Moving,
+        Error
+    }
+
+    /// <summary>One axis of the microtome: it moves at once to where it is sent.</summary>
+    public class SlicerAxis
+    {
+        SlicerAxisState state = SlicerAxisState.Ready;
+
+        public event EventHandler<EventArgs<SlicerAxisState>> StateChanged;
+
+        public Length Position { get; private set; } = new Length(0);
+        public Limits<Length> PositionLimits { get; } = new Limits<Length>(new Length(-3e-3), new Length(3e-3));
+        public IList<Velocity> AvailableVelocitiesForMove { get; } = new List<Velocity> { new Velocity(0.3e-3), new Velocity(0.6e-3), new Velocity(1.2e-3) };
+
+        public SlicerAxisState State
+        {
+            get => state;
+            set
+            {
+                state = value;
+                StateChanged?.Invoke(this, new EventArgs<SlicerAxisState>(value));
+            }
+        }
+
+        public void Move(Length distance) => Position = Position + distance;
+
+        public void MoveWithDesiredVelocity(Length distance, Velocity velocity) => Move(distance);
+
+        public void Stop() => State = SlicerAxisState.Ready;
+    }
+
+    public interface ISlicer
+    {
+        bool IsAvailable { get; }
+        Value<bool> IsEnabled { get; }
+        SlicerAxis Knife { get; }
+        SlicerAxis Feed { get; }
+    }
+
+    public class Slicer : ISlicer
+    {
+        public bool IsAvailable { get; set; }
+        public Value<bool> IsEnabled { get; } = new Value<bool>(true);
+        public SlicerAxis Knife { get; } = new SlicerAxis();
+        public SlicerAxis Feed { get; } = new SlicerAxis();
+    }
+
+    public class OptionalDevices
+    {
+        public OptionalDevices(bool slicerAvailable)
+        {
+            Slicer = new Slicer { IsAvailable = slicerAvailable };
+        }
+
+        public ISlicer Slicer { get; }
     }
 }
 
 namespace Rendario.Applications.SAL.Alignments
 {
+    public interface IElectronOpticsAlignment
+    {
+    }
+
     public interface IAlignments
     {
+        IElectronOpticsAlignment ElectronOpticsAlignment { get; }
     }
 
     public class Alignments : IAlignments
     {
+        public IElectronOpticsAlignment ElectronOpticsAlignment { get; } = new ElectronOptics();
+
+        class ElectronOptics : IElectronOpticsAlignment
+        {
+        }
     }
 }
 
-namespace Rendario.Imaging
+namespace Rendario.Imaging.RawImage
 {
     /// <summary>An 8 or 16 bit grey image.</summary>
-    public class RawImage
+    public class GrayImage
     {
-        public RawImage(int width, int height, int bitsPerPixel)
+        public GrayImage(int width, int height, int bitsPerPixel)
         {
             Descriptor = new ImageDescriptor { Width = width, Height = height, BitsPerPixel = bitsPerPixel };
             Pixels = new ushort[width * height];
@@ -830,9 +1260,9 @@ namespace Rendario.Imaging
         public ImageDescriptor Descriptor { get; }
         public ushort[] Pixels { get; }
 
-        public RawImage Crop(Rectangle region)
+        public GrayImage Crop(Rectangle region)
         {
-            var result = new RawImage(region.Width, region.Height, Descriptor.BitsPerPixel);
+            var result = new GrayImage(region.Width, region.Height, Descriptor.BitsPerPixel);
             for (int y = 0; y < region.Height; y++)
             {
                 Array.Copy(Pixels, (region.Y + y) * Descriptor.Width + region.X, result.Pixels, y * region.Width, region.Width);
@@ -848,10 +1278,47 @@ namespace Rendario.Imaging
         public int BitsPerPixel { get; set; }
     }
 
-    /// <summary>An image with the acquisition context and metadata it was taken with.</summary>
-    public class AdornedImage
+    public static class ImageIO
     {
-        public AdornedImage(RawImage image, object context, object metadata, string contextAsString)
+        /// <summary>Saves the image as a TIFF file.</summary>
+        public static void Save(AdornedImage image, string fileName)
+        {
+            using (var bitmap = Export.ExportExtensions.ToBitmap(image.Image))
+            {
+                bitmap.Save(fileName, System.Drawing.Imaging.ImageFormat.Tiff);
+            }
+        }
+    }
+}
+
+namespace Rendario.Imaging.RawImage.Export
+{
+    public static class ExportExtensions
+    {
+        /// <summary>The image as a bitmap, its grey values scaled to 8 bits.</summary>
+        public static Bitmap ToBitmap(this GrayImage image)
+        {
+            var bitmap = new Bitmap(image.Descriptor.Width, image.Descriptor.Height);
+            int shift = image.Descriptor.BitsPerPixel > 8 ? image.Descriptor.BitsPerPixel - 8 : 0;
+            for (int y = 0; y < image.Descriptor.Height; y++)
+            {
+                for (int x = 0; x < image.Descriptor.Width; x++)
+                {
+                    int grey = Math.Min(255, image.Pixels[y * image.Descriptor.Width + x] >> shift);
+                    bitmap.SetPixel(x, y, Color.FromArgb(grey, grey, grey));
+                }
+            }
+            return bitmap;
+        }
+    }
+}
+
+namespace Rendario.Imaging
+{
+    /// <summary>An image with the acquisition context and metadata it was taken with.</summary>
+    public class AdornedImage : IDisposable
+    {
+        public AdornedImage(RawImage.GrayImage image, object context, object metadata, string contextAsString)
         {
             Image = image;
             Context = context;
@@ -859,9 +1326,13 @@ namespace Rendario.Imaging
             ContextAsString = contextAsString;
         }
 
-        public RawImage Image { get; }
+        public RawImage.GrayImage Image { get; }
         public object Context { get; }
         public object Metadata { get; }
         public string ContextAsString { get; }
+
+        public void Dispose()
+        {
+        }
     }
 }

@@ -39,8 +39,8 @@ public class MicroscopeHelpersTests
 
         var modes = SupportedBeamMode.GetAvailableSemBeamModes(microscope);
         Assert.Equal(new[] { "Standard", "Immersion" }, modes.Select(m => m.UserString));
-        Assert.Equal(BeamMode.Immersion, modes[1].BeamMode);
-        Assert.Equal(BeamMode.Standard, SupportedBeamMode.GetCurrentBeamMode(microscope).BeamMode);
+        Assert.Equal(BeamMode.Immersion, modes[1].Mode);
+        Assert.Equal(BeamMode.Standard, SupportedBeamMode.GetCurrentBeamMode(microscope).Mode);
 
         microscope.Beams.ElectronBeam.BeamModeControl.IsAvailable = false;
         Assert.Empty(SupportedBeamMode.GetAvailableSemBeamModes(microscope));

@@ -3,16 +3,13 @@ using System.Collections.Generic;
 using BraroTec.ProcessingService.TaskDefinitions;
 using BraroTec.ProcessingService.TaskDefinitions.Enums;
 using Maps.Plugins.Interfaces;
+using Moq;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
 using Rendario.Applications.Perseus.Plugin.SEM.MEAProcessing;
 using Xunit;
 
 public class QueueAccessManagerTests
 {
-    class Layer : ITileLayer
-    {
-    }
-
     readonly QueueAccessManager manager = new QueueAccessManager();
     readonly List<object> released = new List<object>();
 
@@ -25,7 +22,7 @@ public class QueueAccessManagerTests
     [Fact]
     public void TasksOfOtherCallersWaitForTheHolderThenFollowInArrivalOrder()
     {
-        var layer = new Layer();
+        var layer = Mock.Of<ITileLayer>();
         var first = new List<TaskParameters> { new TaskParameters() };
         var cleanUp = new ProcessingParametersHolder();
         var last = new List<TaskParameters> { new TaskParameters() };
@@ -46,13 +43,13 @@ public class QueueAccessManagerTests
     [Fact]
     public void TheHolderPassesAtOnceAndASecondHolderIsRefused()
     {
-        var layer = new Layer();
+        var layer = Mock.Of<ITileLayer>();
         var own = new List<TaskParameters>();
         var access = manager.GetExclusiveAccess(layer);
 
         Assert.Throws<InvalidOperationException>(() => manager.GetExclusiveAccess(layer));
         manager.AddTasksToQueue(layer, own, TaskPriority.Normal, access);
-        manager.AddTasksToQueue(new Layer(), new List<TaskParameters>());
+        manager.AddTasksToQueue(Mock.Of<ITileLayer>(), new List<TaskParameters>());
 
         Assert.Equal(2, released.Count);
         Assert.Same(own, released[0]);

@@ -3,10 +3,14 @@ namespace Plugin.SEM.Interfaces
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
+    using Maps.Plugins.Interfaces;
+    using Plugin.SEM.Interfaces.EventArgs;
     using Rendario.Applications.SAL;
+    using Rendario.Applications.SAL.Imaging;
     using Rendario.Applications.SAL.InstrumentServices;
     using Rendario.Common.Metadata;
     using Rendario.Common.Quantities;
+    using Position = Rendario.Applications.Perseus.Base.Types.Position;
 
     /// <summary>
     /// The SEM microscope as the plug-in's parts use it: the instrument's beams, stage, imaging
@@ -15,6 +19,12 @@ namespace Plugin.SEM.Interfaces
     public interface ISemMicroscopeManager
     {
         event EventHandler ConnectionStateChanged;
+        event EventHandler<LimitsChangeEventArgs<Length>> WorkingDistanceLimitsChanged;
+        event EventHandler<LimitsChangeEventArgs<Length>> HfwLimitsChanged;
+        event EventHandler<LimitsChangeEventArgs<Time>> DwellTimeLimitsChanged;
+        event EventHandler<LimitsChangeEventArgs<int>> LineIntegrationLimitsChanged;
+        event EventHandler<LimitsChangeEventArgs<int>> ScanInterlacingLimitsChanged;
+        event EventHandler<LimitsChangeEventArgs<Voltage>> HighVoltageLimitsChanged;
 
         IMicroscope SalMicroscope { get; }
         IConnection SalConnection { get; }
@@ -22,13 +32,20 @@ namespace Plugin.SEM.Interfaces
         ReadOnlyCollection<BeamType> AvailableBeams { get; }
         BeamType CurrentBeamType { get; set; }
         bool NavCamAvailable { get; }
+        string MicroscopeModel { get; }
 
         IStage Stage { get; }
         IImaging Imaging { get; }
         IAcquisition Acquisition { get; }
 
+        bool CheckMicroscopeConnection();
         void ThrowIfBeamNotAvailable(BeamType beamType);
         IInstrumentInfo GetInstrumentInfo();
+
+        Length GetWorkingDistance(BeamType beamType);
+        bool SetWorkingDistance(BeamType beamType, Length workingDistance, bool useSettleTime = true);
+        Limits<Length> GetWorkingDistanceLimits(BeamType beamType);
+        Limits<Voltage> GetBeamHighVoltageLimits(BeamType beamType);
 
         bool SetHfw(BeamType beamType, Length hfw, bool useSettleTime = false);
         Limits<Length> GetHfwLimits(BeamType beamType);
@@ -42,11 +59,33 @@ namespace Plugin.SEM.Interfaces
         void ResetCurrentScanRotationCalibrationOffset();
     }
 
-    public interface IStage
+    public interface IStage : ISemStage
     {
-        PositioningCoordinateSystem DefaultCoordinateSystem { get; }
+        event EventHandler IsStageMovingChanged;
+        event EventHandler<StagePositionChangedEventArgs> CurrentStagePositionChanged;
 
+        PositioningCoordinateSystem DefaultCoordinateSystem { get; }
+        bool IsStageMoving { get; }
+        Position CurrentStagePosition { get; }
+
+        void MoveTo(Position position, SemPositionParameters positionParams);
+        void MoveToAsync(Position position, SemPositionParameters positionParams, IDisposable microscopeLock);
         void EnsureSightPosition(BeamType beamType);
+    }
+
+    /// <summary>The stage as the host and other plug-ins reach it through ISemManager.</summary>
+    public interface ISemStage
+    {
+    }
+
+    /// <summary>The SEM microscope as the host reaches it.</summary>
+    public interface ISemManager
+    {
+        ISemStage Stage { get; }
+    }
+
+    public interface ISemScanRotation
+    {
     }
 
     public interface IImaging
@@ -54,6 +93,11 @@ namespace Plugin.SEM.Interfaces
         IList<DetectorType> GetAllAvailableDetectorTypes(BeamType beamType);
         IList<DetectorType> GetAvailableDetectorTypes(BeamType beamType);
         Detector GetDetectorSettings(BeamType beamType, int quad);
+        bool StopAcquiring(BeamType beamType);
+        void StartAcquiring(BeamType beamType);
+        ScanSettings GetCurrentScanSettings(BeamType beamType);
+        void SetCurrentScanSettings(BeamType beamType, ScanSettings scanSettings);
+        Rendario.Imaging.AdornedImage GrabImage();
     }
 
     public interface IAcquisition
@@ -61,7 +105,118 @@ namespace Plugin.SEM.Interfaces
         ReadOnlyCollection<ScanResolution> GetAvailableResolutions(BeamType beamType, bool isMea);
         ScanResolution GetScanResolution(BeamType beamType);
         Time GetDwellTime(BeamType beamType);
+        Limits<Time> GetDwellTimeLimits(BeamType beamType);
         uint GetNumberOfFrames(BeamType beamType);
+        int GetLineIntegration(BeamType beamType);
+        bool IsLineIntegrationSupported(BeamType beamType);
+        Limits<int> GetLineIntegrationLimits(BeamType beamType);
+        int GetScanInterlacing(BeamType beamType);
+        bool IsScanInterlacingSupported(BeamType beamType);
+        Limits<int> GetScanInterlacingLimits(BeamType beamType);
+    }
+
+    /// <summary>The microtome of the SBFI instrument.</summary>
+    public interface ISlicer
+    {
+        bool IsAvailable { get; }
+    }
+
+    /// <summary>The state of the microtome as last read.</summary>
+    public class SlicerStatus
+    {
+        public bool device_available;
+        public bool device_enabled;
+        public double feed;
+        public double knife;
+        public Rendario.Applications.SAL.OptionalDevices.SlicerAxisState feed_state;
+        public Rendario.Applications.SAL.OptionalDevices.SlicerAxisState knife_state;
+    }
+
+    /// <summary>The vacuum chamber's pumping state and its changes.</summary>
+    public interface IVacuumChamber
+    {
+    }
+
+    public interface IBeamModes
+    {
+    }
+
+    /// <summary>How a stage position is read and reached: its coordinate system and corrections.</summary>
+    public class SemPositionParameters
+    {
+        public static SemPositionParameters Default { get; } = new SemPositionParameters
+        {
+            CoordinateSystem = PositioningCoordinateSystem.Current,
+            UseBeamPositionCorrection = true,
+            UseMechanicalPositionCorrection = true
+        };
+
+        /// <summary>Sets the coordinate system that acquisitions position the stage in.</summary>
+        public static void SetAcquisitionCoordinateSystem(PositioningCoordinateSystem coordinateSystem) => AcquisitionCoordinateSystem = coordinateSystem;
+
+        public static PositioningCoordinateSystem AcquisitionCoordinateSystem { get; private set; } = PositioningCoordinateSystem.RawMoveCorrectly;
+
+        public PositioningCoordinateSystem CoordinateSystem { get; set; }
+        public BeamType BeamType { get; set; }
+        public bool UseBeamPositionCorrection { get; set; }
+        public bool UseMechanicalPositionCorrection { get; set; }
+
+        public override string ToString() =>
+            $"{CoordinateSystem} {BeamType} beam correction={UseBeamPositionCorrection} mechanical correction={UseMechanicalPositionCorrection}";
+    }
+
+    /// <summary>The beams as the stage's working distance is asked for.</summary>
+    public enum SemBeamType
+    {
+        Ebic,
+        Fib
+    }
+
+    /// <summary>A rule that a stage movement must keep, correcting the target where it can.</summary>
+    public interface ISemPositionConstraint
+    {
+        bool TryCorrectMovement(Position start, Position end, out Position corrected);
+    }
+
+    /// <summary>Something that holds the stage still while it is locked.</summary>
+    public interface ISemStageLock
+    {
+        event EventHandler IsLockedChanged;
+
+        bool IsLocked { get; }
+        string Message { get; }
+    }
+
+    /// <summary>The mapped sample plane of a project.</summary>
+    public interface ISemStageSettings
+    {
+        System.Windows.Media.Media3D.Matrix3D StageToMechanicalMatrix { get; set; }
+        double SampleTiltDegrees { get; set; }
+    }
+
+    /// <summary>The sample planes mapped earlier, the latest on top.</summary>
+    public interface ISemStageSettingsHistory
+    {
+        event EventHandler StageSettingsHistoryChanged;
+
+        void Clear();
+        void PushStageSettings(ISemStageSettings stageSettings);
+        ISemStageSettings PopStageSettings();
+        ISemStageSettings PeekStageSettings();
+    }
+
+    public class SamplePlaneChangedEventArgs : System.EventArgs
+    {
+        public SamplePlaneChangedEventArgs(bool isSet, System.Windows.Media.Media3D.Matrix3D stageToMechanical, Rendario.Applications.Perseus.Base.Types.Angle sampleTilt)
+        {
+            IsSet = isSet;
+            StageToMechanical = stageToMechanical;
+            SampleTilt = sampleTilt;
+        }
+
+        public bool IsSet { get; }
+        public System.Windows.Media.Media3D.Matrix3D StageToMechanical { get; }
+        public Rendario.Applications.Perseus.Base.Types.Angle SampleTilt { get; }
     }
 
     public interface IPostActions
@@ -79,7 +234,7 @@ namespace Plugin.SEM.Interfaces
     public interface IBeamModeDescription
     {
         string UserString { get; }
-        BeamMode BeamMode { get; }
+        BeamMode Mode { get; }
     }
 
     public interface IReducedAreaLoc

@@ -8,14 +8,14 @@ namespace Plugin.SEM.Model.Project
     /// </summary>
     public class BeamModeDescription : IBeamModeDescription
     {
-        public BeamModeDescription(string userString, BeamMode beamMode)
+        public BeamModeDescription(string userString, BeamMode mode)
         {
             UserString = userString;
-            BeamMode = beamMode;
+            Mode = mode;
         }
 
         public string UserString { get; }
-        public BeamMode BeamMode { get; }
+        public BeamMode Mode { get; }
     }
 
     /// <summary>

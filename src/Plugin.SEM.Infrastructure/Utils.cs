@@ -1,0 +1,20 @@
+namespace Plugin.SEM.Infrastructure
+{
+    using System;
+
+    public static class Utils
+    {
+        /// <summary>True when the two differ by less than a millionth of the larger one.</summary>
+        public static bool DoublesAreCloseEnough(double a, double b) => Math.Abs(a - b) <= 1e-6 * Math.Max(Math.Abs(a), Math.Abs(b));
+
+        /// <summary>True when two horizontal field widths in meters differ by less than a nanometer.</summary>
+        public static bool AreHFWToUseTheSame(double hfw1, double hfw2) => Math.Abs(hfw1 - hfw2) < 1e-9;
+    }
+
+    public static class RangeComparer
+    {
+        /// <summary>Compares two values as equal when they differ by at most one percent of the second.</summary>
+        public static int Compare(double value, double target) =>
+            Math.Abs(value - target) <= Math.Abs(target) * 0.01 ? 0 : value.CompareTo(target);
+    }
+}

@@ -1,0 +1,38 @@
+namespace Plugin.SEM.Interfaces.DataStructures
+{
+    using Rendario;
+
+    /// <summary>
+    /// Optical settings as absolute values for the microscope; a value that is not set is left as
+    /// the microscope has it.
+    /// </summary>
+    public class AbsoluteOpticalSettings
+    {
+        public double? Contrast { get; set; }
+        public double? Brightness { get; set; }
+        public double? WD { get; set; }
+        public Pair<double> Stigmator { get; set; }
+        public Pair<double> SourceTilt { get; set; }
+        public Pair<double> LensAlign { get; set; }
+        public Pair<double> StigmatorCenteringX { get; set; }
+        public Pair<double> StigmatorCenteringY { get; set; }
+        public BeamShiftXYCorrection ImageShift { get; set; }
+    }
+
+    /// <summary>A shift of the image in meters, along the image's X and Y.</summary>
+    public class BeamShiftXYCorrection
+    {
+        public BeamShiftXYCorrection(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public BeamShiftXYCorrection(BeamShiftXYCorrection other) : this(other?.X ?? 0, other?.Y ?? 0)
+        {
+        }
+
+        public double X { get; }
+        public double Y { get; }
+    }
+}

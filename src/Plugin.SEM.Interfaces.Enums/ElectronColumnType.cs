@@ -1,0 +1,18 @@
+namespace Plugin.SEM.Interfaces.Enums
+{
+    /// <summary>The electron column, told by the instrument's final lens.</summary>
+    public enum ElectronColumnType
+    {
+        Unknown,
+        Nic,
+        WolframOpt,
+        FEGOpt,
+        ElstarFEGOpt
+    }
+
+    public enum FocusStrategy
+    {
+        FixedFocus,
+        AutofocusWithInterpolationFocus
+    }
+}

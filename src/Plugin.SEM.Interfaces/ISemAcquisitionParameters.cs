@@ -1,0 +1,74 @@
+namespace Plugin.SEM.Interfaces
+{
+    using System;
+    using System.ComponentModel;
+    using Maps.Plugins.Interfaces;
+    using Plugin.SEM.Interfaces.DataStructures;
+    using Plugin.SEM.Interfaces.Enums;
+    using Rendario.Applications.SAL;
+    using Rendario.Common.Metadata;
+
+    /// <summary>
+    /// The acquisition parameters of one SEM tile layer.
+    /// </summary>
+    public interface ISemAcquisitionParameters : INotifyPropertyChanged
+    {
+        BeamType BeamType { get; }
+    }
+
+    /// <summary>One energy level of a multi-energy acquisition: the beam and the optics it is taken with.</summary>
+    public interface ISemMeaEnergyLevel
+    {
+        Rendario.Types.Volt BeamHighVoltage { get; set; }
+        Rendario.Types.Ampere BeamCurrent { get; set; }
+        int NumberOfFrames { get; set; }
+        ISemMeaEnergyLevelOptics SemMeaEnergyLevelOptics { get; }
+    }
+
+    /// <summary>The optics of an energy level, each value set only where it differs from the microscope's.</summary>
+    public interface ISemMeaEnergyLevelOptics
+    {
+        double? WorkingDistance { get; set; }
+        double? Gain { get; set; }
+        double? Offset { get; set; }
+        Rendario.Pair<double> Stigmator { get; set; }
+        Rendario.Pair<double> SourceTilt { get; set; }
+        Rendario.Pair<double> LensAlignment { get; set; }
+        Rendario.Pair<double> StigmatorCenteringX { get; set; }
+        Rendario.Pair<double> StigmatorCenteringY { get; set; }
+        BeamShiftXYCorrection PositionShift { get; set; }
+
+        AbsoluteOpticalSettings CreateOpticalSettingsFromISemMeaEnergyLevelSettingParameters(double scanRotationDegrees, bool includePositionShift);
+    }
+
+    /// <summary>One of the four quads of the microscope's user interface and its detector.</summary>
+    public interface IQuadDefinition
+    {
+        int QuadIndex { get; }
+        bool Enabled { get; }
+        Detector Detector { get; }
+    }
+
+    /// <summary>The limits that the microscope sets on a SEM tile layer's parameters.</summary>
+    public interface ISemTileLayerLimits : ITileLayerLimits, INotifyPropertyChanged, IDisposable
+    {
+    }
+
+    /// <summary>Sets the acquisition parameters on the microscope.</summary>
+    public interface IAcquisitionManager
+    {
+        void SetSemBeamSettings(ISemAcquisitionParameters semAcquisitionParameters);
+        void SetSemImageAcquisitionSettings(ISemAcquisitionParameters semAcquisitionParameters, ITileLayer tileLayer, ISemMeaEnergyLevel energyLevelSettings);
+        void SetBasicEnergySettings(BeamType beamType, ISemMeaEnergyLevel settings, AbsoluteOpticalSettings opticalSettings);
+        void SetSemEnergyLevelOpticalSettings(AbsoluteOpticalSettings opticalSettings, BeamType beamType, int quadIndex);
+    }
+
+    /// <summary>The project's job type and its changes.</summary>
+    public interface IJobTypeService
+    {
+        event EventHandler JobTypeChanging;
+        event EventHandler JobTypeChanged;
+
+        JobType JobType { get; set; }
+    }
+}

@@ -1,0 +1,131 @@
+namespace Plugin.SEM.Model.Project
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using Maps.Plugins.Interfaces;
+    using Plugin.SEM.Infrastructure.Shared;
+    using Plugin.SEM.Interfaces;
+    using Plugin.SEM.Interfaces.DataStructures;
+    using Plugin.SEM.Interfaces.Enums;
+    using Rendario.Applications.Perseus.Plugin.SEM.Datastructures.Enums.Acquisition;
+    using Rendario.Applications.SAL;
+    using Rendario.Common.Metadata;
+    using BasePosition = Rendario.Applications.Perseus.Base.Types.Position;
+    using BaseLength = Rendario.Applications.Perseus.Base.Types.Length;
+
+    /// <summary>
+    /// The acquisition parameters of one SEM tile layer: the beam, the scan, the energy levels, the
+    /// quads and their detectors, and the focus.
+    /// </summary>
+    public class SemAcquisitionParameters : BindableBase, ISemAcquisitionParameters, IAcquisitionParameters
+    {
+        public BeamType BeamType { get => Get() ?? BeamType.Electron; set => Set(value); }
+        public JobType CurrentJobType { get => Get() ?? JobType.Mea; set => Set(value); }
+        public AcquisitionType AcquisitionType { get => Get() ?? AcquisitionType.Standard; set => Set(value); }
+        public Rendario.Types.Length Hfw { get => Get(); set => Set(value); }
+        public ScanResolution ScanResolution { get => Get() ?? new ScanResolution(1536, 1024); set => Set(value); }
+        public Rendario.Types.Dwell DwellTime { get => Get(); set => Set(value); }
+        public uint LineIntegration { get => Get() ?? 1u; set => Set(value); }
+        public uint ScanInterlacing { get => Get() ?? 1u; set => Set(value); }
+
+        public SemMeaSettings MeaSettings { get; } = new SemMeaSettings();
+        public VsAcquisitionParameters VsAcquisitionParameters { get; } = new VsAcquisitionParameters();
+        public FocusSettings FocusSettings { get; } = new FocusSettings();
+    }
+
+    /// <summary>The energy levels of a multi-energy acquisition and its frames.</summary>
+    public class SemMeaSettings
+    {
+        public int NumberOfEnergyLevels { get; set; } = 1;
+        public bool UseNumberOfFrames { get; set; }
+        public string NumberOfFramesString { get; set; }
+        public ISemMeaEnergyLevel ReferenceEnergyLevel { get; set; } = new SemMeaEnergyLevel();
+    }
+
+    public class SemMeaEnergyLevel : ISemMeaEnergyLevel
+    {
+        public Rendario.Types.Volt BeamHighVoltage { get; set; } = new Rendario.Types.Volt(5000, Rendario.Types.VoltUnit.Volts);
+        public Rendario.Types.Ampere BeamCurrent { get; set; } = new Rendario.Types.Ampere(100e-12, Rendario.Types.AmpereUnit.Ampere);
+        public int NumberOfFrames { get; set; } = 1;
+        public ISemMeaEnergyLevelOptics SemMeaEnergyLevelOptics { get; } = new SemMeaEnergyLevelOptics();
+    }
+
+    public class SemMeaEnergyLevelOptics : ISemMeaEnergyLevelOptics
+    {
+        public double? WorkingDistance { get; set; }
+        public double? Gain { get; set; }
+        public double? Offset { get; set; }
+        public Rendario.Pair<double> Stigmator { get; set; }
+        public Rendario.Pair<double> SourceTilt { get; set; }
+        public Rendario.Pair<double> LensAlignment { get; set; }
+        public Rendario.Pair<double> StigmatorCenteringX { get; set; }
+        public Rendario.Pair<double> StigmatorCenteringY { get; set; }
+        public BeamShiftXYCorrection PositionShift { get; set; }
+
+        /// <summary>
+        /// The optics as absolute settings. The position shift is along the sample, so it is turned
+        /// by the scan rotation into a shift of the image.
+        /// </summary>
+        public AbsoluteOpticalSettings CreateOpticalSettingsFromISemMeaEnergyLevelSettingParameters(double scanRotationDegrees, bool includePositionShift)
+        {
+            var settings = new AbsoluteOpticalSettings
+            {
+                WD = WorkingDistance,
+                Contrast = Gain,
+                Brightness = Offset,
+                Stigmator = Stigmator,
+                SourceTilt = SourceTilt,
+                LensAlign = LensAlignment,
+                StigmatorCenteringX = StigmatorCenteringX,
+                StigmatorCenteringY = StigmatorCenteringY
+            };
+            if (includePositionShift && PositionShift != null)
+            {
+                double angle = scanRotationDegrees * Math.PI / 180;
+                settings.ImageShift = new BeamShiftXYCorrection(
+                    PositionShift.X * Math.Cos(angle) + PositionShift.Y * Math.Sin(angle),
+                    -PositionShift.X * Math.Sin(angle) + PositionShift.Y * Math.Cos(angle));
+            }
+            return settings;
+        }
+    }
+
+    /// <summary>The beam mode and the quads a tile layer is acquired with.</summary>
+    public class VsAcquisitionParameters
+    {
+        public BeamMode? BeamMode { get; set; }
+        public bool UseCustomBeamCurrent { get; set; }
+        public IList<IQuadDefinition> Quads { get; } = Enumerable.Range(1, 4).Select(i => (IQuadDefinition)new QuadDefinition { QuadIndex = i, Enabled = i == 1 }).ToList();
+        public IQuadDefinition ReferenceQuad => Quads.First(q => q.Enabled);
+    }
+
+    public class QuadDefinition : IQuadDefinition
+    {
+        public int QuadIndex { get; set; }
+        public bool Enabled { get; set; }
+        public Detector Detector { get; set; }
+    }
+
+    /// <summary>How the focus is kept during an acquisition.</summary>
+    public class FocusSettings
+    {
+        public FocusStrategy CurrentFocusStrategy { get; set; } = FocusStrategy.FixedFocus;
+        public bool UseFocalPlane { get; set; }
+        public BasePosition FixedFocusPosition { get; set; }
+        public BaseLength FixedFocusValue { get; set; }
+    }
+
+    /// <summary>The electron beam modes of the microscope and the name of the current one.</summary>
+    public class BeamModes : IBeamModes
+    {
+        public BeamModes(string currentBeamModeName, IList<IBeamModeDescription> modes)
+        {
+            CurrentBeamModeName = currentBeamModeName;
+            Modes = modes;
+        }
+
+        public string CurrentBeamModeName { get; }
+        public IList<IBeamModeDescription> Modes { get; }
+    }
+}
