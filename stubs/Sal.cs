@@ -1,7 +1,7 @@
-// Stand-in for the instrument layer (Rendario.Applications.SAL.*): a plain simulated microscope.
-// Values that are set read back and raise their change events, the stage moves to where it is
-// sent, images come back in the asked size, and the instrument is described by the SAL
-// configuration files that the plug-in loads.
+// Stand-in for the instrument layer (Rendario.Applications.SAL.*) and the maker's image types that
+// it returns (Rendario.Imaging.*): a plain simulated microscope. Values that are set read back and
+// raise their change events, the stage moves to where it is sent, images come back in the asked
+// size, and the instrument is described by the SAL configuration files that the plug-in loads.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
