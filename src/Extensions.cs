@@ -1,32 +1,20 @@
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.Interfaces;
-using Rendario.Applications.Perseus.Plugin.Interfaces.DataStructures;
-using Rendario.Applications.Perseus.Plugin.SEM.AmiraInteroperability;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA;
 using Rendario.Applications.Perseus.Plugin.SEM.MEAProcessing;
-using Rendario.Applications.Perseus.Plugin.SEM.Model.Project;
 using Maps.Common.Extensions;
-using Maps.Mva.Infrastructure;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Plugin.SEM.AmiraInteroperability;
-using Plugin.SEM.Datastructures.ApiInterface.TaskDefinitions;
 using Plugin.SEM.Datastructures.Enums;
 using Plugin.SEM.Infrastructure;
-using Plugin.SEM.Infrastructure.Operation.AutoFunctions;
 using Plugin.SEM.Interfaces;
-using Plugin.SEM.Interfaces.Infrastructure;
 using System.Drawing.Imaging;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DenoiseTaskSettings = Maps.Plugin.SEM.API.Services.Interfaces.DenoiseTaskSettings;
-using DriftCorrectionTaskSettings = Maps.Plugin.SEM.API.Services.Interfaces.DriftCorrectionTaskSettings;
-using RigidAlignmentTaskSettings = Maps.Plugin.SEM.API.Services.Interfaces.RigidAlignmentTaskSettings;
-using VignetteCorrectionTaskSettings = Maps.Plugin.SEM.API.Services.Interfaces.VignetteCorrectionTaskSettings;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {

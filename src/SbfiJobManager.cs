@@ -4,10 +4,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     using Maps.Common.PerseusBase;
     using Maps.Plugins.Services.JobEngine;
 
-    using Common.SAL.Microscope;
-    using Plugin.SEM.Infrastructure;
+    using global::Plugin.SEM.Infrastructure;
     using Rendario.Applications.Perseus.Plugin.SEM.MEA;
-    using Plugin.SEM.Interfaces;
+    using global::Plugin.SEM.Interfaces;
     using Rendario.Applications.Perseus.Base;
 
     using System;
@@ -379,7 +378,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 // Only serial block-face imaging mode queues the combined job; every other mode
                 // dequeues it.
-                if (JobType == Plugin.SEM.Interfaces.Enums.JobType.SerialBlockFaceImaging)
+                if (JobType == global::Plugin.SEM.Interfaces.Enums.JobType.Bulk)
                 {
                     EnqueueSBFIJob();
                 }
@@ -390,7 +389,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
         }
 
-        public Plugin.SEM.Interfaces.Enums.JobType JobType => projectHelper.JobTypeService.JobType;
+        public global::Plugin.SEM.Interfaces.Enums.JobType JobType => projectHelper.JobTypeService.JobType;
 
         #region IDisposable implementation
 

@@ -6,8 +6,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
     using Rendario.Applications.Perseus.Plugin.SEM.MEA;
     using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
-    using Plugin.SEM.Interfaces;
-    using Plugin.SEM.Model.Project;
+    using global::Plugin.SEM.Interfaces;
+    using global::Plugin.SEM.Model.Project;
     using Maps.Plugins.Interfaces;
     using Maps.Common.PerseusBase;
 

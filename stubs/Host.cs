@@ -252,8 +252,34 @@ namespace Maps.Plugins.Interfaces
         int TilePixelWidth { get; }
         int TilePixelHeight { get; }
 
+        double VerticalOverlap { get; }
+        Maps.Plugins.DataTypes.PluginLength TotalVfw { get; }
+        Rendario.Applications.Perseus.Base.Types.Position Origin { get; }
+        Rendario.Applications.Perseus.Base.Types.Angle ScanRotation { get; }
+        /// <summary>The planes acquired so far, by plane index.</summary>
+        IReadOnlyDictionary<int, IPlaneInfo> PlaneInfos { get; }
+        Maps.Plugins.DataTypes.PluginLength PlaneSpacing { get; }
+        bool HasAcquiredTiles { get; }
+
         void SetScanResolution(int width, int height);
         void GetScanResolution(out int width, out int height);
+    }
+
+    /// <summary>An acquired plane of a tile layer.</summary>
+    public interface IPlaneInfo
+    {
+        Maps.Plugins.DataTypes.PluginLength PlaneDepth { get; }
+    }
+
+    /// <summary>A single image in the project, placed on the stage.</summary>
+    public interface IImageLayer
+    {
+        Guid Guid { get; }
+        string DisplayName { get; }
+        Rendario.Applications.Perseus.Base.Types.Angle LayerRotation { get; }
+        Rendario.Applications.Perseus.Base.Types.Position StagePosition { get; }
+        Maps.Plugins.DataTypes.PluginLength Width { get; }
+        Maps.Plugins.DataTypes.PluginLength Height { get; }
     }
 
     public interface IPluginDescriptor
@@ -373,6 +399,86 @@ namespace Maps.Plugins.Interfaces.Services
 
         Rendario.Applications.Perseus.Base.Types.Length GetFocus(Rendario.Applications.Perseus.Base.Types.Position position,
             Rendario.Applications.Perseus.Base.Types.Position fixedFocusPosition, Rendario.Applications.Perseus.Base.Types.Length fixedFocusValue);
+    }
+}
+
+namespace Maps.Plugins.Interfaces.Services
+{
+    /// <summary>A project: its name and its folder.</summary>
+    public interface IProject
+    {
+        string DisplayName { get; }
+        string FileSystemLocation { get; }
+    }
+
+    /// <summary>The application: the open project and its changes.</summary>
+    public interface IApplicationService
+    {
+        event EventHandler CurrentProjectChanged;
+
+        IProject CurrentProject { get; }
+    }
+
+    public class TileLayerEventArgs : EventArgs
+    {
+        public TileLayerEventArgs(ITileLayer tileLayer)
+        {
+            TileLayer = tileLayer;
+        }
+
+        public ITileLayer TileLayer { get; }
+    }
+
+    /// <summary>The project's layers.</summary>
+    public interface ILayersManagerService
+    {
+        /// <summary>Raised when a tile layer's acquired data is discarded.</summary>
+        event EventHandler<TileLayerEventArgs> TileLayerReset;
+
+        object FindLayer(Guid guid);
+    }
+
+    /// <summary>The host's services as one plug-in reaches them.</summary>
+    public interface IMapsInteroperability
+    {
+        ILayersManagerService LayersManagerService { get; }
+    }
+
+    /// <summary>The image files of the project's image layers.</summary>
+    public interface IImageDataService
+    {
+        string GetImagePath(Guid imageLayerGuid);
+    }
+
+    /// <summary>A tile layer as the processing tasks name it.</summary>
+    public class TileLayerInfo
+    {
+        public TileLayerInfo(Guid guid, string name)
+        {
+            Guid = guid;
+            Name = name;
+        }
+
+        public Guid Guid { get; }
+        public string Name { get; }
+
+        public override bool Equals(object obj) => obj is TileLayerInfo other && other.Guid == Guid;
+
+        public override int GetHashCode() => Guid.GetHashCode();
+    }
+
+    /// <summary>The processing tasks of one tile layer and how many of them are done.</summary>
+    public interface ITaskGroupInfo
+    {
+        int TaskCount { get; }
+        int AlreadyProcessedCount { get; }
+    }
+
+    /// <summary>The processing server as the host hands it to plug-ins.</summary>
+    public interface IProcessingManagerService
+    {
+        /// <summary>The layer's task group, or null when no task was submitted for it.</summary>
+        ITaskGroupInfo GetTaskGroupInfo(TileLayerInfo tileLayer);
     }
 }
 

@@ -25,6 +25,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Helpers
 
         public static event Action<string> ImageSaved;
 
+        /// <summary>The stand-in is configured through its properties; there is no file to read again.</summary>
+        public static void ReadConfiguration()
+        {
+        }
+
         public static AdornedImage GrabImage(ImageGrabSettings settings) => Grab?.Invoke(settings);
 
         public static void BeforeImageGrabbed(ImageGrabSettings settings) => ImageGrabbing?.Invoke(settings);

@@ -29,6 +29,7 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static Length operator +(Length a, Length b) => FromMeters(a.Meters + b.Meters);
         public static Length operator -(Length a, Length b) => FromMeters(a.Meters - b.Meters);
         public static Length operator *(Length a, double b) => FromMeters(a.Meters * b);
+        public static Length operator *(double a, Length b) => FromMeters(a * b.Meters);
         public static Length operator /(Length a, double b) => FromMeters(a.Meters / b);
         public static bool operator ==(Length a, Length b) => a.Meters == b.Meters;
         public static bool operator !=(Length a, Length b) => a.Meters != b.Meters;

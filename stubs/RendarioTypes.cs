@@ -49,6 +49,7 @@ namespace Rendario.Types
         }
 
         public double Meters { get; }
+        public double RawValue => Meters;
     }
 
     public class Volt

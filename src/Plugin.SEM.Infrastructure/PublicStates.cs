@@ -16,6 +16,8 @@ namespace Plugin.SEM.Infrastructure
         public PublicState<double> Slicer_Knife { get; } = new PublicState<double>();
         public PublicState<string> Slicer_FeedState { get; } = new PublicState<string>();
         public PublicState<string> Slicer_KnifeState { get; } = new PublicState<string>();
+        public PublicState<bool> SBFIJob_IsRunning { get; } = new PublicState<bool>();
+        public PublicState<bool> SBFIJob_CanStart { get; } = new PublicState<bool>();
     }
 
     public class PublicState<T>

@@ -1,6 +1,8 @@
 namespace Plugin.SEM.Interfaces
 {
     using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
     using System.ComponentModel;
     using Maps.Plugins.Interfaces;
     using Plugin.SEM.Interfaces.DataStructures;
@@ -14,6 +16,49 @@ namespace Plugin.SEM.Interfaces
     public interface ISemAcquisitionParameters : INotifyPropertyChanged
     {
         BeamType BeamType { get; }
+        bool IsSelectedForAcquisition { get; }
+        ISemMeaSettingsCheckable MeaSettings { get; }
+        IProcessingParameters ProcessingParameters { get; }
+        IReducedAreaParameters ReducedAreaParameters { get; }
+    }
+
+    /// <summary>The energy levels of a multi-energy acquisition.</summary>
+    public interface ISemMeaSettingsCheckable
+    {
+        IList<ISemMeaEnergyLevel> UsedEnergyLevels { get; }
+        int NumberOfUsedEnergyLevels { get; }
+        int ReferenceEnergyIndex { get; }
+    }
+
+    /// <summary>The processing state of a tile set's planes.</summary>
+    public interface IProcessingParameters
+    {
+        /// <summary>The 3D viewer's precompute of this tile set is held back.</summary>
+        bool AmiraPrecomputeSuspended { get; }
+        ConcurrentDictionary<int, ISemPlaneInfo> PlaneInfos { get; }
+    }
+
+    /// <summary>The processing state of one plane.</summary>
+    public interface ISemPlaneInfo
+    {
+        bool IsDeleted { get; }
+    }
+
+    /// <summary>The part of the field that is acquired, when only a part is.</summary>
+    public interface IReducedAreaParameters
+    {
+        bool IsUsed { get; }
+        IReducedAreaLoc Location { get; }
+    }
+
+    /// <summary>The serial block face job's settings: the cuts planned and done.</summary>
+    public interface IVsJobSettings
+    {
+        int? NumberOfSlicesToPerform { get; }
+        /// <summary>In meters.</summary>
+        double SliceThickness { get; }
+        /// <summary>The depth cut so far, in meters.</summary>
+        double TotalDepthOfCuts { get; }
     }
 
     /// <summary>One energy level of a multi-energy acquisition: the beam and the optics it is taken with.</summary>
@@ -22,6 +67,7 @@ namespace Plugin.SEM.Interfaces
         Rendario.Types.Volt BeamHighVoltage { get; set; }
         Rendario.Types.Ampere BeamCurrent { get; set; }
         int NumberOfFrames { get; set; }
+        Rendario.Types.Length Depth { get; }
         ISemMeaEnergyLevelOptics SemMeaEnergyLevelOptics { get; }
     }
 

@@ -243,6 +243,8 @@ namespace Plugin.SEM.Interfaces
         double Top { get; }
         double Right { get; }
         double Bottom { get; }
+        double Width { get; }
+        double Height { get; }
     }
 
     public enum MicroscopeType

@@ -35,5 +35,7 @@ namespace Plugin.SEM.Model.Project
         public double Top { get; }
         public double Right { get; }
         public double Bottom { get; }
+        public double Width => Right - Left;
+        public double Height => Bottom - Top;
     }
 }

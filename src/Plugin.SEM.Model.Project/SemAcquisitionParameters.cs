@@ -1,6 +1,7 @@
 namespace Plugin.SEM.Model.Project
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using Maps.Plugins.Interfaces;
@@ -28,19 +29,51 @@ namespace Plugin.SEM.Model.Project
         public Rendario.Types.Dwell DwellTime { get => Get(); set => Set(value); }
         public uint LineIntegration { get => Get() ?? 1u; set => Set(value); }
         public uint ScanInterlacing { get => Get() ?? 1u; set => Set(value); }
+        public bool IsSelectedForAcquisition { get => Get() ?? false; set => Set(value); }
 
         public SemMeaSettings MeaSettings { get; } = new SemMeaSettings();
+        ISemMeaSettingsCheckable ISemAcquisitionParameters.MeaSettings => MeaSettings;
+        public IProcessingParameters ProcessingParameters { get; } = new ProcessingParameters();
+        public IReducedAreaParameters ReducedAreaParameters { get; } = new ReducedAreaParameters();
         public VsAcquisitionParameters VsAcquisitionParameters { get; } = new VsAcquisitionParameters();
         public FocusSettings FocusSettings { get; } = new FocusSettings();
     }
 
     /// <summary>The energy levels of a multi-energy acquisition and its frames.</summary>
-    public class SemMeaSettings
+    public class SemMeaSettings : ISemMeaSettingsCheckable
     {
+        IList<ISemMeaEnergyLevel> usedEnergyLevels;
+
         public int NumberOfEnergyLevels { get; set; } = 1;
         public bool UseNumberOfFrames { get; set; }
         public string NumberOfFramesString { get; set; }
         public ISemMeaEnergyLevel ReferenceEnergyLevel { get; set; } = new SemMeaEnergyLevel();
+
+        /// <summary>The levels taken, ordered by depth; the reference level alone until they are set.</summary>
+        public IList<ISemMeaEnergyLevel> UsedEnergyLevels
+        {
+            get => usedEnergyLevels ?? new List<ISemMeaEnergyLevel> { ReferenceEnergyLevel };
+            set => usedEnergyLevels = value;
+        }
+
+        public int NumberOfUsedEnergyLevels => UsedEnergyLevels.Count;
+
+        /// <summary>The index of the level shown while the tile set is acquired.</summary>
+        public int ReferenceEnergyIndex { get; set; }
+    }
+
+    /// <summary>The processing state of a tile set's planes.</summary>
+    public class ProcessingParameters : IProcessingParameters
+    {
+        public bool AmiraPrecomputeSuspended { get; set; }
+        public ConcurrentDictionary<int, ISemPlaneInfo> PlaneInfos { get; } = new ConcurrentDictionary<int, ISemPlaneInfo>();
+    }
+
+    /// <summary>The part of the field that is acquired, when only a part is.</summary>
+    public class ReducedAreaParameters : IReducedAreaParameters
+    {
+        public bool IsUsed { get; set; }
+        public IReducedAreaLoc Location { get; set; } = new ReducedAreaLoc(0, 0, 1, 1);
     }
 
     public class SemMeaEnergyLevel : ISemMeaEnergyLevel
@@ -48,6 +81,7 @@ namespace Plugin.SEM.Model.Project
         public Rendario.Types.Volt BeamHighVoltage { get; set; } = new Rendario.Types.Volt(5000, Rendario.Types.VoltUnit.Volts);
         public Rendario.Types.Ampere BeamCurrent { get; set; } = new Rendario.Types.Ampere(100e-12, Rendario.Types.AmpereUnit.Ampere);
         public int NumberOfFrames { get; set; } = 1;
+        public Rendario.Types.Length Depth { get; set; } = new Rendario.Types.Length(0);
         public ISemMeaEnergyLevelOptics SemMeaEnergyLevelOptics { get; } = new SemMeaEnergyLevelOptics();
     }
 

@@ -1,0 +1,15 @@
+namespace Plugin.SEM.Datastructures.Enums
+{
+    /// <summary>The sub folders of a tile set's data folder.</summary>
+    public enum TilesetSubDirs
+    {
+        Raws,
+        FinalImages
+    }
+
+    /// <summary>The version of the volume workflow whose folder layout a path is asked for.</summary>
+    public enum VsVersion
+    {
+        v2_8
+    }
+}

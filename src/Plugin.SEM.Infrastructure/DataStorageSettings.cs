@@ -1,0 +1,38 @@
+namespace Plugin.SEM.Infrastructure
+{
+    using System;
+    using System.IO;
+    using Maps.Plugins.Interfaces;
+    using Maps.Plugins.Interfaces.Services;
+    using Plugin.SEM.Datastructures.Enums;
+
+    /// <summary>
+    /// Where the open project keeps its data: a folder for each tile set, named after it, under the
+    /// project's folder, with a sub folder for each kind of data.
+    /// </summary>
+    public class DataStorageSettings
+    {
+        readonly IApplicationService applicationService;
+
+        public DataStorageSettings(IApplicationService applicationService, IConfigurationProvider configurationProvider, ILayersManagerService layersManagerService, IImageDataService imageDataService)
+        {
+            this.applicationService = applicationService;
+        }
+
+        string ProjectFolder => applicationService.CurrentProject.FileSystemLocation;
+
+        /// <summary>Every version named so far keeps the same layout.</summary>
+        public string GetTilesetSubDirPath(ITileLayer tileLayer, TilesetSubDirs subDir, VsVersion version) =>
+            Path.Combine(ProjectFolder, tileLayer.DisplayName, subDir.ToString());
+
+        public string GetTilesetRelativePath(ITileLayer tileLayer, TilesetSubDirs subDir) =>
+            MakePathRelative(GetTilesetSubDirPath(tileLayer, subDir, VsVersion.v2_8));
+
+        /// <summary>The path relative to the project's folder; a path outside it stays as it is.</summary>
+        public string MakePathRelative(string path)
+        {
+            var root = ProjectFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return path.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? path.Substring(root.Length) : path;
+        }
+    }
+}

@@ -1,0 +1,133 @@
+// Stand-in for the acquisition engine's jobs (Rendario.Applications.Perseus.Plugin.SEM.MEA*): the
+// job of one tile set and the serial block face job that runs all such tile sets together. They
+// hold what the job director and the plug-in's job managers read and set; they acquire nothing.
+// Built with the plug-in, because they take and return its own types.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using Maps.Common.PerseusBase;
+using Maps.Plugins.Interfaces;
+using Plugin.SEM.Interfaces;
+using Plugin.SEM.Model.Project;
+using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
+
+namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
+{
+    /// <summary>A job on one tile layer.</summary>
+    public abstract class SemTileLayerJobParameters : IJob, INotifyPropertyChanged
+    {
+        JobState jobState;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public Guid Guid { get; protected set; } = Guid.NewGuid();
+
+        public string DisplayName { get; protected set; }
+
+        public Guid TileLayerGuid { get; protected set; }
+
+        public JobState JobState
+        {
+            get => jobState;
+            set => SetProperty(ref jobState, value, nameof(JobState));
+        }
+
+        protected void SetProperty<T>(ref T field, T value, string propertyName)
+        {
+            if (!EqualityComparer<T>.Default.Equals(field, value))
+            {
+                field = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            }
+        }
+    }
+}
+
+namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
+{
+    /// <summary>The acquisition job of one SEM tile set.</summary>
+    public class SemTilelayerAcquisitionJobParameters : SemTileLayerJobParameters, ISemTilelayerAcquisitionJobParameters
+    {
+        bool isScheduled;
+
+        public bool IsScheduled
+        {
+            get => isScheduled;
+            set => SetProperty(ref isScheduled, value, nameof(IsScheduled));
+        }
+
+        /// <summary>Binds the job to its tile layer and that layer's acquisition parameters.</summary>
+        public void Initialize(ITileLayer tileLayer, ISemTileLayerManager tileLayerManager, SemAcquisitionParameters parameters)
+        {
+            TileLayerGuid = tileLayer.Guid;
+            DisplayName = tileLayer.DisplayName;
+        }
+
+        /// <summary>Makes a job that ran ready to run again.</summary>
+        public void Reinitialize()
+        {
+            JobState = JobState.Idle;
+        }
+    }
+
+    /// <summary>Where the serial block face job starts cutting.</summary>
+    public class CuttingParameters
+    {
+        /// <summary>The first cut plane of this run, counted from 1.</summary>
+        public int StartingCutPlane { get; set; } = 1;
+    }
+
+    /// <summary>
+    /// The serial block face job: one job over the jobs of all serial block face tile sets, which it
+    /// names by their Guids. It can be started while there is such a tile set.
+    /// </summary>
+    public class SbfiJobParameters : IJob, INotifyPropertyChanged
+    {
+        readonly ISemTileLayerListService tileLayerListService;
+        bool isScheduled;
+
+        public SbfiJobParameters(ISemMicroscopeManager microscopeManager, ISemProjectHelper projectHelper, ISemTileLayerManager tileLayerManager, ISemTileLayerListService tileLayerListService)
+        {
+            this.tileLayerListService = tileLayerListService;
+            tileLayerListService.ListOfTilelayersChanged += (sender, e) => OnPropertyChanged(nameof(CanBeStarted));
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public Guid Guid { get; private set; } = Guid.NewGuid();
+
+        public string DisplayName => "SBFI";
+
+        public JobState JobState { get; set; }
+
+        public List<Guid> ListTileLayersJobParsGuids { get; } = new List<Guid>();
+
+        public List<Guid> ListTileLayersGuids { get; } = new List<Guid>();
+
+        public CuttingParameters CuttingParameters { get; } = new CuttingParameters();
+
+        public bool CanBeStarted => tileLayerListService.SbfiModeTilesetsParameters.Any();
+
+        public bool IsScheduled
+        {
+            get => isScheduled;
+            set
+            {
+                if (isScheduled != value)
+                {
+                    isScheduled = value;
+                    OnPropertyChanged(nameof(IsScheduled));
+                }
+            }
+        }
+
+        /// <summary>Takes the Guid of a saved job that this one continues.</summary>
+        public void SetGuid(Guid guid)
+        {
+            Guid = guid;
+        }
+
+        void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+}
