@@ -20,6 +20,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterType<ISemMicroscopeManager, SemMicroscopeManager>();
             container.RegisterType<ISemManager, SemMicroscopeManager>();
             container.RegisterType<IMicroscopeManager, SemMicroscopeManager>();
+            container.RegisterSingleton<IJobDirectorService, JobDirectorService>();
         }
     }
 }

@@ -48,6 +48,7 @@ namespace Maps.Host
             Container.RegisterSingleton<ISystemLockService, SystemLockService>();
             Container.RegisterSingleton<IViewerService, ViewerService>();
             Container.RegisterSingleton<IDialogService, DialogService>();
+            Container.RegisterSingleton<Maps.Common.PerseusBase.IAcquisitionJobDirector, AcquisitionJobDirector>();
         }
 
         public IUnityContainer Container { get; } = new UnityContainer();

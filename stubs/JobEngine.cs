@@ -22,7 +22,7 @@ namespace Maps.Common.PerseusBase
     {
         Guid Guid { get; }
         string DisplayName { get; }
-        JobState JobState { get; }
+        JobState JobState { get; set; }
     }
 
     public class CurrentJobChangedEventArgs : EventArgs
@@ -48,6 +48,8 @@ namespace Maps.Common.PerseusBase
     {
         event EventHandler<CurrentJobChangedEventArgs> CurrentJobChanged;
         event EventHandler QueuedJobsChanged;
+        /// <summary>Raised when the director has run every queued job.</summary>
+        event EventHandler AcquisitionCompleted;
 
         IJob CurrentJob { get; }
         IEnumerable<IJob> QueuedJobs { get; }
@@ -109,6 +111,126 @@ namespace Maps.Plugins.Services.JobEngine
             lock (savedJobs)
             {
                 savedJobs.Remove(job.Guid);
+            }
+        }
+    }
+}
+
+namespace Maps.Host
+{
+    using System.Linq;
+    using System.Threading.Tasks;
+
+    /// <summary>
+    /// Runs the queued jobs in order on a thread of its own once started: each becomes the current
+    /// job, is marked finished and leaves the queue. The jobs of this stand-in have no work of
+    /// their own to do. It never preempts the current job.
+    /// </summary>
+    public class AcquisitionJobDirector : IAcquisitionJobDirector
+    {
+        readonly object gate = new object();
+        readonly List<IJob> queue = new List<IJob>();
+        JobState state = JobState.Idle;
+
+        public event EventHandler StateChanged;
+        public event EventHandler<CurrentJobChangedEventArgs> CurrentJobChanged;
+        public event EventHandler QueuedJobsChanged;
+        public event EventHandler AcquisitionCompleted;
+
+        public JobState State => state;
+
+        public IJob CurrentJob { get; private set; }
+
+        public IEnumerable<IJob> QueuedJobs
+        {
+            get
+            {
+                lock (gate)
+                {
+                    return queue.ToList();
+                }
+            }
+        }
+
+        public void Start()
+        {
+            lock (gate)
+            {
+                if (state == JobState.Racing)
+                {
+                    return;
+                }
+                state = JobState.Racing;
+            }
+            StateChanged?.Invoke(this, EventArgs.Empty);
+            Task.Run(() => Run());
+        }
+
+        void Run()
+        {
+            while (true)
+            {
+                IJob job;
+                lock (gate)
+                {
+                    job = queue.FirstOrDefault();
+                    if (job == null)
+                    {
+                        state = JobState.Finished;
+                        CurrentJob = null;
+                        break;
+                    }
+                    CurrentJob = job;
+                }
+                CurrentJobChanged?.Invoke(this, new CurrentJobChangedEventArgs(job));
+                job.JobState = JobState.Finished;
+                ChangeQueue(() => queue.Remove(job));
+            }
+            CurrentJobChanged?.Invoke(this, new CurrentJobChangedEventArgs(null));
+            StateChanged?.Invoke(this, EventArgs.Empty);
+            AcquisitionCompleted?.Invoke(this, EventArgs.Empty);
+        }
+
+        void ChangeQueue(Action change)
+        {
+            lock (gate)
+            {
+                change();
+            }
+            QueuedJobsChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void QueueJob(IJob job) => QueueJobs(new[] { job });
+
+        public void QueueJobs(IEnumerable<IJob> jobs) => ChangeQueue(() => queue.AddRange(jobs.Where(j => !queue.Contains(j)).ToList()));
+
+        public void DequeueJob(IJob job) => DequeueJobs(new[] { job });
+
+        public void DequeueJobs(IEnumerable<IJob> jobs) => ChangeQueue(() => queue.RemoveAll(j => jobs.Contains(j) && j != CurrentJob));
+
+        public bool CanDequeueJob(IJob job)
+        {
+            lock (gate)
+            {
+                return queue.Contains(job) && job != CurrentJob;
+            }
+        }
+
+        public void BringJobToFront(IJob job) => ChangeQueue(() =>
+        {
+            if (queue.Remove(job))
+            {
+                queue.Insert(CurrentJob != null && queue.Contains(CurrentJob) ? 1 : 0, job);
+            }
+        });
+
+        public bool TryPreemptJob(IJob job) => false;
+
+        public T FindJob<T>(Func<T, bool> predicate) where T : class, IJob
+        {
+            lock (gate)
+            {
+                return queue.OfType<T>().FirstOrDefault(predicate);
             }
         }
     }

@@ -1,0 +1,48 @@
+using System.Threading.Tasks;
+using Maps.Common.PerseusBase;
+using Maps.Host;
+using Plugin.SEM.Interfaces;
+using Rendario.Applications.Perseus.Plugin.SEM.MEA;
+using Rendario.Applications.Perseus.Plugin.SEM.Manager;
+using Xunit;
+
+public class JobDirectorServiceTests
+{
+    static JobDirectorService Start(TempFolder folder)
+    {
+        var host = new HostApplication(folder.Path);
+        new SemManagerPlugin().Initialize(host.Container);
+        return (JobDirectorService)host.GetService<IJobDirectorService>();
+    }
+
+    [Fact]
+    public async Task StartedJobCompletesOnceTheDirectorHasRunIt()
+    {
+        using (var folder = new TempFolder())
+        {
+            var service = Start(folder);
+            var job = new SemTilelayerAcquisitionJobParameters();
+
+            var started = service.StartJobAsync(job);
+
+            Assert.Same(started, await Task.WhenAny(started, Task.Delay(5000)));
+            Assert.Equal(JobState.Finished, job.JobState);
+            Assert.Empty(service.AcquisitionJobDirector.QueuedJobs);
+        }
+    }
+
+    [Fact]
+    public void StoppingAJobThatNeverRanDequeuesItAtOnce()
+    {
+        using (var folder = new TempFolder())
+        {
+            var service = Start(folder);
+            var queued = new SemTilelayerAcquisitionJobParameters();
+            service.AcquisitionJobDirector.QueueJob(queued);
+
+            Assert.True(service.StopOrDequeueJobAsync(queued).IsCompleted);
+            Assert.Empty(service.AcquisitionJobDirector.QueuedJobs);
+            Assert.True(service.StopOrDequeueJobAsync(new SemTilelayerAcquisitionJobParameters()).IsCompleted);
+        }
+    }
+}
