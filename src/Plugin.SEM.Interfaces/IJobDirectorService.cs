@@ -14,19 +14,17 @@ namespace Plugin.SEM.Interfaces
         JobDirectorState State { get; }
     }
 
-    /// <summary>The job director's state when it was taken: its own state and the job it runs.</summary>
+    /// <summary>The job director as it was when taken: the job it runs, and whether it is running one.</summary>
     public class JobDirectorState
     {
         public JobDirectorState(IAcquisitionJobDirector jobDirector)
         {
-            DirectorState = jobDirector.State;
             CurrentJob = jobDirector.CurrentJob;
+            AJobIsRunning = CurrentJob != null && jobDirector.State == JobState.Racing;
         }
-
-        public JobState DirectorState { get; }
 
         public IJob CurrentJob { get; }
 
-        public bool AJobIsRunning => CurrentJob != null && DirectorState == JobState.Racing;
+        public bool AJobIsRunning { get; }
     }
 }

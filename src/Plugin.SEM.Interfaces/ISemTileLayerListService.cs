@@ -24,7 +24,7 @@ namespace Plugin.SEM.Interfaces
     {
         Guid TileLayerGuid { get; }
 
-        bool IsScheduled { get; set; }
+        bool IsScheduled { get; }
     }
 
     /// <summary>The project's SEM tile layers.</summary>
