@@ -4,43 +4,26 @@
 // Built with the plug-in, because they take and return its own types.
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Interfaces;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Model.Project;
+using Rendario.Applications.Common;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
 {
     /// <summary>A job on one tile layer.</summary>
-    public abstract class SemTileLayerJobParameters : IJob, INotifyPropertyChanged
+    public abstract class SemTileLayerJobParameters : NotifyPropertyChanged, IJob
     {
-        JobState jobState;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
         public Guid Guid { get; protected set; } = Guid.NewGuid();
 
         public string DisplayName { get; protected set; }
 
         public Guid TileLayerGuid { get; protected set; }
 
-        public JobState JobState
-        {
-            get => jobState;
-            set => SetProperty(ref jobState, value, nameof(JobState));
-        }
-
-        protected void SetProperty<T>(ref T field, T value, string propertyName)
-        {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
-            {
-                field = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }
-        }
+        public JobState JobState { get; set; }
     }
 }
 
@@ -54,7 +37,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         public bool IsScheduled
         {
             get => isScheduled;
-            set => SetProperty(ref isScheduled, value, nameof(IsScheduled));
+            set
+            {
+                if (isScheduled != value)
+                {
+                    isScheduled = value;
+                    OnPropertyChanged(nameof(IsScheduled));
+                }
+            }
         }
 
         /// <summary>Binds the job to its tile layer and that layer's acquisition parameters.</summary>
@@ -82,7 +72,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
     /// The serial block face job: one job over the jobs of all serial block face tile sets, which it
     /// names by their Guids. It can be started while there is such a tile set.
     /// </summary>
-    public class SbfiJobParameters : IJob, INotifyPropertyChanged
+    public class SbfiJobParameters : NotifyPropertyChanged, IJob
     {
         readonly ISemTileLayerListService tileLayerListService;
         bool isScheduled;
@@ -92,8 +82,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             this.tileLayerListService = tileLayerListService;
             tileLayerListService.ListOfTilelayersChanged += (sender, e) => OnPropertyChanged(nameof(CanBeStarted));
         }
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public Guid Guid { get; private set; } = Guid.NewGuid();
 
@@ -127,7 +115,5 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         {
             Guid = guid;
         }
-
-        void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }
