@@ -14,7 +14,14 @@ static class Program
     {
         var dataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["ConfigurationFolder"]);
         var host = new HostApplication(dataFolder);
-        new SemManagerPlugin().Initialize(host.Container);
+        try
+        {
+            new SemManagerPlugin().Initialize(host.Container);
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("The start stopped: " + e.GetBaseException().Message);
+        }
 
         var plugin = typeof(SemManagerPlugin).Assembly;
         foreach (var registration in host.Container.Registrations.Where(r => r.MappedToType.Assembly == plugin))

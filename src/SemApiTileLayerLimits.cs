@@ -1,9 +1,6 @@
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.SEM.Model.Project;
 using Maps.Plugin.SEM.API.Services.Interfaces;
 using Maps.Plugins.Interfaces;
-using Plugin.SEM.API.Model.Project;
-using Plugin.SEM.Datastructures;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {

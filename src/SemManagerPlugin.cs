@@ -1,5 +1,6 @@
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
+    using global::Plugin.SEM.Infrastructure;
     using global::Plugin.SEM.Interfaces;
     using Maps.Host;
     using Maps.Plugins.Interfaces;
@@ -7,7 +8,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
     /// <summary>
     /// The start of the plug-in, called by the host when it loads it: registers the plug-in's
-    /// services with the host's service container, which resolves them when they are needed.
+    /// services with the host's service container, which resolves them when they are needed, then
+    /// creates the handlers, those that need the microscope manager last.
     /// </summary>
     public class SemManagerPlugin
     {
@@ -21,6 +23,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterType<ISemManager, SemMicroscopeManager>();
             container.RegisterType<IMicroscopeManager, SemMicroscopeManager>();
             container.RegisterSingleton<IJobDirectorService, JobDirectorService>();
+            container.RegisterSingleton<DataStorageSettings>();
+            container.RegisterSingleton<TileLayerRenamingHandler>();
+
+            container.Resolve<TileLayerRenamingHandler>();
         }
     }
 }

@@ -39,6 +39,10 @@ namespace Maps.Common.Extensions
 
         public static Quantities.Current ToQuantity(this Rendario.Types.Ampere ampere) => new Quantities.Current(ampere.Amperes);
 
+        public static ScanResolution ToBaseType(this Rendario.Applications.SAL.ScanResolution resolution) => new ScanResolution(resolution.Width, resolution.Height);
+
+        public static Rendario.Applications.SAL.ScanResolution ToSal(this ScanResolution resolution) => new Rendario.Applications.SAL.ScanResolution(resolution.Width, resolution.Height);
+
         public static Rendario.Applications.SAL.Position ToSal(this Position position) => new Rendario.Applications.SAL.Position
         {
             X = position.X?.ToQuantity(), Y = position.Y?.ToQuantity(), Z = position.Z?.ToQuantity(),

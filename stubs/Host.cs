@@ -48,6 +48,11 @@ namespace Maps.Host
             Container.RegisterSingleton<ISystemLockService, SystemLockService>();
             Container.RegisterSingleton<IViewerService, ViewerService>();
             Container.RegisterSingleton<IDialogService, DialogService>();
+            Container.RegisterSingleton<IApplicationService, ApplicationService>();
+            Container.RegisterSingleton<IImageDataService, ImageDataService>();
+            Container.RegisterSingleton<ILayersManagerService, LayersManagerService>();
+            Container.RegisterSingleton<ISelectionService, SelectionService>();
+            Container.RegisterSingleton<IDispatcherService, DispatcherService>();
             Container.RegisterSingleton<Maps.Common.PerseusBase.IAcquisitionJobDirector, AcquisitionJobDirector>();
         }
 
@@ -240,11 +245,16 @@ namespace Maps.Host
 
 namespace Maps.Plugins.Interfaces
 {
-    /// <summary>A layer of tiles in the project: its grid, its field of view and its scan size.</summary>
-    public interface ITileLayer
+    /// <summary>A layer of the project.</summary>
+    public interface ILayer
     {
         Guid Guid { get; }
         string DisplayName { get; }
+    }
+
+    /// <summary>A layer of tiles in the project: its grid, its field of view and its scan size.</summary>
+    public interface ITileLayer : ILayer
+    {
         uint Columns { get; }
         uint Rows { get; }
         double HorizontalOverlap { get; }
@@ -430,13 +440,41 @@ namespace Maps.Plugins.Interfaces.Services
         public ITileLayer TileLayer { get; }
     }
 
+    public class TileLayerChangeEventArgs : TileLayerEventArgs
+    {
+        public TileLayerChangeEventArgs(ITileLayer tileLayer, string propertyName)
+            : base(tileLayer)
+        {
+            PropertyName = propertyName;
+        }
+
+        public string PropertyName { get; }
+    }
+
     /// <summary>The project's layers.</summary>
     public interface ILayersManagerService
     {
         /// <summary>Raised when a tile layer's acquired data is discarded.</summary>
         event EventHandler<TileLayerEventArgs> TileLayerReset;
+        event EventHandler<TileLayerChangeEventArgs> TileLayerPropertyChanged;
 
         object FindLayer(Guid guid);
+        IEnumerable<ILayer> GetAllLayers();
+        ITileLayer CreateNewTileLayer(TileLayerCreationParameters creationParameters);
+    }
+
+    /// <summary>The layer that the user has selected.</summary>
+    public interface ISelectionService
+    {
+        event EventHandler CurrentLayerChanged;
+
+        ILayer CurrentLayer { get; }
+    }
+
+    /// <summary>Runs work on the host's user interface thread.</summary>
+    public interface IDispatcherService
+    {
+        void BeginInvoke(Action action);
     }
 
     /// <summary>The host's services as one plug-in reaches them.</summary>

@@ -75,6 +75,19 @@ namespace Rendario.Applications.Perseus.Base.Types
         public override string ToString() => $"{Degrees} deg";
     }
 
+    /// <summary>A scan's size in pixels.</summary>
+    public struct ScanResolution
+    {
+        public ScanResolution(int width, int height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public int Width { get; }
+        public int Height { get; }
+    }
+
     public struct Limits<T>
     {
         public Limits(T min, T max)

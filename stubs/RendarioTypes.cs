@@ -16,6 +16,12 @@ namespace Rendario.Types
 
 namespace Rendario.Types
 {
+    public enum TimeUnit
+    {
+        Seconds,
+        MicroSeconds
+    }
+
     /// <summary>A dwell time in seconds.</summary>
     public class Dwell
     {
@@ -24,7 +30,14 @@ namespace Rendario.Types
             RawValue = seconds;
         }
 
+        public Dwell(double value, TimeUnit unit)
+            : this(unit == TimeUnit.MicroSeconds ? value * 1e-6 : value)
+        {
+        }
+
         public double RawValue { get; }
+
+        public double GetValue(TimeUnit unit) => unit == TimeUnit.MicroSeconds ? RawValue * 1e6 : RawValue;
     }
 }
 
@@ -60,6 +73,7 @@ namespace Rendario.Types
         }
 
         public double Volts { get; }
+        public double RawValue => Volts;
     }
 
     public class Ampere

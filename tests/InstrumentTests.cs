@@ -117,25 +117,22 @@ public class InstrumentTests
     [Fact]
     public void ChamberStateAndVacuumModeChangesAreReported()
     {
-        var chamber = SDB.Microscope.Vacuum.Chamber;
+        // A microscope of its own: a manager that a start under Mono left half built still
+        // follows the shared one.
+        Assert.NotNull(SDB.Microscope);
+        var microscope = new SimulatedMicroscope(Microscope.Config);
+        manager.Setup(m => m.SalMicroscope).Returns(microscope);
+        var chamber = microscope.Vacuum.Chamber;
         var watcher = new VacuumChamberStateWatcher(manager.Object);
         string state = null;
         VacuumMode? target = null;
         watcher.ChamberPumpingStateChanged += (s, e) => state = e.StateInfo();
         watcher.VacuumModeTargetValueChanged += (s, e) => target = e;
-        try
-        {
-            chamber.State.ActualValue = VacuumState.Venting;
-            Assert.Equal("Venting HighVacuum", state);
+        chamber.State.ActualValue = VacuumState.Venting;
+        Assert.Equal("Venting HighVacuum", state);
 
-            chamber.VacuumMode.TargetValue = VacuumMode.LowVacuum;
-            Assert.Equal(VacuumMode.LowVacuum, target);
-            Assert.Equal("Venting LowVacuum", watcher.State.StateInfo());
-        }
-        finally
-        {
-            chamber.State.ActualValue = VacuumState.Pumped;
-            chamber.VacuumMode.TargetValue = VacuumMode.HighVacuum;
-        }
+        chamber.VacuumMode.TargetValue = VacuumMode.LowVacuum;
+        Assert.Equal(VacuumMode.LowVacuum, target);
+        Assert.Equal("Venting LowVacuum", watcher.State.StateInfo());
     }
 }

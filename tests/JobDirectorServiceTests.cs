@@ -6,21 +6,19 @@ using Rendario.Applications.Perseus.Plugin.SEM.MEA;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
 using Xunit;
 
+// The start reaches the instrument.
+[Collection("Instrument")]
 public class JobDirectorServiceTests
 {
-    static JobDirectorService Start(TempFolder folder)
-    {
-        var host = new HostApplication(folder.Path);
-        new SemManagerPlugin().Initialize(host.Container);
-        return (JobDirectorService)host.GetService<IJobDirectorService>();
-    }
+    static JobDirectorService Service(PluginStart start) => (JobDirectorService)start.Host.GetService<IJobDirectorService>();
 
     [Fact]
     public async Task StartedJobCompletesOnceTheDirectorHasRunIt()
     {
         using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
         {
-            var service = Start(folder);
+            var service = Service(start);
             var job = new SemTilelayerAcquisitionJobParameters();
 
             var started = service.StartJobAsync(job);
@@ -35,8 +33,9 @@ public class JobDirectorServiceTests
     public void StoppingAJobThatNeverRanDequeuesItAtOnce()
     {
         using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
         {
-            var service = Start(folder);
+            var service = Service(start);
             var queued = new SemTilelayerAcquisitionJobParameters();
             service.AcquisitionJobDirector.QueueJob(queued);
 

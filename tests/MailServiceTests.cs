@@ -7,19 +7,26 @@ using Rendario.Mail;
 using Unity;
 using Xunit;
 
+// The start reaches the instrument.
+[Collection("Instrument")]
 public class MailServiceTests : IDisposable
 {
     readonly TempFolder folder = new TempFolder();
+    readonly PluginStart start;
     readonly HostApplication host;
 
     public MailServiceTests()
     {
         SenderConfigurator.SettingsFolder = folder.Path;
-        host = new HostApplication(folder.Path);
-        new SemManagerPlugin().Initialize(host.Container);
+        start = new PluginStart(folder.Path);
+        host = start.Host;
     }
 
-    public void Dispose() => folder.Dispose();
+    public void Dispose()
+    {
+        start.Dispose();
+        folder.Dispose();
+    }
 
     [Fact]
     public void SavedSettingsLoadBackAndEachRecipientGetsTheMessageDespiteABadAddress()

@@ -6,13 +6,13 @@ using Plugin.SEM.Interfaces;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
 using Xunit;
 
+// The start reaches the instrument.
+[Collection("Instrument")]
 public class SemSettingsServiceTests
 {
     static SemSettingsService Start(string folder)
     {
-        var host = new HostApplication(folder);
-        new SemManagerPlugin().Initialize(host.Container);
-        return (SemSettingsService)host.GetService<ISemSettingsService>();
+        return (SemSettingsService)new PluginStart(folder).Host.GetService<ISemSettingsService>();
     }
 
     [Fact]

@@ -48,6 +48,8 @@ public class TileLayerLimitsTests
         Assert.Equal(1e-6, limits.TileHfwMin.Meters, 12);
         Assert.Equal(25e-9, limits.DwellTimeMinSeconds, 15);
         Assert.False(limits.LineIntegrationSupported);
+        var api = new SemApiTileLayerLimits(limits);
+        Assert.Equal((1e-6, 25e-9), (api.TileHfwLimits.Min, api.DwellTimeSecondsLimits.Min));
 
         parameters.BeamType = BeamType.Ion;
         Assert.Equal(2e-6, limits.TileHfwMin.Meters, 12);

@@ -10,6 +10,8 @@ namespace Plugin.SEM.Datastructures.Enums
     /// <summary>The version of the volume workflow whose folder layout a path is asked for.</summary>
     public enum VsVersion
     {
-        v2_8
+        NotSpecified,
+        v2_8,
+        V4
     }
 }

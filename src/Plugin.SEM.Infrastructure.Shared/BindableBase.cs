@@ -7,7 +7,8 @@ namespace Plugin.SEM.Infrastructure.Shared
 
     /// <summary>
     /// Keeps property values by name and raises PropertyChanged when one changes; a change inside
-    /// a bindable value is raised again under the name of the property that holds it.
+    /// a bindable value is raised again as a dotted path, the holding property's name first
+    /// (e.g. "MeaSettings.NumberOfFramesString").
     /// </summary>
     [DataContract]
     public abstract class BindableBase : INotifyPropertyChanged
@@ -48,7 +49,7 @@ namespace Plugin.SEM.Infrastructure.Shared
             {
                 if (ReferenceEquals(entry.Value, sender))
                 {
-                    OnPropertyChanged(entry.Key);
+                    OnPropertyChanged($"{entry.Key}.{e.PropertyName}");
                 }
             }
         }

@@ -21,9 +21,15 @@ namespace Plugin.SEM.Infrastructure
 
         string ProjectFolder => applicationService.CurrentProject.FileSystemLocation;
 
+        /// <summary>The folder of a tile set's data by the name that the tile set had.</summary>
+        public string GetTilesetPluginDataDirPathOldDisplayName(string displayName) => Path.Combine(ProjectFolder, displayName);
+
         /// <summary>Every version named so far keeps the same layout.</summary>
+        public string GetTilesetPluginDataDirPath(ITileLayer tileLayer, VsVersion version = VsVersion.NotSpecified) =>
+            GetTilesetPluginDataDirPathOldDisplayName(tileLayer.DisplayName);
+
         public string GetTilesetSubDirPath(ITileLayer tileLayer, TilesetSubDirs subDir, VsVersion version) =>
-            Path.Combine(ProjectFolder, tileLayer.DisplayName, subDir.ToString());
+            Path.Combine(GetTilesetPluginDataDirPath(tileLayer, version), subDir.ToString());
 
         public string GetTilesetRelativePath(ITileLayer tileLayer, TilesetSubDirs subDir) =>
             MakePathRelative(GetTilesetSubDirPath(tileLayer, subDir, VsVersion.v2_8));

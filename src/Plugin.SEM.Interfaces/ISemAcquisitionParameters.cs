@@ -16,6 +16,8 @@ namespace Plugin.SEM.Interfaces
     public interface ISemAcquisitionParameters : INotifyPropertyChanged
     {
         BeamType BeamType { get; }
+        ScanResolution ScanResolution { get; set; }
+        Rendario.Types.Dwell DwellTime { get; set; }
         bool IsSelectedForAcquisition { get; }
         ISemMeaSettingsCheckable MeaSettings { get; }
         IProcessingParameters ProcessingParameters { get; }
@@ -28,6 +30,8 @@ namespace Plugin.SEM.Interfaces
         IList<ISemMeaEnergyLevel> UsedEnergyLevels { get; }
         int NumberOfUsedEnergyLevels { get; }
         int ReferenceEnergyIndex { get; }
+        int ReferenceNumberOfFrames { get; set; }
+        string NumberOfFramesString { get; }
     }
 
     /// <summary>The processing state of a tile set's planes.</summary>
@@ -77,12 +81,12 @@ namespace Plugin.SEM.Interfaces
         double? WorkingDistance { get; set; }
         double? Gain { get; set; }
         double? Offset { get; set; }
-        Rendario.Pair<double> Stigmator { get; set; }
-        Rendario.Pair<double> SourceTilt { get; set; }
-        Rendario.Pair<double> LensAlignment { get; set; }
-        Rendario.Pair<double> StigmatorCenteringX { get; set; }
-        Rendario.Pair<double> StigmatorCenteringY { get; set; }
-        BeamShiftXYCorrection PositionShift { get; set; }
+        DoublePair Stigmator { get; set; }
+        DoublePair SourceTilt { get; set; }
+        DoublePair LensAlignment { get; set; }
+        DoublePair StigmatorCenteringX { get; set; }
+        DoublePair StigmatorCenteringY { get; set; }
+        DoublePair PositionShift { get; set; }
 
         AbsoluteOpticalSettings CreateOpticalSettingsFromISemMeaEnergyLevelSettingParameters(double scanRotationDegrees, bool includePositionShift);
     }

@@ -31,7 +31,12 @@ namespace Plugin.SEM.Model.Project
         public uint ScanInterlacing { get => Get() ?? 1u; set => Set(value); }
         public bool IsSelectedForAcquisition { get => Get() ?? false; set => Set(value); }
 
-        public SemMeaSettings MeaSettings { get; } = new SemMeaSettings();
+        public SemAcquisitionParameters()
+        {
+            MeaSettings = new SemMeaSettings();
+        }
+
+        public SemMeaSettings MeaSettings { get => Get(); set => Set(value); }
         ISemMeaSettingsCheckable ISemAcquisitionParameters.MeaSettings => MeaSettings;
         public IProcessingParameters ProcessingParameters { get; } = new ProcessingParameters();
         public IReducedAreaParameters ReducedAreaParameters { get; } = new ReducedAreaParameters();
@@ -40,13 +45,14 @@ namespace Plugin.SEM.Model.Project
     }
 
     /// <summary>The energy levels of a multi-energy acquisition and its frames.</summary>
-    public class SemMeaSettings : ISemMeaSettingsCheckable
+    public class SemMeaSettings : BindableBase, ISemMeaSettingsCheckable
     {
         IList<ISemMeaEnergyLevel> usedEnergyLevels;
 
         public int NumberOfEnergyLevels { get; set; } = 1;
         public bool UseNumberOfFrames { get; set; }
-        public string NumberOfFramesString { get; set; }
+        public string NumberOfFramesString { get => Get(); set => Set(value); }
+        public int ReferenceNumberOfFrames { get => Get() ?? 1; set => Set(value); }
         public ISemMeaEnergyLevel ReferenceEnergyLevel { get; set; } = new SemMeaEnergyLevel();
 
         /// <summary>The levels taken, ordered by depth; the reference level alone until they are set.</summary>
@@ -90,12 +96,12 @@ namespace Plugin.SEM.Model.Project
         public double? WorkingDistance { get; set; }
         public double? Gain { get; set; }
         public double? Offset { get; set; }
-        public Rendario.Pair<double> Stigmator { get; set; }
-        public Rendario.Pair<double> SourceTilt { get; set; }
-        public Rendario.Pair<double> LensAlignment { get; set; }
-        public Rendario.Pair<double> StigmatorCenteringX { get; set; }
-        public Rendario.Pair<double> StigmatorCenteringY { get; set; }
-        public BeamShiftXYCorrection PositionShift { get; set; }
+        public DoublePair Stigmator { get; set; }
+        public DoublePair SourceTilt { get; set; }
+        public DoublePair LensAlignment { get; set; }
+        public DoublePair StigmatorCenteringX { get; set; }
+        public DoublePair StigmatorCenteringY { get; set; }
+        public DoublePair PositionShift { get; set; }
 
         /// <summary>
         /// The optics as absolute settings. The position shift is along the sample, so it is turned

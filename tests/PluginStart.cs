@@ -1,0 +1,29 @@
+using System;
+using System.Reflection;
+using Maps.Host;
+using Plugin.SEM.Interfaces;
+using Rendario.Applications.Perseus.Plugin.SEM.Manager;
+
+/// <summary>
+/// The host with the plug-in started. Under Mono the start stops at the first handler that needs
+/// the microscope manager (PresentationCore), after every registration. Disposing closes the
+/// settings service, which follows the process-wide settings, as when the host closes.
+/// </summary>
+sealed class PluginStart : IDisposable
+{
+    public PluginStart(string folder)
+    {
+        Host = new HostApplication(folder);
+        try
+        {
+            new SemManagerPlugin().Initialize(Host.Container);
+        }
+        catch (TargetInvocationException e) when (e.InnerException is TypeLoadException)
+        {
+        }
+    }
+
+    public HostApplication Host { get; }
+
+    public void Dispose() => ((SemSettingsService)Host.GetService<ISemSettingsService>()).Close();
+}
