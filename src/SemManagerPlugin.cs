@@ -23,6 +23,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterType<ISemManager, SemMicroscopeManager>();
             container.RegisterType<IMicroscopeManager, SemMicroscopeManager>();
             container.RegisterSingleton<IJobDirectorService, JobDirectorService>();
+            container.RegisterSingleton<ISemTileLayerListService, SemTileLayerListService>();
             container.RegisterSingleton<DataStorageSettings>();
             container.RegisterSingleton<TileLayerRenamingHandler>();
 

@@ -3,7 +3,7 @@ using Rendario.Applications.Perseus.Plugin.SEM.MEA;
 using Maps.Common.PerseusBase;
 using Maps.LoggingService;
 using Maps.Plugins.Interfaces;
-using Plugin.SEM.Infrastructure.PublicStates;
+using static Plugin.SEM.Infrastructure.PublicStates;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.Enums;
 using System;
@@ -158,7 +158,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     // in it.
                     return new ReadOnlyCollection<ISemTilelayerAcquisitionJobParameters>(
                         availableTileLayers
-                            .Where(x => x.JobType == JobType.SBFI && x.SelectedForAcquisition)
+                            .Where(x => x.JobType == JobType.Bulk && x.SelectedForAcquisition)
                             .Select(x => x.JobPar)
                             .ToList());
                 }
@@ -173,7 +173,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 {
                     return new ReadOnlyCollection<ISemTilelayerAcquisitionJobParameters>(
                         availableTileLayers
-                            .Where(x => x.JobType == JobType.SBFI)
+                            .Where(x => x.JobType == JobType.Bulk)
                             .Select(x => x.JobPar)
                             .ToList());
                 }
@@ -282,7 +282,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 JobsScheduledOrErrorChanged?.Invoke(this, new ReadOnlyCollection<ISemTilelayerAcquisitionJobParameters>(jobsWithError));
             }
-            else if (e.PropertyName == nameof(IJob.IsScheduled) && S.SBFIJob_IsRunning.V)
+            else if (e.PropertyName == nameof(IJob.IsScheduled) && S.SBFIJob_IsRunning.Value)
             {
                 if(sender is ISemTilelayerAcquisitionJobParameters job)
                 {

@@ -23,6 +23,49 @@ namespace Maps.Common.PerseusBase
         Guid Guid { get; }
         string DisplayName { get; }
         JobState JobState { get; set; }
+        /// <summary>The job is chosen to run when the queue reaches it.</summary>
+        bool IsScheduled { get; }
+        /// <summary>Why the job stopped, or null.</summary>
+        string ErrorMessage { get; }
+    }
+
+    /// <summary>The base of a job: what it is, whether it is scheduled, how far it got and why it stopped.</summary>
+    public abstract class JobDescriptor : Rendario.Applications.Common.NotifyPropertyChanged, IJob
+    {
+        bool isScheduled;
+        double progress;
+        string errorMessage;
+
+        public Guid Guid { get; protected set; } = Guid.NewGuid();
+        public string DisplayName { get; protected set; }
+        public JobState JobState { get; set; }
+
+        public bool IsScheduled
+        {
+            get => isScheduled;
+            set => Set(ref isScheduled, value, nameof(IsScheduled));
+        }
+
+        public double Progress
+        {
+            get => progress;
+            set => Set(ref progress, value, nameof(Progress));
+        }
+
+        public string ErrorMessage
+        {
+            get => errorMessage;
+            set => Set(ref errorMessage, value, nameof(ErrorMessage));
+        }
+
+        void Set<T>(ref T field, T value, string propertyName)
+        {
+            if (!Equals(field, value))
+            {
+                field = value;
+                OnPropertyChanged(propertyName);
+            }
+        }
     }
 
     public class CurrentJobChangedEventArgs : EventArgs

@@ -18,7 +18,8 @@ namespace Plugin.SEM.Interfaces
         BeamType BeamType { get; }
         ScanResolution ScanResolution { get; set; }
         Rendario.Types.Dwell DwellTime { get; set; }
-        bool IsSelectedForAcquisition { get; }
+        JobType CurrentJobType { get; }
+        bool IsSelectedForAcquisition { get; set; }
         ISemMeaSettingsCheckable MeaSettings { get; }
         IProcessingParameters ProcessingParameters { get; }
         IReducedAreaParameters ReducedAreaParameters { get; }
@@ -32,6 +33,9 @@ namespace Plugin.SEM.Interfaces
         int ReferenceEnergyIndex { get; }
         int ReferenceNumberOfFrames { get; set; }
         string NumberOfFramesString { get; }
+        /// <summary>The energy levels are the layer's own; else they are those of the referenced layer.</summary>
+        bool IsCustom { get; }
+        Guid? ReferencedTileLayerGuid { get; }
     }
 
     /// <summary>The processing state of a tile set's planes.</summary>

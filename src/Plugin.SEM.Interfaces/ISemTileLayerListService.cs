@@ -1,9 +1,11 @@
 namespace Plugin.SEM.Interfaces
 {
     using System;
+    using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.ComponentModel;
     using Maps.Common.PerseusBase;
+    using Maps.Plugins.Interfaces;
 
     /// <summary>The acquisition jobs of the project's SEM tile layers, in run order.</summary>
     public interface ISemTileLayerListService
@@ -17,14 +19,38 @@ namespace Plugin.SEM.Interfaces
         ReadOnlyCollection<ISemTilelayerAcquisitionJobParameters> CurrentModeTilesetsParameters { get; }
 
         void TileLayerJobCreated(ISemTilelayerAcquisitionJobParameters tilelayerJobPar);
+        void TileLayerJobRemoved(ISemTilelayerAcquisitionJobParameters tilelayerJobPar);
+        ISemTilelayerAcquisitionJobParameters FindExistingJobForLayer(ITileLayer tileLayer);
+        /// <summary>Empties the job list for the project that has just been opened.</summary>
+        void InitializeAfterProjectChanged();
     }
 
     /// <summary>The acquisition job of one SEM tile layer.</summary>
     public interface ISemTilelayerAcquisitionJobParameters : IJob, INotifyPropertyChanged
     {
         Guid TileLayerGuid { get; }
+    }
 
-        bool IsScheduled { get; }
+    /// <summary>A job over several tile layers, named by their Guids.</summary>
+    public interface ISbfiJobParamaters : IJob
+    {
+        new bool IsScheduled { get; set; }
+        IEnumerable<Guid> TileLayerGuids { get; }
+    }
+
+    /// <summary>Which tile layers are picked for acquisition.</summary>
+    public interface IJobAcquisitionSelectionService
+    {
+        event EventHandler<Rendario.EventArgs<ITileLayer>> CheckedForAcquisitionChanged;
+
+        void SetFlag_IsPlannedForAcquisition(Guid TileLayerGuid, bool value);
+        bool GetFlag_IsPlannedForAcquisition(Guid TileLayerGuid);
+    }
+
+    /// <summary>Keeps the acquisition parameters in step among the layers, the project and the instrument.</summary>
+    public interface ISemParametersSynchronizer
+    {
+        void OnTileLayerIncludedExcluded(ITileLayer tileLayer, bool excluded, bool notify);
     }
 
     /// <summary>The project's SEM tile layers.</summary>

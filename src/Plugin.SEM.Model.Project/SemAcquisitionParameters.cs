@@ -53,6 +53,8 @@ namespace Plugin.SEM.Model.Project
         public bool UseNumberOfFrames { get; set; }
         public string NumberOfFramesString { get => Get(); set => Set(value); }
         public int ReferenceNumberOfFrames { get => Get() ?? 1; set => Set(value); }
+        public bool IsCustom { get => Get() ?? true; set => Set(value); }
+        public Guid? ReferencedTileLayerGuid { get => Get(); set => Set(value); }
         public ISemMeaEnergyLevel ReferenceEnergyLevel { get; set; } = new SemMeaEnergyLevel();
 
         /// <summary>The levels taken, ordered by depth; the reference level alone until they are set.</summary>

@@ -1,5 +1,8 @@
 namespace Rendario.Applications.Perseus.Plugin.SEM
 {
+    using System;
+    using System.Collections.Generic;
+    using Maps.Plugins.Interfaces;
     using Maps.Plugins.Interfaces.Services;
     using global::Plugin.SEM.Interfaces;
 
@@ -14,5 +17,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
         IMapsInteroperability Maps { get; }
         IJobDirectorService JobDirectorService { get; }
         IJobTypeService JobTypeService { get; }
+
+        ITileLayer FindTilelayer(Guid guid);
+        ISemAcquisitionParameters GetTilesetParameters(ITileLayer srcLayer);
+        /// <summary>The project's tile layers that the plug-in keeps parameters for.</summary>
+        List<ITileLayer> GetAllTileLayers();
+        int CompareTilelayersWithRespectToAcquisitionOrder(ITileLayer x, ITileLayer y);
     }
 }

@@ -15,15 +15,9 @@ using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
 {
     /// <summary>A job on one tile layer.</summary>
-    public abstract class SemTileLayerJobParameters : NotifyPropertyChanged, IJob
+    public abstract class SemTileLayerJobParameters : JobDescriptor
     {
-        public Guid Guid { get; protected set; } = Guid.NewGuid();
-
-        public string DisplayName { get; protected set; }
-
         public Guid TileLayerGuid { get; protected set; }
-
-        public JobState JobState { get; set; }
     }
 }
 
@@ -32,21 +26,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
     /// <summary>The acquisition job of one SEM tile set.</summary>
     public class SemTilelayerAcquisitionJobParameters : SemTileLayerJobParameters, ISemTilelayerAcquisitionJobParameters
     {
-        bool isScheduled;
-
-        public bool IsScheduled
-        {
-            get => isScheduled;
-            set
-            {
-                if (isScheduled != value)
-                {
-                    isScheduled = value;
-                    OnPropertyChanged(nameof(IsScheduled));
-                }
-            }
-        }
-
         /// <summary>Binds the job to its tile layer and that layer's acquisition parameters.</summary>
         public void Initialize(ITileLayer tileLayer, ISemTileLayerManager tileLayerManager, SemAcquisitionParameters parameters)
         {
@@ -72,22 +51,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
     /// The serial block face job: one job over the jobs of all serial block face tile sets, which it
     /// names by their Guids. It can be started while there is such a tile set.
     /// </summary>
-    public class SbfiJobParameters : NotifyPropertyChanged, IJob
+    public class SbfiJobParameters : JobDescriptor, ISbfiJobParamaters
     {
         readonly ISemTileLayerListService tileLayerListService;
-        bool isScheduled;
 
         public SbfiJobParameters(ISemMicroscopeManager microscopeManager, ISemProjectHelper projectHelper, ISemTileLayerManager tileLayerManager, ISemTileLayerListService tileLayerListService)
         {
             this.tileLayerListService = tileLayerListService;
+            DisplayName = "SBFI";
             tileLayerListService.ListOfTilelayersChanged += (sender, e) => OnPropertyChanged(nameof(CanBeStarted));
         }
-
-        public Guid Guid { get; private set; } = Guid.NewGuid();
-
-        public string DisplayName => "SBFI";
-
-        public JobState JobState { get; set; }
 
         public List<Guid> ListTileLayersJobParsGuids { get; } = new List<Guid>();
 
@@ -95,20 +68,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         public CuttingParameters CuttingParameters { get; } = new CuttingParameters();
 
-        public bool CanBeStarted => tileLayerListService.SbfiModeTilesetsParameters.Any();
+        IEnumerable<Guid> ISbfiJobParamaters.TileLayerGuids => ListTileLayersGuids;
 
-        public bool IsScheduled
-        {
-            get => isScheduled;
-            set
-            {
-                if (isScheduled != value)
-                {
-                    isScheduled = value;
-                    OnPropertyChanged(nameof(IsScheduled));
-                }
-            }
-        }
+        public bool CanBeStarted => tileLayerListService.SbfiModeTilesetsParameters.Any();
 
         /// <summary>Takes the Guid of a saved job that this one continues.</summary>
         public void SetGuid(Guid guid)
