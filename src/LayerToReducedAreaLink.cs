@@ -1,16 +1,13 @@
 using System;
 using System.Linq;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Awe.Infrastructure.Shared.Utilities;
 using Maps.Common;
 using Maps.Common.Extensions;
 using Maps.Common.TilingMath;
 using Maps.LoggingService;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
-using Plugin.SEM.Datastructures.Extensions;
 using Plugin.SEM.Interfaces;
-using Plugin.SEM.Model.AF;
 using Plugin.SEM.Model.Project;
 using AutoFunctionLibrarySem.Interfaces.Structures;
 using AutoFunctionLibrarySem.Interfaces.Types;

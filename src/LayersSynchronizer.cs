@@ -3,7 +3,6 @@ using Maps.Plugins.Interfaces.Services;
 
 using Maps.Plugins.Services.Layers.DataCache;
 using Plugin.SEM.Model.Project;
-using Plugin.SEM.API.Model.Project;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {

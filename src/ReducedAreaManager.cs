@@ -2,13 +2,10 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.SEM.Infrastructure.Interfaces;
-using Rendario.Mail.Client.Extensions;
 using Rendario.Types;
 using Maps.Common;
 using Maps.Common.Extensions;
 using Maps.Common.TilingMath;
-using Maps.Current.SEM.ImageProcessing;
 using Maps.LoggingService;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
@@ -16,7 +13,8 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services.Layers.DataCache;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Model.Project;
-using LengthValue = Maps.Plugins.DataTypes.LengthValue;
+using Length = Rendario.Applications.Perseus.Base.Types.Length;
+using LengthValue = Maps.Plugins.DataTypes.PluginLength;
 using PointLength = Rendario.Types.PointLength;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager

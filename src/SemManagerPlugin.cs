@@ -25,8 +25,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<IJobDirectorService, JobDirectorService>();
             container.RegisterSingleton<ISemTileLayerListService, SemTileLayerListService>();
             container.RegisterSingleton<DataStorageSettings>();
+            container.RegisterSingleton<ILayerToReducedAreaLink, LayerToReducedAreaLink>();
+            container.RegisterSingleton<ReducedAreaManager>();
+            container.RegisterSingleton<LayersSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();
 
+            container.Resolve<ReducedAreaManager>();
+            container.Resolve<LayersSynchronizer>();
             container.Resolve<TileLayerRenamingHandler>();
         }
     }

@@ -43,6 +43,21 @@ namespace Maps.Common.Extensions
 
         public static Rendario.Applications.SAL.ScanResolution ToSal(this ScanResolution resolution) => new Rendario.Applications.SAL.ScanResolution(resolution.Width, resolution.Height);
 
+        /// <summary>The layers keep their place and turn in the base types already.</summary>
+        public static Position ToBaseType(this Position position) => position;
+
+        public static Angle ToBaseType(this Angle angle) => angle;
+
+        public static Rendario.Types.Angle ToRendarioType(this Angle angle) => new Rendario.Types.Angle(angle.Radians, Rendario.Types.AngleUnit.Radians);
+
+        /// <summary>An overlap given as a fraction of a tile.</summary>
+        public static Rendario.Types.Percentage ToRendarioType(this double fraction) => new Rendario.Types.Percentage(fraction * 100);
+
+        public static Rendario.Types.PointLength ToPointLength(this Position position) =>
+            new Rendario.Types.PointLength(new Rendario.Types.Length(position.X?.Meters ?? 0), new Rendario.Types.Length(position.Y?.Meters ?? 0));
+
+        public static Position ToBaseType(this Rendario.Types.PointLength point) => new Position(Length.FromMeters(point.X.Meters), Length.FromMeters(point.Y.Meters), null);
+
         public static Rendario.Applications.SAL.Position ToSal(this Position position) => new Rendario.Applications.SAL.Position
         {
             X = position.X?.ToQuantity(), Y = position.Y?.ToQuantity(), Z = position.Z?.ToQuantity(),

@@ -13,7 +13,7 @@ using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Services.Layers.DataCache;
 using Unity;
 
-namespace Maps.Common.IoC
+namespace Maps.Plugins.Interfaces
 {
     public interface IServiceLocator
     {
@@ -250,15 +250,80 @@ namespace Maps.Plugins.Interfaces
     {
         Guid Guid { get; }
         string DisplayName { get; }
+        bool Visible { get; set; }
+        LayerPermission Permissions { get; set; }
+    }
+
+    /// <summary>What the user may do with a layer.</summary>
+    [Flags]
+    public enum LayerPermission
+    {
+        None = 0,
+        ContentAccess = 1,
+        Copy = 2,
+        Rotate = 4
+    }
+
+    /// <summary>A layer that holds other layers.</summary>
+    public interface ILayerGroup : ILayer
+    {
+        IEnumerable<ILayer> Layers { get; }
+    }
+
+    /// <summary>A drawn shape on the stage: a rectangle or an ellipse.</summary>
+    public interface IAnnotationLayer : ILayer
+    {
+        /// <summary>Raised while the user drags or resizes the shape; a handler may change the deltas.</summary>
+        event EventHandler<PreviewLayerDraggingEventArgs> PreviewDragging;
+
+        Guid PluginGuid { get; }
+        Rendario.Applications.Perseus.Base.Types.Position Origin { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Angle Rotation { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Length Width { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Length Height { get; set; }
+        System.Drawing.Color Color { get; set; }
+        double FillOpacity { get; set; }
+        bool IsEllipse { get; set; }
+    }
+
+    /// <summary>A drag of a shape, as a move of its centre and a change of its size.</summary>
+    public class PreviewLayerDraggingEventArgs : EventArgs
+    {
+        public Maps.Plugins.DataTypes.PluginLength XDelta { get; set; }
+        public Maps.Plugins.DataTypes.PluginLength YDelta { get; set; }
+        public Maps.Plugins.DataTypes.PluginLength WDelta { get; set; }
+        public Maps.Plugins.DataTypes.PluginLength HDelta { get; set; }
+    }
+
+    public class LayerEventArgs : EventArgs
+    {
+        public LayerEventArgs(ILayer layer)
+        {
+            Layer = layer;
+        }
+
+        public ILayer Layer { get; }
+    }
+
+    /// <summary>The plug-in part that owns a kind of annotation layer.</summary>
+    public interface IAnnotationManager
+    {
+        string AnnotationDefaultName { get; }
+        string DisplayName { get; }
+        bool CanServe(IAnnotationLayer layer);
+        bool OnCreateNewAnnotationLayer(IAnnotationLayer layer);
     }
 
     /// <summary>A layer of tiles in the project: its grid, its field of view and its scan size.</summary>
-    public interface ITileLayer : ILayer
+    public interface ITileLayer : ILayerGroup
     {
+        /// <summary>The plug-in that serves the layer.</summary>
+        Guid PluginGuid { get; }
         uint Columns { get; }
         uint Rows { get; }
         double HorizontalOverlap { get; }
         Maps.Plugins.DataTypes.PluginLength TileHfw { get; set; }
+        Maps.Plugins.DataTypes.PluginLength TileVfw { get; }
         Maps.Plugins.DataTypes.PluginLength TotalHfw { get; set; }
         int TilePixelWidth { get; }
         int TilePixelHeight { get; }
@@ -440,6 +505,16 @@ namespace Maps.Plugins.Interfaces.Services
         public ITileLayer TileLayer { get; }
     }
 
+    public class TileLayerResizedEventArgs : TileLayerEventArgs
+    {
+        public TileLayerResizedEventArgs(ITileLayer tileLayer)
+            : base(tileLayer)
+        {
+        }
+
+        public ILayer Layer => TileLayer;
+    }
+
     public class TileLayerChangeEventArgs : TileLayerEventArgs
     {
         public TileLayerChangeEventArgs(ITileLayer tileLayer, string propertyName)
@@ -457,10 +532,19 @@ namespace Maps.Plugins.Interfaces.Services
         /// <summary>Raised when a tile layer's acquired data is discarded.</summary>
         event EventHandler<TileLayerEventArgs> TileLayerReset;
         event EventHandler<TileLayerChangeEventArgs> TileLayerPropertyChanged;
+        /// <summary>Raised when a tile layer's grid or tile size changes.</summary>
+        event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
 
         object FindLayer(Guid guid);
         IEnumerable<ILayer> GetAllLayers();
         ITileLayer CreateNewTileLayer(TileLayerCreationParameters creationParameters);
+        ILayerGroup CreateLayerGroup(string name, ILayerGroup parent, bool isExpanded = false, ILayer insertBefore = null);
+        IAnnotationLayer CreateAnnotationLayer(string name, ILayerGroup group, Rendario.Applications.Perseus.Base.Types.Position origin,
+            Rendario.Applications.Perseus.Base.Types.Angle rotation, Rendario.Applications.Perseus.Base.Types.Length width,
+            Rendario.Applications.Perseus.Base.Types.Length height, IAnnotationManager annotationManager,
+            bool isLocked, bool isVisible, bool isSelected, bool isInLayerTree);
+        /// <summary>The closest layer of the type that holds the layer, or null.</summary>
+        T FindNearestParentOfType<T>(Guid layerGuid) where T : class, ILayer;
     }
 
     /// <summary>The layer that the user has selected.</summary>

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Maps.Common.Extensions;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
@@ -28,29 +29,69 @@ namespace Maps.Plugins.Interfaces.Services
 
 namespace Maps.Host
 {
-    /// <summary>A tile layer of the project; a change of a property is told by its name.</summary>
-    public class TileLayer : ITileLayer, INotifyPropertyChanged
+    /// <summary>A layer: its name, visibility and permissions; a change of a property is told by its name.</summary>
+    public abstract class Layer : ILayer, INotifyPropertyChanged
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
         public event PropertyChangedEventHandler PropertyChanged;
 
         public Guid Guid { get; } = Guid.NewGuid();
+        public Guid PluginGuid { get; set; }
         public string DisplayName { get => Get<string>(); set => Set(value); }
+        public bool Visible { get => Get<bool>(); set => Set(value); }
+        public LayerPermission Permissions { get => Get<LayerPermission>(); set => Set(value); }
+
+        protected T Get<T>([CallerMemberName] string name = null) => values.TryGetValue(name, out var value) ? (T)value : default(T);
+
+        protected void Set(object value, [CallerMemberName] string name = null)
+        {
+            if (values.TryGetValue(name, out var old) && Equals(old, value))
+            {
+                return;
+            }
+            values[name] = value;
+            OnPropertyChanged(name);
+        }
+
+        protected void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
+
+    public class LayerGroup : Layer, ILayerGroup
+    {
+        public List<ILayer> Children { get; } = new List<ILayer>();
+
+        public IEnumerable<ILayer> Layers => Children;
+    }
+
+    /// <summary>
+    /// A tile layer of the project; its tiles' vertical field follows from the width and the
+    /// scan's aspect, and a move or turn also tells that its placement (AggregatedTransform) changed.
+    /// </summary>
+    public class TileLayer : LayerGroup, ITileLayer
+    {
         public uint Columns { get => Get<uint>(); set => Set(value); }
         public uint Rows { get => Get<uint>(); set => Set(value); }
         public double HorizontalOverlap { get => Get<double>(); set => Set(value); }
         public double VerticalOverlap { get => Get<double>(); set => Set(value); }
         public PluginLength TileHfw { get => Get<PluginLength>(); set => Set(value); }
+        public PluginLength TileVfw => TilePixelWidth > 0 ? new PluginLength(TileHfw.Meters * TilePixelHeight / TilePixelWidth) : TileHfw;
         public PluginLength TotalHfw { get => Get<PluginLength>(); set => Set(value); }
         public PluginLength TotalVfw { get => Get<PluginLength>(); set => Set(value); }
         public int TilePixelWidth { get => Get<int>(); set => Set(value); }
         public int TilePixelHeight { get => Get<int>(); set => Set(value); }
-        public Position Origin { get => Get<Position>(); set => Set(value); }
-        public Angle ScanRotation { get => Get<Angle>(); set => Set(value); }
+        public Position Origin { get => Get<Position>(); set => SetPlacement(value); }
+        public Angle ScanRotation { get => Get<Angle>(); set => SetPlacement(value); }
         public IReadOnlyDictionary<int, IPlaneInfo> PlaneInfos { get; } = new Dictionary<int, IPlaneInfo>();
         public PluginLength PlaneSpacing { get => Get<PluginLength>(); set => Set(value); }
         public bool HasAcquiredTiles { get => Get<bool>(); set => Set(value); }
+
+        /// <summary>A move or a turn of the layer changes its placement on the stage as a whole.</summary>
+        void SetPlacement(object value, [CallerMemberName] string name = null)
+        {
+            Set(value, name);
+            OnPropertyChanged("AggregatedTransform");
+        }
 
         public void SetScanResolution(int width, int height)
         {
@@ -63,27 +104,49 @@ namespace Maps.Host
             width = TilePixelWidth;
             height = TilePixelHeight;
         }
+    }
 
-        T Get<T>([CallerMemberName] string name = null) => values.TryGetValue(name, out var value) ? (T)value : default(T);
+    public class AnnotationLayer : Layer, IAnnotationLayer
+    {
+        public event EventHandler<PreviewLayerDraggingEventArgs> PreviewDragging;
 
-        void Set(object value, [CallerMemberName] string name = null)
+        public Position Origin { get => Get<Position>(); set => Set(value); }
+        public Angle Rotation { get => Get<Angle>(); set => Set(value); }
+        public Length Width { get => Get<Length>(); set => Set(value); }
+        public Length Height { get => Get<Length>(); set => Set(value); }
+        public System.Drawing.Color Color { get => Get<System.Drawing.Color>(); set => Set(value); }
+        public double FillOpacity { get => Get<double>(); set => Set(value); }
+        public bool IsEllipse { get => Get<bool>(); set => Set(value); }
+
+        /// <summary>The user drags the shape: the handlers may correct the drag before it is applied.</summary>
+        public void Drag(PreviewLayerDraggingEventArgs drag)
         {
-            if (values.TryGetValue(name, out var old) && Equals(old, value))
-            {
-                return;
-            }
-            values[name] = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+            PreviewDragging?.Invoke(this, drag);
+            Origin = new Position(Origin.X + drag.XDelta.ToBaseType(), Origin.Y + drag.YDelta.ToBaseType(), Origin.Z, Origin.R, Origin.AT, Origin.BT);
+            Width += drag.WDelta.ToBaseType();
+            Height += drag.HDelta.ToBaseType();
         }
     }
 
-    /// <summary>The project's layers, in the order they were added.</summary>
+    /// <summary>
+    /// The project's layers, in the order they were added, each group with its own layers. New
+    /// tile layers are served by the loaded plug-in.
+    /// </summary>
     public class LayersManagerService : ILayersManagerService
     {
+        static readonly string[] sizeProperties = { nameof(ITileLayer.Rows), nameof(ITileLayer.Columns), nameof(ITileLayer.TileHfw) };
         readonly List<ILayer> layers = new List<ILayer>();
+        readonly Dictionary<Guid, LayerGroup> parents = new Dictionary<Guid, LayerGroup>();
+        readonly IServiceLocator serviceLocator;
+
+        public LayersManagerService(IServiceLocator serviceLocator)
+        {
+            this.serviceLocator = serviceLocator;
+        }
 
         public event EventHandler<TileLayerEventArgs> TileLayerReset;
         public event EventHandler<TileLayerChangeEventArgs> TileLayerPropertyChanged;
+        public event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
 
         public object FindLayer(Guid guid) => layers.FirstOrDefault(l => l.Guid == guid);
 
@@ -93,15 +156,61 @@ namespace Maps.Host
         {
             var layer = new TileLayer
             {
+                PluginGuid = serviceLocator.GetService<IPluginDescriptor>().PluginGuid,
                 DisplayName = creationParameters.Name,
                 Rows = creationParameters.Rows,
                 Columns = creationParameters.Columns,
                 Origin = creationParameters.AreaPosition,
                 ScanRotation = creationParameters.AreaRotation,
-                TileHfw = new PluginLength(creationParameters.TileHfw?.Meters ?? 100e-6)
+                TileHfw = new PluginLength(creationParameters.TileHfw?.Meters ?? 100e-6),
+                Visible = true
             };
-            layer.PropertyChanged += (sender, e) => TileLayerPropertyChanged?.Invoke(this, new TileLayerChangeEventArgs(layer, e.PropertyName));
+            layer.PropertyChanged += (sender, e) =>
+            {
+                TileLayerPropertyChanged?.Invoke(this, new TileLayerChangeEventArgs(layer, e.PropertyName));
+                if (sizeProperties.Contains(e.PropertyName))
+                {
+                    TileLayerResized?.Invoke(this, new TileLayerResizedEventArgs(layer));
+                }
+            };
+            return Add(layer, null);
+        }
+
+        public ILayerGroup CreateLayerGroup(string name, ILayerGroup parent, bool isExpanded = false, ILayer insertBefore = null) =>
+            Add(new LayerGroup { DisplayName = name, Visible = true }, parent);
+
+        public IAnnotationLayer CreateAnnotationLayer(string name, ILayerGroup group, Position origin, Angle rotation, Length width, Length height,
+            IAnnotationManager annotationManager, bool isLocked, bool isVisible, bool isSelected, bool isInLayerTree)
+        {
+            var layer = Add(new AnnotationLayer
+            {
+                PluginGuid = (annotationManager as IPluginDescriptor)?.PluginGuid ?? Guid.Empty,
+                DisplayName = name, Origin = origin, Rotation = rotation, Width = width, Height = height, Visible = isVisible
+            }, group);
+            annotationManager?.OnCreateNewAnnotationLayer(layer);
+            return layer;
+        }
+
+        public T FindNearestParentOfType<T>(Guid layerGuid) where T : class, ILayer
+        {
+            for (var guid = layerGuid; parents.TryGetValue(guid, out var parent); guid = parent.Guid)
+            {
+                if (parent is T found)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        T Add<T>(T layer, ILayerGroup parent) where T : ILayer
+        {
             layers.Add(layer);
+            if (parent is LayerGroup group)
+            {
+                group.Children.Add(layer);
+                parents[layer.Guid] = group;
+            }
             return layer;
         }
     }

@@ -9,6 +9,8 @@ namespace Rendario.Applications.Perseus.Base.Types
         public enum LengthUnit
         {
             meter,
+            m = meter,
+            Meter = meter,
             Micrometer
         }
 
@@ -31,6 +33,8 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static Length operator *(Length a, double b) => FromMeters(a.Meters * b);
         public static Length operator *(double a, Length b) => FromMeters(a * b.Meters);
         public static Length operator /(Length a, double b) => FromMeters(a.Meters / b);
+        public static double operator /(Length a, Length b) => a.Meters / b.Meters;
+        public static Length operator -(Length a) => FromMeters(-a.Meters);
         public static bool operator ==(Length a, Length b) => a.Meters == b.Meters;
         public static bool operator !=(Length a, Length b) => a.Meters != b.Meters;
         public static bool operator <(Length a, Length b) => a.Meters < b.Meters;

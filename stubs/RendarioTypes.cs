@@ -3,6 +3,9 @@ namespace Rendario.Types
 {
     public struct PointD
     {
+        /// <summary>No point.</summary>
+        public static readonly PointD NULL = new PointD(double.NaN, double.NaN);
+
         public PointD(double x, double y)
         {
             X = x;
@@ -51,6 +54,37 @@ namespace Rendario.Types
     public enum AmpereUnit
     {
         Ampere
+    }
+
+    public enum AngleUnit
+    {
+        Radians,
+        Degrees
+    }
+
+    public class Angle
+    {
+        public Angle(double value, AngleUnit unit)
+        {
+            Radians = unit == AngleUnit.Degrees ? value * System.Math.PI / 180 : value;
+        }
+
+        public double Radians { get; }
+    }
+
+    /// <summary>A point on the stage.</summary>
+    public class PointLength
+    {
+        public static PointLength Empty => new PointLength(new Length(0), new Length(0));
+
+        public PointLength(Length x, Length y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public Length X { get; }
+        public Length Y { get; }
     }
 
     /// <summary>A length in meters.</summary>

@@ -23,6 +23,9 @@ namespace Plugin.SEM.Interfaces
         ISemMeaSettingsCheckable MeaSettings { get; }
         IProcessingParameters ProcessingParameters { get; }
         IReducedAreaParameters ReducedAreaParameters { get; }
+        NotifyingList<IAutofunctionDefinition> AutofunctionsDefinitions { get; }
+        /// <summary>The centre of the first tile on the stage, in meters.</summary>
+        Rendario.Types.PointD Tile00Center { get; set; }
     }
 
     /// <summary>The energy levels of a multi-energy acquisition.</summary>
@@ -56,7 +59,12 @@ namespace Plugin.SEM.Interfaces
     public interface IReducedAreaParameters
     {
         bool IsUsed { get; }
-        IReducedAreaLoc Location { get; }
+        IReducedAreaLoc Location { get; set; }
+        /// <summary>The annotation layer that shows the area.</summary>
+        Guid? ReducedAreaGuid { get; set; }
+        /// <summary>The area keeps its share of the tile when the tile's field width changes.</summary>
+        bool ResizeOnHFWChange { get; }
+        bool MoveOnHFWChange { get; }
     }
 
     /// <summary>The serial block face job's settings: the cuts planned and done.</summary>

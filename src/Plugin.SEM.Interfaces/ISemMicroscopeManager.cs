@@ -245,6 +245,11 @@ namespace Plugin.SEM.Interfaces
         double Bottom { get; }
         double Width { get; }
         double Height { get; }
+
+        void SetLeft(double value);
+        void SetTop(double value);
+        void SetRight(double value);
+        void SetBottom(double value);
     }
 
     public enum MicroscopeType

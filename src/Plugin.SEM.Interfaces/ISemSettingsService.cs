@@ -18,6 +18,7 @@ namespace Plugin.SEM.Interfaces
     {
         InstrumentSettings Instrument { get; }
         StageSettings Stage { get; }
+        StabilizationSettings Stabilization { get; }
     }
 
     public interface ISemSettingsServiceNoExtDep

@@ -31,11 +31,16 @@ namespace Plugin.SEM.Model.Project
             Bottom = bottom;
         }
 
-        public double Left { get; }
-        public double Top { get; }
-        public double Right { get; }
-        public double Bottom { get; }
+        public double Left { get; private set; }
+        public double Top { get; private set; }
+        public double Right { get; private set; }
+        public double Bottom { get; private set; }
         public double Width => Right - Left;
         public double Height => Bottom - Top;
+
+        public void SetLeft(double value) => Left = value;
+        public void SetTop(double value) => Top = value;
+        public void SetRight(double value) => Right = value;
+        public void SetBottom(double value) => Bottom = value;
     }
 }

@@ -40,6 +40,8 @@ namespace Plugin.SEM.Model.Project
         ISemMeaSettingsCheckable ISemAcquisitionParameters.MeaSettings => MeaSettings;
         public IProcessingParameters ProcessingParameters { get; } = new ProcessingParameters();
         public IReducedAreaParameters ReducedAreaParameters { get; } = new ReducedAreaParameters();
+        public NotifyingList<IAutofunctionDefinition> AutofunctionsDefinitions { get; } = new NotifyingList<IAutofunctionDefinition>();
+        public Rendario.Types.PointD Tile00Center { get => Get() ?? default(Rendario.Types.PointD); set => Set(value); }
         public VsAcquisitionParameters VsAcquisitionParameters { get; } = new VsAcquisitionParameters();
         public FocusSettings FocusSettings { get; } = new FocusSettings();
     }
@@ -82,6 +84,9 @@ namespace Plugin.SEM.Model.Project
     {
         public bool IsUsed { get; set; }
         public IReducedAreaLoc Location { get; set; } = new ReducedAreaLoc(0, 0, 1, 1);
+        public Guid? ReducedAreaGuid { get; set; }
+        public bool ResizeOnHFWChange { get; set; } = true;
+        public bool MoveOnHFWChange { get; set; } = true;
     }
 
     public class SemMeaEnergyLevel : ISemMeaEnergyLevel

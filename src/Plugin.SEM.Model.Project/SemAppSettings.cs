@@ -24,6 +24,9 @@ namespace Plugin.SEM.Model.Project
         [DataMember]
         public StageSettings Stage { get => Get(); set => Set(value); }
 
+        [DataMember]
+        public StabilizationSettings Stabilization { get => Get(); set => Set(value); }
+
         [OnDeserializing]
         private void OnDeserializing(StreamingContext context)
         {
@@ -35,6 +38,7 @@ namespace Plugin.SEM.Model.Project
             Instrument = new InstrumentSettings();
             Acquisition = new AcquisitionSettings();
             Stage = new StageSettings();
+            Stabilization = new StabilizationSettings();
         }
     }
 
@@ -109,5 +113,28 @@ namespace Plugin.SEM.Model.Project
 
         [DataMember]
         public double ScanRotationPrecision_deg { get => Get() ?? 0.1; set => Set(value); }
+    }
+
+    /// <summary>The thresholds of the image registration that keeps the tiles of a stack aligned.</summary>
+    [DataContract]
+    public class StabilizationSettings : BindableBase
+    {
+        /// <summary>In pixels.</summary>
+        [DataMember]
+        public double MaxInterRegistrationDifference { get => Get() ?? 5.0; set => Set(value); }
+
+        /// <summary>In pixels.</summary>
+        [DataMember]
+        public double RegistrationMethodDifferenceThreshold { get => Get() ?? 2.0; set => Set(value); }
+
+        [DataMember]
+        public double MinConfidenceThreshold { get => Get() ?? 0.5; set => Set(value); }
+
+        /// <summary>In pixels.</summary>
+        [DataMember]
+        public double ElasticTransformationMaxThreshold { get => Get() ?? 10.0; set => Set(value); }
+
+        [DataMember]
+        public int ImagesToTryRegisterBackwards { get => Get() ?? 3; set => Set(value); }
     }
 }

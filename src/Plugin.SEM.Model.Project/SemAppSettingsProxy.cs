@@ -37,6 +37,8 @@ namespace Plugin.SEM.Model.Project
 
         public StageSettings Stage => backingObject.Stage;
 
+        public StabilizationSettings Stabilization => backingObject.Stabilization;
+
         private void BackingObject_PropertyChanged(object sender, PropertyChangedEventArgs e) => PropertyChanged?.Invoke(this, e);
     }
 }
