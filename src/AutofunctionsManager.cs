@@ -62,9 +62,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if (afDescriptions == null)
                 return null;
 
-            // Multi-energy handling applies only to CTEM jobs on a microscope that reports it. For
+            // Multi-energy handling applies only to multi-energy (Mea) jobs on a microscope that reports it. For
             // other jobs every align and brief flag below is false.
-            bool multiMicroscope = microscope != null && microscope.IsMultiEnergyAvailable && jobType == JobType.CTEM;
+            bool multiMicroscope = microscope != null && microscope.IsMultiEnergyAvailable && jobType == JobType.Mea;
             // Stigmator centering is added for any known column type. It is skipped for Unknown
             // and when no microscope is present.
             bool stigmatorOrAlignment = microscope != null && microscope.ElectronColumnType != ElectronColumnType.Unknown;
@@ -75,9 +75,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             NotifyingList<IAutofunctionDefinition> definitions = new NotifyingList<IAutofunctionDefinition>();
 
             //Source Tilt
-            if (jobType == JobType.CTEM)
+            if (jobType == JobType.Mea)
             {
-                // Source tilt exists only for CTEM and starts with all selection flags off.
+                // Source tilt exists only for multi-energy jobs and starts with all selection flags off.
                 definitions.Add(CreateAutofunction(afDescriptions, AutofunctionType.SourceTilt, jobType, new[] { AutofunctionsHelper.sourceTiltInfo, AutofunctionsHelper.sourceTiltMapsInfo }, false, false, false));
             }
 
@@ -144,9 +144,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private IAutofunctionDefinition CreateAutofunction(IEnumerable<IAutofunctionDescription> autofunctionsDescriptions, AutofunctionType autofunctionType, JobType jobType, AutoFunctionInfo[] autoFunctionInfo, bool alignSelected, bool briefSelected, bool localSelected)
         {
-            // CTEM jobs take element 0 of the info pair and every other job type takes element 1,
+            // Multi-energy jobs take element 0 of the info pair and every other job type takes element 1,
             // so each array passed here needs at least two entries.
-            if (jobType == JobType.CTEM)
+            if (jobType == JobType.Mea)
                 return CreateAutofunction(autofunctionsDescriptions, autofunctionType, autoFunctionInfo[0], alignSelected, briefSelected, localSelected);
             else
                 return CreateAutofunction(autofunctionsDescriptions, autofunctionType, autoFunctionInfo[1], alignSelected, briefSelected, localSelected);

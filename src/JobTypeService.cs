@@ -4,8 +4,6 @@ using System.Linq;
 using Maps.LoggingService;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
-using Maps.Plugins.Interfaces.PluginParameters;
-using Maps.Plugins.Interfaces.PluginParameters.Specializations.WorkFlow;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services.Layers.DataCache;
 using Maps.Plugins.ViewModels.Messaging;
@@ -72,8 +70,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     sbfiJobManager?.EnqueueOrDequeueSBFIJob();
                     JobTypeChanged?.Invoke(this, EventArgs.Empty);
                     PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(JobType)));
-                    // The Atlas flag drives the main tab control's status on the UI thread.
-                    eventAggregator.PublishOnUIThread(new MainTabControlViewModelStatusChanged(jobType == JobType.Atlas));
+                    // Whether the job type is Mea drives the main tab control's status on the UI thread.
+                    eventAggregator.PublishOnUIThread(new MainTabControlViewModelStatusChanged(jobType == JobType.Mea));
                 }
             }
         }
@@ -166,9 +164,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // autofunctions manager tell a one-off update from a global switch.
                 autofunctionsManager.CreateOrUpdateAFSettings(parameters.AutofunctionsDefinitions, semProjectHelper.JobTypeService.JobType, !isJobTypeChanging);
 
-                // Atlas turns focus stacking off; every other type turns post-acquisition
+                // Mea turns focus stacking off; every other type turns post-acquisition
                 // processing off, overriding the template value copied above.
-                if (jobType == JobType.Atlas)
+                if (jobType == JobType.Mea)
                 {
                     parameters.FocusSettings.FocusStackingData.IsFocusStackEnabled = false;
                 }
@@ -186,7 +184,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public void UpdateTileLayerToJobType(ITileLayer tileLayer, JobType jobType, bool isJobTypeChanging)
         {
             UpdateTileLayerToJobTypeIfNeeded(tileLayer, jobType, isJobTypeChanging);
-            eventAggregator.PublishOnUIThread(new MainTabControlViewModelStatusChanged(jobType == JobType.Atlas));
+            eventAggregator.PublishOnUIThread(new MainTabControlViewModelStatusChanged(jobType == JobType.Mea));
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
     using global::Plugin.SEM.Infrastructure;
     using global::Plugin.SEM.Interfaces;
+    using Rendario.Applications.Perseus.Plugin.SEM;
     using Maps.Host;
     using Maps.Plugins.Interfaces;
     using Unity;
@@ -27,6 +28,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<DataStorageSettings>();
             container.RegisterSingleton<ILayerToReducedAreaLink, LayerToReducedAreaLink>();
             container.RegisterSingleton<ReducedAreaManager>();
+            container.RegisterSingleton<AutofunctionsManager>();
+            container.RegisterSingleton<SemProjectHelper>();
+            container.RegisterType<ISemProjectHelper, SemProjectHelper>();
+            container.RegisterFactory<IJobTypeService>(c => c.Resolve<ISemProjectHelper>().JobTypeService);
             container.RegisterSingleton<LayersSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();
 

@@ -50,7 +50,7 @@ using Plugin.SEM.Extensions;
 using Plugin.SEM.Interfaces.EventArgs;
 using System.Diagnostics;
 using Rendario.Applications.SAL.Imaging;
-using Maps.Common.IoC;
+using Maps.Common.Services;
 using System.Windows.Media;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager

@@ -17,13 +17,11 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Timers;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.SEM.Autofunctions;
 using Maps.Common.Extensions;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Common;
 using Maps.Common.PerseusBase;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Helpers;
-using Rendario.Types;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
@@ -421,10 +419,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 {
                     var tileLayer = layer as ITileLayer;
                     var parameters = tileLayerDataCache.GetParameters(tileLayer);
-                    // The SBFI getters select layers by the Debris job type; a layer whose job
+                    // The SBFI getters select layers by the Bulk job type; a layer whose job
                     // type changes drops out of all of them.
                     if (null != parameters
-                    && parameters.CurrentJobType == JobType.Debris)
+                    && parameters.CurrentJobType == JobType.Bulk)
                     {
                         list.Add(tileLayer);
                     }
@@ -803,11 +801,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         private void TryEstimateWhatUsecaseUserWantsToDo()
         {
             // Counts only tile layers with cached parameters, so a project holding only other
-            // layers still counts as new and gets Debris when a microtome is available, else
-            // Surface.
+            // layers still counts as new and gets Bulk when a microtome is available, else
+            // Mea.
             if (GetAllTileLayers().Count == 0)
             {
-                JobTypeService.JobType = IsMicrotomeAvailable() ? JobType.Debris : JobType.Surface;
+                JobTypeService.JobType = IsMicrotomeAvailable() ? JobType.Bulk : JobType.Mea;
             }
         }
 

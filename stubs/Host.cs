@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Xml;
-using Maps.Common.IoC;
+using Maps.Common.Services;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
@@ -30,6 +30,9 @@ namespace Maps.Plugins.Interfaces.Services
         T GetSettings<T>(Guid pluginGuid, DataContractResolver resolver, IEnumerable<Type> knownTypes) where T : class;
         void StoreSettings(Guid pluginGuid, object settings);
         Stream GetSettingsStream(Guid pluginGuid);
+        /// <summary>A plug-in's data of the open project, or null when it has none.</summary>
+        T GetProjectData<T>(Guid pluginGuid, DataContractResolver resolver) where T : class;
+        void StoreProjectData(Guid pluginGuid, object data);
     }
 }
 
@@ -40,18 +43,25 @@ namespace Maps.Host
     {
         public HostApplication(string dataFolder)
         {
-            MapsServices.Locator = this;
+            MapsServices.Current = this;
             Container.RegisterInstance<IServiceLocator>(this);
-            Container.RegisterInstance<IConfigurationProvider>(new ConfigurationStore(dataFolder));
+            var applicationService = new ApplicationService();
+            Container.RegisterInstance<IApplicationService>(applicationService);
+            Container.RegisterInstance<IConfigurationProvider>(new ConfigurationStore(dataFolder, applicationService));
             Container.RegisterInstance<DataContractResolver>(new TypeNameResolver());
             Container.RegisterSingleton(typeof(ILayerDataCache<>), typeof(LayerDataCache<>));
             Container.RegisterSingleton<ISystemLockService, SystemLockService>();
             Container.RegisterSingleton<IViewerService, ViewerService>();
             Container.RegisterSingleton<IDialogService, DialogService>();
-            Container.RegisterSingleton<IApplicationService, ApplicationService>();
             Container.RegisterSingleton<IImageDataService, ImageDataService>();
-            Container.RegisterSingleton<ILayersManagerService, LayersManagerService>();
+            Container.RegisterSingleton<LayersManagerService>();
+            Container.RegisterType<ILayersManagerService, LayersManagerService>();
+            Container.RegisterType<ITileLayerCreationService, LayersManagerService>();
+            Container.RegisterSingleton<IMapsInteroperability, MapsInteroperability>();
+            Container.RegisterSingleton<IFocalReferencePlaneService, FocalReferencePlaneService>();
             Container.RegisterSingleton<ISelectionService, SelectionService>();
+            Container.RegisterSingleton<ITileSetTemplatesService, TileSetTemplatesService>();
+            Container.RegisterSingleton<Maps.Plugins.ViewModels.Messaging.IEventAggregator, EventAggregator>();
             Container.RegisterSingleton<IDispatcherService, DispatcherService>();
             Container.RegisterSingleton<Maps.Common.PerseusBase.IAcquisitionJobDirector, AcquisitionJobDirector>();
         }
@@ -63,47 +73,63 @@ namespace Maps.Host
         public IEnumerable<T> GetServices<T>() => Container.ResolveAll<T>();
     }
 
-    /// <summary>The configuration store: each plug-in's settings in one XML file under the data folder.</summary>
+    /// <summary>
+    /// The configuration store: each plug-in's settings in one XML file under the data folder, and
+    /// its data of the open project in one XML file in the project's folder.
+    /// </summary>
     public class ConfigurationStore : IConfigurationProvider
     {
         readonly string folder;
+        readonly IApplicationService applicationService;
         readonly Dictionary<Guid, string> names = new Dictionary<Guid, string>();
 
-        public ConfigurationStore(string folder)
+        public ConfigurationStore(string folder, IApplicationService applicationService)
         {
             this.folder = folder;
+            this.applicationService = applicationService;
             Directory.CreateDirectory(folder);
         }
 
-        string SettingsFile(Guid pluginGuid) =>
-            Path.Combine(folder, (names.TryGetValue(pluginGuid, out var name) ? name : pluginGuid.ToString()) + ".settings.xml");
+        string Name(Guid pluginGuid) => names.TryGetValue(pluginGuid, out var name) ? name : pluginGuid.ToString();
+
+        string SettingsFile(Guid pluginGuid) => Path.Combine(folder, Name(pluginGuid) + ".settings.xml");
+
+        string ProjectDataFile(Guid pluginGuid) => Path.Combine(applicationService.CurrentProject.FileSystemLocation, Name(pluginGuid) + ".project.xml");
 
         public void Register(Guid pluginGuid, string shortName) => names[pluginGuid] = shortName;
 
-        public T GetSettings<T>(Guid pluginGuid, DataContractResolver resolver, IEnumerable<Type> knownTypes) where T : class
+        public T GetSettings<T>(Guid pluginGuid, DataContractResolver resolver, IEnumerable<Type> knownTypes) where T : class =>
+            Read<T>(SettingsFile(pluginGuid), new DataContractSerializerSettings { DataContractResolver = resolver, KnownTypes = knownTypes });
+
+        public void StoreSettings(Guid pluginGuid, object settings) => Write(SettingsFile(pluginGuid), settings);
+
+        public Stream GetSettingsStream(Guid pluginGuid) =>
+            new FileStream(SettingsFile(pluginGuid), FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+
+        public T GetProjectData<T>(Guid pluginGuid, DataContractResolver resolver) where T : class =>
+            Read<T>(ProjectDataFile(pluginGuid), new DataContractSerializerSettings { DataContractResolver = resolver });
+
+        public void StoreProjectData(Guid pluginGuid, object data) => Write(ProjectDataFile(pluginGuid), data);
+
+        static T Read<T>(string file, DataContractSerializerSettings settings) where T : class
         {
-            var file = SettingsFile(pluginGuid);
             if (!File.Exists(file))
             {
                 return null;
             }
-            var serializer = new DataContractSerializer(typeof(T), new DataContractSerializerSettings { DataContractResolver = resolver, KnownTypes = knownTypes });
             using (var stream = File.OpenRead(file))
             {
-                return (T)serializer.ReadObject(stream);
+                return (T)new DataContractSerializer(typeof(T), settings).ReadObject(stream);
             }
         }
 
-        public void StoreSettings(Guid pluginGuid, object settings)
+        static void Write(string file, object data)
         {
-            using (var writer = XmlWriter.Create(SettingsFile(pluginGuid), new XmlWriterSettings { Indent = true }))
+            using (var writer = XmlWriter.Create(file, new XmlWriterSettings { Indent = true }))
             {
-                new DataContractSerializer(settings.GetType()).WriteObject(writer, settings);
+                new DataContractSerializer(data.GetType()).WriteObject(writer, data);
             }
         }
-
-        public Stream GetSettingsStream(Guid pluginGuid) =>
-            new FileStream(SettingsFile(pluginGuid), FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
     }
 
     /// <summary>The identity of a loaded plug-in.</summary>
@@ -117,10 +143,12 @@ namespace Maps.Host
         public Guid PluginGuid { get; }
     }
 
-    /// <summary>Each layer's parameters, created on first use and kept in memory.</summary>
-    public class LayerDataCache<T> : ILayerDataCache<T> where T : class, new()
+    /// <summary>Each layer's parameters, created on first use and kept in memory; their changes are passed on.</summary>
+    public class LayerDataCache<T> : ITileLayerDataCache<T> where T : class, new()
     {
         readonly Dictionary<Guid, T> parameters = new Dictionary<Guid, T>();
+
+        public event System.ComponentModel.PropertyChangedEventHandler ParametersChanged;
 
         public T GetParameters(ITileLayer layer)
         {
@@ -137,6 +165,10 @@ namespace Maps.Host
                 if (!parameters.TryGetValue(layer.Guid, out var value))
                 {
                     parameters[layer.Guid] = value = new T();
+                    if (value is System.ComponentModel.INotifyPropertyChanged notifying)
+                    {
+                        notifying.PropertyChanged += (sender, e) => ParametersChanged?.Invoke(sender, e);
+                    }
                 }
                 return value;
             }
@@ -490,6 +522,7 @@ namespace Maps.Plugins.Interfaces.Services
     /// <summary>The application: the open project and its changes.</summary>
     public interface IApplicationService
     {
+        event EventHandler CurrentProjectChanging;
         event EventHandler CurrentProjectChanged;
 
         IProject CurrentProject { get; }
@@ -538,6 +571,9 @@ namespace Maps.Plugins.Interfaces.Services
         object FindLayer(Guid guid);
         IEnumerable<ILayer> GetAllLayers();
         ITileLayer CreateNewTileLayer(TileLayerCreationParameters creationParameters);
+        void DeleteLayer(ILayer layer);
+        /// <summary>Puts the layer behind the others in the drawing order.</summary>
+        void MoveLayerBack(ILayer layer);
         ILayerGroup CreateLayerGroup(string name, ILayerGroup parent, bool isExpanded = false, ILayer insertBefore = null);
         IAnnotationLayer CreateAnnotationLayer(string name, ILayerGroup group, Rendario.Applications.Perseus.Base.Types.Position origin,
             Rendario.Applications.Perseus.Base.Types.Angle rotation, Rendario.Applications.Perseus.Base.Types.Length width,
@@ -565,6 +601,39 @@ namespace Maps.Plugins.Interfaces.Services
     public interface IMapsInteroperability
     {
         ILayersManagerService LayersManagerService { get; }
+        IApplicationService ApplicationService { get; }
+        Maps.Common.PerseusBase.IJobDirector JobDirector { get; }
+    }
+
+    /// <summary>Makes tile layers as copies of others.</summary>
+    public interface ITileLayerCreationService
+    {
+        ITileLayer CreateCopyOfTileLayer(TileCopyParameters copyParameters, ITileLayer source);
+    }
+
+    /// <summary>Which of a layer's acquisition parameters a copy takes.</summary>
+    public enum AcquisitionParameterCopyOptions
+    {
+        Default
+    }
+
+    /// <summary>What a copy of a tile layer is made with: its name (empty: the source's), group, place and plug-in.</summary>
+    public class TileCopyParameters
+    {
+        public TileCopyParameters(string name, ILayerGroup group, Rendario.Applications.Perseus.Base.Types.Position position, Guid pluginGuid, AcquisitionParameterCopyOptions copyOptions)
+        {
+            Name = name;
+            Group = group;
+            Position = position;
+            PluginGuid = pluginGuid;
+            CopyOptions = copyOptions;
+        }
+
+        public string Name { get; }
+        public ILayerGroup Group { get; }
+        public Rendario.Applications.Perseus.Base.Types.Position Position { get; }
+        public Guid PluginGuid { get; }
+        public AcquisitionParameterCopyOptions CopyOptions { get; }
     }
 
     /// <summary>The image files of the project's image layers.</summary>
@@ -640,19 +709,27 @@ namespace Maps.Plugins.Services.Layers.DataCache
     /// <summary>The parameters that a plug-in keeps for each of its layers.</summary>
     public interface ILayerDataCache<T> where T : class
     {
+        /// <summary>Raised when a layer's parameters change; the sender is the parameters.</summary>
+        event System.ComponentModel.PropertyChangedEventHandler ParametersChanged;
+
         T GetParameters(ITileLayer layer);
         T GetOrCreateParameters(ITileLayer layer);
     }
+
+    /// <summary>The parameters of tile layers.</summary>
+    public interface ITileLayerDataCache<T> : ILayerDataCache<T> where T : class
+    {
+    }
 }
 
-namespace Maps.Common.IoC
+namespace Maps.Common.Services
 {
     /// <summary>The host's services, for code that is not handed them.</summary>
     public static class MapsServices
     {
-        public static IServiceLocator Locator { get; set; }
+        public static IServiceLocator Current { get; set; }
 
-        public static T GetService<T>() => Locator.GetService<T>();
+        public static T GetService<T>() => Current.GetService<T>();
     }
 }
 

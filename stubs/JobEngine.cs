@@ -14,7 +14,8 @@ namespace Maps.Common.PerseusBase
         Idle,
         Racing,
         RacingFinished,
-        Finished
+        Finished,
+        Archived
     }
 
     /// <summary>A job that the director queues and runs.</summary>

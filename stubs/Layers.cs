@@ -24,6 +24,7 @@ namespace Maps.Plugins.Interfaces.Services
         public Position AreaPosition { get; set; }
         public Angle AreaRotation { get; set; }
         public Length? TileHfw { get; set; }
+        public ITileSetTemplate TileSetTemplate { get; set; }
     }
 }
 
@@ -132,7 +133,7 @@ namespace Maps.Host
     /// The project's layers, in the order they were added, each group with its own layers. New
     /// tile layers are served by the loaded plug-in.
     /// </summary>
-    public class LayersManagerService : ILayersManagerService
+    public class LayersManagerService : ILayersManagerService, ITileLayerCreationService
     {
         static readonly string[] sizeProperties = { nameof(ITileLayer.Rows), nameof(ITileLayer.Columns), nameof(ITileLayer.TileHfw) };
         readonly List<ILayer> layers = new List<ILayer>();
@@ -174,6 +175,41 @@ namespace Maps.Host
                 }
             };
             return Add(layer, null);
+        }
+
+        /// <summary>A copy has the source's grid, tile size and scan, at the given place.</summary>
+        public ITileLayer CreateCopyOfTileLayer(TileCopyParameters copyParameters, ITileLayer source)
+        {
+            var copy = (TileLayer)CreateNewTileLayer(new TileLayerCreationParameters
+            {
+                Name = string.IsNullOrEmpty(copyParameters.Name) ? source.DisplayName : copyParameters.Name,
+                Rows = source.Rows, Columns = source.Columns, AreaPosition = copyParameters.Position, AreaRotation = source.ScanRotation,
+                TileHfw = source.TileHfw.ToBaseType()
+            });
+            copy.PluginGuid = copyParameters.PluginGuid;
+            copy.SetScanResolution(source.TilePixelWidth, source.TilePixelHeight);
+            return copy;
+        }
+
+        /// <summary>Takes the layer and the layers it holds out of the project.</summary>
+        public void DeleteLayer(ILayer layer)
+        {
+            foreach (var child in (layer as ILayerGroup)?.Layers.ToList() ?? new List<ILayer>())
+            {
+                DeleteLayer(child);
+            }
+            layers.Remove(layer);
+            if (parents.TryGetValue(layer.Guid, out var parent))
+            {
+                parent.Children.Remove(layer);
+                parents.Remove(layer.Guid);
+            }
+        }
+
+        public void MoveLayerBack(ILayer layer)
+        {
+            layers.Remove(layer);
+            layers.Insert(0, layer);
         }
 
         public ILayerGroup CreateLayerGroup(string name, ILayerGroup parent, bool isExpanded = false, ILayer insertBefore = null) =>
@@ -228,11 +264,12 @@ namespace Maps.Host
         public string FileSystemLocation { get; }
     }
 
-    /// <summary>The open project; opening another tells the change.</summary>
+    /// <summary>The open project; opening another tells the change before and after.</summary>
     public class ApplicationService : IApplicationService
     {
         IProject currentProject;
 
+        public event EventHandler CurrentProjectChanging;
         public event EventHandler CurrentProjectChanged;
 
         public IProject CurrentProject
@@ -240,10 +277,26 @@ namespace Maps.Host
             get => currentProject;
             set
             {
+                CurrentProjectChanging?.Invoke(this, EventArgs.Empty);
                 currentProject = value;
                 CurrentProjectChanged?.Invoke(this, EventArgs.Empty);
             }
         }
+    }
+
+    /// <summary>The host's services as a plug-in reaches them.</summary>
+    public class MapsInteroperability : IMapsInteroperability
+    {
+        public MapsInteroperability(ILayersManagerService layersManagerService, IApplicationService applicationService, Maps.Common.PerseusBase.IAcquisitionJobDirector jobDirector)
+        {
+            LayersManagerService = layersManagerService;
+            ApplicationService = applicationService;
+            JobDirector = jobDirector;
+        }
+
+        public ILayersManagerService LayersManagerService { get; }
+        public IApplicationService ApplicationService { get; }
+        public Maps.Common.PerseusBase.IJobDirector JobDirector { get; }
     }
 
     /// <summary>An image layer's file, in the open project's image folder.</summary>
@@ -258,6 +311,17 @@ namespace Maps.Host
 
         public string GetImagePath(Guid imageLayerGuid) =>
             Path.Combine(applicationService.CurrentProject.FileSystemLocation, "Images", imageLayerGuid + ".tif");
+    }
+
+    /// <summary>
+    /// The global focal reference plane: none is mapped here, so the focus of every position is
+    /// the fixed focus.
+    /// </summary>
+    public class FocalReferencePlaneService : IFocalReferencePlaneService
+    {
+        public bool IsReferencePlaneSet => false;
+
+        public Length GetFocus(Position position, Position fixedFocusPosition, Length fixedFocusValue) => fixedFocusValue;
     }
 
     /// <summary>The selected layer; setting it tells the change.</summary>

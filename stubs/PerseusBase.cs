@@ -53,7 +53,8 @@ namespace Rendario.Applications.Perseus.Base.Types
         public enum AngleUnit
         {
             Radians,
-            Degrees
+            Degrees,
+            Degree = Degrees
         }
 
         public Angle(double value, AngleUnit unit)
@@ -127,6 +128,11 @@ namespace Rendario.Applications.Perseus.Base.Types
 
     public class EventArgs<T> : System.EventArgs
     {
+        /// <summary>An event that carries no value.</summary>
+        public EventArgs()
+        {
+        }
+
         public EventArgs(T value)
         {
             Value = value;

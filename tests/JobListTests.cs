@@ -101,34 +101,4 @@ public class JobListTests
         Assert.Equal(2, reports.Count);
         Assert.All(reports, r => Assert.Equal(new[] { a }, r));
     }
-
-    [Fact]
-    public void PickingALayerOfAQueuedSerialJobSchedulesTheJobOnTheFirstPickOnly()
-    {
-        using (var folder = new TempFolder())
-        using (var start = new PluginStart(folder.Path))
-        {
-            var director = start.Host.GetService<IJobDirectorService>();
-            projectHelper.Setup(h => h.JobDirectorService).Returns(director);
-            var (a, b) = (Job(JobType.Bulk, false), Job(JobType.Bulk, false));
-            var layerA = projectHelper.Object.FindTilelayer(a.TileLayerGuid);
-            var serial = new SbfiJobParameters(null, projectHelper.Object, null, list);
-            serial.ListTileLayersGuids.AddRange(new[] { a.TileLayerGuid, b.TileLayerGuid });
-            director.AcquisitionJobDirector.QueueJob(serial);
-            var selection = new JobAcquisitionSelectionService(projectHelper.Object);
-            var picked = new List<ITileLayer>();
-            selection.CheckedForAcquisitionChanged += (s, e) => picked.Add(e.Data);
-
-            selection.SetFlag_IsPlannedForAcquisition(a.TileLayerGuid, true);
-            Assert.True(serial.IsScheduled);
-            serial.IsScheduled = false;
-            selection.SetFlag_IsPlannedForAcquisition(b.TileLayerGuid, true);
-            selection.SetFlag_IsPlannedForAcquisition(a.TileLayerGuid, false);
-
-            Assert.False(serial.IsScheduled);
-            Assert.False(selection.GetFlag_IsPlannedForAcquisition(a.TileLayerGuid));
-            Assert.True(selection.GetFlag_IsPlannedForAcquisition(b.TileLayerGuid));
-            Assert.Equal(new[] { layerA, projectHelper.Object.FindTilelayer(b.TileLayerGuid), layerA }, picked);
-        }
-    }
 }

@@ -7,7 +7,10 @@ namespace Plugin.SEM.Interfaces.Enums
         Nic,
         WolframOpt,
         FEGOpt,
-        ElstarFEGOpt
+        ElstarFEGOpt,
+        STEM,
+        TitanOrchestratorStem,
+        TFSbealn
     }
 
     public enum FocusStrategy

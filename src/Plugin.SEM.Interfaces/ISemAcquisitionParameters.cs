@@ -13,7 +13,7 @@ namespace Plugin.SEM.Interfaces
     /// <summary>
     /// The acquisition parameters of one SEM tile layer.
     /// </summary>
-    public interface ISemAcquisitionParameters : INotifyPropertyChanged
+    public interface ISemAcquisitionParameters : ISemAcquisitionParametersNoExtDep, INotifyPropertyChanged
     {
         BeamType BeamType { get; }
         ScanResolution ScanResolution { get; set; }
@@ -24,6 +24,7 @@ namespace Plugin.SEM.Interfaces
         IProcessingParameters ProcessingParameters { get; }
         IReducedAreaParameters ReducedAreaParameters { get; }
         NotifyingList<IAutofunctionDefinition> AutofunctionsDefinitions { get; }
+        global::Plugin.SEM.Model.Project.VsAcquisitionParameters VsAcquisitionParameters { get; }
         /// <summary>The centre of the first tile on the stage, in meters.</summary>
         Rendario.Types.PointD Tile00Center { get; set; }
     }
@@ -34,6 +35,8 @@ namespace Plugin.SEM.Interfaces
         IList<ISemMeaEnergyLevel> UsedEnergyLevels { get; }
         int NumberOfUsedEnergyLevels { get; }
         int ReferenceEnergyIndex { get; }
+        ISemMeaEnergyLevel ReferenceEnergyLevel { get; }
+        int NumberOfEnergyLevels { get; }
         int ReferenceNumberOfFrames { get; set; }
         string NumberOfFramesString { get; }
         /// <summary>The energy levels are the layer's own; else they are those of the referenced layer.</summary>
@@ -47,6 +50,8 @@ namespace Plugin.SEM.Interfaces
         /// <summary>The 3D viewer's precompute of this tile set is held back.</summary>
         bool AmiraPrecomputeSuspended { get; }
         ConcurrentDictionary<int, ISemPlaneInfo> PlaneInfos { get; }
+        /// <summary>The planes are processed as soon as they are acquired.</summary>
+        bool ProcessAfterAcquisition { get; set; }
     }
 
     /// <summary>The processing state of one plane.</summary>

@@ -33,6 +33,10 @@ namespace Plugin.SEM.Interfaces
         BeamType CurrentBeamType { get; set; }
         bool NavCamAvailable { get; }
         string MicroscopeModel { get; }
+        bool IsVolumeScope { get; }
+        bool IsMultiEnergyAvailable { get; }
+        Enums.ElectronColumnType ElectronColumnType { get; }
+        ISlicer Slicer { get; }
 
         IStage Stage { get; }
         IImaging Imaging { get; }
@@ -71,6 +75,8 @@ namespace Plugin.SEM.Interfaces
         void MoveTo(Position position, SemPositionParameters positionParams);
         void MoveToAsync(Position position, SemPositionParameters positionParams, IDisposable microscopeLock);
         void EnsureSightPosition(BeamType beamType);
+        /// <summary>Takes the sample plane of the open project and the planes mapped before it.</summary>
+        void SetStageSettingsAndHistory(ISemStageSettings stageSettings, ISemStageSettingsHistory history);
     }
 
     /// <summary>The stage as the host and other plug-ins reach it through ISemManager.</summary>
@@ -118,6 +124,8 @@ namespace Plugin.SEM.Interfaces
     /// <summary>The microtome of the SBFI instrument.</summary>
     public interface ISlicer
     {
+        event EventHandler<bool> ReadyForSBFIChanged;
+
         bool IsAvailable { get; }
     }
 
@@ -190,8 +198,31 @@ namespace Plugin.SEM.Interfaces
     /// <summary>The mapped sample plane of a project.</summary>
     public interface ISemStageSettings
     {
-        System.Windows.Media.Media3D.Matrix3D StageToMechanicalMatrix { get; set; }
+        StageMatrix StageToMechanicalMatrix { get; set; }
         double SampleTiltDegrees { get; set; }
+    }
+
+    /// <summary>
+    /// A stage to mechanical matrix as its sixteen values, row by row; it converts to and from the
+    /// WPF matrix, so that settings that hold it are plain numbers.
+    /// </summary>
+    [System.Runtime.Serialization.DataContract]
+    public struct StageMatrix
+    {
+        [System.Runtime.Serialization.DataMember]
+        private double[] values;
+
+        public static implicit operator System.Windows.Media.Media3D.Matrix3D(StageMatrix m)
+        {
+            var v = m.values;
+            return v == null ? System.Windows.Media.Media3D.Matrix3D.Identity
+                : new System.Windows.Media.Media3D.Matrix3D(v[0], v[1], v[2], v[3], v[4], v[5], v[6], v[7], v[8], v[9], v[10], v[11], v[12], v[13], v[14], v[15]);
+        }
+
+        public static implicit operator StageMatrix(System.Windows.Media.Media3D.Matrix3D m) => new StageMatrix
+        {
+            values = new[] { m.M11, m.M12, m.M13, m.M14, m.M21, m.M22, m.M23, m.M24, m.M31, m.M32, m.M33, m.M34, m.OffsetX, m.OffsetY, m.OffsetZ, m.M44 }
+        };
     }
 
     /// <summary>The sample planes mapped earlier, the latest on top.</summary>

@@ -19,6 +19,7 @@ namespace Plugin.SEM.Interfaces
         InstrumentSettings Instrument { get; }
         StageSettings Stage { get; }
         StabilizationSettings Stabilization { get; }
+        TemplatesSettings TemplatesSettings { get; }
     }
 
     public interface ISemSettingsServiceNoExtDep

@@ -61,5 +61,7 @@ namespace Plugin.SEM.Interfaces
     /// <summary>The one job that runs all serial block face tile sets together.</summary>
     public interface ISbfiJobManager
     {
+        /// <summary>Queues the serial block face job when it can run, else takes it out of the queue.</summary>
+        void EnqueueOrDequeueSBFIJob();
     }
 }

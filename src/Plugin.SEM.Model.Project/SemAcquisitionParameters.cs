@@ -30,6 +30,10 @@ namespace Plugin.SEM.Model.Project
         public uint LineIntegration { get => Get() ?? 1u; set => Set(value); }
         public uint ScanInterlacing { get => Get() ?? 1u; set => Set(value); }
         public bool IsSelectedForAcquisition { get => Get() ?? false; set => Set(value); }
+        public int OrderInAcquisition { get => Get() ?? 0; set => Set(value); }
+        public bool IsUsedInDebrisAnalysis { get => Get() ?? false; set => Set(value); }
+        /// <summary>The chamber vacuum that a template is meant for.</summary>
+        public global::Plugin.SEM.Datastructures.Enums.VacuumMode TemplateVacuumMode { get => Get() ?? global::Plugin.SEM.Datastructures.Enums.VacuumMode.Unknown; set => Set(value); }
 
         public SemAcquisitionParameters()
         {
@@ -57,6 +61,9 @@ namespace Plugin.SEM.Model.Project
         public int ReferenceNumberOfFrames { get => Get() ?? 1; set => Set(value); }
         public bool IsCustom { get => Get() ?? true; set => Set(value); }
         public Guid? ReferencedTileLayerGuid { get => Get(); set => Set(value); }
+
+        /// <summary>The energy levels become the layer's own, no longer those of the referenced layer.</summary>
+        public void SwitchMeaSettingsToCustom() => IsCustom = true;
         public ISemMeaEnergyLevel ReferenceEnergyLevel { get; set; } = new SemMeaEnergyLevel();
 
         /// <summary>The levels taken, ordered by depth; the reference level alone until they are set.</summary>
@@ -75,6 +82,7 @@ namespace Plugin.SEM.Model.Project
     /// <summary>The processing state of a tile set's planes.</summary>
     public class ProcessingParameters : IProcessingParameters
     {
+        public bool ProcessAfterAcquisition { get; set; }
         public bool AmiraPrecomputeSuspended { get; set; }
         public ConcurrentDictionary<int, ISemPlaneInfo> PlaneInfos { get; } = new ConcurrentDictionary<int, ISemPlaneInfo>();
     }
@@ -145,6 +153,15 @@ namespace Plugin.SEM.Model.Project
         public bool UseCustomBeamCurrent { get; set; }
         public IList<IQuadDefinition> Quads { get; } = Enumerable.Range(1, 4).Select(i => (IQuadDefinition)new QuadDefinition { QuadIndex = i, Enabled = i == 1 }).ToList();
         public IQuadDefinition ReferenceQuad => Quads.First(q => q.Enabled);
+
+        /// <summary>Takes the other parameters' quads: which are on and their detectors.</summary>
+        public void CopyQuadsFrom(VsAcquisitionParameters other)
+        {
+            for (int i = 0; i < Quads.Count; i++)
+            {
+                Quads[i] = new QuadDefinition { QuadIndex = other.Quads[i].QuadIndex, Enabled = other.Quads[i].Enabled, Detector = other.Quads[i].Detector };
+            }
+        }
     }
 
     public class QuadDefinition : IQuadDefinition
@@ -161,6 +178,13 @@ namespace Plugin.SEM.Model.Project
         public bool UseFocalPlane { get; set; }
         public BasePosition FixedFocusPosition { get; set; }
         public BaseLength FixedFocusValue { get; set; }
+        public FocusStackingData FocusStackingData { get; } = new FocusStackingData();
+    }
+
+    /// <summary>Each tile taken at several focus planes.</summary>
+    public class FocusStackingData
+    {
+        public bool IsFocusStackEnabled { get; set; }
     }
 
     /// <summary>The electron beam modes of the microscope and the name of the current one.</summary>

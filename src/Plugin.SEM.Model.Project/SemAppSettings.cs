@@ -1,6 +1,9 @@
 namespace Plugin.SEM.Model.Project
 {
+    using System;
+    using System.Collections.Generic;
     using System.Runtime.Serialization;
+    using Plugin.SEM.Datastructures.Enums;
     using Plugin.SEM.Infrastructure.Shared;
 
     /// <summary>
@@ -27,6 +30,9 @@ namespace Plugin.SEM.Model.Project
         [DataMember]
         public StabilizationSettings Stabilization { get => Get(); set => Set(value); }
 
+        [DataMember]
+        public TemplatesSettings TemplatesSettings { get => Get(); set => Set(value); }
+
         [OnDeserializing]
         private void OnDeserializing(StreamingContext context)
         {
@@ -39,6 +45,7 @@ namespace Plugin.SEM.Model.Project
             Acquisition = new AcquisitionSettings();
             Stage = new StageSettings();
             Stabilization = new StabilizationSettings();
+            TemplatesSettings = new TemplatesSettings();
         }
     }
 
@@ -136,5 +143,13 @@ namespace Plugin.SEM.Model.Project
 
         [DataMember]
         public int ImagesToTryRegisterBackwards { get => Get() ?? 3; set => Set(value); }
+    }
+
+    [DataContract]
+    public class TemplatesSettings : BindableBase
+    {
+        /// <summary>The template that new tile layers take, for each chamber vacuum.</summary>
+        [DataMember]
+        public Dictionary<VacuumMode, Guid> DefaultTemplates { get => Get() ?? (DefaultTemplates = new Dictionary<VacuumMode, Guid>()); set => Set(value); }
     }
 }

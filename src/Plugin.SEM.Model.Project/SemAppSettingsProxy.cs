@@ -39,6 +39,8 @@ namespace Plugin.SEM.Model.Project
 
         public StabilizationSettings Stabilization => backingObject.Stabilization;
 
+        public TemplatesSettings TemplatesSettings => backingObject.TemplatesSettings;
+
         private void BackingObject_PropertyChanged(object sender, PropertyChangedEventArgs e) => PropertyChanged?.Invoke(this, e);
     }
 }

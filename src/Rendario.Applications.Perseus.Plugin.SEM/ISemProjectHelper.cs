@@ -17,6 +17,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
         IMapsInteroperability Maps { get; }
         IJobDirectorService JobDirectorService { get; }
         IJobTypeService JobTypeService { get; }
+        ISemProjectSettings SemProjectSettings { get; }
 
         ITileLayer FindTilelayer(Guid guid);
         ISemAcquisitionParameters GetTilesetParameters(ITileLayer srcLayer);

@@ -1,5 +1,6 @@
 // Stand-in for the acquisition engine that runs jobs on the instrument
 // (Rendario.Applications.Perseus.Plugin.SEM.MEA*): scripted scanning, off unless a script is set.
+// Built with the plug-in, because the scripts reach the plug-in's project helper.
 using System;
 using Rendario.Applications.SAL.Imaging;
 using Rendario.Imaging;
@@ -15,6 +16,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Helpers
         }
 
         public static bool Enabled { get; set; }
+
+        /// <summary>The project helper that the scripts reach: the one made last.</summary>
+        public static ISemProjectHelper SemProjectHelper { get; set; }
 
         public static ScanSequence Sequence { get; set; }
 

@@ -1,0 +1,26 @@
+namespace Plugin.SEM.Interfaces
+{
+    using System;
+    using System.ComponentModel;
+    using Plugin.SEM.Interfaces.Enums;
+
+    /// <summary>The SEM settings that a project keeps: its job type and its serial block face job.</summary>
+    public interface ISemProjectSettings : INotifyPropertyChanged
+    {
+        JobType JobType { get; set; }
+        IVsJobSettings VsJobSettings { get; }
+    }
+
+    /// <summary>The annotation layer that marks the area checked for debris after a cut.</summary>
+    public interface ISurfaceAnalysisAreaParameters
+    {
+        Guid AreaGuid { get; }
+    }
+
+    /// <summary>The parameters of a tile set that do not need the host's types.</summary>
+    public interface ISemAcquisitionParametersNoExtDep
+    {
+        /// <summary>The place of the tile set in the order of acquisition.</summary>
+        int OrderInAcquisition { get; }
+    }
+}
