@@ -33,10 +33,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterType<ISemProjectHelper, SemProjectHelper>();
             container.RegisterFactory<IJobTypeService>(c => c.Resolve<ISemProjectHelper>().JobTypeService);
             container.RegisterSingleton<LayersSynchronizer>();
+            container.RegisterSingleton<SemTileLayerCollectionSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();
 
             container.Resolve<ReducedAreaManager>();
             container.Resolve<LayersSynchronizer>();
+            container.Resolve<SemTileLayerCollectionSynchronizer>();
             container.Resolve<TileLayerRenamingHandler>();
         }
     }

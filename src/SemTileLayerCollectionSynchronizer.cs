@@ -1,20 +1,18 @@
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.SAL;
-using Plugin.SEM.Infrastructure.LogicalStorage;
 using Plugin.SEM.Infrastructure.Shared;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
-using Plugin.SEM.Manager.Interfaces;
 using Plugin.SEM.Model.Project;
-using SEM.Infrastructure.ContextInfrastructure;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using Position = Rendario.Applications.Perseus.Base.Types.Position;
+using ScanResolution = Rendario.Applications.SAL.ScanResolution;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
-    using Maps.Plugins.Collections;
     using Maps.Plugins.Interfaces;
     using Maps.Plugins.Services;
     using Maps.Plugins.Services.Layers.DataCache;

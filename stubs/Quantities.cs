@@ -200,6 +200,11 @@ namespace Rendario
             Y = y;
         }
 
+        public Pair(Pair<T> other)
+            : this(other.X, other.Y)
+        {
+        }
+
         public T X { get; set; }
         public T Y { get; set; }
     }

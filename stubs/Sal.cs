@@ -31,6 +31,8 @@ namespace Rendario.Applications.SAL
 
         public int Width { get; set; }
         public int Height { get; set; }
+        /// <summary>The bits per pixel.</summary>
+        public int Depth { get; set; }
 
         public override string ToString() => $"{Width}x{Height}";
     }

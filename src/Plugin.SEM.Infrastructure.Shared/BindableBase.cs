@@ -58,3 +58,14 @@ namespace Plugin.SEM.Infrastructure.Shared
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }
+
+namespace Plugin.SEM.Infrastructure.Shared
+{
+    using System.Runtime.Serialization;
+
+    /// <summary>The base of the parameters that are stored with a project and follow their changes.</summary>
+    [DataContract]
+    public abstract class SerializableBase : BindableBase
+    {
+    }
+}

@@ -24,15 +24,15 @@ namespace Plugin.SEM.Interfaces.DataStructures
     {
         public BeamShiftXYCorrection(double x, double y)
         {
-            X = x;
-            Y = y;
+            DeltaX = x;
+            DeltaY = y;
         }
 
-        public BeamShiftXYCorrection(BeamShiftXYCorrection other) : this(other?.X ?? 0, other?.Y ?? 0)
+        public BeamShiftXYCorrection(BeamShiftXYCorrection other) : this(other?.DeltaX ?? 0, other?.DeltaY ?? 0)
         {
         }
 
-        public double X { get; }
-        public double Y { get; }
+        public double DeltaX { get; set; }
+        public double DeltaY { get; set; }
     }
 }

@@ -10,15 +10,15 @@ namespace Plugin.SEM.Interfaces
     /// <summary>One autofunction step of a tile set: what runs, with which settings, when, and on which reduced area.</summary>
     public interface IAutofunctionDefinition
     {
-        IAutofunctionDescription AutofunctionDescription { get; }
+        IAutofunctionDescription AutofunctionDescription { get; set; }
         ISettings Settings { get; }
         /// <summary>The step's name; a list tells its steps apart by it.</summary>
         string Name { get; }
-        bool AlignSelected { get; }
-        bool BriefSelected { get; }
-        bool LocalSelected { get; }
-        bool OnceSelected { get; }
-        Guid? SelectedTilesListGuid { get; }
+        bool AlignSelected { get; set; }
+        bool BriefSelected { get; set; }
+        bool LocalSelected { get; set; }
+        bool OnceSelected { get; set; }
+        Guid? SelectedTilesListGuid { get; set; }
         /// <summary>The layer that shows the step's reduced area, if any.</summary>
         Guid? ReducedAreaGuid { get; set; }
 

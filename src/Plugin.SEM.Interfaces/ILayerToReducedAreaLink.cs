@@ -12,5 +12,6 @@ namespace Plugin.SEM.Interfaces
         IAnnotationLayer GetReducedArea(ITileLayer tileLayer, Guid? layerGuid);
         Position GetReducedAreaPosition(ITileLayer tileLayer, IReducedAreaLoc reducedAreaLocation, out Length newHfw, out Length newVfw);
         void ResizeAndShiftReducedAreaProportionally(ITileLayer tileLayerForReducedArea, ISemAcquisitionParameters sourceParams);
+        void MoveAllReducedAreas(ITileLayer tileLayer, ISemAcquisitionParameters semAcquisitionParameters);
     }
 }

@@ -24,7 +24,7 @@ namespace Plugin.SEM.Interfaces
         IProcessingParameters ProcessingParameters { get; }
         IReducedAreaParameters ReducedAreaParameters { get; }
         NotifyingList<IAutofunctionDefinition> AutofunctionsDefinitions { get; }
-        global::Plugin.SEM.Model.Project.VsAcquisitionParameters VsAcquisitionParameters { get; }
+        IVsAcquisitionParameters VsAcquisitionParameters { get; }
         /// <summary>The centre of the first tile on the stage, in meters.</summary>
         Rendario.Types.PointD Tile00Center { get; set; }
     }
@@ -34,10 +34,19 @@ namespace Plugin.SEM.Interfaces
     {
         IList<ISemMeaEnergyLevel> UsedEnergyLevels { get; }
         int NumberOfUsedEnergyLevels { get; }
-        int ReferenceEnergyIndex { get; }
+        int ReferenceEnergyIndex { get; set; }
         ISemMeaEnergyLevel ReferenceEnergyLevel { get; }
-        int NumberOfEnergyLevels { get; }
+        int NumberOfEnergyLevels { get; set; }
         int ReferenceNumberOfFrames { get; set; }
+        bool UseNumberOfFrames { get; set; }
+        Rendario.Types.Volt StartingEnergy { get; set; }
+        /// <summary>The depth between two levels, in meters.</summary>
+        double OpticalSpacing { get; set; }
+        Plugin.SEM.Model.Project.Material.IMaterial Material { get; set; }
+        /// <summary>The levels that other layers give this one.</summary>
+        IList<ISemMeaEnergyLevel> OtherUsedEnergies { get; }
+        /// <summary>The levels of this layer's own.</summary>
+        IList<ISemMeaEnergyLevel> LocalUsedEnergies { get; }
         string NumberOfFramesString { get; }
         /// <summary>The energy levels are the layer's own; else they are those of the referenced layer.</summary>
         bool IsCustom { get; }
@@ -48,10 +57,17 @@ namespace Plugin.SEM.Interfaces
     public interface IProcessingParameters
     {
         /// <summary>The 3D viewer's precompute of this tile set is held back.</summary>
-        bool AmiraPrecomputeSuspended { get; }
+        bool AmiraPrecomputeSuspended { get; set; }
         ConcurrentDictionary<int, ISemPlaneInfo> PlaneInfos { get; }
         /// <summary>The planes are processed as soon as they are acquired.</summary>
         bool ProcessAfterAcquisition { get; set; }
+        bool KeepIntermediateFolders { get; set; }
+        bool PerformImageNormalization { get; set; }
+        double ImageNormalizationClipping { get; set; }
+        bool Deconvolution { get; set; }
+        string RegistrationTransformType { get; set; }
+        bool Blending { get; set; }
+        bool PreferLessExposedPixels { get; set; }
     }
 
     /// <summary>The processing state of one plane.</summary>
@@ -63,13 +79,75 @@ namespace Plugin.SEM.Interfaces
     /// <summary>The part of the field that is acquired, when only a part is.</summary>
     public interface IReducedAreaParameters
     {
-        bool IsUsed { get; }
+        bool IsUsed { get; set; }
         IReducedAreaLoc Location { get; set; }
         /// <summary>The annotation layer that shows the area.</summary>
         Guid? ReducedAreaGuid { get; set; }
         /// <summary>The area keeps its share of the tile when the tile's field width changes.</summary>
-        bool ResizeOnHFWChange { get; }
-        bool MoveOnHFWChange { get; }
+        bool ResizeOnHFWChange { get; set; }
+        bool MoveOnHFWChange { get; set; }
+    }
+
+    /// <summary>The beam mode, the quads and the drift corrections of a tile layer's acquisition.</summary>
+    public interface IVsAcquisitionParameters
+    {
+        BeamMode? BeamMode { get; set; }
+        bool UseBeamMode { get; set; }
+        bool UseCustomBeamCurrent { get; set; }
+        bool DriftCorrected { get; set; }
+        int AcquireEveryNthCut { get; set; }
+        DoublePair LongTermDriftCorrection { get; set; }
+        BeamShiftXYCorrection LastOverviewCorrection { get; set; }
+        IDictionary<Rendario.Pair<int>, BeamShiftXYCorrection> LastCorrections { get; }
+        IList<IQuadDefinition> Quads { get; }
+        IQuadDefinition ReferenceQuad { get; set; }
+    }
+
+    /// <summary>When an acquisition stops before all its tiles are taken.</summary>
+    public interface IEarlyTerminationParameters
+    {
+        TimeSpan MaximumRunTime { get; set; }
+        bool TerminateBasedOnTime { get; set; }
+        bool MakeRectangularTileSet { get; set; }
+
+        void CopyFrom(IEarlyTerminationParameters other);
+    }
+
+    /// <summary>How the focus is kept during an acquisition.</summary>
+    public interface IFocusSettings
+    {
+        FocusStrategy CurrentFocusStrategy { get; set; }
+        bool UseFocalPlane { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Position FixedFocusPosition { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Length FixedFocusValue { get; set; }
+        IFocusStackingData FocusStackingData { get; set; }
+        IFocusInterpolationData FocusInterpolationData { get; set; }
+    }
+
+    public interface IFocusStackingData
+    {
+        bool IsFocusStackEnabled { get; set; }
+        bool IsFocusStrategyOrAutoFocusSelected { get; set; }
+        int NumberOfPlanes { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Length TotalStackDepth { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Length TopFocusPlane { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Length BottomFocusPlane { get; set; }
+    }
+
+    public interface IFocusInterpolationData
+    {
+        Rendario.Applications.Perseus.Base.Types.Position StageLocation1 { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Position StageLocation2 { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Position StageLocation3 { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Length WorkingDistance1 { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Length WorkingDistance2 { get; set; }
+        Rendario.Applications.Perseus.Base.Types.Length WorkingDistance3 { get; set; }
+    }
+
+    /// <summary>The tiles that an autofunction step runs on.</summary>
+    public interface ISelectedTileList
+    {
+        Guid Guid { get; }
     }
 
     /// <summary>The serial block face job's settings: the cuts planned and done.</summary>
@@ -112,8 +190,8 @@ namespace Plugin.SEM.Interfaces
     public interface IQuadDefinition
     {
         int QuadIndex { get; }
-        bool Enabled { get; }
-        Detector Detector { get; }
+        bool Enabled { get; set; }
+        Detector Detector { get; set; }
     }
 
     /// <summary>The limits that the microscope sets on a SEM tile layer's parameters.</summary>

@@ -9,6 +9,7 @@ namespace Plugin.SEM.Model.Project
     using Plugin.SEM.Interfaces;
     using Plugin.SEM.Interfaces.DataStructures;
     using Plugin.SEM.Interfaces.Enums;
+    using Plugin.SEM.Model.Project.Material;
     using Rendario.Applications.Perseus.Plugin.SEM.Datastructures.Enums.Acquisition;
     using Rendario.Applications.SAL;
     using Rendario.Common.Metadata;
@@ -19,7 +20,7 @@ namespace Plugin.SEM.Model.Project
     /// The acquisition parameters of one SEM tile layer: the beam, the scan, the energy levels, the
     /// quads and their detectors, and the focus.
     /// </summary>
-    public class SemAcquisitionParameters : BindableBase, ISemAcquisitionParameters, IAcquisitionParameters
+    public class SemAcquisitionParameters : SerializableBase, ISemAcquisitionParameters, IAcquisitionParameters
     {
         public BeamType BeamType { get => Get() ?? BeamType.Electron; set => Set(value); }
         public JobType CurrentJobType { get => Get() ?? JobType.Mea; set => Set(value); }
@@ -35,19 +36,31 @@ namespace Plugin.SEM.Model.Project
         /// <summary>The chamber vacuum that a template is meant for.</summary>
         public global::Plugin.SEM.Datastructures.Enums.VacuumMode TemplateVacuumMode { get => Get() ?? global::Plugin.SEM.Datastructures.Enums.VacuumMode.Unknown; set => Set(value); }
 
+        /// <summary>The tiles of a mask that are acquired.</summary>
+        public bool MaskSelected { get => Get() ?? false; set => Set(value); }
+
+        /// <summary>The parts are held through the store, so that a change inside one is told as its path.</summary>
         public SemAcquisitionParameters()
         {
             MeaSettings = new SemMeaSettings();
+            ProcessingParameters = new ProcessingParameters();
+            ReducedAreaParameters = new ReducedAreaParameters();
+            VsAcquisitionParameters = new VsAcquisitionParameters();
+            FocusSettings = new FocusSettings();
+            EarlyTerminationParameters = new EarlyTerminationParameters();
         }
 
         public SemMeaSettings MeaSettings { get => Get(); set => Set(value); }
         ISemMeaSettingsCheckable ISemAcquisitionParameters.MeaSettings => MeaSettings;
-        public IProcessingParameters ProcessingParameters { get; } = new ProcessingParameters();
-        public IReducedAreaParameters ReducedAreaParameters { get; } = new ReducedAreaParameters();
+        public IProcessingParameters ProcessingParameters { get => Get(); set => Set(value); }
+        public IReducedAreaParameters ReducedAreaParameters { get => Get(); set => Set(value); }
         public NotifyingList<IAutofunctionDefinition> AutofunctionsDefinitions { get; } = new NotifyingList<IAutofunctionDefinition>();
+        public NotifyingList<ISelectedTileList> AutofunctionSelectedTilesLists { get; } = new NotifyingList<ISelectedTileList>();
         public Rendario.Types.PointD Tile00Center { get => Get() ?? default(Rendario.Types.PointD); set => Set(value); }
-        public VsAcquisitionParameters VsAcquisitionParameters { get; } = new VsAcquisitionParameters();
-        public FocusSettings FocusSettings { get; } = new FocusSettings();
+        public VsAcquisitionParameters VsAcquisitionParameters { get => Get(); set => Set(value); }
+        IVsAcquisitionParameters ISemAcquisitionParameters.VsAcquisitionParameters => VsAcquisitionParameters;
+        public FocusSettings FocusSettings { get => Get(); set => Set(value); }
+        public IEarlyTerminationParameters EarlyTerminationParameters { get => Get(); set => Set(value); }
     }
 
     /// <summary>The energy levels of a multi-energy acquisition and its frames.</summary>
@@ -55,8 +68,13 @@ namespace Plugin.SEM.Model.Project
     {
         IList<ISemMeaEnergyLevel> usedEnergyLevels;
 
-        public int NumberOfEnergyLevels { get; set; } = 1;
-        public bool UseNumberOfFrames { get; set; }
+        public int NumberOfEnergyLevels { get => Get() ?? 1; set => Set(value); }
+        public bool UseNumberOfFrames { get => Get() ?? false; set => Set(value); }
+        /// <summary>The beam's landing energy of the first level.</summary>
+        public Rendario.Types.Volt StartingEnergy { get => Get(); set => Set(value); }
+        /// <summary>The depth between two levels, in meters.</summary>
+        public double OpticalSpacing { get => Get() ?? 0.0; set => Set(value); }
+        public IMaterial Material { get => Get(); set => Set(value); }
         public string NumberOfFramesString { get => Get(); set => Set(value); }
         public int ReferenceNumberOfFrames { get => Get() ?? 1; set => Set(value); }
         public bool IsCustom { get => Get() ?? true; set => Set(value); }
@@ -74,27 +92,65 @@ namespace Plugin.SEM.Model.Project
         }
 
         public int NumberOfUsedEnergyLevels => UsedEnergyLevels.Count;
+        public IList<ISemMeaEnergyLevel> OtherUsedEnergies { get; } = new List<ISemMeaEnergyLevel>();
+        public IList<ISemMeaEnergyLevel> LocalUsedEnergies { get; } = new List<ISemMeaEnergyLevel>();
 
         /// <summary>The index of the level shown while the tile set is acquired.</summary>
-        public int ReferenceEnergyIndex { get; set; }
+        public int ReferenceEnergyIndex { get => Get() ?? 0; set => Set(value); }
     }
 
     /// <summary>The processing state of a tile set's planes.</summary>
-    public class ProcessingParameters : IProcessingParameters
+    public class ProcessingParameters : BindableBase, IProcessingParameters
     {
-        public bool ProcessAfterAcquisition { get; set; }
-        public bool AmiraPrecomputeSuspended { get; set; }
+        public bool ProcessAfterAcquisition { get => Get() ?? false; set => Set(value); }
+        public bool AmiraPrecomputeSuspended { get => Get() ?? false; set => Set(value); }
+        public bool KeepIntermediateFolders { get => Get() ?? false; set => Set(value); }
+        public bool PerformImageNormalization { get => Get() ?? false; set => Set(value); }
+        /// <summary>The share of the darkest and brightest pixels clipped by the normalization.</summary>
+        public double ImageNormalizationClipping { get => Get() ?? 0.0; set => Set(value); }
+        public bool Deconvolution { get => Get() ?? false; set => Set(value); }
+        public string RegistrationTransformType { get => Get(); set => Set(value); }
+        public bool Blending { get => Get() ?? false; set => Set(value); }
+        public bool PreferLessExposedPixels { get => Get() ?? false; set => Set(value); }
         public ConcurrentDictionary<int, ISemPlaneInfo> PlaneInfos { get; } = new ConcurrentDictionary<int, ISemPlaneInfo>();
     }
 
     /// <summary>The part of the field that is acquired, when only a part is.</summary>
-    public class ReducedAreaParameters : IReducedAreaParameters
+    public class ReducedAreaParameters : BindableBase, IReducedAreaParameters
     {
-        public bool IsUsed { get; set; }
-        public IReducedAreaLoc Location { get; set; } = new ReducedAreaLoc(0, 0, 1, 1);
-        public Guid? ReducedAreaGuid { get; set; }
-        public bool ResizeOnHFWChange { get; set; } = true;
-        public bool MoveOnHFWChange { get; set; } = true;
+        public ReducedAreaParameters()
+        {
+            Location = new ReducedAreaLoc(0, 0, 1, 1);
+        }
+
+        public bool IsUsed { get => Get() ?? false; set => Set(value); }
+        public IReducedAreaLoc Location { get => Get(); set => Set(value); }
+        public Guid? ReducedAreaGuid { get => Get(); set => Set(value); }
+        public bool ResizeOnHFWChange { get => Get() ?? true; set => Set(value); }
+        public bool MoveOnHFWChange { get => Get() ?? true; set => Set(value); }
+    }
+
+    /// <summary>When an acquisition stops before all its tiles are taken.</summary>
+    public class EarlyTerminationParameters : BindableBase, IEarlyTerminationParameters
+    {
+        public TimeSpan MaximumRunTime { get => Get() ?? TimeSpan.Zero; set => Set(value); }
+        public bool TerminateBasedOnTime { get => Get() ?? false; set => Set(value); }
+        public bool MakeRectangularTileSet { get => Get() ?? false; set => Set(value); }
+
+        public void CopyFrom(IEarlyTerminationParameters other)
+        {
+            MaximumRunTime = other.MaximumRunTime;
+            TerminateBasedOnTime = other.TerminateBasedOnTime;
+            MakeRectangularTileSet = other.MakeRectangularTileSet;
+        }
+    }
+
+    /// <summary>The tiles that an autofunction step runs on.</summary>
+    public class SelectedTileList : ISelectedTileList
+    {
+        public Guid Guid { get; set; } = Guid.NewGuid();
+
+        public void CopyFrom(ISelectedTileList other) => Guid = other.Guid;
     }
 
     public class SemMeaEnergyLevel : ISemMeaEnergyLevel
@@ -146,21 +202,51 @@ namespace Plugin.SEM.Model.Project
         }
     }
 
-    /// <summary>The beam mode and the quads a tile layer is acquired with.</summary>
-    public class VsAcquisitionParameters
+    /// <summary>
+    /// The beam mode and the quads a tile layer is acquired with, and the drift corrections of the
+    /// serial block face job.
+    /// </summary>
+    public class VsAcquisitionParameters : BindableBase, IVsAcquisitionParameters
     {
-        public BeamMode? BeamMode { get; set; }
-        public bool UseCustomBeamCurrent { get; set; }
+        public VsAcquisitionParameters()
+        {
+            LongTermDriftCorrection = new DoublePair(0, 0);
+            LastOverviewCorrection = new BeamShiftXYCorrection(0, 0);
+        }
+
+        public BeamMode? BeamMode { get => Get(); set => Set(value); }
+        public bool UseBeamMode { get => Get() ?? false; set => Set(value); }
+        public bool UseCustomBeamCurrent { get => Get() ?? false; set => Set(value); }
+        public bool DriftCorrected { get => Get() ?? false; set => Set(value); }
+        /// <summary>Acquire at every n-th cut only.</summary>
+        public int AcquireEveryNthCut { get => Get() ?? 1; set => Set(value); }
+        public DoublePair LongTermDriftCorrection { get => Get(); set => Set(value); }
+        public BeamShiftXYCorrection LastOverviewCorrection { get => Get(); set => Set(value); }
+        /// <summary>The last correction of each tile, by its column and row.</summary>
+        public IDictionary<Rendario.Pair<int>, BeamShiftXYCorrection> LastCorrections { get; } = new Dictionary<Rendario.Pair<int>, BeamShiftXYCorrection>();
         public IList<IQuadDefinition> Quads { get; } = Enumerable.Range(1, 4).Select(i => (IQuadDefinition)new QuadDefinition { QuadIndex = i, Enabled = i == 1 }).ToList();
-        public IQuadDefinition ReferenceQuad => Quads.First(q => q.Enabled);
+        /// <summary>The quad whose detector the tile set's images are shown with; the first enabled one until set.</summary>
+        public IQuadDefinition ReferenceQuad { get => Get() ?? Quads.First(q => q.Enabled); set => Set(value); }
 
         /// <summary>Takes the other parameters' quads: which are on and their detectors.</summary>
-        public void CopyQuadsFrom(VsAcquisitionParameters other)
+        public void CopyQuadsFrom(IVsAcquisitionParameters other)
         {
             for (int i = 0; i < Quads.Count; i++)
             {
                 Quads[i] = new QuadDefinition { QuadIndex = other.Quads[i].QuadIndex, Enabled = other.Quads[i].Enabled, Detector = other.Quads[i].Detector };
             }
+        }
+
+        public void CopyFrom(IVsAcquisitionParameters other)
+        {
+            BeamMode = other.BeamMode;
+            UseBeamMode = other.UseBeamMode;
+            UseCustomBeamCurrent = other.UseCustomBeamCurrent;
+            DriftCorrected = other.DriftCorrected;
+            AcquireEveryNthCut = other.AcquireEveryNthCut;
+            LongTermDriftCorrection = new DoublePair(other.LongTermDriftCorrection);
+            LastOverviewCorrection = new BeamShiftXYCorrection(other.LastOverviewCorrection);
+            CopyQuadsFrom(other);
         }
     }
 
@@ -172,19 +258,42 @@ namespace Plugin.SEM.Model.Project
     }
 
     /// <summary>How the focus is kept during an acquisition.</summary>
-    public class FocusSettings
+    public class FocusSettings : BindableBase, IFocusSettings
     {
-        public FocusStrategy CurrentFocusStrategy { get; set; } = FocusStrategy.FixedFocus;
-        public bool UseFocalPlane { get; set; }
-        public BasePosition FixedFocusPosition { get; set; }
-        public BaseLength FixedFocusValue { get; set; }
-        public FocusStackingData FocusStackingData { get; } = new FocusStackingData();
+        public FocusSettings()
+        {
+            FocusStackingData = new FocusStackingData();
+            FocusInterpolationData = new FocusInterpolationData();
+        }
+
+        public FocusStrategy CurrentFocusStrategy { get => Get() ?? FocusStrategy.FixedFocus; set => Set(value); }
+        public bool UseFocalPlane { get => Get() ?? false; set => Set(value); }
+        public BasePosition FixedFocusPosition { get => Get(); set => Set(value); }
+        public BaseLength FixedFocusValue { get => Get() ?? BaseLength.Empty; set => Set(value); }
+        public IFocusStackingData FocusStackingData { get => Get(); set => Set(value); }
+        public IFocusInterpolationData FocusInterpolationData { get => Get(); set => Set(value); }
     }
 
     /// <summary>Each tile taken at several focus planes.</summary>
-    public class FocusStackingData
+    public class FocusStackingData : BindableBase, IFocusStackingData
     {
-        public bool IsFocusStackEnabled { get; set; }
+        public bool IsFocusStackEnabled { get => Get() ?? false; set => Set(value); }
+        public bool IsFocusStrategyOrAutoFocusSelected { get => Get() ?? false; set => Set(value); }
+        public int NumberOfPlanes { get => Get() ?? 2; set => Set(value); }
+        public BaseLength TotalStackDepth { get => Get() ?? BaseLength.Empty; set => Set(value); }
+        public BaseLength TopFocusPlane { get => Get() ?? BaseLength.Empty; set => Set(value); }
+        public BaseLength BottomFocusPlane { get => Get() ?? BaseLength.Empty; set => Set(value); }
+    }
+
+    /// <summary>Three stage positions and their working distances, between which the focus is interpolated.</summary>
+    public class FocusInterpolationData : BindableBase, IFocusInterpolationData
+    {
+        public BasePosition StageLocation1 { get => Get(); set => Set(value); }
+        public BasePosition StageLocation2 { get => Get(); set => Set(value); }
+        public BasePosition StageLocation3 { get => Get(); set => Set(value); }
+        public BaseLength WorkingDistance1 { get => Get() ?? BaseLength.Empty; set => Set(value); }
+        public BaseLength WorkingDistance2 { get => Get() ?? BaseLength.Empty; set => Set(value); }
+        public BaseLength WorkingDistance3 { get => Get() ?? BaseLength.Empty; set => Set(value); }
     }
 
     /// <summary>The electron beam modes of the microscope and the name of the current one.</summary>
