@@ -2,7 +2,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
     using global::Plugin.SEM.Infrastructure;
     using global::Plugin.SEM.Interfaces;
-    using Rendario.Applications.Perseus.Plugin.SEM;
     using Maps.Host;
     using Maps.Plugins.Interfaces;
     using Unity;

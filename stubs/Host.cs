@@ -59,6 +59,7 @@ namespace Maps.Host
             Container.RegisterType<ITileLayerCreationService, LayersManagerService>();
             Container.RegisterSingleton<IMapsInteroperability, MapsInteroperability>();
             Container.RegisterSingleton<IFocalReferencePlaneService, FocalReferencePlaneService>();
+            Container.RegisterSingleton<Maps.Licensing.Interfaces.ILicenseService, LicenseService>();
             Container.RegisterSingleton<ISelectionService, SelectionService>();
             Container.RegisterSingleton<ITileSetTemplatesService, TileSetTemplatesService>();
             Container.RegisterSingleton<Maps.Plugins.ViewModels.Messaging.IEventAggregator, EventAggregator>();

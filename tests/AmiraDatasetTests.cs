@@ -12,7 +12,6 @@ using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Model.Project;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.SEM;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
 using Xunit;
 

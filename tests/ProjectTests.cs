@@ -10,7 +10,6 @@ using Moq;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.Enums;
 using Plugin.SEM.Model.Project;
-using Rendario.Applications.Perseus.Plugin.SEM;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
 using Unity;

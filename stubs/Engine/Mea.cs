@@ -3,6 +3,7 @@
 // Built with the plug-in, because the scripts reach the plug-in's project helper.
 using System;
 using Rendario.Applications.SAL.Imaging;
+using Plugin.SEM.Interfaces;
 using Rendario.Imaging;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Helpers

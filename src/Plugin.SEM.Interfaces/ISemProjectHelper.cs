@@ -1,10 +1,9 @@
-namespace Rendario.Applications.Perseus.Plugin.SEM
+namespace Plugin.SEM.Interfaces
 {
     using System;
     using System.Collections.Generic;
     using Maps.Plugins.Interfaces;
     using Maps.Plugins.Interfaces.Services;
-    using global::Plugin.SEM.Interfaces;
 
     /// <summary>
     /// The open project as the SEM plug-in sees it: the host's services, the job director and the
