@@ -31,6 +31,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<SemProjectHelper>();
             container.RegisterType<ISemProjectHelper, SemProjectHelper>();
             container.RegisterFactory<IJobTypeService>(c => c.Resolve<ISemProjectHelper>().JobTypeService);
+            container.RegisterSingleton<TemplateManager>();
             container.RegisterSingleton<LayersSynchronizer>();
             container.RegisterSingleton<SemTileLayerCollectionSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();

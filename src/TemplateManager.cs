@@ -74,7 +74,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 return;
             // MEA jobs pick the default by vacuum mode from settings; every other job type picks
             // by the beam mode string.
-            if (jobTypeService != null && jobTypeService.JobType == global::Plugin.SEM.Interfaces.Enums.JobType.MEA)
+            if (jobTypeService != null && jobTypeService.JobType == global::Plugin.SEM.Interfaces.Enums.JobType.Mea)
             {
                 var defaultTemplates = semProjectHelper.SemSettingsService.Settings.TemplatesSettings.DefaultTemplates;
                 var currentVacuumMode = semMicroscopeManager.GetVacuumMode();
@@ -242,7 +242,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // Parameters are cleared before the vacuum specific values are written, so nothing
             // from CreateStandardSEMFactoryTemplate survives except what is set again below.
             samRecordParams.Clear();
-            samRecordParams.CurrentJobType = global::Plugin.SEM.Interfaces.Enums.JobType.MEA;
+            samRecordParams.CurrentJobType = global::Plugin.SEM.Interfaces.Enums.JobType.Mea;
             samRecordParams.TemplateVacuumMode = mode;
             // Width and height are passed here in the opposite order to the call in
             // CreateStandardSEMFactoryTemplate.

@@ -91,16 +91,25 @@ namespace AutoFunctionLibrarySem.Interfaces.Settings
     }
 
     /// <summary>The settings of a library function; those with a reduced area keep its place.</summary>
+    [System.Runtime.Serialization.DataContract]
     public class Settings : IAutoFocusSettings, IAutoStigmatorSettings, IAutoStigmatorCenteringSettings, IAutoLensAlignmentSettings
     {
         public Settings(AutoFunctionType type)
         {
             Type = type.ToString();
+            ReducedAreaLocation = new ReducedAreaLocation();
         }
 
-        public string Type { get; }
+        [System.Runtime.Serialization.DataMember]
+        public string Type { get; private set; }
 
-        public IReducedAreaLocation ReducedAreaLocation { get; } = new ReducedAreaLocation();
+        [System.Runtime.Serialization.DataMember]
+        public ReducedAreaLocation ReducedAreaLocation { get; private set; }
+
+        IReducedAreaLocation IAutoFocusSettings.ReducedAreaLocation => ReducedAreaLocation;
+        IReducedAreaLocation IAutoStigmatorSettings.ReducedAreaLocation => ReducedAreaLocation;
+        IReducedAreaLocation IAutoStigmatorCenteringSettings.ReducedAreaLocation => ReducedAreaLocation;
+        IReducedAreaLocation IAutoLensAlignmentSettings.ReducedAreaLocation => ReducedAreaLocation;
 
         public void CopyFrom(ISettings settings)
         {

@@ -1,5 +1,6 @@
 // Stand-in for the host's conversions (Maps.Common.Extensions) between the instrument's
-// quantities, the maker's value types and the host's base types.
+// quantities, the maker's value types and the host's base types, and for its utilities
+// (Maps.Common.Utils).
 using Rendario.Applications.Perseus.Base.Types;
 using Quantities = Rendario.Common.Quantities;
 
@@ -70,7 +71,29 @@ namespace Maps.Common.Utils
 {
     using System;
     using System.Globalization;
+    using System.IO;
+    using System.Runtime.Serialization;
     using System.Threading;
+
+    /// <summary>Writes and reads an object as a data contract; the types behind interfaces are written by name.</summary>
+    public static class DataContractSerializer
+    {
+        public static void Serialize<T>(Stream stream, T value) =>
+            new System.Runtime.Serialization.DataContractSerializer(typeof(T), new DataContractSerializerSettings { DataContractResolver = new Maps.Host.TypeNameResolver() }).WriteObject(stream, value);
+
+        /// <summary>The object read, or the default when the stream holds none that reads.</summary>
+        public static T Deserialize<T>(Stream stream, DataContractResolver resolver)
+        {
+            try
+            {
+                return (T)new System.Runtime.Serialization.DataContractSerializer(typeof(T), new DataContractSerializerSettings { DataContractResolver = resolver }).ReadObject(stream);
+            }
+            catch (Exception e) when (e is SerializationException || e is System.Xml.XmlException)
+            {
+                return default(T);
+            }
+        }
+    }
 
     /// <summary>Runs a block of code under the invariant culture.</summary>
     public static class CultureBlock

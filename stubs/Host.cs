@@ -352,8 +352,8 @@ namespace Maps.Plugins.Interfaces
     {
         /// <summary>The plug-in that serves the layer.</summary>
         Guid PluginGuid { get; }
-        uint Columns { get; }
-        uint Rows { get; }
+        uint Columns { get; set; }
+        uint Rows { get; set; }
         double HorizontalOverlap { get; }
         Maps.Plugins.DataTypes.PluginLength TileHfw { get; set; }
         Maps.Plugins.DataTypes.PluginLength TileVfw { get; }
@@ -369,9 +369,20 @@ namespace Maps.Plugins.Interfaces
         IReadOnlyDictionary<int, IPlaneInfo> PlaneInfos { get; }
         Maps.Plugins.DataTypes.PluginLength PlaneSpacing { get; }
         bool HasAcquiredTiles { get; }
+        Maps.Plugins.DataTypes.PluginPixelFormat PixelFormat { get; set; }
+        TileAcquisitionOrder TileAcquisitionOrder { get; set; }
 
         void SetScanResolution(int width, int height);
         void GetScanResolution(out int width, out int height);
+    }
+
+    /// <summary>The order in which a tile layer's tiles are taken.</summary>
+    public enum TileAcquisitionOrder
+    {
+        RowAndAlternate,
+        RowAndReverse,
+        ColumnAndAlternate,
+        ColumnAndReverse
     }
 
     /// <summary>An acquired plane of a tile layer.</summary>
@@ -480,6 +491,30 @@ namespace Maps.Plugins.DataTypes
         }
 
         public double Meters { get; }
+    }
+
+    /// <summary>
+    /// A tile layer's pixel format, kept as its name and bits per pixel. It converts to and from
+    /// the WPF pixel format, so that a layer that holds it still loads where WPF does not run.
+    /// </summary>
+    public struct PluginPixelFormat
+    {
+        readonly string name;
+
+        public PluginPixelFormat(string name, int bitsPerPixel)
+        {
+            this.name = name;
+            BitsPerPixel = bitsPerPixel;
+        }
+
+        public int BitsPerPixel { get; }
+
+        public static implicit operator PluginPixelFormat(System.Windows.Media.PixelFormat format) => new PluginPixelFormat(format.ToString(), format.BitsPerPixel);
+
+        public static implicit operator System.Windows.Media.PixelFormat(PluginPixelFormat format) =>
+            (System.Windows.Media.PixelFormat)typeof(System.Windows.Media.PixelFormats).GetProperty(format.name).GetValue(null);
+
+        public override string ToString() => name;
     }
 }
 

@@ -86,6 +86,8 @@ namespace Maps.Host
         public IReadOnlyDictionary<int, IPlaneInfo> PlaneInfos { get; } = new Dictionary<int, IPlaneInfo>();
         public PluginLength PlaneSpacing { get => Get<PluginLength>(); set => Set(value); }
         public bool HasAcquiredTiles { get => Get<bool>(); set => Set(value); }
+        public PluginPixelFormat PixelFormat { get => Get<PluginPixelFormat>(); set => Set(value); }
+        public TileAcquisitionOrder TileAcquisitionOrder { get => Get<TileAcquisitionOrder>(); set => Set(value); }
 
         /// <summary>A move or a turn of the layer changes its placement on the stage as a whole.</summary>
         void SetPlacement(object value, [CallerMemberName] string name = null)
@@ -131,7 +133,8 @@ namespace Maps.Host
 
     /// <summary>
     /// The project's layers, in the order they were added, each group with its own layers. New
-    /// tile layers are served by the loaded plug-in.
+    /// tile layers are served by the loaded plug-in; a layer has one tile at the stage origin
+    /// unless it is told otherwise.
     /// </summary>
     public class LayersManagerService : ILayersManagerService, ITileLayerCreationService
     {
@@ -159,9 +162,9 @@ namespace Maps.Host
             {
                 PluginGuid = serviceLocator.GetService<IPluginDescriptor>().PluginGuid,
                 DisplayName = creationParameters.Name,
-                Rows = creationParameters.Rows,
-                Columns = creationParameters.Columns,
-                Origin = creationParameters.AreaPosition,
+                Rows = Math.Max(1u, creationParameters.Rows),
+                Columns = Math.Max(1u, creationParameters.Columns),
+                Origin = creationParameters.AreaPosition ?? new Position(Length.Empty, Length.Empty, null),
                 ScanRotation = creationParameters.AreaRotation,
                 TileHfw = new PluginLength(creationParameters.TileHfw?.Meters ?? 100e-6),
                 Visible = true

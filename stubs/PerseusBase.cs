@@ -4,6 +4,7 @@ using System;
 
 namespace Rendario.Applications.Perseus.Base.Types
 {
+    [System.Runtime.Serialization.DataContract]
     public struct Length : IComparable<Length>
     {
         public enum LengthUnit
@@ -11,15 +12,17 @@ namespace Rendario.Applications.Perseus.Base.Types
             meter,
             m = meter,
             Meter = meter,
-            Micrometer
+            Micrometer,
+            millimeters
         }
 
         public Length(double value, LengthUnit unit)
         {
-            Meters = unit == LengthUnit.Micrometer ? value * 1e-6 : value;
+            Meters = unit == LengthUnit.Micrometer ? value * 1e-6 : unit == LengthUnit.millimeters ? value * 1e-3 : value;
         }
 
-        public double Meters { get; }
+        [System.Runtime.Serialization.DataMember]
+        public double Meters { get; private set; }
         public double Micrometers => Meters * 1e6;
         public double Value => Meters;
 
@@ -48,6 +51,7 @@ namespace Rendario.Applications.Perseus.Base.Types
         public override string ToString() => $"{Micrometers} um";
     }
 
+    [System.Runtime.Serialization.DataContract]
     public struct Angle
     {
         public enum AngleUnit
@@ -62,7 +66,8 @@ namespace Rendario.Applications.Perseus.Base.Types
             Radians = unit == AngleUnit.Degrees ? value * Math.PI / 180 : value;
         }
 
-        public double Radians { get; }
+        [System.Runtime.Serialization.DataMember]
+        public double Radians { get; private set; }
         public double Degrees => Radians * 180 / Math.PI;
 
         public static Angle FromDegrees(double degrees) => new Angle(degrees, AngleUnit.Degrees);

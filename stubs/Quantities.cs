@@ -25,7 +25,8 @@ namespace Rendario.Common.Metadata
         FIB,
         Navigation,
         Light,
-        Xray
+        Xray,
+        Unspecified
     }
 
     public enum VacuumMode
@@ -194,6 +195,10 @@ namespace Rendario
 {
     public class Pair<T>
     {
+        public Pair()
+        {
+        }
+
         public Pair(T x, T y)
         {
             X = x;

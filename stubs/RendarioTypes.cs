@@ -26,6 +26,7 @@ namespace Rendario.Types
     }
 
     /// <summary>A dwell time in seconds.</summary>
+    [System.Runtime.Serialization.DataContract]
     public class Dwell
     {
         public Dwell(double seconds)
@@ -38,7 +39,8 @@ namespace Rendario.Types
         {
         }
 
-        public double RawValue { get; }
+        [System.Runtime.Serialization.DataMember]
+        public double RawValue { get; private set; }
 
         public double GetValue(TimeUnit unit) => unit == TimeUnit.MicroSeconds ? RawValue * 1e6 : RawValue;
     }
@@ -88,6 +90,7 @@ namespace Rendario.Types
     }
 
     /// <summary>A length in meters.</summary>
+    [System.Runtime.Serialization.DataContract]
     public class Length
     {
         public Length(double meters)
@@ -95,10 +98,12 @@ namespace Rendario.Types
             Meters = meters;
         }
 
-        public double Meters { get; }
+        [System.Runtime.Serialization.DataMember]
+        public double Meters { get; private set; }
         public double RawValue => Meters;
     }
 
+    [System.Runtime.Serialization.DataContract]
     public class Volt
     {
         public Volt(double value, VoltUnit unit)
@@ -106,10 +111,12 @@ namespace Rendario.Types
             Volts = value;
         }
 
-        public double Volts { get; }
+        [System.Runtime.Serialization.DataMember]
+        public double Volts { get; private set; }
         public double RawValue => Volts;
     }
 
+    [System.Runtime.Serialization.DataContract]
     public class Ampere
     {
         public Ampere(double value, AmpereUnit unit)
@@ -117,7 +124,8 @@ namespace Rendario.Types
             Amperes = value;
         }
 
-        public double Amperes { get; }
+        [System.Runtime.Serialization.DataMember]
+        public double Amperes { get; private set; }
     }
 
     public class Percentage

@@ -43,7 +43,7 @@ namespace Rendario.Applications.SAL
         STEM3, GAD, LVD, CRD, TLD2, InColumnBSD, LVSED, SingleBSD, ABS, SESections, IrCameraTemperatureCtrl, NOC,
         HiResOptical, HiResOpticalLowMag, ICE, MirrorDetector, STEM3_GMode, GAD2, SICD, TrinityT1, TrinityT2, TrinityT3,
         VsABS, VsCBS, LmCBS, LmABS, CLD, LmCBS2, LmABS2, VsGAD, STEM4, SlicerCamera, ValleyExternalStem, ValleyInternalStem,
-        NavCam
+        NavCam, DetectorUserDefined, DetectorBse
     }
 
     public enum DetectorMode
@@ -52,7 +52,7 @@ namespace Rendario.Applications.SAL
         SegmentA, SegmentB, ZContrast, Topography, CathodoLuminescence, Mix, BrightField, DarkField, Angular,
         AngularPartial, AngularPartialComplement, Custom2, Custom3, AplusB, AminusB, BeamDeceleration, LowAngle,
         HighAngle, AnularB, AnularC, AnularA, InnerMinusOuter, All, AnularD, Scintillation, DarkField1, DarkField2,
-        DarkField3, DarkField4, Custom4, Custom5, FluorescentFarRed, FluorescentGreen, FluorescentRed
+        DarkField3, DarkField4, Custom4, Custom5, FluorescentFarRed, FluorescentGreen, FluorescentRed, MixedAll, Current
     }
 
     public enum ScanMode
@@ -132,7 +132,8 @@ namespace Rendario.Applications.SAL
     {
         Standard,
         Immersion,
-        HighResolution
+        HighResolution,
+        Image
     }
 
     public class BeamModeDescriptor

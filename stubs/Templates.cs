@@ -11,7 +11,13 @@ namespace Maps.Plugins.Interfaces
     {
         Guid Guid { get; }
         string DisplayName { get; set; }
-        object PluginParametersObject { get; }
+        /// <summary>The tile layer that holds the template's grid, field and scan.</summary>
+        ITileLayer TileLayer { get; }
+        /// <summary>The microscope mode the template is for.</summary>
+        string Mode { get; }
+        object PluginParametersObject { get; set; }
+        /// <summary>The plug-in's parameters as it serialized them, in base64.</summary>
+        string SerializedPluginParameters { get; set; }
         bool IsFactory { get; }
         bool IsDefault { get; }
     }
@@ -20,7 +26,7 @@ namespace Maps.Plugins.Interfaces
     {
         IEnumerable<ITileSetTemplate> Templates { get; }
         /// <summary>The template that new tile layers are made from, or null.</summary>
-        ITileSetTemplate ActivateTemplate { get; }
+        ITileSetTemplate ActivateTemplate { get; set; }
 
         ITileSetTemplate CreateTemplateFromTileLayer(ITileLayer tileLayer);
         void AddTemplate(ITileSetTemplate template);
@@ -31,9 +37,18 @@ namespace Maps.Host
 {
     public class TileSetTemplate : ITileSetTemplate
     {
-        public Guid Guid { get; } = Guid.NewGuid();
+        public TileSetTemplate(Guid guid, ITileLayer tileLayer)
+        {
+            Guid = guid;
+            TileLayer = tileLayer;
+        }
+
+        public Guid Guid { get; }
         public string DisplayName { get; set; }
+        public ITileLayer TileLayer { get; }
+        public string Mode { get; set; }
         public object PluginParametersObject { get; set; }
+        public string SerializedPluginParameters { get; set; }
         public bool IsFactory { get; set; }
         public bool IsDefault { get; set; }
     }
@@ -46,7 +61,17 @@ namespace Maps.Host
 
         public ITileSetTemplate ActivateTemplate { get; set; }
 
-        public ITileSetTemplate CreateTemplateFromTileLayer(ITileLayer tileLayer) => new TileSetTemplate { DisplayName = tileLayer.DisplayName };
+        /// <summary>A template keeps a layer of its own, with the source layer's grid, field and scan.</summary>
+        public ITileSetTemplate CreateTemplateFromTileLayer(ITileLayer tileLayer)
+        {
+            var layer = new TileLayer
+            {
+                PluginGuid = tileLayer.PluginGuid, DisplayName = tileLayer.DisplayName, Rows = tileLayer.Rows, Columns = tileLayer.Columns,
+                TileHfw = tileLayer.TileHfw, PixelFormat = tileLayer.PixelFormat, TileAcquisitionOrder = tileLayer.TileAcquisitionOrder
+            };
+            layer.SetScanResolution(tileLayer.TilePixelWidth, tileLayer.TilePixelHeight);
+            return new TileSetTemplate(Guid.NewGuid(), layer) { DisplayName = tileLayer.DisplayName };
+        }
 
         public void AddTemplate(ITileSetTemplate template) => templates.Add(template);
     }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -68,7 +69,7 @@ public class ProjectTests
             Open((ApplicationService)start.Host.GetService<IApplicationService>(), Path.Combine(folder.Path, "A"));
             var template = new SemAcquisitionParameters();
             template.ProcessingParameters.ProcessAfterAcquisition = true;
-            ((TileSetTemplatesService)start.Host.GetService<ITileSetTemplatesService>()).ActivateTemplate = new TileSetTemplate { PluginParametersObject = template };
+            ((TileSetTemplatesService)start.Host.GetService<ITileSetTemplatesService>()).ActivateTemplate = new TileSetTemplate(Guid.NewGuid(), new TileLayer()) { PluginParametersObject = template };
             var messages = new List<object>();
             ((EventAggregator)start.Host.GetService<IEventAggregator>()).Subscribe(messages.Add);
             var layers = start.Host.GetService<ILayersManagerService>();

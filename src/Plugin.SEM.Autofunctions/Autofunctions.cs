@@ -25,16 +25,6 @@ namespace Plugin.SEM.Autofunctions
         public ISettings Settings => function.Settings;
     }
 
-    /// <summary>The thresholds by which the tiles of a stack are registered to each other.</summary>
-    public interface IPositionAlignmentSettings : ISettings
-    {
-        double MaxInterRegistrationDifference { get; set; }
-        double RegistrationMethodDifferenceThreshold { get; set; }
-        double MinConfidenceThreshold { get; set; }
-        double ElasticTransformationMaxThreshold { get; set; }
-        int ImagesToTryRegisterBackwards { get; set; }
-    }
-
     public class PositionAlignmentSettings : IPositionAlignmentSettings
     {
         public string Type => nameof(AutofunctionType.PositionAlignment);
@@ -45,6 +35,9 @@ namespace Plugin.SEM.Autofunctions
         public int ImagesToTryRegisterBackwards { get; set; }
         /// <summary>Names the registration pass (rough or fine) in its results.</summary>
         public string Prefix { get; set; }
+        /// <summary>The fields of view the registration is tried at, in meters; 0 is the tile's own.</summary>
+        public double[] HFWsToUse { get; set; }
+        public bool PreferRegistrationRobustnessOverSpeed { get; set; }
 
         public void CopyFrom(ISettings settings)
         {
@@ -55,6 +48,8 @@ namespace Plugin.SEM.Autofunctions
             ElasticTransformationMaxThreshold = other.ElasticTransformationMaxThreshold;
             ImagesToTryRegisterBackwards = other.ImagesToTryRegisterBackwards;
             Prefix = other.Prefix;
+            HFWsToUse = other.HFWsToUse;
+            PreferRegistrationRobustnessOverSpeed = other.PreferRegistrationRobustnessOverSpeed;
         }
     }
 

@@ -2,6 +2,7 @@ namespace Plugin.SEM.Infrastructure.Shared
 {
     using System.Collections.Generic;
     using System.ComponentModel;
+    using System.Linq;
     using System.Runtime.CompilerServices;
     using System.Runtime.Serialization;
 
@@ -51,6 +52,16 @@ namespace Plugin.SEM.Infrastructure.Shared
                 {
                     OnPropertyChanged($"{entry.Key}.{e.PropertyName}");
                 }
+            }
+        }
+
+        /// <summary>Takes the other's stored values and drops those it has not set, telling each change.</summary>
+        protected void CopyValuesFrom(BindableBase other)
+        {
+            foreach (var name in new HashSet<string>(Values.Keys) { }.Union(other.Values.Keys).ToList())
+            {
+                other.Values.TryGetValue(name, out var value);
+                Set(value, name);
             }
         }
 

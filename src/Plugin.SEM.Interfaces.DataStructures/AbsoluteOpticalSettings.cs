@@ -22,6 +22,10 @@ namespace Plugin.SEM.Interfaces.DataStructures
     /// <summary>A shift of the image in meters, along the image's X and Y.</summary>
     public class BeamShiftXYCorrection
     {
+        public BeamShiftXYCorrection()
+        {
+        }
+
         public BeamShiftXYCorrection(double x, double y)
         {
             DeltaX = x;

@@ -29,6 +29,18 @@ namespace Plugin.SEM.Interfaces
         void NotifyChanged();
     }
 
+    /// <summary>The thresholds by which the tiles of a stack are registered to each other.</summary>
+    public interface IPositionAlignmentSettings : ISettings
+    {
+        double MaxInterRegistrationDifference { get; set; }
+        double RegistrationMethodDifferenceThreshold { get; set; }
+        double MinConfidenceThreshold { get; set; }
+        double ElasticTransformationMaxThreshold { get; set; }
+        int ImagesToTryRegisterBackwards { get; set; }
+        double[] HFWsToUse { get; set; }
+        bool PreferRegistrationRobustnessOverSpeed { get; set; }
+    }
+
     /// <summary>An autofunction that can run on the microscope, with its settings.</summary>
     public interface IAutofunction
     {

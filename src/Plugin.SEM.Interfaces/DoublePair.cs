@@ -5,6 +5,10 @@ namespace Plugin.SEM.Interfaces
     /// <summary>An X/Y pair of an optics setting (stigmator, source tilt, lens alignment, position shift).</summary>
     public class DoublePair : Pair<double>
     {
+        public DoublePair()
+        {
+        }
+
         public DoublePair(double x, double y)
             : base(x, y)
         {

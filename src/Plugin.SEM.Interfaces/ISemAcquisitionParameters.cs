@@ -68,6 +68,8 @@ namespace Plugin.SEM.Interfaces
         string RegistrationTransformType { get; set; }
         bool Blending { get; set; }
         bool PreferLessExposedPixels { get; set; }
+
+        void ResetProcessing(bool resetAmiraPrecompute);
     }
 
     /// <summary>The processing state of one plane.</summary>

@@ -19,6 +19,7 @@ namespace Plugin.SEM.Interfaces
     public interface ISemMicroscopeManager
     {
         event EventHandler ConnectionStateChanged;
+        event EventHandler VacuumModeChanged;
         event EventHandler<LimitsChangeEventArgs<Length>> WorkingDistanceLimitsChanged;
         event EventHandler<LimitsChangeEventArgs<Length>> HfwLimitsChanged;
         event EventHandler<LimitsChangeEventArgs<Time>> DwellTimeLimitsChanged;
@@ -43,6 +44,7 @@ namespace Plugin.SEM.Interfaces
         IAcquisition Acquisition { get; }
 
         bool CheckMicroscopeConnection();
+        global::Plugin.SEM.Datastructures.Enums.VacuumMode GetVacuumMode();
         void ThrowIfBeamNotAvailable(BeamType beamType);
         IInstrumentInfo GetInstrumentInfo();
 

@@ -17,6 +17,7 @@ namespace Plugin.SEM.Interfaces
         IJobDirectorService JobDirectorService { get; }
         IJobTypeService JobTypeService { get; }
         ISemProjectSettings SemProjectSettings { get; }
+        ISemSettingsService SemSettingsService { get; }
 
         ITileLayer FindTilelayer(Guid guid);
         ISemAcquisitionParameters GetTilesetParameters(ITileLayer srcLayer);

@@ -21,6 +21,7 @@ namespace Plugin.SEM.Model.Project
     /// <summary>
     /// A reduced area as fractions of the full field, from its left-top to its right-bottom corner.
     /// </summary>
+    [System.Runtime.Serialization.DataContract]
     public class ReducedAreaLoc : IReducedAreaLoc
     {
         public ReducedAreaLoc(double left, double top, double right, double bottom)
@@ -31,9 +32,13 @@ namespace Plugin.SEM.Model.Project
             Bottom = bottom;
         }
 
+        [System.Runtime.Serialization.DataMember]
         public double Left { get; private set; }
+        [System.Runtime.Serialization.DataMember]
         public double Top { get; private set; }
+        [System.Runtime.Serialization.DataMember]
         public double Right { get; private set; }
+        [System.Runtime.Serialization.DataMember]
         public double Bottom { get; private set; }
         public double Width => Right - Left;
         public double Height => Bottom - Top;

@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Linq;
+using Maps.Host;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Services.Layers.DataCache;
+using Moq;
+using Plugin.SEM.Interfaces;
+using Plugin.SEM.Model.Project;
+using Rendario.Applications.Perseus.Plugin.SEM.Manager;
+using Unity;
+using Xunit;
+
+/// <summary>Tile set templates of the SEM tile layers, with a mock of the microscope manager.</summary>
+[Collection("Instrument")]
+public class TemplateTests
+{
+    /// <summary>The template manager, with the factory templates of the electron beam that the host makes at its start.</summary>
+    static TemplateManager Templates(PluginStart start)
+    {
+        var microscope = new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock };
+        microscope.Setup(m => m.CurrentBeamType).Returns(Rendario.Common.Metadata.BeamType.Electron);
+        start.Host.Container.RegisterInstance(microscope.Object);
+        start.Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+        var manager = start.Host.GetService<TemplateManager>();
+        var plugin = start.Host.GetService<IPluginDescriptor>().PluginGuid;
+        var service = start.Host.GetService<ITileSetTemplatesService>();
+        foreach (var template in manager.CreateFactoryTemplates("Electron", guid => new TileSetTemplate(guid, new TileLayer { PluginGuid = plugin }) { Mode = "Electron", IsDefault = true }))
+        {
+            service.AddTemplate(template);
+        }
+        return manager;
+    }
+
+    [Fact]
+    public void ATemplateKeepsItsLayersParametersSerializedReadsThemBackAndGivesThemToAnotherLayer()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            var manager = Templates(start);
+            Directory.CreateDirectory(Path.Combine(folder.Path, "A"));
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(Path.Combine(folder.Path, "A"));
+            var layers = start.Host.GetService<ILayersManagerService>();
+            var cache = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>();
+            var (source, target) = (layers.CreateNewTileLayer(new TileLayerCreationParameters()), layers.CreateNewTileLayer(new TileLayerCreationParameters()));
+            var parameters = cache.GetOrCreateParameters(source);
+            cache.GetOrCreateParameters(target);
+            parameters.DwellTime = new Rendario.Types.Dwell(3e-6);
+            parameters.ScanResolution = new Rendario.Applications.SAL.ScanResolution(768, 512);
+            parameters.FocusSettings.FocusStackingData.NumberOfPlanes = 4;
+            parameters.ProcessingParameters.AmiraPrecomputeSuspended = true;
+            var template = start.Host.GetService<ITileSetTemplatesService>().CreateTemplateFromTileLayer(source);
+
+            Assert.True(manager.OnCreateTemplate(source, template));
+            template.PluginParametersObject = null;
+            Assert.True(manager.OnLoadTemplate(template));
+            var read = (SemAcquisitionParameters)template.PluginParametersObject;
+            Assert.Equal(3e-6, read.DwellTime.RawValue);
+            Assert.Equal(4, read.FocusSettings.FocusStackingData.NumberOfPlanes);
+            Assert.False(read.ProcessingParameters.AmiraPrecomputeSuspended);
+
+            manager.ApplyTemplate(target, template);
+            var applied = cache.GetParameters(target);
+            Assert.Equal(3e-6, applied.DwellTime.RawValue);
+            Assert.Equal((768, 512), (target.TilePixelWidth, target.TilePixelHeight));
+
+            var foreign = new TileLayer { PluginGuid = Guid.NewGuid() };
+            Assert.False(manager.CanServe(start.Host.GetService<ITileSetTemplatesService>().CreateTemplateFromTileLayer(foreign)));
+            template.SerializedPluginParameters = Convert.ToBase64String(new byte[] { 1, 2, 3 });
+            Assert.False(manager.OnLoadTemplate(template));
+        }
+    }
+
+    [Fact]
+    public void AFactoryTemplateForABeamTakesThatBeamAndTheAutofunctionStepsWithNoneSelected()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            var manager = Templates(start);
+            var plugin = start.Host.GetService<IPluginDescriptor>().PluginGuid;
+
+            var template = manager.CreateFactoryTemplates("Ion", guid => new TileSetTemplate(guid, new TileLayer { PluginGuid = plugin }) { Mode = "Ion" }).Single();
+
+            var parameters = (SemAcquisitionParameters)template.PluginParametersObject;
+            Assert.Equal(Rendario.Common.Metadata.BeamType.Ion, parameters.BeamType);
+            Assert.NotEmpty(parameters.AutofunctionsDefinitions);
+            Assert.DoesNotContain(parameters.AutofunctionsDefinitions, d => d.AlignSelected || d.BriefSelected || d.LocalSelected);
+            Assert.NotNull(template.SerializedPluginParameters);
+            Assert.True(manager.CanServe(template));
+        }
+    }
+}
