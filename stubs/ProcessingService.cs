@@ -5,6 +5,11 @@ namespace BraroTec.ProcessingService.TaskDefinitions
     public class TaskParameters
     {
     }
+
+    /// <summary>The parameters of a task on the planes of a tile set.</summary>
+    public class VsTaskParameters : TaskParameters
+    {
+    }
 }
 
 namespace BraroTec.ProcessingService.TaskDefinitions.Enums
@@ -14,6 +19,33 @@ namespace BraroTec.ProcessingService.TaskDefinitions.Enums
         Normal,
         Priority,
         Live
+    }
+
+    /// <summary>A task's life: queued, running (or pausing), then finished or aborted.</summary>
+    public enum TaskState
+    {
+        Pending,
+        Running,
+        Pausing,
+        Finished,
+        Aborted
+    }
+}
+
+namespace BraroTec.ProcessingService.TaskDefinitions.DataStructures
+{
+    using System;
+    using BraroTec.ProcessingService.TaskDefinitions.Enums;
+
+    /// <summary>A task as the server reports it at one moment; each report is a new object.</summary>
+    public class TaskInfo
+    {
+        public Guid Id { get; set; }
+        public string TaskType { get; set; }
+        public TaskState Status { get; set; }
+        public TaskParameters TaskParameters { get; set; }
+        /// <summary>Names the project and the layer the task belongs to.</summary>
+        public string GroupingTag { get; set; }
     }
 }
 
