@@ -32,6 +32,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterType<ISemProjectHelper, SemProjectHelper>();
             container.RegisterFactory<IJobTypeService>(c => c.Resolve<ISemProjectHelper>().JobTypeService);
             container.RegisterSingleton<TemplateManager>();
+            container.RegisterSingleton<SpaceEstimator>();
             container.RegisterSingleton<LayersSynchronizer>();
             container.RegisterSingleton<SemTileLayerCollectionSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();

@@ -44,7 +44,7 @@ public class SpaceEstimator
         var acq = tileLayerDataCache.GetParameters(layerArg)!;
         // The null check on the layer comes after the lookup, so the cache is also queried with a
         // null layer.
-        if (layerArg == null || acq == null || acq.CurrentJobType == JobType.None)
+        if (layerArg == null || acq == null)
         {
             return 0;
         }
@@ -54,7 +54,7 @@ public class SpaceEstimator
             // The slice count is the number of energy levels, multiplied by the number of volume
             // slices for volume jobs. An unset volume slice count gives 0 slices.
             int slices = acq.MeaSettings.NumberOfUsedEnergyLevels;
-            if (acq.CurrentJobType == JobType.VolumeSEM)
+            if (acq.CurrentJobType == JobType.Bulk)
             {
                 slices *= semProjectHelper.SemProjectSettings.VsJobSettings.NumberOfSlicesToPerform ?? 0;
             }
@@ -103,7 +103,7 @@ public class SpaceEstimator
         int thumbnailSize = 0;
         int totalPlanesNum;
         // Compensate VS data which is processed for each volume slice, not only for each energy level and plane: 
-        if (acq.CurrentJobType == JobType.VolumeSEM)
+        if (acq.CurrentJobType == JobType.Bulk)
         {
             // An unset volume slice count gives zero planes.
             totalPlanesNum = numberOfChannels * (semProjectHelper.SemProjectSettings.VsJobSettings.NumberOfSlicesToPerform ?? 0);
@@ -193,7 +193,7 @@ public class SpaceEstimator
             neededFreeSpace += sizeForReferenceTile * totalPlanesNum / numberOfChannels;
             // The current volume slice
             availableFreeSpace += sizeForReferenceTile * maxPlane / numberOfChannels;
-            if (acq.CurrentJobType == JobType.VolumeSEM)
+            if (acq.CurrentJobType == JobType.Bulk)
             {
                 // Compensate VS data which is processed for each volume slice, not only for each energy level and plane: 
                 // For all volume slices:

@@ -371,9 +371,53 @@ namespace Maps.Plugins.Interfaces
         bool HasAcquiredTiles { get; }
         Maps.Plugins.DataTypes.PluginPixelFormat PixelFormat { get; set; }
         TileAcquisitionOrder TileAcquisitionOrder { get; set; }
+        /// <summary>The layer has been taken out of the project.</summary>
+        bool IsDestroyed { get; }
+        ITileCollection Tiles { get; }
+        IList<IChannelDefinition> ChannelDefinitions { get; }
+        /// <summary>The number of times each tile is taken.</summary>
+        int TimeFrames { get; }
 
         void SetScanResolution(int width, int height);
         void GetScanResolution(out int width, out int height);
+    }
+
+    /// <summary>A tile of a layer and where its acquisition stands.</summary>
+    public interface ITile
+    {
+        int Column { get; }
+        int Row { get; }
+        bool Acquired { get; }
+        bool Queued { get; }
+        bool InProgress { get; }
+    }
+
+    /// <summary>The tiles of a layer, by column and row.</summary>
+    public interface ITileCollection : IEnumerable<ITile>
+    {
+        ITile this[int column, int row] { get; }
+    }
+
+    /// <summary>A channel (a detector's image) of a tile layer.</summary>
+    public interface IChannelDefinition
+    {
+    }
+
+    /// <summary>Bytes of a layer's data: those already on disk and those of the whole acquisition.</summary>
+    public struct DataSize
+    {
+        public DataSize(long acquired, long total, long pyramid)
+        {
+            Acquired = acquired;
+            Total = total;
+            Pyramid = pyramid;
+        }
+
+        public long Acquired { get; }
+        public long Total { get; }
+        public long Pyramid { get; }
+
+        public static DataSize operator +(DataSize a, DataSize b) => new DataSize(a.Acquired + b.Acquired, a.Total + b.Total, a.Pyramid + b.Pyramid);
     }
 
     /// <summary>The order in which a tile layer's tiles are taken.</summary>
@@ -676,6 +720,7 @@ namespace Maps.Plugins.Interfaces.Services
     public interface IImageDataService
     {
         string GetImagePath(Guid imageLayerGuid);
+        bool HasTileImage(ITile tile, int plane, int channel, int frame);
     }
 
     /// <summary>A tile layer as the processing tasks name it.</summary>

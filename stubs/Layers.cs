@@ -87,7 +87,13 @@ namespace Maps.Host
         public PluginLength PlaneSpacing { get => Get<PluginLength>(); set => Set(value); }
         public bool HasAcquiredTiles { get => Get<bool>(); set => Set(value); }
         public PluginPixelFormat PixelFormat { get => Get<PluginPixelFormat>(); set => Set(value); }
+        public bool IsDestroyed { get => Get<bool>(); set => Set(value); }
+        public IList<IChannelDefinition> ChannelDefinitions { get; } = new List<IChannelDefinition> { new ChannelDefinition() };
+        public int TimeFrames { get; set; } = 1;
+        public ITileCollection Tiles => tiles ?? (tiles = new TileCollection(this));
         public TileAcquisitionOrder TileAcquisitionOrder { get => Get<TileAcquisitionOrder>(); set => Set(value); }
+
+        TileCollection tiles;
 
         /// <summary>A move or a turn of the layer changes its placement on the stage as a whole.</summary>
         void SetPlacement(object value, [CallerMemberName] string name = null)
@@ -107,6 +113,55 @@ namespace Maps.Host
             width = TilePixelWidth;
             height = TilePixelHeight;
         }
+    }
+
+    public class ChannelDefinition : IChannelDefinition
+    {
+    }
+
+    /// <summary>A tile and where its acquisition stands.</summary>
+    public class Tile : ITile
+    {
+        public Tile(TileLayer layer, int column, int row)
+        {
+            Layer = layer;
+            Column = column;
+            Row = row;
+        }
+
+        public TileLayer Layer { get; }
+        public int Column { get; }
+        public int Row { get; }
+        public bool Acquired { get; set; }
+        public bool Queued { get; set; }
+        public bool InProgress { get; set; }
+    }
+
+    /// <summary>The tiles of the layer's grid, each made when first reached.</summary>
+    public class TileCollection : ITileCollection
+    {
+        readonly TileLayer layer;
+        readonly Dictionary<(int, int), Tile> tiles = new Dictionary<(int, int), Tile>();
+
+        public TileCollection(TileLayer layer)
+        {
+            this.layer = layer;
+        }
+
+        public ITile this[int column, int row] => tiles.TryGetValue((column, row), out var tile) ? tile : tiles[(column, row)] = new Tile(layer, column, row);
+
+        public IEnumerator<ITile> GetEnumerator()
+        {
+            for (int row = 0; row < layer.Rows; row++)
+            {
+                for (int column = 0; column < layer.Columns; column++)
+                {
+                    yield return this[column, row];
+                }
+            }
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class AnnotationLayer : Layer, IAnnotationLayer
@@ -302,7 +357,7 @@ namespace Maps.Host
         public Maps.Common.PerseusBase.IJobDirector JobDirector { get; }
     }
 
-    /// <summary>An image layer's file, in the open project's image folder.</summary>
+    /// <summary>An image layer's file, in the open project's image folder, and which tile images there are.</summary>
     public class ImageDataService : IImageDataService
     {
         readonly IApplicationService applicationService;
@@ -314,6 +369,10 @@ namespace Maps.Host
 
         public string GetImagePath(Guid imageLayerGuid) =>
             Path.Combine(applicationService.CurrentProject.FileSystemLocation, "Images", imageLayerGuid + ".tif");
+
+        /// <summary>An acquired tile has an image of each of its layer's planes, channels and times.</summary>
+        public bool HasTileImage(ITile tile, int plane, int channel, int frame) =>
+            tile.Acquired && tile is Tile t && t.Layer.PlaneInfos.ContainsKey(plane) && channel < t.Layer.ChannelDefinitions.Count && frame < t.Layer.TimeFrames;
     }
 
     /// <summary>

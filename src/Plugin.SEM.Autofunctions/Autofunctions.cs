@@ -38,6 +38,7 @@ namespace Plugin.SEM.Autofunctions
         /// <summary>The fields of view the registration is tried at, in meters; 0 is the tile's own.</summary>
         public double[] HFWsToUse { get; set; }
         public bool PreferRegistrationRobustnessOverSpeed { get; set; }
+        public Rendario.Applications.SAL.ScanResolution Resolution { get; set; } = new Rendario.Applications.SAL.ScanResolution(512, 512);
 
         public void CopyFrom(ISettings settings)
         {
@@ -50,6 +51,7 @@ namespace Plugin.SEM.Autofunctions
             Prefix = other.Prefix;
             HFWsToUse = other.HFWsToUse;
             PreferRegistrationRobustnessOverSpeed = other.PreferRegistrationRobustnessOverSpeed;
+            Resolution = other.Resolution;
         }
     }
 

@@ -39,6 +39,8 @@ namespace Plugin.SEM.Interfaces
         int ImagesToTryRegisterBackwards { get; set; }
         double[] HFWsToUse { get; set; }
         bool PreferRegistrationRobustnessOverSpeed { get; set; }
+        /// <summary>The size of the reference image that the tiles are registered to.</summary>
+        Rendario.Applications.SAL.ScanResolution Resolution { get; set; }
     }
 
     /// <summary>An autofunction that can run on the microscope, with its settings.</summary>

@@ -65,6 +65,7 @@ namespace Plugin.SEM.Interfaces
         bool PerformImageNormalization { get; set; }
         double ImageNormalizationClipping { get; set; }
         bool Deconvolution { get; set; }
+        bool Registration { get; }
         string RegistrationTransformType { get; set; }
         bool Blending { get; set; }
         bool PreferLessExposedPixels { get; set; }

@@ -20,6 +20,7 @@ namespace Plugin.SEM.Interfaces
         StageSettings Stage { get; }
         StabilizationSettings Stabilization { get; }
         TemplatesSettings TemplatesSettings { get; }
+        ProcessingSettings Processing { get; }
     }
 
     public interface ISemSettingsServiceNoExtDep

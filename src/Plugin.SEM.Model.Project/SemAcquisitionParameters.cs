@@ -65,6 +65,8 @@ namespace Plugin.SEM.Model.Project
         [DataMember]
         public global::Plugin.SEM.Datastructures.Enums.VacuumMode TemplateVacuumMode { get => Get() ?? global::Plugin.SEM.Datastructures.Enums.VacuumMode.Unknown; set => Set(value); }
 
+        public bool IsFocusStackEnabled => FocusSettings.FocusStackingData.IsFocusStackEnabled;
+
         /// <summary>The tiles of a mask that are acquired.</summary>
         [DataMember]
         public bool MaskSelected { get => Get() ?? false; set => Set(value); }
@@ -193,6 +195,8 @@ namespace Plugin.SEM.Model.Project
         public double ImageNormalizationClipping { get => Get() ?? 0.0; set => Set(value); }
         [DataMember]
         public bool Deconvolution { get => Get() ?? false; set => Set(value); }
+        /// <summary>The planes of a stack are registered to each other when a transform type is chosen.</summary>
+        public bool Registration => !string.IsNullOrEmpty(RegistrationTransformType);
         [DataMember]
         public string RegistrationTransformType { get => Get(); set => Set(value); }
         [DataMember]

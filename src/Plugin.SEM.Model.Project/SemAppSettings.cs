@@ -33,6 +33,9 @@ namespace Plugin.SEM.Model.Project
         [DataMember]
         public TemplatesSettings TemplatesSettings { get => Get(); set => Set(value); }
 
+        [DataMember]
+        public ProcessingSettings Processing { get => Get(); set => Set(value); }
+
         [OnDeserializing]
         private void OnDeserializing(StreamingContext context)
         {
@@ -46,6 +49,7 @@ namespace Plugin.SEM.Model.Project
             Stage = new StageSettings();
             Stabilization = new StabilizationSettings();
             TemplatesSettings = new TemplatesSettings();
+            Processing = new ProcessingSettings();
         }
     }
 
@@ -151,5 +155,17 @@ namespace Plugin.SEM.Model.Project
         /// <summary>The template that new tile layers take, for each chamber vacuum.</summary>
         [DataMember]
         public Dictionary<VacuumMode, Guid> DefaultTemplates { get => Get() ?? (DefaultTemplates = new Dictionary<VacuumMode, Guid>()); set => Set(value); }
+    }
+
+    [DataContract]
+    public class ProcessingSettings : BindableBase
+    {
+        /// <summary>The processing keeps a small image of each tile.</summary>
+        [DataMember]
+        public bool CreateThumbnails { get => Get() ?? false; set => Set(value); }
+
+        /// <summary>In pixels.</summary>
+        [DataMember]
+        public int ThumbnailsWidth { get => Get() ?? 256; set => Set(value); }
     }
 }

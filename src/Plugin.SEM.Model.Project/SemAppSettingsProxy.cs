@@ -41,6 +41,8 @@ namespace Plugin.SEM.Model.Project
 
         public TemplatesSettings TemplatesSettings => backingObject.TemplatesSettings;
 
+        public ProcessingSettings Processing => backingObject.Processing;
+
         private void BackingObject_PropertyChanged(object sender, PropertyChangedEventArgs e) => PropertyChanged?.Invoke(this, e);
     }
 }

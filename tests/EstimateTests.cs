@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using System.Threading;
+using Maps.Host;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Services.Layers.DataCache;
+using Moq;
+using Plugin.SEM.Interfaces;
+using Plugin.SEM.Model.Project;
+using Rendario.Applications.Perseus.Plugin.SEM.Manager;
+using Unity;
+using Xunit;
+
+/// <summary>The disk space that a tile layer and the project take, with a mock of the microscope manager.</summary>
+[Collection("Instrument")]
+public class EstimateTests
+{
+    [Fact]
+    public void SpaceIsCountedForTheAcquiredTilesAndNeededForAllTilesToComeAndTheProjectAddsItsExtras()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            start.Host.Container.RegisterInstance(new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock }.Object);
+            start.Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+            var estimator = start.Host.GetService<SpaceEstimator>();
+            var layer = (TileLayer)start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Rows = 1, Columns = 2 });
+            var parameters = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(layer);
+            layer.SetScanResolution(1000, 1000);
+            ((Dictionary<int, IPlaneInfo>)layer.PlaneInfos)[0] = null;
+            ((Tile)layer.Tiles[0, 0]).Acquired = true;
+            ((Tile)layer.Tiles[1, 0]).Queued = true;
+
+            var size = estimator.EstimateDataSize(layer, CancellationToken.None).Result;
+            Assert.Equal((1038000L, 2076000L), (size.Acquired, size.Total));
+            Assert.Equal(2076000L + 10240 + 4000000, estimator.EstimateProjectDataSize(null, new List<ITileLayer> { layer }, CancellationToken.None).Result);
+
+            parameters.ReducedAreaParameters.IsUsed = true;
+            parameters.ReducedAreaParameters.Location = new ReducedAreaLoc(0, 0, 0.5, 1);
+            Assert.Equal(2 * 538000L, estimator.EstimateDataSize(layer, CancellationToken.None).Result.Total);
+        }
+    }
+}
