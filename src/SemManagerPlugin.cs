@@ -33,6 +33,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterFactory<IJobTypeService>(c => c.Resolve<ISemProjectHelper>().JobTypeService);
             container.RegisterSingleton<TemplateManager>();
             container.RegisterSingleton<SpaceEstimator>();
+            container.RegisterSingleton<ITimeEstimator, TimeEstimator>();
             container.RegisterSingleton<LayersSynchronizer>();
             container.RegisterSingleton<SemTileLayerCollectionSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();

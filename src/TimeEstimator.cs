@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rendario.Applications.Perseus.Plugin.SEM.Interfaces.Extensions;
 using Rendario.Common.Metadata;
 using Rendario.Common.Quantities;
 using Rendario.Types;
@@ -75,7 +74,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             // This guard matches the one in EstimateSingleCutAcquisitionTime, but forceComputation
             // is never applied here.
-            if (targetedTileLayer == null || (targetedTileLayer.AllTilesAreAcquired && tileSetParameters.CurrentJobType == JobType.AcquireRemaining) 
+            if (targetedTileLayer == null || (targetedTileLayer.AllTilesAreAcquired && tileSetParameters.CurrentJobType == JobType.Mea) 
                 || !tileSetParameters.IsSelectedForAcquisition)
             {
                 return 0;
@@ -259,7 +258,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// Cut time for the tiles of one grid: each tile's scan time plus stage settling,
         /// multiplied by the number of planned tiles, plus energy-switch and per-tile-per-energy
         /// overhead. Returns 0 when the grid is missing, not selected, or has nothing left under
-        /// AcquireRemaining. forceComputation skips those checks and also counts tiles that are
+        /// the Mea job type, which takes the remaining tiles. forceComputation skips those checks and also counts tiles that are
         /// already acquired.
         /// </summary>
         private long EstimateSingleCutAcquisitionTime(Guid layerGuid, bool forceComputation = false)
@@ -267,7 +266,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             ITileLayer targetedTileLayer = semProjectHelper.FindTilelayer(layerGuid);
             SemAcquisitionParameters tileSetParameters = tileLayerDataCache.GetParameters(targetedTileLayer);
 
-            if (targetedTileLayer == null || (!forceComputation && ((targetedTileLayer.AllTilesAreAcquired && tileSetParameters.CurrentJobType == JobType.AcquireRemaining) 
+            if (targetedTileLayer == null || (!forceComputation && ((targetedTileLayer.AllTilesAreAcquired && tileSetParameters.CurrentJobType == JobType.Mea) 
                 || !tileSetParameters.IsSelectedForAcquisition)))
             {
                 return 0;
@@ -481,9 +480,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// Reason for this is that thease tiles are not supposed to be part of the analysis, but we don't want to change current, working thing</param>
         private bool IsTilePlannedForAcquisition(ITile tile, SemAcquisitionParameters parameters, bool forceComputation = false)
         {
-            // AcquireAll and forced computation also count tiles that are already acquired. Other
+            // The Bulk job type, which takes every tile at each cut, and forced computation also
+            // count tiles that are already acquired. Other
             // job types count only queued or running tiles.
-            if (parameters.CurrentJobType == JobType.AcquireAll || forceComputation)
+            if (parameters.CurrentJobType == JobType.Bulk || forceComputation)
             {
                 return tile.Queued || tile.InProgress || tile.Acquired;
             }

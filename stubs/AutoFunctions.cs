@@ -43,20 +43,34 @@ namespace AutoFunctionLibrarySem.Interfaces.Structures
     {
         /// <summary>The member of an enumeration that a library type name names.</summary>
         public static T As<T>(this string typeName) where T : struct => (T)Enum.Parse(typeof(T), typeName);
+
+        /// <summary>The member of an enumeration of the same name; a member of that enumeration itself stays as it is.</summary>
+        public static T As<T>(this Enum type) where T : struct => type is T same ? same : type.ToString().As<T>();
     }
 }
 
 namespace AutoFunctionLibrarySem.Interfaces.Types
 {
-    /// <summary>The library's kinds of settings.</summary>
+    /// <summary>The library's kinds of functions and steps; the automatic functions are named after the step they do.</summary>
     public enum AutoFunctionType
     {
-        AutoFocus,
-        AutoStigmator,
-        AutoStigmatorCentering,
-        AutoLensAlignment,
-        AutoContrastBrightness,
-        AutoSourceTilt
+        Focus,
+        Stigmation,
+        Brightness,
+        Contrast,
+        Astigmatizm,
+        Wobbler,
+        AutoWobbler,
+        StageMovement,
+        LensAlignment,
+        StigmatorCentering,
+        ContrastBrightness,
+        SourceTilt,
+        PositionAlignment,
+        AutoFocus = Focus,
+        AutoStigmator = Stigmation,
+        AutoLensAlignment = LensAlignment,
+        AutoStigmatorCentering = StigmatorCentering
     }
 }
 
@@ -64,8 +78,7 @@ namespace AutoFunctionLibrarySem.Interfaces.Settings
 {
     public interface ISettings
     {
-        /// <summary>The name of the settings' <see cref="AutoFunctionType"/>.</summary>
-        string Type { get; }
+        AutoFunctionType Type { get; }
 
         void CopyFrom(ISettings settings);
     }
@@ -96,12 +109,12 @@ namespace AutoFunctionLibrarySem.Interfaces.Settings
     {
         public Settings(AutoFunctionType type)
         {
-            Type = type.ToString();
+            Type = type;
             ReducedAreaLocation = new ReducedAreaLocation();
         }
 
         [System.Runtime.Serialization.DataMember]
-        public string Type { get; private set; }
+        public AutoFunctionType Type { get; private set; }
 
         [System.Runtime.Serialization.DataMember]
         public ReducedAreaLocation ReducedAreaLocation { get; private set; }
@@ -163,8 +176,8 @@ namespace AutoFunctionLibrarySem
             new FunctionDescription { Name = "AutoStigmator", Type = "Stigmator", Description = "Stigmation", SettingsType = AutoFunctionType.AutoStigmator },
             new FunctionDescription { Name = "AutoStigmatorCentering", Type = "StigmatorCentering", Description = "Stigmator centering", SettingsType = AutoFunctionType.AutoStigmatorCentering },
             new FunctionDescription { Name = "AutoLensAlignment", Type = "LensAlignment", Description = "Lens alignment", SettingsType = AutoFunctionType.AutoLensAlignment },
-            new FunctionDescription { Name = "AutoContrastBrightness", Type = "ContrastBrightness", Description = "Contrast and brightness", SettingsType = AutoFunctionType.AutoContrastBrightness },
-            new FunctionDescription { Name = "AutoSourceTilt", Type = "SourceTilt", Description = "Source tilt", SettingsType = AutoFunctionType.AutoSourceTilt }
+            new FunctionDescription { Name = "AutoContrastBrightness", Type = "ContrastBrightness", Description = "Contrast and brightness", SettingsType = AutoFunctionType.ContrastBrightness },
+            new FunctionDescription { Name = "AutoSourceTilt", Type = "SourceTilt", Description = "Source tilt", SettingsType = AutoFunctionType.SourceTilt }
         };
 
         public AutoFunctionLibrary(IMicroscope microscope, IConnection connection, string localSettingsPath)

@@ -373,6 +373,7 @@ namespace Maps.Plugins.Interfaces
         TileAcquisitionOrder TileAcquisitionOrder { get; set; }
         /// <summary>The layer has been taken out of the project.</summary>
         bool IsDestroyed { get; }
+        bool AllTilesAreAcquired { get; }
         ITileCollection Tiles { get; }
         IList<IChannelDefinition> ChannelDefinitions { get; }
         /// <summary>The number of times each tile is taken.</summary>
@@ -390,6 +391,19 @@ namespace Maps.Plugins.Interfaces
         bool Acquired { get; }
         bool Queued { get; }
         bool InProgress { get; }
+    }
+
+    /// <summary>The place of a tile in its layer's grid.</summary>
+    public struct TileCoord
+    {
+        public TileCoord(int column, int row)
+        {
+            Column = column;
+            Row = row;
+        }
+
+        public int Column { get; set; }
+        public int Row { get; set; }
     }
 
     /// <summary>The tiles of a layer, by column and row.</summary>

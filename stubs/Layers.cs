@@ -91,6 +91,7 @@ namespace Maps.Host
         public IList<IChannelDefinition> ChannelDefinitions { get; } = new List<IChannelDefinition> { new ChannelDefinition() };
         public int TimeFrames { get; set; } = 1;
         public ITileCollection Tiles => tiles ?? (tiles = new TileCollection(this));
+        public bool AllTilesAreAcquired => Tiles.All(t => t.Acquired);
         public TileAcquisitionOrder TileAcquisitionOrder { get => Get<TileAcquisitionOrder>(); set => Set(value); }
 
         TileCollection tiles;

@@ -40,4 +40,41 @@ public class EstimateTests
             Assert.Equal(2 * 538000L, estimator.EstimateDataSize(layer, CancellationToken.None).Result.Total);
         }
     }
+
+    [Fact]
+    public void TimeIsEstimatedForATileTheTilesToComeAndTheSerialJobsCuts()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            start.Host.Container.RegisterInstance(new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock }.Object);
+            start.Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+            var estimator = start.Host.GetService<ITimeEstimator>();
+            var helper = start.Host.GetService<ISemProjectHelper>();
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
+            var layer = (TileLayer)start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Rows = 1, Columns = 2 });
+            var parameters = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(layer);
+            parameters.IsSelectedForAcquisition = true;
+            parameters.DwellTime = new Rendario.Types.Dwell(1e-6);
+            parameters.ScanResolution = new Rendario.Applications.SAL.ScanResolution(1000, 1000);
+            foreach (Tile tile in layer.Tiles)
+            {
+                tile.Queued = true;
+            }
+
+            Assert.Equal(1.35, estimator.EstimateSingleTileAcquisitionTime(layer.Guid), 9);
+            Assert.Equal(7, estimator.EstimateTotalTilesetAcquisitionTime(layer.Guid));
+
+            parameters.CurrentJobType = Plugin.SEM.Interfaces.Enums.JobType.Bulk;
+            ((VsJobSettings)helper.SemProjectSettings.VsJobSettings).NumberOfSlicesToPerform = 10;
+            Assert.Equal(237, estimator.EstimateTotalSBFIAcquisitionTime());
+
+            parameters.CurrentJobType = Plugin.SEM.Interfaces.Enums.JobType.Mea;
+            foreach (Tile tile in layer.Tiles)
+            {
+                (tile.Queued, tile.Acquired) = (false, true);
+            }
+            Assert.Equal(0, estimator.EstimateTotalTilesetAcquisitionTime(layer.Guid));
+        }
+    }
 }

@@ -1,6 +1,7 @@
 namespace Maps.Plugin.SEM.API
 {
     using System.Collections.Generic;
+    using Maps.Plugin.SEM.API.Injectables;
     using Maps.Plugin.SEM.API.Services.Interfaces;
 
     /// <summary>The SEM plug-in's interface to other plug-ins: the services where they register what they add.</summary>
@@ -9,6 +10,18 @@ namespace Maps.Plugin.SEM.API
         public static SemApi Current { get; } = new SemApi();
 
         public ExternalTileSetTemplateService ExternalTileSetTemplateService { get; } = new ExternalTileSetTemplateService();
+
+        public ExternalTimeEstimationService ExternalTimeEstimationService { get; } = new ExternalTimeEstimationService();
+    }
+
+    /// <summary>What other plug-ins add to the time a tile takes.</summary>
+    public class ExternalTimeEstimationService
+    {
+        private readonly List<IExternalTileTimeEstimation> estimations = new List<IExternalTileTimeEstimation>();
+
+        public void RegisterExternalTileTimeEstimation(IExternalTileTimeEstimation estimation) => estimations.Add(estimation);
+
+        public IEnumerable<IExternalTileTimeEstimation> GetExternalTileTimeEstimations() => estimations.ToArray();
     }
 
     /// <summary>The template handlers that other plug-ins register: they add their own factory templates and follow the SEM templates.</summary>

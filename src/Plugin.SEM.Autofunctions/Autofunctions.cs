@@ -27,7 +27,7 @@ namespace Plugin.SEM.Autofunctions
 
     public class PositionAlignmentSettings : IPositionAlignmentSettings
     {
-        public string Type => nameof(AutofunctionType.PositionAlignment);
+        public AutoFunctionLibrarySem.Interfaces.Types.AutoFunctionType Type => AutoFunctionLibrarySem.Interfaces.Types.AutoFunctionType.PositionAlignment;
         public double MaxInterRegistrationDifference { get; set; }
         public double RegistrationMethodDifferenceThreshold { get; set; }
         public double MinConfidenceThreshold { get; set; }
@@ -37,6 +37,8 @@ namespace Plugin.SEM.Autofunctions
         public string Prefix { get; set; }
         /// <summary>The fields of view the registration is tried at, in meters; 0 is the tile's own.</summary>
         public double[] HFWsToUse { get; set; }
+        /// <summary>In seconds.</summary>
+        public double DwellTime { get; set; } = 1e-6;
         public bool PreferRegistrationRobustnessOverSpeed { get; set; }
         public Rendario.Applications.SAL.ScanResolution Resolution { get; set; } = new Rendario.Applications.SAL.ScanResolution(512, 512);
 
@@ -52,6 +54,7 @@ namespace Plugin.SEM.Autofunctions
             HFWsToUse = other.HFWsToUse;
             PreferRegistrationRobustnessOverSpeed = other.PreferRegistrationRobustnessOverSpeed;
             Resolution = other.Resolution;
+            DwellTime = other.DwellTime;
         }
     }
 

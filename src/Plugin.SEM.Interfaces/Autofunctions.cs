@@ -41,6 +41,8 @@ namespace Plugin.SEM.Interfaces
         bool PreferRegistrationRobustnessOverSpeed { get; set; }
         /// <summary>The size of the reference image that the tiles are registered to.</summary>
         Rendario.Applications.SAL.ScanResolution Resolution { get; set; }
+        /// <summary>The dwell time of the reference image, in seconds.</summary>
+        double DwellTime { get; set; }
     }
 
     /// <summary>An autofunction that can run on the microscope, with its settings.</summary>

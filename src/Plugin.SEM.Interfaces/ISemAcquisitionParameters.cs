@@ -151,6 +151,7 @@ namespace Plugin.SEM.Interfaces
     public interface ISelectedTileList
     {
         Guid Guid { get; }
+        IEnumerable<TileCoord> SelectedTiles { get; }
     }
 
     /// <summary>The serial block face job's settings: the cuts planned and done.</summary>
@@ -161,6 +162,11 @@ namespace Plugin.SEM.Interfaces
         double SliceThickness { get; }
         /// <summary>The depth cut so far, in meters.</summary>
         double TotalDepthOfCuts { get; }
+        /// <summary>The knife's positions and its speed while cutting, in meters and meters per second.</summary>
+        double KnifeBeforeSlice { get; }
+        double KnifeAfterSlice { get; }
+        double KnifeParkPosition { get; }
+        double CuttingVelocity { get; }
     }
 
     /// <summary>One energy level of a multi-energy acquisition: the beam and the optics it is taken with.</summary>

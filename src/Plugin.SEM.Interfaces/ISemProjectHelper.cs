@@ -23,6 +23,8 @@ namespace Plugin.SEM.Interfaces
         ISemAcquisitionParameters GetTilesetParameters(ITileLayer srcLayer);
         /// <summary>The project's tile layers that the plug-in keeps parameters for.</summary>
         List<ITileLayer> GetAllTileLayers();
+        /// <summary>The serial block face tile layers picked for acquisition.</summary>
+        List<ITileLayer> GetSBFITileLayersCheckedForAcquisition();
         int CompareTilelayersWithRespectToAcquisitionOrder(ITileLayer x, ITileLayer y);
     }
 }

@@ -11,6 +11,14 @@ namespace Plugin.SEM.Interfaces
         IVsJobSettings VsJobSettings { get; }
     }
 
+    /// <summary>How long acquisitions take, in seconds.</summary>
+    public interface ITimeEstimator
+    {
+        double EstimateSingleTileAcquisitionTime(Guid layerGuid);
+        long EstimateTotalTilesetAcquisitionTime(Guid layerGuid);
+        long EstimateTotalSBFIAcquisitionTime();
+    }
+
     /// <summary>The annotation layer that marks the area checked for debris after a cut.</summary>
     public interface ISurfaceAnalysisAreaParameters
     {

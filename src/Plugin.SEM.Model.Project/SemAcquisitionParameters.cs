@@ -266,7 +266,16 @@ namespace Plugin.SEM.Model.Project
         [DataMember]
         public Guid Guid { get; set; } = Guid.NewGuid();
 
-        public void CopyFrom(ISelectedTileList other) => Guid = other.Guid;
+        [DataMember]
+        public List<TileCoord> SelectedTiles { get; set; } = new List<TileCoord>();
+
+        IEnumerable<TileCoord> ISelectedTileList.SelectedTiles => SelectedTiles;
+
+        public void CopyFrom(ISelectedTileList other)
+        {
+            Guid = other.Guid;
+            SelectedTiles = other.SelectedTiles.ToList();
+        }
     }
 
     [DataContract]

@@ -124,6 +124,10 @@ namespace Plugin.SEM.Model.Project
 
         [DataMember]
         public double ScanRotationPrecision_deg { get => Get() ?? 0.1; set => Set(value); }
+
+        /// <summary>The wait after the stage has reached a tile.</summary>
+        [DataMember]
+        public int SettlingTime_ms { get => Get() ?? 500; set => Set(value); }
     }
 
     /// <summary>The thresholds of the image registration that keeps the tiles of a stack aligned.</summary>

@@ -81,6 +81,22 @@ namespace Plugin.SEM.Model.Project
 
         [DataMember]
         public SurfaceAnalysisAreaParameters SurfaceAnalysisAreaParameters { get => Get(); set => Set(value); }
+
+        /// <summary>The knife's position where a cut begins, in meters.</summary>
+        [DataMember]
+        public double KnifeBeforeSlice { get => Get() ?? 1.5e-3; set => Set(value); }
+
+        /// <summary>The knife's position where a cut ends, in meters.</summary>
+        [DataMember]
+        public double KnifeAfterSlice { get => Get() ?? -1.5e-3; set => Set(value); }
+
+        /// <summary>The knife's position out of the beam's way, in meters.</summary>
+        [DataMember]
+        public double KnifeParkPosition { get => Get() ?? -4e-3; set => Set(value); }
+
+        /// <summary>In meters per second.</summary>
+        [DataMember]
+        public double CuttingVelocity { get => Get() ?? 0.5e-3; set => Set(value); }
     }
 
     [DataContract]
