@@ -34,6 +34,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<TemplateManager>();
             container.RegisterSingleton<SpaceEstimator>();
             container.RegisterSingleton<ITimeEstimator, TimeEstimator>();
+            container.RegisterSingleton<IProcessingStatusService, ProcessingStatusService>();
             container.RegisterSingleton<LayersSynchronizer>();
             container.RegisterSingleton<SemTileLayerCollectionSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();

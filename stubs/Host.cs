@@ -60,6 +60,7 @@ namespace Maps.Host
             Container.RegisterSingleton<IMapsInteroperability, MapsInteroperability>();
             Container.RegisterSingleton<IFocalReferencePlaneService, FocalReferencePlaneService>();
             Container.RegisterSingleton<Maps.Licensing.Interfaces.ILicenseService, LicenseService>();
+            Container.RegisterSingleton<IProcessingManagerService, ProcessingManagerService>();
             Container.RegisterSingleton<ISelectionService, SelectionService>();
             Container.RegisterSingleton<ITileSetTemplatesService, TileSetTemplatesService>();
             Container.RegisterSingleton<Maps.Plugins.ViewModels.Messaging.IEventAggregator, EventAggregator>();
@@ -151,7 +152,7 @@ namespace Maps.Host
 
         public event System.ComponentModel.PropertyChangedEventHandler ParametersChanged;
 
-        public T GetParameters(ITileLayer layer)
+        public T GetParameters(ILayer layer)
         {
             lock (parameters)
             {
@@ -374,6 +375,9 @@ namespace Maps.Plugins.Interfaces
         /// <summary>The layer has been taken out of the project.</summary>
         bool IsDestroyed { get; }
         bool AllTilesAreAcquired { get; }
+        /// <summary>The index of the layer's first plane and the number of planes from it to the last.</summary>
+        int FirstPlaneIndex { get; set; }
+        uint Planes { get; set; }
         ITileCollection Tiles { get; }
         IList<IChannelDefinition> ChannelDefinitions { get; }
         /// <summary>The number of times each tile is taken.</summary>
@@ -609,6 +613,7 @@ namespace Maps.Plugins.Interfaces.Services
     /// <summary>A project: its name and its folder.</summary>
     public interface IProject
     {
+        Guid Guid { get; }
         string DisplayName { get; }
         string FileSystemLocation { get; }
     }
@@ -761,11 +766,44 @@ namespace Maps.Plugins.Interfaces.Services
         int AlreadyProcessedCount { get; }
     }
 
+    /// <summary>A task's state as the host tells it to plug-ins.</summary>
+    public enum TaskState
+    {
+        Unknown,
+        Inserted,
+        Active,
+        Completed,
+        Skipped,
+        Failed,
+        Cancelled
+    }
+
+    /// <summary>A processing task as the host tells it to plug-ins: its layer, parameters and state.</summary>
+    public interface ITaskInfo
+    {
+        Guid ID { get; }
+        Guid LayerGuid { get; }
+        BraroTec.ProcessingService.TaskDefinitions.TaskParameters Parameters { get; }
+        TaskState State { get; }
+    }
+
     /// <summary>The processing server as the host hands it to plug-ins.</summary>
     public interface IProcessingManagerService
     {
+        event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<bool>> AvailabilityChanged;
+        event EventHandler<bool> LoadingStatusChanged;
+        /// <summary>The tasks of the server, all at once, after it has loaded them.</summary>
+        event EventHandler<IList<BraroTec.ProcessingService.TaskDefinitions.DataStructures.TaskInfo>> TasksLoaded;
+        event EventHandler<BraroTec.ProcessingService.TaskDefinitions.Events.TaskEventArgs> TaskStateChanged;
+        event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<ITaskInfo>> TaskProcessingChanged;
+
+        bool IsAvailable { get; }
+
         /// <summary>The layer's task group, or null when no task was submitted for it.</summary>
         ITaskGroupInfo GetTaskGroupInfo(TileLayerInfo tileLayer);
+
+        /// <summary>The project and the layer that a task's grouping tag names.</summary>
+        bool TryParseTag(string groupingTag, out Guid projectGuid, out Guid layerGuid);
     }
 }
 
@@ -807,7 +845,8 @@ namespace Maps.Plugins.Services.Layers.DataCache
         /// <summary>Raised when a layer's parameters change; the sender is the parameters.</summary>
         event System.ComponentModel.PropertyChangedEventHandler ParametersChanged;
 
-        T GetParameters(ITileLayer layer);
+        /// <summary>The layer's parameters, or null when the plug-in keeps none for it.</summary>
+        T GetParameters(ILayer layer);
         T GetOrCreateParameters(ITileLayer layer);
     }
 

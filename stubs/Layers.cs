@@ -92,6 +92,8 @@ namespace Maps.Host
         public int TimeFrames { get; set; } = 1;
         public ITileCollection Tiles => tiles ?? (tiles = new TileCollection(this));
         public bool AllTilesAreAcquired => Tiles.All(t => t.Acquired);
+        public int FirstPlaneIndex { get => Get<int>(); set => Set(value); }
+        public uint Planes { get => Get<uint>(); set => Set(value); }
         public TileAcquisitionOrder TileAcquisitionOrder { get => Get<TileAcquisitionOrder>(); set => Set(value); }
 
         TileCollection tiles;
@@ -313,12 +315,18 @@ namespace Maps.Host
     /// <summary>A project: its name and its folder.</summary>
     public class Project : IProject
     {
+        /// <summary>A project is known by its folder, so opening the folder again gives the same Guid.</summary>
         public Project(string fileSystemLocation)
         {
             FileSystemLocation = fileSystemLocation;
             DisplayName = Path.GetFileName(fileSystemLocation);
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                Guid = new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(fileSystemLocation))));
+            }
         }
 
+        public Guid Guid { get; }
         public string DisplayName { get; }
         public string FileSystemLocation { get; }
     }

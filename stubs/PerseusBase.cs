@@ -138,12 +138,12 @@ namespace Rendario.Applications.Perseus.Base.Types
         {
         }
 
-        public EventArgs(T value)
+        public EventArgs(T data)
         {
-            Value = value;
+            Data = data;
         }
 
-        public T Value { get; }
+        public T Data { get; }
     }
 
     /// <summary>A stage position; an axis without a value is not given.</summary>

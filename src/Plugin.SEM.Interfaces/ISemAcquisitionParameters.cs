@@ -71,12 +71,18 @@ namespace Plugin.SEM.Interfaces
         bool PreferLessExposedPixels { get; set; }
 
         void ResetProcessing(bool resetAmiraPrecompute);
+
+        /// <summary>A plane left marked as being processed is no longer so: the work that was on it ended.</summary>
+        void ConsolidateProcessing();
     }
 
     /// <summary>The processing state of one plane.</summary>
     public interface ISemPlaneInfo
     {
+        int PlaneIndex { get; }
         bool IsDeleted { get; }
+        bool IsProcessed { get; set; }
+        bool IsBeingProcessed { get; set; }
     }
 
     /// <summary>The part of the field that is acquired, when only a part is.</summary>

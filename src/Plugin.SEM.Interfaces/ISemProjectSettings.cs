@@ -11,6 +11,16 @@ namespace Plugin.SEM.Interfaces
         IVsJobSettings VsJobSettings { get; }
     }
 
+    /// <summary>The processing state of the planes, followed from the processing server's tasks.</summary>
+    public interface IProcessingStatusService : INotifyPropertyChanged
+    {
+        event EventHandler<Plugin.SEM.Interfaces.EventArgs.PlaneStatusUpdateEventArgs> SemPlaneInfoChanged;
+
+        bool IsProcessingLoading { get; }
+
+        void TriggerSemPlaneInfoChanged(System.Collections.Generic.IEnumerable<ISemPlaneInfo> semPlaneInfos, Maps.Plugins.Interfaces.ITileLayer tileLayer);
+    }
+
     /// <summary>How long acquisitions take, in seconds.</summary>
     public interface ITimeEstimator
     {

@@ -178,6 +178,24 @@ namespace Plugin.SEM.Model.Project
         public int ReferenceEnergyIndex { get => Get() ?? 0; set => Set(value); }
     }
 
+    /// <summary>The processing state of an acquired plane, and whether it is to be processed, for the 3D viewer too.</summary>
+    public class SemPlaneInfo : ISemPlaneInfo
+    {
+        public SemPlaneInfo(int planeIndex, bool needsProcessing, bool needsAmiraProcessing)
+        {
+            PlaneIndex = planeIndex;
+            NeedsProcessing = needsProcessing;
+            NeedsAmiraProcessing = needsAmiraProcessing;
+        }
+
+        public int PlaneIndex { get; }
+        public bool NeedsProcessing { get; set; }
+        public bool NeedsAmiraProcessing { get; set; }
+        public bool IsDeleted { get; set; }
+        public bool IsProcessed { get; set; }
+        public bool IsBeingProcessed { get; set; }
+    }
+
     /// <summary>The processing state of a tile set's planes.</summary>
     [DataContract]
     public class ProcessingParameters : BindableBase, IProcessingParameters
@@ -203,6 +221,14 @@ namespace Plugin.SEM.Model.Project
         public bool Blending { get => Get() ?? false; set => Set(value); }
         [DataMember]
         public bool PreferLessExposedPixels { get => Get() ?? false; set => Set(value); }
+
+        public void ConsolidateProcessing()
+        {
+            foreach (var plane in PlaneInfos.Values)
+            {
+                plane.IsBeingProcessed = false;
+            }
+        }
 
         /// <summary>Forgets the processing state of every plane; with the 3D viewer's precompute, it is no longer held back.</summary>
         public void ResetProcessing(bool resetAmiraPrecompute)

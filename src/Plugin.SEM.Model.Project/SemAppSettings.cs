@@ -171,5 +171,9 @@ namespace Plugin.SEM.Model.Project
         /// <summary>In pixels.</summary>
         [DataMember]
         public int ThumbnailsWidth { get => Get() ?? 256; set => Set(value); }
+
+        /// <summary>The processing also prepares the 3D viewer's data of each plane.</summary>
+        [DataMember]
+        public bool AmiraPrecomputeEnabled { get => Get() ?? false; set => Set(value); }
     }
 }

@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using System.Linq;
+using BraroTec.ProcessingService.TaskDefinitions;
+using BraroTec.ProcessingService.TaskDefinitions.Enums;
+using Maps.Host;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Services.Layers.DataCache;
+using Moq;
+using Plugin.SEM.Interfaces;
+using Plugin.SEM.Model.Project;
+using Rendario.Applications.Perseus.Plugin.SEM.Manager;
+using Unity;
+using Xunit;
+
+/// <summary>The planes' processing state, followed from the processing server's tasks, with a mock of the microscope manager.</summary>
+[Collection("Instrument")]
+public class ProcessingStatusTests
+{
+    [Fact]
+    public void ACutsPlanesAreInProcessingWhileItsLastTaskRunsAndProcessedWhenItEnds()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            start.Host.Container.RegisterInstance(new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock }.Object);
+            start.Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+            var status = (ProcessingStatusService)start.Host.GetService<IProcessingStatusService>();
+            var project = new Project(folder.Path);
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = project;
+            var layer = (TileLayer)start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "A" });
+            var parameters = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(layer);
+            foreach (var plane in new[] { 0, 1, 2, 3 })
+            {
+                ((Dictionary<int, IPlaneInfo>)layer.PlaneInfos)[plane] = null;
+                parameters.ProcessingParameters.PlaneInfos[plane] = new SemPlaneInfo(plane, true, true);
+            }
+            layer.Planes = 4;
+            ((SelectionService)start.Host.GetService<ISelectionService>()).CurrentLayer = layer;
+            var seen = new List<string>();
+            status.SemPlaneInfoChanged += (s, e) => seen.Add(string.Concat(e.SemPlaneInfos.Select(p => p.IsProcessed ? "P" : p.IsBeingProcessed ? "r" : ".")));
+            var ranges = new List<string>();
+            status.PropertyChanged += (s, e) => ranges.Add(string.Join(",", status.ProcessingPlanesRanges.Select(r => $"{r.Min}-{r.Max}")));
+            var server = (ProcessingManagerService)start.Host.GetService<IProcessingManagerService>();
+
+            server.TryEnqueueTask(new TileLayerInfo(layer.Guid, "A"), new StitchingAndStackRegistrationTaskParameters { CutIndex = 1, NumberOfEnergies = 1 }, out _, TaskPriority.Normal);
+            server.ProcessQueuedTasks();
+
+            Assert.Equal(new[] { "....", "rrr.", "PPP." }, seen);
+            Assert.Equal(new[] { "0-2", "" }, ranges);
+            Assert.False(status.IsBeingProcessed(project.Guid, layer.Guid));
+        }
+    }
+}
