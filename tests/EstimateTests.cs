@@ -21,8 +21,7 @@ public class EstimateTests
         using (var folder = new TempFolder())
         using (var start = new PluginStart(folder.Path))
         {
-            start.Host.Container.RegisterInstance(new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock }.Object);
-            start.Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+            start.UseMockMicroscope();
             var estimator = start.Host.GetService<SpaceEstimator>();
             var layer = (TileLayer)start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Rows = 1, Columns = 2 });
             var parameters = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(layer);
@@ -47,8 +46,7 @@ public class EstimateTests
         using (var folder = new TempFolder())
         using (var start = new PluginStart(folder.Path))
         {
-            start.Host.Container.RegisterInstance(new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock }.Object);
-            start.Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+            start.UseMockMicroscope();
             var estimator = start.Host.GetService<ITimeEstimator>();
             var helper = start.Host.GetService<ISemProjectHelper>();
             ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);

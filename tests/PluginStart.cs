@@ -1,8 +1,10 @@
 using System;
 using System.Reflection;
 using Maps.Host;
+using Moq;
 using Plugin.SEM.Interfaces;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
+using Unity;
 
 /// <summary>
 /// The host with the plug-in started. Under Mono the start stops at the first handler that needs
@@ -24,6 +26,13 @@ sealed class PluginStart : IDisposable
     }
 
     public HostApplication Host { get; }
+
+    /// <summary>Mocks of the microscope manager and the acquisition manager, for the parts that need them.</summary>
+    public void UseMockMicroscope(ISemMicroscopeManager microscope = null)
+    {
+        Host.Container.RegisterInstance(microscope ?? new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock }.Object);
+        Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+    }
 
     public void Dispose() => ((SemSettingsService)Host.GetService<ISemSettingsService>()).Close();
 }

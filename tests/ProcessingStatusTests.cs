@@ -23,8 +23,7 @@ public class ProcessingStatusTests
         using (var folder = new TempFolder())
         using (var start = new PluginStart(folder.Path))
         {
-            start.Host.Container.RegisterInstance(new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock }.Object);
-            start.Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+            start.UseMockMicroscope();
             var status = (ProcessingStatusService)start.Host.GetService<IProcessingStatusService>();
             var project = new Project(folder.Path);
             ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = project;

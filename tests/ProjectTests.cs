@@ -22,8 +22,7 @@ public class ProjectTests
 {
     static SemProjectHelper Helper(PluginStart start)
     {
-        start.Host.Container.RegisterInstance(new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock }.Object);
-        start.Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+        start.UseMockMicroscope();
         return (SemProjectHelper)start.Host.GetService<ISemProjectHelper>();
     }
 

@@ -21,8 +21,7 @@ public class TemplateTests
     {
         var microscope = new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock };
         microscope.Setup(m => m.CurrentBeamType).Returns(Rendario.Common.Metadata.BeamType.Electron);
-        start.Host.Container.RegisterInstance(microscope.Object);
-        start.Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
+        start.UseMockMicroscope(microscope.Object);
         var manager = start.Host.GetService<TemplateManager>();
         var plugin = start.Host.GetService<IPluginDescriptor>().PluginGuid;
         var service = start.Host.GetService<ITileSetTemplatesService>();

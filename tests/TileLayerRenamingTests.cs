@@ -20,7 +20,7 @@ public class TileLayerRenamingTests
         using (var start = new PluginStart(folder.Path))
         {
             var host = start.Host;
-            host.Container.RegisterInstance(new Mock<ISemMicroscopeManager>().Object);
+            start.UseMockMicroscope();
             host.GetService<TileLayerRenamingHandler>();
             ((ApplicationService)host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
             var layer = (TileLayer)host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "A" });
