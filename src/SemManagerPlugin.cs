@@ -35,6 +35,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<SpaceEstimator>();
             container.RegisterSingleton<ITimeEstimator, TimeEstimator>();
             container.RegisterSingleton<IProcessingStatusService, ProcessingStatusService>();
+            container.RegisterSingleton<SemProcessingManager>();
+            container.RegisterType<ISemProcessingManager, SemProcessingManager>();
             container.RegisterSingleton<LayersSynchronizer>();
             container.RegisterSingleton<SemTileLayerCollectionSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();

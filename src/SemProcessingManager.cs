@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.Interfaces.DataStructures;
 using Rendario.Applications.Perseus.Plugin.SEM.MEAProcessing;
 using Maps.LoggingService;
 using Maps.Plugins.DataTypes;
@@ -17,9 +16,9 @@ using Plugin.SEM.Datastructures.Enums;
 using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Model.Project;
-using ThermoScientific.ProcessingService.TaskDefinitions;
-using ThermoScientific.ProcessingService.TaskDefinitions.Enums;
-using ThermoScientific.ProcessingService.TaskDefinitions.Events;
+using BraroTec.ProcessingService.TaskDefinitions;
+using BraroTec.ProcessingService.TaskDefinitions.Enums;
+using BraroTec.ProcessingService.TaskDefinitions.Events;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
@@ -384,7 +383,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
         }
 
-        public void UpdateTasksForTileLayer(ITileLayer tileLayer, List<string> taskParametersNames, ThermoScientific.ProcessingService.TaskDefinitions.DataStructures.Stack stack)
+        public void UpdateTasksForTileLayer(ITileLayer tileLayer, List<string> taskParametersNames, BraroTec.ProcessingService.TaskDefinitions.DataStructures.Stack stack)
         {
             var tileLayerInfo = tileLayer.ToInfo();
             var numberOfSlices = stack.NumberOfSlicesIncludingGaps;
@@ -456,9 +455,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         {
                             HybridLdmFileDirectoryPath =
                                 dataStorage.GetTilesetSubDirPath(tileLayer.Guid,
-                                    TilesetSubDirs.processed,
+                                    TilesetSubDirs.Processed,
                                     VsVersion.V2),
-                            ProcessedImagesDirectoryPath = dataStorage.GetTilesetSubDirPath(tileLayer.Guid, TilesetSubDirs.processed, VsVersion.V2),
+                            ProcessedImagesDirectoryPath = dataStorage.GetTilesetSubDirPath(tileLayer.Guid, TilesetSubDirs.Processed, VsVersion.V2),
                             NumberOfPlannedSlices = numberOfSlices,
                             NumberOfEnergies = semParameters.MeaSettings.NumberOfUsedEnergyLevels,
                             StartSliceIndex = minSlice
@@ -499,8 +498,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // Nothing is queued if the layer has no task group or the tileset has no name.
             if (taskGroup != null && !string.IsNullOrEmpty(name))
             {
-                var liveTrackingDirectoryPath = paramsHolder.DataStorage.GetTilesetSubDirPath(paramsHolder.TilesetParameters.Name, TilesetSubDirs.livemode, paramsHolder.TilesetProcessingOptions.VsVersion);
-                var processedDirectoryPath = paramsHolder.DataStorage.GetTilesetSubDirPath(paramsHolder.TilesetParameters.Name, TilesetSubDirs.processed, paramsHolder.TilesetProcessingOptions.VsVersion);
+                var liveTrackingDirectoryPath = paramsHolder.DataStorage.GetTilesetSubDirPath(paramsHolder.TilesetParameters.Name, TilesetSubDirs.LiveMode, paramsHolder.TilesetProcessingOptions.VsVersion);
+                var processedDirectoryPath = paramsHolder.DataStorage.GetTilesetSubDirPath(paramsHolder.TilesetParameters.Name, TilesetSubDirs.Processed, paramsHolder.TilesetProcessingOptions.VsVersion);
                 var hybridLdmFileDirectoryPath = processedDirectoryPath;
                 functions.Enqueue(
                     () =>

@@ -666,6 +666,7 @@ namespace Maps.Plugins.Interfaces.Services
         event EventHandler<TileLayerChangeEventArgs> TileLayerPropertyChanged;
         /// <summary>Raised when a tile layer's grid or tile size changes.</summary>
         event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
+        event EventHandler<LayerEventArgs> LayerRemoved;
 
         object FindLayer(Guid guid);
         IEnumerable<ILayer> GetAllLayers();
@@ -745,14 +746,14 @@ namespace Maps.Plugins.Interfaces.Services
     /// <summary>A tile layer as the processing tasks name it.</summary>
     public class TileLayerInfo
     {
-        public TileLayerInfo(Guid guid, string name)
+        public TileLayerInfo(Guid guid, string displayName)
         {
             Guid = guid;
-            Name = name;
+            DisplayName = displayName;
         }
 
         public Guid Guid { get; }
-        public string Name { get; }
+        public string DisplayName { get; }
 
         public override bool Equals(object obj) => obj is TileLayerInfo other && other.Guid == Guid;
 
@@ -787,6 +788,13 @@ namespace Maps.Plugins.Interfaces.Services
         TaskState State { get; }
     }
 
+    /// <summary>The processing tasks of a layer.</summary>
+    public interface ITaskGroup
+    {
+        Guid LayerGuid { get; }
+        IEnumerable<ITaskInfo> Tasks { get; }
+    }
+
     /// <summary>The processing server as the host hands it to plug-ins.</summary>
     public interface IProcessingManagerService
     {
@@ -798,6 +806,14 @@ namespace Maps.Plugins.Interfaces.Services
         event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<ITaskInfo>> TaskProcessingChanged;
 
         bool IsAvailable { get; }
+        IEnumerable<ITaskGroup> TaskGroups { get; }
+
+        bool TryEnqueueTask(TileLayerInfo tileLayer, BraroTec.ProcessingService.TaskDefinitions.TaskParameters parameters, out ITaskInfo taskInfo,
+            BraroTec.ProcessingService.TaskDefinitions.Enums.TaskPriority priority = BraroTec.ProcessingService.TaskDefinitions.Enums.TaskPriority.Normal);
+        bool AbortTaskGroup(ITaskGroup taskGroup);
+        bool AbortTasks(IEnumerable<ITaskInfo> tasks);
+        IDictionary<Guid, bool> UpdateTasksInGroup(ITaskGroup taskGroup, List<string> taskParametersNames, Dictionary<string, object> values);
+        void LoadDataIfConnected(System.Threading.CancellationToken cancellationToken);
 
         /// <summary>The layer's task group, or null when no task was submitted for it.</summary>
         ITaskGroupInfo GetTaskGroupInfo(TileLayerInfo tileLayer);

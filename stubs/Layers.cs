@@ -209,6 +209,7 @@ namespace Maps.Host
         public event EventHandler<TileLayerEventArgs> TileLayerReset;
         public event EventHandler<TileLayerChangeEventArgs> TileLayerPropertyChanged;
         public event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
+        public event EventHandler<LayerEventArgs> LayerRemoved;
 
         public object FindLayer(Guid guid) => layers.FirstOrDefault(l => l.Guid == guid);
 
@@ -265,6 +266,7 @@ namespace Maps.Host
                 parent.Children.Remove(layer);
                 parents.Remove(layer.Guid);
             }
+            LayerRemoved?.Invoke(this, new LayerEventArgs(layer));
         }
 
         public void MoveLayerBack(ILayer layer)

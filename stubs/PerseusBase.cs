@@ -131,19 +131,19 @@ namespace Rendario.Applications.Perseus.Base.Types
         public Angle ScanRotation { get; }
     }
 
-    public class EventArgs<T> : System.EventArgs
+    /// <summary>The host's event data: the maker's, so a handler of the maker's events serves the host's too.</summary>
+    public class EventArgs<T> : Rendario.EventArgs<T>
     {
         /// <summary>An event that carries no value.</summary>
         public EventArgs()
+            : base(default(T))
         {
         }
 
         public EventArgs(T data)
+            : base(data)
         {
-            Data = data;
         }
-
-        public T Data { get; }
     }
 
     /// <summary>A stage position; an axis without a value is not given.</summary>

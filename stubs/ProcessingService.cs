@@ -1,9 +1,29 @@
-// Stand-in for the processing server's task definitions (BraroTec.ProcessingService.*) and the
-// acquisition engine's processing types (Rendario.Applications.Perseus.Plugin.SEM.MEAProcessing).
+// Stand-in for the processing server (BraroTec.ProcessingService.*): its task definitions, and the
+// server as the host reaches it.
 namespace BraroTec.ProcessingService.TaskDefinitions
 {
     public class TaskParameters
     {
+        /// <summary>The task in a line of the log.</summary>
+        public virtual string ShowInfo() => GetType().Name;
+    }
+
+    /// <summary>Resizes the 3D viewer's data of a tile set to the slices planned.</summary>
+    public class HybridLdmResizingTaskParameters : TaskParameters
+    {
+        public string HybridLdmFileDirectoryPath { get; set; }
+        public string ProcessedImagesDirectoryPath { get; set; }
+        public int NumberOfPlannedSlices { get; set; }
+        public int NumberOfEnergies { get; set; }
+        public int StartSliceIndex { get; set; }
+    }
+
+    /// <summary>Removes a tile set's processing data: the 3D viewer's data, the live images and the processed images.</summary>
+    public class TilesetCleanUpTaskParameters : TaskParameters
+    {
+        public string HybridLdmFileDirectoryPath { get; set; }
+        public string LiveTrackingDirectoryPath { get; set; }
+        public string ProcessedDirectoryPath { get; set; }
     }
 
     /// <summary>The parameters of a task on the planes of a tile set: the cut and its energies.</summary>
@@ -91,10 +111,12 @@ namespace BraroTec.ProcessingService.TaskDefinitions.DataStructures
     }
 }
 
-namespace Rendario.Applications.Perseus.Plugin.SEM.MEAProcessing
+namespace BraroTec.ProcessingService.TaskDefinitions.DataStructures
 {
-    public class ProcessingParametersHolder
+    /// <summary>The slices of a stack, counting the gaps between those acquired.</summary>
+    public class Stack
     {
+        public int NumberOfSlicesIncludingGaps { get; set; }
     }
 }
 
@@ -134,6 +156,12 @@ namespace Maps.Host
             public int AlreadyProcessedCount { get; set; }
         }
 
+        class TaskGroup : ITaskGroup
+        {
+            public Guid LayerGuid { get; set; }
+            public IEnumerable<ITaskInfo> Tasks { get; set; }
+        }
+
         readonly List<ProcessingTask> tasks = new List<ProcessingTask>();
         readonly IApplicationService applicationService;
 
@@ -150,7 +178,10 @@ namespace Maps.Host
 
         public bool IsAvailable => true;
 
-        public bool TryEnqueueTask(TileLayerInfo tileLayer, TaskParameters parameters, out ITaskInfo taskInfo, TaskPriority priority)
+        /// <summary>The tasks of each layer of the open project.</summary>
+        public IEnumerable<ITaskGroup> TaskGroups => ProjectTasks().GroupBy(t => t.LayerGuid).Select(g => new TaskGroup { LayerGuid = g.Key, Tasks = g.ToList() }).ToList();
+
+        public bool TryEnqueueTask(TileLayerInfo tileLayer, TaskParameters parameters, out ITaskInfo taskInfo, TaskPriority priority = TaskPriority.Normal)
         {
             var task = new ProcessingTask
             {
@@ -173,6 +204,44 @@ namespace Maps.Host
             }
         }
 
+        public bool AbortTaskGroup(ITaskGroup taskGroup) => AbortTasks(taskGroup.Tasks);
+
+        /// <summary>Tasks not yet finished are aborted.</summary>
+        public bool AbortTasks(IEnumerable<ITaskInfo> tasksToAbort)
+        {
+            foreach (var task in tasksToAbort.OfType<ProcessingTask>().Where(t => t.State == HostTaskState.Inserted || t.State == HostTaskState.Active).ToList())
+            {
+                Tell(task, HostTaskState.Cancelled, ServerTaskState.Aborted);
+            }
+            return true;
+        }
+
+        /// <summary>The queued tasks of the named parameter types take the values; each task's Guid tells whether it took them.</summary>
+        public IDictionary<Guid, bool> UpdateTasksInGroup(ITaskGroup taskGroup, List<string> taskParametersNames, Dictionary<string, object> values)
+        {
+            var result = new Dictionary<Guid, bool>();
+            foreach (var task in taskGroup.Tasks.OfType<ProcessingTask>().Where(t => taskParametersNames.Contains(t.Parameters.GetType().Name)))
+            {
+                result[task.ID] = task.State == HostTaskState.Inserted;
+                if (result[task.ID])
+                {
+                    foreach (var value in values)
+                    {
+                        task.Parameters.GetType().GetProperty(value.Key)?.SetValue(task.Parameters, value.Value);
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>Tells the tasks of the open project, as when the server has loaded them.</summary>
+        public void LoadDataIfConnected(System.Threading.CancellationToken cancellationToken)
+        {
+            LoadingStatusChanged?.Invoke(this, true);
+            TasksLoaded?.Invoke(this, ProjectTasks().Select(Report).ToList());
+            LoadingStatusChanged?.Invoke(this, false);
+        }
+
         public ITaskGroupInfo GetTaskGroupInfo(TileLayerInfo tileLayer)
         {
             var group = tasks.Where(t => t.LayerGuid == tileLayer.Guid).ToList();
@@ -186,11 +255,21 @@ namespace Maps.Host
             return parts.Length == 2 && Guid.TryParse(parts[0], out projectGuid) && Guid.TryParse(parts[1], out layerGuid);
         }
 
+        IEnumerable<ProcessingTask> ProjectTasks() => tasks.Where(t => t.GroupingTag.StartsWith($"{applicationService.CurrentProject?.Guid}/"));
+
+        static TaskInfo Report(ProcessingTask task) => new TaskInfo
+        {
+            Id = task.ID, TaskType = task.Parameters.GetType().Name, Status = ServerState(task.State), TaskParameters = task.Parameters, GroupingTag = task.GroupingTag
+        };
+
+        static ServerTaskState ServerState(HostTaskState state) =>
+            state == HostTaskState.Active ? ServerTaskState.Running : state == HostTaskState.Completed ? ServerTaskState.Finished
+            : state == HostTaskState.Cancelled ? ServerTaskState.Aborted : ServerTaskState.Pending;
+
         void Tell(ProcessingTask task, HostTaskState hostState, ServerTaskState serverState)
         {
             task.State = hostState;
-            var report = new TaskInfo { Id = task.ID, TaskType = task.Parameters.GetType().Name, Status = serverState, TaskParameters = task.Parameters, GroupingTag = task.GroupingTag };
-            TaskStateChanged?.Invoke(this, new TaskEventArgs(report));
+            TaskStateChanged?.Invoke(this, new TaskEventArgs(Report(task)));
             TaskProcessingChanged?.Invoke(this, new Rendario.Applications.Perseus.Base.Types.EventArgs<ITaskInfo>(task));
         }
     }

@@ -4,13 +4,16 @@ namespace Plugin.SEM.Datastructures.Enums
     public enum TilesetSubDirs
     {
         Raws,
-        FinalImages
+        FinalImages,
+        Processed,
+        LiveMode
     }
 
     /// <summary>The version of the volume workflow whose folder layout a path is asked for.</summary>
     public enum VsVersion
     {
         NotSpecified,
+        V2,
         v2_8,
         V4
     }

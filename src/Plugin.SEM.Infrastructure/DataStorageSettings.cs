@@ -13,10 +13,12 @@ namespace Plugin.SEM.Infrastructure
     public class DataStorageSettings
     {
         readonly IApplicationService applicationService;
+        readonly ILayersManagerService layersManagerService;
 
         public DataStorageSettings(IApplicationService applicationService, IConfigurationProvider configurationProvider, ILayersManagerService layersManagerService, IImageDataService imageDataService)
         {
             this.applicationService = applicationService;
+            this.layersManagerService = layersManagerService;
         }
 
         string ProjectFolder => applicationService.CurrentProject.FileSystemLocation;
@@ -29,7 +31,15 @@ namespace Plugin.SEM.Infrastructure
             GetTilesetPluginDataDirPathOldDisplayName(tileLayer.DisplayName);
 
         public string GetTilesetSubDirPath(ITileLayer tileLayer, TilesetSubDirs subDir, VsVersion version) =>
-            Path.Combine(GetTilesetPluginDataDirPath(tileLayer, version), subDir.ToString());
+            GetTilesetSubDirPath(tileLayer.DisplayName, subDir, version);
+
+        /// <summary>The folder of the tile layer with that Guid.</summary>
+        public string GetTilesetSubDirPath(Guid tileLayerGuid, TilesetSubDirs subDir, VsVersion version) =>
+            GetTilesetSubDirPath((ITileLayer)layersManagerService.FindLayer(tileLayerGuid), subDir, version);
+
+        /// <summary>The folder of the tile set of that name.</summary>
+        public string GetTilesetSubDirPath(string tilesetName, TilesetSubDirs subDir, VsVersion version) =>
+            Path.Combine(GetTilesetPluginDataDirPathOldDisplayName(tilesetName), subDir.ToString());
 
         public string GetTilesetRelativePath(ITileLayer tileLayer, TilesetSubDirs subDir) =>
             MakePathRelative(GetTilesetSubDirPath(tileLayer, subDir, VsVersion.v2_8));

@@ -11,6 +11,9 @@ namespace Plugin.SEM.Interfaces
     /// </summary>
     public interface ISemProjectHelper
     {
+        event EventHandler CurrentProjectChanging;
+        event EventHandler CurrentProjectChanged;
+
         IProject CurrentProject { get; }
         IApplicationService ApplicationService { get; }
         IMapsInteroperability Maps { get; }

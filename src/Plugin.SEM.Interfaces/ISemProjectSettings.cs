@@ -21,6 +21,11 @@ namespace Plugin.SEM.Interfaces
         void TriggerSemPlaneInfoChanged(System.Collections.Generic.IEnumerable<ISemPlaneInfo> semPlaneInfos, Maps.Plugins.Interfaces.ITileLayer tileLayer);
     }
 
+    /// <summary>The processing work of the tile layers, passed on to the processing server.</summary>
+    public interface ISemProcessingManager
+    {
+    }
+
     /// <summary>How long acquisitions take, in seconds.</summary>
     public interface ITimeEstimator
     {
