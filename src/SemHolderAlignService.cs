@@ -9,14 +9,13 @@ using Rendario.Imaging;
 using Rendario.Imaging.IO;
 using Maps.Common.Annotations;
 using Maps.Common.Extensions;
-using Maps.Frameworks.Extensions.Services;
 using Maps.Plugins.Data.Holder;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Interfaces.Services.ExceptionHandling;
 using Maps.Plugins.Services;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Model.Project;
+using Position = Rendario.Applications.Perseus.Base.Types.Position;
 
 #endregion
 
@@ -47,7 +46,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// </summary>
         private SemFiducialParameters calibratedFiducialParametersChangeset;
 
-        internal const BeamType DefaultBeamType = BeamType.ElectronBeam;
+        internal const BeamType DefaultBeamType = BeamType.Electron;
         private BeamType originalBeamType;
         private Rendario.Common.Quantities.Length originalHfw;
         private Position? originalPosition;

@@ -7,14 +7,13 @@ using System.Reflection;
 using System.Xml;
 using Maps.Plugins.Data.Holder;
 using Maps.Plugins.Interfaces;
-using Plugin.SEM.Interfaces.Services;
+using Plugin.SEM.Interfaces;
 using Plugin.SEM.Model.Project;
 using Maps.LoggingService;
 using Rendario.Applications.SAL;
 using Rendario.Common.Metadata;
 using Rendario.Types;
 using System.Threading;
-using Rendario.Applications.Perseus.Plugin.SEM.Infrastructure.Application;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {

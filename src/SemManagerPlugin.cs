@@ -3,6 +3,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     using global::Plugin.SEM.Infrastructure;
     using global::Plugin.SEM.Interfaces;
     using Maps.Host;
+    using Maps.Plugins.Data.Holder;
     using Maps.Plugins.Interfaces;
     using Unity;
 
@@ -37,6 +38,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<IProcessingStatusService, ProcessingStatusService>();
             container.RegisterSingleton<SemProcessingManager>();
             container.RegisterType<ISemProcessingManager, SemProcessingManager>();
+            container.RegisterSingleton<IHolderProvider, SemHolderProvider>();
+            container.RegisterSingleton<IHolderAcquisition, SemHolderAlignService>();
             container.RegisterSingleton<LayersSynchronizer>();
             container.RegisterSingleton<SemTileLayerCollectionSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();

@@ -22,6 +22,10 @@ namespace Maps.Common.Extensions
 
         public static Length ToBaseType(this Maps.Plugins.DataTypes.PluginLength length) => Length.FromMeters(length.Meters);
 
+        public static Quantities.Length ToQuantity(this Maps.Plugins.DataTypes.PluginLength length) => new Quantities.Length(length.Meters);
+
+        public static Length ToBaseType(this Rendario.Types.Length length) => Length.FromMeters(length.Meters);
+
         public static Maps.Plugins.DataTypes.PluginLength ToPluginType(this Length length) => new Maps.Plugins.DataTypes.PluginLength(length.Meters);
 
         public static Rendario.Types.Length ToRendarioType(this Maps.Plugins.DataTypes.PluginLength length) => new Rendario.Types.Length(length.Meters);

@@ -21,7 +21,7 @@ namespace Maps.Plugins.Interfaces.Services
         public string Name { get; set; }
         public uint Rows { get; set; }
         public uint Columns { get; set; }
-        public Position AreaPosition { get; set; }
+        public Position? AreaPosition { get; set; }
         public Angle AreaRotation { get; set; }
         public Length? TileHfw { get; set; }
         public ITileSetTemplate TileSetTemplate { get; set; }

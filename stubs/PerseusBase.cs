@@ -98,6 +98,19 @@ namespace Rendario.Applications.Perseus.Base.Types
         public int Height { get; }
     }
 
+    /// <summary>A width and a height on the stage.</summary>
+    public struct SizeLength
+    {
+        public SizeLength(Length width, Length height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public Length Width { get; }
+        public Length Height { get; }
+    }
+
     public struct Limits<T>
     {
         public Limits(T min, T max)
@@ -147,12 +160,8 @@ namespace Rendario.Applications.Perseus.Base.Types
     }
 
     /// <summary>A stage position; an axis without a value is not given.</summary>
-    public class Position
+    public struct Position
     {
-        public Position()
-        {
-        }
-
         public Position(Length? x, Length? y, Length? z, Angle? r = null, Angle? at = null, Angle? bt = null)
         {
             X = x;
@@ -175,6 +184,15 @@ namespace Rendario.Applications.Perseus.Base.Types
         public Angle? R { get; set; }
         public Angle? AT { get; set; }
         public Angle? BT { get; set; }
+
+        public static bool operator ==(Position a, Position b) =>
+            a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.R == b.R && a.AT == b.AT && a.BT == b.BT;
+
+        public static bool operator !=(Position a, Position b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Position other && this == other;
+
+        public override int GetHashCode() => (X, Y, Z, R, AT, BT).GetHashCode();
 
         static Length? Meters(double? value) => value.HasValue ? Length.FromMeters(value.Value) : (Length?)null;
         static Angle? Radians(double? value) => value.HasValue ? Angle.FromRadians(value.Value) : (Angle?)null;

@@ -34,6 +34,12 @@ namespace Rendario.Types
             RawValue = seconds;
         }
 
+        /// <summary>Seconds, written with a point.</summary>
+        public Dwell(string seconds)
+            : this(double.Parse(seconds, System.Globalization.CultureInfo.InvariantCulture))
+        {
+        }
+
         public Dwell(double value, TimeUnit unit)
             : this(unit == TimeUnit.MicroSeconds ? value * 1e-6 : value)
         {
@@ -98,9 +104,17 @@ namespace Rendario.Types
             Meters = meters;
         }
 
+        /// <summary>Meters, written with a point.</summary>
+        public Length(string meters)
+            : this(double.Parse(meters, System.Globalization.CultureInfo.InvariantCulture))
+        {
+        }
+
         [System.Runtime.Serialization.DataMember]
         public double Meters { get; private set; }
         public double RawValue => Meters;
+
+        public static Length operator /(Length length, double divisor) => new Length(length.Meters / divisor);
     }
 
     [System.Runtime.Serialization.DataContract]
@@ -109,6 +123,12 @@ namespace Rendario.Types
         public Volt(double value, VoltUnit unit)
         {
             Volts = value;
+        }
+
+        /// <summary>Volts, written with a point.</summary>
+        public Volt(string volts)
+            : this(double.Parse(volts, System.Globalization.CultureInfo.InvariantCulture), VoltUnit.Volts)
+        {
         }
 
         [System.Runtime.Serialization.DataMember]
@@ -122,6 +142,12 @@ namespace Rendario.Types
         public Ampere(double value, AmpereUnit unit)
         {
             Amperes = value;
+        }
+
+        /// <summary>Amperes, written with a point.</summary>
+        public Ampere(string amperes)
+            : this(double.Parse(amperes, System.Globalization.CultureInfo.InvariantCulture), AmpereUnit.Ampere)
+        {
         }
 
         [System.Runtime.Serialization.DataMember]

@@ -1339,3 +1339,12 @@ namespace Rendario.Imaging
         }
     }
 }
+
+namespace Rendario.Imaging.IO
+{
+    public static class AdornedImageIO
+    {
+        /// <summary>Saves the image as a TIFF file.</summary>
+        public static void Save(string fileName, AdornedImage image) => RawImage.ImageIO.Save(image, fileName);
+    }
+}

@@ -3,6 +3,7 @@ using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services.Layers.DataCache;
+using Plugin.SEM.Interfaces;
 using Plugin.SEM.Model.Project;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
@@ -71,6 +72,9 @@ public class ReducedAreaTests
 
             area.Drag(new PreviewLayerDraggingEventArgs { XDelta = new PluginLength(100e-6) });
             AssertPlace(area, 25, 25, 50);
+            ((LayerToReducedAreaLink)start.Host.GetService<ILayerToReducedAreaLink>()).RecalculateReducedArea(area, layer, parameters);
+            var location = parameters.ReducedAreaParameters.Location;
+            Assert.Equal((0.5, 0.0, 1.0, 0.5), (location.Left, location.Top, location.Right, location.Bottom));
 
             area.Drag(new PreviewLayerDraggingEventArgs { XDelta = new PluginLength(-10e-6), WDelta = new PluginLength(20e-6) });
             AssertPlace(area, 15, 25, 70);

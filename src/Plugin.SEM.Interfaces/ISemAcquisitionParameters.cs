@@ -15,7 +15,8 @@ namespace Plugin.SEM.Interfaces
     /// </summary>
     public interface ISemAcquisitionParameters : ISemAcquisitionParametersNoExtDep, INotifyPropertyChanged
     {
-        BeamType BeamType { get; }
+        BeamType BeamType { get; set; }
+        Rendario.Types.Length Hfw { get; set; }
         ScanResolution ScanResolution { get; set; }
         Rendario.Types.Dwell DwellTime { get; set; }
         JobType CurrentJobType { get; }

@@ -44,6 +44,11 @@ namespace Plugin.SEM.Interfaces
         IAcquisition Acquisition { get; }
 
         bool CheckMicroscopeConnection();
+        Position CurrentStagePosition { get; }
+        bool CanRotateStage { get; }
+        Rendario.Applications.Perseus.Base.Types.FovRectangle GetCurrentFov(BeamType beamType);
+        void MoveTo(object key, Position position);
+        void ApplyAcquisitionParameters(object key, IAcquisitionParameters parametersObject);
         global::Plugin.SEM.Datastructures.Enums.VacuumMode GetVacuumMode();
         void ThrowIfBeamNotAvailable(BeamType beamType);
         IInstrumentInfo GetInstrumentInfo();
@@ -112,6 +117,7 @@ namespace Plugin.SEM.Interfaces
     {
         ReadOnlyCollection<ScanResolution> GetAvailableResolutions(BeamType beamType, bool isMea);
         ScanResolution GetScanResolution(BeamType beamType);
+        void SetScanningMode(BeamType beamType, ScanMode mode);
         Time GetDwellTime(BeamType beamType);
         Limits<Time> GetDwellTimeLimits(BeamType beamType);
         uint GetNumberOfFrames(BeamType beamType);

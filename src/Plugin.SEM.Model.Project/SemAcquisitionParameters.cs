@@ -454,7 +454,7 @@ namespace Plugin.SEM.Model.Project
         [DataMember]
         public bool UseFocalPlane { get => Get() ?? false; set => Set(value); }
         [DataMember]
-        public BasePosition FixedFocusPosition { get => Get(); set => Set(value); }
+        public BasePosition FixedFocusPosition { get => Get() ?? default(BasePosition); set => Set(value); }
         [DataMember]
         public BaseLength FixedFocusValue { get => Get() ?? BaseLength.Empty; set => Set(value); }
         [DataMember]
@@ -486,11 +486,11 @@ namespace Plugin.SEM.Model.Project
     public class FocusInterpolationData : BindableBase, IFocusInterpolationData
     {
         [DataMember]
-        public BasePosition StageLocation1 { get => Get(); set => Set(value); }
+        public BasePosition StageLocation1 { get => Get() ?? default(BasePosition); set => Set(value); }
         [DataMember]
-        public BasePosition StageLocation2 { get => Get(); set => Set(value); }
+        public BasePosition StageLocation2 { get => Get() ?? default(BasePosition); set => Set(value); }
         [DataMember]
-        public BasePosition StageLocation3 { get => Get(); set => Set(value); }
+        public BasePosition StageLocation3 { get => Get() ?? default(BasePosition); set => Set(value); }
         [DataMember]
         public BaseLength WorkingDistance1 { get => Get() ?? BaseLength.Empty; set => Set(value); }
         [DataMember]
