@@ -57,6 +57,10 @@ public class ReducedAreaTests
 
             layer.Rows = 3;
             Assert.Equal((0.0, 1.0), (parameters.ReducedAreaParameters.Location.Top, parameters.ReducedAreaParameters.Location.Bottom));
+
+            var layers = start.Host.GetService<ILayersManagerService>();
+            layers.DeleteLayer(layer);
+            Assert.Null(layers.FindLayer(area.Guid));
         }
     }
 
