@@ -43,11 +43,15 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<LayersSynchronizer>();
             container.RegisterSingleton<SemTileLayerCollectionSynchronizer>();
             container.RegisterSingleton<TileLayerRenamingHandler>();
+            container.RegisterSingleton<SleepModeWatcher>();
+            container.RegisterSingleton<UiCorrectionService>();
 
             container.Resolve<ReducedAreaManager>();
             container.Resolve<LayersSynchronizer>();
             container.Resolve<SemTileLayerCollectionSynchronizer>();
             container.Resolve<TileLayerRenamingHandler>();
+            container.Resolve<SleepModeWatcher>();
+            container.Resolve<UiCorrectionService>();
         }
     }
 }

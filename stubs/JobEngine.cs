@@ -69,6 +69,16 @@ namespace Maps.Common.PerseusBase
         }
     }
 
+    public class JobEventArgs : EventArgs
+    {
+        public JobEventArgs(IJob job)
+        {
+            Job = job;
+        }
+
+        public IJob Job { get; }
+    }
+
     public class CurrentJobChangedEventArgs : EventArgs
     {
         public CurrentJobChangedEventArgs(IJob currentJob)
@@ -94,6 +104,8 @@ namespace Maps.Common.PerseusBase
         event EventHandler QueuedJobsChanged;
         /// <summary>Raised when the director has run every queued job.</summary>
         event EventHandler AcquisitionCompleted;
+        /// <summary>A job stopped with an error and the director went idle.</summary>
+        event EventHandler<JobEventArgs> AcqusitionIdleAfterError;
 
         IJob CurrentJob { get; }
         IEnumerable<IJob> QueuedJobs { get; }
@@ -180,6 +192,7 @@ namespace Maps.Host
         public event EventHandler<CurrentJobChangedEventArgs> CurrentJobChanged;
         public event EventHandler QueuedJobsChanged;
         public event EventHandler AcquisitionCompleted;
+        public event EventHandler<JobEventArgs> AcqusitionIdleAfterError;
 
         public JobState State => state;
 
@@ -229,6 +242,18 @@ namespace Maps.Host
                 CurrentJobChanged?.Invoke(this, new CurrentJobChangedEventArgs(job));
                 job.JobState = JobState.Finished;
                 ChangeQueue(() => queue.Remove(job));
+                if (job.ErrorMessage != null)
+                {
+                    lock (gate)
+                    {
+                        state = JobState.Idle;
+                        CurrentJob = null;
+                    }
+                    CurrentJobChanged?.Invoke(this, new CurrentJobChangedEventArgs(null));
+                    StateChanged?.Invoke(this, EventArgs.Empty);
+                    AcqusitionIdleAfterError?.Invoke(this, new JobEventArgs(job));
+                    return;
+                }
             }
             CurrentJobChanged?.Invoke(this, new CurrentJobChangedEventArgs(null));
             StateChanged?.Invoke(this, EventArgs.Empty);

@@ -5,7 +5,7 @@ namespace Plugin.SEM.Infrastructure
     public static class Utils
     {
         /// <summary>True when the two differ by less than a millionth of the larger one.</summary>
-        public static bool DoublesAreCloseEnough(double a, double b) => Math.Abs(a - b) <= 1e-6 * Math.Max(Math.Abs(a), Math.Abs(b));
+        public static bool DoublesAreCloseEnough(this double a, double b) => Math.Abs(a - b) <= 1e-6 * Math.Max(Math.Abs(a), Math.Abs(b));
 
         /// <summary>True when two horizontal field widths in meters differ by less than a nanometer.</summary>
         public static bool AreHFWToUseTheSame(double hfw1, double hfw2) => Math.Abs(hfw1 - hfw2) < 1e-9;

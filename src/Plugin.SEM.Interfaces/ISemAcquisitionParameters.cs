@@ -34,6 +34,8 @@ namespace Plugin.SEM.Interfaces
     public interface ISemMeaSettingsCheckable
     {
         IList<ISemMeaEnergyLevel> UsedEnergyLevels { get; }
+        /// <summary>All the layer's levels, those not used too.</summary>
+        IList<ISemMeaEnergyLevel> EnergyLevels { get; }
         int NumberOfUsedEnergyLevels { get; }
         int ReferenceEnergyIndex { get; set; }
         ISemMeaEnergyLevel ReferenceEnergyLevel { get; }

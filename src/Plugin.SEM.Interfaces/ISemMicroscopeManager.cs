@@ -44,6 +44,9 @@ namespace Plugin.SEM.Interfaces
         IAcquisition Acquisition { get; }
 
         bool CheckMicroscopeConnection();
+        IPostActions PostActions { get; }
+        /// <summary>In volts.</summary>
+        double GetBeamHighVoltage(BeamType beamType);
         Position CurrentStagePosition { get; }
         bool CanRotateStage { get; }
         Rendario.Applications.Perseus.Base.Types.FovRectangle GetCurrentFov(BeamType beamType);
@@ -82,6 +85,9 @@ namespace Plugin.SEM.Interfaces
         void MoveTo(Position position, SemPositionParameters positionParams);
         void MoveToAsync(Position position, SemPositionParameters positionParams, IDisposable microscopeLock);
         void EnsureSightPosition(BeamType beamType);
+        /// <summary>The shift of the beam that the user interface's positions are corrected by.</summary>
+        void SetUIPositionCorrections(Rendario.Applications.Perseus.Base.Types.Length x, Rendario.Applications.Perseus.Base.Types.Length y);
+        void ClearUIPositionCorrections();
         /// <summary>Takes the sample plane of the open project and the planes mapped before it.</summary>
         void SetStageSettingsAndHistory(ISemStageSettings stageSettings, ISemStageSettingsHistory history);
     }

@@ -169,6 +169,16 @@ namespace Plugin.SEM.Model.Project
         }
 
         public int NumberOfUsedEnergyLevels => UsedEnergyLevels.Count;
+
+        /// <summary>All the layer's levels, those not used too; the used ones until they are set.</summary>
+        [DataMember]
+        public IList<ISemMeaEnergyLevel> EnergyLevels
+        {
+            get => energyLevels ?? UsedEnergyLevels;
+            set => energyLevels = value;
+        }
+
+        IList<ISemMeaEnergyLevel> energyLevels;
         private List<ISemMeaEnergyLevel> otherUsedEnergies, localUsedEnergies;
         public IList<ISemMeaEnergyLevel> OtherUsedEnergies => otherUsedEnergies ?? (otherUsedEnergies = new List<ISemMeaEnergyLevel>());
         public IList<ISemMeaEnergyLevel> LocalUsedEnergies => localUsedEnergies ?? (localUsedEnergies = new List<ISemMeaEnergyLevel>());
