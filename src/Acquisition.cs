@@ -6,7 +6,6 @@ using Rendario.Applications.SAL;
 using Rendario.Applications.SAL.Imaging;
 using Rendario.Common.Metadata;
 using Rendario.Common.Quantities;
-using Rendario.Common.Types;
 using Plugin.SEM.Interfaces;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager

@@ -70,7 +70,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             GetDetectorsSettings(parameters, parameters.BeamType);
 
-            if (parameters.BeamType == BeamType.ELECTRON)
+            if (parameters.BeamType == BeamType.Electron)
             {
                 parameters.VsAcquisitionParameters.BeamMode = semMicroscopeManager.GetCurrentElectronBeamMode()?.Mode;
             }
@@ -195,7 +195,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // The beam mode is changed only for the electron beam, when use of beam mode is
                 // requested and the instrument settings allow it. In every other case the value is
                 // ignored.
-                if (semAcquisitionParameters.BeamType == BeamType.ELECTRON &&
+                if (semAcquisitionParameters.BeamType == BeamType.Electron &&
                     semAcquisitionParameters.VsAcquisitionParameters.UseBeamMode &&
                     this.settingsService.Settings.Instrument.CanChangeBeamMode)
                 {
@@ -250,7 +250,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 else
                 {
-                    semMicroscopeManager.Acquisition.SetScanningMode(beamType, ScanMode.FullScreen);
+                    semMicroscopeManager.Acquisition.SetScanningMode(beamType, ScanMode.Full);
                 }
             }
 
@@ -366,9 +366,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 var actualSourceTilt = electronAlignments.SourceTilt.TargetValue;
                 // Each alignment is written only when it differs from the current target, so
                 // unchanged values cause no write and no settling wait.
-                if (!Infrastructure.Utils.DoublesAreCloseEnough(
+                if (!global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualSourceTilt.X, opticalSettings.SourceTilt.X)
-                    || !Infrastructure.Utils.DoublesAreCloseEnough(
+                    || !global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualSourceTilt.Y, opticalSettings.SourceTilt.Y))
                 {
                     electronAlignments.SourceTilt.TargetValue = opticalSettings.SourceTilt.ToWindowsPoint();
@@ -382,16 +382,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 const double maxHfwLensAliginment_m = 0.50e-3;
                 var microscopeType = Helpers.MicroscopeDescriptionHelper.GetMicroscopeType(semMicroscopeManager);
                 var actualLensAlign = electronAlignments.LensAlignment.TargetValue;
-                if (!Infrastructure.Utils.DoublesAreCloseEnough(
+                if (!global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualLensAlign.X, opticalSettings.LensAlign.X)
-                    || !Infrastructure.Utils.DoublesAreCloseEnough(
+                    || !global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualLensAlign.Y, opticalSettings.LensAlign.Y))
                 {
                     // On these microscope types, lens alignment is skipped when the HFW exceeds
                     // 0.5 mm. In that case it does not count toward the settling wait.
                     if ((microscopeType == Helpers.MicroscopeType.VELOX ||
                          microscopeType == Helpers.MicroscopeType.CLASSIC_VELOX ||
-                         microscopeType == Helpers.MicroscopeType.SCIOS ||
+                         microscopeType == Helpers.MicroscopeType.Scios ||
                          microscopeType == Helpers.MicroscopeType.VALIDATION_TESTING) &&
                         currentHfw > maxHfwLensAliginment_m)
                     {
@@ -412,9 +412,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if (opticalSettings.StigmatorCenteringX != null)
             {
                 var actualStigCenX = electronAlignments.CorrUIStigUpperX.TargetValue;
-                if (!Infrastructure.Utils.DoublesAreCloseEnough(
+                if (!global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualStigCenX.X, opticalSettings.StigmatorCenteringX.X)
-                    || !Infrastructure.Utils.DoublesAreCloseEnough(
+                    || !global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualStigCenX.Y, opticalSettings.StigmatorCenteringX.Y))
                 {
                     electronAlignments.CorrUIStigUpperX.TargetValue =
@@ -426,9 +426,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if (opticalSettings.StigmatorCenteringY != null)
             {
                 var actualStigCenY = electronAlignments.CorrUIStigUpperY.TargetValue;
-                if (!Infrastructure.Utils.DoublesAreCloseEnough(
+                if (!global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualStigCenY.X, opticalSettings.StigmatorCenteringY.X)
-                    || !Infrastructure.Utils.DoublesAreCloseEnough(
+                    || !global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualStigCenY.Y, opticalSettings.StigmatorCenteringY.Y))
                 {
                     electronAlignments.CorrUIStigUpperY.TargetValue =
@@ -440,9 +440,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if (opticalSettings.Stigmator != null)
             {
                 var actualStig = semMicroscopeManager.GetBeamStigmation(beamType);
-                if (!Infrastructure.Utils.DoublesAreCloseEnough(
+                if (!global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualStig.X, opticalSettings.Stigmator.X)
-                    || !Infrastructure.Utils.DoublesAreCloseEnough(
+                    || !global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         actualStig.Y, opticalSettings.Stigmator.Y))
                 {
                     semMicroscopeManager.SetBeamStigmation(beamType, opticalSettings.Stigmator.ToCommonPoint<Rendario.Common.Quantities.Voltage>());
@@ -511,7 +511,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 // A detector gain or offset of null is compared as 0, so requesting 0 on a
                 // detector with no value causes no write.
-                if (!Infrastructure.Utils.DoublesAreCloseEnough(
+                if (!global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         gain.Value, currentDetector.Gain ?? 0))
                 {
                     currentDetector.Gain = gain;
@@ -520,7 +520,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
             if (offset.HasValue)
             {
-                if (!Infrastructure.Utils.DoublesAreCloseEnough(
+                if (!global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                         offset.Value, currentDetector.Offset ?? 0))
                 {
                     currentDetector.Offset = offset;
@@ -816,7 +816,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private void SetScanRotationIfNeeded(double scanRotation_Deg, BeamType beamType)
         {
-            if (!Infrastructure.Utils.DoublesAreCloseEnough(
+            if (!global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
                     semMicroscopeManager.GetScanRotationDeg(beamType), scanRotation_Deg))
             {
                 semMicroscopeManager.SetScanRotationDeg(beamType, scanRotation_Deg);
@@ -839,7 +839,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             // Alignment values exist only for the electron beam. For other beams these fields stay
             // unset. Alignments that are unavailable are logged and left unset.
-            if (beamType == BeamType.ELECTRON)
+            if (beamType == BeamType.Electron)
             {
                 var electronAlignments = semMicroscopeManager.GetElectronAlignments();
                 if (electronAlignments.SourceTilt.IsAvailable)

@@ -10,7 +10,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     /// <summary>
     /// The start of the plug-in, called by the host when it loads it: registers the plug-in's
     /// services with the host's service container, which resolves them when they are needed, then
-    /// creates the handlers, those that need the microscope manager last.
+    /// creates the handlers, those that need the microscope manager last, after handing the
+    /// acquisition manager to the microscope manager.
     /// </summary>
     public class SemManagerPlugin
     {
@@ -29,6 +30,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<ILayerToReducedAreaLink, LayerToReducedAreaLink>();
             container.RegisterSingleton<ReducedAreaManager>();
             container.RegisterSingleton<AutofunctionsManager>();
+            container.RegisterSingleton<IAcquisitionManager, AcquisitionManager>();
             container.RegisterSingleton<SemProjectHelper>();
             container.RegisterType<ISemProjectHelper, SemProjectHelper>();
             container.RegisterFactory<IJobTypeService>(c => c.Resolve<ISemProjectHelper>().JobTypeService);
@@ -49,9 +51,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.Resolve<ReducedAreaManager>();
             container.Resolve<LayersSynchronizer>();
             container.Resolve<SemTileLayerCollectionSynchronizer>();
+            container.Resolve<SemMicroscopeManager>().AcquisitionManager = container.Resolve<IAcquisitionManager>();
             container.Resolve<TileLayerRenamingHandler>();
             container.Resolve<SleepModeWatcher>();
             container.Resolve<UiCorrectionService>();
+            container.Resolve<ISemProjectHelper>();
+            container.Resolve<IProcessingStatusService>();
         }
     }
 }

@@ -7,7 +7,6 @@ using Rendario.Applications.SAL.Alignments;
 using Rendario.Applications.SAL.Beams;
 using Rendario.Applications.SAL.InstrumentServices;
 using Rendario.Applications.SAL.Positioning;
-using Rendario.Common.Types;
 using Rendario.Imaging.RawImage;
 using Maps.Common;
 using Maps.Common.Extensions;

@@ -38,17 +38,6 @@ namespace Rendario.Common.Metadata
     }
 }
 
-namespace Rendario.Common.Types
-{
-    public enum FilterType
-    {
-        None,
-        Average,
-        Integrate,
-        NumberOfFrames
-    }
-}
-
 namespace Rendario.Common.Quantities
 {
     public enum SIPrefix

@@ -115,6 +115,10 @@ namespace Rendario.Types
         public double RawValue => Meters;
 
         public static Length operator /(Length length, double divisor) => new Length(length.Meters / divisor);
+
+        public static bool operator >(Length length, double meters) => length.Meters > meters;
+
+        public static bool operator <(Length length, double meters) => length.Meters < meters;
     }
 
     [System.Runtime.Serialization.DataContract]
@@ -152,6 +156,7 @@ namespace Rendario.Types
 
         [System.Runtime.Serialization.DataMember]
         public double Amperes { get; private set; }
+        public double RawValue => Amperes;
     }
 
     public class Percentage

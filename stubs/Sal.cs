@@ -365,7 +365,9 @@ namespace Rendario.Applications.SAL
         public Positioning.IPositioning Positioning { get; }
         public OptionalDevices.OptionalDevices OptionalDevices { get; }
         public NavigationDevices.NavigationDevices NavigationDevices { get; }
-        public Alignments.IAlignments Alignments { get; } = new Alignments.Alignments();
+        public Alignments.IAlignments Alignments => alignments ?? (alignments = new Alignments.Alignments(Beams.ElectronBeam));
+
+        Alignments.IAlignments alignments;
 
         public string ClientAppName { get; private set; }
         public bool IsLocked { get; private set; }
@@ -373,6 +375,26 @@ namespace Rendario.Applications.SAL
         public void SetClientAppName(string name) => ClientAppName = name;
         public void LockSession() => IsLocked = true;
         public void UnlockSession() => IsLocked = false;
+    }
+}
+
+namespace Rendario.Applications.SAL
+{
+    public class ScanSettings
+    {
+        public ScanResolution ScanResolution { get; set; }
+        public Time DwellTime { get; set; }
+        public int NumberOfFrames { get; set; } = 1;
+        public Imaging.FilterType Filter { get; set; }
+        public int LineIntegration { get; set; } = 1;
+        public int ScanInterlacing { get; set; } = 1;
+    }
+
+    public class ColumnPreset
+    {
+        public Voltage LandingEnergy { get; set; }
+        public double Spot { get; set; }
+        public Length WorkingDistance { get; set; }
     }
 }
 
@@ -642,6 +664,14 @@ namespace Rendario.Applications.SAL.Beams
 
 namespace Rendario.Applications.SAL.Imaging
 {
+    public enum FilterType
+    {
+        None,
+        Average,
+        Integrate,
+        NumberOfFrames
+    }
+
     public enum ImageDataSourceState
     {
         Stopped,
@@ -657,16 +687,6 @@ namespace Rendario.Applications.SAL.Imaging
 
     public class DriftCorrectionSettings
     {
-    }
-
-    public class ScanSettings
-    {
-        public ScanResolution ScanResolution { get; set; }
-        public Time DwellTime { get; set; }
-        public int NumberOfFrames { get; set; } = 1;
-        public Rendario.Common.Types.FilterType Filter { get; set; }
-        public int LineIntegration { get; set; } = 1;
-        public int ScanInterlacing { get; set; } = 1;
     }
 
     public class ImageGrabSettings
@@ -763,7 +783,7 @@ namespace Rendario.Applications.SAL.Imaging
         public void StartAcquiring() => State = ImageDataSourceState.Scanning;
         public void StopAcquiring() => State = ImageDataSourceState.Stopped;
 
-        public void SetFilterSetting(Rendario.Common.Types.FilterType filterType, int value) => FilterFrames = value;
+        public void SetFilterSetting(FilterType filterType, int value) => FilterFrames = value;
 
         public ScanSettings ReadFullFrameScanSettings() => ReadCurrentScanSettings();
 
@@ -1230,8 +1250,16 @@ namespace Rendario.Applications.SAL.OptionalDevices
 
 namespace Rendario.Applications.SAL.Alignments
 {
+    using System.Windows;
+    using Rendario.Applications.SAL.Beams;
+
     public interface IElectronOpticsAlignment
     {
+        Value<Point> SourceTilt { get; }
+        Value<Point> LensAlignment { get; }
+        Value<Point> CorrUIStigUpperX { get; }
+        Value<Point> CorrUIStigUpperY { get; }
+        ApplyColumnPresetProcedure ApplyColumnPreset { get; }
     }
 
     public interface IAlignments
@@ -1241,10 +1269,48 @@ namespace Rendario.Applications.SAL.Alignments
 
     public class Alignments : IAlignments
     {
-        public IElectronOpticsAlignment ElectronOpticsAlignment { get; } = new ElectronOptics();
+        public Alignments(ElectronBeam electronBeam)
+        {
+            ElectronOpticsAlignment = new ElectronOptics(electronBeam);
+        }
+
+        public IElectronOpticsAlignment ElectronOpticsAlignment { get; }
 
         class ElectronOptics : IElectronOpticsAlignment
         {
+            public ElectronOptics(ElectronBeam electronBeam)
+            {
+                ApplyColumnPreset = new ApplyColumnPresetProcedure(electronBeam);
+            }
+
+            public Value<Point> SourceTilt { get; } = new Value<Point>(new Point());
+            public Value<Point> LensAlignment { get; } = new Value<Point>(new Point());
+            public Value<Point> CorrUIStigUpperX { get; } = new Value<Point>(new Point());
+            public Value<Point> CorrUIStigUpperY { get; } = new Value<Point>(new Point());
+            public ApplyColumnPresetProcedure ApplyColumnPreset { get; }
+        }
+    }
+
+    /// <summary>Sets the electron column to a preset: landing energy, spot and working distance.</summary>
+    public class ApplyColumnPresetProcedure
+    {
+        readonly ElectronBeam electronBeam;
+
+        public ApplyColumnPresetProcedure(ElectronBeam electronBeam)
+        {
+            this.electronBeam = electronBeam;
+        }
+
+        public ColumnPreset TargetParameters { get; set; }
+
+        public void Start()
+        {
+            electronBeam.HighVoltage.TargetValue = TargetParameters.LandingEnergy;
+            electronBeam.BeamSpot.TargetValue = TargetParameters.Spot;
+            if (TargetParameters.WorkingDistance != null)
+            {
+                electronBeam.WorkingDistance.TargetValue = TargetParameters.WorkingDistance;
+            }
         }
     }
 }

@@ -18,25 +18,4 @@ namespace Plugin.SEM.Interfaces.DataStructures
         public Pair<double> StigmatorCenteringY { get; set; }
         public BeamShiftXYCorrection ImageShift { get; set; }
     }
-
-    /// <summary>A shift of the image in meters, along the image's X and Y.</summary>
-    public class BeamShiftXYCorrection
-    {
-        public BeamShiftXYCorrection()
-        {
-        }
-
-        public BeamShiftXYCorrection(double x, double y)
-        {
-            DeltaX = x;
-            DeltaY = y;
-        }
-
-        public BeamShiftXYCorrection(BeamShiftXYCorrection other) : this(other?.DeltaX ?? 0, other?.DeltaY ?? 0)
-        {
-        }
-
-        public double DeltaX { get; set; }
-        public double DeltaY { get; set; }
-    }
 }

@@ -17,6 +17,8 @@ namespace Plugin.SEM.Interfaces
     {
         BeamType BeamType { get; set; }
         Rendario.Types.Length Hfw { get; set; }
+        uint LineIntegration { get; set; }
+        uint ScanInterlacing { get; set; }
         ScanResolution ScanResolution { get; set; }
         Rendario.Types.Dwell DwellTime { get; set; }
         JobType CurrentJobType { get; }

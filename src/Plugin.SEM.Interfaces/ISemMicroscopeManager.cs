@@ -62,6 +62,17 @@ namespace Plugin.SEM.Interfaces
         Limits<Voltage> GetBeamHighVoltageLimits(BeamType beamType);
 
         bool SetHfw(BeamType beamType, Length hfw, bool useSettleTime = false);
+        Length GetHfw(BeamType beamType);
+        double GetScanRotationDeg(BeamType beamType);
+        double GetBeamCurrent(BeamType beamType);
+        double ComputeSpotFromBeamCurrent(BeamType beamType, double targetBeamCurrentValue);
+        System.Windows.Point GetBeamStigmation(BeamType beamType);
+        void SetBeamStigmation(BeamType beamType, Point<Voltage> value);
+        Rendario.Applications.SAL.Alignments.IElectronOpticsAlignment GetElectronAlignments();
+        IBeamModeDescription GetCurrentElectronBeamMode();
+        IReducedAreaLoc GetReducedAreaLocation(BeamType beamType);
+        void SetReducedAreaLocation(BeamType beamType, IReducedAreaLoc reducedAreaLocation);
+        ScanResolution FindNearestResolution(ScanResolution tileResolution, BeamType beamType);
         Limits<Length> GetHfwLimits(BeamType beamType);
         void SetScanRotationDeg(BeamType beamType, double degrees);
         void SetBeamCurrent(BeamType beamType, double BeamCurrent_A);
@@ -82,12 +93,20 @@ namespace Plugin.SEM.Interfaces
         bool IsStageMoving { get; }
         Position CurrentStagePosition { get; }
 
+        Position GetCurrentStagePosition(SemPositionParameters positionParams);
         void MoveTo(Position position, SemPositionParameters positionParams);
         void MoveToAsync(Position position, SemPositionParameters positionParams, IDisposable microscopeLock);
         void EnsureSightPosition(BeamType beamType);
         /// <summary>The shift of the beam that the user interface's positions are corrected by.</summary>
         void SetUIPositionCorrections(Rendario.Applications.Perseus.Base.Types.Length x, Rendario.Applications.Perseus.Base.Types.Length y);
         void ClearUIPositionCorrections();
+        void SetBeamShift(BeamType beamType, Rendario.Pair<double> value);
+        Rendario.Pair<double> GetBeamShift(BeamType beamType);
+        Rendario.Pair<double> GetBeamShiftLimits(BeamType beamType);
+        void SetMechanicalPositionCorrection(Rendario.Applications.Perseus.Base.Types.Length x, Rendario.Applications.Perseus.Base.Types.Length y);
+        void ClearMechanicalPositionCorrection();
+        void SetBeamPositionCorrection(Rendario.Applications.Perseus.Base.Types.Length x, Rendario.Applications.Perseus.Base.Types.Length y);
+        void ClearBeamPositionCorrection();
         /// <summary>Takes the sample plane of the open project and the planes mapped before it.</summary>
         void SetStageSettingsAndHistory(ISemStageSettings stageSettings, ISemStageSettingsHistory history);
     }
@@ -112,6 +131,8 @@ namespace Plugin.SEM.Interfaces
         IList<DetectorType> GetAllAvailableDetectorTypes(BeamType beamType);
         IList<DetectorType> GetAvailableDetectorTypes(BeamType beamType);
         Detector GetDetectorSettings(BeamType beamType, int quad);
+        Detector GetActiveDetector(BeamType beamType, int quad);
+        void SetDetector(BeamType beamType, int quad, Detector detector);
         bool StopAcquiring(BeamType beamType);
         void StartAcquiring(BeamType beamType);
         ScanSettings GetCurrentScanSettings(BeamType beamType);
@@ -124,6 +145,8 @@ namespace Plugin.SEM.Interfaces
         ReadOnlyCollection<ScanResolution> GetAvailableResolutions(BeamType beamType, bool isMea);
         ScanResolution GetScanResolution(BeamType beamType);
         void SetScanningMode(BeamType beamType, ScanMode mode);
+        ScanMode GetScanningMode(BeamType beamType);
+        bool IsScanInterlacingApplied(BeamType beamType);
         Time GetDwellTime(BeamType beamType);
         Limits<Time> GetDwellTimeLimits(BeamType beamType);
         uint GetNumberOfFrames(BeamType beamType);
@@ -177,6 +200,15 @@ namespace Plugin.SEM.Interfaces
         public static void SetAcquisitionCoordinateSystem(PositioningCoordinateSystem coordinateSystem) => AcquisitionCoordinateSystem = coordinateSystem;
 
         public static PositioningCoordinateSystem AcquisitionCoordinateSystem { get; private set; } = PositioningCoordinateSystem.RawMoveCorrectly;
+
+        /// <summary>The acquisitions' coordinate system, with no beam or mechanical correction.</summary>
+        public static SemPositionParameters AcquisitionNoCorrection => GetAcquisitionNoCorrection(BeamType.Electron);
+
+        public static SemPositionParameters GetAcquisitionNoCorrection(BeamType beamType) => new SemPositionParameters
+        {
+            CoordinateSystem = AcquisitionCoordinateSystem,
+            BeamType = beamType
+        };
 
         public PositioningCoordinateSystem CoordinateSystem { get; set; }
         public BeamType BeamType { get; set; }
@@ -295,17 +327,5 @@ namespace Plugin.SEM.Interfaces
         void SetTop(double value);
         void SetRight(double value);
         void SetBottom(double value);
-    }
-
-    public enum MicroscopeType
-    {
-        Unknown,
-        Magellan,
-        Verios,
-        Helios,
-        Scios,
-        Artemis,
-        Apreo,
-        Volumescope
     }
 }

@@ -317,6 +317,16 @@ namespace Plugin.SEM.Model.Project
     [DataContract]
     public class SemMeaEnergyLevel : ISemMeaEnergyLevel
     {
+        public SemMeaEnergyLevel()
+        {
+        }
+
+        public SemMeaEnergyLevel(double beamHighVoltage_V, double beamCurrent_A)
+        {
+            BeamHighVoltage = new Rendario.Types.Volt(beamHighVoltage_V, Rendario.Types.VoltUnit.Volts);
+            BeamCurrent = new Rendario.Types.Ampere(beamCurrent_A, Rendario.Types.AmpereUnit.Ampere);
+        }
+
         [DataMember]
         public Rendario.Types.Volt BeamHighVoltage { get; set; } = new Rendario.Types.Volt(5000, Rendario.Types.VoltUnit.Volts);
         [DataMember]
@@ -370,10 +380,7 @@ namespace Plugin.SEM.Model.Project
             };
             if (includePositionShift && PositionShift != null)
             {
-                double angle = scanRotationDegrees * Math.PI / 180;
-                settings.ImageShift = new BeamShiftXYCorrection(
-                    PositionShift.X * Math.Cos(angle) + PositionShift.Y * Math.Sin(angle),
-                    -PositionShift.X * Math.Sin(angle) + PositionShift.Y * Math.Cos(angle));
+                settings.ImageShift = new StageXYCorrection(PositionShift.X, PositionShift.Y).ToBeamShift(scanRotationDegrees);
             }
             return settings;
         }

@@ -151,6 +151,24 @@ namespace Plugin.SEM.Model.Project
 
         [DataMember]
         public int ImagesToTryRegisterBackwards { get => Get() ?? 3; set => Set(value); }
+
+        /// <summary>Whether the stage and beam shift corrections are passed on to the host's display.</summary>
+        [DataMember]
+        public bool SendMapsDisplayCorrections { get => Get() ?? true; set => Set(value); }
+
+        /// <summary>Whether every shift correction is made by the stage alone.</summary>
+        [DataMember]
+        public bool ShiftCorrection_UseOnlyStage { get => Get() ?? false; set => Set(value); }
+
+        [DataMember]
+        public double ShiftCorrection_UsableBeamShiftRadius_um { get => Get() ?? 10.0; set => Set(value); }
+
+        [DataMember]
+        public double ShiftCorrection_StagePrecision_nm { get => Get() ?? 100.0; set => Set(value); }
+
+        /// <summary>The stage moves in whole steps of this size; beam shift covers the rest.</summary>
+        [DataMember]
+        public double ShiftCorrection_StageMinMove_um { get => Get() ?? 2.0; set => Set(value); }
     }
 
     [DataContract]
