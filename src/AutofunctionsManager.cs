@@ -299,6 +299,29 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
         }
 
+        /// <summary>
+        /// Each step with a reduced area gets its annotation layer, in the tile layer's group of
+        /// autofunctions, unless the layer is there already.
+        /// </summary>
+        public void CreateReducedAreasIfNotPresent(ITileLayer tileLayer, IEnumerable<IAutofunctionDefinition> autofunctionsDefinitions)
+        {
+            ILayerGroup group = null;
+            foreach (var autofunction in autofunctionsDefinitions)
+            {
+                var reducedArea = autofunction.Settings.GetType().GetProperties()
+                    .Where(x => typeof(IReducedAreaLocation).IsAssignableFrom(x.PropertyType))
+                    .Select(x => x.GetValue(autofunction.Settings) as IReducedAreaLocation)
+                    .FirstOrDefault(x => x != null);
+                if (reducedArea == null)
+                {
+                    continue;
+                }
+                group = group ?? tileLayer.Layers.OfType<ILayerGroup>().FirstOrDefault(x => x.DisplayName == autofunctionsLayerGroup)
+                    ?? layerManagerService.CreateLayerGroup(autofunctionsLayerGroup, tileLayer);
+                semReducedAreaManager.CreateReducedAreaForAutofunctionIfNotPresent(tileLayer, group, autofunction, reducedArea, System.Drawing.Color.Orange);
+            }
+        }
+
         public void UpdateAFsAccordingToTemplate(IEnumerable<IAutofunctionDefinition> autofunctionsDefinitions, ITileSetTemplate template)
         {
             // The active template's plugin parameters are expected to be SemAcquisitionParameters.

@@ -39,6 +39,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<ITimeEstimator, TimeEstimator>();
             container.RegisterSingleton<IProcessingStatusService, ProcessingStatusService>();
             container.RegisterSingleton<SemProcessingManager>();
+            container.RegisterSingleton<ProcessingPlannerService>();
+            container.RegisterSingleton<SemTileLayerManager>();
+            container.RegisterType<ISemTileLayerManager, SemTileLayerManager>();
+            container.RegisterType<ITileLayerManager, SemTileLayerManager>();
             container.RegisterType<ISemProcessingManager, SemProcessingManager>();
             container.RegisterSingleton<IHolderProvider, SemHolderProvider>();
             container.RegisterSingleton<IHolderAcquisition, SemHolderAlignService>();
@@ -57,6 +61,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.Resolve<UiCorrectionService>();
             container.Resolve<ISemProjectHelper>();
             container.Resolve<IProcessingStatusService>();
+            container.Resolve<SemTileLayerManager>();
         }
     }
 }

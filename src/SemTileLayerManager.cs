@@ -32,6 +32,8 @@ using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.Enums;
 using Plugin.SEM.Model.Project;
 using Length = Rendario.Applications.Perseus.Base.Types.Length;
+using Position = Rendario.Applications.Perseus.Base.Types.Position;
+using ScanResolution = Rendario.Applications.SAL.ScanResolution;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
@@ -692,11 +694,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // a separator was added.
                 var unavailableAxesStr = new StringBuilder();
                 var multipleAxes = false;
-                if (unavailableAxes.HasFlag(StageAxisMask.X))
+                if (unavailableAxes.HasFlag(StageAxisMask.XAxis))
                 {
                     unavailableAxesStr.Append(StageAxis.X);
                 }
-                if (unavailableAxes.HasFlag(StageAxisMask.Y))
+                if (unavailableAxes.HasFlag(StageAxisMask.YAxis))
                 {
                     if (unavailableAxesStr.Length > 0)
                     {
@@ -705,7 +707,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     }
                     unavailableAxesStr.Append(StageAxis.Y);
                 }
-                if (unavailableAxes.HasFlag(StageAxisMask.R))
+                if (unavailableAxes.HasFlag(StageAxisMask.RotationAxis))
                 {
                     if (unavailableAxesStr.Length > 0)
                     {
@@ -843,7 +845,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // not offer stitching.
             if (sem == null ||
                 sem.MeaSettings.NumberOfUsedEnergyLevels > 1 ||
-                sem.CurrentJobType == JobType.SBFI) 
+                sem.CurrentJobType == JobType.Bulk) 
             {
                 return false;
             }
@@ -862,24 +864,24 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
             unavailableAxes = StageAxisMask.None;
 
-            if (!this.semMicroscopeManager.AvailableAxes.HasFlag(StageAxisMask.X))
+            if (!this.semMicroscopeManager.AvailableAxes.HasFlag(StageAxisMask.XAxis))
             {
-                unavailableAxes = unavailableAxes | StageAxisMask.X;
+                unavailableAxes = unavailableAxes | StageAxisMask.XAxis;
             }
-            if (!this.semMicroscopeManager.AvailableAxes.HasFlag(StageAxisMask.Y))
+            if (!this.semMicroscopeManager.AvailableAxes.HasFlag(StageAxisMask.YAxis))
             {
-                unavailableAxes = unavailableAxes | StageAxisMask.Y;
+                unavailableAxes = unavailableAxes | StageAxisMask.YAxis;
             }
             // An R axis that is locked or missing blocks acquisition only when the layer requires
             // a rotation and the stage's current R differs from it by more than RPrecision_deg.
-            if (!this.semMicroscopeManager.AvailableAxes.HasFlag(StageAxisMask.R))
+            if (!this.semMicroscopeManager.AvailableAxes.HasFlag(StageAxisMask.RotationAxis))
             {
                 if (tileLayer.Origin.R.HasValue)
                 {
                     if (!this.semMicroscopeManager.CurrentStagePosition.R.HasValue)
                     {
                         LoggingService.Warning(this, "Tool R axis is null");
-                        unavailableAxes = unavailableAxes | StageAxisMask.R;
+                        unavailableAxes = unavailableAxes | StageAxisMask.RotationAxis;
                     }
                     else {
                         // The difference is folded onto the shorter way around the circle. For
@@ -897,7 +899,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         {
                             LoggingService.Warning(this,
                                 $"Required R: {tileLayer.Origin.R}, actual R: {this.semMicroscopeManager.CurrentStagePosition.R}");
-                            unavailableAxes = unavailableAxes | StageAxisMask.R;
+                            unavailableAxes = unavailableAxes | StageAxisMask.RotationAxis;
                         }
                     }
                 }
@@ -939,7 +941,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             SemAcquisitionParameters sem = tileLayerDataCache.GetParameters(tileLayer);
             if (sem != null && sem.VsAcquisitionParameters != null)
             {
-                if (sem.BeamType == Common.Metadata.BeamType.Electron)
+                if (sem.BeamType == Rendario.Common.Metadata.BeamType.Electron)
                 {
                     // Beam mode is checked only for electron beams, and only when a mode is
                     // stored, its use is enabled and the instrument can change beam mode. In every
@@ -976,8 +978,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if (sem?.VsAcquisitionParameters != null)
             {
                 // In SBFI, the multi-BSD Q0 detector may be used only when EDT is available there.
-                var useBsdQ0 = sem.CurrentJobType != JobType.SBFI || semSettingsService.Settings.Instrument.IsEdtAvailableInSbfi; // In SBFI, we can use multi-bsd only if EDT can be used.
-                var runningInSbfiMode = sem.CurrentJobType == JobType.SBFI;
+                var useBsdQ0 = sem.CurrentJobType != JobType.Bulk || semSettingsService.Settings.Instrument.IsEdtAvailableInSbfi; // In SBFI, we can use multi-bsd only if EDT can be used.
+                var runningInSbfiMode = sem.CurrentJobType == JobType.Bulk;
 
                 foreach (var quad in sem.VsAcquisitionParameters.Quads)
                 {
@@ -1060,7 +1062,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             var sem = tileLayerDataCache.GetOrCreateParameters(layer);
 
             // With no job-type service, the job type defaults to Maps.
-            sem.CurrentJobType = jobTypeService?.JobType ?? JobType.Maps;
+            sem.CurrentJobType = jobTypeService?.JobType ?? JobType.Mea;
 
             // Parameter changes are passed on to the layer's AcquisitionParameterChanged handlers.
             sem.PropertyChanged += (sender, args) =>
@@ -1084,7 +1086,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
             else
             {
-                sem.BeamType = Common.Metadata.BeamType.Electron;
+                sem.BeamType = Rendario.Common.Metadata.BeamType.Electron;
                 sem.ScanResolution = new ScanResolution(768, 512); // Default value
                 layer.SetScanResolution(sem.ScanResolution.Width, sem.ScanResolution.Height);
                 if (Length.Empty == layer.TileHfw.ToBaseType())
@@ -1438,11 +1440,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             // #ENG-1668: the following is called after a template is loaded to ensure that the template has 
             //            the maps/sbfi mode already resolved ('currentJobType must not be none').
-            acqParams.CurrentJobType = this.jobTypeService?.JobType ?? JobType.Maps;
+            acqParams.CurrentJobType = this.jobTypeService?.JobType ?? JobType.Mea;
 
             // SBFI needs at least one energy level, so a template with zero or fewer is raised to
             // 1.
-            if ((this.jobTypeService?.JobType == JobType.SBFI) &&
+            if ((this.jobTypeService?.JobType == JobType.Bulk) &&
                   (acqParams.MeaSettings.NumberOfEnergyLevels <= 0) )
             {
                 acqParams.MeaSettings.NumberOfEnergyLevels = 1;
@@ -1481,7 +1483,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             // SBFI mode names also depend on the template's vacuum mode. Other modes are named
             // after the beam type alone.
-            if (semParameters.CurrentJobType == JobType.SBFI)
+            if (semParameters.CurrentJobType == JobType.Bulk)
             {
                 return SemMicroscopeManager.GetSBFIModeForVacuumMode(semParameters.BeamType, semParameters.TemplateVacuumMode);
             }
@@ -1714,7 +1716,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             var semParams = tileLayerDataCache.GetParameters(tileLayer);
             // Only Maps job types support registration. The layer's parameters must exist, because
             // they are not null-checked.
-            var isMaps = semParams.CurrentJobType == JobType.Maps;
+            var isMaps = semParams.CurrentJobType == JobType.Mea;
             return isMaps;
         }
 

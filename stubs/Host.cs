@@ -33,6 +33,9 @@ namespace Maps.Plugins.Interfaces.Services
         /// <summary>A plug-in's data of the open project, or null when it has none.</summary>
         T GetProjectData<T>(Guid pluginGuid, DataContractResolver resolver) where T : class;
         void StoreProjectData(Guid pluginGuid, object data);
+        /// <summary>A plug-in's data of a layer, or null when it has none.</summary>
+        T GetLayerData<T>(Guid pluginGuid, ILayer layer) where T : class;
+        void StoreLayerData(Guid pluginGuid, ILayer layer, object data);
     }
 }
 
@@ -66,6 +69,8 @@ namespace Maps.Host
             Container.RegisterSingleton<Maps.Plugins.ViewModels.Messaging.IEventAggregator, EventAggregator>();
             Container.RegisterSingleton<IDispatcherService, DispatcherService>();
             Container.RegisterSingleton<Maps.Common.PerseusBase.IAcquisitionJobDirector, AcquisitionJobDirector>();
+            Container.RegisterSingleton<IZStackBrowserService, ZStackBrowserService>();
+            Container.RegisterSingleton<Maps.Plugins.Interfaces.Services.JobControl.IJobControlTimeEstimationService, JobControlTimeEstimationService>();
         }
 
         public IUnityContainer Container { get; } = new UnityContainer();
@@ -112,6 +117,13 @@ namespace Maps.Host
             Read<T>(ProjectDataFile(pluginGuid), new DataContractSerializerSettings { DataContractResolver = resolver });
 
         public void StoreProjectData(Guid pluginGuid, object data) => Write(ProjectDataFile(pluginGuid), data);
+
+        public T GetLayerData<T>(Guid pluginGuid, ILayer layer) where T : class =>
+            layerData.TryGetValue((pluginGuid, layer.Guid), out var data) ? data as T : null;
+
+        public void StoreLayerData(Guid pluginGuid, ILayer layer, object data) => layerData[(pluginGuid, layer.Guid)] = data;
+
+        readonly Dictionary<(Guid, Guid), object> layerData = new Dictionary<(Guid, Guid), object>();
 
         static T Read<T>(string file, DataContractSerializerSettings settings) where T : class
         {
@@ -295,7 +307,10 @@ namespace Maps.Plugins.Interfaces
         None = 0,
         ContentAccess = 1,
         Copy = 2,
-        Rotate = 4
+        Rotate = 4,
+        Move = 8,
+        Reposition = 16,
+        AllowMoveReposition = ContentAccess | Copy | Rotate | Move | Reposition
     }
 
     /// <summary>A layer that holds other layers.</summary>
@@ -367,8 +382,14 @@ namespace Maps.Plugins.Interfaces
         Rendario.Applications.Perseus.Base.Types.Position Origin { get; }
         Rendario.Applications.Perseus.Base.Types.Angle ScanRotation { get; }
         /// <summary>The planes acquired so far, by plane index.</summary>
-        IReadOnlyDictionary<int, IPlaneInfo> PlaneInfos { get; }
-        Maps.Plugins.DataTypes.PluginLength PlaneSpacing { get; }
+        IDictionary<int, IPlaneInfo> PlaneInfos { get; }
+        Maps.Plugins.DataTypes.PluginLength PlaneSpacing { get; set; }
+        Maps.Plugins.DataTypes.PluginLength FirstPlaneDistance { get; set; }
+        int ReferencePlaneIndex { get; set; }
+        int DisplayPlaneIndex { get; set; }
+        bool IsSelected { get; }
+        /// <summary>The plug-in tells through it that the layer's acquisition parameters changed.</summary>
+        System.ComponentModel.PropertyChangedEventHandler AcquisitionParameterChanged { get; set; }
         bool HasAcquiredTiles { get; }
         Maps.Plugins.DataTypes.PluginPixelFormat PixelFormat { get; set; }
         TileAcquisitionOrder TileAcquisitionOrder { get; set; }
@@ -419,6 +440,10 @@ namespace Maps.Plugins.Interfaces
     /// <summary>A channel (a detector's image) of a tile layer.</summary>
     public interface IChannelDefinition
     {
+        double UserMinPixelIntensity { get; set; }
+        double UserMaxPixelIntensity { get; set; }
+        /// <summary>What the channel shows, by key; null when nothing is told.</summary>
+        IDictionary<string, string> Metadata { get; }
     }
 
     /// <summary>Bytes of a layer's data: those already on disk and those of the whole acquisition.</summary>
@@ -667,6 +692,10 @@ namespace Maps.Plugins.Interfaces.Services
         /// <summary>Raised when a tile layer's grid or tile size changes.</summary>
         event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
         event EventHandler<LayerEventArgs> LayerRemoved;
+        event EventHandler<LayerEventArgs> LayerAdded;
+        event EventHandler<LayerEventArgs> LayerBeingRemoved;
+        /// <summary>Raised when the user resets a plane of a tile layer.</summary>
+        event EventHandler<TileLayerPlaneEventArgs> TileLayerPlaneReset;
 
         object FindLayer(Guid guid);
         IEnumerable<ILayer> GetAllLayers();
@@ -681,6 +710,8 @@ namespace Maps.Plugins.Interfaces.Services
             bool isLocked, bool isVisible, bool isSelected, bool isInLayerTree);
         /// <summary>The closest layer of the type that holds the layer, or null.</summary>
         T FindNearestParentOfType<T>(Guid layerGuid) where T : class, ILayer;
+        /// <summary>The bytes of the layer's image pyramids: those of the tiles on disk and those of all its tiles.</summary>
+        System.Threading.Tasks.Task<DataSize> EstimatePyramidDataSize(ITileLayer layer, System.Threading.CancellationToken cancellationToken, int channels);
     }
 
     /// <summary>The layer that the user has selected.</summary>

@@ -83,8 +83,13 @@ namespace Maps.Host
         public int TilePixelHeight { get => Get<int>(); set => Set(value); }
         public Position Origin { get => Get<Position>(); set => SetPlacement(value); }
         public Angle ScanRotation { get => Get<Angle>(); set => SetPlacement(value); }
-        public IReadOnlyDictionary<int, IPlaneInfo> PlaneInfos { get; } = new Dictionary<int, IPlaneInfo>();
+        public IDictionary<int, IPlaneInfo> PlaneInfos { get; } = new Dictionary<int, IPlaneInfo>();
         public PluginLength PlaneSpacing { get => Get<PluginLength>(); set => Set(value); }
+        public PluginLength FirstPlaneDistance { get => Get<PluginLength>(); set => Set(value); }
+        public int ReferencePlaneIndex { get => Get<int>(); set => Set(value); }
+        public int DisplayPlaneIndex { get => Get<int>(); set => Set(value); }
+        public bool IsSelected { get => Get<bool>(); set => Set(value); }
+        public System.ComponentModel.PropertyChangedEventHandler AcquisitionParameterChanged { get; set; }
         public bool HasAcquiredTiles { get => Get<bool>(); set => Set(value); }
         public PluginPixelFormat PixelFormat { get => Get<PluginPixelFormat>(); set => Set(value); }
         public bool IsDestroyed { get => Get<bool>(); set => Set(value); }
@@ -120,6 +125,9 @@ namespace Maps.Host
 
     public class ChannelDefinition : IChannelDefinition
     {
+        public double UserMinPixelIntensity { get; set; }
+        public double UserMaxPixelIntensity { get; set; }
+        public IDictionary<string, string> Metadata { get; } = new Dictionary<string, string>();
     }
 
     /// <summary>A tile and where its acquisition stands.</summary>
@@ -210,6 +218,11 @@ namespace Maps.Host
         public event EventHandler<TileLayerChangeEventArgs> TileLayerPropertyChanged;
         public event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
         public event EventHandler<LayerEventArgs> LayerRemoved;
+        public event EventHandler<LayerEventArgs> LayerAdded;
+        public event EventHandler<LayerEventArgs> LayerBeingRemoved;
+#pragma warning disable CS0067 // raised by the host's plane browser, which is not stood in for
+        public event EventHandler<TileLayerPlaneEventArgs> TileLayerPlaneReset;
+#pragma warning restore CS0067
 
         public object FindLayer(Guid guid) => layers.FirstOrDefault(l => l.Guid == guid);
 
@@ -260,6 +273,7 @@ namespace Maps.Host
             {
                 DeleteLayer(child);
             }
+            LayerBeingRemoved?.Invoke(this, new LayerEventArgs(layer));
             layers.Remove(layer);
             if (parents.TryGetValue(layer.Guid, out var parent))
             {
@@ -267,6 +281,13 @@ namespace Maps.Host
                 parents.Remove(layer.Guid);
             }
             LayerRemoved?.Invoke(this, new LayerEventArgs(layer));
+        }
+
+        /// <summary>Each tile image's pyramid takes a third of the image again, each level a quarter of the one below.</summary>
+        public System.Threading.Tasks.Task<DataSize> EstimatePyramidDataSize(ITileLayer layer, System.Threading.CancellationToken cancellationToken, int channels)
+        {
+            long tileBytes = (long)layer.TilePixelWidth * layer.TilePixelHeight * Math.Max(1, layer.PixelFormat.BitsPerPixel / 8) * channels * Math.Max(1u, layer.Planes) / 3;
+            return System.Threading.Tasks.Task.FromResult(new DataSize(tileBytes * layer.Tiles.Count(t => t.Acquired), tileBytes * layer.Tiles.Count(), 0));
         }
 
         public void MoveLayerBack(ILayer layer)
@@ -310,6 +331,7 @@ namespace Maps.Host
                 group.Children.Add(layer);
                 parents[layer.Guid] = group;
             }
+            LayerAdded?.Invoke(this, new LayerEventArgs(layer));
             return layer;
         }
     }

@@ -30,6 +30,8 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Length FromMeters(double meters) => new Length(meters, LengthUnit.meter);
         public static Length FromMicrometers(double micrometers) => new Length(micrometers, LengthUnit.Micrometer);
+        public static Length FromNanometers(double nanometers) => FromMeters(nanometers * 1e-9);
+        public static Length FromMillimeters(double millimeters) => new Length(millimeters, LengthUnit.millimeters);
 
         public static Length operator +(Length a, Length b) => FromMeters(a.Meters + b.Meters);
         public static Length operator -(Length a, Length b) => FromMeters(a.Meters - b.Meters);
@@ -72,9 +74,11 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Angle FromDegrees(double degrees) => new Angle(degrees, AngleUnit.Degrees);
         public static Angle FromRadians(double radians) => new Angle(radians, AngleUnit.Radians);
+        public static Angle Empty => default(Angle);
 
         public static Angle operator +(Angle a, Angle b) => FromRadians(a.Radians + b.Radians);
         public static Angle operator -(Angle a, Angle b) => FromRadians(a.Radians - b.Radians);
+        public static Angle operator -(Angle a) => FromRadians(-a.Radians);
         public static bool operator ==(Angle a, Angle b) => a.Radians == b.Radians;
         public static bool operator !=(Angle a, Angle b) => a.Radians != b.Radians;
         public static bool operator <(Angle a, Angle b) => a.Radians < b.Radians;

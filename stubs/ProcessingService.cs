@@ -26,6 +26,23 @@ namespace BraroTec.ProcessingService.TaskDefinitions
         public string ProcessedDirectoryPath { get; set; }
     }
 
+    /// <summary>Removes the live images of a cut.</summary>
+    public class LiveTrackerPlaneCleanUpTaskParameters : TaskParameters
+    {
+        public int CutIndex { get; set; }
+        public int NumberOfEnergies { get; set; }
+        public string LiveTrackingDirectoryPath { get; set; }
+    }
+
+    /// <summary>Removes the processed images and the 3D viewer's data of a cut.</summary>
+    public class PlaneCleanUpTaskParameters : TaskParameters
+    {
+        public int CutIndex { get; set; }
+        public int NumberOfEnergies { get; set; }
+        public string ProcessedDirectoryPath { get; set; }
+        public string HybridLdmFileDirectoryPath { get; set; }
+    }
+
     /// <summary>The parameters of a task on the planes of a tile set: the cut and its energies.</summary>
     public class VsTaskParameters : TaskParameters
     {

@@ -78,6 +78,8 @@ namespace Rendario.Types
         }
 
         public double Radians { get; }
+
+        public double GetValue(AngleUnit unit) => unit == AngleUnit.Degrees ? Radians * 180 / System.Math.PI : Radians;
     }
 
     /// <summary>A point on the stage.</summary>
@@ -115,6 +117,18 @@ namespace Rendario.Types
         public double RawValue => Meters;
 
         public static Length operator /(Length length, double divisor) => new Length(length.Meters / divisor);
+
+        public static Length Empty => new Length(0);
+
+        public static Length operator *(Length length, double factor) => new Length(length.Meters * factor);
+
+        public static bool operator ==(Length a, Length b) => a?.Meters == b?.Meters;
+
+        public static bool operator !=(Length a, Length b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Length other && this == other;
+
+        public override int GetHashCode() => Meters.GetHashCode();
 
         public static bool operator >(Length length, double meters) => length.Meters > meters;
 

@@ -72,6 +72,14 @@ namespace Rendario.Applications.SAL
     }
 
     [Flags]
+    /// <summary>A stage axis by its name.</summary>
+    public enum StageAxis
+    {
+        X,
+        Y,
+        R
+    }
+
     public enum StageAxisMask
     {
         None = 0,

@@ -59,6 +59,10 @@ namespace Maps.Common.TilingMath
                 new Length(center.Y.Meters + x * Math.Sin(radians) + y * Math.Cos(radians)));
         }
 
+        /// <summary>The width that a row of tiles covers when neighbours overlap by the given percentage of a tile.</summary>
+        public static Rendario.Types.Length GetTotalSize(uint count, Rendario.Types.Length tileWidth, Rendario.Types.Percentage overlap) =>
+            new Rendario.Types.Length(count == 0 ? 0 : tileWidth.Meters * (1 + (count - 1) * (1 - overlap.Percent / 100)));
+
         /// <summary>
         /// The number of tiles of one width that cover a total width when neighbours overlap by
         /// the given percentage of a tile.

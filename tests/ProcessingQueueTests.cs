@@ -18,7 +18,7 @@ public class ProcessingQueueTests
     {
     }
 
-    static void WaitFor(Func<bool> condition)
+    internal static void WaitFor(Func<bool> condition)
     {
         for (int i = 0; i < 100 && !condition(); i++)
         {

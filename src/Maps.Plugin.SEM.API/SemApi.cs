@@ -12,6 +12,42 @@ namespace Maps.Plugin.SEM.API
         public ExternalTileSetTemplateService ExternalTileSetTemplateService { get; } = new ExternalTileSetTemplateService();
 
         public ExternalTimeEstimationService ExternalTimeEstimationService { get; } = new ExternalTimeEstimationService();
+
+        public ExternalActionService ExternalActionService { get; } = new ExternalActionService();
+
+        public ExternalDiskSpaceEstimationService ExternalDiskSpaceEstimationService { get; } = new ExternalDiskSpaceEstimationService();
+
+        public ExternalTileSetValidationService ExternalTileSetValidationService { get; } = new ExternalTileSetValidationService();
+    }
+
+    /// <summary>What other plug-ins do when a tile set is copied.</summary>
+    public class ExternalActionService
+    {
+        private readonly List<IExternalTileSetCopyHandler> copyHandlers = new List<IExternalTileSetCopyHandler>();
+
+        public void RegisterExternalTileSetCopyHandler(IExternalTileSetCopyHandler handler) => copyHandlers.Add(handler);
+
+        public IEnumerable<IExternalTileSetCopyHandler> GetExternalTileSetCopyHandlers() => copyHandlers.ToArray();
+    }
+
+    /// <summary>What other plug-ins add to a tile set's disk space.</summary>
+    public class ExternalDiskSpaceEstimationService
+    {
+        private readonly List<IExternalDiskSpaceEstimation> estimations = new List<IExternalDiskSpaceEstimation>();
+
+        public void RegisterExternalDiskSpaceEstimation(IExternalDiskSpaceEstimation estimation) => estimations.Add(estimation);
+
+        public IEnumerable<IExternalDiskSpaceEstimation> GetExternalDiskSpaceEstimations() => estimations.ToArray();
+    }
+
+    /// <summary>The checks of other plug-ins that a tile set must pass before it is acquired.</summary>
+    public class ExternalTileSetValidationService
+    {
+        private readonly List<IExternalTileSetValidation> validations = new List<IExternalTileSetValidation>();
+
+        public void RegisterExternalTileSetValidation(IExternalTileSetValidation validation) => validations.Add(validation);
+
+        public IEnumerable<IExternalTileSetValidation> Validations => validations.ToArray();
     }
 
     /// <summary>What other plug-ins add to the time a tile takes.</summary>

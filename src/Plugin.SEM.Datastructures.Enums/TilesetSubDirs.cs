@@ -6,7 +6,10 @@ namespace Plugin.SEM.Datastructures.Enums
         Raws,
         FinalImages,
         Processed,
-        LiveMode
+        LiveMode,
+        Tiles,
+        ProcessedHybrid,
+        ProcessedHybridInLambda
     }
 
     /// <summary>The version of the volume workflow whose folder layout a path is asked for.</summary>
@@ -15,6 +18,7 @@ namespace Plugin.SEM.Datastructures.Enums
         NotSpecified,
         V2,
         v2_8,
-        V4
+        V4,
+        Vs15
     }
 }

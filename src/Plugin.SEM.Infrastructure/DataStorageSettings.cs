@@ -1,6 +1,7 @@
 namespace Plugin.SEM.Infrastructure
 {
     using System;
+    using System.Collections.Generic;
     using System.IO;
     using Maps.Plugins.Interfaces;
     using Maps.Plugins.Interfaces.Services;
@@ -40,6 +41,52 @@ namespace Plugin.SEM.Infrastructure
         /// <summary>The folder of the tile set of that name.</summary>
         public string GetTilesetSubDirPath(string tilesetName, TilesetSubDirs subDir, VsVersion version) =>
             Path.Combine(GetTilesetPluginDataDirPathOldDisplayName(tilesetName), subDir.ToString());
+
+        /// <summary>
+        /// The files of a tile's image in a sub folder: the folder of the plane in the stack (with
+        /// energy levels, the map's levels one after another), then the files named after the
+        /// tile's column, row and channel, whatever their format.
+        /// </summary>
+        public IEnumerable<string> GetImagePath(string tilesetName, TilesetSubDirs subDir, int map, int plane, int numberOfEnergies, int channel, int column, int row)
+        {
+            int stackIndex = numberOfEnergies > 0 ? map * numberOfEnergies + plane : map;
+            var folder = Path.Combine(GetTilesetSubDirPath(tilesetName, subDir, VsVersion.NotSpecified), stackIndex.ToString("D4"));
+            return Directory.Exists(folder) ? Directory.GetFiles(folder, $"Tile_{column:D3}-{row:D3}_{channel}.*") : new string[0];
+        }
+
+        /// <summary>Deletes the tile set's data folder with all it holds.</summary>
+        public void RemoveAllTilesetPluginData(ITileLayer tileLayer)
+        {
+            var folder = GetTilesetPluginDataDirPath(tileLayer);
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// Deletes the tile set's data but for the live and processed images, which the 3D viewer
+        /// reads and which the processing server's clean-up removes.
+        /// </summary>
+        public void RemoveAllTilesetPluginDataNotUsedByAmira(ITileLayer tileLayer)
+        {
+            var folder = new DirectoryInfo(GetTilesetPluginDataDirPath(tileLayer));
+            if (!folder.Exists)
+            {
+                return;
+            }
+            foreach (var file in folder.GetFiles())
+            {
+                file.Delete();
+            }
+            foreach (var subFolder in folder.GetDirectories())
+            {
+                if (subFolder.Name != TilesetSubDirs.LiveMode.ToString() && subFolder.Name != TilesetSubDirs.Processed.ToString())
+                {
+                    subFolder.Delete(true);
+                }
+            }
+        }
 
         public string GetTilesetRelativePath(ITileLayer tileLayer, TilesetSubDirs subDir) =>
             MakePathRelative(GetTilesetSubDirPath(tileLayer, subDir, VsVersion.v2_8));

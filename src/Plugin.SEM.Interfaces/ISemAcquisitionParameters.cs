@@ -76,6 +76,7 @@ namespace Plugin.SEM.Interfaces
         bool PreferLessExposedPixels { get; set; }
 
         void ResetProcessing(bool resetAmiraPrecompute);
+        void ResetAcquisition();
 
         /// <summary>A plane left marked as being processed is no longer so: the work that was on it ended.</summary>
         void ConsolidateProcessing();
@@ -85,7 +86,7 @@ namespace Plugin.SEM.Interfaces
     public interface ISemPlaneInfo
     {
         int PlaneIndex { get; }
-        bool IsDeleted { get; }
+        bool IsDeleted { get; set; }
         bool IsProcessed { get; set; }
         bool IsBeingProcessed { get; set; }
     }
@@ -156,6 +157,7 @@ namespace Plugin.SEM.Interfaces
         Rendario.Applications.Perseus.Base.Types.Length WorkingDistance1 { get; set; }
         Rendario.Applications.Perseus.Base.Types.Length WorkingDistance2 { get; set; }
         Rendario.Applications.Perseus.Base.Types.Length WorkingDistance3 { get; set; }
+        bool AreValid { get; }
     }
 
     /// <summary>The tiles that an autofunction step runs on.</summary>
@@ -235,5 +237,8 @@ namespace Plugin.SEM.Interfaces
         event EventHandler JobTypeChanged;
 
         JobType JobType { get; set; }
+
+        /// <summary>Rewrites the layer's parameters for the job type.</summary>
+        void UpdateTileLayerToJobType(ITileLayer tileLayer, JobType jobType, bool isJobTypeChanging);
     }
 }

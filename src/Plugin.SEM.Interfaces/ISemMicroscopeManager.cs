@@ -19,6 +19,7 @@ namespace Plugin.SEM.Interfaces
     public interface ISemMicroscopeManager
     {
         event EventHandler ConnectionStateChanged;
+        event EventHandler AvailableAxesChanged;
         event EventHandler VacuumModeChanged;
         event EventHandler<LimitsChangeEventArgs<Length>> WorkingDistanceLimitsChanged;
         event EventHandler<LimitsChangeEventArgs<Length>> HfwLimitsChanged;
@@ -49,6 +50,13 @@ namespace Plugin.SEM.Interfaces
         double GetBeamHighVoltage(BeamType beamType);
         Position CurrentStagePosition { get; }
         bool CanRotateStage { get; }
+        StageAxisMask AvailableAxes { get; }
+        IFovRectangle CurrentFov { get; }
+        Rendario.Applications.Perseus.Base.Types.Length Hfw { get; }
+        bool GetScanRotationAvailable(BeamType beamType);
+        bool GetScanRotationControllable(BeamType beamType);
+        bool IsElectronBeamModeAvailable(BeamMode beamMode);
+        void ApplyMicroscopeSettings(ITileLayer tileLayer);
         Rendario.Applications.Perseus.Base.Types.FovRectangle GetCurrentFov(BeamType beamType);
         void MoveTo(object key, Position position);
         void ApplyAcquisitionParameters(object key, IAcquisitionParameters parametersObject);

@@ -21,6 +21,7 @@ namespace Plugin.SEM.Interfaces
         StabilizationSettings Stabilization { get; }
         TemplatesSettings TemplatesSettings { get; }
         ProcessingSettings Processing { get; }
+        bool PreferScanRotationForCreate { get; }
     }
 
     public interface ISemSettingsServiceNoExtDep

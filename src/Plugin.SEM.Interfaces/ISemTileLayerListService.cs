@@ -23,6 +23,8 @@ namespace Plugin.SEM.Interfaces
         ISemTilelayerAcquisitionJobParameters FindExistingJobForLayer(ITileLayer tileLayer);
         /// <summary>Empties the job list for the project that has just been opened.</summary>
         void InitializeAfterProjectChanged();
+        /// <summary>Tells the list's listeners that a tile layer's acquisition was reset.</summary>
+        void NotifyTileLayerReset();
     }
 
     /// <summary>The acquisition job of one SEM tile layer.</summary>
@@ -54,7 +56,7 @@ namespace Plugin.SEM.Interfaces
     }
 
     /// <summary>The project's SEM tile layers.</summary>
-    public interface ISemTileLayerManager
+    public interface ISemTileLayerManager : Maps.Plugins.Interfaces.ITileLayerManager
     {
     }
 

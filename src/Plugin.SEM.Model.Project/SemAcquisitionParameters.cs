@@ -67,6 +67,28 @@ namespace Plugin.SEM.Model.Project
 
         public bool IsFocusStackEnabled => FocusSettings.FocusStackingData.IsFocusStackEnabled;
 
+        /// <summary>The tile set is the host's own (e.g. a light microscope image), not acquired with the SEM.</summary>
+        [DataMember]
+        public bool IsMapsTileset { get => Get() ?? false; set => Set(value); }
+
+        /// <summary>The microscope's field width is the layer's times this.</summary>
+        [DataMember]
+        public double HfwCorrectionMultiplier { get => Get() ?? 1.0; set => Set(value); }
+
+        /// <summary>In degrees, added to the layer's scan rotation on the microscope.</summary>
+        [DataMember]
+        public double ScanRotationCorrectionOffset { get => Get() ?? 0.0; set => Set(value); }
+
+        /// <summary>Forgets what the acquisition left: the planes, their processing and the drift corrections found.</summary>
+        public void ResetAcquisition()
+        {
+            ProcessingParameters.ResetProcessing(true);
+            ProcessingParameters.ResetAcquisition();
+            VsAcquisitionParameters.LastCorrections.Clear();
+            VsAcquisitionParameters.LastOverviewCorrection = new BeamShiftXYCorrection(0, 0);
+            VsAcquisitionParameters.LongTermDriftCorrection = new DoublePair(0, 0);
+        }
+
         /// <summary>The tiles of a mask that are acquired.</summary>
         [DataMember]
         public bool MaskSelected { get => Get() ?? false; set => Set(value); }
@@ -249,6 +271,9 @@ namespace Plugin.SEM.Model.Project
                 AmiraPrecomputeSuspended = false;
             }
         }
+        /// <summary>Forgets the planes acquired.</summary>
+        public void ResetAcquisition() => PlaneInfos.Clear();
+
         private ConcurrentDictionary<int, ISemPlaneInfo> planeInfos;
 
         /// <summary>The processing state of each plane, which is not stored with the parameters.</summary>
@@ -399,6 +424,15 @@ namespace Plugin.SEM.Model.Project
             LastOverviewCorrection = new BeamShiftXYCorrection(0, 0);
         }
 
+        /// <summary>The order the tiles were taken in before the layer held its own order.</summary>
+        [Obsolete]
+        [DataMember]
+        public AcquisitionOrder AcquisitionOrder { get => Get() ?? AcquisitionOrder.ColumnAndReverse; set => Set(value); }
+
+        /// <summary>The layer's own order has been taken from AcquisitionOrder.</summary>
+        [DataMember]
+        public bool AcquisitionOrderIsUpgraded { get => Get() ?? false; set => Set(value); }
+
         [DataMember]
         public BeamMode? BeamMode { get => Get(); set => Set(value); }
         [DataMember]
@@ -514,6 +548,10 @@ namespace Plugin.SEM.Model.Project
         public BaseLength WorkingDistance2 { get => Get() ?? BaseLength.Empty; set => Set(value); }
         [DataMember]
         public BaseLength WorkingDistance3 { get => Get() ?? BaseLength.Empty; set => Set(value); }
+
+        /// <summary>All three points have their place and working distance.</summary>
+        public bool AreValid => new[] { (StageLocation1, WorkingDistance1), (StageLocation2, WorkingDistance2), (StageLocation3, WorkingDistance3) }
+            .All(p => p.Item1.X.HasValue && p.Item1.Y.HasValue && p.Item2 != BaseLength.Empty);
     }
 
     /// <summary>The electron beam modes of the microscope and the name of the current one.</summary>

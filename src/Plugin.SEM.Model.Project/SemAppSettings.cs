@@ -36,6 +36,10 @@ namespace Plugin.SEM.Model.Project
         [DataMember]
         public ProcessingSettings Processing { get => Get(); set => Set(value); }
 
+        /// <summary>A layer drawn turned is made with the scan turned, else with the stage turned.</summary>
+        [DataMember]
+        public bool PreferScanRotationForCreate { get => Get() ?? true; set => Set(value); }
+
         [OnDeserializing]
         private void OnDeserializing(StreamingContext context)
         {
@@ -99,6 +103,13 @@ namespace Plugin.SEM.Model.Project
 
         [DataMember]
         public int DelayAfterOpticalSlicing_ms { get => Get() ?? 1000; set => Set(value); }
+
+        /// <summary>A tile that takes longer than this is worth a warning, when the warning is on.</summary>
+        [DataMember]
+        public TimeSpan CriticalTileAcquisitionTime { get => Get() ?? TimeSpan.FromMinutes(10); set => Set(value); }
+
+        [DataMember]
+        public bool DisplayCriticalAcquisitionTimeWarning { get => Get() ?? true; set => Set(value); }
     }
 
     [DataContract]

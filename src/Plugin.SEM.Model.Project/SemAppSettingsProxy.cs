@@ -43,6 +43,8 @@ namespace Plugin.SEM.Model.Project
 
         public ProcessingSettings Processing => backingObject.Processing;
 
+        public bool PreferScanRotationForCreate => backingObject.PreferScanRotationForCreate;
+
         private void BackingObject_PropertyChanged(object sender, PropertyChangedEventArgs e) => PropertyChanged?.Invoke(this, e);
     }
 }
