@@ -1,7 +1,5 @@
 using Rendario.Applications.Perseus.Plugin.SEM.Datastructures;
-using Rendario.Applications.Perseus.Plugin.SEM.Datastructures.Model.Shared;
-using Rendario.Applications.Perseus.Plugin.SEM.Datastructures.Model.Shared.Enums;
-using Rendario.Applications.Perseus.Plugin.SEM.Model.Project;
+using Plugin.SEM.Model.Project;
 using Maps.Common.Extensions;
 using Maps.LoggingService;
 using Maps.Plugins.Interfaces;

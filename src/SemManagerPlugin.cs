@@ -3,6 +3,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     using global::Plugin.SEM.Infrastructure;
     using global::Plugin.SEM.Interfaces;
     using Maps.Host;
+    using Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting;
     using Maps.Plugins.Data.Holder;
     using Maps.Plugins.Interfaces;
     using Unity;
@@ -51,6 +52,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<TileLayerRenamingHandler>();
             container.RegisterSingleton<SleepModeWatcher>();
             container.RegisterSingleton<UiCorrectionService>();
+            container.RegisterSingleton<HtmlReportManager>();
+            container.RegisterSingleton<HtmlEmailReportManager>();
+            container.RegisterSingleton<HtmlOfflineData>();
+            container.RegisterSingleton<SemNavCamManager>();
 
             container.Resolve<ReducedAreaManager>();
             container.Resolve<LayersSynchronizer>();
@@ -62,6 +67,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.Resolve<ISemProjectHelper>();
             container.Resolve<IProcessingStatusService>();
             container.Resolve<SemTileLayerManager>();
+            container.Resolve<HtmlEmailReportManager>();
         }
     }
 }

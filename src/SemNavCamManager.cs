@@ -1,5 +1,5 @@
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
-using Rendario.Applications.Perseus.Plugin.SEM.Model.Project;
+using Plugin.SEM.Model.Project;
 using Rendario.Common.Metadata;
 using Rendario.Imaging;
 using Rendario.Imaging.IO;
@@ -78,7 +78,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
                 // The image is disposed when the block exits, including on the exception thrown
                 // for a null image.
-                using (AdornedImage image = this.microscopeManager.Imaging.CopyImageFromXTUI(BeamType.Navcam, index))
+                using (AdornedImage image = this.microscopeManager.Imaging.CopyImageFromXTUI(BeamType.Navigation, index))
                 {
                     if (image != null)
                     {

@@ -68,7 +68,9 @@ namespace Maps.Host
             Container.RegisterSingleton<ITileSetTemplatesService, TileSetTemplatesService>();
             Container.RegisterSingleton<Maps.Plugins.ViewModels.Messaging.IEventAggregator, EventAggregator>();
             Container.RegisterSingleton<IDispatcherService, DispatcherService>();
-            Container.RegisterSingleton<Maps.Common.PerseusBase.IAcquisitionJobDirector, AcquisitionJobDirector>();
+            Container.RegisterSingleton<AcquisitionJobDirector>();
+            Container.RegisterType<Maps.Common.PerseusBase.IAcquisitionJobDirector, AcquisitionJobDirector>();
+            Container.RegisterType<Maps.Common.PerseusBase.IJobDirector, AcquisitionJobDirector>();
             Container.RegisterSingleton<IZStackBrowserService, ZStackBrowserService>();
             Container.RegisterSingleton<Maps.Plugins.Interfaces.Services.JobControl.IJobControlTimeEstimationService, JobControlTimeEstimationService>();
         }
@@ -636,11 +638,10 @@ namespace Maps.Plugins.Interfaces.Services
 namespace Maps.Plugins.Interfaces.Services
 {
     /// <summary>A project: its name and its folder.</summary>
-    public interface IProject
+    public interface IProject : Maps.ProjectManagement.IProjectInfo
     {
         Guid Guid { get; }
-        string DisplayName { get; }
-        string FileSystemLocation { get; }
+        string Description { get; }
     }
 
     /// <summary>The application: the open project and its changes.</summary>
@@ -648,8 +649,12 @@ namespace Maps.Plugins.Interfaces.Services
     {
         event EventHandler CurrentProjectChanging;
         event EventHandler CurrentProjectChanged;
+        event EventHandler CurrentProjectHasBeenSaved;
+        /// <summary>Raised when the application is about to close.</summary>
+        event EventHandler Closing;
 
         IProject CurrentProject { get; }
+        string Version { get; }
     }
 
     public class TileLayerEventArgs : EventArgs
@@ -770,6 +775,8 @@ namespace Maps.Plugins.Interfaces.Services
     /// <summary>The image files of the project's image layers.</summary>
     public interface IImageDataService
     {
+        /// <summary>Adds a copy of the image file to the project as a navigation image of that name.</summary>
+        void AddNavigationImageToProject(string imagePath, string displayName);
         string GetImagePath(Guid imageLayerGuid);
         bool HasTileImage(ITile tile, int plane, int channel, int frame);
     }
@@ -851,6 +858,16 @@ namespace Maps.Plugins.Interfaces.Services
 
         /// <summary>The project and the layer that a task's grouping tag names.</summary>
         bool TryParseTag(string groupingTag, out Guid projectGuid, out Guid layerGuid);
+    }
+}
+
+namespace Maps.ProjectManagement
+{
+    /// <summary>A project as the list of projects knows it: its name and its folder.</summary>
+    public interface IProjectInfo
+    {
+        string DisplayName { get; }
+        string FileSystemLocation { get; }
     }
 }
 

@@ -95,6 +95,21 @@ namespace Maps.Common.PerseusBase
         event EventHandler StateChanged;
 
         JobState State { get; }
+
+        /// <summary>Runs the job ahead of the queued ones.</summary>
+        void PreemptJob(IJob job);
+    }
+
+    /// <summary>A job that failed; the user is told its message, and the friendly one when there is one.</summary>
+    public class JobExecutionException : Exception
+    {
+        public JobExecutionException(string message, string userFriendlyMessage = null)
+            : base(message)
+        {
+            UserFriendlyMessage = userFriendlyMessage;
+        }
+
+        public string UserFriendlyMessage { get; }
     }
 
     /// <summary>The director of the acquisition jobs: its queue and the job it runs.</summary>
@@ -106,6 +121,8 @@ namespace Maps.Common.PerseusBase
         event EventHandler AcquisitionCompleted;
         /// <summary>A job stopped with an error and the director went idle.</summary>
         event EventHandler<JobEventArgs> AcqusitionIdleAfterError;
+        /// <summary>The error of a job that failed, after the director went idle.</summary>
+        event EventHandler<System.IO.ErrorEventArgs> Error;
 
         IJob CurrentJob { get; }
         IEnumerable<IJob> QueuedJobs { get; }
@@ -193,6 +210,7 @@ namespace Maps.Host
         public event EventHandler QueuedJobsChanged;
         public event EventHandler AcquisitionCompleted;
         public event EventHandler<JobEventArgs> AcqusitionIdleAfterError;
+        public event EventHandler<System.IO.ErrorEventArgs> Error;
 
         public JobState State => state;
 
@@ -252,6 +270,7 @@ namespace Maps.Host
                     CurrentJobChanged?.Invoke(this, new CurrentJobChangedEventArgs(null));
                     StateChanged?.Invoke(this, EventArgs.Empty);
                     AcqusitionIdleAfterError?.Invoke(this, new JobEventArgs(job));
+                    Error?.Invoke(this, new System.IO.ErrorEventArgs(new JobExecutionException(job.ErrorMessage)));
                     return;
                 }
             }
@@ -294,6 +313,13 @@ namespace Maps.Host
         });
 
         public bool TryPreemptJob(IJob job) => false;
+
+        /// <summary>The job goes to the front of the queue and the director runs.</summary>
+        public void PreemptJob(IJob job)
+        {
+            ChangeQueue(() => queue.Insert(0, job));
+            Start();
+        }
 
         public T FindJob<T>(Func<T, bool> predicate) where T : class, IJob
         {

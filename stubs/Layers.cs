@@ -353,6 +353,7 @@ namespace Maps.Host
         public Guid Guid { get; }
         public string DisplayName { get; }
         public string FileSystemLocation { get; }
+        public string Description { get; set; }
     }
 
     /// <summary>The open project; opening another tells the change before and after.</summary>
@@ -362,6 +363,16 @@ namespace Maps.Host
 
         public event EventHandler CurrentProjectChanging;
         public event EventHandler CurrentProjectChanged;
+        public event EventHandler CurrentProjectHasBeenSaved;
+        public event EventHandler Closing;
+
+        public string Version => "1.0";
+
+        /// <summary>The user saves the open project.</summary>
+        public void SaveCurrentProject() => CurrentProjectHasBeenSaved?.Invoke(this, EventArgs.Empty);
+
+        /// <summary>The user closes the application.</summary>
+        public void Close() => Closing?.Invoke(this, EventArgs.Empty);
 
         public IProject CurrentProject
         {
@@ -398,6 +409,17 @@ namespace Maps.Host
         public ImageDataService(IApplicationService applicationService)
         {
             this.applicationService = applicationService;
+        }
+
+        /// <summary>The navigation images added, by the Guid of the copy in the project's image folder.</summary>
+        public IDictionary<Guid, string> NavigationImages { get; } = new Dictionary<Guid, string>();
+
+        public void AddNavigationImageToProject(string imagePath, string displayName)
+        {
+            var guid = Guid.NewGuid();
+            Directory.CreateDirectory(Path.GetDirectoryName(GetImagePath(guid)));
+            File.Copy(imagePath, GetImagePath(guid));
+            NavigationImages[guid] = displayName;
         }
 
         public string GetImagePath(Guid imageLayerGuid) =>

@@ -1,4 +1,7 @@
 // Stand-in for the maker's common library Rendario.Types: plain value types.
+using System;
+using System.Linq;
+
 namespace Rendario.Types
 {
     public struct PointD
@@ -49,6 +52,12 @@ namespace Rendario.Types
         public double RawValue { get; private set; }
 
         public double GetValue(TimeUnit unit) => unit == TimeUnit.MicroSeconds ? RawValue * 1e6 : RawValue;
+
+        public TimeSpan GetTimeSpan() => TimeSpan.FromTicks((long)(RawValue * TimeSpan.TicksPerSecond));
+
+        public static Dwell operator *(Dwell dwell, int factor) => new Dwell(dwell.RawValue * factor);
+
+        public override string ToString() => RawValue * 1e6 + " µs";
     }
 }
 
@@ -120,6 +129,34 @@ namespace Rendario.Types
 
         public static Length Empty => new Length(0);
 
+        public static Length Zero => new Length(0);
+
+        public static Length operator *(double factor, Length length) => new Length(length.Meters * factor);
+
+        public static bool operator >(Length a, Length b) => a.Meters > b.Meters;
+
+        public static bool operator >(double a, Length b) => a > b.Meters;
+
+        public static bool operator <(double a, Length b) => a < b.Meters;
+
+        public static bool operator <(Length a, Length b) => a.Meters < b.Meters;
+
+        /// <summary>In the unit that suits its size, e.g. "1.5000 mm" with format F4.</summary>
+        public string ToString(string format) => Scaled(Meters, "m", format);
+
+        public override string ToString() => ToString("G4");
+
+        internal static string Scaled(double value, string unit, string format)
+        {
+            var prefixes = new[] { (1.0, ""), (1e-3, "m"), (1e-6, "µ"), (1e-9, "n"), (1e-12, "p") };
+            var (factor, prefix) = prefixes.FirstOrDefault(p => System.Math.Abs(value) >= p.Item1);
+            if (prefix == null)
+            {
+                (factor, prefix) = value == 0 ? (1.0, "") : prefixes.Last();
+            }
+            return (value / factor).ToString(format, System.Globalization.CultureInfo.InvariantCulture) + " " + prefix + unit;
+        }
+
         public static Length operator *(Length length, double factor) => new Length(length.Meters * factor);
 
         public static bool operator ==(Length a, Length b) => a?.Meters == b?.Meters;
@@ -152,6 +189,8 @@ namespace Rendario.Types
         [System.Runtime.Serialization.DataMember]
         public double Volts { get; private set; }
         public double RawValue => Volts;
+
+        public static Volt operator /(Volt volt, int divisor) => new Volt(volt.Volts / divisor, VoltUnit.Volts);
     }
 
     [System.Runtime.Serialization.DataContract]
@@ -171,6 +210,18 @@ namespace Rendario.Types
         [System.Runtime.Serialization.DataMember]
         public double Amperes { get; private set; }
         public double RawValue => Amperes;
+
+        public static Ampere Empty => new Ampere(0, AmpereUnit.Ampere);
+
+        public static Ampere operator +(Ampere a, Ampere b) => new Ampere(a.Amperes + b.Amperes, AmpereUnit.Ampere);
+
+        public static Ampere operator /(Ampere a, int divisor) => new Ampere(a.Amperes / divisor, AmpereUnit.Ampere);
+
+        public override bool Equals(object obj) => obj is Ampere other && other.Amperes == Amperes;
+
+        public override int GetHashCode() => Amperes.GetHashCode();
+
+        public override string ToString() => Length.Scaled(Amperes, "A", "G4");
     }
 
     public class Percentage

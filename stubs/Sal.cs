@@ -1354,18 +1354,6 @@ namespace Rendario.Imaging.RawImage
         public int Height { get; set; }
         public int BitsPerPixel { get; set; }
     }
-
-    public static class ImageIO
-    {
-        /// <summary>Saves the image as a TIFF file.</summary>
-        public static void Save(AdornedImage image, string fileName)
-        {
-            using (var bitmap = Export.ExportExtensions.ToBitmap(image.Image))
-            {
-                bitmap.Save(fileName, System.Drawing.Imaging.ImageFormat.Tiff);
-            }
-        }
-    }
 }
 
 namespace Rendario.Imaging.RawImage.Export
@@ -1419,6 +1407,6 @@ namespace Rendario.Imaging.IO
     public static class AdornedImageIO
     {
         /// <summary>Saves the image as a TIFF file.</summary>
-        public static void Save(string fileName, AdornedImage image) => RawImage.ImageIO.Save(image, fileName);
+        public static void Save(string fileName, AdornedImage image) => global::Common.SimpleImageProcessing.ImageIO.Save(image, fileName);
     }
 }

@@ -23,6 +23,9 @@ sealed class SmtpListener : IDisposable
 
     public List<string> Delivered { get; } = new List<string>();
 
+    /// <summary>The text of each message received.</summary>
+    public List<string> Messages { get; } = new List<string>();
+
     async Task Accept()
     {
         while (true)
@@ -66,12 +69,15 @@ sealed class SmtpListener : IDisposable
                 else if (command == "DATA")
                 {
                     writer.WriteLine("354 go on");
-                    while (reader.ReadLine() != ".")
+                    var message = new System.Text.StringBuilder();
+                    while ((line = reader.ReadLine()) != ".")
                     {
+                        message.AppendLine(line);
                     }
                     lock (Delivered)
                     {
                         Delivered.AddRange(recipients);
+                        Messages.Add(message.ToString());
                     }
                     recipients.Clear();
                     writer.WriteLine("250 OK");

@@ -1,7 +1,4 @@
-using Common.SAL.Microscope;
 using Rendario.Applications.SAL.InstrumentServices;
-using Rendario.Mail.Client.Interfaces;
-using Maps.Plugins.Interfaces.Data.IO;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services.Layers.DataCache;
 using Maps.ProjectManagement;
@@ -607,7 +604,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
             Dwell dwell = null;
             if (acquisitionParameters != null)
             {
-                info.MultipleEnergiesUsed = (acquisitionParameters.CurrentJobType == JobType.MedAcquisition) ?
+                info.MultipleEnergiesUsed = (acquisitionParameters.CurrentJobType == JobType.Mea) ?
                                             new HtmlText("yes") :
                                             new HtmlText("no");
                 dwell = acquisitionParameters.DwellTime;

@@ -9,7 +9,8 @@ namespace Plugin.SEM.Datastructures.Enums
         LiveMode,
         Tiles,
         ProcessedHybrid,
-        ProcessedHybridInLambda
+        ProcessedHybridInLambda,
+        OverviewImageDir
     }
 
     /// <summary>The version of the volume workflow whose folder layout a path is asked for.</summary>

@@ -15,6 +15,7 @@ namespace Plugin.SEM.Infrastructure
     {
         readonly IApplicationService applicationService;
         readonly ILayersManagerService layersManagerService;
+        readonly Maps.ProjectManagement.IProjectInfo project;
 
         public DataStorageSettings(IApplicationService applicationService, IConfigurationProvider configurationProvider, ILayersManagerService layersManagerService, IImageDataService imageDataService)
         {
@@ -22,7 +23,25 @@ namespace Plugin.SEM.Infrastructure
             this.layersManagerService = layersManagerService;
         }
 
-        string ProjectFolder => applicationService.CurrentProject.FileSystemLocation;
+        /// <summary>The data of the given project, rather than of the open one.</summary>
+        public DataStorageSettings(IApplicationService applicationService, IConfigurationProvider configurationProvider, ILayersManagerService layersManagerService, IImageDataService imageDataService, Maps.ProjectManagement.IProjectInfo project)
+            : this(applicationService, configurationProvider, layersManagerService, imageDataService)
+        {
+            this.project = project;
+        }
+
+        string ProjectFolder => (project ?? applicationService.CurrentProject).FileSystemLocation;
+
+        /// <summary>The folder of the plug-in's data in the project.</summary>
+        public string PluginDataStoragePath => ProjectFolder;
+
+        /// <summary>The name of a tile set's overview image, taken with that line and frame averaging.</summary>
+        public static string GetOverviewImageFilename(int lineAveraging, int frameAveraging) => $"Overview_LA{lineAveraging}_FA{frameAveraging}.tif";
+
+        /// <summary>The small image of a tile's final image in a channel.</summary>
+        public string GetFinalTileImageMiniPath(global::Plugin.SEM.Interfaces.DataStructures.TileInfo tile, int channel) =>
+            Path.Combine(GetTilesetSubDirPath(tile.TilesetGuid, TilesetSubDirs.FinalImages, VsVersion.NotSpecified), "Mini",
+                $"Tile_{tile.TileIndex.X:D3}-{tile.TileIndex.Y:D3}_{tile.CutIndex:D4}_{tile.EnergyInfo.EnergyIndex}_{channel}.tif");
 
         /// <summary>The folder of a tile set's data by the name that the tile set had.</summary>
         public string GetTilesetPluginDataDirPathOldDisplayName(string displayName) => Path.Combine(ProjectFolder, displayName);
@@ -31,7 +50,7 @@ namespace Plugin.SEM.Infrastructure
         public string GetTilesetPluginDataDirPath(ITileLayer tileLayer, VsVersion version = VsVersion.NotSpecified) =>
             GetTilesetPluginDataDirPathOldDisplayName(tileLayer.DisplayName);
 
-        public string GetTilesetSubDirPath(ITileLayer tileLayer, TilesetSubDirs subDir, VsVersion version) =>
+        public string GetTilesetSubDirPath(ITileLayer tileLayer, TilesetSubDirs subDir, VsVersion version = VsVersion.NotSpecified) =>
             GetTilesetSubDirPath(tileLayer.DisplayName, subDir, version);
 
         /// <summary>The folder of the tile layer with that Guid.</summary>

@@ -11,6 +11,12 @@ namespace Plugin.SEM.Infrastructure
         public static bool AreHFWToUseTheSame(double hfw1, double hfw2) => Math.Abs(hfw1 - hfw2) < 1e-9;
     }
 
+    public static class DirUtils
+    {
+        /// <summary>Creates the folder and those above it that are missing.</summary>
+        public static void CreateDirectoryRecursively(string path) => System.IO.Directory.CreateDirectory(path);
+    }
+
     public static class RangeComparer
     {
         /// <summary>Compares two values as equal when they differ by at most one percent of the second.</summary>

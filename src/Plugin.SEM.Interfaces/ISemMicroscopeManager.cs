@@ -146,6 +146,8 @@ namespace Plugin.SEM.Interfaces
         ScanSettings GetCurrentScanSettings(BeamType beamType);
         void SetCurrentScanSettings(BeamType beamType, ScanSettings scanSettings);
         Rendario.Imaging.AdornedImage GrabImage();
+        /// <summary>The image that the instrument's user interface shows for the beam and quad, or null.</summary>
+        Rendario.Imaging.AdornedImage CopyImageFromXTUI(BeamType beamType, int quadIndex);
     }
 
     public interface IAcquisition

@@ -15,6 +15,7 @@ namespace Plugin.SEM.Interfaces
         event EventHandler CurrentProjectChanged;
 
         IProject CurrentProject { get; }
+        IMailService MailService { get; }
         IApplicationService ApplicationService { get; }
         IMapsInteroperability Maps { get; }
         IJobDirectorService JobDirectorService { get; }

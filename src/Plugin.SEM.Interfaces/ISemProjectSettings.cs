@@ -9,6 +9,11 @@ namespace Plugin.SEM.Interfaces
     {
         JobType JobType { get; set; }
         IVsJobSettings VsJobSettings { get; }
+        System.DateTime? JobStartTime { get; }
+        System.TimeSpan? JobTime { get; }
+
+        void JobStarted();
+        void JobEnded();
     }
 
     /// <summary>The processing state of the planes, followed from the processing server's tasks.</summary>

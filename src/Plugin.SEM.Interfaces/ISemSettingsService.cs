@@ -22,6 +22,7 @@ namespace Plugin.SEM.Interfaces
         TemplatesSettings TemplatesSettings { get; }
         ProcessingSettings Processing { get; }
         bool PreferScanRotationForCreate { get; }
+        EmailNotificationSettings EmailNotification { get; }
     }
 
     public interface ISemSettingsServiceNoExtDep

@@ -36,6 +36,9 @@ namespace Plugin.SEM.Model.Project
         [DataMember]
         public ProcessingSettings Processing { get => Get(); set => Set(value); }
 
+        [DataMember]
+        public EmailNotificationSettings EmailNotification { get => Get(); set => Set(value); }
+
         /// <summary>A layer drawn turned is made with the scan turned, else with the stage turned.</summary>
         [DataMember]
         public bool PreferScanRotationForCreate { get => Get() ?? true; set => Set(value); }
@@ -54,7 +57,19 @@ namespace Plugin.SEM.Model.Project
             Stabilization = new StabilizationSettings();
             TemplatesSettings = new TemplatesSettings();
             Processing = new ProcessingSettings();
+            EmailNotification = new EmailNotificationSettings();
         }
+    }
+
+    /// <summary>Whether an e-mail is sent when a job ends or stops, and to whom.</summary>
+    [DataContract]
+    public class EmailNotificationSettings : BindableBase
+    {
+        [DataMember]
+        public bool Enabled { get => Get() ?? false; set => Set(value); }
+
+        [DataMember]
+        public List<string> Recipients { get => Get() ?? (Recipients = new List<string>()); set => Set(value); }
     }
 
     [DataContract]

@@ -45,6 +45,8 @@ namespace Plugin.SEM.Model.Project
 
         public bool PreferScanRotationForCreate => backingObject.PreferScanRotationForCreate;
 
+        public EmailNotificationSettings EmailNotification => backingObject.EmailNotification;
+
         private void BackingObject_PropertyChanged(object sender, PropertyChangedEventArgs e) => PropertyChanged?.Invoke(this, e);
     }
 }

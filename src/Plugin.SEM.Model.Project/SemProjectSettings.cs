@@ -123,6 +123,24 @@ namespace Plugin.SEM.Model.Project
 
         IVsJobSettings ISemProjectSettings.VsJobSettings => VsJobSettings;
 
+        /// <summary>When the job that runs now started; null while none runs.</summary>
+        public DateTime? JobStartTime { get => Get(); private set => Set(value); }
+
+        /// <summary>The time the project's jobs have run, all together.</summary>
+        [DataMember]
+        public TimeSpan? JobTime { get => Get(); set => Set(value); }
+
+        public void JobStarted() => JobStartTime = DateTime.Now;
+
+        public void JobEnded()
+        {
+            if (JobStartTime.HasValue)
+            {
+                JobTime = (JobTime ?? TimeSpan.Zero) + (DateTime.Now - JobStartTime.Value);
+                JobStartTime = null;
+            }
+        }
+
         [DataMember]
         public StageSettingsHistory StageSettingsHistory { get; set; }
 

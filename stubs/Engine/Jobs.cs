@@ -1,5 +1,6 @@
 // Stand-in for the acquisition engine's jobs (Rendario.Applications.Perseus.Plugin.SEM.MEA*): the
-// job of one tile set and the serial block face job that runs all such tile sets together. They
+// job of one tile set, the serial block face job that runs all such tile sets together and the
+// navigation camera's capture. They
 // hold what the job director and the plug-in's job managers read and set; they acquire nothing.
 // Built with the plug-in, because they take and return its own types.
 using System;
@@ -18,6 +19,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
     public abstract class SemTileLayerJobParameters : JobDescriptor
     {
         public Guid TileLayerGuid { get; protected set; }
+    }
+
+    /// <summary>Captures the navigation camera's image of a quad.</summary>
+    public class NavcamJobParameters : JobDescriptor
+    {
+        public int Quad { get; set; }
     }
 }
 

@@ -1,0 +1,57 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Maps.Common.PerseusBase;
+using Maps.Host;
+using Maps.Plugins.Interfaces.Services;
+using Plugin.SEM.Interfaces;
+using Rendario.Applications.Perseus.Plugin.SEM.MEA;
+using Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting;
+using Rendario.Mail;
+using Xunit;
+
+/// <summary>The project's reports and the e-mail notice, as the start registers them.</summary>
+[Collection("Instrument")]
+public class ReportTests
+{
+    [Fact]
+    public void AFinishedJobIsToldByMailWithTheReportAttachedButNotWhileNotificationIsOff()
+    {
+        using (var folder = new TempFolder())
+        using (var smtp = new SmtpListener())
+        {
+            SenderConfigurator.SettingsFolder = folder.Path;
+            using (var start = new PluginStart(folder.Path))
+            {
+                start.UseMockMicroscope();
+                start.Host.GetService<HtmlEmailReportManager>();
+                var project = Path.Combine(folder.Path, "Cells");
+                Directory.CreateDirectory(project);
+                ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(project);
+                var mail = start.Host.GetService<IMailService>().Configuration;
+                (mail.From, mail.ServerAddress, mail.Port) = ("sem@example.org", "127.0.0.1", smtp.Port);
+                mail.Save(mail.DefaultConfigFileFullPath);
+                var settings = start.Host.GetService<ISemSettingsService>().Settings;
+                settings.EmailNotification.Enabled = true;
+                settings.EmailNotification.Recipients = new System.Collections.Generic.List<string> { "lab@example.org" };
+                var director = start.Host.GetService<IAcquisitionJobDirector>();
+                var done = new AutoResetEvent(false);
+                director.StateChanged += (s, e) => { if (director.State != JobState.Racing) done.Set(); };
+
+                director.QueueJob(new SemTilelayerAcquisitionJobParameters());
+                director.Start();
+                ProcessingQueueTests.WaitFor(() => { lock (smtp.Delivered) return smtp.Messages.Count == 1; });
+                Assert.Equal("lab@example.org", smtp.Delivered.Single());
+                Assert.Contains("Volumescope project 'Cells' successfully finished", smtp.Messages[0]);
+                Assert.Contains(".zip", smtp.Messages[0]);
+
+                settings.EmailNotification.Enabled = false;
+                director.QueueJob(new SemTilelayerAcquisitionJobParameters { ErrorMessage = "the stage stopped" });
+                director.Start();
+                Assert.True(done.WaitOne(5000));
+                Thread.Sleep(200);
+                Assert.Single(smtp.Messages);
+            }
+        }
+    }
+}
