@@ -9,6 +9,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     using global::Plugin.SEM.Interfaces;
     using global::Plugin.SEM.Model.Project;
     using Maps.Plugins.Interfaces;
+    using Maps.Plugins.Interfaces.Services;
     using Maps.Plugins.Services.Layers.DataCache;
     using Rendario.Applications.Perseus.Plugin.SEM.MEAProcessing;
 
@@ -23,10 +24,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         private readonly DataStorageSettings dataStorage;
         private readonly ILayerDataCache<SemAcquisitionParameters> tileLayerDataCache;
         private readonly ISemSettingsService semSettingsService;
+        private readonly IImageDataService imageDataService;
 
         public ProcessingPlannerService(SemProcessingManager processingManager, DataStorageSettings dataStorage,
-            ILayerDataCache<SemAcquisitionParameters> tileLayerDataCache, ISemSettingsService semSettingsService)
+            ILayerDataCache<SemAcquisitionParameters> tileLayerDataCache, ISemSettingsService semSettingsService, IImageDataService imageDataService)
         {
+            this.imageDataService = imageDataService;
             this.processingManager = processingManager;
             this.dataStorage = dataStorage;
             this.tileLayerDataCache = tileLayerDataCache;
@@ -53,6 +56,23 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 processingManager.AddTasksToQueue(tileLayer, CreateCutTasks(parameters, lastCut));
             }
+        }
+
+        /// <summary>
+        /// Once a tile brings the last image of a cut (its last energy level, in the first channel,
+        /// every tile of the layer having it), the cut's tasks are queued, when the layer's planes
+        /// are processed after acquisition.
+        /// </summary>
+        public void ProcessTileIfRequired(ITileLayer tileLayer, Rendario.Pair<int> tileCoordinates, int plane, string imageLocation, int channel)
+        {
+            var parameters = tileLayerDataCache.GetParameters(tileLayer);
+            int energies = NumberOfEnergies(parameters);
+            if (parameters == null || !parameters.ProcessingParameters.ProcessAfterAcquisition || channel != 0 || plane % energies != energies - 1 ||
+                !tileLayer.Tiles.All(tile => imageDataService.HasTileImage(tile, plane, channel, 0)))
+            {
+                return;
+            }
+            processingManager.AddTasksToQueue(tileLayer, CreateCutTasks(parameters, plane / energies));
         }
 
         /// <summary>The live images of the cut are removed, before any other work of the layer.</summary>

@@ -56,6 +56,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<HtmlEmailReportManager>();
             container.RegisterSingleton<HtmlOfflineData>();
             container.RegisterSingleton<SemNavCamManager>();
+            container.RegisterSingleton<ISemParametersSynchronizer, SemParametersSynchronizer>();
 
             container.Resolve<ReducedAreaManager>();
             container.Resolve<LayersSynchronizer>();

@@ -5,24 +5,18 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Common.SAL.Microscope;
 using Rendario.Applications.SAL;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.SEM.Infrastructure;
-using Rendario.Applications.Perseus.Plugin.SEM.Interfaces;
-using Rendario.Applications.Perseus.Plugin.SEM.Interfaces.DataStructures;
-using Rendario.Applications.Perseus.Plugin.SEM.Interfaces.Enums;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA;
-using Rendario.Applications.Perseus.Plugin.SEM.Model.Project.Material;
-using Rendario.Applications.Perseus.Project;
 using Rendario.Common.Metadata;
 using Maps.Common.Extensions;
 using Maps.LoggingService;
 using Maps.Plugins.DataTypes.Parameters.TileLayerParameters;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Services.Layers.DataCache;
 using Plugin.SEM.Datastructures.Enums;
 using Plugin.SEM.Infrastructure;
@@ -31,6 +25,8 @@ using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Model.Project;
 using Plugin.SEM.Model.Project.Material;
 using Plugin.SEM.Interfaces.Enums;
+using OpticalSettings = Plugin.SEM.Interfaces.DataStructures.AbsoluteOpticalSettings;
+using Position = Rendario.Applications.Perseus.Base.Types.Position;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
@@ -241,7 +237,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             bool keepImageInPluginData = semProjectHelper.SemSettingsService.Settings.Acquisition.KeepAcquiredImagesInPluginData;    
             string tilePluginInfoForCore = DataStorageSettings.GetTilePluginInfoForCore(cutIndex, energyIndex);
-            imageDataService.TileAcquired(imageLocation, tilesetGuid, index.Y, index.X, plane, channel, 0, tilePluginInfoForCore, keepImageInPluginData, subRect: subRect);
+            imageDataService.TileAcquired(imageLocation, tilesetGuid, index.Y, index.X, plane, channel, 0, tilePluginInfoForCore, !keepImageInPluginData, subRect: subRect);
             tilelayer.DisplayPlaneIndex = plane;
         }
 
@@ -275,7 +271,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // Only Z is replaced; X, Y, R and the tilts are kept from the given stage position.
             Position newStagePosition = new Position(stagePosition.X, stagePosition.Y, zLength, stagePosition.R, stagePosition.AT, stagePosition.BT);
             return imageDataService.AddSnapshotToProject(imageLocation, GetSnapshotGroupDescriptor(beamType), newStagePosition, hfv, rotation,
-                                                  semProjectHelper.JobTypeService.JobType == JobType.CorrelativeWorkflow);
+                                                  semProjectHelper.JobTypeService.JobType == JobType.Mea);
         }
 
         public static readonly ImageGroupDescriptor ElectronSnapshotGroupDescriptor = new ImageGroupDescriptor("Electron");

@@ -10,6 +10,9 @@ namespace Maps.Common.Extensions
     {
         public static Length ToBaseType(this Quantities.Length length) => Length.FromMeters(length.Value);
 
+        /// <summary>Meters as a length.</summary>
+        public static Length ToLength(this double meters) => Length.FromMeters(meters);
+
         public static Angle ToBaseType(this Quantities.Angle angle) => Angle.FromRadians(angle.Value);
 
         public static Quantities.Length ToQuantity(this Length length) => new Quantities.Length(length.Meters);

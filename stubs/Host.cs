@@ -403,6 +403,10 @@ namespace Maps.Plugins.Interfaces
         uint Planes { get; set; }
         ITileCollection Tiles { get; }
         IList<IChannelDefinition> ChannelDefinitions { get; }
+        int ReferenceChannelIndex { get; set; }
+        void ClearChannels();
+        IChannelDefinition CreateChannel(ushort minPixelIntensity, ushort maxPixelIntensity);
+        void AddChannel(IChannelDefinition channel);
         /// <summary>The number of times each tile is taken.</summary>
         int TimeFrames { get; }
 
@@ -446,6 +450,13 @@ namespace Maps.Plugins.Interfaces
         double UserMaxPixelIntensity { get; set; }
         /// <summary>What the channel shows, by key; null when nothing is told.</summary>
         IDictionary<string, string> Metadata { get; }
+        string DisplayName { get; set; }
+        int DisplayOrder { get; set; }
+        bool ZeroIsTransparent { get; set; }
+        /// <summary>The channel adds its colour to the others rather than covering them.</summary>
+        bool IsAdditive { get; set; }
+        Maps.Plugins.DataTypes.PluginColor IntensityColor { get; set; }
+        Maps.Plugins.DataTypes.PluginColor DisplayColor { get; set; }
     }
 
     /// <summary>Bytes of a layer's data: those already on disk and those of the whole acquisition.</summary>
@@ -478,6 +489,17 @@ namespace Maps.Plugins.Interfaces
     public interface IPlaneInfo
     {
         Maps.Plugins.DataTypes.PluginLength PlaneDepth { get; }
+    }
+
+    /// <summary>A group of the project's images, such as the snapshots of a beam.</summary>
+    public class ImageGroupDescriptor
+    {
+        public ImageGroupDescriptor(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
     }
 
     /// <summary>A single image in the project, placed on the stage.</summary>
@@ -580,6 +602,26 @@ namespace Maps.Plugins.DataTypes
         }
 
         public double Meters { get; }
+    }
+
+    /// <summary>
+    /// A colour as its ARGB value; it converts to and from the WPF colour, so that what holds it
+    /// loads where WPF does not.
+    /// </summary>
+    public struct PluginColor
+    {
+        readonly uint argb;
+
+        PluginColor(uint argb)
+        {
+            this.argb = argb;
+        }
+
+        public static implicit operator PluginColor(System.Windows.Media.Color color) =>
+            new PluginColor((uint)(color.A << 24 | color.R << 16 | color.G << 8 | color.B));
+
+        public static implicit operator System.Windows.Media.Color(PluginColor color) =>
+            System.Windows.Media.Color.FromArgb((byte)(color.argb >> 24), (byte)(color.argb >> 16), (byte)(color.argb >> 8), (byte)color.argb);
     }
 
     /// <summary>
@@ -739,6 +781,7 @@ namespace Maps.Plugins.Interfaces.Services
         ILayersManagerService LayersManagerService { get; }
         IApplicationService ApplicationService { get; }
         Maps.Common.PerseusBase.IJobDirector JobDirector { get; }
+        Maps.Plugins.Interfaces.Services.DialogService.IDialogService DialogService { get; }
     }
 
     /// <summary>Makes tile layers as copies of others.</summary>
@@ -777,6 +820,18 @@ namespace Maps.Plugins.Interfaces.Services
     {
         /// <summary>Adds a copy of the image file to the project as a navigation image of that name.</summary>
         void AddNavigationImageToProject(string imagePath, string displayName);
+        /// <summary>A tile's acquisition has started or finished.</summary>
+        void TileStarted(Guid tileLayerGuid, int row, int column);
+        void TileFinished(Guid tileLayerGuid, int row, int column);
+        /// <summary>The image of an acquired tile, given to the host; the file is deleted when asked.</summary>
+        void TileAcquired(string imagePath, Guid tileLayerGuid, int row, int column, int plane, int channel, int frame, string pluginInfo, bool delete,
+            System.Drawing.Rectangle subRect = default(System.Drawing.Rectangle));
+        void AddPreviewTileToProject(string imagePath, ITileLayer tileLayer, Rendario.Applications.Perseus.Base.Types.Position stagePosition,
+            Rendario.Applications.Perseus.Base.Types.Length hfw, Rendario.Applications.Perseus.Base.Types.Angle rotation);
+        /// <summary>Adds a snapshot to the project's images of the group; returns the field it shows.</summary>
+        Rendario.Applications.Perseus.Base.Types.FovRectangle AddSnapshotToProject(string imagePath, ImageGroupDescriptor group,
+            Rendario.Applications.Perseus.Base.Types.Position stagePosition, Rendario.Applications.Perseus.Base.Types.Length hfw,
+            Rendario.Applications.Perseus.Base.Types.Angle? rotation, bool isCorrelative);
         string GetImagePath(Guid imageLayerGuid);
         bool HasTileImage(ITile tile, int plane, int channel, int frame);
     }

@@ -94,6 +94,14 @@ namespace Maps.Host
         public PluginPixelFormat PixelFormat { get => Get<PluginPixelFormat>(); set => Set(value); }
         public bool IsDestroyed { get => Get<bool>(); set => Set(value); }
         public IList<IChannelDefinition> ChannelDefinitions { get; } = new List<IChannelDefinition> { new ChannelDefinition() };
+        public int ReferenceChannelIndex { get => Get<int>(); set => Set(value); }
+
+        public void ClearChannels() => ChannelDefinitions.Clear();
+
+        public IChannelDefinition CreateChannel(ushort minPixelIntensity, ushort maxPixelIntensity) =>
+            new ChannelDefinition { UserMinPixelIntensity = minPixelIntensity, UserMaxPixelIntensity = maxPixelIntensity };
+
+        public void AddChannel(IChannelDefinition channel) => ChannelDefinitions.Add(channel);
         public int TimeFrames { get; set; } = 1;
         public ITileCollection Tiles => tiles ?? (tiles = new TileCollection(this));
         public bool AllTilesAreAcquired => Tiles.All(t => t.Acquired);
@@ -128,6 +136,12 @@ namespace Maps.Host
         public double UserMinPixelIntensity { get; set; }
         public double UserMaxPixelIntensity { get; set; }
         public IDictionary<string, string> Metadata { get; } = new Dictionary<string, string>();
+        public string DisplayName { get; set; }
+        public int DisplayOrder { get; set; }
+        public bool ZeroIsTransparent { get; set; }
+        public bool IsAdditive { get; set; }
+        public PluginColor IntensityColor { get; set; }
+        public PluginColor DisplayColor { get; set; }
     }
 
     /// <summary>A tile and where its acquisition stands.</summary>
@@ -389,12 +403,16 @@ namespace Maps.Host
     /// <summary>The host's services as a plug-in reaches them.</summary>
     public class MapsInteroperability : IMapsInteroperability
     {
-        public MapsInteroperability(ILayersManagerService layersManagerService, IApplicationService applicationService, Maps.Common.PerseusBase.IAcquisitionJobDirector jobDirector)
+        public MapsInteroperability(ILayersManagerService layersManagerService, IApplicationService applicationService, Maps.Common.PerseusBase.IAcquisitionJobDirector jobDirector,
+            Maps.Plugins.Interfaces.Services.DialogService.IDialogService dialogService)
         {
             LayersManagerService = layersManagerService;
             ApplicationService = applicationService;
             JobDirector = jobDirector;
+            DialogService = dialogService;
         }
+
+        public Maps.Plugins.Interfaces.Services.DialogService.IDialogService DialogService { get; }
 
         public ILayersManagerService LayersManagerService { get; }
         public IApplicationService ApplicationService { get; }
@@ -405,22 +423,69 @@ namespace Maps.Host
     public class ImageDataService : IImageDataService
     {
         readonly IApplicationService applicationService;
+        readonly ILayersManagerService layersManagerService;
 
-        public ImageDataService(IApplicationService applicationService)
+        public ImageDataService(IApplicationService applicationService, ILayersManagerService layersManagerService)
         {
             this.applicationService = applicationService;
+            this.layersManagerService = layersManagerService;
+        }
+
+        Tile FindTile(Guid tileLayerGuid, int row, int column) => (Tile)((TileLayer)layersManagerService.FindLayer(tileLayerGuid)).Tiles[column, row];
+
+        public void TileStarted(Guid tileLayerGuid, int row, int column) => FindTile(tileLayerGuid, row, column).InProgress = true;
+
+        public void TileFinished(Guid tileLayerGuid, int row, int column) => FindTile(tileLayerGuid, row, column).InProgress = false;
+
+        /// <summary>Where the host keeps a tile's image of a plane, channel and time.</summary>
+        public string GetTileImagePath(Guid tileLayerGuid, int row, int column, int plane, int channel, int frame) =>
+            Path.Combine(applicationService.CurrentProject.FileSystemLocation, "Tiles", tileLayerGuid.ToString(), $"{plane}_{row}_{column}_{channel}_{frame}.tif");
+
+        /// <summary>The tile's image is taken into the host's store (only the part given, when one is) and the tile is acquired.</summary>
+        public void TileAcquired(string imagePath, Guid tileLayerGuid, int row, int column, int plane, int channel, int frame, string pluginInfo, bool delete,
+            System.Drawing.Rectangle subRect = default(System.Drawing.Rectangle))
+        {
+            var target = GetTileImagePath(tileLayerGuid, row, column, plane, channel, frame);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            using (var image = new System.Drawing.Bitmap(imagePath))
+            using (var part = subRect.IsEmpty ? new System.Drawing.Bitmap(image) : image.Clone(subRect, image.PixelFormat))
+            {
+                part.Save(target, System.Drawing.Imaging.ImageFormat.Tiff);
+            }
+            if (delete)
+            {
+                File.Delete(imagePath);
+            }
+            var tile = FindTile(tileLayerGuid, row, column);
+            tile.Acquired = true;
+            tile.Layer.HasAcquiredTiles = true;
+        }
+
+        /// <summary>The images added beside the tile layers: previews of a layer's tiles and snapshots, by the Guid of their copy.</summary>
+        public IDictionary<Guid, string> PreviewImages { get; } = new Dictionary<Guid, string>();
+
+        public void AddPreviewTileToProject(string imagePath, ITileLayer tileLayer, Position stagePosition, Length hfw, Angle rotation) =>
+            PreviewImages[CopyToImages(imagePath)] = tileLayer.DisplayName;
+
+        /// <summary>A snapshot is a square field of the width given, centred where it was taken.</summary>
+        public FovRectangle AddSnapshotToProject(string imagePath, ImageGroupDescriptor group, Position stagePosition, Length hfw, Angle? rotation, bool isCorrelative)
+        {
+            PreviewImages[CopyToImages(imagePath)] = group.Name;
+            return new FovRectangle(stagePosition.X ?? Length.Empty, stagePosition.Y ?? Length.Empty, hfw, hfw, stagePosition.R ?? default(Angle), rotation ?? default(Angle));
+        }
+
+        Guid CopyToImages(string imagePath)
+        {
+            var guid = Guid.NewGuid();
+            Directory.CreateDirectory(Path.GetDirectoryName(GetImagePath(guid)));
+            File.Copy(imagePath, GetImagePath(guid));
+            return guid;
         }
 
         /// <summary>The navigation images added, by the Guid of the copy in the project's image folder.</summary>
         public IDictionary<Guid, string> NavigationImages { get; } = new Dictionary<Guid, string>();
 
-        public void AddNavigationImageToProject(string imagePath, string displayName)
-        {
-            var guid = Guid.NewGuid();
-            Directory.CreateDirectory(Path.GetDirectoryName(GetImagePath(guid)));
-            File.Copy(imagePath, GetImagePath(guid));
-            NavigationImages[guid] = displayName;
-        }
+        public void AddNavigationImageToProject(string imagePath, string displayName) => NavigationImages[CopyToImages(imagePath)] = displayName;
 
         public string GetImagePath(Guid imageLayerGuid) =>
             Path.Combine(applicationService.CurrentProject.FileSystemLocation, "Images", imageLayerGuid + ".tif");

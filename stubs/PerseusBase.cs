@@ -16,6 +16,11 @@ namespace Rendario.Applications.Perseus.Base.Types
             millimeters
         }
 
+        public Length(double meters)
+            : this(meters, LengthUnit.meter)
+        {
+        }
+
         public Length(double value, LengthUnit unit)
         {
             Meters = unit == LengthUnit.Micrometer ? value * 1e-6 : unit == LengthUnit.millimeters ? value * 1e-3 : value;
@@ -51,6 +56,12 @@ namespace Rendario.Applications.Perseus.Base.Types
         public override bool Equals(object obj) => obj is Length other && this == other;
         public override int GetHashCode() => Meters.GetHashCode();
         public override string ToString() => $"{Micrometers} um";
+    }
+
+    /// <summary>Units of measure by name.</summary>
+    public static class UOM
+    {
+        public const Length.LengthUnit Meters = Length.LengthUnit.meter;
     }
 
     [System.Runtime.Serialization.DataContract]

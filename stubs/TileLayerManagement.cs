@@ -128,3 +128,18 @@ namespace Maps.Host
         public void SetTimeEstimation(Guid jobGuid, TimeSpan timeEstimation) => TimeEstimations[jobGuid] = timeEstimation;
     }
 }
+
+namespace Maps.Plugins.DataTypes.Parameters.TileLayerParameters
+{
+    using Maps.Plugins.DataTypes;
+    using Maps.Plugins.Interfaces;
+
+    /// <summary>A plane of a tile layer: its label, where it was acquired and at what depth.</summary>
+    public class PlaneInfo : IPlaneInfo
+    {
+        public string Label { get; set; }
+        public Position Position { get; set; }
+        public Length Depth { get; set; }
+        public PluginLength PlaneDepth => new PluginLength(Depth.Meters);
+    }
+}

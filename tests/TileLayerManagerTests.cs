@@ -10,7 +10,6 @@ using Plugin.SEM.Interfaces;
 using Plugin.SEM.Model.Project;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
 using Rendario.Applications.SAL;
-using Unity;
 using Xunit;
 using BaseAngle = Rendario.Applications.Perseus.Base.Types.Angle;
 using BaseLength = Rendario.Applications.Perseus.Base.Types.Length;
@@ -29,7 +28,6 @@ public class TileLayerManagerTests
         using (var start = new PluginStart(folder.Path))
         {
             start.UseMockMicroscope();
-            start.Host.Container.RegisterInstance(new Mock<ISemParametersSynchronizer>().Object);
             ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
             var layer = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "A" });
             var parameters = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(layer);
@@ -64,7 +62,6 @@ public class TileLayerManagerTests
             microscope.Setup(m => m.AvailableBeams).Returns(new[] { BeamType.Electron }.ToList().AsReadOnly());
             microscope.Setup(m => m.AvailableAxes).Returns(StageAxisMask.XAxis);
             start.UseMockMicroscope(microscope.Object);
-            start.Host.Container.RegisterInstance(new Mock<ISemParametersSynchronizer>().Object);
             var layer = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters
             {
                 Name = "A",
@@ -89,7 +86,6 @@ public class TileLayerManagerTests
         using (var start = new PluginStart(folder.Path))
         {
             start.UseMockMicroscope();
-            start.Host.Container.RegisterInstance(new Mock<ISemParametersSynchronizer>().Object);
             ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
             var layers = start.Host.GetService<ILayersManagerService>();
             var layer = layers.CreateNewTileLayer(new TileLayerCreationParameters { Name = "A" });

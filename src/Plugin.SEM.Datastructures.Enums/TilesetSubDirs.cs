@@ -10,7 +10,9 @@ namespace Plugin.SEM.Datastructures.Enums
         Tiles,
         ProcessedHybrid,
         ProcessedHybridInLambda,
-        OverviewImageDir
+        OverviewImageDir,
+        Image,
+        AmiraInfoFiles
     }
 
     /// <summary>The version of the volume workflow whose folder layout a path is asked for.</summary>

@@ -68,10 +68,19 @@ namespace Plugin.SEM.Infrastructure
         /// </summary>
         public IEnumerable<string> GetImagePath(string tilesetName, TilesetSubDirs subDir, int map, int plane, int numberOfEnergies, int channel, int column, int row)
         {
-            int stackIndex = numberOfEnergies > 0 ? map * numberOfEnergies + plane : map;
-            var folder = Path.Combine(GetTilesetSubDirPath(tilesetName, subDir, VsVersion.NotSpecified), stackIndex.ToString("D4"));
-            return Directory.Exists(folder) ? Directory.GetFiles(folder, $"Tile_{column:D3}-{row:D3}_{channel}.*") : new string[0];
+            var file = GetTileImagePath(tilesetName, subDir, map, plane, numberOfEnergies, channel, column, row);
+            return Directory.Exists(Path.GetDirectoryName(file)) ? Directory.GetFiles(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file) + ".*") : new string[0];
         }
+
+        /// <summary>Where a tile's TIFF image of a plane and channel goes in a sub folder (see GetImagePath).</summary>
+        public string GetTileImagePath(string tilesetName, TilesetSubDirs subDir, int cutIndex, int energyIndex, int numberOfEnergies, int channel, int column, int row)
+        {
+            int stackIndex = numberOfEnergies > 0 ? cutIndex * numberOfEnergies + energyIndex : cutIndex;
+            return Path.Combine(GetTilesetSubDirPath(tilesetName, subDir, VsVersion.NotSpecified), stackIndex.ToString("D4"), $"Tile_{column:D3}-{row:D3}_{channel}.tif");
+        }
+
+        /// <summary>What the host keeps with a tile's image for the plug-in: its cut and energy level.</summary>
+        public static string GetTilePluginInfoForCore(int cutIndex, int energyIndex) => $"Cut={cutIndex};Energy={energyIndex}";
 
         /// <summary>Deletes the tile set's data folder with all it holds.</summary>
         public void RemoveAllTilesetPluginData(ITileLayer tileLayer)

@@ -51,6 +51,11 @@ namespace Plugin.SEM.Interfaces
         ISettings Settings { get; }
     }
 
+    /// <summary>The outcome of an autofunction step that the acquisition engine ran on an energy level.</summary>
+    public class AutofunctionResult
+    {
+    }
+
     /// <summary>The library function that a step runs, and the name the step is shown with.</summary>
     public class AutoFunctionInfo
     {

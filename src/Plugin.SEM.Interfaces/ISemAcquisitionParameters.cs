@@ -17,6 +17,7 @@ namespace Plugin.SEM.Interfaces
     {
         BeamType BeamType { get; set; }
         Rendario.Types.Length Hfw { get; set; }
+        bool IsFocusStackEnabled { get; }
         uint LineIntegration { get; set; }
         uint ScanInterlacing { get; set; }
         ScanResolution ScanResolution { get; set; }
@@ -40,6 +41,8 @@ namespace Plugin.SEM.Interfaces
         IList<ISemMeaEnergyLevel> EnergyLevels { get; }
         int NumberOfUsedEnergyLevels { get; }
         int ReferenceEnergyIndex { get; set; }
+        /// <summary>The index of the reference level among the levels used.</summary>
+        int UsedEnergiesReferenceEnergyIndex { get; }
         ISemMeaEnergyLevel ReferenceEnergyLevel { get; }
         int NumberOfEnergyLevels { get; set; }
         int ReferenceNumberOfFrames { get; set; }
@@ -174,7 +177,22 @@ namespace Plugin.SEM.Interfaces
         /// <summary>In meters.</summary>
         double SliceThickness { get; }
         /// <summary>The depth cut so far, in meters.</summary>
-        double TotalDepthOfCuts { get; }
+        double TotalDepthOfCuts { get; set; }
+        /// <summary>The cuts and depth since the user last reset them, in meters.</summary>
+        int UserNumberOfSlicesPerformed { get; set; }
+        double UserDepthOfCuts { get; set; }
+        int TotalNumberOfSlicesPerformed { get; set; }
+        int CurrentSliceInSBFIJob { get; set; }
+        /// <summary>Where the sample's feed stood at the last cut, in meters.</summary>
+        double FeedLastCuttingPosition { get; set; }
+        bool IsProcessingSuspended { get; set; }
+        /// <summary>Brief alignments after every M cuts, after every N minutes.</summary>
+        bool AlignAfterMSlices { get; }
+        int MSlices { get; }
+        bool AlignAfterNMinutes { get; }
+        int NMinutes { get; }
+        /// <summary>The surface is checked for debris after each cut.</summary>
+        bool CheckDebrisAfterCut { get; }
         /// <summary>The knife's positions and its speed while cutting, in meters and meters per second.</summary>
         double KnifeBeforeSlice { get; }
         double KnifeAfterSlice { get; }
@@ -190,6 +208,8 @@ namespace Plugin.SEM.Interfaces
         int NumberOfFrames { get; set; }
         Rendario.Types.Length Depth { get; }
         ISemMeaEnergyLevelOptics SemMeaEnergyLevelOptics { get; }
+        /// <summary>The autofunctions' outcomes when the level was last aligned.</summary>
+        Dictionary<AutoFunctionInfo, AutofunctionResult> SemMeaAligningResults { get; set; }
     }
 
     /// <summary>The optics of an energy level, each value set only where it differs from the microscope's.</summary>

@@ -139,6 +139,8 @@ namespace Plugin.SEM.Interfaces
         IList<DetectorType> GetAllAvailableDetectorTypes(BeamType beamType);
         IList<DetectorType> GetAvailableDetectorTypes(BeamType beamType);
         Detector GetDetectorSettings(BeamType beamType, int quad);
+        /// <summary>The settings of the beam's attached detector.</summary>
+        Detector GetDetectorSettings(BeamType beamType);
         Detector GetActiveDetector(BeamType beamType, int quad);
         void SetDetector(BeamType beamType, int quad, Detector detector);
         bool StopAcquiring(BeamType beamType);

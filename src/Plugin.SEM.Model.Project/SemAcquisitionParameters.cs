@@ -208,6 +208,9 @@ namespace Plugin.SEM.Model.Project
         /// <summary>The index of the level shown while the tile set is acquired.</summary>
         [DataMember]
         public int ReferenceEnergyIndex { get => Get() ?? 0; set => Set(value); }
+
+        public int UsedEnergiesReferenceEnergyIndex =>
+            ReferenceEnergyIndex < EnergyLevels.Count ? Math.Max(0, UsedEnergyLevels.IndexOf(EnergyLevels[ReferenceEnergyIndex])) : 0;
     }
 
     /// <summary>The processing state of an acquired plane, and whether it is to be processed, for the 3D viewer too.</summary>
@@ -362,6 +365,7 @@ namespace Plugin.SEM.Model.Project
         public Rendario.Types.Length Depth { get; set; } = new Rendario.Types.Length(0);
         [DataMember]
         public ISemMeaEnergyLevelOptics SemMeaEnergyLevelOptics { get; private set; } = new SemMeaEnergyLevelOptics();
+        public Dictionary<AutoFunctionInfo, AutofunctionResult> SemMeaAligningResults { get; set; }
     }
 
     [DataContract]

@@ -125,6 +125,10 @@ namespace Plugin.SEM.Model.Project
 
         [DataMember]
         public bool DisplayCriticalAcquisitionTimeWarning { get => Get() ?? true; set => Set(value); }
+
+        /// <summary>An acquired image stays in the plug-in's data after the host has taken it.</summary>
+        [DataMember]
+        public bool KeepAcquiredImagesInPluginData { get => Get() ?? false; set => Set(value); }
     }
 
     [DataContract]
@@ -219,5 +223,12 @@ namespace Plugin.SEM.Model.Project
         /// <summary>The processing also prepares the 3D viewer's data of each plane.</summary>
         [DataMember]
         public bool AmiraPrecomputeEnabled { get => Get() ?? false; set => Set(value); }
+
+        /// <summary>A 3D viewer's info file is written beside the first tile of each cut.</summary>
+        [DataMember]
+        public bool GenerateAmiraInfoFiles { get => Get() ?? false; set => Set(value); }
+
+        [DataMember]
+        public bool SuspendProcessingWhenManualStop { get => Get() ?? false; set => Set(value); }
     }
 }

@@ -97,6 +97,29 @@ namespace Plugin.SEM.Model.Project
         /// <summary>In meters per second.</summary>
         [DataMember]
         public double CuttingVelocity { get => Get() ?? 0.5e-3; set => Set(value); }
+
+        [DataMember]
+        public int UserNumberOfSlicesPerformed { get => Get() ?? 0; set => Set(value); }
+        [DataMember]
+        public double UserDepthOfCuts { get => Get() ?? 0.0; set => Set(value); }
+        [DataMember]
+        public int TotalNumberOfSlicesPerformed { get => Get() ?? 0; set => Set(value); }
+        [DataMember]
+        public int CurrentSliceInSBFIJob { get => Get() ?? 0; set => Set(value); }
+        [DataMember]
+        public double FeedLastCuttingPosition { get => Get() ?? 0.0; set => Set(value); }
+        [DataMember]
+        public bool IsProcessingSuspended { get => Get() ?? false; set => Set(value); }
+        [DataMember]
+        public bool AlignAfterMSlices { get => Get() ?? false; set => Set(value); }
+        [DataMember]
+        public int MSlices { get => Get() ?? 10; set => Set(value); }
+        [DataMember]
+        public bool AlignAfterNMinutes { get => Get() ?? false; set => Set(value); }
+        [DataMember]
+        public int NMinutes { get => Get() ?? 60; set => Set(value); }
+        [DataMember]
+        public bool CheckDebrisAfterCut { get => Get() ?? false; set => Set(value); }
     }
 
     [DataContract]

@@ -86,3 +86,15 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         }
     }
 }
+
+namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
+{
+    /// <summary>When the serial block face job aligns its tile sets briefly: after so many cuts, after so many minutes.</summary>
+    public class BriefAlignmentTriggerSettings
+    {
+        public bool DoBriefAlignmentsAfterSeveralSlices { get; set; }
+        public int NumberOfCutsToDoBriefAlignments { get; set; }
+        public bool DoBriefAlignmentsAfterSeveralMinutes { get; set; }
+        public int NumberOfMinutesToDoBriefAlignments { get; set; }
+    }
+}
