@@ -6,6 +6,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     using Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting;
     using Maps.Plugins.Data.Holder;
     using Maps.Plugins.Interfaces;
+    using Maps.Plugins.Interfaces.Services;
     using Unity;
 
     /// <summary>
@@ -57,6 +58,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<HtmlOfflineData>();
             container.RegisterSingleton<SemNavCamManager>();
             container.RegisterSingleton<ISemParametersSynchronizer, SemParametersSynchronizer>();
+            container.RegisterSingleton<SemJobManager>();
+            container.RegisterSingleton<SbfiJobManager>();
+            container.RegisterType<ISbfiJobManager, SbfiJobManager>();
+            container.RegisterFactory<Maps.Plugins.Interfaces.Implementation.BaseTileLayerJobCreator>(c => new SemTilesetJobCreator(
+                c.Resolve<Maps.Common.PerseusBase.IAcquisitionJobDirector>(), c.Resolve<ILayersManagerService>(), PluginGuidHolder.Guid,
+                c.Resolve<Maps.Plugins.Services.Layers.DataCache.ILayerDataCache<global::Plugin.SEM.Model.Project.SemAcquisitionParameters>>(),
+                c.Resolve<ISemTileLayerManager>(), c.Resolve<ISemTileLayerListService>(), c.Resolve<SbfiJobManager>()), FactoryLifetime.Singleton);
+            container.RegisterSingleton<SemZStackService>();
 
             container.Resolve<ReducedAreaManager>();
             container.Resolve<LayersSynchronizer>();
@@ -69,6 +78,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.Resolve<IProcessingStatusService>();
             container.Resolve<SemTileLayerManager>();
             container.Resolve<HtmlEmailReportManager>();
+            container.Resolve<IJobTypeService>().Bind(container.Resolve<ISemTileLayerListService>(), container.Resolve<ISbfiJobManager>());
+            container.Resolve<SemZStackService>();
         }
     }
 }

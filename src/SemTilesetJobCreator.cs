@@ -1,7 +1,6 @@
 using Rendario.Applications.Perseus.Plugin.SEM.MEA;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Implementation;
-using Maps.Plugins.Services.Job;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Services.Layers.DataCache;
 using System;
@@ -84,7 +83,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // While the director is running, the job is added unscheduled; otherwise it is
             // scheduled. This happens before any SBFI switch, so the SEM job is reset and
             // registered even when the SBFI job is returned.
-            if (jobDirector.State == JobState.InProgress)
+            if (jobDirector.State == JobState.Racing)
             {
                 job.IsScheduled = false;
             }
@@ -96,8 +95,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if(semAcquisitionParameters != null)
             {
                 // Check if we should return an SBFI job
-                if(semAcquisitionParameters.CurrentJobType == JobType.Sbfi
-                    || (!tileLayer.HasAcquiredTiles && sbfiJobManager.JobType == JobType.Sbfi))
+                if(semAcquisitionParameters.CurrentJobType == JobType.Bulk
+                    || (!tileLayer.HasAcquiredTiles && sbfiJobManager.JobType == JobType.Bulk))
                 {
                     // The shared SBFI job is returned when the layer is already in SBFI mode, or
                     // when it has no acquired tiles and the manager is set to SBFI.

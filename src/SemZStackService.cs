@@ -48,9 +48,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private void JobTypeService_JobTypeChanged(object sender, System.EventArgs e)
         {
-            // Mosaic uses the browser defaults, and every other job type uses the fixed 1x1, 8192
+            // Mea (mosaic) uses the browser defaults, and every other job type uses the fixed 1x1, 8192
             // settings.
-            if (this.semProjectHelper.JobTypeService.JobType == JobType.Mosaic)
+            if (this.semProjectHelper.JobTypeService.JobType == JobType.Mea)
             {
                 this.zStackService.SetSettings(ZStackBrowserSettings.Default);
                 return;

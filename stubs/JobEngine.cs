@@ -15,7 +15,9 @@ namespace Maps.Common.PerseusBase
         Racing,
         RacingFinished,
         Finished,
-        Archived
+        Archived,
+        /// <summary>A job waiting in the queue.</summary>
+        Pending
     }
 
     /// <summary>A job that the director queues and runs.</summary>
@@ -87,6 +89,11 @@ namespace Maps.Common.PerseusBase
         }
 
         public IJob CurrentJob { get; }
+    }
+
+    /// <summary>A job that acquires a tile layer.</summary>
+    public interface IAcquisitionJob : IJob
+    {
     }
 
     /// <summary>Runs queued jobs one after the other.</summary>
@@ -328,5 +335,34 @@ namespace Maps.Host
                 return queue.OfType<T>().FirstOrDefault(predicate);
             }
         }
+    }
+}
+
+namespace Maps.Plugins.Interfaces.Implementation
+{
+    using Maps.Common.PerseusBase;
+    using Maps.Plugins.Interfaces.Services;
+
+    /// <summary>
+    /// The base of a plug-in's job creator, which the host asks for the acquisition job of each
+    /// tile layer that should have one: by default a layer of the creator's plug-in with tiles
+    /// still to acquire.
+    /// </summary>
+    public abstract class BaseTileLayerJobCreator
+    {
+        protected readonly IAcquisitionJobDirector jobDirector;
+        protected readonly ILayersManagerService layersManagerService;
+
+        protected BaseTileLayerJobCreator(IAcquisitionJobDirector jobDirector, ILayersManagerService layersManagerService)
+        {
+            this.jobDirector = jobDirector;
+            this.layersManagerService = layersManagerService;
+        }
+
+        public Guid PluginGuid { get; protected set; }
+
+        public abstract IAcquisitionJob CreateJobForTileLayer(ITileLayer tileLayer);
+
+        public virtual bool ShouldCreateJobForTileLayer(ITileLayer tileLayer) => tileLayer.PluginGuid == PluginGuid && !tileLayer.AllTilesAreAcquired;
     }
 }

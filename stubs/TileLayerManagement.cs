@@ -69,14 +69,75 @@ namespace Maps.Plugins.Interfaces.Services
         public int Plane { get; }
     }
 
-    /// <summary>The host's browser of a tile layer's planes.</summary>
+    /// <summary>The host's browser of a tile layer's planes, with its button that clears the shown plane.</summary>
     public interface IZStackBrowserService
     {
         /// <summary>Raised when the planes that the user reset have been reset.</summary>
         event EventHandler<Rendario.EventArgs<ITileLayer>> PlanesResetFinished;
+        event EventHandler<ZStackPlaneChangedEventArgs> PlaneChanged;
+        event EventHandler<ZStackTileLayerChangedEventArgs> TileLayerChanged;
 
-        /// <summary>The planes of the last reset.</summary>
+        ITileLayer TileLayer { get; }
+        int Plane { get; }
+        /// <summary>The planes that go with the shown one: a reset resets them all.</summary>
         IList<int> RelatedPlanes { get; }
+        RemovalType RemovalType { get; set; }
+        bool ResetPlaneActivated { get; set; }
+        string ClearingTooltip { get; set; }
+        string ClearingQuestion { get; set; }
+        string DefaultClearingTooltip { get; }
+        string DefaultClearingQuestion { get; }
+
+        void SetRelatedPlanes(List<int> planes);
+        void SetSettings(ZStackBrowserSettings settings);
+    }
+
+    /// <summary>What the browser's clearing removes.</summary>
+    public enum RemovalType
+    {
+        SinglePlane,
+        WholeTileLayer
+    }
+
+    /// <summary>The size of the browser's view and of the images it loads.</summary>
+    public class ZStackBrowserSettings
+    {
+        public static ZStackBrowserSettings Default { get; } = new ZStackBrowserSettings(4, 4, 2048, 2048);
+
+        public ZStackBrowserSettings(int columns, int rows, int maxImageWidth, int maxImageHeight)
+        {
+            Columns = columns;
+            Rows = rows;
+            MaxImageWidth = maxImageWidth;
+            MaxImageHeight = maxImageHeight;
+        }
+
+        public int Columns { get; }
+        public int Rows { get; }
+        public int MaxImageWidth { get; }
+        public int MaxImageHeight { get; }
+    }
+
+    public class ZStackPlaneChangedEventArgs : EventArgs
+    {
+        public ZStackPlaneChangedEventArgs(ITileLayer tileLayer, int newPlaneIndex)
+        {
+            TileLayer = tileLayer;
+            NewPlaneIndex = newPlaneIndex;
+        }
+
+        public ITileLayer TileLayer { get; }
+        public int NewPlaneIndex { get; }
+    }
+
+    public class ZStackTileLayerChangedEventArgs : EventArgs
+    {
+        public ZStackTileLayerChangedEventArgs(ITileLayer newLayer)
+        {
+            NewLayer = newLayer;
+        }
+
+        public ITileLayer NewLayer { get; }
     }
 }
 
@@ -106,12 +167,42 @@ namespace Maps.Host
     using Maps.Plugins.Interfaces.Services;
     using Maps.Plugins.Interfaces.Services.JobControl;
 
-    /// <summary>The host's plane browser: the user resets planes of a layer, and the browser tells when that is done.</summary>
+    /// <summary>
+    /// The host's plane browser: the user shows a plane of a layer (a new layer is told first),
+    /// and resets planes, the browser telling when that is done.
+    /// </summary>
     public class ZStackBrowserService : IZStackBrowserService
     {
         public event EventHandler<Rendario.EventArgs<ITileLayer>> PlanesResetFinished;
+        public event EventHandler<ZStackPlaneChangedEventArgs> PlaneChanged;
+        public event EventHandler<ZStackTileLayerChangedEventArgs> TileLayerChanged;
 
+        public ITileLayer TileLayer { get; private set; }
+        public int Plane { get; private set; }
         public IList<int> RelatedPlanes { get; private set; } = new List<int>();
+        public RemovalType RemovalType { get; set; }
+        public bool ResetPlaneActivated { get; set; } = true;
+        public string ClearingTooltip { get; set; }
+        public string ClearingQuestion { get; set; }
+        public string DefaultClearingTooltip => "Clear the plane's data.";
+        public string DefaultClearingQuestion => "Do you want to erase the plane's data?";
+        public ZStackBrowserSettings Settings { get; private set; } = ZStackBrowserSettings.Default;
+
+        public void SetRelatedPlanes(List<int> planes) => RelatedPlanes = planes;
+
+        public void SetSettings(ZStackBrowserSettings settings) => Settings = settings;
+
+        public void ShowPlane(ITileLayer tileLayer, int plane)
+        {
+            if (tileLayer != TileLayer)
+            {
+                TileLayer = tileLayer;
+                TileLayerChanged?.Invoke(this, new ZStackTileLayerChangedEventArgs(tileLayer));
+            }
+            Plane = plane;
+            RelatedPlanes = new List<int> { plane };
+            PlaneChanged?.Invoke(this, new ZStackPlaneChangedEventArgs(tileLayer, plane));
+        }
 
         public void ResetPlanes(ITileLayer tileLayer, IEnumerable<int> planes)
         {

@@ -16,7 +16,7 @@ using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
 {
     /// <summary>A job on one tile layer.</summary>
-    public abstract class SemTileLayerJobParameters : JobDescriptor
+    public abstract class SemTileLayerJobParameters : JobDescriptor, IAcquisitionJob
     {
         public Guid TileLayerGuid { get; protected set; }
     }
@@ -33,6 +33,15 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
     /// <summary>The acquisition job of one SEM tile set.</summary>
     public class SemTilelayerAcquisitionJobParameters : SemTileLayerJobParameters, ISemTilelayerAcquisitionJobParameters
     {
+        public SemTilelayerAcquisitionJobParameters()
+        {
+        }
+
+        public SemTilelayerAcquisitionJobParameters(ITileLayer tileLayer, ISemTileLayerManager tileLayerManager, SemAcquisitionParameters parameters)
+        {
+            Initialize(tileLayer, tileLayerManager, parameters);
+        }
+
         /// <summary>Binds the job to its tile layer and that layer's acquisition parameters.</summary>
         public void Initialize(ITileLayer tileLayer, ISemTileLayerManager tileLayerManager, SemAcquisitionParameters parameters)
         {
@@ -58,7 +67,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
     /// The serial block face job: one job over the jobs of all serial block face tile sets, which it
     /// names by their Guids. It can be started while there is such a tile set.
     /// </summary>
-    public class SbfiJobParameters : JobDescriptor, ISbfiJobParamaters
+    public class SbfiJobParameters : JobDescriptor, ISbfiJobParamaters, IAcquisitionJob
     {
         readonly ISemTileLayerListService tileLayerListService;
 
