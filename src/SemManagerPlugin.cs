@@ -7,7 +7,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     using Maps.Plugins.Data.Holder;
     using Maps.Plugins.Interfaces;
     using Maps.Plugins.Interfaces.Services;
+    using Maps.Plugins.Interfaces.Workflow;
     using Unity;
+    using Unity.Resolution;
 
     /// <summary>
     /// The start of the plug-in, called by the host when it loads it: registers the plug-in's
@@ -66,6 +68,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 c.Resolve<Maps.Plugins.Services.Layers.DataCache.ILayerDataCache<global::Plugin.SEM.Model.Project.SemAcquisitionParameters>>(),
                 c.Resolve<ISemTileLayerManager>(), c.Resolve<ISemTileLayerListService>(), c.Resolve<SbfiJobManager>()), FactoryLifetime.Singleton);
             container.RegisterSingleton<SemZStackService>();
+            container.RegisterSingleton<ILiveImagingSource, SemLiveImagingSource>();
+            container.RegisterFactory<IWorkflowArrowed>(c => c.Resolve<VolumeScopeWorkflow>(new ParameterOverride("steps", new IWorkflowStep[]
+            {
+                new VolumeScopeWorkflowStep("Sample", "ArrowFirst", StepPosition.First),
+                new VolumeScopeWorkflowStep("Tile sets", "Arrow"),
+                new VolumeScopeWorkflowStep("Acquisition", "ArrowLast", StepPosition.Last)
+            })), FactoryLifetime.Singleton);
 
             container.Resolve<ReducedAreaManager>();
             container.Resolve<LayersSynchronizer>();

@@ -10,7 +10,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
     /// <summary>
     /// Volumescope workflow that moves through its steps in order, switches the job type to
-    /// Volumescope and rearranges panels while it runs.
+    /// Bulk and rearranges panels while it runs.
     /// </summary>
     public class VolumeScopeWorkflow : IWorkflowArrowed
     {
@@ -211,7 +211,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         public void StartWorkflow()
         {
-            semProjectHelper.JobTypeService.JobType = JobType.Volumescope;
+            semProjectHelper.JobTypeService.JobType = JobType.Bulk;
             semProjectHelper.VsWorkflowActive = true;
             var steps = Steps.ToList();
             // Throws if there are no steps.

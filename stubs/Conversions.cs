@@ -10,6 +10,9 @@ namespace Maps.Common.Extensions
     {
         public static Length ToBaseType(this Quantities.Length length) => Length.FromMeters(length.Value);
 
+        public static Limits<Length> ToBaseType(this Rendario.Common.Quantities.Limits<Quantities.Length> limits) =>
+            new Limits<Length>(limits.Min.ToBaseType(), limits.Max.ToBaseType());
+
         /// <summary>Meters as a length.</summary>
         public static Length ToLength(this double meters) => Length.FromMeters(meters);
 

@@ -72,6 +72,10 @@ namespace Maps.Host
             Container.RegisterType<Maps.Common.PerseusBase.IAcquisitionJobDirector, AcquisitionJobDirector>();
             Container.RegisterType<Maps.Common.PerseusBase.IJobDirector, AcquisitionJobDirector>();
             Container.RegisterSingleton<IZStackBrowserService, ZStackBrowserService>();
+            Container.RegisterSingleton<Maps.Plugins.Interfaces.Workflow.IWorkflowService, WorkflowService>();
+            Container.RegisterSingleton<ILayerLockService, LayerLockService>();
+            Container.RegisterSingleton<IViewerInteractionService, ViewerInteractionService>();
+            Container.RegisterSingleton<ILayoutService, LayoutService>();
             Container.RegisterSingleton<Maps.Plugins.Interfaces.Services.JobControl.IJobControlTimeEstimationService, JobControlTimeEstimationService>();
         }
 
@@ -197,6 +201,17 @@ namespace Maps.Host
         readonly object gate = new object();
         object holder;
         int depth;
+
+        public bool IsLocked
+        {
+            get
+            {
+                lock (gate)
+                {
+                    return holder != null;
+                }
+            }
+        }
 
         public IDisposable Lock(object key)
         {
@@ -654,6 +669,9 @@ namespace Maps.Plugins.Interfaces.Services
     /// <summary>Grants one holder at a time the right to drive the microscope.</summary>
     public interface ISystemLockService
     {
+        /// <summary>Someone holds the lock.</summary>
+        bool IsLocked { get; }
+
         IDisposable Lock(object key);
     }
 

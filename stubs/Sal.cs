@@ -288,6 +288,7 @@ namespace Rendario.Applications.SAL
         Positioning.IPositioning Positioning { get; }
         OptionalDevices.OptionalDevices OptionalDevices { get; }
         NavigationDevices.NavigationDevices NavigationDevices { get; }
+        AutoFunctions AutoFunctions { get; }
     }
 
     /// <summary>
@@ -312,6 +313,20 @@ namespace Rendario.Applications.SAL
             }
             return microscope ?? (microscope = new SimulatedMicroscope(Config));
         }
+    }
+
+    /// <summary>The instrument's own autofunctions.</summary>
+    public class AutoFunctions
+    {
+        public AutofocusFunction Autofocus { get; } = new AutofocusFunction();
+    }
+
+    /// <summary>The simulated sample is in focus at any working distance, so the autofocus keeps it.</summary>
+    public class AutofocusFunction
+    {
+        public BeamType? LastBeam { get; private set; }
+
+        public void Start(BeamType beam) => LastBeam = beam;
     }
 
     public interface IMicroscopeAlignments
@@ -374,6 +389,8 @@ namespace Rendario.Applications.SAL
         public OptionalDevices.OptionalDevices OptionalDevices { get; }
         public NavigationDevices.NavigationDevices NavigationDevices { get; }
         public Alignments.IAlignments Alignments => alignments ?? (alignments = new Alignments.Alignments(Beams.ElectronBeam));
+
+        public AutoFunctions AutoFunctions { get; } = new AutoFunctions();
 
         Alignments.IAlignments alignments;
 
@@ -775,21 +792,66 @@ namespace Rendario.Applications.SAL.Imaging
         }
     }
 
-    public class ImageDataSource
+    /// <summary>A part of the frame being scanned: the lines so far, or the whole frame at its end.</summary>
+    public class LiveImageUpdateEventArgs : EventArgs
+    {
+        public bool IsEndOfFrame { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public byte[] Buffer { get; set; }
+        public int Stride { get; set; }
+        public int PixelDepth { get; set; }
+    }
+
+    /// <summary>A source of the instrument's images: it scans while it acquires, telling each frame as it is scanned.</summary>
+    public interface IImageDataSource
+    {
+        event EventHandler<LiveImageUpdateEventArgs> LiveImageUpdate;
+
+        void StartAcquiring();
+        void StopAcquiring();
+    }
+
+    /// <summary>While it scans, the simulated source tells a whole grey frame of its scan resolution every 50 ms.</summary>
+    public class ImageDataSource : IImageDataSource
     {
         readonly Beams.Beam beam;
+        readonly System.Threading.Timer scanner;
 
         public ImageDataSource(Beams.Beam beam)
         {
             this.beam = beam;
+            scanner = new System.Threading.Timer(_ => TellFrame());
         }
+
+        public event EventHandler<LiveImageUpdateEventArgs> LiveImageUpdate;
 
         public ImageDataSourceState State { get; private set; }
         public int FilterFrames { get; private set; } = 1;
 
         public ImageDataSourceState GetState() => State;
-        public void StartAcquiring() => State = ImageDataSourceState.Scanning;
-        public void StopAcquiring() => State = ImageDataSourceState.Stopped;
+
+        public void StartAcquiring()
+        {
+            State = ImageDataSourceState.Scanning;
+            scanner.Change(0, 50);
+        }
+
+        public void StopAcquiring()
+        {
+            State = ImageDataSourceState.Stopped;
+            scanner.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+        }
+
+        void TellFrame()
+        {
+            var resolution = beam.Scanning.Resolution;
+            LiveImageUpdate?.Invoke(this, new LiveImageUpdateEventArgs
+            {
+                IsEndOfFrame = true, Width = resolution.Width, Height = resolution.Height,
+                Buffer = new byte[resolution.Width * resolution.Height], Stride = resolution.Width, PixelDepth = 8
+            });
+        }
 
         public void SetFilterSetting(FilterType filterType, int value) => FilterFrames = value;
 

@@ -234,3 +234,29 @@ namespace Maps.Plugins.DataTypes.Parameters.TileLayerParameters
         public PluginLength PlaneDepth => new PluginLength(Depth.Meters);
     }
 }
+
+namespace Maps.Plugins.Interfaces
+{
+    /// <summary>A frame for the host's live view: its size in pixels and its pixels, line by line.</summary>
+    public class NewFrameAvailableEventArgs : EventArgs
+    {
+        public System.Drawing.Size PixelSize { get; set; }
+        public byte[] Buffer { get; set; }
+        public int Stride { get; set; }
+        public int PixelDepth { get; set; }
+    }
+
+    /// <summary>A plug-in's live images for the host's live view, with its focus controls.</summary>
+    public interface ILiveImagingSource
+    {
+        event EventHandler<NewFrameAvailableEventArgs> NewFrameAvailable;
+
+        bool IsRunning { get; }
+
+        void Start();
+        void Stop();
+        void StepFocusUp();
+        void StepFocusDown();
+        void AutoFocus();
+    }
+}

@@ -9,11 +9,11 @@ namespace Plugin.SEM.Interfaces.EventArgs
         public BeamPropertyChangedEventArgs(BeamType beamType, T value)
         {
             BeamType = beamType;
-            Value = value;
+            Data = value;
         }
 
         public BeamType BeamType { get; }
-        public T Value { get; }
+        public T Data { get; }
     }
 
     /// <summary>The limits of a value of one beam that changed.</summary>

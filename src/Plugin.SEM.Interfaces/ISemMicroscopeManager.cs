@@ -20,6 +20,8 @@ namespace Plugin.SEM.Interfaces
     {
         event EventHandler ConnectionStateChanged;
         event EventHandler AvailableAxesChanged;
+        event EventHandler CurrentBeamTypeChanged;
+        event EventHandler<BeamPropertyChangedEventArgs<Length>> WorkingDistanceChanged;
         event EventHandler VacuumModeChanged;
         event EventHandler<LimitsChangeEventArgs<Length>> WorkingDistanceLimitsChanged;
         event EventHandler<LimitsChangeEventArgs<Length>> HfwLimitsChanged;

@@ -16,6 +16,8 @@ namespace Plugin.SEM.Interfaces
 
         IProject CurrentProject { get; }
         IMailService MailService { get; }
+        /// <summary>The volume workflow guides the user.</summary>
+        bool VsWorkflowActive { get; set; }
         IApplicationService ApplicationService { get; }
         IMapsInteroperability Maps { get; }
         IJobDirectorService JobDirectorService { get; }
