@@ -61,6 +61,11 @@ namespace Maps.Common.PerseusBase
             set => Set(ref errorMessage, value, nameof(ErrorMessage));
         }
 
+        /// <summary>The job's work, which the director runs; the host's own jobs have none.</summary>
+        public virtual void Run()
+        {
+        }
+
         void Set<T>(ref T field, T value, string propertyName)
         {
             if (!Equals(field, value))
@@ -265,6 +270,14 @@ namespace Maps.Host
                     CurrentJob = job;
                 }
                 CurrentJobChanged?.Invoke(this, new CurrentJobChangedEventArgs(job));
+                try
+                {
+                    (job as JobDescriptor)?.Run();
+                }
+                catch (Exception e)
+                {
+                    ((JobDescriptor)job).ErrorMessage = e.Message;
+                }
                 job.JobState = JobState.Finished;
                 ChangeQueue(() => queue.Remove(job));
                 if (job.ErrorMessage != null)

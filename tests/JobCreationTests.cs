@@ -1,3 +1,4 @@
+using System.Linq;
 using Maps.Host;
 using Maps.Plugins.Interfaces.Implementation;
 using Maps.Plugins.Interfaces.Services;
@@ -58,6 +59,64 @@ public class JobCreationTests
             browser.ShowPlane(mea, 0);
             Assert.Equal((RemovalType.SinglePlane, false), (browser.RemovalType, browser.ResetPlaneActivated));
             Assert.Equal("This plane is being processed and cannot be currently cleared.", browser.ClearingTooltip);
+        }
+    }
+
+    [Fact]
+    public void ALayersParametersGiveATilesetThatOnlyAlignsItsEnergiesAndASnapshotJobOfItsScan()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            var layers = start.Host.GetService<ILayersManagerService>();
+            var layer = layers.CreateNewTileLayer(new TileLayerCreationParameters { Name = "A", Columns = 3 });
+            var parameters = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(layer);
+            parameters.IsSelectedForAcquisition = true;
+            parameters.VsAcquisitionParameters.DriftCorrected = true;
+            parameters.MeaSettings.EnergyLevels = new System.Collections.Generic.List<ISemMeaEnergyLevel> { new SemMeaEnergyLevel(), new SemMeaEnergyLevel { NumberOfFrames = 4 } };
+
+            var tileset = Translator.PrepareInternalTilesetObjectForAligningEnergies(layer, parameters, false);
+            Assert.Equal((layer.Guid, 3u, 2), (tileset.TilesetParameters.TilesetGuid, tileset.Columns, tileset.EnergyLevels.Count));
+            Assert.False(tileset.TilesetParameters.DoAcquisitionFlag || tileset.TilesetParameters.UseLongTermDriftCorrection);
+            Assert.Null(Translator.PrepareInternalTilesetObjectForAligningEnergies(layers.CreateLayerGroup("G", null), parameters));
+
+            parameters.MeaSettings.UsedEnergyLevels = new System.Collections.Generic.List<ISemMeaEnergyLevel> { parameters.MeaSettings.EnergyLevels[1] };
+            var snapshot = Translator.CreateSnapshotJobParameters(parameters, null, new Rendario.Types.Length(50e-6));
+            Assert.Equal((1536, 1024, 50e-6), (snapshot.AcquisitionSettings.Resolution.X, snapshot.AcquisitionSettings.Resolution.Y, snapshot.AcquisitionSettings.VFV));
+            Assert.Equal(new[] { 4 }, snapshot.AcquisitionSettings.NumberOfFrames);
+            Assert.Equal((1, 0), (snapshot.Quad.Index, snapshot.CutIndex));
+        }
+    }
+
+    [Fact]
+    public void ALayersJobRunByTheDirectorTakesEveryTileOfTheNextCutWithTheMicroscopeAndCountsTheJobTime()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            var microscope = new Moq.Mock<ISemMicroscopeManager> { DefaultValue = Moq.DefaultValue.Mock };
+            microscope.Setup(m => m.SalMicroscope).Returns(new SimulatedInstrument().Microscope);
+            // The microscope's own slicer stands in the microtome's place, so the new project is a Mea project.
+            microscope.Setup(m => m.Slicer.IsAvailable).Returns(true);
+            start.UseMockMicroscope(microscope.Object);
+            var creator = start.Host.GetService<BaseTileLayerJobCreator>();
+            var helper = start.Host.GetService<ISemProjectHelper>();
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
+            var layer = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "A", Columns = 2 });
+            start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(layer).ScanResolution = new Rendario.Applications.SAL.ScanResolution(16, 8);
+            var director = start.Host.GetService<Maps.Common.PerseusBase.IAcquisitionJobDirector>();
+            var done = new System.Threading.AutoResetEvent(false);
+            director.AcquisitionCompleted += (s, e) => done.Set();
+
+            var job = creator.CreateJobForTileLayer(layer);
+            director.QueueJob(job);
+            director.Start();
+
+            Assert.True(done.WaitOne(10000));
+            Assert.Null(job.ErrorMessage);
+            Assert.True(layer.Tiles.All(t => t.Acquired));
+            Assert.Equal(new[] { 0 }, layer.PlaneInfos.Keys);
+            Assert.True(helper.SemProjectSettings.JobTime > System.TimeSpan.Zero);
         }
     }
 }

@@ -18,6 +18,8 @@ namespace Plugin.SEM.Interfaces
         BeamType BeamType { get; set; }
         Rendario.Types.Length Hfw { get; set; }
         bool IsFocusStackEnabled { get; }
+        /// <summary>The tile set's images are checked for debris after each cut.</summary>
+        bool IsUsedInDebrisAnalysis { get; set; }
         uint LineIntegration { get; set; }
         uint ScanInterlacing { get; set; }
         ScanResolution ScanResolution { get; set; }

@@ -53,6 +53,15 @@ namespace Plugin.SEM.Interfaces
     public interface ISemParametersSynchronizer
     {
         void OnTileLayerIncludedExcluded(ITileLayer tileLayer, bool excluded, bool notify);
+
+        /// <summary>The acquisition engine's job has started or ended.</summary>
+        void OnJobStarted();
+        void OnJobEnded();
+
+        /// <summary>The acquisition engine hands over a tile's image of a plane and channel.</summary>
+        void SendImageToMapsAndSetVizualizationPlane(Guid tilesetGuid, string imageLocation, Rendario.Pair<int> index, int plane, int channel, int cutIndex,
+            double energyDepth, int energyIndex, int numberOfEnergies, System.Drawing.Rectangle subRect, bool autoNotifyStarted = false, double focusPlane = 0);
+        void NotifyMapsCoreTileAcquiringFinished(Guid tilesetGuid, Rendario.Pair<int> index);
     }
 
     /// <summary>The project's SEM tile layers.</summary>
