@@ -119,4 +119,32 @@ public class JobCreationTests
             Assert.True(helper.SemProjectSettings.JobTime > System.TimeSpan.Zero);
         }
     }
+
+    [Fact]
+    public void TheSerialBlockFaceJobGathersTheBulkLayersJobsWhichAreSavedAndLoadBackWhileTheirLayerIsThere()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            start.UseMockMicroscope();
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
+            var layers = start.Host.GetService<ILayersManagerService>();
+            var (bulk, mea) = (layers.CreateNewTileLayer(new TileLayerCreationParameters { Name = "A" }), layers.CreateNewTileLayer(new TileLayerCreationParameters { Name = "B" }));
+            var cache = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>();
+            cache.GetOrCreateParameters(bulk).CurrentJobType = JobType.Bulk;
+            cache.GetOrCreateParameters(mea);
+            var creator = start.Host.GetService<BaseTileLayerJobCreator>();
+            var (sbfi, single) = (start.Host.GetService<SbfiJobManager>(), start.Host.GetService<SemJobManager>());
+
+            creator.CreateJobForTileLayer(bulk);
+            creator.CreateJobForTileLayer(mea);
+            Assert.Equal(new[] { bulk.Guid }, sbfi.SBFIJob.ListTileLayersGuids);
+
+            sbfi.SaveJob(sbfi.SBFIJob);
+            var bulkJob = sbfi.SBFIJob.ListTileLayersJobParsGuids.Single();
+            Assert.Equal(bulk.Guid, ((SemTilelayerAcquisitionJobParameters)single.LoadJob(bulkJob)).TileLayerGuid);
+            layers.DeleteLayer(bulk);
+            Assert.Null(single.LoadJob(bulkJob));
+        }
+    }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading;
 using Maps.Plugins.Interfaces;
 using Rendario.Common.Metadata;
@@ -34,6 +35,33 @@ public class LiveImagingTests
             Assert.False(live.IsRunning);
             frame.Reset();
             Assert.False(frame.WaitOne(300));
+        }
+    }
+
+    [Fact]
+    public void ANavCamImageIsAddedToTheProjectAndAnImportEndsAlsoWhenNoImageComes()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            var microscope = new Moq.Mock<Plugin.SEM.Interfaces.ISemMicroscopeManager> { DefaultValue = Moq.DefaultValue.Mock };
+            microscope.Setup(m => m.MicroscopeModel).Returns("Scope");
+            microscope.Setup(m => m.Imaging.CopyImageFromXTUI(BeamType.Navigation, 0)).Returns((Rendario.Imaging.AdornedImage)null);
+            start.UseMockMicroscope(microscope.Object);
+            ((Maps.Host.ApplicationService)start.Host.GetService<Maps.Plugins.Interfaces.Services.IApplicationService>()).CurrentProject = new Maps.Host.Project(folder.Path);
+            var navCam = start.Host.GetService<Rendario.Applications.Perseus.Plugin.SEM.Manager.SemNavCamManager>();
+            var (begun, ended) = (0, 0);
+            navCam.NavCamImportBegin += (s, e) => begun++;
+            navCam.NavCamImportEnd += (s, e) => ended++;
+            var file = System.IO.Path.Combine(folder.Path, "navcam.tif");
+            System.IO.File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+
+            navCam.ImportNavCamImage(file);
+            Assert.Equal("Scope NavCam", ((Maps.Host.ImageDataService)start.Host.GetService<Maps.Plugins.Interfaces.Services.IImageDataService>()).NavigationImages.Values.Single());
+            Assert.False(System.IO.File.Exists(file));
+
+            Assert.Throws<Rendario.Applications.Perseus.Plugin.SEM.Manager.NoNavCamImageAvailableException>(() => navCam.ImportNavCamImageFromQuad(0));
+            Assert.Equal((2, 2), (begun, ended));
         }
     }
 }

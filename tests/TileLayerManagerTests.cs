@@ -101,4 +101,23 @@ public class TileLayerManagerTests
             Assert.Equal(new[] { "LiveMode", "Processed" }, Directory.GetDirectories(Path.Combine(folder.Path, "A")).Select(Path.GetFileName).OrderBy(x => x));
         }
     }
+
+    [Fact]
+    public void ANewLayersAutofunctionsWithAReducedAreaShowItInTheLayersAutofunctionGroup()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            start.UseMockMicroscope();
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
+            start.Host.GetService<SemTileLayerManager>();
+
+            var layer = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "A" });
+
+            var withArea = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetParameters(layer).AutofunctionsDefinitions.Where(x => x.ReducedAreaGuid.HasValue).ToList();
+            Assert.NotEmpty(withArea);
+            var group = layer.Layers.OfType<Maps.Plugins.Interfaces.ILayerGroup>().Single(x => x.DisplayName == "Autofunctions");
+            Assert.Equal(withArea.Select(x => x.ReducedAreaGuid.Value).OrderBy(x => x), group.Layers.Select(x => x.Guid).OrderBy(x => x));
+        }
+    }
 }
