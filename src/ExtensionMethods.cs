@@ -14,9 +14,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public static System.Windows.Point ToWindowsPoint(this Rendario.Pair<double> pair) => new System.Windows.Point(pair.X, pair.Y);
 
         /// <summary>The pair as a point of the instrument's quantity T, each value in T's base unit.</summary>
-        public static Rendario.Applications.SAL.Point<T> ToCommonPoint<T>(this Rendario.Pair<double> pair)
+        public static Rendario.Common.Quantities.Point<T> ToCommonPoint<T>(this Rendario.Pair<double> pair)
             where T : Rendario.Common.Quantities.Quantity =>
-            new Rendario.Applications.SAL.Point<T>((T)Activator.CreateInstance(typeof(T), pair.X), (T)Activator.CreateInstance(typeof(T), pair.Y));
+            new Rendario.Common.Quantities.Point<T>((T)Activator.CreateInstance(typeof(T), pair.X), (T)Activator.CreateInstance(typeof(T), pair.Y));
 
         public static IReducedAreaLoc ToAutofunctionsLoc(this AutoFunctionLibrarySem.Interfaces.Structures.IReducedAreaLocation location)
         {

@@ -69,6 +69,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 c.Resolve<ISemTileLayerManager>(), c.Resolve<ISemTileLayerListService>(), c.Resolve<SbfiJobManager>()), FactoryLifetime.Singleton);
             container.RegisterSingleton<SemZStackService>();
             container.RegisterSingleton<ILiveImagingSource, SemLiveImagingSource>();
+            container.RegisterSingleton<Maps.Common.Services.Metadata.Interfaces.IImageMetadataProvider, Providers.SemMetadataProvider>();
+            container.RegisterSingleton<Maps.Common.Services.Metadata.Interfaces.ILayerMetadataProvider, Providers.SemLayerMetadataProvider>();
             container.RegisterFactory<IWorkflowArrowed>(c => c.Resolve<VolumeScopeWorkflow>(new ParameterOverride("steps", new IWorkflowStep[]
             {
                 new VolumeScopeWorkflowStep("Sample", "ArrowFirst", StepPosition.First),

@@ -33,6 +33,8 @@ namespace Maps.Plugins.Interfaces.Services
         /// <summary>A plug-in's data of the open project, or null when it has none.</summary>
         T GetProjectData<T>(Guid pluginGuid, DataContractResolver resolver) where T : class;
         void StoreProjectData(Guid pluginGuid, object data);
+        /// <summary>The folder of a layer's metadata files in the open project.</summary>
+        string GetLayerMetaDataFolder(ILayerPluginInfo layer);
         /// <summary>A plug-in's data of a layer, or null when it has none.</summary>
         T GetLayerData<T>(Guid pluginGuid, ILayer layer) where T : class;
         void StoreLayerData(Guid pluginGuid, ILayer layer, object data);
@@ -72,6 +74,7 @@ namespace Maps.Host
             Container.RegisterType<Maps.Common.PerseusBase.IAcquisitionJobDirector, AcquisitionJobDirector>();
             Container.RegisterType<Maps.Common.PerseusBase.IJobDirector, AcquisitionJobDirector>();
             Container.RegisterSingleton<IZStackBrowserService, ZStackBrowserService>();
+            Container.RegisterType<SystemInterface.IO.IFile, SystemInterface.IO.FileWrap>();
             Container.RegisterSingleton<Maps.Plugins.Interfaces.Workflow.IWorkflowService, WorkflowService>();
             Container.RegisterSingleton<ILayerLockService, LayerLockService>();
             Container.RegisterSingleton<IViewerInteractionService, ViewerInteractionService>();
@@ -123,6 +126,9 @@ namespace Maps.Host
             Read<T>(ProjectDataFile(pluginGuid), new DataContractSerializerSettings { DataContractResolver = resolver });
 
         public void StoreProjectData(Guid pluginGuid, object data) => Write(ProjectDataFile(pluginGuid), data);
+
+        public string GetLayerMetaDataFolder(ILayerPluginInfo layer) =>
+            Path.Combine(applicationService.CurrentProject.FileSystemLocation, "Metadata", layer.Guid.ToString());
 
         public T GetLayerData<T>(Guid pluginGuid, ILayer layer) where T : class =>
             layerData.TryGetValue((pluginGuid, layer.Guid), out var data) ? data as T : null;
@@ -315,6 +321,12 @@ namespace Maps.Plugins.Interfaces
         string DisplayName { get; }
         bool Visible { get; set; }
         LayerPermission Permissions { get; set; }
+    }
+
+    /// <summary>A layer as the plug-in that serves it is known by.</summary>
+    public interface ILayerPluginInfo : ILayer
+    {
+        Guid PluginGuid { get; }
     }
 
     /// <summary>What the user may do with a layer.</summary>
@@ -838,6 +850,8 @@ namespace Maps.Plugins.Interfaces.Services
     {
         /// <summary>Adds a copy of the image file to the project as a navigation image of that name.</summary>
         void AddNavigationImageToProject(string imagePath, string displayName);
+        /// <summary>A tile's image of a plane and channel as the host keeps it, or null when it has none.</summary>
+        Stream GetTileImageStream(Guid tileLayerGuid, int row, int column, int plane, int channel);
         /// <summary>A tile's acquisition has started or finished.</summary>
         void TileStarted(Guid tileLayerGuid, int row, int column);
         void TileFinished(Guid tileLayerGuid, int row, int column);

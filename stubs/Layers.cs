@@ -31,7 +31,7 @@ namespace Maps.Plugins.Interfaces.Services
 namespace Maps.Host
 {
     /// <summary>A layer: its name, visibility and permissions; a change of a property is told by its name.</summary>
-    public abstract class Layer : ILayer, INotifyPropertyChanged
+    public abstract class Layer : ILayerPluginInfo, INotifyPropertyChanged
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
@@ -441,16 +441,29 @@ namespace Maps.Host
         public string GetTileImagePath(Guid tileLayerGuid, int row, int column, int plane, int channel, int frame) =>
             Path.Combine(applicationService.CurrentProject.FileSystemLocation, "Tiles", tileLayerGuid.ToString(), $"{plane}_{row}_{column}_{channel}_{frame}.tif");
 
+        public Stream GetTileImageStream(Guid tileLayerGuid, int row, int column, int plane, int channel)
+        {
+            var path = GetTileImagePath(tileLayerGuid, row, column, plane, channel, 0);
+            return File.Exists(path) ? File.OpenRead(path) : null;
+        }
+
         /// <summary>The tile's image is taken into the host's store (only the part given, when one is) and the tile is acquired.</summary>
         public void TileAcquired(string imagePath, Guid tileLayerGuid, int row, int column, int plane, int channel, int frame, string pluginInfo, bool delete,
             System.Drawing.Rectangle subRect = default(System.Drawing.Rectangle))
         {
             var target = GetTileImagePath(tileLayerGuid, row, column, plane, channel, frame);
             Directory.CreateDirectory(Path.GetDirectoryName(target));
-            using (var image = new System.Drawing.Bitmap(imagePath))
-            using (var part = subRect.IsEmpty ? new System.Drawing.Bitmap(image) : image.Clone(subRect, image.PixelFormat))
+            if (subRect.IsEmpty)
             {
-                part.Save(target, System.Drawing.Imaging.ImageFormat.Tiff);
+                File.Copy(imagePath, target, true);
+            }
+            else
+            {
+                using (var image = new System.Drawing.Bitmap(imagePath))
+                using (var part = image.Clone(subRect, image.PixelFormat))
+                {
+                    part.Save(target, System.Drawing.Imaging.ImageFormat.Tiff);
+                }
             }
             if (delete)
             {

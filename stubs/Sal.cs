@@ -176,23 +176,6 @@ namespace Rendario.Applications.SAL
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "X={0} Y={1} Z={2} R={3} AT={4} BT={5}", X, Y, Z, R, AT, BT);
     }
 
-    /// <summary>Two values of one kind, such as a beam shift or a stigmator setting.</summary>
-    public class Point<T>
-    {
-        public Point(T x, T y)
-        {
-            X = x;
-            Y = y;
-        }
-
-        public T X { get; }
-        public T Y { get; }
-
-        public static explicit operator System.Windows.Point(Point<T> point) => new System.Windows.Point(ToDouble(point.X), ToDouble(point.Y));
-
-        static double ToDouble(T value) => value is Quantity quantity ? quantity.Value : Convert.ToDouble(value, CultureInfo.InvariantCulture);
-    }
-
     /// <summary>One value of the instrument: the target is taken at once as the actual value.</summary>
     public class Value<T>
     {

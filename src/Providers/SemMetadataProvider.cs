@@ -9,6 +9,7 @@ using Maps.Common.Extensions;
 using Maps.Common.Services.Metadata.Interfaces;
 using Maps.Common.Utils;
 using Maps.LoggingService;
+using Length = Rendario.Common.Quantities.Length;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
 {
