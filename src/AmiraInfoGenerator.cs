@@ -8,15 +8,13 @@ using System.Threading.Tasks;
 using System.Timers;
 using Plugin.SEM.AmiraInteroperability;
 using Plugin.SEM.Model.Project;
-using Rendario.Imaging.RIPL;
-using Rendario.Imaging.RIPL.TIFF;
 using Maps.LoggingService;
 using Maps.Plugin.SEM.API;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
+using Maps.ProjectManagement;
 using Plugin.SEM.Datastructures.Enums;
 using Plugin.SEM.Infrastructure;
-using Plugin.SEM.Infrastructure.PluginUI;
 using Plugin.SEM.Interfaces;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager

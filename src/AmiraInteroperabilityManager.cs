@@ -17,6 +17,7 @@ using Plugin.SEM.Interfaces.Enums;
 using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Infrastructure.Shared;
 using Plugin.SEM.Interfaces;
+using Plugin.SEM.Model.Services;
 using ApplicationId = global::Plugin.SEM.AmiraInteroperability.ApplicationId;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
@@ -289,14 +290,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 case nameof(ITileLayer.DisplayName):
                 case nameof(ISemAcquisitionParameters.MeaSettings):
-                case nameof(ISemAcquisitionParameters.AcquisitionProgress):
-                case nameof(ISemAcquisitionParameters.AllTilesAreAcquired):
-                case nameof(ISemAcquisitionParameters.TileHfw):
-                case nameof(ISemAcquisitionParameters.TotalHfw):
-                case nameof(ISemAcquisitionParameters.Origin):
-                case nameof(ISemAcquisitionParameters.HasAcquiredTiles):
-                case nameof(ISemAcquisitionParameters.NumberOfSlicesToPerform):
-                case nameof(ISemAcquisitionParameters.SliceThickness):
+                case nameof(ITileLayer.AcquisitionProgress):
+                case nameof(ITileLayer.AllTilesAreAcquired):
+                case nameof(ITileLayer.TileHfw):
+                case nameof(ITileLayer.TotalHfw):
+                case nameof(ITileLayer.Origin):
+                case nameof(ITileLayer.HasAcquiredTiles):
+                case nameof(IVsJobSettings.NumberOfSlicesToPerform):
+                case nameof(IVsJobSettings.SliceThickness):
                 case nameof(ISemAcquisitionParameters.ReducedAreaParameters):
                 case nameof(ISemAcquisitionParameters.IsSelectedForAcquisition):
                     StoreAmiraInfoFile();
@@ -332,7 +333,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             // While a job runs, the angle last computed is reused rather than reading the live
             // viewer rotation.
-            if (semProjectHelper.Maps.JobDirector.State == JobState.Running)
+            if (semProjectHelper.Maps.JobDirector.State == JobState.Racing)
             {
                 info.ViewerRotation = lastUsedAngle;
             }
@@ -350,7 +351,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             foreach (var tsl in tslList)
             {
                 var tilesetParam = semProjectHelper.GetTilesetParameters(tsl);
-                if (tilesetParam.CurrentJobType != JobType.SBFI)
+                if (tilesetParam.CurrentJobType != JobType.Bulk)
                     continue;
                 
                 if (tilesetParam.IsSelectedForAcquisition || tsl.HasAcquiredTiles)

@@ -68,6 +68,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 c.Resolve<Maps.Plugins.Services.Layers.DataCache.ILayerDataCache<global::Plugin.SEM.Model.Project.SemAcquisitionParameters>>(),
                 c.Resolve<ISemTileLayerManager>(), c.Resolve<ISemTileLayerListService>(), c.Resolve<SbfiJobManager>()), FactoryLifetime.Singleton);
             container.RegisterSingleton<SemZStackService>();
+            container.RegisterSingleton<AmiraInteroperabilityManager>();
+            container.RegisterSingleton<AmiraInfoGenerator>();
             container.RegisterSingleton<ILiveImagingSource, SemLiveImagingSource>();
             container.RegisterSingleton<Maps.Common.Services.Metadata.Interfaces.IImageMetadataProvider, Providers.SemMetadataProvider>();
             container.RegisterSingleton<Maps.Common.Services.Metadata.Interfaces.ILayerMetadataProvider, Providers.SemLayerMetadataProvider>();
@@ -91,6 +93,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.Resolve<HtmlEmailReportManager>();
             container.Resolve<IJobTypeService>().Bind(container.Resolve<ISemTileLayerListService>(), container.Resolve<ISbfiJobManager>());
             container.Resolve<SemZStackService>();
+            container.Resolve<AmiraInteroperabilityManager>();
+            container.Resolve<AmiraInfoGenerator>();
         }
     }
 }

@@ -37,6 +37,7 @@ namespace Maps.Plugins.Interfaces.Services
         string GetLayerMetaDataFolder(ILayerPluginInfo layer);
         /// <summary>A plug-in's data of a layer, or null when it has none.</summary>
         T GetLayerData<T>(Guid pluginGuid, ILayer layer) where T : class;
+        T GetLayerData<T>(Guid pluginGuid, ILayer layer, DataContractResolver resolver) where T : class;
         void StoreLayerData(Guid pluginGuid, ILayer layer, object data);
     }
 }
@@ -133,6 +134,8 @@ namespace Maps.Host
         public T GetLayerData<T>(Guid pluginGuid, ILayer layer) where T : class =>
             layerData.TryGetValue((pluginGuid, layer.Guid), out var data) ? data as T : null;
 
+        public T GetLayerData<T>(Guid pluginGuid, ILayer layer, DataContractResolver resolver) where T : class => GetLayerData<T>(pluginGuid, layer);
+
         public void StoreLayerData(Guid pluginGuid, ILayer layer, object data) => layerData[(pluginGuid, layer.Guid)] = data;
 
         readonly Dictionary<(Guid, Guid), object> layerData = new Dictionary<(Guid, Guid), object>();
@@ -184,8 +187,13 @@ namespace Maps.Host
             }
         }
 
+        /// <summary>No layer has no parameters.</summary>
         public T GetOrCreateParameters(ITileLayer layer)
         {
+            if (layer == null)
+            {
+                return null;
+            }
             lock (parameters)
             {
                 if (!parameters.TryGetValue(layer.Guid, out var value))
@@ -271,6 +279,21 @@ namespace Maps.Host
 
         public string FovLabel { get; private set; }
 
+        public event EventHandler ViewerRotationChanged;
+
+        Rendario.Applications.Perseus.Base.Types.Angle viewerRotation;
+
+        /// <summary>The user turns the view.</summary>
+        public Rendario.Applications.Perseus.Base.Types.Angle ViewerRotation
+        {
+            get => viewerRotation;
+            set
+            {
+                viewerRotation = value;
+                ViewerRotationChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
         public void SetFovLabel(string label, System.Drawing.Color textColor, System.Drawing.Color backgroundColor) => FovLabel = label;
 
         public void Initialize()
@@ -321,6 +344,8 @@ namespace Maps.Plugins.Interfaces
         string DisplayName { get; }
         bool Visible { get; set; }
         LayerPermission Permissions { get; set; }
+        /// <summary>The layer is left out of the layer tree that the user sees.</summary>
+        bool HiddenInTreeview { get; }
     }
 
     /// <summary>A layer as the plug-in that serves it is known by.</summary>
@@ -425,6 +450,8 @@ namespace Maps.Plugins.Interfaces
         /// <summary>The layer has been taken out of the project.</summary>
         bool IsDestroyed { get; }
         bool AllTilesAreAcquired { get; }
+        /// <summary>The share of the tiles acquired, from 0 to 1.</summary>
+        double AcquisitionProgress { get; }
         /// <summary>The index of the layer's first plane and the number of planes from it to the last.</summary>
         int FirstPlaneIndex { get; set; }
         uint Planes { get; set; }
@@ -532,6 +559,8 @@ namespace Maps.Plugins.Interfaces
     /// <summary>A single image in the project, placed on the stage.</summary>
     public interface IImageLayer
     {
+        /// <summary>The file the image was imported from; null for an image made in the project.</summary>
+        string OriginalFilename { get; }
         Guid Guid { get; }
         string DisplayName { get; }
         Rendario.Applications.Perseus.Base.Types.Angle LayerRotation { get; }
@@ -693,6 +722,9 @@ namespace Maps.Plugins.Interfaces.Services
         event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<bool>> ViewerIsInitializedChanged;
 
         bool ViewerIsInitialized { get; }
+        /// <summary>The turn of the viewer's view of the stage.</summary>
+        Rendario.Applications.Perseus.Base.Types.Angle ViewerRotation { get; }
+        event EventHandler ViewerRotationChanged;
 
         void SetFovLabel(string label, System.Drawing.Color textColor, System.Drawing.Color backgroundColor);
     }
@@ -729,9 +761,10 @@ namespace Maps.Plugins.Interfaces.Services
         string Version { get; }
     }
 
-    public class TileLayerEventArgs : EventArgs
+    public class TileLayerEventArgs : LayerEventArgs
     {
         public TileLayerEventArgs(ITileLayer tileLayer)
+            : base(tileLayer)
         {
             TileLayer = tileLayer;
         }
@@ -745,8 +778,6 @@ namespace Maps.Plugins.Interfaces.Services
             : base(tileLayer)
         {
         }
-
-        public ILayer Layer => TileLayer;
     }
 
     public class TileLayerChangeEventArgs : TileLayerEventArgs
@@ -771,6 +802,8 @@ namespace Maps.Plugins.Interfaces.Services
         event EventHandler<LayerEventArgs> LayerRemoved;
         event EventHandler<LayerEventArgs> LayerAdded;
         event EventHandler<LayerEventArgs> LayerBeingRemoved;
+        /// <summary>A layer's place or turn on the stage changed.</summary>
+        event EventHandler<LayerEventArgs> LayerMoved;
         /// <summary>Raised when the user resets a plane of a tile layer.</summary>
         event EventHandler<TileLayerPlaneEventArgs> TileLayerPlaneReset;
 
@@ -888,6 +921,7 @@ namespace Maps.Plugins.Interfaces.Services
     /// <summary>The processing tasks of one tile layer and how many of them are done.</summary>
     public interface ITaskGroupInfo
     {
+        Guid LayerGuid { get; }
         int TaskCount { get; }
         int AlreadyProcessedCount { get; }
     }
@@ -929,6 +963,8 @@ namespace Maps.Plugins.Interfaces.Services
         event EventHandler<IList<BraroTec.ProcessingService.TaskDefinitions.DataStructures.TaskInfo>> TasksLoaded;
         event EventHandler<BraroTec.ProcessingService.TaskDefinitions.Events.TaskEventArgs> TaskStateChanged;
         event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<ITaskInfo>> TaskProcessingChanged;
+        /// <summary>A layer's first task has come, and with it the layer's group of tasks.</summary>
+        event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<ITaskGroupInfo>> TaskGroupAdded;
 
         bool IsAvailable { get; }
         IEnumerable<ITaskGroup> TaskGroups { get; }

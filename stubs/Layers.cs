@@ -42,6 +42,7 @@ namespace Maps.Host
         public string DisplayName { get => Get<string>(); set => Set(value); }
         public bool Visible { get => Get<bool>(); set => Set(value); }
         public LayerPermission Permissions { get => Get<LayerPermission>(); set => Set(value); }
+        public bool HiddenInTreeview { get => Get<bool>(); set => Set(value); }
 
         protected T Get<T>([CallerMemberName] string name = null) => values.TryGetValue(name, out var value) ? (T)value : default(T);
 
@@ -105,6 +106,7 @@ namespace Maps.Host
         public int TimeFrames { get; set; } = 1;
         public ITileCollection Tiles => tiles ?? (tiles = new TileCollection(this));
         public bool AllTilesAreAcquired => Tiles.All(t => t.Acquired);
+        public double AcquisitionProgress => (double)Tiles.Count(t => t.Acquired) / Tiles.Count();
         public int FirstPlaneIndex { get => Get<int>(); set => Set(value); }
         public uint Planes { get => Get<uint>(); set => Set(value); }
         public TileAcquisitionOrder TileAcquisitionOrder { get => Get<TileAcquisitionOrder>(); set => Set(value); }
@@ -234,6 +236,7 @@ namespace Maps.Host
         public event EventHandler<LayerEventArgs> LayerRemoved;
         public event EventHandler<LayerEventArgs> LayerAdded;
         public event EventHandler<LayerEventArgs> LayerBeingRemoved;
+        public event EventHandler<LayerEventArgs> LayerMoved;
 #pragma warning disable CS0067 // raised by the host's plane browser, which is not stood in for
         public event EventHandler<TileLayerPlaneEventArgs> TileLayerPlaneReset;
 #pragma warning restore CS0067
@@ -261,6 +264,10 @@ namespace Maps.Host
                 if (sizeProperties.Contains(e.PropertyName))
                 {
                     TileLayerResized?.Invoke(this, new TileLayerResizedEventArgs(layer));
+                }
+                if (e.PropertyName == "AggregatedTransform")
+                {
+                    LayerMoved?.Invoke(this, new LayerEventArgs(layer));
                 }
             };
             return Add(layer, null);

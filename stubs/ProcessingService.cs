@@ -169,6 +169,7 @@ namespace Maps.Host
 
         class TaskGroupInfo : ITaskGroupInfo
         {
+            public Guid LayerGuid { get; set; }
             public int TaskCount { get; set; }
             public int AlreadyProcessedCount { get; set; }
         }
@@ -192,6 +193,7 @@ namespace Maps.Host
         public event EventHandler<IList<TaskInfo>> TasksLoaded;
         public event EventHandler<TaskEventArgs> TaskStateChanged;
         public event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<ITaskInfo>> TaskProcessingChanged;
+        public event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<ITaskGroupInfo>> TaskGroupAdded;
 
         public bool IsAvailable => true;
 
@@ -205,7 +207,12 @@ namespace Maps.Host
                 LayerGuid = tileLayer.Guid, Parameters = parameters, Priority = priority,
                 GroupingTag = $"{applicationService.CurrentProject?.Guid}/{tileLayer.Guid}"
             };
+            bool newGroup = !ProjectTasks().Any(t => t.LayerGuid == tileLayer.Guid);
             tasks.Add(task);
+            if (newGroup)
+            {
+                TaskGroupAdded?.Invoke(this, new Rendario.Applications.Perseus.Base.Types.EventArgs<ITaskGroupInfo>(GetTaskGroupInfo(tileLayer)));
+            }
             Tell(task, HostTaskState.Inserted, ServerTaskState.Pending);
             taskInfo = task;
             return true;
@@ -262,7 +269,7 @@ namespace Maps.Host
         public ITaskGroupInfo GetTaskGroupInfo(TileLayerInfo tileLayer)
         {
             var group = tasks.Where(t => t.LayerGuid == tileLayer.Guid).ToList();
-            return group.Count == 0 ? null : new TaskGroupInfo { TaskCount = group.Count, AlreadyProcessedCount = group.Count(t => t.State == HostTaskState.Completed) };
+            return group.Count == 0 ? null : new TaskGroupInfo { LayerGuid = tileLayer.Guid, TaskCount = group.Count, AlreadyProcessedCount = group.Count(t => t.State == HostTaskState.Completed) };
         }
 
         public bool TryParseTag(string groupingTag, out Guid projectGuid, out Guid layerGuid)

@@ -16,6 +16,8 @@ namespace Plugin.SEM.AmiraInteroperability
     /// <summary>A tile set or an image as the 3D viewer places it: a box on the stage, its grid and its status.</summary>
     public class Dataset
     {
+        /// <summary>Counted from 1; 0 is kept for other uses.</summary>
+        public int Id { get; set; }
         public string Name { get; set; }
         public bool Is2d { get; set; }
         public BoxCenter BoxCenter { get; set; }

@@ -12,7 +12,8 @@ namespace Plugin.SEM.Datastructures.Enums
         ProcessedHybridInLambda,
         OverviewImageDir,
         Image,
-        AmiraInfoFiles
+        AmiraInfoFiles,
+        VsData
     }
 
     /// <summary>The version of the volume workflow whose folder layout a path is asked for.</summary>

@@ -22,7 +22,7 @@ namespace Plugin.SEM.Infrastructure
 
     public class PublicState<T>
     {
-        public event EventHandler Changed;
+        public event Action ValueChanged;
 
         public T Value { get; private set; }
 
@@ -31,7 +31,7 @@ namespace Plugin.SEM.Infrastructure
             if (!Equals(Value, value))
             {
                 Value = value;
-                Changed?.Invoke(this, System.EventArgs.Empty);
+                ValueChanged?.Invoke();
             }
         }
     }

@@ -11,6 +11,18 @@ namespace Plugin.SEM.Infrastructure
         public static bool AreHFWToUseTheSame(double hfw1, double hfw2) => Math.Abs(hfw1 - hfw2) < 1e-9;
     }
 
+    public static class MathEx
+    {
+        public static double Deg2Rad(double degrees) => degrees * Math.PI / 180;
+
+        /// <summary>The same angle within -180 to +180 degrees, e.g. 270 gives -90.</summary>
+        public static double NormalizeAngleToRange_180plus180(double degrees)
+        {
+            var normalized = degrees % 360;
+            return normalized > 180 ? normalized - 360 : normalized <= -180 ? normalized + 360 : normalized;
+        }
+    }
+
     public static class DirUtils
     {
         /// <summary>Creates the folder and those above it that are missing.</summary>

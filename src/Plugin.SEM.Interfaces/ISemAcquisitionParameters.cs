@@ -173,7 +173,7 @@ namespace Plugin.SEM.Interfaces
     }
 
     /// <summary>The serial block face job's settings: the cuts planned and done.</summary>
-    public interface IVsJobSettings
+    public interface IVsJobSettings : INotifyPropertyChanged
     {
         int? NumberOfSlicesToPerform { get; }
         /// <summary>In meters.</summary>

@@ -16,6 +16,10 @@ namespace Plugin.SEM.Interfaces
 
         IProject CurrentProject { get; }
         IMailService MailService { get; }
+        event EventHandler<global::Rendario.Applications.Perseus.Base.Types.EventArgs<string>> SemProjectSettingsChanged;
+        event EventHandler<System.ComponentModel.PropertyChangedEventArgs> SomeAcqSettingsChanged;
+        /// <summary>The bulk (serial block face) tile layers.</summary>
+        System.Collections.Generic.List<ITileLayer> GetSBFITileLayers();
         /// <summary>The volume workflow guides the user.</summary>
         bool VsWorkflowActive { get; set; }
         IApplicationService ApplicationService { get; }
