@@ -70,6 +70,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<SemZStackService>();
             container.RegisterSingleton<AmiraInteroperabilityManager>();
             container.RegisterSingleton<AmiraInfoGenerator>();
+            container.RegisterSingleton<Maps.Plugins.Interfaces.Services.AnalyticsService.IAnalyticsConsumer, Analytics.SemAnalyticsConsumer>();
             container.RegisterSingleton<ILiveImagingSource, SemLiveImagingSource>();
             container.RegisterSingleton<Maps.Common.Services.Metadata.Interfaces.IImageMetadataProvider, Providers.SemMetadataProvider>();
             container.RegisterSingleton<Maps.Common.Services.Metadata.Interfaces.ILayerMetadataProvider, Providers.SemLayerMetadataProvider>();

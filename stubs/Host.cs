@@ -428,8 +428,8 @@ namespace Maps.Plugins.Interfaces
         Maps.Plugins.DataTypes.PluginLength TileHfw { get; set; }
         Maps.Plugins.DataTypes.PluginLength TileVfw { get; }
         Maps.Plugins.DataTypes.PluginLength TotalHfw { get; set; }
-        int TilePixelWidth { get; }
-        int TilePixelHeight { get; }
+        int TilePixelWidth { get; set; }
+        int TilePixelHeight { get; set; }
 
         double VerticalOverlap { get; }
         Maps.Plugins.DataTypes.PluginLength TotalVfw { get; }

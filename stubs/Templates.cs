@@ -20,6 +20,8 @@ namespace Maps.Plugins.Interfaces
         string SerializedPluginParameters { get; set; }
         bool IsFactory { get; }
         bool IsDefault { get; }
+        /// <summary>The analytics' dataset of the template, once made.</summary>
+        Guid AnalyticsTemplateDatasetId { get; set; }
     }
 
     public interface ITileSetTemplatesService
@@ -49,6 +51,7 @@ namespace Maps.Host
         public string Mode { get; set; }
         public object PluginParametersObject { get; set; }
         public string SerializedPluginParameters { get; set; }
+        public Guid AnalyticsTemplateDatasetId { get; set; }
         public bool IsFactory { get; set; }
         public bool IsDefault { get; set; }
     }
