@@ -13,6 +13,19 @@ using Xunit;
 [Collection("Instrument")]
 public class ViewerExchangeTests
 {
+    /// <summary>The file's text, or none while it is missing or being written.</summary>
+    static string Read(string path)
+    {
+        try
+        {
+            return File.ReadAllText(path);
+        }
+        catch (IOException)
+        {
+            return string.Empty;
+        }
+    }
+
     [Fact]
     public void TheViewerFindsTheProjectsBulkTileSetsInItsDescriptionFiles()
     {
@@ -33,7 +46,7 @@ public class ViewerExchangeTests
             parameters.IsSelectedForAcquisition = true;
 
             var description = Path.Combine(project, "EMproject.emxml");
-            ProcessingQueueTests.WaitFor(() => File.Exists(description) && File.ReadAllText(description).Contains("<Name>Block</Name>"));
+            ProcessingQueueTests.WaitFor(() => Read(description).Contains("<Name>Block</Name>"));
 
             start.Host.GetService<AmiraInfoGenerator>().GenerateMainInfoFile();
             var info = File.ReadAllText(Path.Combine(folder.Path, "volumescope.info"));
