@@ -14,6 +14,7 @@ static class Program
     {
         var dataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["ConfigurationFolder"]);
         var host = new HostApplication(dataFolder);
+        var hostServices = host.Container.Registrations.Select(r => (r.RegisteredType, r.Name)).ToList();
         try
         {
             new SemManagerPlugin().Initialize(host.Container);
@@ -23,8 +24,7 @@ static class Program
             Console.WriteLine("The start stopped: " + e.GetBaseException().Message);
         }
 
-        var plugin = typeof(SemManagerPlugin).Assembly;
-        foreach (var registration in host.Container.Registrations.Where(r => r.MappedToType.Assembly == plugin))
+        foreach (var registration in host.Container.Registrations.Where(r => !hostServices.Contains((r.RegisteredType, r.Name))))
         {
             string state;
             try

@@ -14,8 +14,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     /// <summary>
     /// The start of the plug-in, called by the host when it loads it: registers the plug-in's
     /// services with the host's service container, which resolves them when they are needed, then
-    /// creates the handlers, those that need the microscope manager last, after handing the
-    /// acquisition manager to the microscope manager.
+    /// creates the handlers, those that need the microscope manager last, handing parts the others
+    /// they reach: the acquisition manager to the microscope manager, the job list and the serial
+    /// block face job manager to the job type service, the user interface's synchronizer to the
+    /// parameters synchronizer.
     /// </summary>
     public class SemManagerPlugin
     {
@@ -71,6 +73,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.RegisterSingleton<AmiraInteroperabilityManager>();
             container.RegisterSingleton<AmiraInfoGenerator>();
             container.RegisterSingleton<Maps.Plugins.Interfaces.Services.AnalyticsService.IAnalyticsConsumer, Analytics.SemAnalyticsConsumer>();
+            container.RegisterSingleton<XTUI_MAPS.Interfaces.IXTUIAPI_Connection, XTUI_MAPS.Interfaces.XTUIAPI_Connection>();
+            container.RegisterSingleton<IXtuiParametersSynchronizer, XtuiParametersSynchronizer>();
             container.RegisterSingleton<ILiveImagingSource, SemLiveImagingSource>();
             container.RegisterSingleton<Maps.Common.Services.Metadata.Interfaces.IImageMetadataProvider, Providers.SemMetadataProvider>();
             container.RegisterSingleton<Maps.Common.Services.Metadata.Interfaces.ILayerMetadataProvider, Providers.SemLayerMetadataProvider>();
@@ -96,6 +100,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             container.Resolve<SemZStackService>();
             container.Resolve<AmiraInteroperabilityManager>();
             container.Resolve<AmiraInfoGenerator>();
+            container.Resolve<ISemParametersSynchronizer>().BindXTUISynchronizer(container.Resolve<IXtuiParametersSynchronizer>());
         }
     }
 }

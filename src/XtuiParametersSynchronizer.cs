@@ -1,8 +1,7 @@
 #pragma warning disable 1591, 4014
 using System;
-using Rendario.Applications.Perseus.Plugin.SEM.Interfaces;
-using Rendario.Applications.Perseus.Plugin.SEM.Model.Project;
 using Maps.LoggingService;
+using LoggingService = Maps.LoggingService;
 using WCFBidirectionalConnection.Interfaces;
 using XTUI_MAPS.Interfaces;
 using System.Threading.Tasks;
@@ -151,8 +150,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 LoggingService.Log.Trace(this, string.Format("Callbacks_PolishingUsecaseStateChanged: {0}", e.PolishingUsecaseState));
 
-                // Only INPROGRESS counts as running; every other execution state clears the flag.
-                PublicStates.S.PolishingIsRunning.Set(e.PolishingUsecaseState.ExecutionState == TaskState.INPROGRESS);
+                // Only Active counts as running; every other execution state clears the flag.
+                PublicStates.S.PolishingIsRunning.Set(e.PolishingUsecaseState.ExecutionState == TaskState.Active);
             }
             catch (Exception ex)
             {

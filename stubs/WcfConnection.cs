@@ -4,6 +4,10 @@ namespace WCFBidirectionalConnection.Interfaces.Datastructures
 {
     public class DoubleXY
     {
+        public DoubleXY()
+        {
+        }
+
         public DoubleXY(double x, double y)
         {
             X = x;

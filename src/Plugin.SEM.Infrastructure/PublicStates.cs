@@ -18,6 +18,8 @@ namespace Plugin.SEM.Infrastructure
         public PublicState<string> Slicer_KnifeState { get; } = new PublicState<string>();
         public PublicState<bool> SBFIJob_IsRunning { get; } = new PublicState<bool>();
         public PublicState<bool> SBFIJob_CanStart { get; } = new PublicState<bool>();
+        public PublicState<bool> XTUIConnected { get; } = new PublicState<bool>();
+        public PublicState<bool> PolishingIsRunning { get; } = new PublicState<bool>();
     }
 
     public class PublicState<T>

@@ -196,10 +196,25 @@ namespace Plugin.SEM.Interfaces
         /// <summary>The surface is checked for debris after each cut.</summary>
         bool CheckDebrisAfterCut { get; }
         /// <summary>The knife's positions and its speed while cutting, in meters and meters per second.</summary>
-        double KnifeBeforeSlice { get; }
-        double KnifeAfterSlice { get; }
-        double KnifeParkPosition { get; }
+        double KnifeBeforeSlice { get; set; }
+        double KnifeAfterSlice { get; set; }
+        double KnifeParkPosition { get; set; }
+        /// <summary>The knife's position in the middle of the camera's view, in meters.</summary>
+        double KnifeCameraCenter { get; set; }
+        IPolishingParameters PolishingParameters { get; }
         double CuttingVelocity { get; }
+    }
+
+    /// <summary>The polishing of the block face: cuts without acquisition, an image now and then.</summary>
+    public interface IPolishingParameters
+    {
+        /// <summary>In meters per second.</summary>
+        double CuttingVelocity { get; set; }
+        int NumberOfSlices { get; set; }
+        /// <summary>In meters.</summary>
+        double SliceThickness { get; set; }
+        bool TakeImage { get; set; }
+        int TakeImageEveryNSlices { get; set; }
     }
 
     /// <summary>One energy level of a multi-energy acquisition: the beam and the optics it is taken with.</summary>

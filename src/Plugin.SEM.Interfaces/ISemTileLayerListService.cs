@@ -53,6 +53,8 @@ namespace Plugin.SEM.Interfaces
     public interface ISemParametersSynchronizer
     {
         void OnTileLayerIncludedExcluded(ITileLayer tileLayer, bool excluded, bool notify);
+        /// <summary>Hands over what keeps the parameters in step with the instrument's user interface.</summary>
+        void BindXTUISynchronizer(IXtuiParametersSynchronizer xtuiParameterSynchronizer);
 
         /// <summary>The acquisition engine's job has started or ended.</summary>
         void OnJobStarted();

@@ -15,4 +15,10 @@ namespace Plugin.SEM.Interfaces
     {
         Idle
     }
+
+    public static class SemPluginStateStates
+    {
+        /// <summary>Every state the plug-in may report, by name.</summary>
+        public static string[] GetPossibleStates() => System.Enum.GetNames(typeof(SemPluginState));
+    }
 }

@@ -120,6 +120,11 @@ namespace Plugin.SEM.Model.Project
         public int NMinutes { get => Get() ?? 60; set => Set(value); }
         [DataMember]
         public bool CheckDebrisAfterCut { get => Get() ?? false; set => Set(value); }
+        [DataMember]
+        public double KnifeCameraCenter { get => Get() ?? 0.0; set => Set(value); }
+        [DataMember]
+        public PolishingParameters PolishingParameters { get => Get() ?? (PolishingParameters = new PolishingParameters()); set => Set(value); }
+        IPolishingParameters IVsJobSettings.PolishingParameters => PolishingParameters;
     }
 
     [DataContract]
@@ -127,6 +132,21 @@ namespace Plugin.SEM.Model.Project
     {
         [DataMember]
         public Guid AreaGuid { get; set; }
+    }
+
+    [DataContract]
+    public class PolishingParameters : BindableBase, IPolishingParameters
+    {
+        [DataMember]
+        public double CuttingVelocity { get => Get() ?? 0.5e-3; set => Set(value); }
+        [DataMember]
+        public int NumberOfSlices { get => Get() ?? 10; set => Set(value); }
+        [DataMember]
+        public double SliceThickness { get => Get() ?? 100e-9; set => Set(value); }
+        [DataMember]
+        public bool TakeImage { get => Get() ?? false; set => Set(value); }
+        [DataMember]
+        public int TakeImageEveryNSlices { get => Get() ?? 1; set => Set(value); }
     }
 
     /// <summary>The SEM settings that a project keeps, with the sample plane mapped in it and those mapped before.</summary>

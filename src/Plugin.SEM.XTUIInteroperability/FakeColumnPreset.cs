@@ -8,6 +8,10 @@ namespace Plugin.SEM.XTUIInteroperability
     /// </summary>
     public class FakeColumnPreset
     {
+        /// <summary>The preset's use case, beam and id in the instrument's user interface.</summary>
+        public string UseCaseName { get; set; }
+        public string BeamType { get; set; }
+        public string Id { get; set; }
         /// <summary>In volts.</summary>
         public double HighVoltage { get; set; }
         public double Spotsize { get; set; }
@@ -20,5 +24,14 @@ namespace Plugin.SEM.XTUIInteroperability
         public DoubleXY StigmatorCenteringX { get; set; }
         public DoubleXY StigmatorCenteringY { get; set; }
         public DoubleXY Stigmator { get; set; }
+
+        public string SerializeToXml()
+        {
+            using (var writer = new System.IO.StringWriter())
+            {
+                new System.Xml.Serialization.XmlSerializer(typeof(FakeColumnPreset)).Serialize(writer, this);
+                return writer.ToString();
+            }
+        }
     }
 }
