@@ -54,4 +54,33 @@ public class ReportTests
             }
         }
     }
+
+    [Fact]
+    public void TheReportDescribesEachTileSetAndTheDataBrowserListsThem()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            start.UseMockMicroscope();
+            var reports = start.Host.GetService<HtmlReportManager>();
+            var offline = start.Host.GetService<Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlOfflineData>();
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
+            var layer = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "Cells", Columns = 3, Rows = 2 });
+            var parameters = start.Host.GetService<Maps.Plugins.Services.Layers.DataCache.ILayerDataCache<Plugin.SEM.Model.Project.SemAcquisitionParameters>>().GetOrCreateParameters(layer);
+            parameters.VsAcquisitionParameters.ReferenceQuad.Detector = new Rendario.Applications.SAL.Detector { Name = "ETD" };
+            parameters.DwellTime = new Rendario.Types.Dwell(1e-6);
+
+            var report = System.Text.RegularExpressions.Regex.Replace(
+                File.ReadAllText(Directory.GetFiles(reports.CreateHtmlEmailReport(false, "the stage stopped"), "*report.html", SearchOption.AllDirectories).Single()), @">\s+<", "><");
+            Assert.Contains("<h2>Cells</h2>", report);
+            Assert.Contains("<th>Tiles X/Y</th><td>2 × 3</td>", report);
+            Assert.Contains("<th>Detector</th><td>ETD</td>", report);
+            Assert.Contains("the stage stopped", report);
+
+            offline.RefreshHTMLOfflineData();
+            var browser = Path.GetDirectoryName(offline.GetPathForHTMLDataBrowser());
+            Assert.True(File.Exists(Path.Combine(browser, "js", "a.js")));
+            Assert.Contains("<tileset name='Cells'", File.ReadAllText(Path.Combine(browser, "xmldata1.js")));
+        }
+    }
 }
