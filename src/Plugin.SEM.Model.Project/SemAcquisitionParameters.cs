@@ -83,7 +83,6 @@ namespace Plugin.SEM.Model.Project
         public void ResetAcquisition()
         {
             ProcessingParameters.ResetProcessing(true);
-            ProcessingParameters.ResetAcquisition();
             VsAcquisitionParameters.LastCorrections.Clear();
             VsAcquisitionParameters.LastOverviewCorrection = new BeamShiftXYCorrection(0, 0);
             VsAcquisitionParameters.LongTermDriftCorrection = new DoublePair(0, 0);
