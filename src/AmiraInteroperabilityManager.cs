@@ -274,7 +274,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // Detaches from the previous project's job settings before switching, so the old
             // settings stop triggering saves.
             if (vsJobSettings != null) vsJobSettings.PropertyChanged -= TileLayer_PropertyChanged;
-            vsJobSettings = semProjectHelper.SemProjectSettings.VsJobSettings;
+            vsJobSettings = semProjectHelper.SemProjectSettings?.VsJobSettings;
             if (vsJobSettings != null) vsJobSettings.PropertyChanged += TileLayer_PropertyChanged;
         }
 

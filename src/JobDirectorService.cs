@@ -160,13 +160,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 // Remove finished jobs within the locked region.
                 var queuedJobs = AcquisitionJobDirector.QueuedJobs.ToList();
-                // The test looks only at the head of the queue, not at the awaited job itself:
-                // when the queue is empty or its first job is Finished, every awaiting entry is
-                // completed at once.
+                // An awaited job is done once it is Finished or has left the director: neither
+                // queued nor running.
                 finishedJobs = awaitingJobs.Where(j =>
                 {
-                    var job = queuedJobs.FirstOrDefault();
-                    return job is null || job.JobState == JobState.Finished;
+                    var job = j.Key;
+                    return job.JobState == JobState.Finished || (!queuedJobs.Contains(job) && AcquisitionJobDirector.CurrentJob != job);
                 }).ToList();
 
                 // Entries are removed inside the lock so a later event cannot complete the same
@@ -192,18 +191,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             lock (jobDirectorChangeLock)
             {
-                // Registered before the director is touched so a finish event raised during
-                // preemption or queueing is not missed; adding the same job twice throws.
+                // Registered before the director is touched, and under the same lock as the
+                // preemption or queueing, so no finish check sees the job before it is in the
+                // director; adding the same job twice throws.
                 awaitingJobs.Add(job, task);
-            }
 
-            if (AcquisitionJobDirector.TryPreemptJob(job))
-            {
-                return task.Task;
-            }
+                if (AcquisitionJobDirector.TryPreemptJob(job))
+                {
+                    return task.Task;
+                }
 
-            lock (jobDirectorChangeLock)
-            {
                 AcquisitionJobDirector.QueueJob(job);
 
                 // Start the AcquisitionJobDirector if it's stopped or if it finished the jobs. If neither then either:
@@ -240,10 +237,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     return System.Threading.Tasks.Task.CompletedTask;
                 }
 
-                var task = new System.Threading.Tasks.TaskCompletionSource<object>();
                 // Otherwise the returned task completes only when the finish check later sees the
-                // job done; no stop request is sent from here.
-                awaitingJobs.Add(job, task);
+                // job done; no stop request is sent from here. A job already awaited shares its task.
+                if (!awaitingJobs.TryGetValue(job, out var task))
+                {
+                    task = new System.Threading.Tasks.TaskCompletionSource<object>();
+                    awaitingJobs.Add(job, task);
+                }
                 return task.Task;
             }
         }

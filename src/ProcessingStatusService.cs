@@ -600,10 +600,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             void LoadingSubscriber(object sender, bool e)
             {
-                // The result is set when the loading event reports true while processing is
-                // available. This mirrors the condition in ConsolidateProjectProcessing's caller,
-                // not the not-loading check at the top of this method.
-                if (e && this.IsProcessingAvailable)
+                // The result is set when the loading event reports the end of loading while
+                // processing is available, as the check at the top of this method asks.
+                if (!e && this.IsProcessingAvailable)
                     tcs.TrySetResult(null);
             }
 

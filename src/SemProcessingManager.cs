@@ -248,8 +248,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             var tileLayerInfo = tileLayer.ToInfo();
             Log.Trace(this, $"Adding abort function for tilelayer {tileLayerInfo.DisplayName}.");
-            // Without a task group for the layer, the returned task completes at once and the
-            // local normal queue is left as it is.
+            // Without a task group for the layer, the layer's local normal tasks are dropped and
+            // the returned task completes at once.
             var taskGroup = processingManager.TaskGroups.FirstOrDefault(x => x.LayerGuid == tileLayerInfo.Guid);
             var tcs = new TaskCompletionSource<object>();
             if (taskGroup != null)
@@ -287,6 +287,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
             else
             {
+                normalTasks.TryRemove(tileLayerInfo, out _);
                 tcs.TrySetResult(null);
             }
 

@@ -320,11 +320,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 {
                     // create default job settings if none exist.
                     semProjectSettings = new SemProjectSettings();
-                    configurationProvider.StoreProjectData(PluginGuidHolder.Guid, semProjectSettings);
                     // Called before the handler is attached, so the job type chosen here for a new
                     // project is not seen as a settings change; it is called again at line 300
-                    // after attaching.
+                    // after attaching. The estimate leaves a service that already has the job type
+                    // as it is, so the settings take the service's job type before they are stored.
                     TryEstimateWhatUsecaseUserWantsToDo();
+                    semProjectSettings.JobType = JobTypeService.JobType;
+                    configurationProvider.StoreProjectData(PluginGuidHolder.Guid, semProjectSettings);
                 }
                 else
                 {

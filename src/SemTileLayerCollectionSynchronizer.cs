@@ -262,9 +262,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     case nameof(SemAcquisitionParameters.ScanResolution):
                         this.UpdateScanResolution(GetSubPropertyName(propertyChanged), sourceParameters, targetParameters);
                         break;
-                    // Nested changes inside these two properties are dropped, and no exception is
-                    // thrown for them.
                     case nameof(SemAcquisitionParameters.MeaSettings):
+                        this.UpdateMeaSettings(GetSubPropertyName(propertyChanged), sourceParameters, targetParameters);
+                        break;
+                    // Nested changes inside this property are dropped, and no exception is thrown
+                    // for them.
                     case nameof(SemAcquisitionParameters.AutofunctionSelectedTilesLists):
                         // ignored property
                         break;
@@ -351,8 +353,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         }
 
         /// <summary>
-        /// Copies one MEA setting by name. The two energy lists are left per layer, and any other
-        /// name throws.
+        /// Copies one MEA setting by name. The two energy lists and the layer's own reference are
+        /// left per layer, and any other name throws.
         /// </summary>
         private void UpdateMeaSettings(string propertyChanged, SemAcquisitionParameters source, SemAcquisitionParameters target)
         {
@@ -383,6 +385,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     break;
                 case nameof(ISemMeaSettingsCheckable.OtherUsedEnergies):
                 case nameof(ISemMeaSettingsCheckable.LocalUsedEnergies):
+                // Whether the levels are the layer's own, which layer they refer to and the frames
+                // text stay per layer too.
+                case nameof(ISemMeaSettingsCheckable.IsCustom):
+                case nameof(ISemMeaSettingsCheckable.ReferencedTileLayerGuid):
+                case nameof(ISemMeaSettingsCheckable.NumberOfFramesString):
                     break;
                 default:
                     throw new ArgumentException($"updating for property {propertyChanged} is missing!");

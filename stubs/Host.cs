@@ -179,8 +179,13 @@ namespace Maps.Host
 
         public event System.ComponentModel.PropertyChangedEventHandler ParametersChanged;
 
+        /// <summary>No layer has no parameters.</summary>
         public T GetParameters(ILayer layer)
         {
+            if (layer == null)
+            {
+                return null;
+            }
             lock (parameters)
             {
                 return parameters.TryGetValue(layer.Guid, out var value) ? value : null;

@@ -1,5 +1,6 @@
 // Stand-in for the host's tile set templates (Maps.Plugins.Interfaces): the templates kept in
-// memory and the one that is active.
+// memory and the one that is active; a template made from a tile layer is filled in by the tile
+// layer manager that serves the layer.
 using System;
 using System.Collections.Generic;
 using Maps.Plugins.Interfaces;
@@ -59,12 +60,22 @@ namespace Maps.Host
     public class TileSetTemplatesService : ITileSetTemplatesService
     {
         readonly List<ITileSetTemplate> templates = new List<ITileSetTemplate>();
+        readonly IServiceLocator serviceLocator;
+
+        public TileSetTemplatesService(IServiceLocator serviceLocator)
+        {
+            this.serviceLocator = serviceLocator;
+        }
 
         public IEnumerable<ITileSetTemplate> Templates => templates;
 
         public ITileSetTemplate ActivateTemplate { get; set; }
 
-        /// <summary>A template keeps a layer of its own, with the source layer's grid, field and scan.</summary>
+        /// <summary>
+        /// A template keeps a copy of its own of the layer, out of the project: the source layer's
+        /// grid, field and scan, and its groups and reduced areas under new Guids. The plug-in's
+        /// tile layer manager that serves the layer then fills in its parameters.
+        /// </summary>
         public ITileSetTemplate CreateTemplateFromTileLayer(ITileLayer tileLayer)
         {
             var layer = new TileLayer
@@ -73,7 +84,35 @@ namespace Maps.Host
                 TileHfw = tileLayer.TileHfw, PixelFormat = tileLayer.PixelFormat, TileAcquisitionOrder = tileLayer.TileAcquisitionOrder
             };
             layer.SetScanResolution(tileLayer.TilePixelWidth, tileLayer.TilePixelHeight);
-            return new TileSetTemplate(Guid.NewGuid(), layer) { DisplayName = tileLayer.DisplayName };
+            CopyLayers((ILayerGroup)tileLayer, layer);
+            var template = new TileSetTemplate(Guid.NewGuid(), layer) { DisplayName = tileLayer.DisplayName };
+            var manager = serviceLocator.GetService<ITileLayerManager>();
+            if (manager.CanServe(tileLayer))
+            {
+                manager.OnCreateTemplate(tileLayer, template);
+            }
+            return template;
+        }
+
+        static void CopyLayers(ILayerGroup source, LayerGroup copy)
+        {
+            foreach (var layer in source.Layers)
+            {
+                if (layer is IAnnotationLayer area)
+                {
+                    copy.Children.Add(new AnnotationLayer
+                    {
+                        PluginGuid = area.PluginGuid, DisplayName = area.DisplayName, Origin = area.Origin, Rotation = area.Rotation,
+                        Width = area.Width, Height = area.Height, Color = area.Color, FillOpacity = area.FillOpacity, IsEllipse = area.IsEllipse
+                    });
+                }
+                else if (layer is ILayerGroup group)
+                {
+                    var groupCopy = new LayerGroup { DisplayName = group.DisplayName };
+                    CopyLayers(group, groupCopy);
+                    copy.Children.Add(groupCopy);
+                }
+            }
         }
 
         public void AddTemplate(ITileSetTemplate template) => templates.Add(template);

@@ -12,6 +12,8 @@ namespace Maps.Plugins.Interfaces
     public interface ITileLayerManager
     {
         bool CanServe(ITileLayer layer);
+        /// <summary>Fills in a template made from a layer that the manager serves; false when it does not serve them.</summary>
+        bool OnCreateTemplate(ITileLayer tileLayer, ITileSetTemplate template);
     }
 
     public enum AlignmentType

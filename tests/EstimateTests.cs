@@ -73,6 +73,8 @@ public class EstimateTests
                 (tile.Queued, tile.Acquired) = (false, true);
             }
             Assert.Equal(0, estimator.EstimateTotalTilesetAcquisitionTime(layer.Guid));
+            // A layer the project does not hold takes no time.
+            Assert.Equal(0, estimator.EstimateTotalTilesetAcquisitionTime(System.Guid.NewGuid()));
         }
     }
 }

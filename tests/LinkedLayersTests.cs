@@ -32,11 +32,15 @@ public class LinkedLayersTests
             pb.FocusSettings.FocusStackingData.NumberOfPlanes = 5;
             pa.ProcessingParameters.Deconvolution = true;
             pa.ReducedAreaParameters.ReducedAreaGuid = Guid.NewGuid();
+            pa.MeaSettings.NumberOfEnergyLevels = 4;
+            pb.MeaSettings.OpticalSpacing = 7.5;
+            pa.MeaSettings.SwitchMeaSettingsToCustom();
 
             Assert.Equal(2e-6, pb.DwellTime.RawValue);
             Assert.Equal(5, pa.FocusSettings.FocusStackingData.NumberOfPlanes);
             Assert.True(pb.ProcessingParameters.Deconvolution);
             Assert.Null(pb.ReducedAreaParameters.ReducedAreaGuid);
+            Assert.Equal((4, 7.5), (pb.MeaSettings.NumberOfEnergyLevels, pa.MeaSettings.OpticalSpacing));
             Assert.NotEqual(pa.Tile00Center.X, pb.Tile00Center.X);
             Assert.Null(po.DwellTime);
         }

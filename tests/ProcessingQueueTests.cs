@@ -54,6 +54,15 @@ public class ProcessingQueueTests
 
             manager.AbortTasksForTileLayerAsync(layer).Wait(5000);
             Assert.All(server.TaskGroups.Single().Tasks, t => Assert.Equal(TaskState.Cancelled, t.State));
+
+            // A layer with no task group at the server yet loses its held normal tasks too.
+            var held = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "QC" });
+            manager.SuspendProcessing();
+            manager.AddTasksToQueue(held, new List<TaskParameters> { new Cut { CutIndex = 1 } });
+            manager.AbortTasksForTileLayerAsync(held).Wait(5000);
+            manager.ResumeProcessing();
+            Thread.Sleep(500);
+            Assert.Single(server.TaskGroups);
             manager.Dispose();
         }
     }

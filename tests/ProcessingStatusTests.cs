@@ -48,6 +48,12 @@ public class ProcessingStatusTests
             Assert.Equal(new[] { "....", "rrr.", "PPP." }, seen);
             Assert.Equal(new[] { "0-2", "" }, ranges);
             Assert.False(status.IsBeingProcessed(project.Guid, layer.Guid));
+
+            // Asked while the server loads, the answer comes once the load ends.
+            System.Threading.Tasks.Task<bool> answer = null;
+            server.LoadingStatusChanged += (s, loading) => { if (loading) answer = status.IsBeingProcessedAsync(project.Guid, layer.Guid); };
+            server.LoadDataIfConnected(System.Threading.CancellationToken.None);
+            Assert.True(answer.Wait(2000));
         }
     }
 }

@@ -50,6 +50,9 @@ public class ProjectTests
 
             Open(application, Path.Combine(folder.Path, "B"));
             Assert.Equal(50e-9, helper.SemProjectSettings.VsJobSettings.SliceThickness);
+            // A new project made while the service already has the job type stores it too.
+            Open(application, Path.Combine(folder.Path, "D"));
+            Assert.Equal(JobType.Bulk, helper.SemProjectSettings.JobType);
 
             Open(application, Path.Combine(folder.Path, "A"));
             Assert.Equal(30e-9, helper.SemProjectSettings.VsJobSettings.SliceThickness);

@@ -23,11 +23,16 @@ public class ReportTests
             SenderConfigurator.SettingsFolder = folder.Path;
             using (var start = new PluginStart(folder.Path))
             {
-                start.UseMockMicroscope();
+                var microscope = new Moq.Mock<ISemMicroscopeManager> { DefaultValue = Moq.DefaultValue.Mock };
+                microscope.Setup(m => m.SalMicroscope).Returns(new SimulatedInstrument().Microscope);
+                microscope.Setup(m => m.Slicer.IsAvailable).Returns(true);
+                start.UseMockMicroscope(microscope.Object);
                 start.Host.GetService<HtmlEmailReportManager>();
                 var project = Path.Combine(folder.Path, "Cells");
                 Directory.CreateDirectory(project);
                 ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(project);
+                var layer = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "A" });
+                start.Host.GetService<Maps.Plugins.Services.Layers.DataCache.ILayerDataCache<Plugin.SEM.Model.Project.SemAcquisitionParameters>>().GetOrCreateParameters(layer).ScanResolution = new Rendario.Applications.SAL.ScanResolution(16, 8);
                 var mail = start.Host.GetService<IMailService>().Configuration;
                 (mail.From, mail.ServerAddress, mail.Port) = ("sem@example.org", "127.0.0.1", smtp.Port);
                 mail.Save(mail.DefaultConfigFileFullPath);
@@ -38,11 +43,13 @@ public class ReportTests
                 var done = new AutoResetEvent(false);
                 director.StateChanged += (s, e) => { if (director.State != JobState.Racing) done.Set(); };
 
-                director.QueueJob(new SemTilelayerAcquisitionJobParameters());
+                director.QueueJob(start.Host.GetService<Maps.Plugins.Interfaces.Implementation.BaseTileLayerJobCreator>().CreateJobForTileLayer(layer));
                 director.Start();
                 ProcessingQueueTests.WaitFor(() => { lock (smtp.Delivered) return smtp.Messages.Count == 1; });
                 Assert.Equal("lab@example.org", smtp.Delivered.Single());
                 Assert.Contains("Volumescope project 'Cells' successfully finished", smtp.Messages[0]);
+                // The job that just ended has a time.
+                Assert.DoesNotContain("<th>Job time</th><td>N/A", smtp.Messages[0]);
                 Assert.Contains(".zip", smtp.Messages[0]);
 
                 settings.EmailNotification.Enabled = false;
@@ -69,11 +76,16 @@ public class ReportTests
             var parameters = start.Host.GetService<Maps.Plugins.Services.Layers.DataCache.ILayerDataCache<Plugin.SEM.Model.Project.SemAcquisitionParameters>>().GetOrCreateParameters(layer);
             parameters.VsAcquisitionParameters.ReferenceQuad.Detector = new Rendario.Applications.SAL.Detector { Name = "ETD" };
             parameters.DwellTime = new Rendario.Types.Dwell(1e-6);
+            // Six queued tiles of 32768 × 32768 pixels, with the tile set's data folder there.
+            ((TileLayer)layer).SetScanResolution(32768, 32768);
+            foreach (Tile tile in layer.Tiles) tile.Queued = true;
+            Directory.CreateDirectory(Path.Combine(folder.Path, "Cells"));
 
             var report = System.Text.RegularExpressions.Regex.Replace(
                 File.ReadAllText(Directory.GetFiles(reports.CreateHtmlEmailReport(false, "the stage stopped"), "*report.html", SearchOption.AllDirectories).Single()), @">\s+<", "><");
             Assert.Contains("<h2>Cells</h2>", report);
-            Assert.Contains("<th>Tiles X/Y</th><td>2 × 3</td>", report);
+            Assert.Contains("<th>Tiles X/Y</th><td>3 × 2</td>", report);
+            Assert.Contains("<th>Data size</th><td>6.00 GB</td>", report);
             Assert.Contains("<th>Detector</th><td>ETD</td>", report);
             Assert.Contains("the stage stopped", report);
 

@@ -50,9 +50,16 @@ public class TemplateTests
             parameters.ScanResolution = new Rendario.Applications.SAL.ScanResolution(768, 512);
             parameters.FocusSettings.FocusStackingData.NumberOfPlanes = 4;
             parameters.ProcessingParameters.AmiraPrecomputeSuspended = true;
-            var template = start.Host.GetService<ITileSetTemplatesService>().CreateTemplateFromTileLayer(source);
+            var areas = start.Host.GetService<ReducedAreaManager>();
+            areas.FixReducedAreaForData_CreateIfNot(source);
+            areas.FixReducedAreaForData_CreateIfNot(target);
+            start.Host.GetService<SemProjectHelper>().CreateAndAddTemplateFromTileLayer(source, "Fine");
+            var template = start.Host.GetService<ITileSetTemplatesService>().Templates.Single(t => t.DisplayName == "Fine");
 
-            Assert.True(manager.OnCreateTemplate(source, template));
+            // The host's copy of the layer keeps a reduced area of its own, which the parameters name.
+            var templateArea = ((ILayerGroup)template.TileLayer).Layers.OfType<ILayerGroup>().Single().Layers.Single();
+            Assert.Equal(templateArea.Guid, ((SemAcquisitionParameters)template.PluginParametersObject).ReducedAreaParameters.ReducedAreaGuid);
+            Assert.NotEqual(parameters.ReducedAreaParameters.ReducedAreaGuid, templateArea.Guid);
             template.PluginParametersObject = null;
             Assert.True(manager.OnLoadTemplate(template));
             var read = (SemAcquisitionParameters)template.PluginParametersObject;

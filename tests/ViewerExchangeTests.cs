@@ -39,7 +39,8 @@ public class ViewerExchangeTests
             start.Host.GetService<AmiraInteroperabilityManager>();
             var project = Path.Combine(folder.Path, "Cells");
             Directory.CreateDirectory(project);
-            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(project);
+            var application = (ApplicationService)start.Host.GetService<IApplicationService>();
+            application.CurrentProject = new Project(project);
             var layer = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "Block" });
             var parameters = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(layer);
             parameters.CurrentJobType = JobType.Bulk;
@@ -51,6 +52,9 @@ public class ViewerExchangeTests
             start.Host.GetService<AmiraInfoGenerator>().GenerateMainInfoFile();
             var info = File.ReadAllText(Path.Combine(folder.Path, "volumescope.info"));
             Assert.Contains("TilesetInfo_1=Block;1x1x1;", info);
+
+            // Closing the project leaves the viewer's writer with no settings, and no error.
+            application.CurrentProject = null;
         }
     }
 }

@@ -429,7 +429,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
             long tileDataSize = 0;
             if (Directory.Exists(pathToVsDataFolder))
             {
-                _ = this.spaceEstimator.EstimateDataSize(tileLayer, this.tilesetCancellationTokenSource.Token).ConfigureAwait(false);
+                tileDataSize = this.spaceEstimator.EstimateDataSize(tileLayer, this.tilesetCancellationTokenSource.Token).GetAwaiter().GetResult().Total;
             }
             string tileSizeInfo = (tileDataSize / Math.Pow(1024, 3)).ToString("F") + " GB";
 
@@ -592,7 +592,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
 
             HtmlReportVolumeInfo info = new HtmlReportVolumeInfo
             {
-                TileCountXY = new HtmlText(tileLayer.Rows.ToString() + " × " + tileLayer.Columns.ToString()),
+                TileCountXY = new HtmlText(tileLayer.Columns.ToString() + " × " + tileLayer.Rows.ToString()),
                 TilesOverlap = new HtmlText($"{tileLayer.HorizontalOverlap * 100} % × {tileLayer.VerticalOverlap * 100} %"),
                 TotalFW = new HtmlText(tileLayer.TotalHfw.ToRendarioType().ToString("F4") + " × " + tileLayer.TotalVfw.ToRendarioType().ToString("F4")),
                 TotalDepth = new HtmlText(Convert.ToString((numberOfSlices * totalDepth))),

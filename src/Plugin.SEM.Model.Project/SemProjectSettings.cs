@@ -166,7 +166,7 @@ namespace Plugin.SEM.Model.Project
 
         IVsJobSettings ISemProjectSettings.VsJobSettings => VsJobSettings;
 
-        /// <summary>When the job that runs now started; null while none runs.</summary>
+        /// <summary>When the job that runs now, or the last one, started; null before any job.</summary>
         public DateTime? JobStartTime { get => Get(); private set => Set(value); }
 
         /// <summary>The time the project's jobs have run, all together.</summary>
@@ -180,7 +180,6 @@ namespace Plugin.SEM.Model.Project
             if (JobStartTime.HasValue)
             {
                 JobTime = (JobTime ?? TimeSpan.Zero) + (DateTime.Now - JobStartTime.Value);
-                JobStartTime = null;
             }
         }
 
