@@ -94,11 +94,7 @@ public class JobCreationTests
         using (var folder = new TempFolder())
         using (var start = new PluginStart(folder.Path))
         {
-            var microscope = new Moq.Mock<ISemMicroscopeManager> { DefaultValue = Moq.DefaultValue.Mock };
-            microscope.Setup(m => m.SalMicroscope).Returns(new SimulatedInstrument().Microscope);
-            // The microscope's own slicer stands in the microtome's place, so the new project is a Mea project.
-            microscope.Setup(m => m.Slicer.IsAvailable).Returns(true);
-            start.UseMockMicroscope(microscope.Object);
+            start.UseSimulatedMicroscope();
             var creator = start.Host.GetService<BaseTileLayerJobCreator>();
             var helper = start.Host.GetService<ISemProjectHelper>();
             ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
@@ -145,6 +141,44 @@ public class JobCreationTests
             Assert.Equal(bulk.Guid, ((SemTilelayerAcquisitionJobParameters)single.LoadJob(bulkJob)).TileLayerGuid);
             layers.DeleteLayer(bulk);
             Assert.Null(single.LoadJob(bulkJob));
+        }
+    }
+
+    [Fact]
+    public void TheSerialBlockFaceJobHasEachBulkLayerTakeEachPlannedCutAndTellsTheUserInterfaceItsSlicing()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            start.UseSimulatedMicroscope();
+            // As the start joins them.
+            start.Host.GetService<ISemParametersSynchronizer>().BindXTUISynchronizer(start.Host.GetService<IXtuiParametersSynchronizer>());
+            var helper = start.Host.GetService<ISemProjectHelper>();
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
+            var layers = start.Host.GetService<ILayersManagerService>();
+            var cache = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>();
+            var (a, b) = (layers.CreateNewTileLayer(new TileLayerCreationParameters { Name = "A", Columns = 2 }), layers.CreateNewTileLayer(new TileLayerCreationParameters { Name = "B", Columns = 2 }));
+            foreach (var layer in new[] { a, b })
+            {
+                var parameters = cache.GetOrCreateParameters(layer);
+                parameters.ScanResolution = new Rendario.Applications.SAL.ScanResolution(16, 8);
+                parameters.CurrentJobType = JobType.Bulk;
+            }
+            var settings = (VsJobSettings)helper.SemProjectSettings.VsJobSettings;
+            settings.NumberOfSlicesToPerform = 3;
+            var creator = start.Host.GetService<BaseTileLayerJobCreator>();
+            creator.CreateJobForTileLayer(a);
+            var job = (Maps.Common.PerseusBase.JobDescriptor)creator.CreateJobForTileLayer(b);
+
+            var done = ((JobDirectorService)start.Host.GetService<IJobDirectorService>()).StartJobAsync(job);
+
+            Assert.True(done.Wait(20000));
+            Assert.Null(job.ErrorMessage);
+            Assert.All(new[] { a, b }, l => Assert.Equal(new[] { 0, 1, 2 }, l.PlaneInfos.Keys.OrderBy(k => k)));
+            Assert.Equal((3, 3), (settings.TotalNumberOfSlicesPerformed, settings.CurrentSliceInSBFIJob));
+            var xtui = (XTUI_MAPS.Interfaces.XTUIAPI_Connection)start.Host.GetService<XTUI_MAPS.Interfaces.IXTUIAPI_Connection>();
+            ProcessingQueueTests.WaitFor(() => xtui.SampleSlicingStatus.PerformedSlices == 3);
+            Assert.False(xtui.SlicerControlsLocked);
         }
     }
 }

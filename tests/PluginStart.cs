@@ -34,5 +34,17 @@ sealed class PluginStart : IDisposable
         Host.Container.RegisterInstance(new Mock<IAcquisitionManager>().Object);
     }
 
+    /// <summary>
+    /// A mock of the microscope manager over the simulated instrument, for the jobs that take
+    /// tiles. Its own slicer stands in the microtome's place, so a new project is a Mea project.
+    /// </summary>
+    public void UseSimulatedMicroscope()
+    {
+        var microscope = new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock };
+        microscope.Setup(m => m.SalMicroscope).Returns(new SimulatedInstrument().Microscope);
+        microscope.Setup(m => m.Slicer.IsAvailable).Returns(true);
+        UseMockMicroscope(microscope.Object);
+    }
+
     public void Dispose() => ((SemSettingsService)Host.GetService<ISemSettingsService>()).Close();
 }

@@ -23,10 +23,7 @@ public class ReportTests
             SenderConfigurator.SettingsFolder = folder.Path;
             using (var start = new PluginStart(folder.Path))
             {
-                var microscope = new Moq.Mock<ISemMicroscopeManager> { DefaultValue = Moq.DefaultValue.Mock };
-                microscope.Setup(m => m.SalMicroscope).Returns(new SimulatedInstrument().Microscope);
-                microscope.Setup(m => m.Slicer.IsAvailable).Returns(true);
-                start.UseMockMicroscope(microscope.Object);
+                start.UseSimulatedMicroscope();
                 start.Host.GetService<HtmlEmailReportManager>();
                 var project = Path.Combine(folder.Path, "Cells");
                 Directory.CreateDirectory(project);

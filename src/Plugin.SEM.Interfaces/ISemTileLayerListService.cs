@@ -64,6 +64,15 @@ namespace Plugin.SEM.Interfaces
         void SendImageToMapsAndSetVizualizationPlane(Guid tilesetGuid, string imageLocation, Rendario.Pair<int> index, int plane, int channel, int cutIndex,
             double energyDepth, int energyIndex, int numberOfEnergies, System.Drawing.Rectangle subRect, bool autoNotifyStarted = false, double focusPlane = 0);
         void NotifyMapsCoreTileAcquiringFinished(Guid tilesetGuid, Rendario.Pair<int> index);
+
+        /// <summary>The acquisition engine's serial block face job: its start and end, the slicer controls, its cuts.</summary>
+        void OnSBFIJobStarting();
+        void OnSBFIJobStopped(bool stoppedPrematurely);
+        void LockSlicerControls();
+        void UnlockSlicerControls();
+        int GetNumberOfPlannedCutsInSBFIJob();
+        void UpdateCutIndex();
+        void UpdateCurrentSliceInSBFIJob(int actualCut);
     }
 
     /// <summary>The project's SEM tile layers.</summary>

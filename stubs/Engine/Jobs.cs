@@ -1,7 +1,8 @@
 // Stand-in for the acquisition engine's jobs (Rendario.Applications.Perseus.Plugin.SEM.MEA*): the
 // job of one tile set, the serial block face job that runs all such tile sets together and the
 // navigation camera's capture. They hold what the job director and the plug-in's job managers
-// read and set; a tile set's job takes its tiles with the microscope that the plug-in drives.
+// read and set; a tile set's job takes its tiles with the microscope that the plug-in drives, and
+// the serial block face job has each of its tile sets take each planned cut.
 // Built with the plug-in, because they take and return its own types.
 using System;
 using System.Collections.Generic;
@@ -117,7 +118,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
     /// <summary>
     /// The serial block face job: one job over the jobs of all serial block face tile sets, which it
-    /// names by their Guids. It can be started while there is such a tile set.
+    /// names by their Guids and runs cut by cut. It can be started while there is such a tile set.
     /// </summary>
     public class SbfiJobParameters : JobDescriptor, ISbfiJobParamaters, IAcquisitionJob
     {
@@ -144,6 +145,39 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         public void SetGuid(Guid guid)
         {
             Guid = guid;
+        }
+
+        /// <summary>
+        /// The engine's part: tells the plug-in that the job starts and locks the slicer controls;
+        /// for each planned cut tells the plug-in of the cut and lets each serial block face tile
+        /// set take it with its own job's work; at the end, or when a tile set's work throws,
+        /// tells the plug-in that the job stopped and unlocks the controls. It cuts nothing itself.
+        /// </summary>
+        public override void Run()
+        {
+            var synchronizer = Maps.Common.Services.MapsServices.GetService<ISemParametersSynchronizer>();
+            synchronizer.OnSBFIJobStarting();
+            synchronizer.LockSlicerControls();
+            try
+            {
+                for (int cut = CuttingParameters.StartingCutPlane; cut <= synchronizer.GetNumberOfPlannedCutsInSBFIJob(); cut++)
+                {
+                    synchronizer.UpdateCutIndex();
+                    synchronizer.UpdateCurrentSliceInSBFIJob(cut);
+                    foreach (var tileset in tileLayerListService.SbfiModeTilesetsParameters.OfType<JobDescriptor>())
+                    {
+                        tileset.Run();
+                    }
+                }
+            }
+            catch
+            {
+                synchronizer.OnSBFIJobStopped(true);
+                synchronizer.UnlockSlicerControls();
+                throw;
+            }
+            synchronizer.OnSBFIJobStopped(false);
+            synchronizer.UnlockSlicerControls();
         }
     }
 }
