@@ -208,8 +208,8 @@ namespace Maps.Host
 
     /// <summary>
     /// Runs the queued jobs in order on a thread of its own once started: each becomes the current
-    /// job, is marked finished and leaves the queue. The jobs of this stand-in have no work of
-    /// their own to do. It never preempts the current job.
+    /// job, runs its work, is marked finished and leaves the queue. It never preempts the current
+    /// job.
     /// </summary>
     public class AcquisitionJobDirector : IAcquisitionJobDirector
     {
@@ -310,7 +310,15 @@ namespace Maps.Host
 
         public void QueueJob(IJob job) => QueueJobs(new[] { job });
 
-        public void QueueJobs(IEnumerable<IJob> jobs) => ChangeQueue(() => queue.AddRange(jobs.Where(j => !queue.Contains(j)).ToList()));
+        /// <summary>A job that joins the queue waits there, even one that ran before.</summary>
+        public void QueueJobs(IEnumerable<IJob> jobs) => ChangeQueue(() =>
+        {
+            foreach (var job in jobs.Where(j => !queue.Contains(j)).ToList())
+            {
+                job.JobState = JobState.Pending;
+                queue.Add(job);
+            }
+        });
 
         public void DequeueJob(IJob job) => DequeueJobs(new[] { job });
 
