@@ -158,6 +158,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             var synchronizer = Maps.Common.Services.MapsServices.GetService<ISemParametersSynchronizer>();
             synchronizer.OnSBFIJobStarting();
             synchronizer.LockSlicerControls();
+            bool stoppedPrematurely = true;
             try
             {
                 for (int cut = CuttingParameters.StartingCutPlane; cut <= synchronizer.GetNumberOfPlannedCutsInSBFIJob(); cut++)
@@ -169,15 +170,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                         tileset.Run();
                     }
                 }
+                stoppedPrematurely = false;
             }
-            catch
+            finally
             {
-                synchronizer.OnSBFIJobStopped(true);
+                synchronizer.OnSBFIJobStopped(stoppedPrematurely);
                 synchronizer.UnlockSlicerControls();
-                throw;
             }
-            synchronizer.OnSBFIJobStopped(false);
-            synchronizer.UnlockSlicerControls();
         }
     }
 }
