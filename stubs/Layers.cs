@@ -245,19 +245,36 @@ namespace Maps.Host
 
         public IEnumerable<ILayer> GetAllLayers() => layers.ToList();
 
+        /// <summary>
+        /// A layer made from a template takes the template's groups and reduced areas, and the
+        /// plug-in's tile layer manager applies the template to it before it joins the project.
+        /// </summary>
         public ITileLayer CreateNewTileLayer(TileLayerCreationParameters creationParameters)
         {
-            var layer = new TileLayer
+            var layer = NewTileLayer(creationParameters);
+            var template = creationParameters.TileSetTemplate;
+            if (template != null)
             {
-                PluginGuid = serviceLocator.GetService<IPluginDescriptor>().PluginGuid,
-                DisplayName = creationParameters.Name,
-                Rows = Math.Max(1u, creationParameters.Rows),
-                Columns = Math.Max(1u, creationParameters.Columns),
-                Origin = creationParameters.AreaPosition ?? new Position(Length.Empty, Length.Empty, null),
-                ScanRotation = creationParameters.AreaRotation,
-                TileHfw = new PluginLength(creationParameters.TileHfw?.Meters ?? 100e-6),
-                Visible = true
-            };
+                TileSetTemplatesService.CopyLayers((ILayerGroup)template.TileLayer, layer);
+                serviceLocator.GetService<ITileLayerManager>().OnCreateTileLayer(layer, template);
+            }
+            return Add(Watch(layer), null);
+        }
+
+        TileLayer NewTileLayer(TileLayerCreationParameters creationParameters) => new TileLayer
+        {
+            PluginGuid = serviceLocator.GetService<IPluginDescriptor>().PluginGuid,
+            DisplayName = creationParameters.Name,
+            Rows = Math.Max(1u, creationParameters.Rows),
+            Columns = Math.Max(1u, creationParameters.Columns),
+            Origin = creationParameters.AreaPosition ?? new Position(Length.Empty, Length.Empty, null),
+            ScanRotation = creationParameters.AreaRotation,
+            TileHfw = new PluginLength(creationParameters.TileHfw?.Meters ?? 100e-6),
+            Visible = true
+        };
+
+        TileLayer Watch(TileLayer layer)
+        {
             layer.PropertyChanged += (sender, e) =>
             {
                 TileLayerPropertyChanged?.Invoke(this, new TileLayerChangeEventArgs(layer, e.PropertyName));
@@ -270,13 +287,17 @@ namespace Maps.Host
                     LayerMoved?.Invoke(this, new LayerEventArgs(layer));
                 }
             };
-            return Add(layer, null);
+            return layer;
         }
 
-        /// <summary>A copy has the source's grid, tile size and scan, at the given place.</summary>
+        /// <summary>
+        /// A copy has the source's grid, tile size, scan, groups and reduced areas, at the given
+        /// place; the plug-in's tile layer manager copies the source's parameters to it before it
+        /// joins the project.
+        /// </summary>
         public ITileLayer CreateCopyOfTileLayer(TileCopyParameters copyParameters, ITileLayer source)
         {
-            var copy = (TileLayer)CreateNewTileLayer(new TileLayerCreationParameters
+            var copy = NewTileLayer(new TileLayerCreationParameters
             {
                 Name = string.IsNullOrEmpty(copyParameters.Name) ? source.DisplayName : copyParameters.Name,
                 Rows = source.Rows, Columns = source.Columns, AreaPosition = copyParameters.Position, AreaRotation = source.ScanRotation,
@@ -284,7 +305,9 @@ namespace Maps.Host
             });
             copy.PluginGuid = copyParameters.PluginGuid;
             copy.SetScanResolution(source.TilePixelWidth, source.TilePixelHeight);
-            return copy;
+            TileSetTemplatesService.CopyLayers((ILayerGroup)source, copy);
+            serviceLocator.GetService<ITileLayerManager>().OnCopyGrid(source, copy);
+            return Add(Watch(copy), null);
         }
 
         /// <summary>Takes the layer and the layers it holds out of the project.</summary>

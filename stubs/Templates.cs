@@ -94,7 +94,7 @@ namespace Maps.Host
             return template;
         }
 
-        static void CopyLayers(ILayerGroup source, LayerGroup copy)
+        internal static void CopyLayers(ILayerGroup source, LayerGroup copy)
         {
             foreach (var layer in source.Layers)
             {

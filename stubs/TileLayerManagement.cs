@@ -14,6 +14,10 @@ namespace Maps.Plugins.Interfaces
         bool CanServe(ITileLayer layer);
         /// <summary>Fills in a template made from a layer that the manager serves; false when it does not serve them.</summary>
         bool OnCreateTemplate(ITileLayer tileLayer, ITileSetTemplate template);
+        /// <summary>Applies the template to a layer made from it; false when the manager does not serve them.</summary>
+        bool OnCreateTileLayer(ITileLayer tileLayer, ITileSetTemplate template);
+        /// <summary>Gives a copy the source's parameters; false when the manager does not serve the source.</summary>
+        bool OnCopyGrid(ITileLayer srcLayer, ITileLayer destLayer);
     }
 
     public enum AlignmentType

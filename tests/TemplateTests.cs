@@ -7,6 +7,7 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services.Layers.DataCache;
 using Moq;
 using Plugin.SEM.Interfaces;
+using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Model.Project;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
 using Unity;
@@ -76,6 +77,36 @@ public class TemplateTests
             Assert.False(manager.CanServe(start.Host.GetService<ITileSetTemplatesService>().CreateTemplateFromTileLayer(foreign)));
             template.SerializedPluginParameters = Convert.ToBase64String(new byte[] { 1, 2, 3 });
             Assert.False(manager.OnLoadTemplate(template));
+        }
+    }
+
+    [Fact]
+    public void ALayerMadeFromATemplateOrCopiedTakesTheTemplatesOrTheSourcesParameters()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            Templates(start);
+            Directory.CreateDirectory(Path.Combine(folder.Path, "A"));
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(Path.Combine(folder.Path, "A"));
+            var cache = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>();
+            var source = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "S" });
+            var parameters = cache.GetOrCreateParameters(source);
+            parameters.DwellTime = new Rendario.Types.Dwell(3e-6);
+            parameters.ScanResolution = new Rendario.Applications.SAL.ScanResolution(768, 512);
+            parameters.MeaSettings.NumberOfEnergyLevels = 2;
+            start.Host.GetService<ReducedAreaManager>().FixReducedAreaForData_CreateIfNot(source);
+            var helper = start.Host.GetService<SemProjectHelper>();
+            helper.CreateAndAddTemplateFromTileLayer(source, "Fine");
+            var template = start.Host.GetService<ITileSetTemplatesService>().Templates.Single(t => t.DisplayName == "Fine");
+
+            var made = helper.CreateTileLayerFromTemplate(template, new AcquisitionPosition { X = 1e-3, Y = 2e-3 }, "T", null, 0);
+            Assert.Equal(3e-6, cache.GetParameters(made).DwellTime.RawValue);
+            Assert.Equal((768, 512), (made.TilePixelWidth, made.TilePixelHeight));
+
+            var copy = helper.CopyAndUpdateTileLayer(source, new Rendario.Applications.Perseus.Base.Types.Position(1e-3, 0, null, null, null, null));
+            Assert.Equal(3e-6, cache.GetParameters(copy).DwellTime.RawValue);
+            Assert.Equal(2, cache.GetParameters(copy).MeaSettings.NumberOfEnergyLevels);
         }
     }
 
