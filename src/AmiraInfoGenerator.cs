@@ -251,7 +251,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             try
             {
                 // start the subst-process
-                var p = new System.Diagnostics.Process
+                using var p = new System.Diagnostics.Process
                 {
                     StartInfo =
                     {
@@ -399,6 +399,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // Finalizer path does nothing; the timer is a managed object and is only released on
             // explicit Dispose.
             if (!disposing) return;
+            applicationService.CurrentProjectChanged -= Application_SomethingChanged;
+            projectHelper.Maps.LayersManagerService.TileLayerReset -= Application_SomethingChanged;
+            projectHelper.Maps.LayersManagerService.LayerAdded -= Application_SomeLayerChanged;
+            projectHelper.Maps.LayersManagerService.LayerRemoved -= Application_SomeLayerChanged;
+            projectHelper.SemProjectSettingsChanged -= Application_SomethingChanged;
+            projectHelper.SomeAcqSettingsChanged -= ProjectHelper_SomeAcqSettingsChanged;
+            projectHelper.Maps.LayersManagerService.TileLayerPropertyChanged -= LayersManagerService_TileLayerPropertyChanged;
             if (timer != null)
             {
                 // Detaches the handler before disposing so a countdown that is already running

@@ -156,8 +156,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 else if (handle == 1)
                 {
                     // The loop peeks first and dequeues only after a successful run, so a failed
-                    // save stays at the head and is retried every 2 s until it succeeds or returns
-                    // true.
+                    // save stays at the head and is retried every 2 s until it returns true, or
+                    // until a stop is requested.
                     while (saveActions.TryPeek(out var saveAction))
                     {
                         try
@@ -166,10 +166,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                             {
                                 saveActions.TryDequeue(out saveAction);
                             }
+                            else if (notifyStopEvent.WaitOne(2000)) break;
                         }
                         catch
                         {
-                            Thread.Sleep(2000);
+                            if (notifyStopEvent.WaitOne(2000)) break;
                         }
                     }
                 }
@@ -414,8 +415,23 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if (!disposing) return;
 
 
-            // Only the wait handles are released here; the writer thread and the event
-            // subscriptions are left as they are.
+            // The events are left and the writer thread stopped before the wait handles are
+            // released.
+            PublicStates.S.SBFIJob_IsRunning.ValueChanged -= SBFIJob_IsRunning_ValueChanged;
+            layersManagerService.LayerAdded -= LayersManagerService_LayerAdded;
+            layersManagerService.LayerBeingRemoved -= LayersManagerService_LayerRemoved;
+            layersManagerService.LayerMoved -= LayersManagerService_LayerMoved;
+            layersManagerService.TileLayerResized -= LayersManagerService_LayerResized;
+            layersManagerService.TileLayerReset -= LayersManagerService_LayerReset;
+            applicationService.CurrentProjectChanging -= ApplicationService_CurrentProjectChanging;
+            applicationService.CurrentProjectChanged -= ApplicationService_CurrentProjectChanged;
+            applicationService.Closing -= ApplicationService_Closing;
+            processingManager.TaskGroupAdded -= ProcessingManager_TaskGroupAdded;
+            processingManager.TaskProcessingChanged -= ProcessingManager_TaskProcessingChanged;
+            viewerService.ViewerRotationChanged -= ViewerService_RotationChanged;
+            limiter.Dispose();
+            notifyStopEvent.Set();
+            writerThread.Join();
             notifyStopEvent.Dispose();
             notifyStopEvent = null;
             saveInfoRequestEvent.Dispose();

@@ -121,8 +121,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             sbData.AppendLine("");
             sbData.AppendLine("<root>");
-            // Tile set names are inserted into the XML without escaping, so quotes or angle
-            // brackets in a name reach the output as they are.
             foreach (var tl in projectHelper.GetAllTileLayers())
             {
                 sbData.Append(GenerateXMLForHTMLReport(tl));
@@ -188,7 +186,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             var sb = new StringBuilder();
 
-            sb.AppendLine(string.Format("<tileset name='{0}' id='{1}'>", T.DisplayName, T.Guid.ToString()));
+            // The name is escaped for the XML, and its stars too, as the XML stands in a script comment.
+            sb.AppendLine(string.Format("<tileset name='{0}' id='{1}'>", System.Security.SecurityElement.Escape(T.DisplayName).Replace("*", "&#42;"), T.Guid.ToString()));
             // Overlaps are written as percent and tile sizes in micrometres; the position below is
             // in millimetres.
             sb.AppendLine(string.Format("  <settings nx='{0}' ny='{1}' overlapx='{2}' overlapy='{3}' tilehfv='{4}' tilevfv='{5}'/>", T.Columns, T.Rows, 100.0 * T.HorizontalOverlap, 100.0 * T.VerticalOverlap, 1e6 * T.TileHfw.Meters, 1e6 * T.TileVfw.Meters));

@@ -253,8 +253,12 @@ public class SpaceEstimator
                 cancellationToken.ThrowIfCancellationRequested();
             }
 
-            // If the cache returns null here, the next line throws.
-            var acq = tileLayerDataCache.GetParameters(layer)!;
+            // A layer that the cache has no parameters for has nothing to estimate.
+            var acq = tileLayerDataCache.GetParameters(layer);
+            if (acq == null)
+            {
+                continue;
+            }
             (int tileNativeWidth, int tileNativeHeight) = GetActualTileDimensions(acq, layer);
             // The background image is 2 bytes per pixel for each acquired, queued or in-progress
             // tile.

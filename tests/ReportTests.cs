@@ -68,9 +68,13 @@ public class ReportTests
             start.UseMockMicroscope();
             var reports = start.Host.GetService<HtmlReportManager>();
             var offline = start.Host.GetService<Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlOfflineData>();
-            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
+            var application = (ApplicationService)start.Host.GetService<IApplicationService>();
+            application.CurrentProject = new Project(folder.Path);
             var layer = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "Cells", Columns = 3, Rows = 2 });
-            var parameters = start.Host.GetService<Maps.Plugins.Services.Layers.DataCache.ILayerDataCache<Plugin.SEM.Model.Project.SemAcquisitionParameters>>().GetOrCreateParameters(layer);
+            // A tile set with no acquisition parameters yet.
+            var other = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "Kim & Lee's cells" });
+            var cache = start.Host.GetService<Maps.Plugins.Services.Layers.DataCache.ILayerDataCache<Plugin.SEM.Model.Project.SemAcquisitionParameters>>();
+            var parameters = cache.GetOrCreateParameters(layer);
             parameters.VsAcquisitionParameters.ReferenceQuad.Detector = new Rendario.Applications.SAL.Detector { Name = "ETD" };
             parameters.DwellTime = new Rendario.Types.Dwell(1e-6);
             // Six queued tiles of 32768 × 32768 pixels, with the tile set's data folder there.
@@ -84,12 +88,21 @@ public class ReportTests
             Assert.Contains("<th>Tiles X/Y</th><td>3 × 2</td>", report);
             Assert.Contains("<th>Data size</th><td>6.00 GB</td>", report);
             Assert.Contains("<th>Detector</th><td>ETD</td>", report);
+            // Six tiles of 1073.7 s and 3 s of autofocus each.
+            Assert.Contains("<th>Acquisition time per slice</th><td>1:47:40</td>", report);
             Assert.Contains("the stage stopped", report);
 
+            cache.GetOrCreateParameters(other);
             offline.RefreshHTMLOfflineData();
             var browser = Path.GetDirectoryName(offline.GetPathForHTMLDataBrowser());
             Assert.True(File.Exists(Path.Combine(browser, "js", "a.js")));
-            Assert.Contains("<tileset name='Cells'", File.ReadAllText(Path.Combine(browser, "xmldata1.js")));
+            var data = File.ReadAllText(Path.Combine(browser, "xmldata1.js"));
+            var xml = System.Xml.Linq.XDocument.Parse(data.Substring(data.IndexOf("<root>"), data.IndexOf("</root>") + 7 - data.IndexOf("<root>")));
+            Assert.Equal(new[] { "Cells", "Kim & Lee's cells" }, xml.Descendants("tileset").Select(t => (string)t.Attribute("name")));
+
+            // A disposed report manager no longer writes the preview when the project changes.
+            reports.Dispose();
+            application.CurrentProject = new Project(Path.Combine(folder.Path, "Cells"));
         }
     }
 }

@@ -55,6 +55,10 @@ public class ViewerExchangeTests
 
             // Closing the project leaves the viewer's writer with no settings, and no error.
             application.CurrentProject = null;
+
+            // A disposed writer no longer follows the project.
+            start.Host.GetService<AmiraInteroperabilityManager>().Dispose();
+            application.CurrentProject = new Project(project);
         }
     }
 }

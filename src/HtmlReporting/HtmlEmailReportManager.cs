@@ -94,28 +94,30 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
             if (!semProjectHelper.SemSettingsService.Settings.EmailNotification.Enabled)
                 return;
 
-            string reportDirectory = htmlReportManager.CreateHtmlEmailReport(allPassed, errorMessage);
+            string[] attachments = new string[0];
 
-            string[] recipients = semProjectHelper.SemSettingsService.Settings.EmailNotification.Recipients.ToArray();
-            IProject project = semProjectHelper.CurrentProject;
-
-            ProjectDetails projectDetails = new ProjectDetails
-            {
-                ProjectName = project.DisplayName,
-                Description = project.Description,
-                JobTime = semProjectHelper.SemProjectSettings.JobStartTime != null
-                            ? DateTime.Now - semProjectHelper.SemProjectSettings.JobStartTime
-                            : null,
-                ProjectPath = project.FileSystemLocation,
-                Succeeded = allPassed,
-                Error = errorMessage
-            };
-
-            (string title, string bodyHtml, string[] attachments) = CreateEmailReport(reportDirectory, projectDetails);
-
-            // Send failures are only logged; the caller never sees them.
+            // Failures to write, zip or send the report are only logged; the caller never sees them.
             try
             {
+                string reportDirectory = htmlReportManager.CreateHtmlEmailReport(allPassed, errorMessage);
+
+                string[] recipients = semProjectHelper.SemSettingsService.Settings.EmailNotification.Recipients.ToArray();
+                IProject project = semProjectHelper.CurrentProject;
+
+                ProjectDetails projectDetails = new ProjectDetails
+                {
+                    ProjectName = project.DisplayName,
+                    Description = project.Description,
+                    JobTime = semProjectHelper.SemProjectSettings.JobStartTime != null
+                                ? DateTime.Now - semProjectHelper.SemProjectSettings.JobStartTime
+                                : null,
+                    ProjectPath = project.FileSystemLocation,
+                    Succeeded = allPassed,
+                    Error = errorMessage
+                };
+
+                (string title, string bodyHtml, attachments) = CreateEmailReport(reportDirectory, projectDetails);
+
                 Log.Trace(this, "Sending email report", null);
                 await semProjectHelper.MailService.SendAsync(title, bodyHtml, true, recipients, attachments);
             }
@@ -150,9 +152,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
         private (string title, string bodyHtml, string[] attachments) CreateEmailReport(string reportDirectory, ProjectDetails projectDetails)
         {
             string tempDirectoryPath = Path.Combine(Path.GetTempPath(), "Example Vendor", "Maps", "Email reports");
-            // The file name uses second resolution, so two reports in the same second get the same
-            // path and CreateFromDirectory throws because the file exists.
-            string reportFilePath = Path.Combine(tempDirectoryPath, $"Volumescope email report ({DateTime.Now:yyyyMMdd-HHmmss}).zip");
+            // The file name goes down to the millisecond, so two reports in the same second get
+            // paths of their own.
+            string reportFilePath = Path.Combine(tempDirectoryPath, $"Volumescope email report ({DateTime.Now:yyyyMMdd-HHmmss-fff}).zip");
 
             if (!Directory.Exists(tempDirectoryPath))
             {

@@ -436,18 +436,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
             SemAcquisitionParameters parameters = this.GetAcquisitionParameters(tileLayer);
             EnergyInfo energyLevel0 = new EnergyInfo
             {
-                EnergyIndex = parameters.MeaSettings.ReferenceEnergyIndex
+                EnergyIndex = parameters?.MeaSettings.ReferenceEnergyIndex ?? 0
             };
 
             int cut = 0;
             if (tileLayer.PlaneInfos.Any())
             {
-                if (parameters.MeaSettings.NumberOfUsedEnergyLevels >= 1)
+                if (parameters?.MeaSettings.NumberOfUsedEnergyLevels >= 1)
                 {
                     // Plane keys count energy levels within each cut, so the lowest key divided by
                     // the level count gives the first cut index. For example, lowest key 6 with 3
                     // levels gives cut 2. The check for at least one level keeps the division away
-                    // from zero. A layer without planes keeps cut 0.
+                    // from zero. A layer without planes or parameters keeps cut 0.
                     cut = tileLayer.PlaneInfos.Keys.Min() / parameters.MeaSettings.NumberOfUsedEnergyLevels;
                 }
             }
@@ -700,9 +700,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
                     metaData.TryGetItemString("EBeam", "WD", out wd);
                     if (!string.IsNullOrEmpty(wd))
                     {
-                        // The working distance text is parsed with the current culture, and text
+                        // The working distance text is parsed with the invariant culture, and text
                         // that is not a number throws.
-                        workingDistance = new Length(double.Parse(wd));
+                        workingDistance = new Length(double.Parse(wd, System.Globalization.CultureInfo.InvariantCulture));
                     }
                 }
             }
@@ -768,8 +768,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
                 // at one level give 4 × (1 s + 3 s) = 16 s, shown as "00:16".
                 long totalTime = numTiles * lineAveraging * frameAveraging * (tileDwell.GetTimeSpan().Ticks + autofocusTime);
 
-                // The format shows only the minutes and seconds parts of the span.
-                info.SliceTime = new HtmlText(TimeSpan.FromTicks(totalTime).ToString("mm\\:ss"));
+                // Minutes and seconds, after the whole hours from one hour on.
+                TimeSpan sliceTime = TimeSpan.FromTicks(totalTime);
+                info.SliceTime = new HtmlText((sliceTime.TotalHours >= 1 ? (int)sliceTime.TotalHours + ":" : "") + sliceTime.ToString("mm\\:ss"));
             }
 
             info.ColorDepth = new HtmlText(tileLayer.PixelFormat.BitsPerPixel + " bits");
@@ -814,13 +815,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
         }
 
         /// <summary>
-        /// The finalizer passes false, so the limiter and token source are touched only on an
-        /// explicit Dispose.
+        /// The finalizer passes false, so the handlers, the limiter and the token sources are
+        /// touched only on an explicit Dispose.
         /// </summary>
         protected virtual void OnDispose(bool disposing)
         {
             if (disposing)
             {
+                this.applicationService.CurrentProjectChanging -= this.ApplicationService_CurrentProjectChanging;
+                this.applicationService.Closing -= this.ApplicationService_Closing;
+                this.tilesetCancellationTokenSource.Dispose();
                 this.limiter.Dispose();
                 this.limiter = null;
                 this.projectCancellationTokenSource.Dispose();

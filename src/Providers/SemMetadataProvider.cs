@@ -102,10 +102,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
 
         using (var targetWriter = new FileStream(targetImageFilePath, FileMode.Open))
         {
-          SetRendarioTiffTagXml(targetWriter, femto_metadata);
+          return SetRendarioTiffTagXml(targetWriter, femto_metadata);
         }
-
-        return true;
       }
 
       return false;
@@ -184,9 +182,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
 
     /// <summary>
     /// Appends the xml tag to directory 0 in memory, then writes the whole buffer back over the
-    /// stream starting at position 0.
+    /// stream starting at position 0. Returns whether the tag was written.
     /// </summary>
-    private static void SetRendarioTiffTagXml(Stream inputStream, MetadataQuantified metaData)
+    private static bool SetRendarioTiffTagXml(Stream inputStream, MetadataQuantified metaData)
     {
       try
       {
@@ -212,7 +210,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
               {
                 Log.Warning(typeof(SemMetadataProvider),
                   "Attempt to append rendario metadata to image failed because opening it failed.");
-                return;
+                return false;
               }
 
               writer.SetDirectory(0);
@@ -227,6 +225,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
             inputStream.Position = 0;
           }
         }
+        return true;
       }
       catch (NullReferenceException ex)
       {
@@ -236,6 +235,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
       {
         Log.Error(typeof(SemMetadataProvider), "Error trying to set RENDARIO metadata into Tiff image.", ex);
       }
+      return false;
     }
 
     /// <summary>

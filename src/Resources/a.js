@@ -18,9 +18,10 @@ window.addEventListener('load', function () {
       ['Planes', planes.getAttribute('min') + ' to ' + planes.getAttribute('max')]
     ];
     var table = document.createElement('table');
-    table.innerHTML = '<caption>' + tileset.getAttribute('name') + '</caption>' + rows.map(function (row) {
+    table.innerHTML = '<caption></caption>' + rows.map(function (row) {
       return '<tr><th>' + row[0] + '</th><td>' + row[1] + '</td></tr>';
     }).join('');
+    table.caption.textContent = tileset.getAttribute('name');
     container.appendChild(table);
   });
 });
