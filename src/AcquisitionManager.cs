@@ -282,11 +282,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 scanSettings.NumberOfFrames = energyLevelSettings.NumberOfFrames == 0 ?
                     (int)semMicroscopeManager.Acquisition.GetNumberOfFrames(beamType) :
                     energyLevelSettings.NumberOfFrames;
-                // When the resolved count is 1, the frame count and filter are left untouched.
-                // Otherwise the requested count is written back, so a requested 0 becomes 0 here.
+                // When the resolved count is 1, the filter is left untouched; otherwise the frames
+                // are averaged.
                 if (scanSettings.NumberOfFrames != 1)
                 {
-                    scanSettings.NumberOfFrames = energyLevelSettings.NumberOfFrames;
                     scanSettings.Filter = energyLevelSettings.NumberOfFrames != 1
                         ? Rendario.Applications.SAL.Imaging.FilterType.Average
                         : Rendario.Applications.SAL.Imaging.FilterType.None;

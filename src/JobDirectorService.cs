@@ -85,11 +85,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public JobDirectorService(IAcquisitionJobDirector acqJobDirector)
         {
             AcquisitionJobDirector = acqJobDirector;
-            // Subscribing before awaitingJobs is assigned means a director event arriving in
-            // between would find it null.
-            SetHandlers(trueToSubscribe: true);
-
+            // awaitingJobs is assigned before subscribing, so a director event arriving at once
+            // finds it.
             awaitingJobs = new System.Collections.Generic.Dictionary<IJob, System.Threading.Tasks.TaskCompletionSource<object>>();
+
+            SetHandlers(trueToSubscribe: true);
         }
 
         private void SetHandlers(bool trueToSubscribe)

@@ -243,6 +243,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if (disposing)
             {
                 semProjectHelper.ApplicationService.CurrentProjectChanged -= ApplicationService_CurrentProjectChanged;
+                if (slicer != null)
+                {
+                    slicer.ReadyForSBFIChanged -= Slicer_ReadyForSBFIChanged;
+                }
             }
         }
 

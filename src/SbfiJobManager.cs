@@ -55,8 +55,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             this.projectHelper = projectHelper;
             this.tileLayerManager = tileLayerManager;
 
-            // Handlers are subscribed here and never removed in OnDispose, so these services keep
-            // this manager reachable while they live.
+            // Handlers are subscribed here and removed in OnDispose.
             semTileLayerListService.ListOfTilelayersChanged += JobEngineAdapter_ListOfTilelayersChanged;
             projectHelper.ApplicationService.CurrentProjectChanged += ApplicationService_CurrentProjectChanged;
 
@@ -423,7 +422,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// derived from this class.</remarks>
         ~SbfiJobManager()
         {
-            // OnDispose only writes a debug line, so the finalizer releases nothing.
+            // OnDispose releases the handlers only on an explicit Dispose, so the finalizer releases
+            // nothing.
             OnDispose(false);
         }
 
@@ -434,6 +434,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         protected virtual void OnDispose(bool disposing)
         {
             System.Diagnostics.Debug.WriteLine($"{typeof(SbfiJobManager)}.OnDispose");
+            if (disposing)
+            {
+                semTileLayerListService.ListOfTilelayersChanged -= JobEngineAdapter_ListOfTilelayersChanged;
+                projectHelper.ApplicationService.CurrentProjectChanged -= ApplicationService_CurrentProjectChanged;
+                jobDirector.StateChanged -= MapsJobDirector_StateChanged;
+                jobDirector.QueuedJobsChanged -= JobDirector_QueuedJobsChanged;
+                projectHelper.Maps.LayersManagerService.TileLayerReset -= LayersManagerService_TileLayerReset;
+            }
         }
 
         #endregion

@@ -16,8 +16,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 {
     /// <summary>
     /// Holds the ordered job list; list order is the run order used by GetNextForAcquisition and
-    /// GetNextForBriefAligning. Most list access is under lock_addRemoveToList, and events are
-    /// raised after the lock is released.
+    /// GetNextForBriefAligning. List access is under lock_addRemoveToList, and events are raised
+    /// after the lock is released.
     /// </summary>
     public class SemTileLayerListService : ISemTileLayerListService
     {
@@ -91,14 +91,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         public void MoveTilelayerJobInList(ISemTilelayerAcquisitionJobParameters job, int relativeShift)
         {
-            // Contains, the index lookup and the later move each run on their own, so the list can
-            // change between them when other threads add or remove jobs.
-            if (!Contains(job)) { return; }
+            // Contains and the index lookup run under the lock; the move takes it again, so the
+            // list can change before the move when other threads add or remove jobs.
+            int newIndex;
+            lock (lock_addRemoveToList)
+            {
+                if (!Contains(job)) { return; }
 
-            int currentIndex = GetTileLayerJobRecordIndexOrMinusOne(job);
-            // Clamps the target to the current list, e.g. index 1 with shift -5 in a list of 4
-            // gives 0, and shift +9 gives 3.
-            int newIndex = Math.Min(Math.Max(0, currentIndex + relativeShift), availableTileLayers.Count - 1);
+                int currentIndex = GetTileLayerJobRecordIndexOrMinusOne(job);
+                // Clamps the target to the current list, e.g. index 1 with shift -5 in a list of 4
+                // gives 0, and shift +9 gives 3.
+                newIndex = Math.Min(Math.Max(0, currentIndex + relativeShift), availableTileLayers.Count - 1);
+            }
             MoveTilelayerJobToIndex(job, newIndex);
         }
 
@@ -202,9 +206,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         public void ResetProgresses()
         {
-            // Filters on the current job type, not only SBFI. Runs without the lock, and only
-            // scheduled JobDescriptor jobs have their progress set back to 0.
-            IEnumerable<TileLayerJobRecord> selectedForSbfiAcquisitionPar = availableTileLayers.Where(x => x.SelectedForAcquisition && x.JobType == JobType);
+            // Filters on the current job type, not only SBFI, under the lock; only scheduled
+            // JobDescriptor jobs have their progress set back to 0.
+            IEnumerable<TileLayerJobRecord> selectedForSbfiAcquisitionPar;
+            lock (lock_addRemoveToList)
+            {
+                selectedForSbfiAcquisitionPar = availableTileLayers.Where(x => x.SelectedForAcquisition && x.JobType == JobType).ToList();
+            }
             foreach (TileLayerJobRecord tileLayer in selectedForSbfiAcquisitionPar)
             {
                 var jobDescriptor = tileLayer.JobPar as JobDescriptor;
@@ -282,7 +290,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 JobsScheduledOrErrorChanged?.Invoke(this, new ReadOnlyCollection<ISemTilelayerAcquisitionJobParameters>(jobsWithError));
             }
-            else if (e.PropertyName == nameof(IJob.IsScheduled) && S.SBFIJob_IsRunning.Value)
+            if (e.PropertyName == nameof(IJob.IsScheduled) && S.SBFIJob_IsRunning.Value)
             {
                 if(sender is ISemTilelayerAcquisitionJobParameters job)
                 {
@@ -297,30 +305,47 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public List<Guid> GetTilelayerGuidsInList()
         {
             // Order follows the list order.
-            return availableTileLayers.ConvertAll(record => record.JobPar.TileLayerGuid);
+            lock (lock_addRemoveToList)
+            {
+                return availableTileLayers.ConvertAll(record => record.JobPar.TileLayerGuid);
+            }
         }
 
         public void MarkAllTileLayerJobForAligningInSBFIRound()
         {
             // Starts a new slicing round: every job becomes eligible again for
             // GetNextForBriefAligning.
-            availableTileLayers.ForEach(x => x.IsAligned = false);
+            lock (lock_addRemoveToList)
+            {
+                availableTileLayers.ForEach(x => x.IsAligned = false);
+            }
         }
         public void MarkAllTileLayerJobForRunInSBFIRound()
         {
             // Starts a new slicing round: every job becomes eligible again for
             // GetNextForAcquisition.
-            availableTileLayers.ForEach(x => x.IsAcquired = false);
+            lock (lock_addRemoveToList)
+            {
+                availableTileLayers.ForEach(x => x.IsAcquired = false);
+            }
         }
         public void AcquisitionFinishedForThisSbfiRound(ISemTilelayerAcquisitionJobParameters parameters)
         {
-            // Compares with ==, which is reference equality for these interface values; a job not
-            // in the list gives null and this line throws NullReferenceException.
-            availableTileLayers.FirstOrDefault(x => x.JobPar == parameters).IsAcquired = true;
+            // Compares with ==, which is reference equality for these interface values; a job no
+            // longer in the list is left alone.
+            lock (lock_addRemoveToList)
+            {
+                var record = availableTileLayers.FirstOrDefault(x => x.JobPar == parameters);
+                if (record != null) { record.IsAcquired = true; }
+            }
         }
         public void AligningFinishedForThisSBFIRound(ISemTilelayerAcquisitionJobParameters parameters)
         {
-            availableTileLayers.FirstOrDefault(x => x.JobPar == parameters).IsAligned = true;
+            lock (lock_addRemoveToList)
+            {
+                var record = availableTileLayers.FirstOrDefault(x => x.JobPar == parameters);
+                if (record != null) { record.IsAligned = true; }
+            }
         }
 
         public ISemTilelayerAcquisitionJobParameters GetNextForAcquisition()
@@ -347,17 +372,20 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public bool IsTileLayerUsedBySomeOtherTilelayerThatIsSelectedForAcquisition(ITileLayer tsLayer)
         {
             var tsLayerGuid = tsLayer.Guid;
-            foreach (var item in availableTileLayers)
+            lock (lock_addRemoveToList)
             {
-                var tilelayer = semProjectHelper.FindTilelayer(item.JobPar.TileLayerGuid);
-                var tilesetPars = semProjectHelper.GetTilesetParameters(tilelayer);
-                if (tilelayer != null && tilesetPars != null)
+                foreach (var item in availableTileLayers)
                 {
-                    if (item.JobType == JobType && item.SelectedForAcquisition)
+                    var tilelayer = semProjectHelper.FindTilelayer(item.JobPar.TileLayerGuid);
+                    var tilesetPars = semProjectHelper.GetTilesetParameters(tilelayer);
+                    if (tilelayer != null && tilesetPars != null)
                     {
-                        if (!tilesetPars.MeaSettings.IsCustom && tilesetPars.MeaSettings.ReferencedTileLayerGuid == tsLayerGuid)
+                        if (item.JobType == JobType && item.SelectedForAcquisition)
                         {
-                            return true;
+                            if (!tilesetPars.MeaSettings.IsCustom && tilesetPars.MeaSettings.ReferencedTileLayerGuid == tsLayerGuid)
+                            {
+                                return true;
+                            }
                         }
                     }
                 }

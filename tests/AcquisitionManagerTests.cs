@@ -37,6 +37,24 @@ public class AcquisitionManagerTests
     }
 
     [Fact]
+    public void AnEnergyLevelAskingForNoFramesKeepsTheInstrumentsFrameCount()
+    {
+        using (var folder = new TempFolder())
+        using (var start = new PluginStart(folder.Path))
+        {
+            var microscope = new Mock<ISemMicroscopeManager> { DefaultValue = DefaultValue.Mock };
+            microscope.Setup(m => m.Imaging.GetCurrentScanSettings(BeamType.Electron)).Returns(new ScanSettings());
+            microscope.Setup(m => m.Acquisition.GetNumberOfFrames(BeamType.Electron)).Returns(4);
+            microscope.Setup(m => m.Acquisition.IsScanInterlacingApplied(BeamType.Electron)).Returns(true);
+            start.Host.Container.RegisterInstance(microscope.Object);
+
+            start.Host.GetService<IAcquisitionManager>().SetSemImageAcquisitionSettings(
+                new Plugin.SEM.Model.Project.SemAcquisitionParameters(), null, new Plugin.SEM.Model.Project.SemMeaEnergyLevel { NumberOfFrames = 0 });
+            microscope.Verify(m => m.Imaging.SetCurrentScanSettings(BeamType.Electron, It.Is<ScanSettings>(s => s.NumberOfFrames == 4)));
+        }
+    }
+
+    [Fact]
     public void ACorrectionMovesTheStageInWholeMinimalStepsAndTheBeamShiftCoversTheRest()
     {
         using (var folder = new TempFolder())

@@ -15,6 +15,8 @@ using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.SEM.Manager;
 using Xunit;
 
+// The serial block face job's running state is the process's own.
+[Collection("Instrument")]
 public class AmiraDatasetTests : IDisposable
 {
     readonly TempFolder project = new TempFolder();

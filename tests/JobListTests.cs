@@ -12,10 +12,13 @@ using Rendario.Applications.Perseus.Plugin.SEM.Manager;
 using Xunit;
 
 /// <summary>The ordered job list of the tile layers and the layers picked for acquisition.</summary>
+// The serial block face job's running state is the process's own.
+[Collection("Instrument")]
 public class JobListTests
 {
     readonly Mock<ISemProjectHelper> projectHelper = new Mock<ISemProjectHelper>();
     readonly Mock<IJobTypeService> jobTypeService = new Mock<IJobTypeService>();
+    readonly Mock<ISemParametersSynchronizer> synchronizer = new Mock<ISemParametersSynchronizer>();
     readonly SemTileLayerListService list;
 
     public JobListTests()
@@ -24,7 +27,7 @@ public class JobListTests
         projectHelper.Setup(h => h.JobTypeService).Returns(jobTypeService.Object);
         
         
-        list = new SemTileLayerListService(projectHelper.Object, jobTypeService.Object, new Mock<ISemParametersSynchronizer>().Object);
+        list = new SemTileLayerListService(projectHelper.Object, jobTypeService.Object, synchronizer.Object);
     }
 
     SemTilelayerAcquisitionJobParameters Job(JobType jobType, bool selected, bool custom = true, Guid? reference = null)
@@ -93,11 +96,16 @@ public class JobListTests
         list.JobsScheduledOrErrorChanged += (s, e) => reports.Add(e);
 
         a.ErrorMessage = "stage stopped";
+        // While the serial block face job runs, the parameters synchronizer is told of a layer
+        // included in it.
+        Plugin.SEM.Infrastructure.PublicStates.S.SBFIJob_IsRunning.Set(true);
         b.IsScheduled = true;
+        Plugin.SEM.Infrastructure.PublicStates.S.SBFIJob_IsRunning.Set(false);
         list.TileLayerJobRemoved(a);
         a.ErrorMessage = null;
 
         Assert.Equal(2, reports.Count);
         Assert.All(reports, r => Assert.Equal(new[] { a }, r));
+        synchronizer.Verify(s => s.OnTileLayerIncludedExcluded(It.Is<ITileLayer>(l => l.Guid == b.TileLayerGuid), false, true), Times.Once);
     }
 }
