@@ -57,7 +57,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 			var locked = salConnection.IsLocked;
 			if (locked && unlockByThisQuery)
 			{
-				salConnection.UnlockSession();
 				UnLockUI(salConnection);
 			}
 

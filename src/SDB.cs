@@ -63,8 +63,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 					}
 					catch (Exception exp)
 					{
-						// A missing or unreadable Maps file is turned into a configuration error,
-						// even though the base configuration has already been assigned.
+						// A missing or unreadable Maps file is turned into a configuration error, and
+						// the base configuration is dropped so that the next access loads both again.
+						Rendario.Applications.SAL.Microscope.Config = null;
 						throw new SalConfigurationException("Could not apply the specific Maps SAL configuration.", exp);
 					}
 				}

@@ -135,7 +135,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
             catch (Exception e)
             {
-                
+                // A source that did not start keeps no handler, so the next Start adds only one.
+                if (currentImageDataSource != null)
+                {
+                    currentImageDataSource.LiveImageUpdate -= currentImageDataSource_LiveImageUpdate;
+                }
                 Log.Error(this, "Error in SemLiveImagingSource.Start", e);
             }
         }
@@ -515,6 +519,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             if (disposing)
             {
+                microscopeManager.CurrentBeamTypeChanged -= microscopeManager_CurrentBeamTypeChanged;
+                microscopeManager.WorkingDistanceLimitsChanged -= microscopeManager_WorkingDistanceLimitsChanged;
+                microscopeManager.WorkingDistanceChanged -= microscopeManager_WorkingDistanceChanged;
                 if (this.IsRunning)
                 {
                     Stop();

@@ -81,13 +81,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         static SemMicroscopeManager()
         {
 
-            // The cast assumes the section exists. If the "Online" key is absent, the indexer
-            // returns null and the .Value access throws, which fails type initialization for the
-            // whole class.
+            // The cast assumes the section exists.
             System.Configuration.AppSettingsSection appsettings = (System.Configuration.AppSettingsSection) ConfigurationManager.OpenExeConfiguration(typeof (SDB).Assembly.Location).GetSection("appSettings");
-            // An empty "Online" value leaves Online at its default of false. A non-boolean value
-            // makes bool.Parse throw.
-            if (!String.IsNullOrEmpty(appsettings.Settings["Online"].Value))
+            // An absent or empty "Online" value leaves Online at its default of false. A
+            // non-boolean value makes bool.Parse throw.
+            if (!String.IsNullOrEmpty(appsettings.Settings["Online"]?.Value))
                 Online = bool.Parse(appsettings.Settings["Online"].Value);
 
             // float.Parse uses the current culture, so a value such as "1.5" may not parse under a
@@ -586,7 +584,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 if (currentBeamType != value)
                 {
-                    Length oldHfw = GetHfw(currentBeamType);
+                    // The previous beam may not be on the instrument at all (the default Electron on
+                    // an instrument without one): it then has no width to compare.
+                    Length oldHfw = AvailableBeams.Contains(currentBeamType) ? GetHfw(currentBeamType) : null;
                     currentBeamType = value;
                     // Switching beams resets the mode to the plain beam name, which drops any SBFI
                     // mode until the job type changes again.
@@ -929,7 +929,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private void UpdateScanRotationWarning(Rendario.Common.Metadata.BeamType beamType, Angle angle)
         {
-            if (beamType != Rendario.Common.Metadata.BeamType.Ion && beamType != Rendario.Common.Metadata.BeamType.Electron)
+            if (beamType != Rendario.Common.Metadata.BeamType.Ion && beamType != Rendario.Common.Metadata.BeamType.Electron && beamType != Rendario.Common.Metadata.BeamType.FIB)
             {
                 throw new ArgumentException("Unknown beam type given to UpdateScanRotationWarning: " + beamType, nameof(beamType));
             }
@@ -1374,13 +1374,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     double YResLow = area / scanResolution.Height;
                     double YPosLow = 0.5 - YResLow / 2;
 
-                    using (System.Drawing.Bitmap image = SalMicroscope.Imaging.GrabImage(Rendario.Common.Metadata.BeamType.Electron, new ImageGrabSettings(scanResolution,
+                    using (var grabbed = SalMicroscope.Imaging.GrabImage(Rendario.Common.Metadata.BeamType.Electron, new ImageGrabSettings(scanResolution,
                         new Time(3, SIPrefix.Milli),
                         1, DciStrategy.CorrectEveryTime,
                         new System.Windows.Rect(new System.Windows.Point(XPosLow, YPosLow), new System.Windows.Size(XResLow, YResLow)),
                         System.Windows.Rect.Empty,
                         false
-                    )).Image.ToBitmap())
+                    )))
+                    using (System.Drawing.Bitmap image = grabbed.Image.ToBitmap())
                     {
                         System.Drawing.Color color = image.GetPixel(image.Width / 2, image.Height / 2);
                     }
@@ -1602,9 +1603,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                                                                                                                   new Length(e.Data.Min),
                                                                                                                   new Length(e.Data.Max))));
 
-                        // Pixel ratio changes are routed into the HFW cache with the ratio's value
-                        // treated as a length.
-                        beam.PixelRatioWidthOverHeight.ActualValueChanged += (o, e) => OnMicroscopeHfwChanged(beamType, new Length(e.Data));
+                        // A pixel ratio change is passed on as a change of the beam's HFW, so that
+                        // the field of view is worked out again.
+                        beam.PixelRatioWidthOverHeight.ActualValueChanged += (o, e) => OnMicroscopeHfwChanged(beamType, new Length(beam.HorizontalFieldWidth.TargetValue));
                     }
 
                     #endregion
@@ -2587,9 +2588,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         public void TurnElectronBeamDeceleration(bool on) 
         {
-            // A direct cast, so an electron beam without deceleration throws InvalidCastException
-            // instead of reaching the null check.
-            IBeamDeceleration IBD = (IBeamDeceleration)SalMicroscope.Beams.ElectronBeam;
+            // An electron beam without deceleration gives null and is left alone.
+            IBeamDeceleration IBD = SalMicroscope.Beams.ElectronBeam as IBeamDeceleration;
             if (IBD != null && IBD.IsAvailable)
             {
                 IBD.BeamDecelerationEnabled.TargetValue = on;

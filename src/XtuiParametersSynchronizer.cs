@@ -40,7 +40,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// checked before calling; the slicer lock methods are marked here but not checked. Access
         /// is not synchronized, and it is reached from thread-pool tasks.
         /// </summary>
-        private   Dictionary<string, int> Methods_failures = new Dictionary<string, int>();
+        private   System.Collections.Concurrent.ConcurrentDictionary<string, int> Methods_failures = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
 
         #region  Constructors
 
@@ -332,7 +332,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         private void Update_SlicerCuttingParameters()
         {
             // Fire-and-forget: exceptions inside this task, such as missing project settings, are
-            // neither caught nor logged here.
+            // logged when the task ends.
             Task.Run(() =>
             {
                 if (!xtuiApiClient.IsAvailable())
@@ -345,7 +345,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 pars.KnifeCameraCenter = settings.KnifeCameraCenter;
                 pars.KnifeParkPosition = settings.KnifeParkPosition;
                 xtuiApiClient.SetSlicerCuttingParameters(pars);
-            });
+            }).ContinueWith(t => LoggingService.Log.Error(this, t.Exception.InnerException.Message, t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public void Update_SampleSlicingStatus()
         {
             // Same as above: the caller does not wait for this, and failures inside the task are
-            // not reported.
+            // logged.
             Task.Run(() =>
             {
                 if (!xtuiApiClient.IsAvailable())
@@ -366,7 +366,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 pars.LastCuttingPosition = settings.FeedLastCuttingPosition;
                 pars.TotalDepth = settings.UserDepthOfCuts;
                 xtuiApiClient.SetSampleSlicingStatus(pars);
-            });
+            }).ContinueWith(t => LoggingService.Log.Error(this, t.Exception.InnerException.Message, t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -374,7 +374,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// </summary>
         private void Update_PolishingUsecaseParameters()
         {
-            // Same as above, and a null PolishingParameters throws inside the task.
+            // Same as above, and a null PolishingParameters throws inside the task and is logged.
             Task.Run(() =>
             {
                 if (!xtuiApiClient.IsAvailable())
@@ -388,7 +388,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 values.TakeImage = polParams.TakeImage;
                 values.TakeImageEveryNSlices = polParams.TakeImageEveryNSlices;
                 xtuiApiClient.SetPolishingUsecaseParameters(values);
-            });
+            }).ContinueWith(t => LoggingService.Log.Error(this, t.Exception.InnerException.Message, t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -447,9 +447,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 return null;
 
             LoggingService.Log.Trace(this, "ColumnPresets from XTUI [" + usecase + ", " + beamtype + "]:");
-            // A null reply is logged as empty, but it will still reach the StringReader below.
+            // A null reply is logged as empty and gives no presets.
             string res = xtuiApiClient.GetColumnPresets(usecase, beamtype);
             LoggingService.Log.Trace(this, res ?? "");
+            if (res == null)
+                return null;
             // The returned XML must match the PresetsGroup layout, or Deserialize throws to the
             // caller.
             XmlSerializer ser = new XmlSerializer(typeof(PresetsGroup));
@@ -487,7 +489,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             try
             {   //we don't want to end up in timeout because xtui just waits for message freeze before response
                 // The remote call runs on a background task, so this method returns before XTUI
-                // answers. Errors thrown inside the task are not caught by the surrounding try.
+                // answers. Errors thrown inside the task are logged when it ends.
                 Task.Run(() =>
                 {
                     LoggingService.Log.Trace(this, string.Format("SENDING-TO-XTUI ---> ShowUserGuidance ('{0}', {1})", userGuidance, page));
@@ -498,7 +500,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         foreach (OperationIssue issue in opres.Issues)
                             LoggingService.Log.Warning(this, issue.Message);
                     }
-                });
+                }).ContinueWith(t => LoggingService.Log.Error(this, t.Exception.InnerException.Message, t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
@@ -635,7 +637,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // the connection comes back.
             if (!Methods_failures.TryGetValue(name, out int val))
             {
-                Methods_failures.Add(name, 1);
+                Methods_failures.TryAdd(name, 1);
                 return true;
             }
             else

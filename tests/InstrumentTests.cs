@@ -54,6 +54,8 @@ public class InstrumentTests
             Microscope.Config = null;
             File.Move(mapsFile, mapsFile + ".off");
             Assert.Throws<SalConfigurationException>(() => SDB.IsMicroscopeAvailable());
+            // And still so when asked again.
+            Assert.Throws<SalConfigurationException>(() => SDB.IsMicroscopeAvailable());
 
             Microscope.Config = null;
             File.Move(baseFile, baseFile + ".off");

@@ -106,6 +106,20 @@ public class MicroscopeAcquisitionTests
     }
 
     [Fact]
+    public void AskedSettingsTakeTheInstrumentsFramesForZeroAndNoInterlacingOverALongReducedArea()
+    {
+        var imaging = NewImaging();
+        instrument.Manager.Setup(m => m.GetHfwLimits(BeamType.Electron)).Returns(new Limits<Length>(new Length(1e-6), new Length(3e-3)));
+        instrument.Microscope.Imaging.ImageDataSourceManager.GetDefaultImageDataSource(BeamType.Electron).SetFilterSetting(Rendario.Applications.SAL.Imaging.FilterType.Average, 4);
+        // 1000 × 700 pixels of 1 µs take 0.7 s, too long a frame to interlace.
+        var asked = new AqSetting { Resolution = Pair.Create(1000, 700), HFV = 100e-6, VFV = 70e-6, DwellTime = 1e-6, ScanInterlacing = 2, UseNumberOfFrames = true, NumberOfFrames = new[] { 0 } };
+
+        imaging.CreateSettings(asked, BeamType.Electron, 0, out _, out var grab);
+
+        Assert.Equal((4, 1), (grab.NumberOfFrames, grab.ScanInterlacing));
+    }
+
+    [Fact]
     public void PostActionsRunEachByItsOwnSetting()
     {
         var postActions = new PostActions(instrument.Manager.Object, instrument.SettingsService.Object);

@@ -307,8 +307,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Helpers
         /// <returns>True if current settings are the same as given detector settings.</returns>
         public static bool IsDetectorSettingsSameAsCurrentDetector(BeamType beam, Detector detector, int quad, ISemMicroscopeManager semMicroscopeManager)
         {
-            // If this returns null, the member access below throws a NullReferenceException.
+            // No current detector is not the same as the given one.
             Detector current = GetDetectorHACKProblemWithPlatformAndSAL(beam, semMicroscopeManager, quad);
+            if (current == null)
+                return false;
             
             //Detector type is Detector mode is same for both old and new detector. 
             if (current.Detectormode != detector.Detectormode || current.DetType != detector.DetType || 

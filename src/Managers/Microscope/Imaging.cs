@@ -196,7 +196,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 					if (acqSettings.NumberOfFrames[energyIndex] == 0)
 					{
 						// zero means: read it from microscope
-						microscopeManager.Acquisition.GetNumberOfFrames(beamType);
+						grabSettings.NumberOfFrames = (int)microscopeManager.Acquisition.GetNumberOfFrames(beamType);
 					}
 					else
 					{
@@ -384,8 +384,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 			}
 			else
 			{
+				// The reduced area is a fraction of the frame, so its pixels are counted in the frame's.
 				if (this.CanApplyScanInterlacing(
-					Pair.Create((int)set.ReducedAreaRegion.Width, (int)set.ReducedAreaRegion.Height), set.DwellTime.Value) ==
+					Pair.Create((int)(set.ReducedAreaRegion.Width * set.ScanResolution.Width), (int)(set.ReducedAreaRegion.Height * set.ScanResolution.Height)), set.DwellTime.Value) ==
 				    false)
 					set.ScanInterlacing = 1;
 			}
