@@ -308,11 +308,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 highestAffectedPlaneIndex += acq.MeaSettings.NumberOfUsedEnergyLevels;
                 highestAffectedPlaneIndex =
                     (int)Math.Min(highestAffectedPlaneIndex, lastTileLayerPlaneIndex);
-                // If the caps push the upper bound below the start, the count is negative and
-                // Enumerable.Range throws.
+                // If the caps push the upper bound below the start, no plane is affected.
                 affectedPlanes = Enumerable
                     .Range(firstAffectedPlaneIndex,
-                        highestAffectedPlaneIndex - firstAffectedPlaneIndex + 1).ToList();
+                        Math.Max(0, highestAffectedPlaneIndex - firstAffectedPlaneIndex + 1)).ToList();
             }
             else
             {
@@ -504,11 +503,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 {
                     if (SelectedTileLayer != null)
                     {
-                        // This assumes that the cache returns parameters for the selected layer. A
-                        // null result would throw here.
-                        var semPlanes = this.tileLayerDataCache.GetParameters(SelectedTileLayer).ProcessingParameters.PlaneInfos.Values;
+                        // A layer that the cache has no parameters for has no planes in processing.
+                        var semPlanes = this.tileLayerDataCache.GetParameters(SelectedTileLayer)?.ProcessingParameters.PlaneInfos.Values;
                         
-                        UpdateProcessingPlanesRanges(semPlanes, SelectedTileLayer);
+                        UpdateProcessingPlanesRanges(semPlanes ?? Enumerable.Empty<ISemPlaneInfo>(), SelectedTileLayer);
                     }
                 }
             }

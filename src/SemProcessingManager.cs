@@ -397,21 +397,36 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 var result = false;
 
                 // The queue is taken out while it is being modified so the enqueueing pass skips
-                // this layer meanwhile, and then it is put back.
+                // this layer meanwhile, and then it is put back, also when the update fails, with
+                // the tasks added for the layer meanwhile after its own.
                 if (normalTasks.TryRemove(tileLayerInfo, out var tasks))
                 {
-                    if (tasks.Any())
+                    try
                     {
-                        Log.Trace(this,
-                            $"Updating {tasks.Count} task parameters in local cache - NumberOfSlices={numberOfSlices}.");
-                    }
+                        if (tasks.Any())
+                        {
+                            Log.Trace(this,
+                                $"Updating {tasks.Count} task parameters in local cache - NumberOfSlices={numberOfSlices}.");
+                        }
 
-                    foreach (var task in tasks)
+                        foreach (var task in tasks)
+                        {
+                            UpdateAllTasksForApplicationIdTag(tasks, taskParametersNames, data);
+                        }
+                    }
+                    finally
                     {
-                        UpdateAllTasksForApplicationIdTag(tasks, taskParametersNames, data);
+                        while (!normalTasks.TryAdd(tileLayerInfo, tasks))
+                        {
+                            if (normalTasks.TryRemove(tileLayerInfo, out var addedMeanwhile))
+                            {
+                                foreach (var added in addedMeanwhile)
+                                {
+                                    tasks.Enqueue(added);
+                                }
+                            }
+                        }
                     }
-
-                    normalTasks.TryAdd(tileLayerInfo, tasks);
                 }
 
                 var taskGroup = processingManager.TaskGroups.FirstOrDefault(x => x.LayerGuid == tileLayer.Guid);
@@ -628,7 +643,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     {
                         if (func())
                         {
-                            if (!updates.TryRemove(tileLayer, out _))
+                            // Only this update is removed: a newer one stored for the layer
+                            // meanwhile stays and runs.
+                            if (!((ICollection<KeyValuePair<TileLayerInfo, Func<bool>>>)updates).Remove(new KeyValuePair<TileLayerInfo, Func<bool>>(tileLayer, func)))
                             {
                                 // The exception is swallowed below. Its only effect is to skip the
                                 // rest of this iteration.
@@ -748,6 +765,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             if (disposing)
             {
+                layerManagerService.LayerRemoved -= LayerManagerService_LayerRemoved;
+                semProjectHelper.CurrentProjectChanged -= ApplicationService_CurrentProjectChanged;
+                semProjectHelper.CurrentProjectChanging -= SemProjectHelper_CurrentProjectChanging;
+                processingManager.AvailabilityChanged -= ProcessingManager_AvailabilityChanged;
                 exitEvent.Set();
                 // Joining from the scheduling thread itself would never return, so the join is
                 // skipped there.

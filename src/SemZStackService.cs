@@ -105,8 +105,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 var planeIndex = e.NewPlaneIndex;
                 var relatedPlanes = new List<int>();
                 // Planes are grouped in blocks of one per used energy level. Related planes are
-                // only set when there is more than one level, and they are left as before
-                // otherwise.
+                // only found when there is more than one level; otherwise there are none, so that
+                // no previous layer's planes are kept.
                 var meaLevels = semAcq.MeaSettings.NumberOfUsedEnergyLevels;
                 if (meaLevels > 1)
                 {
@@ -115,8 +115,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     // and 8.
                     var firstPlane = planeIndex / meaLevels * meaLevels;
                     relatedPlanes = System.Linq.Enumerable.Range(firstPlane, meaLevels).ToList();
-                    this.zStackService.SetRelatedPlanes(relatedPlanes);
                 }
+                this.zStackService.SetRelatedPlanes(relatedPlanes);
                 var lastPlaneIndex = this.GetLastPlaneIndex();
                 SetZStackClearingButton(e.TileLayer, semAcq, planeIndex, relatedPlanes, lastPlaneIndex);
             }

@@ -92,7 +92,7 @@ public class SpaceEstimator
         (int tileNativeWidth, int tileNativeHeight) = GetActualTileDimensions(acq, tileLayer);
         // The raw pixel data is 2 bytes per pixel for 16-bit images and 1 byte otherwise, plus a
         // fixed header. For example, 1000x1000 at 16 bit gives 2,038,000 bytes.
-        long tileSize = (tileLayer.PixelFormat.BitsPerPixel == 16 ? 2 : 1) * tileNativeWidth * tileNativeHeight + 38000;//38000 is the header size
+        long tileSize = (long)(tileLayer.PixelFormat.BitsPerPixel == 16 ? 2 : 1) * tileNativeWidth * tileNativeHeight + 38000;//38000 is the header size
         List<int> planes = tileLayer.PlaneInfos.Keys.ToList();
         int minPlane = planes.DefaultIfEmpty(0).Min();
         // Despite its name, this holds the count of plane indices from the lowest to the highest,
@@ -136,7 +136,7 @@ public class SpaceEstimator
         // Counts acquired tiles and also queued and in-progress ones, so space is reserved for
         // tiles still to come.
         neededFreeSpace += tileSize * totalPlanesNum * tilesToProcess * channels * frames;
-        neededFreeSpace += thumbnailSize * totalPlanesNum * tilesToProcess;
+        neededFreeSpace += (long)thumbnailSize * totalPlanesNum * tilesToProcess;
         #endregion fill edge values
 
         // Visits every plane index from the lowest to the highest, including indices that have no

@@ -37,6 +37,22 @@ public class EstimateTests
             parameters.ReducedAreaParameters.IsUsed = true;
             parameters.ReducedAreaParameters.Location = new ReducedAreaLoc(0, 0, 0.5, 1);
             Assert.Equal(2 * 538000L, estimator.EstimateDataSize(layer, CancellationToken.None).Result.Total);
+
+            // A volume job of 1000 cuts over 10 × 10 tiles takes a 512 × 512 thumbnail of each tile at each cut.
+            var helper = start.Host.GetService<ISemProjectHelper>();
+            ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = new Project(folder.Path);
+            var volume = (TileLayer)start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Rows = 10, Columns = 10 });
+            start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(volume).CurrentJobType = Plugin.SEM.Interfaces.Enums.JobType.Bulk;
+            volume.SetScanResolution(1000, 1000);
+            foreach (Tile tile in volume.Tiles)
+            {
+                tile.Queued = true;
+            }
+            ((VsJobSettings)helper.SemProjectSettings.VsJobSettings).NumberOfSlicesToPerform = 1000;
+            helper.SemSettingsService.Settings.Processing.ThumbnailsWidth = 512;
+            var withoutThumbnails = estimator.EstimateDataSize(volume, CancellationToken.None).Result.Total;
+            helper.SemSettingsService.Settings.Processing.CreateThumbnails = true;
+            Assert.Equal(512L * 512 * 1000 * 100, estimator.EstimateDataSize(volume, CancellationToken.None).Result.Total - withoutThumbnails);
         }
     }
 

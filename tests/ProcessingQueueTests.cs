@@ -63,6 +63,15 @@ public class ProcessingQueueTests
             manager.ResumeProcessing();
             Thread.Sleep(500);
             Assert.Single(server.TaskGroups);
+
+            // An update naming a parameter that the held tasks lack leaves them held.
+            var kept = new Cut { CutIndex = 3 };
+            manager.SuspendProcessing();
+            manager.AddTasksToQueue(held, new List<TaskParameters> { kept });
+            manager.UpdateTasksForTileLayer(held, new List<string> { nameof(Cut) }, new BraroTec.ProcessingService.TaskDefinitions.DataStructures.Stack());
+            Thread.Sleep(500);
+            manager.ResumeProcessing();
+            WaitFor(() => { lock (sent) return sent.Contains(kept); });
             manager.Dispose();
         }
     }

@@ -27,6 +27,10 @@ public class ProcessingStatusTests
             var status = (ProcessingStatusService)start.Host.GetService<IProcessingStatusService>();
             var project = new Project(folder.Path);
             ((ApplicationService)start.Host.GetService<IApplicationService>()).CurrentProject = project;
+            // A layer with no acquisition parameters selected has no planes in processing.
+            var selection = (SelectionService)start.Host.GetService<ISelectionService>();
+            selection.CurrentLayer = start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "Q" });
+            Assert.Empty(status.ProcessingPlanesRanges);
             var layer = (TileLayer)start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "A" });
             var parameters = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(layer);
             foreach (var plane in new[] { 0, 1, 2, 3 })
@@ -35,7 +39,7 @@ public class ProcessingStatusTests
                 parameters.ProcessingParameters.PlaneInfos[plane] = new SemPlaneInfo(plane, true, true);
             }
             layer.Planes = 4;
-            ((SelectionService)start.Host.GetService<ISelectionService>()).CurrentLayer = layer;
+            selection.CurrentLayer = layer;
             var seen = new List<string>();
             status.SemPlaneInfoChanged += (s, e) => seen.Add(string.Concat(e.SemPlaneInfos.Select(p => p.IsProcessed ? "P" : p.IsBeingProcessed ? "r" : ".")));
             var ranges = new List<string>();
@@ -48,6 +52,18 @@ public class ProcessingStatusTests
             Assert.Equal(new[] { "....", "rrr.", "PPP." }, seen);
             Assert.Equal(new[] { "0-2", "" }, ranges);
             Assert.False(status.IsBeingProcessed(project.Guid, layer.Guid));
+
+            // A two-energy layer that holds only a cut's second plane has no plane of the cut in processing.
+            var second = (TileLayer)start.Host.GetService<ILayersManagerService>().CreateNewTileLayer(new TileLayerCreationParameters { Name = "B" });
+            var secondParameters = start.Host.GetService<ILayerDataCache<SemAcquisitionParameters>>().GetOrCreateParameters(second);
+            secondParameters.MeaSettings.NumberOfEnergyLevels = 2;
+            secondParameters.MeaSettings.UsedEnergyLevels = new List<ISemMeaEnergyLevel> { new SemMeaEnergyLevel(), new SemMeaEnergyLevel() };
+            ((Dictionary<int, IPlaneInfo>)second.PlaneInfos)[5] = null;
+            secondParameters.ProcessingParameters.PlaneInfos[5] = new SemPlaneInfo(5, true, true);
+            (second.FirstPlaneIndex, second.Planes) = (5, 1);
+            server.TryEnqueueTask(new TileLayerInfo(second.Guid, "B"), new StitchingAndStackRegistrationTaskParameters { CutIndex = 2, NumberOfEnergies = 2 }, out _, TaskPriority.Normal);
+            server.ProcessQueuedTasks();
+            Assert.Equal(new[] { ".", ".", "." }, seen.Skip(3));
 
             // Asked while the server loads, the answer comes once the load ends.
             System.Threading.Tasks.Task<bool> answer = null;
