@@ -123,7 +123,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
                     if (annotationLayer2 != null && newReducedAreaLoc != null)
                     {
-                        SetAnnotationLayerOriginAndSize(annotationLayer2, newReducedAreaLoc, tileLayer, true, true);
+                        SetAnnotationLayerOriginAndSize(annotationLayer2, newReducedAreaLoc, tileLayer, true, true, autofunction.AutofunctionDescription.Type.IsSquareAspectRatio());
                         Log.Info(this, "    change position of af layer: " + annotationLayer2.DisplayName, nameof(FixPositionOfReducedAreasAfterCreation));
                     }
                 }

@@ -54,8 +54,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             FocalReferencePlaneService = global::Maps.Common.Services.MapsServices.GetService<IFocalReferencePlaneService>();
 
-            // These handlers are never detached in OnDispose, so the application service keeps
-            // this instance alive for as long as it lives.
+            // These handlers are detached in OnDispose.
             this.applicationService.CurrentProjectChanging += ApplicationService_CurrentProjectChanging;
             this.applicationService.CurrentProjectChanged += ApplicationService_CurrentProjectChanged;
             
@@ -280,8 +279,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private void ApplicationService_CurrentProjectChanging(object sender, System.EventArgs e)
         {
-            // Saves pending changes right away before the project switches, because the debounce
-            // timer could otherwise fire after the old settings were swapped out.
+            // Saves pending changes right away before the project switches, and stops the debounce
+            // timer, which could otherwise fire after the old settings were swapped out.
+            timer?.Stop();
             StoreVSJobSettings();
         }
 
@@ -364,12 +364,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private void StoreVSJobSettings()
         {
-            if (null == semProjectSettings)
+            // Read once, as the project may close on another thread meanwhile.
+            var settings = semProjectSettings;
+            if (null == settings)
             {
                 return;
             }
 
-            configurationProvider.StoreProjectData(PluginGuidHolder.Guid, semProjectSettings);
+            configurationProvider.StoreProjectData(PluginGuidHolder.Guid, settings);
         }
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
@@ -853,6 +855,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             if (disposing)
             {
+                this.applicationService.CurrentProjectChanging -= ApplicationService_CurrentProjectChanging;
+                this.applicationService.CurrentProjectChanged -= ApplicationService_CurrentProjectChanged;
+                tileLayerDataCache.ParametersChanged -= TileLayerDataCache_ParametersChanged;
+                if (PythonScanning.SemProjectHelper == this)
+                {
+                    PythonScanning.SemProjectHelper = null;
+                }
+
                 if (null != timer)
                 {
                     // Unhooked before Dispose so an Elapsed callback already queued cannot call

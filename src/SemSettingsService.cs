@@ -84,7 +84,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             lock (locker)
             {
+                // A service closed meanwhile reloads nothing.
+                if (this.Settings == null)
+                {
+                    return;
+                }
+
                 SemAppSettings backingObject = null;
+                bool readFailed = false;
 
                 try
                 {
@@ -92,14 +99,21 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
                     Maps.LoggingService.Log.Trace(this, "Application settings reloaded.");
                 }
-                catch
+                catch (Exception e)
                 {
+                    readFailed = true;
+                    Maps.LoggingService.Log.Error(this, "Application settings could not be read.", e);
                 }
 
                 if (backingObject == null)
                 {
                     backingObject = new SemAppSettings();
-                    this.configurationProvider.StoreSettings(PluginGuidHolder.Guid, backingObject);
+                    // Settings that could not be read (still being written, say) are not
+                    // overwritten with the defaults.
+                    if (!readFailed)
+                    {
+                        this.configurationProvider.StoreSettings(PluginGuidHolder.Guid, backingObject);
+                    }
 
                     Maps.LoggingService.Log.Warning(this, "Application settings reset to defaults.");
                 }
@@ -119,16 +133,19 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             this.DisableWatcher();
             this.UnhookWatcher();
 
-            if (this.Settings != null)
+            lock (locker)
             {
-                this.Settings.PropertyChanged -= this.SemAppSettings_PropertyChanged;
-                this.Settings = null;
+                if (this.Settings != null)
+                {
+                    this.Settings.PropertyChanged -= this.SemAppSettings_PropertyChanged;
+                    this.Settings = null;
+                }
             }
         }
 
         private void HookupWatcher()
         {
-            Stream stream = this.configurationProvider.GetSettingsStream(PluginGuidHolder.Guid);
+            using Stream stream = this.configurationProvider.GetSettingsStream(PluginGuidHolder.Guid);
             // Only file-backed settings can be watched. For any other kind of stream, the file is
             // not watched and never reloaded.
             if (stream is FileStream)
@@ -205,6 +222,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     // reload of the same data.
                     this.DisableWatcher();
                     this.configurationProvider.StoreSettings(PluginGuidHolder.Guid, (this.Settings as SemAppSettingsProxy).BackingObject);
+                    // The watcher's events may come after it is enabled again: the write time
+                    // taken as read makes them skip this write.
+                    if (this.filename != null)
+                    {
+                        this.lastRead = File.GetLastWriteTime(this.filename);
+                    }
                     this.EnableWatcher();
                 }
             }
@@ -230,6 +253,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if (disposing)
             {
                 this.UnhookWatcher();
+                if (this.Settings != null)
+                {
+                    this.Settings.PropertyChanged -= this.SemAppSettings_PropertyChanged;
+                }
             }
         }
         /// <summary>

@@ -145,11 +145,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 TilesMax = 10000;
             }
 
-            // TileOverlapMinimum is parsed with the current culture, so a value such as "0.5" can
-            // fail to parse, or be misread, under a culture whose decimal separator is a comma.
+            // TileOverlapMinimum is parsed with the invariant culture, so a value such as "0.5"
+            // reads the same under every culture.
             if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["TileOverlapMinimum"]))
             {
-                OverlapMin = double.Parse(ConfigurationManager.AppSettings["TileOverlapMinimum"]);
+                OverlapMin = double.Parse(ConfigurationManager.AppSettings["TileOverlapMinimum"], System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {
@@ -333,7 +333,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
 
             // The change events are raised unconditionally, even when no value actually changed.
-            // HighVoltageLimitsChanged is not raised here.
+            OnHighVoltageLimitsChanged();
             OnTileHfwLimitsChanged();
             OnDwellTimeLimitsChanged();
             OnWorkingDistanceLimitsChanged();
@@ -514,8 +514,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// <summary>
         /// The check is true when the X scan resolution exceeds 16384 and the model name contains
         /// none of the exempt names; the comparison is case-insensitive. In that case the grid is
-        /// limited to one row and one column. microscopeManager and its MicroscopeModel must be
-        /// non-null here, although the constructor accepts a null manager.
+        /// limited to one row and one column. Without a microscope manager or model, no model is
+        /// exempt.
         /// </summary>
         private bool CheckBigSnapshotLimitation()
         {
@@ -523,11 +523,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             layer.GetScanResolution(out xPixelResolution, out yPixelResolution);
             return (xPixelResolution > 16384) &&
                    // limit does not apply to teneo
-                   !microscopeManager.MicroscopeModel.ToLower().Contains("teneo") &&
+                   !(microscopeManager?.MicroscopeModel ?? string.Empty).ToLower().Contains("teneo") &&
                    // limit does not apply to volumescope
-                   !microscopeManager.MicroscopeModel.ToLower().Contains("volumescope") &&
+                   !(microscopeManager?.MicroscopeModel ?? string.Empty).ToLower().Contains("volumescope") &&
                    // limit does not apply to apreo
-                   !microscopeManager.MicroscopeModel.ToLower().Contains("apreo");
+                   !(microscopeManager?.MicroscopeModel ?? string.Empty).ToLower().Contains("apreo");
         }
 
         /// <summary>

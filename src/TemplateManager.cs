@@ -179,13 +179,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             var newTemplate = basicTemplateCreation(templateId);
             // The resolution is set on the layer first and then read back, so the parameters carry
-            // the layer's pixel height and width exactly as the layer stored them.
+            // the layer's pixel width and height exactly as the layer stored them.
             newTemplate.TileLayer.TileHfw = Length.Empty.ToPluginType();
             newTemplate.TileLayer.SetScanResolution(1768, 2048);
 
             var params1 = new global::Plugin.SEM.Model.Project.SemAcquisitionParameters()
             {
-                ScanResolution = new Rendario.Applications.SAL.ScanResolution(newTemplate.TileLayer.TilePixelHeight, newTemplate.TileLayer.TilePixelWidth)
+                ScanResolution = new Rendario.Applications.SAL.ScanResolution(newTemplate.TileLayer.TilePixelWidth, newTemplate.TileLayer.TilePixelHeight)
             };
 
             // Only a mode string equal to a BeamType name sets the beam type; anything else leaves
@@ -484,9 +484,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         tileSetTemplate.DisplayName = externalTemplate.DesiredTemplateName;
 
                         tileSetTemplate.TileLayer.SetScanResolution(externalTemplate.ScanResolution.Width, externalTemplate.ScanResolution.Height);
-                        // The value named in microns is passed with a millimetre unit as it
-                        // stands.
-                        tileSetTemplate.TileLayer.TileHfw = new Length(externalTemplate.TileHfwInMicrons, Length.LengthUnit.millimeters).ToPluginType();
+                        tileSetTemplate.TileLayer.TileHfw = new Length(externalTemplate.TileHfwInMicrons, Length.LengthUnit.Micrometer).ToPluginType();
 
                         // set beamtype and dwell time
                         var params1 = new global::Plugin.SEM.Model.Project.SemAcquisitionParameters();

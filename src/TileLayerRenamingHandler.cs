@@ -57,10 +57,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     return;
                 }
 
-                // Take the old name before overwriting it, so the next rename starts from this
-                // name.
+                // The old name is kept until the folder has moved, so a rename that fails is
+                // tried again from the same folder.
                 var oldTileLayerFolderName = lastTileLayerDisplayName;
-                lastTileLayerDisplayName = TileLayer.DisplayName;
 
                 var oldPluginDataPath = dataStorage.GetTilesetPluginDataDirPathOldDisplayName(oldTileLayerFolderName);
                 var newPluginDataPath = dataStorage.GetTilesetPluginDataDirPath(TileLayer, VsVersion.V4);
@@ -73,6 +72,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     // and leaves the old folder where it is.
                     Directory.Move(oldPluginDataPath, newPluginDataPath);
                 }
+                lastTileLayerDisplayName = TileLayer.DisplayName;
             }
             catch (Exception e)
             {

@@ -41,7 +41,7 @@ public class SemSettingsServiceTests
     }
 
     [Fact]
-    public void AnUnreadableSettingsFileIsReplacedByTheDefaults()
+    public void AnUnreadableSettingsFileGivesTheDefaultsAndIsKept()
     {
         using (var folder = new TempFolder())
         {
@@ -50,7 +50,7 @@ public class SemSettingsServiceTests
             var service = Start(folder.Path);
 
             Assert.False(service.Settings.Instrument.PumpWhenDone);
-            Assert.Contains("PumpWhenDone", File.ReadAllText(Directory.GetFiles(folder.Path).Single()));
+            Assert.Equal("not settings", File.ReadAllText(Directory.GetFiles(folder.Path).Single()));
             service.Close();
             service.Dispose();
         }

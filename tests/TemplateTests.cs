@@ -123,10 +123,25 @@ public class TemplateTests
 
             var parameters = (SemAcquisitionParameters)template.PluginParametersObject;
             Assert.Equal(Rendario.Common.Metadata.BeamType.Ion, parameters.BeamType);
+            Assert.Equal((1768, 2048), (parameters.ScanResolution.Width, parameters.ScanResolution.Height));
             Assert.NotEmpty(parameters.AutofunctionsDefinitions);
             Assert.DoesNotContain(parameters.AutofunctionsDefinitions, d => d.AlignSelected || d.BriefSelected || d.LocalSelected);
             Assert.NotNull(template.SerializedPluginParameters);
             Assert.True(manager.CanServe(template));
+
+            // Another plug-in's factory template for a mode of its own takes its field width in micrometres.
+            var handler = new Mock<Maps.Plugin.SEM.API.Services.Interfaces.IExternalTileSetTemplateHandler>();
+            handler.Setup(h => h.CreateFactoryTemplates("Sparse", It.IsAny<Func<Guid, ITileSetTemplate>>())).Returns((string mode, Func<Guid, ITileSetTemplate> create) =>
+            {
+                var sparse = new Mock<Maps.Plugin.SEM.API.Services.Interfaces.IExternalTileSetTemplate>();
+                sparse.Setup(t => t.TileSetTemplate).Returns(create(Guid.NewGuid()));
+                sparse.Setup(t => t.TileHfwInMicrons).Returns(200);
+                sparse.Setup(t => t.ScanResolution).Returns(new Rendario.Applications.Perseus.Base.Types.ScanResolution(1024, 768));
+                return new[] { sparse.Object };
+            });
+            Maps.Plugin.SEM.API.SemApi.Current.ExternalTileSetTemplateService.RegisterExternalTileSetTemplateHandler(handler.Object);
+            var external = manager.CreateFactoryTemplates("Sparse", guid => new TileSetTemplate(guid, new TileLayer { PluginGuid = plugin }) { Mode = "Sparse" }).First();
+            Assert.Equal(200e-6, external.TileLayer.TileHfw.Meters, 12);
         }
     }
 }
