@@ -503,7 +503,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 endPos.Y ?? startPos.Y,
                 endPos.Z ?? startPos.Z,
                 endPos.R ?? startPos.R,
-                endPos.AT ?? startPos.AT);
+                endPos.AT ?? startPos.AT,
+                endPos.BT ?? startPos.BT);
             var moveIsCorrected = false;
             var counter = 0;
             const int maxCount = 100;
@@ -868,10 +869,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 var imageDataSource = salMicroscope.Imaging.ImageDataSourceManager.GetImageDataSource(BeamType.Electron, 1);
 
-                // doesn't work unless the beam is on
+                // doesn't work unless the beam is on; acquisition stops also when linking fails
                 imageDataSource.StartAcquiring();
-                salMicroscope.Positioning.PositioningOptions.LinkZPosToFreeWorkingDistance();
-                imageDataSource.StopAcquiring();
+                try
+                {
+                    salMicroscope.Positioning.PositioningOptions.LinkZPosToFreeWorkingDistance();
+                }
+                finally
+                {
+                    imageDataSource.StopAcquiring();
+                }
             }
         }
 

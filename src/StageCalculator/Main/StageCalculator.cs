@@ -327,10 +327,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.StageCalculator.Main
         /// <returns>Stage state.</returns>
         public ISemStageState GetStageState()
         {
-            // The transforms built here and the mechanical position stored below come from
-            // separate stage reads. If the stage moves between them, they can disagree.
-            var stageTransforms = new StageTransforms(transformsStack, CurrentMechanicalPosition);
-            return new StageState(CurrentMechanicalPosition, stageTransforms.StageTransform, stageTransforms.WorldMoveToMechanicalTranslations);
+            // The transforms and the mechanical position stored come from one stage read, so they
+            // agree even while the stage moves.
+            var mechanicalPosition = CurrentMechanicalPosition;
+            var stageTransforms = new StageTransforms(transformsStack, mechanicalPosition);
+            return new StageState(mechanicalPosition, stageTransforms.StageTransform, stageTransforms.WorldMoveToMechanicalTranslations);
         }
 
         /// <summary>

@@ -100,9 +100,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.StageCalculator.Utils
       double dot = Vector3D.DotProduct(ray1.Dir, ray2.Dir);
       double bottom = 1 - dot * dot;
 
-      // bottom is 0 for parallel or anti-parallel rays; there is then no unique closest pair, so
-      // the pair is skipped.
-      if (bottom != 0.0)
+      // bottom is 0 for parallel or anti-parallel rays, and rounding leaves a trace of it for
+      // nearly parallel ones; there is then no unique closest pair, so the pair is skipped.
+      if (bottom > 1e-12)
       {
         Vector3D w0 = ray1.Start - ray2.Start;
         double x = Vector3D.DotProduct(ray1.Dir, w0);
