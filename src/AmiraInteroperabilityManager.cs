@@ -429,6 +429,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             processingManager.TaskGroupAdded -= ProcessingManager_TaskGroupAdded;
             processingManager.TaskProcessingChanged -= ProcessingManager_TaskProcessingChanged;
             viewerService.ViewerRotationChanged -= ViewerService_RotationChanged;
+            limiter.Elapsed -= Limiter_Elapsed;
             limiter.Dispose();
             notifyStopEvent.Set();
             writerThread.Join();
