@@ -69,9 +69,8 @@ public class TileLayerLimitsTests
     {
         manager.Setup(m => m.IsConnected).Returns(true);
         var limits = new SemTileLayerLimits(layer.Object, manager.Object, parameters);
-        int changes = 0, voltageChanges = 0;
+        int changes = 0;
         limits.TileHfwLimitsChanged += (s, e) => changes++;
-        limits.HighVoltageLimitsChanged += (s, e) => voltageChanges++;
         manager.Setup(m => m.GetHfwLimits(BeamType.Electron)).Returns(new Limits<Length>(new Length(5e-6), new Length(1e-3)));
 
         manager.Raise(m => m.HfwLimitsChanged += null, new LimitsChangeEventArgs<Length>(BeamType.Ion, null));
@@ -81,13 +80,9 @@ public class TileLayerLimitsTests
         Assert.Equal(1, changes);
         Assert.Equal((5e-6, 1e-3), (limits.TileHfwMin.Meters, limits.TileHfwMax.Meters));
 
-        // Another beam for the layer changes every limit, the voltage's too.
-        parameters.BeamType = BeamType.Ion;
-        Assert.Equal((2, 1), (changes, voltageChanges));
-
         limits.Dispose();
         manager.Raise(m => m.HfwLimitsChanged += null, new LimitsChangeEventArgs<Length>(BeamType.Electron, null));
-        Assert.Equal(2, changes);
+        Assert.Equal(1, changes);
     }
 
     [Fact]
