@@ -345,7 +345,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 pars.KnifeCameraCenter = settings.KnifeCameraCenter;
                 pars.KnifeParkPosition = settings.KnifeParkPosition;
                 xtuiApiClient.SetSlicerCuttingParameters(pars);
-            }).ContinueWith(t => LoggingService.Log.Error(this, t.Exception.InnerException.Message, t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+            }).ContinueWith(LogFailure, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -366,7 +366,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 pars.LastCuttingPosition = settings.FeedLastCuttingPosition;
                 pars.TotalDepth = settings.UserDepthOfCuts;
                 xtuiApiClient.SetSampleSlicingStatus(pars);
-            }).ContinueWith(t => LoggingService.Log.Error(this, t.Exception.InnerException.Message, t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+            }).ContinueWith(LogFailure, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -388,7 +388,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 values.TakeImage = polParams.TakeImage;
                 values.TakeImageEveryNSlices = polParams.TakeImageEveryNSlices;
                 xtuiApiClient.SetPolishingUsecaseParameters(values);
-            }).ContinueWith(t => LoggingService.Log.Error(this, t.Exception.InnerException.Message, t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+            }).ContinueWith(LogFailure, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         foreach (OperationIssue issue in opres.Issues)
                             LoggingService.Log.Warning(this, issue.Message);
                     }
-                }).ContinueWith(t => LoggingService.Log.Error(this, t.Exception.InnerException.Message, t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+                }).ContinueWith(LogFailure, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
@@ -629,6 +629,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         }
 
 
+
+        /// <summary>
+        /// Logs the error of a background call to XTUI that failed.
+        /// </summary>
+        private void LogFailure(Task task)
+        {
+            LoggingService.Log.Error(this, task.Exception.InnerException.Message, task.Exception.InnerException);
+        }
 
         private bool MethodIsOk(string name)
         {
