@@ -113,7 +113,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private void RegenerateDataForHTMLReport(string pathForHTMLReport)
         {
-            var prefNameDataXml1 = Path.Combine(pathForHTMLReport, "xmldata1.js");
+            var xmlDataPath = Path.Combine(pathForHTMLReport, "xmldata1.js");
 
             StringBuilder sbData = new StringBuilder();
 
@@ -131,18 +131,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             sbData.AppendLine(@"xmldata*/}.toString().slice(21,-10); return x;}");
 
 
-            File.WriteAllText(prefNameDataXml1, sbData.ToString());
+            File.WriteAllText(xmlDataPath, sbData.ToString());
         }
 
         /// <summary>
         /// Counts distinct depths divided by the number of energy levels, with at least 1 to avoid
         /// dividing by zero.
         /// </summary>
-        private int GetNumberOfPhysicalCuts(ITileLayer T, int energyLevelsCount)
+        private int GetNumberOfPhysicalCuts(ITileLayer tileLayer, int energyLevelsCount)
         {
             var uniqueDepths = new HashSet<Rendario.Applications.Perseus.Base.Types.Length>();
 
-            T.PlaneInfos.Values.ToList().ForEach(p =>
+            tileLayer.PlaneInfos.Values.ToList().ForEach(p =>
                {
                    uniqueDepths.Add(p.PlaneDepth.ToBaseType());
                }
@@ -160,9 +160,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// Turns plane indices into cut indices by integer division. With no planes it returns min
         /// 0 and max -1, which shows as planes 1..0.
         /// </summary>
-        private void GetMinMaxIndexOfPhysicalCuts(ITileLayer T, int energyLevelsCount, out int minCuttingPlane, out int maxCuttingPlane)
+        private void GetMinMaxIndexOfPhysicalCuts(ITileLayer tileLayer, int energyLevelsCount, out int minCuttingPlane, out int maxCuttingPlane)
         {
-            var indexes = T.PlaneInfos.Keys.ToList();
+            var indexes = tileLayer.PlaneInfos.Keys.ToList();
             indexes.Sort();
 
             if (energyLevelsCount <= 0)
@@ -180,41 +180,41 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
         }
 
-        public String GenerateXMLForHTMLReport(ITileLayer T)
+        public string GenerateXMLForHTMLReport(ITileLayer tileLayer)
         {
-            var mp = projectHelper.GetTilesetParameters(T);
+            var parameters = projectHelper.GetTilesetParameters(tileLayer);
 
             var sb = new StringBuilder();
 
             // The name is escaped for the XML, and its stars too, as the XML stands in a script comment.
-            sb.AppendLine(string.Format("<tileset name='{0}' id='{1}'>", System.Security.SecurityElement.Escape(T.DisplayName).Replace("*", "&#42;"), T.Guid.ToString()));
+            sb.AppendLine(string.Format("<tileset name='{0}' id='{1}'>", System.Security.SecurityElement.Escape(tileLayer.DisplayName).Replace("*", "&#42;"), tileLayer.Guid));
             // Overlaps are written as percent and tile sizes in micrometres; the position below is
             // in millimetres.
-            sb.AppendLine(string.Format("  <settings nx='{0}' ny='{1}' overlapx='{2}' overlapy='{3}' tilehfv='{4}' tilevfv='{5}'/>", T.Columns, T.Rows, 100.0 * T.HorizontalOverlap, 100.0 * T.VerticalOverlap, 1e6 * T.TileHfw.Meters, 1e6 * T.TileVfw.Meters));
-            sb.AppendLine(string.Format("  <resolution width='{0}' height='{1}' bits='{2}'/>", T.TilePixelWidth, T.TilePixelHeight, T.PixelFormat.BitsPerPixel));
+            sb.AppendLine(string.Format("  <settings nx='{0}' ny='{1}' overlapx='{2}' overlapy='{3}' tilehfv='{4}' tilevfv='{5}'/>", tileLayer.Columns, tileLayer.Rows, 100.0 * tileLayer.HorizontalOverlap, 100.0 * tileLayer.VerticalOverlap, 1e6 * tileLayer.TileHfw.Meters, 1e6 * tileLayer.TileVfw.Meters));
+            sb.AppendLine(string.Format("  <resolution width='{0}' height='{1}' bits='{2}'/>", tileLayer.TilePixelWidth, tileLayer.TilePixelHeight, tileLayer.PixelFormat.BitsPerPixel));
 
-            sb.AppendLine(string.Format("  <reduced_area used='{0}' x1='{1}' y1='{2}' x2='{3}' y2='{4}'/>", mp.ReducedAreaParameters.IsUsed, mp.ReducedAreaParameters.Location.Left, mp.ReducedAreaParameters.Location.Top, mp.ReducedAreaParameters.Location.Right, mp.ReducedAreaParameters.Location.Bottom));
+            sb.AppendLine(string.Format("  <reduced_area used='{0}' x1='{1}' y1='{2}' x2='{3}' y2='{4}'/>", parameters.ReducedAreaParameters.IsUsed, parameters.ReducedAreaParameters.Location.Left, parameters.ReducedAreaParameters.Location.Top, parameters.ReducedAreaParameters.Location.Right, parameters.ReducedAreaParameters.Location.Bottom));
 
-            sb.AppendLine(string.Format("  <position x='{0}' y='{1}' scanrotation='{2}'/>", 1e3 * T.Origin.X!.Value.Meters, 1e3 * T.Origin.Y!.Value.Meters, T.ScanRotation.ToBaseType().Degrees));
+            sb.AppendLine(string.Format("  <position x='{0}' y='{1}' scanrotation='{2}'/>", 1e3 * tileLayer.Origin.X!.Value.Meters, 1e3 * tileLayer.Origin.Y!.Value.Meters, tileLayer.ScanRotation.ToBaseType().Degrees));
 
-            sb.AppendLine(string.Format("  <energystack spacing='{0}' ref='{1}' >", 1e6 * mp.MeaSettings.OpticalSpacing, mp.MeaSettings.ReferenceEnergyIndex));
+            sb.AppendLine(string.Format("  <energystack spacing='{0}' ref='{1}' >", 1e6 * parameters.MeaSettings.OpticalSpacing, parameters.MeaSettings.ReferenceEnergyIndex));
 
-            var energyLevelsCount = mp.MeaSettings.NumberOfUsedEnergyLevels;
-            GetMinMaxIndexOfPhysicalCuts(T, energyLevelsCount, out var minCuttingPlane, out var maxCuttingPlane);
+            var energyLevelsCount = parameters.MeaSettings.NumberOfUsedEnergyLevels;
+            GetMinMaxIndexOfPhysicalCuts(tileLayer, energyLevelsCount, out var minCuttingPlane, out var maxCuttingPlane);
             // ElementAt assumes UsedEnergyLevels holds at least NumberOfUsedEnergyLevels entries.
             for (var i = 0; i < energyLevelsCount; i++)
             {
-                ISemMeaEnergyLevel el = mp.MeaSettings.UsedEnergyLevels.ElementAt(i);
+                ISemMeaEnergyLevel energyLevel = parameters.MeaSettings.UsedEnergyLevels.ElementAt(i);
 
-                sb.AppendLine(string.Format("    <energylevel id='{0}' depth='{1}' value='{2}' />", i, el.Depth.RawValue * 1e9, el.BeamHighVoltage.RawValue));
+                sb.AppendLine(string.Format("    <energylevel id='{0}' depth='{1}' value='{2}' />", i, energyLevel.Depth.RawValue * 1e9, energyLevel.BeamHighVoltage.RawValue));
             }
 
-            sb.AppendLine(string.Format($"  </energystack>"));
+            sb.AppendLine("  </energystack>");
 
             // Plane numbers are written from 1.
             sb.AppendLine(string.Format("  <planes min='{0}' max='{1}' >", minCuttingPlane + 1, maxCuttingPlane + 1));
 
-            sb.AppendLine(string.Format($"  </planes>"));
+            sb.AppendLine("  </planes>");
 
 
             sb.AppendLine("</tileset>");

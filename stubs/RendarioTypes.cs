@@ -135,10 +135,6 @@ namespace Rendario.Types
 
         public static bool operator >(Length a, Length b) => a.Meters > b.Meters;
 
-        public static bool operator >(double a, Length b) => a > b.Meters;
-
-        public static bool operator <(double a, Length b) => a < b.Meters;
-
         public static bool operator <(Length a, Length b) => a.Meters < b.Meters;
 
         /// <summary>In the unit that suits its size, e.g. "1.5000 mm" with format F4.</summary>

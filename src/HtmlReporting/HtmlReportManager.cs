@@ -239,7 +239,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
             // set.
             HtmlSection sectionMain = new HtmlSection(null, HtmlSectionInnerLayout.MultiRow, "lighter", 2);
 
-            if (forEmailReport == true)
+            if (forEmailReport)
             {
                 // Only the e-mail report carries the job status block.
                 HtmlSection sectionProjectStatus = this.CreateStatusHtmlSection(errorMessage);
@@ -549,7 +549,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
             Length pixelSizeX = tileLayer.TileHfw.ToRendarioType() / tileLayer.TilePixelWidth;
             Length pixelSizeY = tileLayer.TileVfw.ToRendarioType() / tileLayer.TilePixelHeight;
             Length sliceThickness = tileLayer.PlaneSpacing.ToRendarioType();
-            Length totalDepth = tileLayer.PlaneSpacing.ToRendarioType();
 
             HashSet<Rendario.Applications.Perseus.Base.Types.Length> uniqueDepths = new HashSet<Rendario.Applications.Perseus.Base.Types.Length>();
             tileLayer.PlaneInfos.Values.ToList().ForEach(p => uniqueDepths.Add(p.PlaneDepth.ToBaseType()));
@@ -595,9 +594,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
                 TileCountXY = new HtmlText(tileLayer.Columns.ToString() + " × " + tileLayer.Rows.ToString()),
                 TilesOverlap = new HtmlText($"{tileLayer.HorizontalOverlap * 100} % × {tileLayer.VerticalOverlap * 100} %"),
                 TotalFW = new HtmlText(tileLayer.TotalHfw.ToRendarioType().ToString("F4") + " × " + tileLayer.TotalVfw.ToRendarioType().ToString("F4")),
-                TotalDepth = new HtmlText(Convert.ToString((numberOfSlices * totalDepth))),
+                TotalDepth = new HtmlText(Convert.ToString(numberOfSlices * sliceThickness)),
                 PixelSize = new HtmlText(pixelSizeX.ToString("F4") + " × " + pixelSizeY.ToString("F4") + " × " + (sliceThickness > Length.Zero ? new HtmlText(sliceThickness.ToString("F4")) : HtmlText.NA)),
-                SliceThickness = numberOfSlices > Length.Zero ? new HtmlText(new Length(this.semProjectHelper.SemProjectSettings.VsJobSettings.SliceThickness).ToString()) : HtmlText.NA,
+                SliceThickness = numberOfSlices > 0 ? new HtmlText(new Length(this.semProjectHelper.SemProjectSettings.VsJobSettings.SliceThickness).ToString()) : HtmlText.NA,
                 NumberOfSlices = new HtmlText(numberOfSlices.ToString()),
             };
 
@@ -617,10 +616,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
             info.OpticalDepths = new HtmlText(string.Join(", ", energyLevels.Select(e => e.Depth)));
             info.Energies = new HtmlText(string.Join(", ", energyLevels.Select(e => (e.BeamHighVoltage / 1000).RawValue.ToString("F4") + " keV")));
 
-            // Both factors are pixel side lengths, one along X and one along Y. Their product is
-            // the pixel area used as the dose denominator.
-            double oneSliceDoseXY = 1E9 * pixelSizeX.RawValue;
-            double oneSliceDoseXZ = 1E9 * pixelSizeY.RawValue;
+            // The pixel's sides in nanometres; their product is the pixel area used as the dose
+            // denominator.
+            double pixelSizeXInNanometers = 1E9 * pixelSizeX.RawValue;
+            double pixelSizeYInNanometers = 1E9 * pixelSizeY.RawValue;
 
             info.ElectronDose = HtmlText.NA;
             if (dwell != null)
@@ -632,7 +631,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.HtmlReporting
                 // level: 1E-16 C / 1.602E-19 C ≈ 624 electrons over 100 nm², giving about 6.24
                 // e/nm².
                 double tileDose = med * (lineAveraging * frameAveraging) * currentBeamCurrent.RawValue * dwell.RawValue /
-                                  (oneSliceDoseXY * oneSliceDoseXZ *
+                                  (pixelSizeXInNanometers * pixelSizeYInNanometers *
                                    1.6021766208e-19);
 
                 info.ElectronDose = new HtmlText(tileDose.ToString("G4") + " e/nm² (2× or 4× higher for tile overlaps)");
