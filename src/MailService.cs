@@ -49,10 +49,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 .AppendLine($"Body (truncated):\r\n{ShortenStr(body, 200)}");
 
                 // ToList forces every send to run now, in order, before success is judged.
-                var res = recipients.Select(r =>
+                var results = recipients.Select(r =>
                 {
                     bool ok = false;
-                    Exception? cachedException = null;
+                    Exception? failure = null;
 
                     try
                     {
@@ -64,24 +64,24 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         ok = false;
                         // The exception is wrapped with the address so the aggregate names which
                         // recipient failed.
-                        cachedException = new Exception($"Failed to send email to '{r}'", ex);
+                        failure = new Exception($"Failed to send email to '{r}'", ex);
                     }
 
-                    return new { Recipent = r, Exception = cachedException, Success = ok };
+                    return new { Recipient = r, Exception = failure, Success = ok };
                 }).ToList();
 
-                if (res.All(r => r.Success))
+                if (results.All(r => r.Success))
                 {
                     Log.Trace(this, $"Email to {string.Join("; ", recipients)} has been sent");
                 }
                 else
                 {
-                    var fails = res.Where(r => !r.Success).ToList();
+                    var fails = results.Where(r => !r.Success).ToList();
 
-                    var cFails = string.Join("; ", fails.Select(r => r.Recipent));
+                    var failedRecipients = string.Join("; ", fails.Select(r => r.Recipient));
                     // The count shows failed over total, for example 1 of 3 recipients gives
                     // "(1/3)".
-                    var errText = $"Error while sending emails ({fails.Count}/{recipients.Length}) to '{cFails}'.\r\n{msg.ToString()}";
+                    var errText = $"Error while sending emails ({fails.Count}/{recipients.Length}) to '{failedRecipients}'.\r\n{msg}";
                     var agg = new AggregateException(errText, fails.Select(r => r.Exception));
                     Log.Error(this, errText, agg);
                     // Failures are logged before throwing, so the log records them even if the
