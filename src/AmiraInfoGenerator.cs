@@ -83,7 +83,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             // Only tile layers owned by this plugin (matching PluginGuidHolder.Guid) trigger a
             // rewrite. Other layers and non-tile layers are ignored.
-            if (e.Layer is ITileLayer { PluginGuid: var guid } tl && guid == PluginGuidHolder.Guid)
+            if (e.Layer is ITileLayer { PluginGuid: var guid } && guid == PluginGuidHolder.Guid)
             {
                 Application_SomethingChanged(sender, e);
             }
@@ -187,14 +187,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // Tileset keys are numbered from 1 in the order GetSBFITileLayers returns them,
                 // for example TilesetInfo_1, TilesetInfo_2.
                 var i = 1;
-                foreach (var l in projectHelper.GetSBFITileLayers())
+                foreach (var tileLayer in projectHelper.GetSBFITileLayers())
                 {
-                    var tilesetParam = projectHelper.GetTilesetParameters(l);
+                    var tilesetParam = projectHelper.GetTilesetParameters(tileLayer);
                     // Dimensions are always written as 1x1xN, where N is the number of energy
                     // levels used; for example 3 levels gives "1x1x3".
                     var dimensions = "1x1x" + tilesetParam.MeaSettings.NumberOfUsedEnergyLevels;
-                    var dirPath = Path.Combine(vsProject.FileSystemLocation, dataStorageSettings.GetTilesetSubDirPath(l, TilesetSubDirs.VsData, VsVersion.NotSpecified));
-                    sw.WriteLine($"TilesetInfo_{i}={l.DisplayName};{dimensions};{dirPath}");
+                    var dirPath = Path.Combine(vsProject.FileSystemLocation, dataStorageSettings.GetTilesetSubDirPath(tileLayer, TilesetSubDirs.VsData, VsVersion.NotSpecified));
+                    sw.WriteLine($"TilesetInfo_{i}={tileLayer.DisplayName};{dimensions};{dirPath}");
                     i++;
                 }
             }
@@ -301,32 +301,32 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // first, so we can find the path of a processes dynamically registered network drive.
 
             // Note: Amira 5.4.0 does not support substitute drives. To prevent this, we store substitute-drive-string as network drive even if this is incorrect. When a new version of Amira is published, the substitute-drive-code has to be removed.
-            var substs = GetSubstitutedDrives();
+            var substitutedDrives = GetSubstitutedDrives();
 
             int i = 1;
             foreach (var d in drives)
             {
-                var driveadded = false;
+                var driveAdded = false;
                 switch (d.DriveType)
                 {
                     case DriveType.CDRom:
                         sw.WriteLine("drive_{0}={1};{2};{3}", i, d.Name, "CDRom", "");
-                        driveadded = true;
+                        driveAdded = true;
                         break;
                     case DriveType.Fixed:
                         var drive = d.Name.Substring(0, 1);
                         // A substituted drive is reported as "substdrive" with its target, in
                         // place of the administrative-share form used for other fixed drives.
-                        if (substs.ContainsKey(drive))
+                        if (substitutedDrives.ContainsKey(drive))
                         {
-                            sw.WriteLine("drive_{0}={1};{2};{3}", i, d.Name, "substdrive", substs[drive]);
-                            driveadded = true;
+                            sw.WriteLine("drive_{0}={1};{2};{3}", i, d.Name, "substdrive", substitutedDrives[drive]);
+                            driveAdded = true;
                         }
                         else
                         {
                             sw.WriteLine("drive_{0}={1};{2};{3}", i, d.Name, "localdrive",
                                 @"\\" + mpcDnsName + string.Format(@"\{0}$", d.Name[0]));
-                            driveadded = true;
+                            driveAdded = true;
                         }
                         break;
                     case DriveType.Network:
@@ -334,11 +334,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         // when the call returns nothing.
                         var driveInfo = GetDriveInfo(d.Name);
                         sw.WriteLine("drive_{0}={1};{2};{3}", i, d.Name, "networkdrive", driveInfo.SharedName);
-                        driveadded = true;
+                        driveAdded = true;
                         break;
                     case DriveType.Removable:
                         sw.WriteLine("drive_{0}={1};{2};{3}", i, d.Name, "removable", "");
-                        driveadded = true;
+                        driveAdded = true;
                         break;
                     case DriveType.Unknown:
                         break;
@@ -347,7 +347,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     case DriveType.Ram:
                         break;
                 }
-                if (driveadded) i++;
+                if (driveAdded) i++;
             }
             sw.WriteLine();
         }
@@ -363,9 +363,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // Passes only the "X:" part of the path, which is the form WNetGetConnection expects
             // as a local name.
             var drive = path.Substring(0, 2);
-            var caps = 256;
-            var sb = new StringBuilder(caps);
-            WNetGetConnection(drive, sb, ref caps);
+            var capacity = 256;
+            var sb = new StringBuilder(capacity);
+            WNetGetConnection(drive, sb, ref capacity);
             var info = new OtherDriveInfo();
             // When the lookup yields nothing, the returned object keeps default values: false
             // flags and null names.
@@ -418,7 +418,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         }
 
         /// <summary>
-        /// Desctructor
+        /// Destructor
         /// </summary>
         ~AmiraInfoGenerator()
         {

@@ -248,8 +248,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 
                 var oldParameters = configurationProvider.GetLayerData<SemAcquisitionParameters>(PluginGuidHolder.Guid, prevTileLayer, resolver);
-                if (oldParameters is SerializableBase so)
-                    so.PropertyChanged -= TileLayer_PropertyChanged;
+                if (oldParameters is SerializableBase serializable)
+                    serializable.PropertyChanged -= TileLayer_PropertyChanged;
             }
         }
 
@@ -346,32 +346,32 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             var allLayers = layersManagerService.GetAllLayers();
 
             // Only tile and image layers visible in the tree view are written.
-            var tslList = allLayers.Where(x => x is ITileLayer && x.HiddenInTreeview == false ).Cast<ITileLayer>().ToList();
-            var ilList = allLayers.Where(x => x is IImageLayer && x.HiddenInTreeview == false).Cast<IImageLayer>().ToList();
+            var tileLayers = allLayers.Where(x => x is ITileLayer && x.HiddenInTreeview == false ).Cast<ITileLayer>().ToList();
+            var imageLayers = allLayers.Where(x => x is IImageLayer && x.HiddenInTreeview == false).Cast<IImageLayer>().ToList();
 
-            foreach (var tsl in tslList)
+            foreach (var tileLayer in tileLayers)
             {
-                var tilesetParam = semProjectHelper.GetTilesetParameters(tsl);
+                var tilesetParam = semProjectHelper.GetTilesetParameters(tileLayer);
                 if (tilesetParam.CurrentJobType != JobType.Bulk)
                     continue;
                 
-                if (tilesetParam.IsSelectedForAcquisition || tsl.HasAcquiredTiles)
+                if (tilesetParam.IsSelectedForAcquisition || tileLayer.HasAcquiredTiles)
                 {
-                    info.Datasets.Add(tsl.ToAmiraDatasetInfo(dataStorage, processingManager, vsJobSettings, tilesetParam, semTileLayerListService, sbfiJobManager));
+                    info.Datasets.Add(tileLayer.ToAmiraDatasetInfo(dataStorage, processingManager, vsJobSettings, tilesetParam, semTileLayerListService, sbfiJobManager));
                     // IDs are based on the layer's index in the visible tile-layer list plus 1,
                     // not on a running count, so gaps appear where layers are skipped.
-                    info.Datasets.Last().Id = tslList.IndexOf(tsl) + 1; //ID counted from 1 (Zero reserved for other purposes)
+                    info.Datasets.Last().Id = tileLayers.IndexOf(tileLayer) + 1; //ID counted from 1 (Zero reserved for other purposes)
                 }
             }
 
-            foreach (var il in ilList)
+            foreach (var imageLayer in imageLayers)
             {
-                if (il.OriginalFilename != null)
+                if (imageLayer.OriginalFilename != null)
                 {
-                    info.Datasets.Add(il.ToAmiraDatasetInfo(dataStorage, processingManager, vsJobSettings, imageDataService));
+                    info.Datasets.Add(imageLayer.ToAmiraDatasetInfo(dataStorage, processingManager, vsJobSettings, imageDataService));
                     // Image layer IDs follow after all visible tile layers; with 3 tile layers,
                     // the first image layer gets ID 4.
-                    info.Datasets.Last().Id = tslList.Count + ilList.IndexOf(il) + 1; //ID counted from 1 (Zero reserved for other purposes)
+                    info.Datasets.Last().Id = tileLayers.Count + imageLayers.IndexOf(imageLayer) + 1; //ID counted from 1 (Zero reserved for other purposes)
                 }
             }
 
@@ -440,7 +440,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         }
 
         /// <summary>
-        /// Desctructor
+        /// Destructor
         /// </summary>
         ~AmiraInteroperabilityManager()
         {
