@@ -88,7 +88,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Analytics
 
             // Only the first enabled quad with an explicit detector counts; quads without one are
             // skipped here rather than resolved from the live microscope.
-            var detector = this.GetFirstUsedDetectors(acqParams, this.microscopeManager);
+            var detector = this.GetFirstUsedDetector(acqParams, this.microscopeManager);
             if (detector != null)
             {
                 settings.DetectorName = detector.Name;
@@ -178,7 +178,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Analytics
         /// <summary>
         /// Returns null when no enabled quad has a detector assigned.
         /// </summary>
-        private Rendario.Applications.SAL.Detector GetFirstUsedDetectors(
+        private Rendario.Applications.SAL.Detector GetFirstUsedDetector(
             ISemAcquisitionParameters acqParams,
             ISemMicroscopeManager microscopeManager)
         {

@@ -74,7 +74,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
       var metadataDictionary = new Dictionary<string, string>();
       var sourceLayer = layersManagerService.FindLayer(layerGuid) as ILayerPluginInfo;
 
-      void _readAndAddMetadata(string metadataFileName)
+      void ReadAndAddMetadata(string metadataFileName)
       {
         var path = GetMetadataFilePath(sourceLayer, metadataFileName);
 
@@ -88,8 +88,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
 
       if (sourceLayer != null)
       {
-        _readAndAddMetadata(SemMetadataProvider.iniMetadataFilename);
-        _readAndAddMetadata(SemMetadataProvider.xmlMetadataFilename);
+        ReadAndAddMetadata(SemMetadataProvider.iniMetadataFilename);
+        ReadAndAddMetadata(SemMetadataProvider.xmlMetadataFilename);
       }
 
       return metadataDictionary;
@@ -103,9 +103,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
     {
       if (layersManagerService.FindLayer(layerGuid) is ILayerPluginInfo layer)
       {
-        var metadataPath =
-          GetMetadataFilePath(layersManagerService.FindLayer(layerGuid) as ILayerPluginInfo,
-            SemMetadataProvider.xmlMetadataFilename);
+        var metadataPath = GetMetadataFilePath(layer, SemMetadataProvider.xmlMetadataFilename);
 
         if (fileWrap.Exists(metadataPath))
           return MetadataQuantified.Deserialize(fileWrap.ReadAllText(metadataPath)) as T;
@@ -160,8 +158,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
       if (metaData is MetadataQuantified quantifiedMetaData)
         if (layersManagerService.FindLayer(layerGuid) is ILayerPluginInfo layer)
         {
-          var path = GetMetadataFilePath(layersManagerService.FindLayer(layerGuid) as ILayerPluginInfo,
-            SemMetadataProvider.xmlMetadataFilename);
+          var path = GetMetadataFilePath(layer, SemMetadataProvider.xmlMetadataFilename);
           fileWrap.WriteAllText(path, quantifiedMetaData.Serialize());
         }
     }

@@ -56,23 +56,23 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
       System.Windows.Point stagePositionInMeters,
       string additionalMapsMetadata)
     {
-      MetadataQuantified femto_metadata = null;
+      MetadataQuantified metadata = null;
 
       using (var sourceReader = new FileStream(sourceImageFilePath, FileMode.Open))
       {
-        femto_metadata = GetMetadata<MetadataQuantified>(sourceReader);
+        metadata = GetMetadata<MetadataQuantified>(sourceReader);
       }
 
-      if (femto_metadata != null)
+      if (metadata != null)
       {
         // Image size is only replaced when the source already has one, so it is never added where
         // it was absent.
-        if (femto_metadata.BinaryResult.ImageSize != null)
-          femto_metadata.BinaryResult.ImageSize = new PointUInt((uint) targetImageSize.Width, (uint) targetImageSize.Height);
+        if (metadata.BinaryResult.ImageSize != null)
+          metadata.BinaryResult.ImageSize = new PointUInt((uint) targetImageSize.Width, (uint) targetImageSize.Height);
 
         // Field of view is the pixel size times the pixel count, e.g. 1e-8 m by 1000 px gives 1e-5
         // m.
-        femto_metadata.Optics.FullScanFieldOfView = new Rendario.Common.Quantities.Point<Length>()
+        metadata.Optics.FullScanFieldOfView = new Rendario.Common.Quantities.Point<Length>()
         {
           X = new Length(targetPhysicalPixelSize.X * targetImageSize.Width),
           Y = new Length(targetPhysicalPixelSize.Y * targetImageSize.Height)
@@ -80,9 +80,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
 
         // X and Y take the new stage position in meters; Z, rotation and tilt are kept from the
         // source.
-        var stagePosition = femto_metadata.StageSettings.StagePosition;
+        var stagePosition = metadata.StageSettings.StagePosition;
 
-        femto_metadata.StageSettings.StagePosition = new StagePositionQuantified()
+        metadata.StageSettings.StagePosition = new StagePositionQuantified()
         {
           X = new Length(stagePositionInMeters.X),
           Y = new Length(stagePositionInMeters.Y),
@@ -91,18 +91,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
           Tilt = stagePosition.Tilt
         };
 
-        femto_metadata.BinaryResult.PixelSize =
-          new Rendario.Common.Quantities.Point<Rendario.Common.Quantities.Quantity>(new Rendario.Common.Quantities.Length(
+        metadata.BinaryResult.PixelSize =
+          new Rendario.Common.Quantities.Point<Rendario.Common.Quantities.Quantity>(new Length(
               targetPhysicalPixelSize.X),
-            new Rendario.Common.Quantities.Length(targetPhysicalPixelSize.Y));
+            new Length(targetPhysicalPixelSize.Y));
 
 
         // Each call appends another "Maps" section; sections already present are not replaced.
-        femto_metadata.CustomSections.Add(new CustomSection("Maps", additionalMapsMetadata));
+        metadata.CustomSections.Add(new CustomSection("Maps", additionalMapsMetadata));
 
         using (var targetWriter = new FileStream(targetImageFilePath, FileMode.Open))
         {
-          return SetRendarioTiffTagXml(targetWriter, femto_metadata);
+          return SetRendarioTiffTagXml(targetWriter, metadata);
         }
       }
 
@@ -121,9 +121,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
         metadataDictionary.Add(xmlMetadataFilename, metadata.Serialize());
 
       // The xml read rewinds the input stream, so the same stream can be read a second time here.
-      var metadataCompatibility = GetRendarioTiffTag(inputStream, IniMetadataTiffTag);
-      if (!string.IsNullOrEmpty(metadataCompatibility))
-        metadataDictionary.Add(iniMetadataFilename, metadataCompatibility);
+      var iniMetadata = GetRendarioTiffTag(inputStream, IniMetadataTiffTag);
+      if (!string.IsNullOrEmpty(iniMetadata))
+        metadataDictionary.Add(iniMetadataFilename, iniMetadata);
 
       return metadataDictionary;
     }
@@ -166,9 +166,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Providers
               FieldValue[] value = reader.GetField(tiffTag);
               ThrowIfFieldValueIsEmpty(value);
 
-              var rawMetadata = value[0].ToString();
-
-              return rawMetadata;
+              return value[0].ToString();
             }
           }
         }
