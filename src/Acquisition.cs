@@ -109,15 +109,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         private ReadOnlyCollection<ScanResolution> GetAvailableResolutions(BeamType beamType, bool isMea, bool noSquareResolutions)
         {
             ThrowIfBeamNotAvailable(beamType);
-            List<ScanResolution> resolutionNamesList = new List<ScanResolution>(salMicroscope.Beams[beamType].Scanning.Resolutions);
+            List<ScanResolution> resolutions = new List<ScanResolution>(salMicroscope.Beams[beamType].Scanning.Resolutions);
 
-            ReadOnlyCollection<ScanResolution> retList;
             List<ScanResolution> list;
             if (beamType == BeamType.Electron)
             {
                 foreach (ScanResolution res in additionalResolutions)
                 {
-                    InsertSquareResolution(resolutionNamesList, res);
+                    InsertSquareResolution(resolutions, res);
                 }
                 // Square resolutions and oversized ones hang on the same flag: oversized ones need
                 // both the square filter turned off and EnableOversizedResolutions turned on.
@@ -128,7 +127,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
                 list = new List<ScanResolution>();
                 // Make sure we only add the resolution once to the list
-                foreach (ScanResolution resolution in resolutionNamesList)
+                foreach (ScanResolution resolution in resolutions)
                 {
                     // Contains stops duplicates from SAL or from the inserted extras, and the
                     // first occurrence keeps its place.
@@ -148,12 +147,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
             else
             {
-                retList = new ReadOnlyCollection<ScanResolution>((IList<ScanResolution>)resolutionNamesList);
-                return retList;
+                return new ReadOnlyCollection<ScanResolution>(resolutions);
             }
 
-            retList = new ReadOnlyCollection<ScanResolution>(list);
-            return retList;
+            return new ReadOnlyCollection<ScanResolution>(list);
         }
 
         /// <summary>
@@ -239,7 +236,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// <summary>
         /// The returned wrapper is read-only, and callers see the same shared list.
         /// </summary>
-        public System.Collections.Generic.IList<uint> GetNumberOfFramesList(BeamType beamType)
+        public IList<uint> GetNumberOfFramesList(BeamType beamType)
         {
             ThrowIfBeamNotAvailable(beamType);
             return numberOfFramesList.AsReadOnly();
@@ -305,10 +302,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public void SetNumberOfFrames(BeamType beamType, uint frames)
         {
             ThrowIfBeamNotAvailable(beamType);
-            FilterType filterType = FilterType.NumberOfFrames;
             // Frames are written as a NumberOfFrames filter setting; a uint above int.MaxValue
             // turns negative under the unchecked cast.
-            salMicroscope.Imaging.ImageDataSourceManager.GetDefaultImageDataSource(beamType).SetFilterSetting(filterType, ((int)frames));
+            salMicroscope.Imaging.ImageDataSourceManager.GetDefaultImageDataSource(beamType).SetFilterSetting(FilterType.NumberOfFrames, (int)frames);
         }
 
         public void SetScanInterlacing(BeamType beamType, int interlace)

@@ -125,8 +125,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             DataStructures.AcquisitionPosition originalPosition)
         {
             var beamHighVoltage = semMicroscopeManager.GetBeamHighVoltage(beamType);
-            var semEnergyLevel = semMicroscopeManager.GetBeamCurrent(beamType);
-            var result = new SemMeaEnergyLevel(beamHighVoltage, semEnergyLevel)
+            var beamCurrent = semMicroscopeManager.GetBeamCurrent(beamType);
+            var result = new SemMeaEnergyLevel(beamHighVoltage, beamCurrent)
             {
                 NumberOfFrames = (int)semMicroscopeManager.Acquisition.GetNumberOfFrames(beamType)
             };
@@ -169,8 +169,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     .ToStage(originalPosition.ScanRotation_Deg);
                 // Stage precision is configured in nm and converted to m here. Any stage offset
                 // smaller than this is treated as noise and left out of the position shift.
-                double length_m = 1e-9 * settingsService.Settings.Stabilization.ShiftCorrection_StagePrecision_nm;
-                if (GetLength(diffPosition) >= length_m)
+                double stagePrecision_m = 1e-9 * settingsService.Settings.Stabilization.ShiftCorrection_StagePrecision_nm;
+                if (GetLength(diffPosition) >= stagePrecision_m)
                 {
                     beamShift += diffPosition;
                 }
@@ -346,7 +346,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public void SetSemEnergyLevelOpticalSettings(
             DataStructures.AbsoluteOpticalSettings opticalSettings, BeamType beamType, int quadIndex)
         {
-            bool applied_optics_source = true;
             bool isWaitRequired = false;
 
             // Stop Acquisition
@@ -371,14 +370,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         actualSourceTilt.Y, opticalSettings.SourceTilt.Y))
                 {
                     electronAlignments.SourceTilt.TargetValue = opticalSettings.SourceTilt.ToWindowsPoint();
-                    isWaitRequired |= applied_optics_source;
+                    isWaitRequired = true;
                 }
             }
 
             if (opticalSettings.LensAlign != null)
             {
                 var currentHfw = (double)semMicroscopeManager.GetHfw(beamType);
-                const double maxHfwLensAliginment_m = 0.50e-3;
+                const double maxHfwLensAlignment_m = 0.50e-3;
                 var microscopeType = Helpers.MicroscopeDescriptionHelper.GetMicroscopeType(semMicroscopeManager);
                 var actualLensAlign = electronAlignments.LensAlignment.TargetValue;
                 if (!global::Plugin.SEM.Infrastructure.Utils.DoublesAreCloseEnough(
@@ -392,18 +391,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                          microscopeType == Helpers.MicroscopeType.CLASSIC_VELOX ||
                          microscopeType == Helpers.MicroscopeType.Scios ||
                          microscopeType == Helpers.MicroscopeType.VALIDATION_TESTING) &&
-                        currentHfw > maxHfwLensAliginment_m)
+                        currentHfw > maxHfwLensAlignment_m)
                     {
                         Log.Trace(
                             this,
                             $"Skipping Lens Alignment because hfw {currentHfw * 1e6} μm is bigger than " +
-                            $"maximum allowed hfw {maxHfwLensAliginment_m * 1e6} μm and on Microscope {microscopeType} it " +
+                            $"maximum allowed hfw {maxHfwLensAlignment_m * 1e6} μm and on Microscope {microscopeType} it " +
                             "would causes problems.");
                     }
                     else
                     {
                         electronAlignments.LensAlignment.TargetValue = opticalSettings.LensAlign.ToWindowsPoint();
-                        isWaitRequired |= applied_optics_source;
+                        isWaitRequired = true;
                     }
                 }
             }
@@ -418,7 +417,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 {
                     electronAlignments.CorrUIStigUpperX.TargetValue =
                         opticalSettings.StigmatorCenteringX.ToWindowsPoint();
-                    isWaitRequired |= applied_optics_source;
+                    isWaitRequired = true;
                 }
             }
 
@@ -432,7 +431,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 {
                     electronAlignments.CorrUIStigUpperY.TargetValue =
                         opticalSettings.StigmatorCenteringY.ToWindowsPoint();
-                    isWaitRequired |= applied_optics_source;
+                    isWaitRequired = true;
                 }
             }
 
@@ -445,7 +444,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         actualStig.Y, opticalSettings.Stigmator.Y))
                 {
                     semMicroscopeManager.SetBeamStigmation(beamType, opticalSettings.Stigmator.ToCommonPoint<Rendario.Common.Quantities.Voltage>());
-                    isWaitRequired |= applied_optics_source;
+                    isWaitRequired = true;
                 }
             }
 
@@ -729,10 +728,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // The remainder of the correction that the whole-step stage move does not cover is
                 // converted back into beam-shift coordinates. The beam shift is set before the
                 // stage moves.
-                DataStructures.BeamShiftXYCorrection beamShiftXYPosition =
+                DataStructures.BeamShiftXYCorrection remainingCorrection =
                     (correctionStageSystem - stageMove).ToBeamShift(acquisitionPosition.ScanRotation_Deg);
 
-                var finalBeamShift = new DataStructures.BeamShiftXYPosition(beamShiftXYPosition);
+                var finalBeamShift = new DataStructures.BeamShiftXYPosition(remainingCorrection);
                 SetBeamShift(finalBeamShift, beamType, acquisitionPosition.ScanRotation_Deg);
 
                 MoveXY(acquisitionPosition + stageMove, beamType, stageMove);
@@ -807,10 +806,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // the stage only takes steps of that size and beam shift covers the rest. Example: a
             // min move of 2 µm and a delta of 5.3 µm gives 4 µm; -5.3 µm gives -4 µm; anything
             // below 2 µm in size gives 0.
-            var stageMove = new DataStructures.StageXYCorrection(
+            return new DataStructures.StageXYCorrection(
                 (int)(delta.DeltaX / minMove) * minMove,
                 (int)(delta.DeltaY / minMove) * minMove);
-            return stageMove;
         }
 
         private void SetScanRotationIfNeeded(double scanRotation_Deg, BeamType beamType)
@@ -848,7 +846,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 else
                 {
-                    Log.Warning(this, $"Source Tilt not available on current system");
+                    Log.Warning(this, "Source Tilt not available on current system");
                 }
 
                 if (electronAlignments.LensAlignment.IsAvailable)
@@ -858,7 +856,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 else
                 {
-                    Log.Warning(this, $"Lens Alignment not available on current system");
+                    Log.Warning(this, "Lens Alignment not available on current system");
                 }
 
                 if (electronAlignments.CorrUIStigUpperX.IsAvailable)
@@ -868,7 +866,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 else
                 {
-                    Log.Warning(this, $"CorrUIStigUpperX not available on current system");
+                    Log.Warning(this, "CorrUIStigUpperX not available on current system");
                 }
 
                 if (electronAlignments.CorrUIStigUpperY.IsAvailable)
@@ -878,7 +876,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 else
                 {
-                    Log.Warning(this, $"CorrUIStigUpperY not available on current system");
+                    Log.Warning(this, "CorrUIStigUpperY not available on current system");
                 }
             }
 
