@@ -35,13 +35,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         }
 
         /// <inheritdoc />
-        public void SetFlag_IsPlannedForAcquisition(Guid TileLayerGuid, bool value)
+        public void SetFlag_IsPlannedForAcquisition(Guid tileLayerGuid, bool value)
         {
             // FindTilelayer and GetTilesetParameters are not null-checked here, so an unknown guid
             // or a layer without parameters fails when the flag is written below.
-            var tile = semProjectHelper.FindTilelayer(TileLayerGuid);
-            var tilesetParameters = semProjectHelper.GetTilesetParameters(tile);
-            if (TryGetJobDetails(tile, out var parentJob, out var tileLayers))
+            var tileLayer = semProjectHelper.FindTilelayer(tileLayerGuid);
+            var tilesetParameters = semProjectHelper.GetTilesetParameters(tileLayer);
+            if (TryGetJobDetails(tileLayer, out var parentJob, out var tileLayers))
             {
                 // This is read before the flag is written, so it tells whether any sibling layer
                 // was already selected before this call.
@@ -59,10 +59,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
 
             tilesetParameters.IsSelectedForAcquisition = value;
-            Log.Trace(this, $"Tile layer {tile} {(value ? "selected" : "deselected")} for acquisition");
+            Log.Trace(this, $"Tile layer {tileLayer} {(value ? "selected" : "deselected")} for acquisition");
             // Subscribers are raised synchronously on the caller's thread after the flag is
             // stored, so they see the new value.
-            CheckedForAcquisitionChanged?.Invoke(this, new EventArgs<ITileLayer>(tile));
+            CheckedForAcquisitionChanged?.Invoke(this, new EventArgs<ITileLayer>(tileLayer));
         }
 
         /// <summary>
@@ -93,10 +93,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         }
 
         /// <inheritdoc />
-        public bool GetFlag_IsPlannedForAcquisition(Guid TileLayerGuid)
+        public bool GetFlag_IsPlannedForAcquisition(Guid tileLayerGuid)
         {
-            var tile = semProjectHelper.FindTilelayer(TileLayerGuid);
-            var tilesetParameters = semProjectHelper.GetTilesetParameters(tile);
+            var tileLayer = semProjectHelper.FindTilelayer(tileLayerGuid);
+            var tilesetParameters = semProjectHelper.GetTilesetParameters(tileLayer);
             return tilesetParameters.IsSelectedForAcquisition;
         }
     }

@@ -33,7 +33,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// Both stay null until Bind is called, and the project-change handler does nothing until
         /// then.
         /// </summary>
-        private ISemTileLayerListService mapsEngineAdapter;
+        private ISemTileLayerListService semTileLayerListService;
         private ISbfiJobManager sbfiJobManager;
 
         private JobType jobType;
@@ -90,7 +90,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             this.semProjectHelper = semProjectHelper;
             this.layersManagerService = layersManagerService;
             this.tileLayerDataCache = tileLayerDataCache;
-            this.mapsEngineAdapter = null;
+            this.semTileLayerListService = null;
 
             this.tileSetTemplatesService = tileSetTemplatesService;
             this.eventAggregator = eventAggregator;
@@ -118,9 +118,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         #region Event handlers
         private void ApplicationService_CurrentProjectChanged(object sender, EventArgs e)
         {
-            if (mapsEngineAdapter != null && sbfiJobManager != null)
+            if (semTileLayerListService != null && sbfiJobManager != null)
             {
-                mapsEngineAdapter.InitializeAfterProjectChanged();
+                semTileLayerListService.InitializeAfterProjectChanged();
                 sbfiJobManager.EnqueueOrDequeueSBFIJob();
             }
         }
@@ -213,9 +213,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             return 1;
         }
 
-        public void Bind(ISemTileLayerListService mapsEngineAdapter, ISbfiJobManager sbfiJobManager)
+        public void Bind(ISemTileLayerListService semTileLayerListService, ISbfiJobManager sbfiJobManager)
         {
-            this.mapsEngineAdapter = mapsEngineAdapter;
+            this.semTileLayerListService = semTileLayerListService;
             this.sbfiJobManager = sbfiJobManager;
         }
         #endregion // Implementation of IJobTypeService

@@ -26,7 +26,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             lock (accessObjectsLock)
             {
-                if (accessObjects.TryGetValue(tileLayer, out var accessObject))
+                if (accessObjects.ContainsKey(tileLayer))
                 {
                     throw new InvalidOperationException("Access already granted");
                 }

@@ -180,7 +180,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // An empty tile-layer list means the run has nothing to acquire.
             if (SBFIJob.ListTileLayersGuids.Count == 0)
             {
-                DequeuSBFIJob();
+                DequeueSBFIJob();
             }
         }
         
@@ -270,7 +270,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// run only through the SBFI job, and are reinitialized. Returns false if queueing did not
         /// take effect.
         /// </summary>
-        bool TryEnqueuSBFIJob(SbfiJobParameters sbfiJobPar)
+        bool TryEnqueueSBFIJob(SbfiJobParameters sbfiJobPar)
         {
             if (!IsSBFIJobInQueue())
             {
@@ -292,9 +292,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // Reinitialize SEM Jobs, if they are aggregated by SBFI
                 foreach (var par in semTileLayerListService.CurrentModeTilesetsParameters)
                 {
-                    if (par is SemTilelayerAcquisitionJobParameters smp)
+                    if (par is SemTilelayerAcquisitionJobParameters tileLayerJob)
                     {
-                        smp.Reinitialize();
+                        tileLayerJob.Reinitialize();
                     }
                 }
 
@@ -303,7 +303,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             return false;
         }
 
-        bool TryDequeuSBFIJob()
+        bool TryDequeueSBFIJob()
         {
             var jobState = projectHelper.JobDirectorService.State;
             // A running SBFI job is never dequeued; the method returns false and leaves the queue
@@ -317,11 +317,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             List<IJob> sbfiJobsToRemove = new List<IJob>();
             // A copy is walked so the queue is not changed during enumeration; it is reversed only
             // to visit jobs from the back.
-            var backListOfQueuedFobs = new List<IJob>(jobDirector.QueuedJobs);
-            backListOfQueuedFobs.Reverse();
-            foreach (var j in backListOfQueuedFobs)
+            var reversedQueuedJobs = new List<IJob>(jobDirector.QueuedJobs);
+            reversedQueuedJobs.Reverse();
+            foreach (var j in reversedQueuedJobs)
             {
-                if ((j as SbfiJobParameters) is SbfiJobParameters publicJob)
+                if (j is SbfiJobParameters sbfiJob)
                 {
                     // While SBFI tile sets still exist the job stays queued but unscheduled, which
                     // keeps it out of the start condition; it is removed only when no SBFI tile
@@ -329,11 +329,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     if (semTileLayerListService.SbfiModeTilesetsParameters.Any())
                     {
                         // Set to unscheduled instead of remove from list...
-                        publicJob.IsScheduled = false;
+                        sbfiJob.IsScheduled = false;
                     }
                     else
                     {
-                        sbfiJobsToRemove.Add(publicJob);
+                        sbfiJobsToRemove.Add(sbfiJob);
                     }
                 }
             }
@@ -358,15 +358,15 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         void EnqueueSBFIJob()
         {
-            Log.Trace(this, $"Enqueue SBFI job");
-            var success = TryEnqueuSBFIJob(SBFIJob);
+            Log.Trace(this, "Enqueue SBFI job");
+            var success = TryEnqueueSBFIJob(SBFIJob);
             Log.Trace(this, $"enq. ok={success}");
         }
 
-        void DequeuSBFIJob()
+        void DequeueSBFIJob()
         {
-            Log.Trace(this, $"Dequeue SBFI job");
-            var success = TryDequeuSBFIJob();
+            Log.Trace(this, "Dequeue SBFI job");
+            var success = TryDequeueSBFIJob();
             Log.Trace(this, $"deq. ok={success}");
         }
 
@@ -383,7 +383,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 else
                 {
-                    DequeuSBFIJob();
+                    DequeueSBFIJob();
                 }
             }
         }

@@ -31,12 +31,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             // The job's tile layer must still exist; if FindLayer returns no ITileLayer, null is
             // returned and the list service is not told about the job.
-            if (layersManagerService.FindLayer(((SemTileLayerJobParameters)job).TileLayerGuid) is ITileLayer tileLayer)
+            if (layersManagerService.FindLayer(job.TileLayerGuid) is ITileLayer tileLayer)
             {
-                var pars = tileLayerDataCache.GetParameters(tileLayer);
+                var parameters = tileLayerDataCache.GetParameters(tileLayer);
                 // Initialize needs the cached acquisition parameters of this layer, so they are
                 // looked up before the job is told about the list service.
-                job.Initialize(tileLayer, tileLayerManager, pars);
+                job.Initialize(tileLayer, tileLayerManager, parameters);
                 tileLayerListService.TileLayerJobCreated(job);
                 return job;
             }

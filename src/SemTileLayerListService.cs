@@ -129,16 +129,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private int GetTileLayerJobRecordIndexOrMinusOne(ISemTilelayerAcquisitionJobParameters job)
         {
-            int numOfIterations = 0;
-            foreach (TileLayerJobRecord tileLayerJobPar in availableTileLayers)
+            int index = 0;
+            foreach (TileLayerJobRecord record in availableTileLayers)
             {
                 // Matches by reference, so an equal but different parameters object is treated as
                 // a different job.
-                if (ReferenceEquals(tileLayerJobPar.JobPar, job))
+                if (ReferenceEquals(record.JobPar, job))
                 {
-                    return numOfIterations;
+                    return index;
                 }
-                ++numOfIterations;
+                ++index;
             }
             return -1;
         }
@@ -208,14 +208,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             // Filters on the current job type, not only SBFI, under the lock; only scheduled
             // JobDescriptor jobs have their progress set back to 0.
-            IEnumerable<TileLayerJobRecord> selectedForSbfiAcquisitionPar;
+            IEnumerable<TileLayerJobRecord> selectedRecords;
             lock (lock_addRemoveToList)
             {
-                selectedForSbfiAcquisitionPar = availableTileLayers.Where(x => x.SelectedForAcquisition && x.JobType == JobType).ToList();
+                selectedRecords = availableTileLayers.Where(x => x.SelectedForAcquisition && x.JobType == JobType).ToList();
             }
-            foreach (TileLayerJobRecord tileLayer in selectedForSbfiAcquisitionPar)
+            foreach (TileLayerJobRecord record in selectedRecords)
             {
-                var jobDescriptor = tileLayer.JobPar as JobDescriptor;
+                var jobDescriptor = record.JobPar as JobDescriptor;
                 if (jobDescriptor != null && jobDescriptor.IsScheduled)
                 {
                     jobDescriptor.Progress = 0;
@@ -246,8 +246,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     ISemAcquisitionParameters tilesetPars = semProjectHelper.GetTilesetParameters(tilelayer);
                     // Captures the tileset parameters at add time; the layer is looked up by Guid
                     // in the project.
-                    var newTilelayerJobPar = new TileLayerJobRecord(job, tilesetPars);
-                    availableTileLayers.Add(newTilelayerJobPar);
+                    var record = new TileLayerJobRecord(job, tilesetPars);
+                    availableTileLayers.Add(record);
                     job.PropertyChanged += Job_PropertyChanged;
                     shouldNotify = true;
                 }

@@ -276,7 +276,7 @@ namespace Plugin.SEM.Interfaces
         JobType JobType { get; set; }
 
         /// <summary>Hands over the job list and the serial block face job manager that a change of job type reaches.</summary>
-        void Bind(ISemTileLayerListService mapsEngineAdapter, ISbfiJobManager sbfiJobManager);
+        void Bind(ISemTileLayerListService semTileLayerListService, ISbfiJobManager sbfiJobManager);
 
         /// <summary>Rewrites the layer's parameters for the job type.</summary>
         void UpdateTileLayerToJobType(ITileLayer tileLayer, JobType jobType, bool isJobTypeChanging);

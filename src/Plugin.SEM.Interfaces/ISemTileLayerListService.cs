@@ -45,8 +45,8 @@ namespace Plugin.SEM.Interfaces
     {
         event EventHandler<Rendario.EventArgs<ITileLayer>> CheckedForAcquisitionChanged;
 
-        void SetFlag_IsPlannedForAcquisition(Guid TileLayerGuid, bool value);
-        bool GetFlag_IsPlannedForAcquisition(Guid TileLayerGuid);
+        void SetFlag_IsPlannedForAcquisition(Guid tileLayerGuid, bool value);
+        bool GetFlag_IsPlannedForAcquisition(Guid tileLayerGuid);
     }
 
     /// <summary>Keeps the acquisition parameters in step among the layers, the project and the instrument.</summary>
