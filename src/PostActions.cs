@@ -35,12 +35,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 			//------------------------------------------------------------
 			// Get the BeamOffWhenDone setting
 			//------------------------------------------------------------
-			bool BeamOffWhenDone = semAppSettingsService.Settings.Instrument.TurnOffBeamsWhenDone;
-			bool RetractDetectorsWhenDone = semAppSettingsService.Settings.Instrument.RetractDetectorsWhenDone;
-			bool SleepWhenDone = semAppSettingsService.Settings.Instrument.MicroscopeSleepWhenDone;
-			bool PumpWhenDone = semAppSettingsService.Settings.Instrument.PumpWhenDone;
+			bool beamOffWhenDone = semAppSettingsService.Settings.Instrument.TurnOffBeamsWhenDone;
+			bool retractDetectorsWhenDone = semAppSettingsService.Settings.Instrument.RetractDetectorsWhenDone;
+			bool sleepWhenDone = semAppSettingsService.Settings.Instrument.MicroscopeSleepWhenDone;
+			bool pumpWhenDone = semAppSettingsService.Settings.Instrument.PumpWhenDone;
 
-			if (BeamOffWhenDone)
+			if (beamOffWhenDone)
 			{
 				foreach (BeamType beam in microscopeManager.AvailableBeams)
 				{
@@ -48,17 +48,17 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 				}
 			}
 
-			if (RetractDetectorsWhenDone)
+			if (retractDetectorsWhenDone)
 			{
 				RetractDetectors();
 			}
 
-			if (SleepWhenDone)
+			if (sleepWhenDone)
 			{
 				Sleep();
 			}
 
-			if (PumpWhenDone)
+			if (pumpWhenDone)
 			{
 				PumpToHiVac();
 			}

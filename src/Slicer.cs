@@ -134,9 +134,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// <summary>
         /// Returns the cached result of the last refresh without querying the device.
         /// </summary>
-        public bool IsSlicerReadyForSBFI(out string Message)
+        public bool IsSlicerReadyForSBFI(out string message)
         {
-            Message = errorMessages;
+            message = errorMessages;
             return ready;
         }
         private bool ready = false;
@@ -166,7 +166,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 retval.feed_state = slicer.Feed.State;
                 retval.knife = slicer.Knife.Position.Value;
                 retval.knife_state = slicer.Knife.State;
-                retval.device_enabled = (slicer.IsEnabled).ActualValue;
+                retval.device_enabled = slicer.IsEnabled.ActualValue;
             }
             PublicStates.S.Slicer_IsAvailable.Set( retval.device_available);
             PublicStates.S.Slicer_EncodersOn.Set (retval.device_enabled);
@@ -218,7 +218,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 status += 8;
             }
 
-            return status == 0 ? true : false;
+            return status == 0;
         }
     }
 }

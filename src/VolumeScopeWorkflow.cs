@@ -136,7 +136,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             var steps = this.Steps.ToList();
             // IndexOf returns -1 when no step is current, so MoveNext then goes to the first step.
-            int currentIndex = steps.ToList().IndexOf(this.CurrentStep);
+            int currentIndex = steps.IndexOf(this.CurrentStep);
             // Moving past the last step finishes the workflow instead of changing the step.
             if (currentIndex < steps.Count - 1)
             {
@@ -156,7 +156,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public void MovePrevious()
         {
             var steps = this.Steps.ToList();
-            int currentIndex = steps.ToList().IndexOf(this.CurrentStep);
+            int currentIndex = steps.IndexOf(this.CurrentStep);
             if (currentIndex > 0)
             {
                 this.MakeCurrentStep(steps[currentIndex - 1]);
@@ -166,7 +166,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public bool PreviousStepAvailable()
         {
             var steps = this.Steps.ToList();
-            int currentIndex = steps.ToList().IndexOf(this.CurrentStep);
+            int currentIndex = steps.IndexOf(this.CurrentStep);
             return currentIndex > 0;
         }
 
@@ -238,13 +238,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             viewerInteractionService.RequestResetToDefaultControl();
             // Panels are shown again unless the z-stack viewer layout is the current layout; when
             // either layout is null they are shown.
-            var wasVsLayout = true;
+            var showPanels = true;
             if (this.layoutService.ActualLayout != null && this.layoutService.ZStackViewerLayout != null)
             {
-                wasVsLayout = !this.layoutService.ActualLayout.GetType().Equals(this.layoutService.ZStackViewerLayout.GetType());				   
+                showPanels = !this.layoutService.ActualLayout.GetType().Equals(this.layoutService.ZStackViewerLayout.GetType());				   
             }
-            this.workflowService.ChangePanelVisibility(RequestedPanel.NavigationPanel, wasVsLayout);
-            this.workflowService.ChangePanelVisibility(RequestedPanel.UndockableMapsWindow, wasVsLayout);
+            this.workflowService.ChangePanelVisibility(RequestedPanel.NavigationPanel, showPanels);
+            this.workflowService.ChangePanelVisibility(RequestedPanel.UndockableMapsWindow, showPanels);
             semProjectHelper.VsWorkflowActive = false;
         }
 
