@@ -468,18 +468,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 if (!electronColumnType.HasValue)
                 {
-                    var ecs = SDB.Microscope.InstrumentServices.InstrumentInfo.ElectronFinalLens;
-                    if (ecs.ToLower().Equals("nicole"))
+                    var finalLens = SDB.Microscope.InstrumentServices.InstrumentInfo.ElectronFinalLens;
+                    if (finalLens.ToLower().Equals("nicole"))
                         electronColumnType = ElectronColumnType.Nic;
-                    else if (ecs.ToLower().Equals("wolframoptics"))
+                    else if (finalLens.ToLower().Equals("wolframoptics"))
                         electronColumnType = ElectronColumnType.WolframOpt;
-                    else if (ecs.ToLower().Equals("fegoptics"))
+                    else if (finalLens.ToLower().Equals("fegoptics"))
                         electronColumnType = ElectronColumnType.FEGOpt;
-                    else if (ecs.ToLower().Equals("elstar"))
+                    else if (finalLens.ToLower().Equals("elstar"))
                         electronColumnType = ElectronColumnType.ElstarFEGOpt;
                     else
                     {
-                        Log.Warning(this, "Unknown ElectronFinalLens: " + ecs);
+                        Log.Warning(this, "Unknown ElectronFinalLens: " + finalLens);
                         electronColumnType = ElectronColumnType.Unknown;
                     }
                 }
@@ -909,8 +909,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             {
                 // Limits are cached with AngleUnit.Unknown, as in ConnectToMicroscope and
                 // OnScanRotationLimitsChanged. Keep the three places consistent.
-                Limits<Angle> saLimits = SDB.Microscope.Beams[beamType].ScanRotation.LogicalLimits;
-                scanRotationLogicalLimitsCache.Add(beamType, new Limits<Angle>(new Angle(saLimits.Min, AngleUnit.Unknown), new Angle(saLimits.Max, AngleUnit.Unknown)));
+                Limits<Angle> salLimits = SDB.Microscope.Beams[beamType].ScanRotation.LogicalLimits;
+                scanRotationLogicalLimitsCache.Add(beamType, new Limits<Angle>(new Angle(salLimits.Min, AngleUnit.Unknown), new Angle(salLimits.Max, AngleUnit.Unknown)));
             }
             return scanRotationLogicalLimitsCache[beamType];
         }
@@ -1368,16 +1368,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     // frame.
                     double area = 12;
 
-                    double XResLow = area / scanResolution.Width;
-                    double XPosLow = 0.5 - XResLow / 2;
+                    double reducedWidth = area / scanResolution.Width;
+                    double reducedLeft = 0.5 - reducedWidth / 2;
 
-                    double YResLow = area / scanResolution.Height;
-                    double YPosLow = 0.5 - YResLow / 2;
+                    double reducedHeight = area / scanResolution.Height;
+                    double reducedTop = 0.5 - reducedHeight / 2;
 
                     using (var grabbed = SalMicroscope.Imaging.GrabImage(Rendario.Common.Metadata.BeamType.Electron, new ImageGrabSettings(scanResolution,
                         new Time(3, SIPrefix.Milli),
                         1, DciStrategy.CorrectEveryTime,
-                        new System.Windows.Rect(new System.Windows.Point(XPosLow, YPosLow), new System.Windows.Size(XResLow, YResLow)),
+                        new System.Windows.Rect(new System.Windows.Point(reducedLeft, reducedTop), new System.Windows.Size(reducedWidth, reducedHeight)),
                         System.Windows.Rect.Empty,
                         false
                     )))
@@ -1417,18 +1417,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // INCIDENT BEAM IS NEEDED FOR MEA MEASUREMENTS !!!
                 SalMicroscope.Beams.ElectronBeam.Scanning.ScanMode.Mode = ScanMode.Incident;
 
-                double XRes = (double)reducedAreaResolution.Width / resolution.Width;
-                double XPos = reducedAreaCenter.X - XRes / 2;
+                double reducedWidth = (double)reducedAreaResolution.Width / resolution.Width;
+                double reducedLeft = reducedAreaCenter.X - reducedWidth / 2;
 
-                double YRes = (double)reducedAreaResolution.Height / resolution.Height;
-                double YPos = reducedAreaCenter.Y - YRes / 2;
+                double reducedHeight = (double)reducedAreaResolution.Height / resolution.Height;
+                double reducedTop = reducedAreaCenter.Y - reducedHeight / 2;
 
                 using (var image = SalMicroscope.Imaging.GrabImage(Rendario.Common.Metadata.BeamType.Electron, new ImageGrabSettings(new ScanResolution(resolution.Width, resolution.Height),
                                                                                                      new Time(dwellTime.TotalMilliseconds, SIPrefix.Milli),
                                                                                                      1, DciStrategy.CorrectEveryTime,
                                                                                                      new System.Windows.Rect(
-                                                                                                         new System.Windows.Point(XPos, YPos),
-                                                                                                         new System.Windows.Size(XRes, YRes)),
+                                                                                                         new System.Windows.Point(reducedLeft, reducedTop),
+                                                                                                         new System.Windows.Size(reducedWidth, reducedHeight)),
                                                                                                      System.Windows.Rect.Empty,
                                                                                                      false
                                                                      )))
@@ -1664,8 +1664,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
                         beam.ScanRotation.TargetValueChanged += (o, e) => OnSalScanRotationAngleChanged(beamType);
 
-                        Limits<Angle> saLimits = beam.ScanRotation.LogicalLimits;
-                        scanRotationLogicalLimitsCache.Add(beamType, new Limits<Angle>(new Angle(saLimits.Min, AngleUnit.Unknown), new Angle(saLimits.Max, AngleUnit.Unknown)));
+                        Limits<Angle> salLimits = beam.ScanRotation.LogicalLimits;
+                        scanRotationLogicalLimitsCache.Add(beamType, new Limits<Angle>(new Angle(salLimits.Min, AngleUnit.Unknown), new Angle(salLimits.Max, AngleUnit.Unknown)));
                         beam.ScanRotation.LogicalLimitsChanged += (o, e) => OnScanRotationLimitsChanged(beamType, e.Data);
                     }
 
@@ -1719,16 +1719,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     #region HighVoltage
 
                     // will use Landing Energy (LE) if this exists
-                    IBeamDeceleration ibeam = beam as Rendario.Applications.SAL.Beams.IBeamDeceleration;
+                    IBeamDeceleration decelerationBeam = beam as Rendario.Applications.SAL.Beams.IBeamDeceleration;
                     // Beam deceleration landing energy takes precedence over high voltage for
                     // change notifications, matching GetBeamHighVoltage and SetBeamHighVoltage.
-                    if (ibeam != null && ibeam.IsAvailable && ibeam.LandingEnergy.IsAvailable)
+                    if (decelerationBeam != null && decelerationBeam.IsAvailable && decelerationBeam.LandingEnergy.IsAvailable)
                     {
-                        ibeam.LandingEnergy.ActualValueChanged += (o, e) => HighVoltageChanges?.Invoke(this,
+                        decelerationBeam.LandingEnergy.ActualValueChanged += (o, e) => HighVoltageChanges?.Invoke(this,
                                                                                                                   new BeamPropertyChangedEventArgs
                                                                                                                       <Voltage>(beamType, e.Data));
 
-                        ibeam.LandingEnergy.LogicalLimitsChanged += (o, e) => HighVoltageLimitsChanged?.Invoke(this,
+                        decelerationBeam.LandingEnergy.LogicalLimitsChanged += (o, e) => HighVoltageLimitsChanged?.Invoke(this,
                                                                                                                          new LimitsChangeEventArgs
                                                                                                                              <Voltage>(beamType, e.Data));
                     }
@@ -1876,35 +1876,35 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
         }
 
-        private void OnScanRotationControllableChanged(Rendario.Common.Metadata.BeamType beamType, bool isControlable)
+        private void OnScanRotationControllableChanged(Rendario.Common.Metadata.BeamType beamType, bool isControllable)
         {
             if (scanRotationControllableCache.ContainsKey(beamType))
             {
-                scanRotationControllableCache[beamType] = isControlable;
+                scanRotationControllableCache[beamType] = isControllable;
             }
             else
             {
-                scanRotationControllableCache.Add(beamType, isControlable);
+                scanRotationControllableCache.Add(beamType, isControllable);
             }
 
             if (beamType == CurrentBeamType)
             {
-                CanSetScanRotation = isControlable;
+                CanSetScanRotation = isControllable;
             }
         }
 
-        private void OnScanResolutionChanged(Rendario.Common.Metadata.BeamType beamType, ScanResolution newScanResultion)
+        private void OnScanResolutionChanged(Rendario.Common.Metadata.BeamType beamType, ScanResolution newScanResolution)
         {
             if (!scanResolutionCache.ContainsKey(beamType))
             {
-                scanResolutionCache.Add(beamType, newScanResultion);
+                scanResolutionCache.Add(beamType, newScanResolution);
             }
             else
             {
-                scanResolutionCache[beamType] = newScanResultion;
+                scanResolutionCache[beamType] = newScanResolution;
             }
 
-            ScanResolutionChanged?.Invoke(this, new BeamPropertyChangedEventArgs<ScanResolution>(beamType, newScanResultion));
+            ScanResolutionChanged?.Invoke(this, new BeamPropertyChangedEventArgs<ScanResolution>(beamType, newScanResolution));
         }
 
         /// <summary>
@@ -2021,10 +2021,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             try
             {
                 return
-                SalMicroscope.Beams[beamType].GetBeamCurrents(highVoltage).Select(current => ((Quantity)current).Value)
-                             .
-                                   ToList
-                                   ();
+                SalMicroscope.Beams[beamType].GetBeamCurrents(highVoltage).Select(current => ((Quantity)current).Value).ToList();
             }
             catch (Rendario.Applications.SAL.Beams.SALBeamsException exception) when (exception.InnerException != null &&
                 (exception.InnerException is Rendario.Applications.SAL.Beams.SALBeamsException) &&
@@ -2123,7 +2120,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 else
                 {
-                    Log.Info(this, $"Ignoring optical settling time.");
+                    Log.Info(this, "Ignoring optical settling time.");
                 }
                 Log.Info(this, "Working distance set successfully");
 
@@ -2139,8 +2136,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             ThrowIfBeamNotAvailable(beamType);
 
-            Limits<Length> saLimits = SalMicroscope.Beams[beamType].WorkingDistance.LogicalLimits;
-            return new Limits<Length>(new Length(saLimits.Min), new Length(saLimits.Max));
+            Limits<Length> salLimits = SalMicroscope.Beams[beamType].WorkingDistance.LogicalLimits;
+            return new Limits<Length>(new Length(salLimits.Min), new Length(salLimits.Max));
         }
 
         /// <summary>
@@ -2173,8 +2170,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             ThrowIfBeamNotAvailable(beamType);
 
-            var faLimits = SalMicroscope.Beams[beamType].HorizontalFieldWidth.LogicalLimits;
-            return new Limits<Length>(new Length(faLimits.Min), new Length(faLimits.Max));
+            var limits = SalMicroscope.Beams[beamType].HorizontalFieldWidth.LogicalLimits;
+            return new Limits<Length>(new Length(limits.Min), new Length(limits.Max));
         }
 
         public double GetBeamCurrent(Rendario.Common.Metadata.BeamType beamType)
@@ -2192,12 +2189,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             try
             {
-                Rendario.Applications.SAL.Beams.IBeamDeceleration ibeam = SalMicroscope.Beams[beamType] as Rendario.Applications.SAL.Beams.IBeamDeceleration;
-                if (ibeam != null
-                    && ibeam.IsAvailable
-                    && ibeam.LandingEnergy.IsAvailable)
+                Rendario.Applications.SAL.Beams.IBeamDeceleration decelerationBeam = SalMicroscope.Beams[beamType] as Rendario.Applications.SAL.Beams.IBeamDeceleration;
+                if (decelerationBeam != null
+                    && decelerationBeam.IsAvailable
+                    && decelerationBeam.LandingEnergy.IsAvailable)
                 {
-                    beamHighVoltage = ibeam.LandingEnergy.TargetValue;
+                    beamHighVoltage = decelerationBeam.LandingEnergy.TargetValue;
                     return beamHighVoltage.Value;
                 }
 
@@ -2227,17 +2224,17 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
         }
 
-        public void SetBeamCurrent(Rendario.Common.Metadata.BeamType beamType, double BeamCurrent_A)
+        public void SetBeamCurrent(Rendario.Common.Metadata.BeamType beamType, double beamCurrent_A)
         {
-            Log.Info(this, String.Format("Setting {0} beam current to {1} A", beamType, BeamCurrent_A));
+            Log.Info(this, String.Format("Setting {0} beam current to {1} A", beamType, beamCurrent_A));
 
             if (beamType == Rendario.Common.Metadata.BeamType.Electron && IsVolumeScope)
             {
-                SetElectronBeamCurrentViaSpot(BeamCurrent_A);
+                SetElectronBeamCurrentViaSpot(beamCurrent_A);
             }
             else
             {
-                SalMicroscope.Beams[beamType].BeamCurrent.TargetValue = new Current(BeamCurrent_A);
+                SalMicroscope.Beams[beamType].BeamCurrent.TargetValue = new Current(beamCurrent_A);
             }
         }
 
@@ -2262,7 +2259,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
                 double min = SalMicroscope.Beams.ElectronBeam.BeamSpot.LogicalLimits.Min;
                 double max = SalMicroscope.Beams.ElectronBeam.BeamSpot.LogicalLimits.Max;
-                int iteratonCount = 1;
+                int iterationCount = 1;
 
                 while (true)
                 {
@@ -2277,7 +2274,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         bestDeltaPick = new Tuple<double, Current>(beamSpot, currentBeamCurrent);
                     }
 
-                    if (RangeComparer.Compare(currentBeamCurrent.Value, targetBeamCurrent.Value) == 0 || iteratonCount == 10)
+                    if (RangeComparer.Compare(currentBeamCurrent.Value, targetBeamCurrent.Value) == 0 || iterationCount == 10)
                     {
                         beamSpotValue = bestDeltaPick.Item1;
                         break;
@@ -2292,7 +2289,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         max = beamSpot;
                     }
 
-                    iteratonCount++;
+                    iterationCount++;
                 }
             }
             catch (Exception ex)
@@ -2324,7 +2321,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             double min = beam.BeamSpot.LogicalLimits.Min;
             double max = beam.BeamSpot.LogicalLimits.Max;
-            int iteratonCount = 1;
+            int iterationCount = 1;
 
             while (true)
             {
@@ -2333,11 +2330,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // Exact equality rarely holds for doubles, so the usual exit is the 12-iteration
                 // cap. The result is then within (max − min)/4096 of the crossing, assuming the
                 // current rises with the spot.
-                if (currentBeamCurrent.Value == targetBeamCurrentValue || iteratonCount == 12)
+                if (currentBeamCurrent.Value == targetBeamCurrentValue || iterationCount == 12)
                 {
-                    double beamSpotValue = beamSpot;
                     sw.Stop();
-                    return beamSpotValue;
+                    return beamSpot;
                 }
 
                 if (targetBeamCurrentValue > currentBeamCurrent.Value)
@@ -2349,7 +2345,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     max = beamSpot;
                 }
 
-                iteratonCount++;
+                iterationCount++;
             }
         }
 
@@ -2428,19 +2424,19 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // as long as they get what they want - a given HV for the primary beam
                 if (SalMicroscope.Beams[beamType] is IBeamDeceleration)
                 {
-                    IBeamDeceleration temp = SalMicroscope.Beams[beamType] as IBeamDeceleration;
+                    IBeamDeceleration decelerationBeam = SalMicroscope.Beams[beamType] as IBeamDeceleration;
 
-                    if (temp.IsAvailable)
+                    if (decelerationBeam.IsAvailable)
                     {
                         try
                         {
-                            if (temp.LandingEnergy.IsAvailable)
+                            if (decelerationBeam.LandingEnergy.IsAvailable)
                             {
-                                if (!Utils.DoublesAreCloseEnough(temp.LandingEnergy.TargetValue.Value, beamHighVoltage.Value))
+                                if (!Utils.DoublesAreCloseEnough(decelerationBeam.LandingEnergy.TargetValue.Value, beamHighVoltage.Value))
                                 {
                                     try
                                     {
-                                        temp.LandingEnergy.TargetValue = beamHighVoltage;
+                                        decelerationBeam.LandingEnergy.TargetValue = beamHighVoltage;
                                         // Fixed 2 s wait after a landing-energy change, in
                                         // addition to the optical slicing delay below.
                                         Thread.Sleep(2000); //SPL-12305                                        
@@ -2589,10 +2585,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public void TurnElectronBeamDeceleration(bool on) 
         {
             // An electron beam without deceleration gives null and is left alone.
-            IBeamDeceleration IBD = SalMicroscope.Beams.ElectronBeam as IBeamDeceleration;
-            if (IBD != null && IBD.IsAvailable)
+            IBeamDeceleration decelerationBeam = SalMicroscope.Beams.ElectronBeam as IBeamDeceleration;
+            if (decelerationBeam != null && decelerationBeam.IsAvailable)
             {
-                IBD.BeamDecelerationEnabled.TargetValue = on;
+                decelerationBeam.BeamDecelerationEnabled.TargetValue = on;
             }
         }
 
@@ -2634,12 +2630,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             ThrowIfBeamNotAvailable(beamType);
 
-            Rendario.Applications.SAL.Beams.IBeamDeceleration ibeam = SalMicroscope.Beams[beamType] as Rendario.Applications.SAL.Beams.IBeamDeceleration;
-            if (ibeam != null
-                && ibeam.IsAvailable
-                && ibeam.LandingEnergy.IsAvailable)
+            Rendario.Applications.SAL.Beams.IBeamDeceleration decelerationBeam = SalMicroscope.Beams[beamType] as Rendario.Applications.SAL.Beams.IBeamDeceleration;
+            if (decelerationBeam != null
+                && decelerationBeam.IsAvailable
+                && decelerationBeam.LandingEnergy.IsAvailable)
             {
-                return ibeam.LandingEnergy.LogicalLimits;
+                return decelerationBeam.LandingEnergy.LogicalLimits;
             }
 
             return SalMicroscope.Beams[beamType].HighVoltage.LogicalLimits;

@@ -85,7 +85,7 @@ namespace Plugin.SEM.Interfaces
         ScanResolution FindNearestResolution(ScanResolution tileResolution, BeamType beamType);
         Limits<Length> GetHfwLimits(BeamType beamType);
         void SetScanRotationDeg(BeamType beamType, double degrees);
-        void SetBeamCurrent(BeamType beamType, double BeamCurrent_A);
+        void SetBeamCurrent(BeamType beamType, double beamCurrent_A);
         void SetElectronOpticalUsecase(BeamMode mode);
         bool IsBeamOn(BeamType beamType);
         void TurnBeam(BeamType beamType, bool on);
