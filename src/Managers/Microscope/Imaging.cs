@@ -81,8 +81,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 			this.ThrowIfBeamNotAvailable(beamType);
 			try
 			{
-				var val = this.salMicroscope.Imaging.DetectorManager.AvailableDetectorTypes(beamType);
-				return val;
+				return this.salMicroscope.Imaging.DetectorManager.AvailableDetectorTypes(beamType);
 			}
 			catch (Exception e)
 			{
@@ -91,8 +90,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 				Log.Error(this, "Cannot get available detector types; using GetAvailableDetectorTypesActively() instead.", e);
 				try
 				{
-					IList<DetectorType> list = this.GetAvailableDetectorTypesActively(beamType);
-					return list;
+					return this.GetAvailableDetectorTypesActively(beamType);
 				}
 				catch (Exception e1)
 				{
@@ -105,24 +103,20 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 
 		public IList<DetectorType> GetAvailableDetectorTypesActively(BeamType beamType)
 		{
-			var val = this.GetAvailableDetectorsActively(beamType).Select(x => x.DetType).ToList();
-			return val;
+			return this.GetAvailableDetectorsActively(beamType).Select(x => x.DetType).ToList();
 		}
 
 		private IList<Detector> GetAvailableDetectorsActively(BeamType beamType)
 		{
-			var val = salMicroscope.Imaging.DetectorManager.AvailableDetectors(beamType);
-			return val;
+			return salMicroscope.Imaging.DetectorManager.AvailableDetectors(beamType);
 		}
 
 		public IEnumerable<Detector> GetAvailableDetectors(BeamType beamType, JobType jobType, int quadIndex)
 		{
 			// EDT detectors are excluded only for tileset jobs, and only when the instrument
 			// setting does not allow them.
-			var edtAvail = jobType != JobType.Bulk || semAppSettingsService.Settings.Instrument.IsEdtAvailableInSbfi;
-			var val = DetectorHelper.GetSEMDetectors(true, microscopeManager, beamType, edtAvail, quadIndex);
-
-			return val;
+			var edtAvailable = jobType != JobType.Bulk || semAppSettingsService.Settings.Instrument.IsEdtAvailableInSbfi;
+			return DetectorHelper.GetSEMDetectors(true, microscopeManager, beamType, edtAvailable, quadIndex);
 		}
 
 		public Detector GetDetectorSettings(BeamType beamType, int quad)
@@ -136,28 +130,27 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 		{
 			ThrowIfBeamNotAvailable(beamType);
 
-			int q;
+			int quad;
 			// Without a quad, the electron beam uses quad 1 and the ion beam uses quad 2. Any
 			// other beam throws.
 			switch (beamType)
 			{
 				case BeamType.Electron:
-					q = 1;
+					quad = 1;
 					break;
 				case BeamType.Ion:
-					q = 2;
+					quad = 2;
 					break;
 				default:
 					throw new NotImplementedException("Not implemented for beamtype: " + beamType.ToString());
 			}
 
-			return salMicroscope.Imaging.DetectorManager.GetAttachedDetector(beamType, q);
+			return salMicroscope.Imaging.DetectorManager.GetAttachedDetector(beamType, quad);
 		}
 
 		public ImageDataSourceState GetImageDataSourceState(BeamType beamType)
 		{
-			var val = this.salMicroscope.Imaging.ImageDataSourceManager.GetDefaultImageDataSource(beamType).GetState();
-			return val;
+			return this.salMicroscope.Imaging.ImageDataSourceManager.GetDefaultImageDataSource(beamType).GetState();
 		}
 
 		public void CreateSettings(AqSetting desiredSettings, BeamType beamType, int energyIndex, out AqSetting acqSettings, out ImageGrabSettings grabSettings)
@@ -343,11 +336,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 				// is added.
 				rYSize = (resY + 0.5) / resFullY;
 
-				double xo2 = 0;
-				double yo2 = 0;
+				double left = 0;
+				double top = 0;
 
-				xo2 += x0;
-				yo2 += y0;
+				left += x0;
+				top += y0;
 
 				// The size is turned into the far corner by adding the offset, which keeps the
 				// region centred on the frame.
@@ -356,14 +349,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 
 				// Clamping keeps all four coordinates inside the frame when the offset is negative
 				// or the corner goes past 1.
-				xo2 = Clamp01(xo2);
-				yo2 = Clamp01(yo2);
+				left = Clamp01(left);
+				top = Clamp01(top);
 				rXSize = Clamp01(rXSize);
 				rYSize = Clamp01(rYSize);
 
 				// This Rect overload takes two corner points, so the second point is the
 				// bottom-right corner in [0..1] frame coordinates, not a width and height.
-				grabSettings.ReducedAreaRegion = new Rect(new System.Windows.Point(xo2, yo2), new System.Windows.Point(rXSize, rYSize));
+				grabSettings.ReducedAreaRegion = new Rect(new System.Windows.Point(left, top), new System.Windows.Point(rXSize, rYSize));
 			}
 
 			acqSettings.HFV = hfwOfFullFrame;
@@ -406,10 +399,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 
 		public bool CanApplyScanInterlacing(Pair<int> resolution, double dwellTime)
 		{
-			const double factorMagicNumber = 1.0 / 6.0;
+			const double maxPixelsTimesDwell = 1.0 / 6.0;
 			// Interlacing is refused once pixel count times dwell reaches 1/6 in the units of
 			// dwellTime. For example, 1024 x 768 x 1e-6 = 0.786, so interlacing is refused.
-			if (resolution.X*resolution.Y*dwellTime >= factorMagicNumber)
+			if (resolution.X*resolution.Y*dwellTime >= maxPixelsTimesDwell)
 			{
 				return false;
 			}
@@ -461,8 +454,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 
 			int bestClosestResolution = Int32.MaxValue;
 
-			bool onlyStandardResolutions = false;
-			foreach (ScanResolution r in this.acquisition.GetAvailableResolutions(beamType, onlyStandardResolutions))
+			bool isMea = false;
+			foreach (ScanResolution r in this.acquisition.GetAvailableResolutions(beamType, isMea))
 			{
 				// only bigger resolutions are taken!
 				if (resx > r.Width || resy > r.Height)
@@ -791,16 +784,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Managers.Microscope
 
 		private void FixImageSizeToRequested(ref AdornedImage image, int targetWidth, int targetHeight)
 		{
-			int w = image.Image.Descriptor.Width;
-			int h = image.Image.Descriptor.Height;
+			int width = image.Image.Descriptor.Width;
+			int height = image.Image.Descriptor.Height;
 
-			if (targetWidth != w || targetHeight != h)
+			if (targetWidth != width || targetHeight != height)
 			{
 				// copy it to smaller
 				using (var ripl = new RIPL())
 				{
-					var encropped = ripl.Conversions.Copy(image.Image, new Rectangle(0, 0, targetWidth, targetHeight));
-					image = new AdornedImage(encropped, image.Context, image.Metadata, image.ContextAsString);
+					var cropped = ripl.Conversions.Copy(image.Image, new Rectangle(0, 0, targetWidth, targetHeight));
+					image = new AdornedImage(cropped, image.Context, image.Metadata, image.ContextAsString);
 				}
 			}
 		}
