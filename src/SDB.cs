@@ -56,10 +56,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 					Rendario.Applications.SAL.Microscope.Config = Rendario.Applications.SAL.Infrastructure.SALConfiguration.CreateFromXMLFile(Path.Combine(location, SalConfigPath));
 					try
 					{
-						string sPathSAL = Path.Combine(location, MapsSalConfigPath);
-						System.Xml.XmlDocument xmlDoc2 = new System.Xml.XmlDocument();
-						xmlDoc2.Load(sPathSAL);
-						Rendario.Applications.SAL.Microscope.Config.Deserialize(xmlDoc2.DocumentElement);
+						string mapsConfigPath = Path.Combine(location, MapsSalConfigPath);
+						System.Xml.XmlDocument mapsConfig = new System.Xml.XmlDocument();
+						mapsConfig.Load(mapsConfigPath);
+						Rendario.Applications.SAL.Microscope.Config.Deserialize(mapsConfig.DocumentElement);
 					}
 					catch (Exception exp)
 					{

@@ -21,23 +21,22 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// <summary>
         /// Returns an empty list, never null, when beam mode control is unavailable.
         /// </summary>
-        public static IList<IBeamModeDescription> GetAvailableSemBeamModes(IMicroscope SalMicroscope)
+        public static IList<IBeamModeDescription> GetAvailableSemBeamModes(IMicroscope salMicroscope)
         {
             var result = new List<IBeamModeDescription>();
-            if (!SalMicroscope.Beams.ElectronBeam.BeamModeControl.IsAvailable)
+            if (!salMicroscope.Beams.ElectronBeam.BeamModeControl.IsAvailable)
             {
                 return result;
             }
 
-            foreach (var currentMode in SalMicroscope.Beams.ElectronBeam.BeamModeControl.AllowedModes)
+            foreach (var currentMode in salMicroscope.Beams.ElectronBeam.BeamModeControl.AllowedModes)
             {
                 // Every allowed mode passes this filter, so the result lists all allowed modes in
                 // the microscope's order.
                 var supportedMode = FilterSupportedMode(currentMode);
                 if (supportedMode != null)
                 {
-                    var supportedModeDescr = new BeamModeDescription(currentMode.UserString, supportedMode.BeamMode);
-                    result.Add(supportedModeDescr);
+                    result.Add(new BeamModeDescription(currentMode.UserString, supportedMode.BeamMode));
                 }
             }
 
@@ -47,14 +46,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// <summary>
         /// Returns null when beam mode control is unavailable.
         /// </summary>
-        public static IBeamModeDescription GetCurrentBeamMode(IMicroscope SalMicroscope)
+        public static IBeamModeDescription GetCurrentBeamMode(IMicroscope salMicroscope)
         {
-            if (!SalMicroscope.Beams.ElectronBeam.BeamModeControl.IsAvailable)
+            if (!salMicroscope.Beams.ElectronBeam.BeamModeControl.IsAvailable)
             {
                 return null;
             }
 
-            var salBeamMode = SalMicroscope.Beams.ElectronBeam.BeamModeControl.CurrentMode;
+            var salBeamMode = salMicroscope.Beams.ElectronBeam.BeamModeControl.CurrentMode;
             BeamModeDescription result = null;
             var mode = FilterSupportedMode(salBeamMode);
             if (mode != null)

@@ -47,12 +47,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 double currentEnergy = microscopeManager.GetBeamHighVoltage(parameters.BeamType);
                 // Energy levels are matched by near equality, since voltages compared as doubles
                 // rarely match exactly.
-                var mea = parameters.MeaSettings.EnergyLevels.FirstOrDefault(x => x.BeamHighVoltage.RawValue.DoublesAreCloseEnough(currentEnergy));
-                if (mea != null)
+                var energyLevel = parameters.MeaSettings.EnergyLevels.FirstOrDefault(x => x.BeamHighVoltage.RawValue.DoublesAreCloseEnough(currentEnergy));
+                if (energyLevel != null)
                 {
-                   if (mea.SemMeaEnergyLevelOptics.PositionShift != null)
+                   if (energyLevel.SemMeaEnergyLevelOptics.PositionShift != null)
                    {
-                       var shift = mea.SemMeaEnergyLevelOptics.PositionShift;
+                       var shift = energyLevel.SemMeaEnergyLevelOptics.PositionShift;
                        // The shift components are taken as metres.
                        microscopeManager.Stage.SetUIPositionCorrections(new Length(shift.X, Length.LengthUnit.Meter), new Length(shift.Y, Length.LengthUnit.Meter));
                    }

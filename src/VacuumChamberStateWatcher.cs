@@ -17,7 +17,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         readonly ISemMicroscopeManager microscopeManager;
         object lockobject = new object();
-        Rendario.Applications.SAL.IMicroscope Microscope;
+        Rendario.Applications.SAL.IMicroscope microscope;
         ChamberPumpingStateHolder currentState;
         Rendario.Applications.SAL.Vacuum.IVacuumCompartment chamber;
         /// <summary>
@@ -29,7 +29,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public VacuumChamberStateWatcher(ISemMicroscopeManager microscopeManager)
         {
             this.microscopeManager = microscopeManager;
-            Microscope = microscopeManager.SalMicroscope;
+            microscope = microscopeManager.SalMicroscope;
             RegisterVacuumEvents();
         }
 
@@ -60,14 +60,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             if (!SDB.IsMicroscopeAvailable())
                 return;
-            if (Microscope.Vacuum.Chamber.VacuumMode.IsAvailable)
+            if (microscope.Vacuum.Chamber.VacuumMode.IsAvailable)
             {
-                Microscope.Vacuum.Chamber.VacuumMode.ActualValueChanged += (a, c) => RefreshState();
-                Microscope.Vacuum.Chamber.VacuumMode.TargetValueChanged += VacuumMode_TargetValueChanged;
+                microscope.Vacuum.Chamber.VacuumMode.ActualValueChanged += (a, c) => RefreshState();
+                microscope.Vacuum.Chamber.VacuumMode.TargetValueChanged += VacuumMode_TargetValueChanged;
             }
             // First throws if no compartment is named "Chamber", so construction fails on such a
             // microscope.
-            chamber = Microscope.Vacuum.Compartments.Compartments.First((c) => c.Name == "Chamber");
+            chamber = microscope.Vacuum.Compartments.Compartments.First((c) => c.Name == "Chamber");
             chamber.State.ActualValueChanged += (a,c)=> RefreshState();
             // Captures the initial state without raising an event, so subscribers only hear of
             // later changes.
@@ -76,7 +76,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private void VacuumMode_TargetValueChanged(object sender, Rendario.EventArgs<VacuumMode> e)
         {
-            RefreshVacumModeTargetValue();
+            RefreshVacuumModeTargetValue();
         }
 
         /// <summary>
@@ -87,19 +87,19 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             if (!SDB.IsMicroscopeAvailable())
                 return;
-            var newstate = new ChamberPumpingStateHolder()
+            var newState = new ChamberPumpingStateHolder()
             {
                 state = chamber.State.ActualValue,
-                chamberMode = Microscope.Vacuum.Chamber.VacuumMode.IsAvailable ? Microscope.Vacuum.Chamber.VacuumMode.ActualValue : VacuumMode.Nmv /* VMC-17053 */
+                chamberMode = microscope.Vacuum.Chamber.VacuumMode.IsAvailable ? microscope.Vacuum.Chamber.VacuumMode.ActualValue : VacuumMode.Nmv /* VMC-17053 */
             };
-            string currentstateInfo = GetCurrentStateInfo();
-            string newStateInfo = newstate.StateInfo();
+            string currentStateInfo = GetCurrentStateInfo();
+            string newStateInfo = newState.StateInfo();
 
             // The stored state is updated even when no event is raised, so an "unknown" reading
             // becomes the baseline for the next comparison.
-            if (newStateInfo != currentstateInfo)
+            if (newStateInfo != currentStateInfo)
             {
-                currentState = newstate;
+                currentState = newState;
 
                 //do not send event when now microscope is off and prev is on, otherwise infinite loop of events can happen
                 if (newStateInfo != "unknown")
@@ -112,18 +112,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
         }
 
-        public void RefreshVacumModeTargetValue()
+        public void RefreshVacuumModeTargetValue()
         {
             if (!SDB.IsMicroscopeAvailable())
                 return;
 
-            var TargetValue = Microscope.Vacuum.Chamber.VacuumMode.TargetValue;
+            var targetValue = microscope.Vacuum.Chamber.VacuumMode.TargetValue;
 
             // Only a differing target is stored and announced; repeated identical targets raise
             // nothing.
-            if (TargetValue != currentVacuumMode)
+            if (targetValue != currentVacuumMode)
             {
-                currentVacuumMode = TargetValue;
+                currentVacuumMode = targetValue;
                 VacuumModeTargetValueChanged?.Invoke(this, currentVacuumMode);
             }
         }
