@@ -37,10 +37,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// <summary>
         /// Maps a remote method name to its state: 1 once it has been checked, -1 once a call to it
         /// has thrown. Only NotifyApplicationStateChange and NotifyAllPossibleApplicationStates are
-        /// checked before calling; the slicer lock methods are marked here but not checked. Access
-        /// is not synchronized, and it is reached from thread-pool tasks.
+        /// checked before calling; the slicer lock methods are marked here but not checked. It is a
+        /// concurrent map, as it is reached from thread-pool tasks.
         /// </summary>
-        private   System.Collections.Concurrent.ConcurrentDictionary<string, int> Methods_failures = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
+        private   System.Collections.Concurrent.ConcurrentDictionary<string, int> methodStates = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
 
         #region  Constructors
 
@@ -56,7 +56,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             this.xtuiApiClient = xtuiApiClient;
             // All subscriptions are made here and never removed, so this instance stays alive as
             // long as the client and the application service do.
-            this.xtuiApiClient.AvailabilityChanged                += Xtuiapiclient_AvailabilityChanged;
+            this.xtuiApiClient.AvailabilityChanged                += XtuiApiClient_AvailabilityChanged;
             this.xtuiApiClient.ColumnPresetChanged                += Callbacks_ColumnPresetChanged;
             this.xtuiApiClient.PolishingUsecaseParametersChanged  += Callbacks_PolishingUsecaseParametersChanged;
             this.xtuiApiClient.PolishingUsecaseStateChanged       += Callbacks_PolishingUsecaseStateChanged;
@@ -82,7 +82,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// <summary>
         /// Handler for when avaliability of the service changes (for example starts up or shuts down).
         /// </summary>
-        void Xtuiapiclient_AvailabilityChanged(object sender, AvailabilityEventArgs e)
+        void XtuiApiClient_AvailabilityChanged(object sender, AvailabilityEventArgs e)
         {
             try
             {
@@ -173,14 +173,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 if (settings == null || settings.PolishingParameters == null)
                     return;
 
-                PolishingUsecaseParameters upd = e.PolishingUsecaseParameters;
-                IPolishingParameters state = settings.PolishingParameters;
+                PolishingUsecaseParameters received = e.PolishingUsecaseParameters;
+                IPolishingParameters polishingParameters = settings.PolishingParameters;
 
-                state.CuttingVelocity = upd.CuttingVelocity;
-                state.NumberOfSlices = upd.NumberOfSlices;
-                state.SliceThickness = upd.SliceThickness;
-                state.TakeImage = upd.TakeImage;
-                state.TakeImageEveryNSlices = upd.TakeImageEveryNSlices;
+                polishingParameters.CuttingVelocity = received.CuttingVelocity;
+                polishingParameters.NumberOfSlices = received.NumberOfSlices;
+                polishingParameters.SliceThickness = received.SliceThickness;
+                polishingParameters.TakeImage = received.TakeImage;
+                polishingParameters.TakeImageEveryNSlices = received.TakeImageEveryNSlices;
             }
             catch (Exception ex)
             {
@@ -338,13 +338,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 if (!xtuiApiClient.IsAvailable())
                     return;
 
-                SlicerCuttingParameters pars = new SlicerCuttingParameters();
+                SlicerCuttingParameters cuttingParameters = new SlicerCuttingParameters();
                 IVsJobSettings settings = semProjectHelper.SemProjectSettings.VsJobSettings;
-                pars.KnifeBeforeSlice = settings.KnifeBeforeSlice;
-                pars.KnifeAfterSlice = settings.KnifeAfterSlice;
-                pars.KnifeCameraCenter = settings.KnifeCameraCenter;
-                pars.KnifeParkPosition = settings.KnifeParkPosition;
-                xtuiApiClient.SetSlicerCuttingParameters(pars);
+                cuttingParameters.KnifeBeforeSlice = settings.KnifeBeforeSlice;
+                cuttingParameters.KnifeAfterSlice = settings.KnifeAfterSlice;
+                cuttingParameters.KnifeCameraCenter = settings.KnifeCameraCenter;
+                cuttingParameters.KnifeParkPosition = settings.KnifeParkPosition;
+                xtuiApiClient.SetSlicerCuttingParameters(cuttingParameters);
             }).ContinueWith(LogFailure, TaskContinuationOptions.OnlyOnFaulted);
         }
 
@@ -360,12 +360,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 if (!xtuiApiClient.IsAvailable())
                     return;
 
-                SampleSlicingStatus pars = new SampleSlicingStatus();
+                SampleSlicingStatus slicingStatus = new SampleSlicingStatus();
                 IVsJobSettings settings = semProjectHelper.SemProjectSettings.VsJobSettings;
-                pars.PerformedSlices = settings.UserNumberOfSlicesPerformed;
-                pars.LastCuttingPosition = settings.FeedLastCuttingPosition;
-                pars.TotalDepth = settings.UserDepthOfCuts;
-                xtuiApiClient.SetSampleSlicingStatus(pars);
+                slicingStatus.PerformedSlices = settings.UserNumberOfSlicesPerformed;
+                slicingStatus.LastCuttingPosition = settings.FeedLastCuttingPosition;
+                slicingStatus.TotalDepth = settings.UserDepthOfCuts;
+                xtuiApiClient.SetSampleSlicingStatus(slicingStatus);
             }).ContinueWith(LogFailure, TaskContinuationOptions.OnlyOnFaulted);
         }
 
@@ -381,12 +381,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     return;
 
                 PolishingUsecaseParameters values = new PolishingUsecaseParameters();
-                IPolishingParameters polParams = semProjectHelper.SemProjectSettings.VsJobSettings.PolishingParameters;
-                values.SliceThickness = polParams.SliceThickness;
-                values.CuttingVelocity = polParams.CuttingVelocity;
-                values.NumberOfSlices = polParams.NumberOfSlices;
-                values.TakeImage = polParams.TakeImage;
-                values.TakeImageEveryNSlices = polParams.TakeImageEveryNSlices;
+                IPolishingParameters polishingParameters = semProjectHelper.SemProjectSettings.VsJobSettings.PolishingParameters;
+                values.SliceThickness = polishingParameters.SliceThickness;
+                values.CuttingVelocity = polishingParameters.CuttingVelocity;
+                values.NumberOfSlices = polishingParameters.NumberOfSlices;
+                values.TakeImage = polishingParameters.TakeImage;
+                values.TakeImageEveryNSlices = polishingParameters.TakeImageEveryNSlices;
                 xtuiApiClient.SetPolishingUsecaseParameters(values);
             }).ContinueWith(LogFailure, TaskContinuationOptions.OnlyOnFaulted);
         }
@@ -412,25 +412,25 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // The three queries run in sequence. If one throws, the settings already copied
                 // stay applied and the later ones are skipped.
                 PolishingUsecaseParameters values = xtuiApiClient.GetPolishingUsecaseParameters();
-                IPolishingParameters pf = settings.PolishingParameters;
-                pf.CuttingVelocity = values.CuttingVelocity;
-                pf.NumberOfSlices = values.NumberOfSlices;
-                pf.SliceThickness = values.SliceThickness;
-                pf.TakeImage = values.TakeImage;
-                pf.TakeImageEveryNSlices = values.TakeImageEveryNSlices;
+                IPolishingParameters polishingParameters = settings.PolishingParameters;
+                polishingParameters.CuttingVelocity = values.CuttingVelocity;
+                polishingParameters.NumberOfSlices = values.NumberOfSlices;
+                polishingParameters.SliceThickness = values.SliceThickness;
+                polishingParameters.TakeImage = values.TakeImage;
+                polishingParameters.TakeImageEveryNSlices = values.TakeImageEveryNSlices;
 
 
-                SampleSlicingStatus sldVals = xtuiApiClient.GetSampleSlicingStatus();
-                settings.FeedLastCuttingPosition = sldVals.LastCuttingPosition;
-                settings.UserNumberOfSlicesPerformed = sldVals.PerformedSlices;
-                settings.UserDepthOfCuts = sldVals.TotalDepth;
+                SampleSlicingStatus slicingStatus = xtuiApiClient.GetSampleSlicingStatus();
+                settings.FeedLastCuttingPosition = slicingStatus.LastCuttingPosition;
+                settings.UserNumberOfSlicesPerformed = slicingStatus.PerformedSlices;
+                settings.UserDepthOfCuts = slicingStatus.TotalDepth;
 
 
-                SlicerCuttingParameters sliceValues = xtuiApiClient.GetSlicerCuttingParameters();
-                settings.KnifeBeforeSlice = sliceValues.KnifeBeforeSlice;
-                settings.KnifeAfterSlice = sliceValues.KnifeAfterSlice;
-                settings.KnifeCameraCenter = sliceValues.KnifeCameraCenter;
-                settings.KnifeParkPosition = sliceValues.KnifeParkPosition;
+                SlicerCuttingParameters cuttingParameters = xtuiApiClient.GetSlicerCuttingParameters();
+                settings.KnifeBeforeSlice = cuttingParameters.KnifeBeforeSlice;
+                settings.KnifeAfterSlice = cuttingParameters.KnifeAfterSlice;
+                settings.KnifeCameraCenter = cuttingParameters.KnifeCameraCenter;
+                settings.KnifeParkPosition = cuttingParameters.KnifeParkPosition;
             }
             catch (Exception e)
             {
@@ -448,20 +448,20 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             LoggingService.Log.Trace(this, "ColumnPresets from XTUI [" + usecase + ", " + beamtype + "]:");
             // A null reply is logged as empty and gives no presets.
-            string res = xtuiApiClient.GetColumnPresets(usecase, beamtype);
-            LoggingService.Log.Trace(this, res ?? "");
-            if (res == null)
+            string presetsXml = xtuiApiClient.GetColumnPresets(usecase, beamtype);
+            LoggingService.Log.Trace(this, presetsXml ?? "");
+            if (presetsXml == null)
                 return null;
             // The returned XML must match the PresetsGroup layout, or Deserialize throws to the
             // caller.
-            XmlSerializer ser = new XmlSerializer(typeof(PresetsGroup));
-            PresetsGroup mySer;
-            using (var myReader = new StringReader(res))
+            XmlSerializer serializer = new XmlSerializer(typeof(PresetsGroup));
+            PresetsGroup presets;
+            using (var reader = new StringReader(presetsXml))
             {
-                mySer = (PresetsGroup)ser.Deserialize(myReader);
-                myReader.Close();
+                presets = (PresetsGroup)serializer.Deserialize(reader);
+                reader.Close();
             }
-            return mySer;
+            return presets;
         }
 
         /// <summary>
@@ -493,11 +493,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 Task.Run(() =>
                 {
                     LoggingService.Log.Trace(this, string.Format("SENDING-TO-XTUI ---> ShowUserGuidance ('{0}', {1})", userGuidance, page));
-                    OperationResult opres = xtuiApiClient.ShowUserGuidance(userGuidance, page);
+                    OperationResult result = xtuiApiClient.ShowUserGuidance(userGuidance, page);
                     // A failed result is logged as warnings only; the caller never sees it.
-                    if (!opres.Result && opres.Issues != null)
+                    if (!result.Result && result.Issues != null)
                     {
-                        foreach (OperationIssue issue in opres.Issues)
+                        foreach (OperationIssue issue in result.Issues)
                             LoggingService.Log.Warning(this, issue.Message);
                     }
                 }).ContinueWith(LogFailure, TaskContinuationOptions.OnlyOnFaulted);
@@ -594,7 +594,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             
             try
             {
-                LoggingService.Log.Trace(this, string.Format("SENDING-TO-XTUI ---> LockSlicerControls()"));
+                LoggingService.Log.Trace(this, "SENDING-TO-XTUI ---> LockSlicerControls()");
                 xtuiApiClient.LockSlicerControls();
             }
             catch (Exception ex)
@@ -615,7 +615,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             try
             {
-                LoggingService.Log.Trace(this, string.Format("SENDING-TO-XTUI ---> UnLockSlicerControls()"));
+                LoggingService.Log.Trace(this, "SENDING-TO-XTUI ---> UnLockSlicerControls()");
                 xtuiApiClient.UnlockSlicerControls();
             }
             catch (Exception ex)
@@ -643,9 +643,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // The first query for a name records it and allows the call. Nothing removes an entry,
             // so a method that failed once stays blocked for the life of this instance, even after
             // the connection comes back.
-            if (!Methods_failures.TryGetValue(name, out int val))
+            if (!methodStates.TryGetValue(name, out int val))
             {
-                Methods_failures.TryAdd(name, 1);
+                methodStates.TryAdd(name, 1);
                 return true;
             }
             else
@@ -661,7 +661,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             // Overwrites or creates the entry, so this works whether or not MethodIsOk has seen
             // the name before.
-            Methods_failures[name] = -1;
+            methodStates[name] = -1;
             LoggingService.Log.Error(this, "Method '" + name + "' is failing, i'll not call it again. (probably version on XTUI has older APP_INTERFACES baseline)");
         }
     }
