@@ -24,7 +24,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// <summary>
         /// The version is stored but not used in building the tables.
         /// </summary>
-        readonly int xt;
+        readonly int instrumentServerMajorVersion;
 
         //===================================================================================================================
         //=========                                     DETECTOR TYPES TRANSLATORS                                  =========
@@ -64,8 +64,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             // Lookup is case-insensitive because the table keys were upper-cased; a null argument
             // throws NullReferenceException.
-            string newXtDetectorType = xtDetectorType.ToUpper();
-            if (!detType_XT_SAL.TryGetValue(newXtDetectorType, out var salDetectorType))
+            string upperXtDetectorType = xtDetectorType.ToUpper();
+            if (!detType_XT_SAL.TryGetValue(upperXtDetectorType, out var salDetectorType))
             {
                 // XT names that are not recognized fall back to DetectorType.None, not to an
                 // error.
@@ -88,9 +88,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public DetectorMode ConvertDetectorMode_XTToSAL(String xtDetectorMode)
         {
             // Upper-cased to match the reverse table keys; a null argument throws.
-            String xxtDetectorMode = xtDetectorMode.ToUpper();
+            String upperXtDetectorMode = xtDetectorMode.ToUpper();
 
-            if (!detMode_XT_SAL.TryGetValue(xxtDetectorMode, out var salDetectorMode))
+            if (!detMode_XT_SAL.TryGetValue(upperXtDetectorMode, out var salDetectorMode))
             {
                 // XT names that are not recognized fall back to DetectorMode.None.
                 salDetectorMode = DetectorMode.None;
@@ -100,7 +100,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         public DetectorNameTranslator(int instrumentServerMajorVersion)
         {
-            this.xt = instrumentServerMajorVersion;
+            this.instrumentServerMajorVersion = instrumentServerMajorVersion;
             // Both tables are built during construction, so every converter can be used as soon as
             // the constructor returns.
             ConstructDetectorTypesTable();

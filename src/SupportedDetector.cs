@@ -15,17 +15,17 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         public List<DetectorMode> SALDetectorModes { get; private set; }
 
-        private SupportedDetector(DetectorType sALDetectorType, List<DetectorMode> sALDetectorModes)
+        private SupportedDetector(DetectorType salDetectorType, List<DetectorMode> salDetectorModes)
         {
-            this.SALDetectorType = sALDetectorType;
-            this.SALDetectorModes = sALDetectorModes;
+            this.SALDetectorType = salDetectorType;
+            this.SALDetectorModes = salDetectorModes;
         }
 
         /// <summary>
         /// Entry order sets the sort order used by ReorderByImportance, and each mode list must
         /// hold at least one mode, since index 0 is read.
         /// </summary>
-        private static List<SupportedDetector> List =
+        private static List<SupportedDetector> supportedDetectors =
             new List<SupportedDetector>()
             {
                 new SupportedDetector((DetectorType)1, new List<DetectorMode>(){(DetectorMode)3}),
@@ -43,7 +43,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         public static bool IsSupported(DetectorType detectorType)
         {
-            return List.Find(x => x.SALDetectorType == detectorType) != null;
+            return supportedDetectors.Find(x => x.SALDetectorType == detectorType) != null;
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// </summary>
         public static DetectorMode GetValidatedMode(DetectorType detectorType, DetectorMode detectorMode)
         {
-            var supported = List.Find(x => x.SALDetectorType == detectorType);
+            var supported = supportedDetectors.Find(x => x.SALDetectorType == detectorType);
             if (supported.SALDetectorModes.Contains(detectorMode))
             {
                 return detectorMode;
@@ -67,7 +67,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public static DetectorMode GetDefaultSupportedMode(DetectorType detectorType)
         {
             // The type must be in the table; check with IsSupported first.
-            return List.Find(x => x.SALDetectorType == detectorType).SALDetectorModes[0];
+            return supportedDetectors.Find(x => x.SALDetectorType == detectorType).SALDetectorModes[0];
         }
 
         /// <summary>
@@ -77,9 +77,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public static void ReorderByImportance(List<Detector> detectorList)
         {
             var typeToOrder = new Dictionary<DetectorType, int>();
-            for (var i = 0; i < List.Count; i++)
+            for (var i = 0; i < supportedDetectors.Count; i++)
             {
-                typeToOrder[List[i].SALDetectorType] = i;
+                typeToOrder[supportedDetectors[i].SALDetectorType] = i;
             }
 
             // List.Sort is not stable, so detectors of the same type may swap places.

@@ -95,31 +95,31 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.Helpers
             }
 
             // Now let's add all other available detectors defaulting them
-            foreach (DetectorType atype in semMicroscopeManager.Imaging.GetAvailableDetectorTypes(beamType))
+            foreach (DetectorType detectorType in semMicroscopeManager.Imaging.GetAvailableDetectorTypes(beamType))
             {
                 // Only wanted detectors
-                if (!SupportedDetector.IsSupported(atype))
+                if (!SupportedDetector.IsSupported(detectorType))
                     continue;
 
                 // Not already added?
-                if (determinedDetectors.Find(x => x.DetType == atype) != null)
+                if (determinedDetectors.Find(x => x.DetType == detectorType) != null)
                     continue;
 
                 // Allowed (only on request and microscope capable ETH is calculated)
-                if (atype == DetectorType.ETD && !useEdt)
+                if (detectorType == DetectorType.ETD && !useEdt)
                     continue;
 
                 // We add it
-                Detector availDetector = new Detector()
+                Detector availableDetector = new Detector()
                 {
-                    DetType = atype,
-                    Detectormode = SupportedDetector.GetDefaultSupportedMode(atype),
-                    Name = atype.ToString().Replace("_", "-")
+                    DetType = detectorType,
+                    Detectormode = SupportedDetector.GetDefaultSupportedMode(detectorType),
+                    Name = detectorType.ToString().Replace("_", "-")
                 };
 
                 // Added detectors get the default supported mode, not the mode currently set on
                 // the microscope; only the active detector keeps its own mode.
-                determinedDetectors.Add(availDetector);
+                determinedDetectors.Add(availableDetector);
             }
 
             //Reorder if it is desired
