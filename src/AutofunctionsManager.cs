@@ -325,8 +325,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         public void UpdateAFsAccordingToTemplate(IEnumerable<IAutofunctionDefinition> autofunctionsDefinitions, ITileSetTemplate template)
         {
             // The active template's plugin parameters are expected to be SemAcquisitionParameters.
-            var prev = template.PluginParametersObject as SemAcquisitionParameters;
-            UpdateAFsAccordingTo(autofunctionsDefinitions, prev.AutofunctionsDefinitions.ToSafeList(), false);
+            var templateParameters = template.PluginParametersObject as SemAcquisitionParameters;
+            UpdateAFsAccordingTo(autofunctionsDefinitions, templateParameters.AutofunctionsDefinitions.ToSafeList(), false);
         }
 
         private void UpdateAFsAccordingTo(IEnumerable<IAutofunctionDefinition> autofunctionsDefinitions, IEnumerable<IAutofunctionDefinition> oldAutofunctions, bool copyReducedAreas)
@@ -353,11 +353,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // Reduced area properties are found by reflection on the settings type. The
                 // template value is read from the property of the same name, and the existing
                 // location object is updated in place through Set rather than replaced.
-                System.Reflection.PropertyInfo[] PropertyArrayAf = af.Settings.GetType().GetProperties();
+                System.Reflection.PropertyInfo[] properties = af.Settings.GetType().GetProperties();
 
-                var raProps = PropertyArrayAf.Where(x => typeof(IReducedAreaLocation).IsAssignableFrom(x.PropertyType));
+                var reducedAreaProperties = properties.Where(x => typeof(IReducedAreaLocation).IsAssignableFrom(x.PropertyType));
 
-                foreach (System.Reflection.PropertyInfo property in raProps)
+                foreach (System.Reflection.PropertyInfo property in reducedAreaProperties)
                 {
                     IReducedAreaLocation reducedValue = template.Settings.GetType().GetProperty(property.Name).GetValue(template.Settings) as IReducedAreaLocation;
                     (property.GetValue(af.Settings) as IReducedAreaLocation).Set(reducedValue.Left, reducedValue.Top, reducedValue.Right, reducedValue.Bottom);
@@ -397,11 +397,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             if (this.afLibrary == null)
                 return null;
 
-            List<IAutoFunctionDescription> afLibraryAFDs = this.afLibrary.GetAutoFunctions();
+            List<IAutoFunctionDescription> libraryDescriptions = this.afLibrary.GetAutoFunctions();
 
             List<IAutofunctionDescription> functions = new List<IAutofunctionDescription>();
 
-            foreach (IAutoFunctionDescription item in afLibraryAFDs)
+            foreach (IAutoFunctionDescription item in libraryDescriptions)
             {
                 functions.Add(new AutofunctionDescription()
                 {
@@ -429,27 +429,27 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // The rough, fine and plain alignment entries are found by display name. Rough and
             // fine also get a Prefix, and the plain one keeps its own. The cast assumes the
             // settings are PositionAlignmentSettings.
-            IAutofunctionDefinition aFdefinitions = autofunctionsDefinitions.FirstOrDefault(x => x.Name == AutofunctionsHelper.roughPositionAlignmentInfo.DisplayName);
-            if (aFdefinitions != null)
+            IAutofunctionDefinition definition = autofunctionsDefinitions.FirstOrDefault(x => x.Name == AutofunctionsHelper.roughPositionAlignmentInfo.DisplayName);
+            if (definition != null)
             {
-                UpdatePositionAlignmentSettingsFromSettingFile(aFdefinitions.Settings);
-                ((PositionAlignmentSettings)aFdefinitions.Settings).Prefix = "rough";
-                aFdefinitions.NotifyChanged();
+                UpdatePositionAlignmentSettingsFromSettingFile(definition.Settings);
+                ((PositionAlignmentSettings)definition.Settings).Prefix = "rough";
+                definition.NotifyChanged();
             }
 
-            aFdefinitions = autofunctionsDefinitions.FirstOrDefault(x => x.Name == AutofunctionsHelper.finePositionAlignmentInfo.DisplayName);
-            if (aFdefinitions != null)
+            definition = autofunctionsDefinitions.FirstOrDefault(x => x.Name == AutofunctionsHelper.finePositionAlignmentInfo.DisplayName);
+            if (definition != null)
             {
-                UpdatePositionAlignmentSettingsFromSettingFile(aFdefinitions.Settings);
-                ((PositionAlignmentSettings)aFdefinitions.Settings).Prefix = "fine";
-                aFdefinitions.NotifyChanged();
+                UpdatePositionAlignmentSettingsFromSettingFile(definition.Settings);
+                ((PositionAlignmentSettings)definition.Settings).Prefix = "fine";
+                definition.NotifyChanged();
             }
 
-            aFdefinitions = autofunctionsDefinitions.FirstOrDefault(x => x.Name == AutofunctionsHelper.positionAlignmentInfo.DisplayName);
-            if (aFdefinitions != null)
+            definition = autofunctionsDefinitions.FirstOrDefault(x => x.Name == AutofunctionsHelper.positionAlignmentInfo.DisplayName);
+            if (definition != null)
             {
-                UpdatePositionAlignmentSettingsFromSettingFile(aFdefinitions.Settings);
-                aFdefinitions.NotifyChanged();
+                UpdatePositionAlignmentSettingsFromSettingFile(definition.Settings);
+                definition.NotifyChanged();
             }
         }
     }

@@ -243,14 +243,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             // The target is clamped to the limit maximum, so a step past the limit moves to the
             // limit rather than failing.
-            Length d = Focus + FocusStep;
-            if(d > FocusLimits.Max)
+            Length workingDistance = Focus + FocusStep;
+            if(workingDistance > FocusLimits.Max)
             {
-                d = FocusLimits.Max;
+                workingDistance = FocusLimits.Max;
             }
             // The working distance is set on a pool thread so the caller is not blocked; Focus
             // itself changes only when the manager reports WorkingDistanceChanged.
-            ThreadPool.QueueUserWorkItem(SetFocus, d);
+            ThreadPool.QueueUserWorkItem(SetFocus, workingDistance);
 
         }
 
@@ -259,12 +259,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// </summary>
         public void StepFocusDown()
         {
-            Length d = Focus - FocusStep;
-            if (d < FocusLimits.Min)
+            Length workingDistance = Focus - FocusStep;
+            if (workingDistance < FocusLimits.Min)
             {
-                d = FocusLimits.Min;
+                workingDistance = FocusLimits.Min;
             }
-            ThreadPool.QueueUserWorkItem(SetFocus, d);
+            ThreadPool.QueueUserWorkItem(SetFocus, workingDistance);
         }
 
         /// <summary>
@@ -275,8 +275,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             try
             {
-                Length d = (Length) o;
-                this.microscopeManager.SetWorkingDistance(microscopeManager.CurrentBeamType, d.ToQuantity(), true);
+                Length workingDistance = (Length) o;
+                this.microscopeManager.SetWorkingDistance(microscopeManager.CurrentBeamType, workingDistance.ToQuantity(), true);
             }
             catch (Exception e)
             {

@@ -155,7 +155,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         #endregion
 
-        #region PPL Perisistence Actions
+        #region PPL Persistence Actions
 
         /// <summary>
         /// Imports the specified NavCamImage and adds it to the current project.
