@@ -242,24 +242,24 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 var taskInfo = e.Data;
                 var tileLayer = this.layersManagerService.FindLayer(taskInfo.LayerGuid) as ITileLayer;
 
-                var acqPars = this.tileLayerDataCache.GetParameters(tileLayer);
+                var parameters = this.tileLayerDataCache.GetParameters(tileLayer);
                 if (tileLayer?.PlaneInfos?.Keys == null)
                     return;
 
-                if (acqPars != null)
+                if (parameters != null)
                 {
-                    if (taskInfo.Parameters is VsTaskParameters pars)
+                    if (taskInfo.Parameters is VsTaskParameters taskParameters)
                     {
                         // The highest plane touched by this cut is derived from the cut index and
                         // the number of energies. The update goes ahead only when the layer
                         // actually holds that plane.
-                        var highestAffectedPlaneIndex = Utils.GetLastEnergySliceIndex(pars.CutIndex, pars.NumberOfEnergies);
+                        var highestAffectedPlaneIndex = Utils.GetLastEnergySliceIndex(taskParameters.CutIndex, taskParameters.NumberOfEnergies);
 
                         if (tileLayer.PlaneInfos.Keys.Contains(highestAffectedPlaneIndex))
                         {
-                            var affectedPlanes = GetAffectedPlanes(tileLayer, acqPars, highestAffectedPlaneIndex);
+                            var affectedPlanes = GetAffectedPlanes(tileLayer, parameters, highestAffectedPlaneIndex);
 
-                            var changedPlanes = SetPlanesStatus(tileLayer, acqPars, affectedPlanes, taskInfo.State, pars);
+                            var changedPlanes = SetPlanesStatus(tileLayer, parameters, affectedPlanes, taskInfo.State, taskParameters);
                             
                             if (changedPlanes.Any())
                                 SemPlaneInfoChanged?.Invoke(this, new PlaneStatusUpdateEventArgs(changedPlanes, tileLayer));
@@ -271,10 +271,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
         }
 
-        private static IEnumerable<int> GetAffectedPlanes(ITileLayer tileLayer, ISemAcquisitionParameters acq, int highestAffectedPlaneIndex)
+        private static IEnumerable<int> GetAffectedPlanes(ITileLayer tileLayer, ISemAcquisitionParameters parameters, int highestAffectedPlaneIndex)
         {
             var affectedPlanes = new List<int>();
-            bool isMea = acq.MeaSettings.NumberOfUsedEnergyLevels > 1;
+            bool isMea = parameters.MeaSettings.NumberOfUsedEnergyLevels > 1;
             var firstTileLayerPlaneIndex = tileLayer.FirstPlaneIndex;
             var lastTileLayerPlaneIndex = firstTileLayerPlaneIndex + tileLayer.Planes - 1;
             
@@ -284,20 +284,20 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // plane. Integer division rounds the index down to a multiple of
                 // NumberOfEnergyLevels. For example, with last plane 10 and 4 levels the group is
                 // 8..11.
-                var lastSections = Enumerable.Range((int)((lastTileLayerPlaneIndex / acq.MeaSettings.NumberOfEnergyLevels) * acq.MeaSettings.NumberOfEnergyLevels),
-                    acq.MeaSettings.NumberOfEnergyLevels);
+                var lastSections = Enumerable.Range((int)((lastTileLayerPlaneIndex / parameters.MeaSettings.NumberOfEnergyLevels) * parameters.MeaSettings.NumberOfEnergyLevels),
+                    parameters.MeaSettings.NumberOfEnergyLevels);
 
                 // If any plane of that last group has no plane info yet, the incomplete group is
                 // left out. The upper bound is pulled back to just before the group, which is 7 in
                 // the example above.
-                if (!lastSections.All(y => acq.ProcessingParameters.PlaneInfos.ContainsKey(y)))
+                if (!lastSections.All(y => parameters.ProcessingParameters.PlaneInfos.ContainsKey(y)))
                     lastTileLayerPlaneIndex = lastSections.First() - 1;
 
                 // In multi-energy mode the affected window starts 3*NumberOfUsedEnergyLevels-1
                 // planes below the highest affected index and never goes below the layer's first
                 // plane. For example, with highest 20, 2 used levels and first plane 0, the window
                 // starts at 15.
-                var firstAffectedPlaneIndex = Math.Max(highestAffectedPlaneIndex - (3 * acq.MeaSettings.NumberOfUsedEnergyLevels) +
+                var firstAffectedPlaneIndex = Math.Max(highestAffectedPlaneIndex - (3 * parameters.MeaSettings.NumberOfUsedEnergyLevels) +
                                                        1, firstTileLayerPlaneIndex);
                 if (firstAffectedPlaneIndex < 0)
                     firstAffectedPlaneIndex = 0;
@@ -305,7 +305,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // The window also reaches one group of used energy levels beyond the highest
                 // index, capped at the layer's last plane. Continuing the example, highest 20
                 // becomes 22.
-                highestAffectedPlaneIndex += acq.MeaSettings.NumberOfUsedEnergyLevels;
+                highestAffectedPlaneIndex += parameters.MeaSettings.NumberOfUsedEnergyLevels;
                 highestAffectedPlaneIndex =
                     (int)Math.Min(highestAffectedPlaneIndex, lastTileLayerPlaneIndex);
                 // If the caps push the upper bound below the start, no plane is affected.
@@ -333,11 +333,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             return affectedPlanes;
         }
 
-        private List<ISemPlaneInfo> SetPlanesStatus(ITileLayer tileLayer, ISemAcquisitionParameters acq, IEnumerable<int> planes, TaskState taskState, VsTaskParameters pars)
+        private List<ISemPlaneInfo> SetPlanesStatus(ITileLayer tileLayer, ISemAcquisitionParameters parameters, IEnumerable<int> planes, TaskState taskState, VsTaskParameters taskParameters)
         {
             var changedPlanes = new List<ISemPlaneInfo>();
 
-            if (tileLayer != null && acq != null)
+            if (tileLayer != null && parameters != null)
             {
                 foreach (var plane in planes)
                 {
@@ -345,11 +345,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     // A missing plane record is created and stored so that status can still be
                     // tracked. AddOrUpdate makes the stored entry this new instance, even if
                     // another thread added one in the meantime.
-                    if (!acq.ProcessingParameters.PlaneInfos.TryGetValue(plane, out var currentPlaneInfo))
+                    if (!parameters.ProcessingParameters.PlaneInfos.TryGetValue(plane, out var currentPlaneInfo))
                     {
                         Log.Warning(this, $"SemPlaneInfo missing for plane {plane}, creating new record during task status change from PS.");
                         currentPlaneInfo = new SemPlaneInfo(plane, true, true);
-                        acq.ProcessingParameters.PlaneInfos.AddOrUpdate(plane, currentPlaneInfo,
+                        parameters.ProcessingParameters.PlaneInfos.AddOrUpdate(plane, currentPlaneInfo,
                             (key, current) => currentPlaneInfo);
                     }
 
@@ -357,25 +357,25 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     if (currentPlaneInfo.IsDeleted)
                         continue;
 
-                    var isMea = acq.MeaSettings.NumberOfUsedEnergyLevels > 1;
+                    var isMea = parameters.MeaSettings.NumberOfUsedEnergyLevels > 1;
 
                     var isAmiraEnabled = this.semProjectHelper.SemSettingsService.Settings.Processing.AmiraPrecomputeEnabled &&
-                                         !acq.ProcessingParameters.AmiraPrecomputeSuspended;
+                                         !parameters.ProcessingParameters.AmiraPrecomputeSuspended;
                     
                     // TileStackRegistration task is first
-                    if ( isMea && pars is TileStackRegistrationTaskParameters || 
-                        !isMea && isAmiraEnabled && pars is StitchingAndStackRegistrationTaskParameters)
+                    if ( isMea && taskParameters is TileStackRegistrationTaskParameters || 
+                        !isMea && isAmiraEnabled && taskParameters is StitchingAndStackRegistrationTaskParameters)
                     {
                         HandleFirstTaskInACut(taskState, currentPlaneInfo);
                     }
                         // last task is HybridLDMFeedTask if Amira on, StitchingAndStackRegistrationTask if Amira off
-                    else if (isAmiraEnabled && pars is HybridLdmFeedTaskParameters ||
-                             !isAmiraEnabled && pars is StitchingAndStackRegistrationTaskParameters)
+                    else if (isAmiraEnabled && taskParameters is HybridLdmFeedTaskParameters ||
+                             !isAmiraEnabled && taskParameters is StitchingAndStackRegistrationTaskParameters)
                     {
                         HandleLastTaskInACut(taskState, currentPlaneInfo);
                     }
                         // any other task is the in-between task
-                    else if (isAmiraEnabled || !(pars is HybridLdmFeedTaskParameters))
+                    else if (isAmiraEnabled || !(taskParameters is HybridLdmFeedTaskParameters))
                     {
                         HandleTasksInACut(taskState, currentPlaneInfo);
                     }
@@ -384,7 +384,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // The full plane set of the layer is returned in index order, not only the
                 // affected planes. Listeners and the range computation therefore see the whole
                 // layer state.
-                changedPlanes = acq.ProcessingParameters.PlaneInfos.Values.OrderBy(x => x.PlaneIndex).ToList();
+                changedPlanes = parameters.ProcessingParameters.PlaneInfos.Values.OrderBy(x => x.PlaneIndex).ToList();
             }
 
             return changedPlanes;
@@ -530,11 +530,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     .GetAllLayers()
                     .Where(x => x is ITileLayer))
                 {
-                    var acqPars = this.tileLayerDataCache.GetParameters(tileLayer);
+                    var parameters = this.tileLayerDataCache.GetParameters(tileLayer);
 
-                    if (acqPars != null)
+                    if (parameters != null)
                     {
-                        acqPars.ProcessingParameters.ConsolidateProcessing();
+                        parameters.ProcessingParameters.ConsolidateProcessing();
                     }
                 }
             }

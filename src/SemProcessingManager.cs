@@ -438,25 +438,25 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     return true;
                 }
 
-                var dict = processingManager.UpdateTasksInGroup(taskGroup, taskParametersNames, data);
-                if (dict != null)
+                var updatedTasks = processingManager.UpdateTasksInGroup(taskGroup, taskParametersNames, data);
+                if (updatedTasks != null)
                 {
                     var semParameters = tileLayerDataCache.GetParameters(tileLayer);
                     // An empty result from the service means none of its tasks took the new
                     // parameters. In that case, with Amira precompute enabled and not suspended,
                     // an LDM resize is sent instead.
-                    result = dict.Any();
+                    result = updatedTasks.Any();
                     if (result)
                     {
-                        var arr = dict.Select(x => "id:" + x.Key + "=" + x.Value)
+                        var updatedTaskTexts = updatedTasks.Select(x => "id:" + x.Key + "=" + x.Value)
                             .ToArray();
-                        if (dict.Values.Any(x => !x))
+                        if (updatedTasks.Values.Any(x => !x))
                         {
-                            Log.Warning(this, $"Tasks in PS NOT successfully updated: {arr.Aggregate((x, y) => x + ", " + y)} , NumberOfSlices={numberOfSlices}.");
+                            Log.Warning(this, $"Tasks in PS NOT successfully updated: {updatedTaskTexts.Aggregate((x, y) => x + ", " + y)} , NumberOfSlices={numberOfSlices}.");
                         }
                         else
                         {
-                            Log.Trace(this, $"Tasks in PS successfully updated: {arr.Aggregate((x, y) => x + ", " + y)} , NumberOfSlices={numberOfSlices}.");
+                            Log.Trace(this, $"Tasks in PS successfully updated: {updatedTaskTexts.Aggregate((x, y) => x + ", " + y)} , NumberOfSlices={numberOfSlices}.");
                         }
                     }
                     else if (semProjectHelper.SemSettingsService.Settings.Processing.AmiraPrecomputeEnabled && !semParameters.ProcessingParameters.AmiraPrecomputeSuspended)
@@ -694,8 +694,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         {
                             Log.Warning(this, $"    [-] Enqueing task {task.GetType().Name}" +
                                               $": {task.ShowInfo()} failed: {error}");
-                            Log.Warning(this, $"     Giving up enqueueing of the remaining tasks.");
-                            Log.Warning(this, $"[-] TryEnqueueTasks failed.");
+                            Log.Warning(this, "     Giving up enqueueing of the remaining tasks.");
+                            Log.Warning(this, "[-] TryEnqueueTasks failed.");
                             // One failed task stops this whole queue set, including later layers,
                             // so tasks are not sent out of order past the failing one. The failing
                             // task stays at the head.

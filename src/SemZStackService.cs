@@ -83,10 +83,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             if (this.tileLayerManager.CanServe(e.NewLayer))
             {
-                var semAcq = this.semProjectHelper.GetTilesetParameters(e.NewLayer);
+                var parameters = this.semProjectHelper.GetTilesetParameters(e.NewLayer);
                 // For Bulk jobs, clearing removes the whole tile layer. For every other job type,
                 // it removes one plane.
-                if (semAcq.CurrentJobType == JobType.Bulk)
+                if (parameters.CurrentJobType == JobType.Bulk)
                 {
                     this.zStackService.RemovalType = RemovalType.WholeTileLayer;
                 }
@@ -101,13 +101,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             if (this.tileLayerManager.CanServe(e.TileLayer))
             {
-                var semAcq = this.semProjectHelper.GetTilesetParameters(e.TileLayer);
+                var parameters = this.semProjectHelper.GetTilesetParameters(e.TileLayer);
                 var planeIndex = e.NewPlaneIndex;
                 var relatedPlanes = new List<int>();
                 // Planes are grouped in blocks of one per used energy level. Related planes are
                 // only found when there is more than one level; otherwise there are none, so that
                 // no previous layer's planes are kept.
-                var meaLevels = semAcq.MeaSettings.NumberOfUsedEnergyLevels;
+                var meaLevels = parameters.MeaSettings.NumberOfUsedEnergyLevels;
                 if (meaLevels > 1)
                 {
                     // Integer division rounds down to the first plane of the energy-level group.
@@ -118,7 +118,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
                 this.zStackService.SetRelatedPlanes(relatedPlanes);
                 var lastPlaneIndex = this.GetLastPlaneIndex();
-                SetZStackClearingButton(e.TileLayer, semAcq, planeIndex, relatedPlanes, lastPlaneIndex);
+                SetZStackClearingButton(e.TileLayer, parameters, planeIndex, relatedPlanes, lastPlaneIndex);
             }
         }
 
@@ -144,16 +144,16 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 return;
             }
 
-            var semAcq = this.semProjectHelper.GetTilesetParameters(this.zStackService.TileLayer);
+            var parameters = this.semProjectHelper.GetTilesetParameters(this.zStackService.TileLayer);
 
             var lastPlaneIndex = this.GetLastPlaneIndex();
             this.SetZStackClearingButton(
-                this.zStackService.TileLayer, semAcq,
+                this.zStackService.TileLayer, parameters,
                 this.zStackService.Plane,
                 this.zStackService.RelatedPlanes, lastPlaneIndex);
         }
 
-        private void SetZStackClearingButton(Maps.Plugins.Interfaces.ITileLayer tileLayer, ISemAcquisitionParameters acq, int planeIndex,
+        private void SetZStackClearingButton(Maps.Plugins.Interfaces.ITileLayer tileLayer, ISemAcquisitionParameters parameters, int planeIndex,
             IEnumerable<int> relatedPlanes, uint lastPlaneIndex)
         {
             // Without loaded settings, the button state is left unchanged.
@@ -164,19 +164,19 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             bool isProcessingLoading = processingStatusService.IsProcessingLoading;
             var appSettings = this.semProjectHelper.SemSettingsService.Settings;
-            var isAmiraPrecomputeActive = appSettings.Processing.AmiraPrecomputeEnabled && !acq.ProcessingParameters.AmiraPrecomputeSuspended;
-            var planeInfos = acq.ProcessingParameters.PlaneInfos.ToList();
+            var isAmiraPrecomputeActive = appSettings.Processing.AmiraPrecomputeEnabled && !parameters.ProcessingParameters.AmiraPrecomputeSuspended;
+            var planeInfos = parameters.ProcessingParameters.PlaneInfos.ToList();
             // Plane info is read from the acquisition parameters, but only if the tile layer
             // itself already has an entry for this plane. Otherwise all status flags fall back to
             // false.
-            var offPlanInfo = !tileLayer.PlaneInfos.Any(p => p.Key == planeIndex) ? null : planeInfos.Select(p => p.Value).FirstOrDefault(x => x.PlaneIndex == planeIndex);
-            var isPlaneBeingProcessed = offPlanInfo?.IsBeingProcessed ?? false;
-            var isPlaneProcessed = offPlanInfo?.IsProcessed ?? false;
-            var isPlaneDeleted = offPlanInfo?.IsDeleted ?? false;
+            var planeInfo = !tileLayer.PlaneInfos.Any(p => p.Key == planeIndex) ? null : planeInfos.Select(p => p.Value).FirstOrDefault(x => x.PlaneIndex == planeIndex);
+            var isPlaneBeingProcessed = planeInfo?.IsBeingProcessed ?? false;
+            var isPlaneProcessed = planeInfo?.IsProcessed ?? false;
+            var isPlaneDeleted = planeInfo?.IsDeleted ?? false;
             // With several energy levels, the current cut counts as last if its group of related
             // planes contains the last plane index. With one level, only the plane itself is
             // compared.
-            var isLastPlane = ((acq.MeaSettings.NumberOfUsedEnergyLevels > 1) ? relatedPlanes.ToList().Contains((int)lastPlaneIndex) :
+            var isLastPlane = ((parameters.MeaSettings.NumberOfUsedEnergyLevels > 1) ? relatedPlanes.ToList().Contains((int)lastPlaneIndex) :
                 planeIndex == lastPlaneIndex);
             // An empty related list (single energy level) counts as completed. Otherwise every
             // plane of the group must already be present in the tile layer.
