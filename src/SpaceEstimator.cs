@@ -39,27 +39,27 @@ public class SpaceEstimator
     /// <summary>
     /// Computes space needed for the processing service in bytes
     /// </summary>
-    public long ComputeSpaceNeededForProcessingService(ITileLayer? layerArg)
+    public long ComputeSpaceNeededForProcessingService(ITileLayer? tileLayer)
     {
-        var acq = tileLayerDataCache.GetParameters(layerArg)!;
+        var parameters = tileLayerDataCache.GetParameters(tileLayer)!;
         // The null check on the layer comes after the lookup, so the cache is also queried with a
         // null layer.
-        if (layerArg == null || acq == null)
+        if (tileLayer == null || parameters == null)
         {
             return 0;
         }
         
-        if (acq.IsSelectedForAcquisition)
+        if (parameters.IsSelectedForAcquisition)
         {
             // The slice count is the number of energy levels, multiplied by the number of volume
             // slices for volume jobs. An unset volume slice count gives 0 slices.
-            int slices = acq.MeaSettings.NumberOfUsedEnergyLevels;
-            if (acq.CurrentJobType == JobType.Bulk)
+            int slices = parameters.MeaSettings.NumberOfUsedEnergyLevels;
+            if (parameters.CurrentJobType == JobType.Bulk)
             {
                 slices *= semProjectHelper.SemProjectSettings.VsJobSettings.NumberOfSlicesToPerform ?? 0;
             }
 
-            return ComputeProcessingServiceSpaceRequirements(acq, layerArg, slices);
+            return ComputeProcessingServiceSpaceRequirements(parameters, tileLayer, slices);
         }
 
         return 0;
@@ -72,45 +72,44 @@ public class SpaceEstimator
     public Task<DataSize> EstimateDataSize(ITileLayer? tileLayer, CancellationToken cancellationToken, int? channelsToProcess = null)
     {
         #region fill edge values
-        long availableFreeSpace = 0;
+        long acquiredSize = 0;
         long neededFreeSpace = 0;
 
         if (tileLayer == null || tileLayer.IsDestroyed)
         {
-            return Task.FromResult(new DataSize(availableFreeSpace, neededFreeSpace, 0));
+            return Task.FromResult(new DataSize(acquiredSize, neededFreeSpace, 0));
         }
 
         var tiles = tileLayer.Tiles.ToList();
-        var acq = tileLayerDataCache.GetParameters(tileLayer)!;
-        if (tiles == null || acq == null)
+        var parameters = tileLayerDataCache.GetParameters(tileLayer)!;
+        if (tiles == null || parameters == null)
         {
-            return Task.FromResult(new DataSize(availableFreeSpace, neededFreeSpace, 0));
+            return Task.FromResult(new DataSize(acquiredSize, neededFreeSpace, 0));
         }
         // Zero energy levels still count as one channel, so the sizes are not multiplied down to
         // zero.
-        int numberOfChannels = acq.MeaSettings.NumberOfUsedEnergyLevels == 0 ? 1 : acq.MeaSettings.NumberOfUsedEnergyLevels;
-        (int tileNativeWidth, int tileNativeHeight) = GetActualTileDimensions(acq, tileLayer);
+        int numberOfChannels = parameters.MeaSettings.NumberOfUsedEnergyLevels == 0 ? 1 : parameters.MeaSettings.NumberOfUsedEnergyLevels;
+        (int tileNativeWidth, int tileNativeHeight) = GetActualTileDimensions(parameters, tileLayer);
         // The raw pixel data is 2 bytes per pixel for 16-bit images and 1 byte otherwise, plus a
         // fixed header. For example, 1000x1000 at 16 bit gives 2,038,000 bytes.
         long tileSize = (long)(tileLayer.PixelFormat.BitsPerPixel == 16 ? 2 : 1) * tileNativeWidth * tileNativeHeight + 38000;//38000 is the header size
         List<int> planes = tileLayer.PlaneInfos.Keys.ToList();
         int minPlane = planes.DefaultIfEmpty(0).Min();
-        // Despite its name, this holds the count of plane indices from the lowest to the highest,
-        // not the highest index. Planes 2..5 give 4.
-        int maxPlane = planes.Any() ? planes.Max() - minPlane + 1 : 0;
+        // The count of plane indices from the lowest to the highest. Planes 2..5 give 4.
+        int planeCount = planes.Any() ? planes.Max() - minPlane + 1 : 0;
         long sizeForPsSortedStacks = 0;
         long sizeForPs = 0;
         int thumbnailSize = 0;
         int totalPlanesNum;
         // Compensate VS data which is processed for each volume slice, not only for each energy level and plane: 
-        if (acq.CurrentJobType == JobType.Bulk)
+        if (parameters.CurrentJobType == JobType.Bulk)
         {
             // An unset volume slice count gives zero planes.
             totalPlanesNum = numberOfChannels * (semProjectHelper.SemProjectSettings.VsJobSettings.NumberOfSlicesToPerform ?? 0);
-            sizeForPsSortedStacks = ComputeProcessingServiceSpaceRequirements(acq, tileLayer, maxPlane);
+            sizeForPsSortedStacks = ComputeProcessingServiceSpaceRequirements(parameters, tileLayer, planeCount);
             // The sorted stacks cover the planes of the current slice, and the rest is counted for
             // the remaining slices.
-            sizeForPs = ComputeProcessingServiceSpaceRequirements(acq, tileLayer, totalPlanesNum - maxPlane);
+            sizeForPs = ComputeProcessingServiceSpaceRequirements(parameters, tileLayer, totalPlanesNum - planeCount);
             if (semProjectHelper.SemSettingsService.Settings.Processing.CreateThumbnails)
             {
                 int thumbnailWidth = semProjectHelper.SemSettingsService.Settings.Processing.ThumbnailsWidth;
@@ -123,7 +122,7 @@ public class SpaceEstimator
         }
         else
         {
-            int focusStackLength = acq.IsFocusStackEnabled ? acq.FocusSettings.FocusStackingData.NumberOfPlanes : 1;
+            int focusStackLength = parameters.IsFocusStackEnabled ? parameters.FocusSettings.FocusStackingData.NumberOfPlanes : 1;
             totalPlanesNum = numberOfChannels * focusStackLength;
         }
 
@@ -141,7 +140,7 @@ public class SpaceEstimator
 
         // Visits every plane index from the lowest to the highest, including indices that have no
         // entry in the plane map.
-        for (int plane_i = minPlane; plane_i < minPlane + maxPlane; ++plane_i)
+        for (int plane_i = minPlane; plane_i < minPlane + planeCount; ++plane_i)
         {
             if (cancellationToken.IsCancellationRequested)
             {
@@ -168,7 +167,7 @@ public class SpaceEstimator
                             if (imageDataService.HasTileImage(tile, plane_i, ch_i, frame_i))
                             {
                                 tileNotEmpty = true;
-                                availableFreeSpace += tileSize;
+                                acquiredSize += tileSize;
                             }
                         }
                         catch (Exception exc)
@@ -181,42 +180,42 @@ public class SpaceEstimator
                 {
                     // A thumbnail is added once per tile and plane when any frame or channel has
                     // an image.
-                    availableFreeSpace += thumbnailSize;
+                    acquiredSize += thumbnailSize;
                 }
             }
         }
         // This is always true, because the channel count was forced to be at least 1 above.
         if (numberOfChannels > 0)
         {
-            long sizeForReferenceTile = ComputeStabilizationSpaceRequirementsPerReferenceTile(tileSize, acq);
+            long sizeForReferenceTile = ComputeStabilizationSpaceRequirementsPerReferenceTile(tileSize, parameters);
             // For all volume slices
             neededFreeSpace += sizeForReferenceTile * totalPlanesNum / numberOfChannels;
             // The current volume slice
-            availableFreeSpace += sizeForReferenceTile * maxPlane / numberOfChannels;
-            if (acq.CurrentJobType == JobType.Bulk)
+            acquiredSize += sizeForReferenceTile * planeCount / numberOfChannels;
+            if (parameters.CurrentJobType == JobType.Bulk)
             {
                 // Compensate VS data which is processed for each volume slice, not only for each energy level and plane: 
                 // For all volume slices:
                 neededFreeSpace += sizeForReferenceTile * totalPlanesNum / numberOfChannels * tilesToProcess;
                 // The current volume slice:
-                availableFreeSpace += sizeForReferenceTile * maxPlane / numberOfChannels * acquiredTilesCount;
+                acquiredSize += sizeForReferenceTile * planeCount / numberOfChannels * acquiredTilesCount;
             }
         }
-        availableFreeSpace += sizeForPsSortedStacks;
+        acquiredSize += sizeForPsSortedStacks;
         neededFreeSpace += sizeForPsSortedStacks + sizeForPs;
-        return Task.FromResult(new DataSize(availableFreeSpace, neededFreeSpace, 0));
+        return Task.FromResult(new DataSize(acquiredSize, neededFreeSpace, 0));
     }
 
     /// <summary>
     /// Computes the space needed for stabilization in bytes per a single tile
     /// in the currently selected reference tile.
     /// </summary>
-    public long ComputeStabilizationSpaceRequirementsPerReferenceTile(long tileSize, SemAcquisitionParameters acq)
+    public long ComputeStabilizationSpaceRequirementsPerReferenceTile(long tileSize, SemAcquisitionParameters parameters)
     {
         // Stabilization space is nonzero only when position alignment is locally selected and has
         // position-alignment settings.
         long sizeForReferenceTile = 0;
-        IAutofunctionDefinition? autofunctionDefinition = acq.AutofunctionsDefinitions.FirstOrDefault(x => x.Name == AutofunctionsHelper.positionAlignmentInfo.DisplayName);
+        IAutofunctionDefinition? autofunctionDefinition = parameters.AutofunctionsDefinitions.FirstOrDefault(x => x.Name == AutofunctionsHelper.positionAlignmentInfo.DisplayName);
         if (autofunctionDefinition is { LocalSelected: true }
             && autofunctionDefinition.Settings is IPositionAlignmentSettings { } positionAlignmentSettings)
         {
@@ -254,12 +253,12 @@ public class SpaceEstimator
             }
 
             // A layer that the cache has no parameters for has nothing to estimate.
-            var acq = tileLayerDataCache.GetParameters(layer);
-            if (acq == null)
+            var parameters = tileLayerDataCache.GetParameters(layer);
+            if (parameters == null)
             {
                 continue;
             }
-            (int tileNativeWidth, int tileNativeHeight) = GetActualTileDimensions(acq, layer);
+            (int tileNativeWidth, int tileNativeHeight) = GetActualTileDimensions(parameters, layer);
             // The background image is 2 bytes per pixel for each acquired, queued or in-progress
             // tile.
             backgroundImageSize += (long)tileNativeWidth * tileNativeHeight * layer.Tiles.Where(x => x.Acquired || x.Queued || x.InProgress).Count() * 2;
@@ -267,16 +266,16 @@ public class SpaceEstimator
         return totalSize + backgroundImageSize + autofocusSize;
     }
 
-    private (int tileNativeWidth, int tileNativeHeight) GetActualTileDimensions(ISemAcquisitionParameters acq, ITileLayer tileLayer)
+    private (int tileNativeWidth, int tileNativeHeight) GetActualTileDimensions(ISemAcquisitionParameters parameters, ITileLayer tileLayer)
     {
         var tileNativeWidth = tileLayer.TilePixelWidth;
         var tileNativeHeight = tileLayer.TilePixelHeight;
-        if (acq.ReducedAreaParameters.IsUsed)
+        if (parameters.ReducedAreaParameters.IsUsed)
         {
             // Reduced-area width and height are fractions of the full tile. For example, 0.5 of
             // 4096 gives 2048.
-            tileNativeWidth = (int)Math.Round(tileNativeWidth * acq.ReducedAreaParameters.Location.Width);
-            tileNativeHeight = (int)Math.Round(tileNativeHeight * acq.ReducedAreaParameters.Location.Height);
+            tileNativeWidth = (int)Math.Round(tileNativeWidth * parameters.ReducedAreaParameters.Location.Width);
+            tileNativeHeight = (int)Math.Round(tileNativeHeight * parameters.ReducedAreaParameters.Location.Height);
         }
 
         return (tileNativeWidth, tileNativeHeight);
@@ -285,13 +284,13 @@ public class SpaceEstimator
     /// <summary>
     /// Computes space needed for the processing service in bytes
     /// </summary>
-    public long ComputeProcessingServiceSpaceRequirements(ISemAcquisitionParameters? acq, ITileLayer? tileLayer, int numberOfSlices)
+    public long ComputeProcessingServiceSpaceRequirements(ISemAcquisitionParameters? parameters, ITileLayer? tileLayer, int numberOfSlices)
     {
         long neededSpace = 0;
         // Without energy levels, no processing space is needed.
-        if (acq?.MeaSettings != null && acq.MeaSettings.NumberOfUsedEnergyLevels > 0)
+        if (parameters?.MeaSettings != null && parameters.MeaSettings.NumberOfUsedEnergyLevels > 0)
         {
-            (int tileNativeWidth, int tileNativeHeight) = GetActualTileDimensions(acq, tileLayer!);
+            (int tileNativeWidth, int tileNativeHeight) = GetActualTileDimensions(parameters, tileLayer!);
             int bytesPerPixel = tileLayer!.PixelFormat.BitsPerPixel == 16 ? 2 : 1;
             long entireTileSize = bytesPerPixel * tileNativeWidth * tileNativeHeight;
             // These products are computed in int before widening to long, so very large mosaics
@@ -304,14 +303,14 @@ public class SpaceEstimator
             long planeSize = bytesPerPixel * totalWidth * totalHeight;
             var tilesAffectedByScan = tileLayer.Tiles.Where(x => x.Queued || x.InProgress || x.Acquired).Count();
             // Space is counted only when processing runs after acquisition.
-            if (acq.ProcessingParameters.ProcessAfterAcquisition && acq.MeaSettings.NumberOfUsedEnergyLevels > 0)
+            if (parameters.ProcessingParameters.ProcessAfterAcquisition && parameters.MeaSettings.NumberOfUsedEnergyLevels > 0)
             {
-                if (acq.ProcessingParameters.Deconvolution)
+                if (parameters.ProcessingParameters.Deconvolution)
                 {
                     // Memory needed by Deconvolution's in-memory mode and re-sorting:
                     neededSpace += entireTileSize * numberOfSlices * tilesAffectedByScan;
                 }
-                if (acq.ProcessingParameters.Registration)
+                if (parameters.ProcessingParameters.Registration)
                 {
                     // Memory needed by Registration and re-sorting (3D Registration needed to be counted):
                     neededSpace += entireTileSize * numberOfSlices * tilesAffectedByScan;
@@ -336,21 +335,21 @@ public class SpaceEstimator
         int maxSize = Math.Max(Math.Max(width, height), depth);
         // For example, a size of 1024 gives 1+log2(8), which is 4, so levels 1..3 are summed.
         // Level 0, at full resolution, is not included here.
-        double maxType = 1 + Math.Ceiling(Math.Log(maxSize / baseSize, 2));
+        double levelCount = 1 + Math.Ceiling(Math.Log(maxSize / baseSize, 2));
         float tileSize = baseSize * baseSize * baseSize * bytesPerPixel + 24;
-        double bitdim = 0;
+        double pyramidSize = 0;
 
-        for (int type = 1; type < maxType; ++type)
+        for (int level = 1; level < levelCount; ++level)
         {
             // A partial block at any level counts as a whole block. For example, 1000/256 rounds
             // up to 4.
-            double currx = Math.Ceiling(width / (baseSize * Math.Pow(2, type)));
-            double curry = Math.Ceiling(height / (baseSize * Math.Pow(2, type)));
-            double currz = Math.Ceiling(depth / (baseSize * Math.Pow(2, type)));
-            bitdim += tileSize * currx * curry * currz;
+            double blocksX = Math.Ceiling(width / (baseSize * Math.Pow(2, level)));
+            double blocksY = Math.Ceiling(height / (baseSize * Math.Pow(2, level)));
+            double blocksZ = Math.Ceiling(depth / (baseSize * Math.Pow(2, level)));
+            pyramidSize += tileSize * blocksX * blocksY * blocksZ;
         }
 
-        return (long)bitdim;
+        return (long)pyramidSize;
     }
 
 }

@@ -224,18 +224,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     // is then scaled by the factor below.
                     resultTime = posStabilizationSettings.Resolution.Height * posStabilizationSettings.Resolution.Width * posStabilizationSettings.DwellTime;
 
-                    var x = Math.Min(posStabilizationSettings.Resolution.Height, posStabilizationSettings.Resolution.Width);
+                    var shorterSide = Math.Min(posStabilizationSettings.Resolution.Height, posStabilizationSettings.Resolution.Width);
                     // The shorter side is rounded down to a power of two. That value is halved
                     // again when the side is less than 1.5 times the power. For example, 1000
                     // gives 512 (512 + 256 <= 1000), and 700 gives 256.
-                    var powerOfTwo = (int)Math.Log(x, 2);
-                    var nearestSmallerNumberSquared = Math.Pow(2, powerOfTwo);
+                    var powerOfTwo = (int)Math.Log(shorterSide, 2);
+                    var nearestSmallerPowerOfTwo = Math.Pow(2, powerOfTwo);
 
-                    var pixelNumberOfStab = (int)nearestSmallerNumberSquared;
+                    var pixelNumberOfStab = (int)nearestSmallerPowerOfTwo;
 
-                    if (nearestSmallerNumberSquared + Math.Pow(2, powerOfTwo - 1) > x)
+                    if (nearestSmallerPowerOfTwo + Math.Pow(2, powerOfTwo - 1) > shorterSide)
                     {
-                        pixelNumberOfStab = (int)(nearestSmallerNumberSquared / 2);
+                        pixelNumberOfStab = (int)(nearestSmallerPowerOfTwo / 2);
                     }
 
                     var pixelNumberOfStabSquared = pixelNumberOfStab * pixelNumberOfStab;
@@ -361,8 +361,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             // Each enabled quad beyond the first adds 20 % to the scan time, so 6 quads double it.
             // Without VS parameters, one quad is assumed.
-            var quadratesCount = parameters.VsAcquisitionParameters?.Quads.Count(q => q.Enabled) ?? 1;
-            dwellTimeInSeconds *= 1 + ((quadratesCount - 1) / 5.0);
+            var quadsCount = parameters.VsAcquisitionParameters?.Quads.Count(q => q.Enabled) ?? 1;
+            dwellTimeInSeconds *= 1 + ((quadsCount - 1) / 5.0);
 
             acquisitionTime += dwellTimeInSeconds;
 
@@ -370,7 +370,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             acquisitionTime += 0.3;
 
             //Encoding time.
-            acquisitionTime += quadratesCount * (1 + (parameters.ScanResolution.Width / 3000)) * 0.05;
+            acquisitionTime += quadsCount * (1 + (parameters.ScanResolution.Width / 3000)) * 0.05;
 
             if (parameters.IsFocusStackEnabled)
             {
