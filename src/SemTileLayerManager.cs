@@ -191,8 +191,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // Planes picked here are those whose PlaneIndex is in zStackService.RelatedPlanes. The
             // query is deferred, so each later use of "planes" re-runs it against the live
             // PlaneInfos values.
-            var acqusitionParameters = this.semProjectHelper.GetTilesetParameters(e.Data);
-            var planes = acqusitionParameters.ProcessingParameters.PlaneInfos.Values
+            var acquisitionParameters = this.semProjectHelper.GetTilesetParameters(e.Data);
+            var planes = acquisitionParameters.ProcessingParameters.PlaneInfos.Values
                 .Where(x => zStackService.RelatedPlanes.Contains(x.PlaneIndex));
             int maps = 1;
             // This has to be worked out before the loop below clears IsProcessed and
@@ -211,11 +211,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // With N energy levels, plane indexes are grouped N to a map. For example, with 3
             // levels the first related plane 7 gives map 7 / 3 = 2. With zero levels, maps stays
             // at 1 and nothing is divided by zero.
-            if (acqusitionParameters.MeaSettings.NumberOfUsedEnergyLevels > 0)
+            if (acquisitionParameters.MeaSettings.NumberOfUsedEnergyLevels > 0)
             {
                 // First() throws when RelatedPlanes is empty, so at least one related plane is
                 // expected here.
-                maps = zStackService.RelatedPlanes.First() / acqusitionParameters.MeaSettings.NumberOfUsedEnergyLevels;
+                maps = zStackService.RelatedPlanes.First() / acquisitionParameters.MeaSettings.NumberOfUsedEnergyLevels;
             }
             LoggingService.Trace(this, $"Enqueuing LiveTracker plane cleanup task for {e.Data.DisplayName}.");
             processingPlannerService.EnqueueTaskForLiveTrackerPlaneCleanup(e.Data, maps);
@@ -223,7 +223,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // restarts it while cleanup and neighbor reprocessing are queued.
             if (anyPlaneProcessed)
             {
-                acqusitionParameters.ProcessingParameters.AmiraPrecomputeSuspended = true;
+                acquisitionParameters.ProcessingParameters.AmiraPrecomputeSuspended = true;
                 LoggingService.Trace(this, $"Aborting hybrid file generation for {e.Data.DisplayName}.");
                 processingPlannerService.AbortHybridFileGeneration(e.Data);
                 LoggingService.Trace(this, $"Enqueuing plane cleanup task for {e.Data.DisplayName}.");
@@ -279,12 +279,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                                    parameters.MeaSettings.NumberOfUsedEnergyLevels, ch, column, row);
                                 foreach (var f in files)
                                 {
-                                    var df = f + ".deleted";
+                                    var deletedFile = f + ".deleted";
                                     // An old ".deleted" file is removed first because File.Move
                                     // throws when the target already exists.
                                     if (File.Exists(f)) { 
-                                        File.Delete(df);
-                                        File.Move(f, df);
+                                        File.Delete(deletedFile);
+                                        File.Move(f, deletedFile);
                                     }
                                 }
                                 if (files.Any())
@@ -409,14 +409,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// </summary>
         private void UpgradeAcquisitionOrderIfNeeded(ITileLayer tileLayer)
         {
-            var semAcq = this.tileLayerDataCache.GetParameters(tileLayer);
+            var parameters = this.tileLayerDataCache.GetParameters(tileLayer);
 
-            if (semAcq != null)
+            if (parameters != null)
             {
                 #pragma warning disable 612  // obsolete member VsAcquisitionParameters
-                if (semAcq.VsAcquisitionParameters != null)
+                if (parameters.VsAcquisitionParameters != null)
                 {
-                    var vsAcquisitionParameters = semAcq.VsAcquisitionParameters as VsAcquisitionParameters;
+                    var vsAcquisitionParameters = parameters.VsAcquisitionParameters as VsAcquisitionParameters;
                     if (vsAcquisitionParameters != null && !vsAcquisitionParameters.AcquisitionOrderIsUpgraded)
                     {
                         tileLayer.TileAcquisitionOrder = this.ToTileAcquisitionOrder(vsAcquisitionParameters.AcquisitionOrder);
@@ -448,10 +448,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         private void FixSemPlaneInfosIfNeeded(ITileLayer tileLayer)
         {
-            var semAcq = this.tileLayerDataCache.GetParameters(tileLayer);
-            if (semAcq != null)
+            var parameters = this.tileLayerDataCache.GetParameters(tileLayer);
+            if (parameters != null)
             {
-                ProcessingHelpers.FixPlaneInfos(tileLayer, semAcq);
+                ProcessingHelpers.FixPlaneInfos(tileLayer, parameters);
             }
         }
 
@@ -799,8 +799,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             // Splitting is refused as soon as any dependent manager built on this plugin serves
             // the layer and refuses to split it. With no such manager, splitting is allowed.
-            var dependableLayer = serviceFactory.GetServices<IDependentTileLayerManager>();
-            foreach (var service in dependableLayer)
+            var dependentManagers = serviceFactory.GetServices<IDependentTileLayerManager>();
+            foreach (var service in dependentManagers)
             {
                 if (service.DependsOn(this.PluginGuid))
                 {
@@ -1209,8 +1209,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // The aspect ratio comes from the template's parameters, not from the layer's scan
             // resolution. PluginParametersObject must be SemAcquisitionParameters, or the next
             // line throws.
-            var acq = template.PluginParametersObject as SemAcquisitionParameters;
-            var vfw = hfw * acq.ScanResolution.Height / acq.ScanResolution.Width;
+            var templateParameters = template.PluginParametersObject as SemAcquisitionParameters;
+            var vfw = hfw * templateParameters.ScanResolution.Height / templateParameters.ScanResolution.Width;
 
             var width = StagePositioning.GetTotalSize(layer.Columns, hfw, layer.HorizontalOverlap.ToRendarioType());
             var height = StagePositioning.GetTotalSize(layer.Rows, vfw, layer.VerticalOverlap.ToRendarioType());
@@ -1290,31 +1290,31 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // Everything is copied first. Reduced-area GUIDs are then remapped to the destination,
             // and the acquisition and processing state is reset, so the copy starts out
             // unacquired.
-            var sour = tileLayerDataCache.GetParameters(srcLayer);
-            var dest = tileLayerDataCache.GetOrCreateParameters(destLayer);
-            dest.CopyFrom(sour);
-            dest.CurrentJobType = sour.CurrentJobType;
+            var sourceParameters = tileLayerDataCache.GetParameters(srcLayer);
+            var targetParameters = tileLayerDataCache.GetOrCreateParameters(destLayer);
+            targetParameters.CopyFrom(sourceParameters);
+            targetParameters.CurrentJobType = sourceParameters.CurrentJobType;
             
-            semReducedAreaManager.FixReducedAreaGuids(srcLayer, sour, destLayer, dest);
-            destLayer.SetScanResolution(sour.ScanResolution.Width, sour.ScanResolution.Height);
+            semReducedAreaManager.FixReducedAreaGuids(srcLayer, sourceParameters, destLayer, targetParameters);
+            destLayer.SetScanResolution(sourceParameters.ScanResolution.Width, sourceParameters.ScanResolution.Height);
             // If the source had no dwell time, the microscope's current value is used when a
             // microscope manager exists.
-            if (dest.DwellTime == null)
+            if (targetParameters.DwellTime == null)
             {
                 if (semMicroscopeManager != null)
                 {
-                    dest.DwellTime = semMicroscopeManager.Acquisition.GetDwellTime(dest.BeamType).ToRendarioType();
+                    targetParameters.DwellTime = semMicroscopeManager.Acquisition.GetDwellTime(targetParameters.BeamType).ToRendarioType();
                 }
             }
 
             // Don't copy processing parameters, as this might cause trouble 
             // because of NeedsAmiraProcessing being set to true, while nothing was acquired yet
             // -> BUG 13332: Copying a Tileset retains the processing when acquiring the new tileset.
-            dest.ProcessingParameters.ResetProcessing(true);
-            dest.ProcessingParameters.ResetAcquisition();
+            targetParameters.ProcessingParameters.ResetProcessing(true);
+            targetParameters.ProcessingParameters.ResetAcquisition();
             this.FixTileLayer(destLayer);
 
-            dest.PropertyChanged += (sender, args) =>
+            targetParameters.PropertyChanged += (sender, args) =>
                 destLayer.AcquisitionParameterChanged?.Invoke(destLayer, args);
 
             // External handlers run last, after the copy already has its final parameters.
@@ -1563,26 +1563,26 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             }
             LoggingService.Trace(this, $"FixListOfAutofuctionsDefinition  Tilelayer: {tileLayer.DisplayName}");
 
-            var acq = tileLayerDataCache.GetOrCreateParameters(tileLayer);
+            var parameters = tileLayerDataCache.GetOrCreateParameters(tileLayer);
             
             // AF definitions are rebuilt only before any tile is acquired, so the settings of an
             // acquisition that has started stay unchanged.
             if (!tileLayer.HasAcquiredTiles)
             {
-                CreateOrUpdateAfDefinitions(acq);
+                CreateOrUpdateAfDefinitions(parameters);
             }
 
             // Even if the current acquisition has already started and we have no ability to chage current Afs,
             // we still need to re-read and create ReducedAreaPlugin-based AF definitions from the tileset.
-            if (acq.AutofunctionsDefinitions.Count > 0)
+            if (parameters.AutofunctionsDefinitions.Count > 0)
             {
-                autofunctionsManager.CreateReducedAreasIfNotPresent(tileLayer, acq.AutofunctionsDefinitions);
+                autofunctionsManager.CreateReducedAreasIfNotPresent(tileLayer, parameters.AutofunctionsDefinitions);
             }
         }
 
-        private void CreateOrUpdateAfDefinitions(SemAcquisitionParameters acq)
+        private void CreateOrUpdateAfDefinitions(SemAcquisitionParameters parameters)
         {
-            this.autofunctionsManager.CreateOrUpdateAFSettings(acq.AutofunctionsDefinitions, acq.CurrentJobType, true);
+            this.autofunctionsManager.CreateOrUpdateAFSettings(parameters.AutofunctionsDefinitions, parameters.CurrentJobType, true);
         }
 
         #endregion
