@@ -14,12 +14,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             // The argument must be a SemTileLayerLimits; any other type makes the cast yield null
             // and the next line throws.
-            SemTileLayerLimits sem = tileLayerLimits as SemTileLayerLimits;
+            SemTileLayerLimits semLimits = tileLayerLimits as SemTileLayerLimits;
 
-            this.NumberOfFramesLimits = new Limits<uint>(sem.NumberOfFramesMin, sem.NumberOfFramesMax);
-            this.DwellTimeSecondsLimits = new Limits<double>(sem.DwellTimeMinSeconds, sem.DwellTimeMaxSeconds);
+            this.NumberOfFramesLimits = new Limits<uint>(semLimits.NumberOfFramesMin, semLimits.NumberOfFramesMax);
+            this.DwellTimeSecondsLimits = new Limits<double>(semLimits.DwellTimeMinSeconds, semLimits.DwellTimeMaxSeconds);
             // Tile width limits are stored as plain meter values.
-            this.TileHfwLimits = new Limits<double>(sem.TileHfwMin.Meters, sem.TileHfwMax.Meters);
+            this.TileHfwLimits = new Limits<double>(semLimits.TileHfwMin.Meters, semLimits.TileHfwMax.Meters);
         }
 
         public Limits<uint> NumberOfFramesLimits { get; }

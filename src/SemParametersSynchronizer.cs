@@ -134,7 +134,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // An error from the dispatcher action is rethrown here on the calling thread, wrapped
             // with the original as its inner exception. When that happens, neither the processing
             // step nor the info file below runs for this tile.
-            if (!wasSuccessful) throw new Exception($"Error during sending acquired image to Maps.", e);
+            if (!wasSuccessful) throw new Exception("Error during sending acquired image to Maps.", e);
 
             // this is not important, but in case something happens to the job,
             // then needs to keep the channel order (in Maps) in the same as the order in the processing service
@@ -185,7 +185,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
                 // Some file sharing operations by network drive software may throw IOExceptions,
                 // so the retry logic is added. If the writing of file fails 30 times, then it returns in final case
-                bool write500ms_30xsuccessful = true;
+                bool writeSucceeded = true;
                 Exception finalEx = null;
                 // Tries up to 30 times with a 200 ms pause after each failure, so the longest wait
                 // is about 6 seconds. A failure is only logged and never thrown.
@@ -197,20 +197,20 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         {
                             writer.WriteLine(amiraInfoContent);
                         }
-                        write500ms_30xsuccessful = true;
+                        writeSucceeded = true;
                         break;
                     }
                     catch (Exception ex)
                     {
                         finalEx = ex;
-                        write500ms_30xsuccessful = false;
+                        writeSucceeded = false;
                     }
                     // Reached only after a failed write, because a successful write breaks out of
                     // the loop before the pause.
                     Thread.Sleep(200);
                 }
 
-                if (!write500ms_30xsuccessful)
+                if (!writeSucceeded)
                 {
                     Log.Warning(this, $"Unable to write tile info file: {finalEx}");
                 }
@@ -262,9 +262,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             if (hv != null)
             {
-                IMaterial mat = MaterialManager.Get.TryGetMaterialBasedOnVacuumState(microscopeManager.GetVacuumMode());
+                IMaterial material = MaterialManager.Get.TryGetMaterialBasedOnVacuumState(microscopeManager.GetVacuumMode());
                 // HV predicted depth of interaction
-                z = semProjectHelper.SemProjectSettings.VsJobSettings.TotalDepthOfCuts + mat.GetDepth(hv.Value) * 1e-9;
+                z = semProjectHelper.SemProjectSettings.VsJobSettings.TotalDepthOfCuts + material.GetDepth(hv.Value) * 1e-9;
             }
 
             var zLength = new Length(z);
@@ -290,34 +290,34 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
         public void UpdateCurrentSliceInSBFIJob(int actualCut)
         {
-            var job = semProjectHelper.SemProjectSettings?.VsJobSettings;
-            if (job != null) job.CurrentSliceInSBFIJob = actualCut;
+            var jobSettings = semProjectHelper.SemProjectSettings?.VsJobSettings;
+            if (jobSettings != null) jobSettings.CurrentSliceInSBFIJob = actualCut;
         }
 
         public int GetNumberOfPlannedCutsInSBFIJob()
         {
-            var job = semProjectHelper.SemProjectSettings?.VsJobSettings;
-            return job?.NumberOfSlicesToPerform ?? 0;
+            var jobSettings = semProjectHelper.SemProjectSettings?.VsJobSettings;
+            return jobSettings?.NumberOfSlicesToPerform ?? 0;
         }
 
         public double GetActualCuttingVelocity()
         {
-            var job = semProjectHelper.SemProjectSettings?.VsJobSettings;
-            return job?.CuttingVelocity ?? 0;
+            var jobSettings = semProjectHelper.SemProjectSettings?.VsJobSettings;
+            return jobSettings?.CuttingVelocity ?? 0;
         }
 
         public void UpdateCutIndex()
         {
-            var job = semProjectHelper.SemProjectSettings?.VsJobSettings;
-            if (job != null)
+            var jobSettings = semProjectHelper.SemProjectSettings?.VsJobSettings;
+            if (jobSettings != null)
             {
                 // One cut advances the counters and depths by exactly one slice thickness. Calling
                 // this twice for the same cut double counts both depth and feed.
-                job.TotalNumberOfSlicesPerformed++;
-                job.UserNumberOfSlicesPerformed++;
-                job.TotalDepthOfCuts += job.SliceThickness;
-                job.UserDepthOfCuts += job.SliceThickness;
-                job.FeedLastCuttingPosition += job.SliceThickness;
+                jobSettings.TotalNumberOfSlicesPerformed++;
+                jobSettings.UserNumberOfSlicesPerformed++;
+                jobSettings.TotalDepthOfCuts += jobSettings.SliceThickness;
+                jobSettings.UserDepthOfCuts += jobSettings.SliceThickness;
+                jobSettings.FeedLastCuttingPosition += jobSettings.SliceThickness;
             }
 
             // The binding is optional and may still be null before BindXTUISynchronizer is called;
@@ -628,13 +628,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             // Throws when no project settings or job settings exist, unlike the null-tolerant
             // getters above.
-            var job = semProjectHelper.SemProjectSettings.VsJobSettings;
+            var jobSettings = semProjectHelper.SemProjectSettings.VsJobSettings;
             return new BriefAlignmentTriggerSettings()
             {
-                DoBriefAlignmentsAfterSeveralSlices = job.AlignAfterMSlices,
-                NumberOfCutsToDoBriefAlignments = job.MSlices,
-                DoBriefAlignmentsAfterSeveralMinutes = job.AlignAfterNMinutes,
-                NumberOfMinutesToDoBriefAlignments = job.NMinutes
+                DoBriefAlignmentsAfterSeveralSlices = jobSettings.AlignAfterMSlices,
+                NumberOfCutsToDoBriefAlignments = jobSettings.MSlices,
+                DoBriefAlignmentsAfterSeveralMinutes = jobSettings.AlignAfterNMinutes,
+                NumberOfMinutesToDoBriefAlignments = jobSettings.NMinutes
             };
         }
 

@@ -458,10 +458,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             var subList = new List<ITileLayer>();
             foreach (var layer in list)
             {
-                var p = tileLayerDataCache.GetParameters(layer);
+                var parameters = tileLayerDataCache.GetParameters(layer);
                 // GetParameters is not null-checked here because GetSBFITileLayers already kept
                 // only layers with parameters.
-                if (p.IsUsedInDebrisAnalysis)
+                if (parameters.IsUsedInDebrisAnalysis)
                 {
                     subList.Add(layer);
                 }

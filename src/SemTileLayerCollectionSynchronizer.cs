@@ -21,7 +21,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
     /// <summary>
     /// Mirrors acquisition settings between the tile layers of one linked collection. A property
     /// change on one layer's parameters is queued with its dotted path, and the base class replays
-    /// it through UpdateAcquistionParameters for each other layer, dispatched by the parameter
+    /// it through UpdateAcquisitionParameters for each other layer, dispatched by the parameter
     /// type.
     /// </summary>
     public class SemTileLayerCollectionSynchronizer : BaseTileLayerCollectionSynchronizer
@@ -52,7 +52,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // Registers the handler the base class picks by type for SemAcquisitionParameters
             // changes. Without this entry, queued changes of this type have no update action to
             // run.
-            UpdateActionForTypeDictionary.Add(typeof(SemAcquisitionParameters), UpdateAcquistionParameters);
+            UpdateActionForTypeDictionary.Add(typeof(SemAcquisitionParameters), UpdateAcquisitionParameters);
 
             // Filled in the constructor so the black-out list is complete before the first layer
             // is set up and starts raising changes.
@@ -92,7 +92,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         private void PopulateBlackList()
         {
             // Tile00Center and ReducedAreaParameters still have copy branches in
-            // UpdateAcquistionParameters. Removing either name from this list can make those
+            // UpdateAcquisitionParameters. Removing either name from this list can make those
             // branches reachable.
             this.PropertyBlackOutList.Add("Tile00Center");
             this.PropertyBlackOutList.Add("ScanRotationCorrectionOffset");
@@ -140,7 +140,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         // NOTE: the parameters must be named as described in the Delegate for UpdateActionForTypeDictionary
         // so dictionary can use the same delegate definition for all updates, allowing calls like  UpdateActionForTypeDictionary[source.GetType()](args)
         // with properly assembled arguments (there is no logical need to name parameters as well, only objects must be in required order)   
-        public void UpdateAcquistionParameters(string propertyChanged, ITileLayer source, ITileLayer target)
+        public void UpdateAcquisitionParameters(string propertyChanged, ITileLayer source, ITileLayer target)
         {
             // Both objects come from the cache on every call, so the current values are copied and
             // not ones captured when the layer was set up.

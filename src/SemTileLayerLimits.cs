@@ -191,8 +191,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             // manager again.
             this.HighVoltageMin = limits.Min;
             this.HighVoltageMax = limits.Max;
-            // HighVoltageLimitsChanged is raised only from here. UpdateBeamSpecificProperties sets
-            // the voltage limits without raising it.
+            // HighVoltageLimitsChanged is raised here, and also by UpdateBeamSpecificProperties
+            // when the layer's beam changes.
             OnHighVoltageLimitsChanged();
         }
 
