@@ -183,7 +183,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             newTemplate.TileLayer.TileHfw = Length.Empty.ToPluginType();
             newTemplate.TileLayer.SetScanResolution(1768, 2048);
 
-            var params1 = new global::Plugin.SEM.Model.Project.SemAcquisitionParameters()
+            var parameters = new global::Plugin.SEM.Model.Project.SemAcquisitionParameters()
             {
                 ScanResolution = new Rendario.Applications.SAL.ScanResolution(newTemplate.TileLayer.TilePixelWidth, newTemplate.TileLayer.TilePixelHeight)
             };
@@ -193,11 +193,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             var beamType = BeamTypeFromMode(newTemplate.Mode);
             if (beamType != Rendario.Common.Metadata.BeamType.Unspecified)
             {
-                params1.BeamType = beamType;
+                parameters.BeamType = beamType;
             }
-            CreateOrAfDefinitions(params1);
-            // Remove some df
-            foreach (var item in params1.AutofunctionsDefinitions)
+            CreateAfDefinitions(parameters);
+            // A factory template starts with no autofunction selected.
+            foreach (var item in parameters.AutofunctionsDefinitions)
             {
                 item.AlignSelected = false;
                 item.BriefSelected = false;
@@ -208,7 +208,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             // No source layer is passed, so reduced area Guids are not regenerated and external
             // handlers are not prepared.
-            ApplyParametersToTemplate(newTemplate, null, params1);
+            ApplyParametersToTemplate(newTemplate, null, parameters);
             return newTemplate;
         }
 
@@ -238,50 +238,49 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             template.TileLayer.PixelFormat = System.Windows.Media.PixelFormats.Gray16;
             template.DisplayName = "Factory Template (" + mode.ToString() + ")";
 
-            var samRecordParams = template.PluginParametersObject as global::Plugin.SEM.Model.Project.SemAcquisitionParameters;
+            var parameters = template.PluginParametersObject as global::Plugin.SEM.Model.Project.SemAcquisitionParameters;
             // Parameters are cleared before the vacuum specific values are written, so nothing
             // from CreateStandardSEMFactoryTemplate survives except what is set again below.
-            samRecordParams.Clear();
-            samRecordParams.CurrentJobType = global::Plugin.SEM.Interfaces.Enums.JobType.Mea;
-            samRecordParams.TemplateVacuumMode = mode;
-            // Width and height are passed here in the opposite order to the call in
-            // CreateStandardSEMFactoryTemplate.
-            samRecordParams.ScanResolution = new Rendario.Applications.SAL.ScanResolution(template.TileLayer.TilePixelWidth, template.TileLayer.TilePixelHeight);
-            samRecordParams.VsAcquisitionParameters.BeamMode = Rendario.Applications.SAL.BeamMode.Image;
-            samRecordParams.VsAcquisitionParameters.UseBeamMode = true;
-            samRecordParams.VsAcquisitionParameters.UseCustomBeamCurrent = true;
-            samRecordParams.ProcessingParameters.ResetProcessing(true);
+            parameters.Clear();
+            parameters.CurrentJobType = global::Plugin.SEM.Interfaces.Enums.JobType.Mea;
+            parameters.TemplateVacuumMode = mode;
+            // Width, then height, as in CreateStandardSEMFactoryTemplate.
+            parameters.ScanResolution = new Rendario.Applications.SAL.ScanResolution(template.TileLayer.TilePixelWidth, template.TileLayer.TilePixelHeight);
+            parameters.VsAcquisitionParameters.BeamMode = Rendario.Applications.SAL.BeamMode.Image;
+            parameters.VsAcquisitionParameters.UseBeamMode = true;
+            parameters.VsAcquisitionParameters.UseCustomBeamCurrent = true;
+            parameters.ProcessingParameters.ResetProcessing(true);
 
             // Autofunction definitions are created for the MEA job type set above, and only then
             // can factory settings and vacuum settings be applied to them.
-            CreateOrAfDefinitions(samRecordParams);
-            SetAFFactorySettings(samRecordParams);
+            CreateAfDefinitions(parameters);
+            SetAFFactorySettings(parameters);
 
-            UpdateAfSettingsBasedOnVacuumMode(mode, samRecordParams);
+            UpdateAfSettingsBasedOnVacuumMode(mode, parameters);
             
             // framerate, these are the vendor factory suggestions
             if (mode == global::Plugin.SEM.Datastructures.Enums.VacuumMode.Low)
             {
-                samRecordParams.DwellTime = new Rendario.Types.Dwell(2, Rendario.Types.TimeUnit.MicroSeconds);
+                parameters.DwellTime = new Rendario.Types.Dwell(2, Rendario.Types.TimeUnit.MicroSeconds);
                 // Low vacuum starts at landing energy 25 with 5 levels; high vacuum below starts
                 // at 10 with 6 levels; both use energy index 1 as reference.
-                samRecordParams.MeaSettings.StartingEnergy = samRecordParams.MeaSettings.Material.GetLandingEnergy(25);
-                samRecordParams.MeaSettings.NumberOfEnergyLevels = 5;
-                samRecordParams.MeaSettings.ReferenceEnergyIndex = 1;
+                parameters.MeaSettings.StartingEnergy = parameters.MeaSettings.Material.GetLandingEnergy(25);
+                parameters.MeaSettings.NumberOfEnergyLevels = 5;
+                parameters.MeaSettings.ReferenceEnergyIndex = 1;
                 // UDD
-                var udd = (samRecordParams.VsAcquisitionParameters.ReferenceQuad.Detector = new Rendario.Applications.SAL.Detector());
+                var udd = (parameters.VsAcquisitionParameters.ReferenceQuad.Detector = new Rendario.Applications.SAL.Detector());
                 udd.DetType = Rendario.Applications.SAL.DetectorType.DetectorUserDefined;
                 udd.Detectormode = Rendario.Applications.SAL.DetectorMode.Current;
                 udd.Name = Rendario.Applications.SAL.DetectorType.DetectorUserDefined.ToString();
             }
             else
             {
-                samRecordParams.DwellTime = new Rendario.Types.Dwell(1, Rendario.Types.TimeUnit.MicroSeconds);
-                samRecordParams.MeaSettings.StartingEnergy = samRecordParams.MeaSettings.Material.GetLandingEnergy(10.0d);
-                samRecordParams.MeaSettings.NumberOfEnergyLevels = 6;
-                samRecordParams.MeaSettings.ReferenceEnergyIndex = 1;
+                parameters.DwellTime = new Rendario.Types.Dwell(1, Rendario.Types.TimeUnit.MicroSeconds);
+                parameters.MeaSettings.StartingEnergy = parameters.MeaSettings.Material.GetLandingEnergy(10.0d);
+                parameters.MeaSettings.NumberOfEnergyLevels = 6;
+                parameters.MeaSettings.ReferenceEnergyIndex = 1;
                 // BSED
-                var bsed = samRecordParams.VsAcquisitionParameters.ReferenceQuad.Detector = new Rendario.Applications.SAL.Detector();
+                var bsed = parameters.VsAcquisitionParameters.ReferenceQuad.Detector = new Rendario.Applications.SAL.Detector();
                 bsed.DetType = Rendario.Applications.SAL.DetectorType.DetectorBse;
                 bsed.Detectormode = Rendario.Applications.SAL.DetectorMode.MixedAll;
                 bsed.Name = Rendario.Applications.SAL.DetectorType.DetectorBse.ToString();
@@ -394,17 +393,17 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 return false;
 
             var srcParams = tileLayerDataCache.GetParameters(tileLayer);
-            var desParams = template.PluginParametersObject as global::Plugin.SEM.Model.Project.SemAcquisitionParameters;
+            var templateParameters = template.PluginParametersObject as global::Plugin.SEM.Model.Project.SemAcquisitionParameters;
             // The template's existing parameter object is overwritten in place rather than
             // replaced, unlike ApplyParametersToTemplate.
-            desParams.CopyFrom(srcParams);
+            templateParameters.CopyFrom(srcParams);
 
             // Create new area Guids, otherwise we can get inconsistent templates.
-            semReducedAreaManager.FixReducedAreaGuids(tileLayer, srcParams, template.TileLayer, desParams);
+            semReducedAreaManager.FixReducedAreaGuids(tileLayer, srcParams, template.TileLayer, templateParameters);
 
             using (MemoryStream outputStream = new MemoryStream())
             {
-                DataContractSerializer.Serialize(outputStream, desParams);
+                DataContractSerializer.Serialize(outputStream, templateParameters);
                 template.SerializedPluginParameters = Convert.ToBase64String(outputStream.ToArray());
             }
             ApplyTilesetToExternalTemplateIfNeeded(tileLayer, template);
@@ -430,7 +429,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         }
 
         #region Helpers
-        private void CreateOrAfDefinitions(global::Plugin.SEM.Model.Project.SemAcquisitionParameters acq)
+        private void CreateAfDefinitions(global::Plugin.SEM.Model.Project.SemAcquisitionParameters acq)
         {
             autofunctionsManager.CreateAFSettings(acq.AutofunctionsDefinitions, acq.CurrentJobType);
         }
@@ -487,27 +486,27 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         tileSetTemplate.TileLayer.TileHfw = new Length(externalTemplate.TileHfwInMicrons, Length.LengthUnit.Micrometer).ToPluginType();
 
                         // set beamtype and dwell time
-                        var params1 = new global::Plugin.SEM.Model.Project.SemAcquisitionParameters();
-                        params1.ScanResolution = new Rendario.Applications.SAL.ScanResolution(externalTemplate.ScanResolution.Width, externalTemplate.ScanResolution.Height);
-                        params1.BeamType = Rendario.Common.Metadata.BeamType.Electron;
-                        params1.DwellTime = new Rendario.Types.Dwell(externalTemplate.DwellTimeInMicoSeconds, Rendario.Types.TimeUnit.MicroSeconds);
+                        var parameters = new global::Plugin.SEM.Model.Project.SemAcquisitionParameters();
+                        parameters.ScanResolution = new Rendario.Applications.SAL.ScanResolution(externalTemplate.ScanResolution.Width, externalTemplate.ScanResolution.Height);
+                        parameters.BeamType = Rendario.Common.Metadata.BeamType.Electron;
+                        parameters.DwellTime = new Rendario.Types.Dwell(externalTemplate.DwellTimeInMicoSeconds, Rendario.Types.TimeUnit.MicroSeconds);
 
                         // set tile acquisition order
                         tileSetTemplate.TileLayer.TileAcquisitionOrder = externalTemplate.TileAcquisitionOrder;
 
-                        CreateOrAfDefinitions(params1);
+                        CreateAfDefinitions(parameters);
 
                         // set focus to once on template
                         if (externalTemplate.PerformAutoFocusOnFirstTile)
                         {
                             // Only the first autofunction whose name contains "focus" is switched
                             // to once; if none exists the next line throws.
-                            var foundFocus = params1.AutofunctionsDefinitions.FirstOrDefault(af => af.Name.ToLower().Contains("focus"));
+                            var foundFocus = parameters.AutofunctionsDefinitions.FirstOrDefault(af => af.Name.ToLower().Contains("focus"));
                             foundFocus.OnceSelected = true;
                         }
 
                         // apply parameters and add template
-                        ApplyParametersToTemplate(tileSetTemplate, null, params1);
+                        ApplyParametersToTemplate(tileSetTemplate, null, parameters);
                         factoryTemplatesForMode.Add(tileSetTemplate);
                     }
                 }
