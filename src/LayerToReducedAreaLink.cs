@@ -82,7 +82,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         }
 
 
-        public void FixPositionOfDataReducedAreafterCreation(ITileLayer tileLayer, ISemAcquisitionParameters semAcquisitionParameters)
+        public void FixPositionOfDataReducedAreaAfterCreation(ITileLayer tileLayer, ISemAcquisitionParameters semAcquisitionParameters)
         {
             if (!ReducedAreaPositionIsChanging)
             {
@@ -96,7 +96,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 if (annotationLayer != null)
                 {
                     SetAnnotationLayerOriginAndSize(annotationLayer, semAcquisitionParameters.ReducedAreaParameters.Location, tileLayer, true, true);
-                    Log.Info(this, "    change position of data RA layer: " + annotationLayer.DisplayName, nameof(FixPositionOfDataReducedAreafterCreation));
+                    Log.Info(this, "    change position of data RA layer: " + annotationLayer.DisplayName, nameof(FixPositionOfDataReducedAreaAfterCreation));
                 }
 
                 ReducedAreaPositionIsChanging = false;
@@ -118,13 +118,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     .GroupBy(f => f.ReducedAreaGuid)
                     .Select(g => g.First()))
                 {
-                    var annotationLayer2 = GetReducedArea(tileLayer, autofunction.ReducedAreaGuid);
+                    var annotationLayer = GetReducedArea(tileLayer, autofunction.ReducedAreaGuid);
                     var newReducedAreaLoc = Convert(GetReducedAreaLoc(autofunction));
 
-                    if (annotationLayer2 != null && newReducedAreaLoc != null)
+                    if (annotationLayer != null && newReducedAreaLoc != null)
                     {
-                        SetAnnotationLayerOriginAndSize(annotationLayer2, newReducedAreaLoc, tileLayer, true, true, autofunction.AutofunctionDescription.Type.IsSquareAspectRatio());
-                        Log.Info(this, "    change position of af layer: " + annotationLayer2.DisplayName, nameof(FixPositionOfReducedAreasAfterCreation));
+                        SetAnnotationLayerOriginAndSize(annotationLayer, newReducedAreaLoc, tileLayer, true, true, autofunction.AutofunctionDescription.Type.IsSquareAspectRatio());
+                        Log.Info(this, "    change position of af layer: " + annotationLayer.DisplayName, nameof(FixPositionOfReducedAreasAfterCreation));
                     }
                 }
 
@@ -183,8 +183,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 currentLocInAf.Set(location.Left, location.Top, location.Right, location.Bottom);
                 // After Set, the same four values are written again through the type's property
                 // descriptors.
-                var t = currentLocInAf.GetType();
-                var propertyDescriptorCollection = System.ComponentModel.TypeDescriptor.GetProperties(t);
+                var locationType = currentLocInAf.GetType();
+                var propertyDescriptorCollection = System.ComponentModel.TypeDescriptor.GetProperties(locationType);
 
                 // Access user defined type properties through descriptors
                 propertyDescriptorCollection["Left"].SetValue(currentLocInAf, location.Left);
@@ -497,7 +497,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         private void SetAnnotationLayerOriginAndSize(IAnnotationLayer reducedArea, IReducedAreaLoc reducedAreaLocation, ITileLayer tileLayer, bool resize, bool move, bool preserveAspectRatio = false)
         {
 
-            var rapos = reducedArea.Origin;
+            var reducedAreaOrigin = reducedArea.Origin;
 
 
             // data RA dimensions
@@ -506,9 +506,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
 
             // data RA origin
-            var dpos = GetTile00XY(tileLayer);
-            var dpos1 = new Length(dpos.X, Length.LengthUnit.m);
-            var dpos2 = new Length(dpos.Y, Length.LengthUnit.m);
+            var tile00Center = GetTile00XY(tileLayer);
+            var tile00X = new Length(tile00Center.X, Length.LengthUnit.m);
+            var tile00Y = new Length(tile00Center.Y, Length.LengthUnit.m);
 
 
             // data RA x offset - cartesian origin is in the middle of data RA
@@ -528,18 +528,18 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
 
             // shift to chendge x, y coords
-            var x4 = dpos1 + x3;
-            var y4 = dpos2 + y3;
+            var x4 = tile00X + x3;
+            var y4 = tile00Y + y3;
 
 
             //write it                       
             if (move)
             {
                 
-                var p = tileLayer.Origin.ToBaseType();
+                var tileLayerOrigin = tileLayer.Origin.ToBaseType();
                 // Z is kept from the area's own origin, while R and the tilts come from the tile
                 // layer. This keeps the area in the tile layer's frame.
-                reducedArea.Origin = new Position(x4, y4, rapos.Z, p.R, p.AT, p.BT);
+                reducedArea.Origin = new Position(x4, y4, reducedAreaOrigin.Z, tileLayerOrigin.R, tileLayerOrigin.AT, tileLayerOrigin.BT);
                 reducedArea.Rotation = tileLayer.ScanRotation.ToBaseType();
             }
 

@@ -290,19 +290,19 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
       // The drag is checked in the unrotated frame of the tileset, so the area origin, taken as
       // its center, is rotated back before the edges are worked out. The edges are center plus or
       // minus half the size, e.g. a 10 µm wide area centred at X = 50 µm spans 45 to 55 µm.
-      var newtopleft = positioning.RotateAgainstScanRotation(area.Origin.ToPointLength()).ToBaseType();
-      var newareaLeft = newtopleft.X.Value - area.Width / 2;
-      var newareaRight = newtopleft.X.Value + area.Width / 2;
-      var newareaTop = newtopleft.Y.Value - area.Height / 2;
-      var newareaBottom = newtopleft.Y.Value + area.Height / 2;
+      var unrotatedCenter = positioning.RotateAgainstScanRotation(area.Origin.ToPointLength()).ToBaseType();
+      var newareaLeft = unrotatedCenter.X.Value - area.Width / 2;
+      var newareaRight = unrotatedCenter.X.Value + area.Width / 2;
+      var newareaTop = unrotatedCenter.Y.Value - area.Height / 2;
+      var newareaBottom = unrotatedCenter.Y.Value + area.Height / 2;
 
       var originTileLeftTop = positioning.GetTopLeftPositionOfTile_IgnoreScanRotation(0, 0).ToBaseType();
       // The drag offset is rotated the same way so that it can be compared with the unrotated
       // edges. At the end it is rotated forward again, but only if something was clamped.
-      var roationDeltaP = StagePositioning.RotateAgainstScanRotation(PointLength.Empty, tileset.ScanRotation.ToRendarioType(),
+      var rotatedDelta = StagePositioning.RotateAgainstScanRotation(PointLength.Empty, tileset.ScanRotation.ToRendarioType(),
         new PointLength(args.XDelta.ToRendarioType(), args.YDelta.ToRendarioType())).ToBaseType();
-      var xDeltaDegRotate = roationDeltaP.X.Value;
-      var yDeltaDegRotate = roationDeltaP.Y.Value;
+      var xDeltaDegRotate = rotatedDelta.X.Value;
+      var yDeltaDegRotate = rotatedDelta.Y.Value;
 
       var isAlreadyFixed = false;
       // Zero tolerance: any deviation above zero counts as crossing an edge of the first tile.
@@ -317,9 +317,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
           if (Math.Abs(ToMicro(args.WDelta.Meters)) >= Math.Abs(ToMicro(args.HDelta.Meters)))
           {
-            var rasq = area.Width + args.WDelta.ToBaseType();
-            var rasqh = rasq - area.Height;
-            var deltaHfixed = rasqh - args.HDelta.ToBaseType();
+            var side = area.Width + args.WDelta.ToBaseType();
+            var heightDelta = side - area.Height;
+            var deltaHfixed = heightDelta - args.HDelta.ToBaseType();
             if (Math.Abs(deltaHfixed.Micrometers) > limitShift.Micrometers)
             {
               // The move on the other axis follows the sign of the resize: none if that axis was
@@ -328,28 +328,28 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
               if (Math.Sign(ToMicro(args.HDelta.Meters)) == 0)
                 yDeltaDegRotate = Length.Empty;
               else if (Math.Sign(ToMicro(args.HDelta.Meters)) == Math.Sign(yDeltaDegRotate.Micrometers))
-                yDeltaDegRotate = (rasq - area.Height) / 2;
+                yDeltaDegRotate = (side - area.Height) / 2;
               else
-                yDeltaDegRotate = (area.Height - rasq) / 2;
+                yDeltaDegRotate = (area.Height - side) / 2;
 
-              args.HDelta = rasqh.ToPluginType();
+              args.HDelta = heightDelta.ToPluginType();
               isAlreadyFixed = true;
             }
           }
           else
           {
-            var rasq = area.Height + args.HDelta.ToBaseType();
-            var rasqw = rasq - area.Width;
-            var deltaWfixed = rasqw - args.WDelta.ToBaseType();
+            var side = area.Height + args.HDelta.ToBaseType();
+            var widthDelta = side - area.Width;
+            var deltaWfixed = widthDelta - args.WDelta.ToBaseType();
             if (Math.Abs(deltaWfixed.Micrometers) > limitShift.Micrometers)
             {
               if (Math.Sign(ToMicro(args.WDelta.Meters)) == 0)
                 xDeltaDegRotate = Length.Empty;
               else if (Math.Sign(ToMicro(args.WDelta.Meters)) == Math.Sign(xDeltaDegRotate.Micrometers))
-                xDeltaDegRotate = (rasq - area.Width) / 2;
+                xDeltaDegRotate = (side - area.Width) / 2;
               else
-                xDeltaDegRotate = (area.Width - rasq) / 2;
-              args.WDelta = rasqw.ToPluginType();
+                xDeltaDegRotate = (area.Width - side) / 2;
+              args.WDelta = widthDelta.ToPluginType();
               isAlreadyFixed = true;
             }
           }
@@ -475,23 +475,23 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         // cut so that the opposite edge stays where it was.
         if (args.WDelta.ToBaseType() != Length.Empty || args.HDelta.ToBaseType() != Length.Empty)
         {
-          var rasq = area.Width + args.WDelta.ToBaseType();
-          var rasqh = area.Height + args.HDelta.ToBaseType();
-          var deltaHfixed = rasqh - rasq;
+          var newWidth = area.Width + args.WDelta.ToBaseType();
+          var newHeight = area.Height + args.HDelta.ToBaseType();
+          var deltaHfixed = newHeight - newWidth;
           if (Math.Abs(deltaHfixed.Micrometers) > limitShift.Micrometers)
           {
-            if (rasqh < rasq)
+            if (newHeight < newWidth)
             {
-              xDeltaDegRotate -= Length.FromMicrometers(Math.Sign(xDeltaDegRotate.Micrometers) * (rasq - rasqh).Micrometers / 2);
-              rasq = rasqh;
+              xDeltaDegRotate -= Length.FromMicrometers(Math.Sign(xDeltaDegRotate.Micrometers) * (newWidth - newHeight).Micrometers / 2);
+              newWidth = newHeight;
             }
             else
             {
-              yDeltaDegRotate -= Length.FromMicrometers(Math.Sign(yDeltaDegRotate.Micrometers) * (rasqh - rasq).Micrometers / 2);
-              rasqh = rasq;
+              yDeltaDegRotate -= Length.FromMicrometers(Math.Sign(yDeltaDegRotate.Micrometers) * (newHeight - newWidth).Micrometers / 2);
+              newHeight = newWidth;
             }
-            args.HDelta = (rasqh - area.Height).ToPluginType();
-            args.WDelta = (rasq - area.Width).ToPluginType();
+            args.HDelta = (newHeight - area.Height).ToPluginType();
+            args.WDelta = (newWidth - area.Width).ToPluginType();
             isAlreadyFixed = true;
           }
         }
@@ -525,7 +525,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
       var param = tileLayerDataCache.GetParameters(tilelayer);
       var layerToReducedAreaLink = new LayerToReducedAreaLink();
       // The data reduced area is positioned before the autofunction reduced areas.
-      layerToReducedAreaLink.FixPositionOfDataReducedAreafterCreation(tilelayer, param);
+      layerToReducedAreaLink.FixPositionOfDataReducedAreaAfterCreation(tilelayer, param);
       layerToReducedAreaLink.FixPositionOfReducedAreasAfterCreation(tilelayer, param);
     }
 
