@@ -357,8 +357,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             var samplePosNew = this.MechanicalToStage(position);
 
-            var position2 = CheckAndApplyUnavailableAxis(position.ToSal());
-            if (position2.AvailableAxes == StageAxisMask.None)
+            var salPosition = CheckAndApplyUnavailableAxis(position.ToSal());
+            if (salPosition.AvailableAxes == StageAxisMask.None)
             {
                 return; // nowhere to go
             }
@@ -390,7 +390,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                         autoZeroBeamShiftSaved = AutoZeroBeamShiftGlobalFlag.ActualValue;
                         AutoZeroBeamShiftGlobalFlag.ActualValue = UseAutoZeroBeamShift;
 
-                        salMicroscope.Positioning.Move(autoViewType, position2, PositioningMoveMode.Shortest, coordSystem);
+                        salMicroscope.Positioning.Move(autoViewType, salPosition, PositioningMoveMode.Shortest, coordSystem);
                     }
                     finally
                     {
@@ -402,8 +402,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     if (IsBulkStagePositioningAvailable)
                     {
                         Log.Trace(this, "Using bulk stage");
-                        var coord = new NavigationSystem(coordSystem, autoViewType);
-                        var navPosition = new NavigationPosition(position2, coord);
+                        var navigationSystem = new NavigationSystem(coordSystem, autoViewType);
+                        var navPosition = new NavigationPosition(salPosition, navigationSystem);
 
                         var navigationStrategy = new NavigationStrategy
                         {
@@ -416,7 +416,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                     {
                         //direct mapping to SAL API based on stage navigation auto function caller
                         Log.Trace(this, "Using positioning wrapper");
-                        var moveSettings = new MoveSettings(position2, PositioningMoveMode.Shortest, coordSystem);
+                        var moveSettings = new MoveSettings(salPosition, PositioningMoveMode.Shortest, coordSystem);
 
                         try
                         {
@@ -738,20 +738,20 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         {
             ThrowIfBeamNotAvailable(beamType);
 
-            var p = new Point<QuantityLength>(new QuantityLength(value.X), new QuantityLength(value.Y));
-            salMicroscope.Beams[beamType].BeamShift.TargetValue = p;
+            var beamShift = new Point<QuantityLength>(new QuantityLength(value.X), new QuantityLength(value.Y));
+            salMicroscope.Beams[beamType].BeamShift.TargetValue = beamShift;
             OnCurrentStagePositionChanged();
         }
         public Pair<double> GetBeamShift(BeamType beamType)
         {
-            var p = salMicroscope.Beams[beamType].BeamShift.TargetValue;
-            return Pair.Create(p.X.Value, p.Y.Value);
+            var beamShift = salMicroscope.Beams[beamType].BeamShift.TargetValue;
+            return Pair.Create(beamShift.X.Value, beamShift.Y.Value);
         }
 
         public Pair<double> GetBeamShiftLimits(BeamType beamType)
         {
-            var p = salMicroscope.Beams[beamType].BeamShift.LogicalLimits.Max;
-            return Pair.Create(p.X.Value, p.Y.Value);
+            var limit = salMicroscope.Beams[beamType].BeamShift.LogicalLimits.Max;
+            return Pair.Create(limit.X.Value, limit.Y.Value);
         }
 
         #region Mechanical position correction

@@ -256,13 +256,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.StageCalculator.Main
             }
             if (RayPlaneIntersection(sourcePoint, rayVector, planePoint, planeNormal, out var planeCenter, out var rayLength))
             {
-                var st = Matrix3D.Identity;
-                st.OffsetX = planeCenter.X;
-                st.OffsetY = planeCenter.Y;
-                st.OffsetZ = planeCenter.Z;
+                var originShift = Matrix3D.Identity;
+                originShift.OffsetX = planeCenter.X;
+                originShift.OffsetY = planeCenter.Y;
+                originShift.OffsetZ = planeCenter.Z;
                 // Prepend moves the origin of the sample frame to the intersection point before
                 // the basis and offset are applied.
-                inverseSampleToMechanicalMat.Prepend(st);
+                inverseSampleToMechanicalMat.Prepend(originShift);
                 SampleToMechanicalMatrix = inverseSampleToMechanicalMat;
                 // SampleToMechanicalMatrix has already taken a copy, so inverting the local here
                 // does not change it.
@@ -358,10 +358,10 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager.StageCalculator.Main
             {
                 for (int j = i + 1; j < stageHistory.Count; j++)
                 {
-                    var e = GetEucentricTranslationsFromHistory(stageHistory, i, j);
-                    averageEucentricPosition.X += e.X;
-                    averageEucentricPosition.Y += e.Y;
-                    averageEucentricPosition.Z += e.Z;
+                    var eucentricPosition = GetEucentricTranslationsFromHistory(stageHistory, i, j);
+                    averageEucentricPosition.X += eucentricPosition.X;
+                    averageEucentricPosition.Y += eucentricPosition.Y;
+                    averageEucentricPosition.Z += eucentricPosition.Z;
                     positionsCount++;
                 }
             }
