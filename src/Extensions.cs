@@ -25,7 +25,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// the layer is selected for the running cut job, on how many planes are already processed
         /// and on the energy stack depth.
         /// </summary>
-        public static Dataset ToAmiraDatasetInfo(this ITileLayer tilelayer, DataStorageSettings dataStorage, IProcessingManagerService processingManager, IVsJobSettings jobSettings, ISemAcquisitionParameters acq, ISemTileLayerListService semTileLayerService, SbfiJobManager sbfiJobManager)
+        public static Dataset ToAmiraDatasetInfo(this ITileLayer tilelayer, DataStorageSettings dataStorage, IProcessingManagerService processingManager, IVsJobSettings jobSettings, ISemAcquisitionParameters acquisitionParameters, ISemTileLayerListService semTileLayerService, SbfiJobManager sbfiJobManager)
         {
             var dataset = new Dataset();
 
@@ -36,7 +36,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
             // While the layer is selected, the planned slice count is counted as future cuts; a
             // missing value counts as 0.
-            int currentNumberOfCuts = acq.IsSelectedForAcquisition ? jobSettings.NumberOfSlicesToPerform.GetValueOrDefault() : 0;
+            int currentNumberOfCuts = acquisitionParameters.IsSelectedForAcquisition ? jobSettings.NumberOfSlicesToPerform.GetValueOrDefault() : 0;
 
             // Once planes exist and no job is running, the planned cuts are dropped, so
             // NumberOfCuts only counts processed planes.
@@ -45,33 +45,33 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 currentNumberOfCuts = 0;
             }
 
-            // A positive count here means cuts are still expected from the job. The name aside, it
-            // is not a finished flag; the box thickness below is sized from it.
-            bool acquisitionCompleted = currentNumberOfCuts > 0;
+            // A positive count here means cuts are still expected from the job; the box thickness
+            // below is sized from it.
+            bool cutsExpected = currentNumberOfCuts > 0;
 
             //Calculation of the optical stack thickness.
             Double semStackThickness = 0.0;
-            if (acq.MeaSettings.UsedEnergyLevels.Any())
+            if (acquisitionParameters.MeaSettings.UsedEnergyLevels.Any())
             {
                 // Stack depth is the last level's depth minus the first's. This relies on
                 // UsedEnergyLevels being ordered by depth; with one level it is 0.
-                semStackThickness = acq.MeaSettings.UsedEnergyLevels.Last().Depth.RawValue - acq.MeaSettings.UsedEnergyLevels.First().Depth.RawValue;
+                semStackThickness = acquisitionParameters.MeaSettings.UsedEnergyLevels.Last().Depth.RawValue - acquisitionParameters.MeaSettings.UsedEnergyLevels.First().Depth.RawValue;
             }
             Length thicknessOfAcquiredPlanesNotIncludedInPreviousAmiraSlices = new Length(0.0, Length.LengthUnit.meter);
-            if (acquisitionCompleted) //If acquisition is completed on the Sem side we use the number of acquired planes to define the total box thickness.
+            if (cutsExpected) //If acquisition is completed on the Sem side we use the number of acquired planes to define the total box thickness.
             {
                 // N cuts span N-1 slice gaps plus one full energy stack. For example, 5 cuts at 50
                 // nm with a 30 nm stack give 4*50+30 = 230 nm.
                 thicknessOfAcquiredPlanesNotIncludedInPreviousAmiraSlices = new Length((currentNumberOfCuts - 1) * jobSettings.SliceThickness + semStackThickness, Length.LengthUnit.meter);
             }
 
-            if (acq.IsSelectedForAcquisition)
+            if (acquisitionParameters.IsSelectedForAcquisition)
             {
                 previouslyCutSlicesThickness = thicknessOfAcquiredPlanesNotIncludedInPreviousAmiraSlices;
                 // The center sits half the pending thickness beyond the depth already cut.
                 currentZ = new Length(jobSettings.TotalDepthOfCuts, Length.LengthUnit.meter) + previouslyCutSlicesThickness / 2;
             }
-            if (PublicStates.S.SBFIJob_IsRunning.Value && acq.IsSelectedForAcquisition)
+            if (PublicStates.S.SBFIJob_IsRunning.Value && acquisitionParameters.IsSelectedForAcquisition)
             {
                 int startingPlane = sbfiJobManager.SBFIJob.CuttingParameters.StartingCutPlane;
 
@@ -82,7 +82,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 // data. The plane index counts energy levels too, so the limit is
                 // (startingPlane-1) * levels; for example, start plane 3 with 2 levels keeps
                 // indices 0..3.
-                processedPlanes = processedPlanesList.Where(x => x < (startingPlane - 1) * acq.MeaSettings.NumberOfUsedEnergyLevels).ToList();
+                processedPlanes = processedPlanesList.Where(x => x < (startingPlane - 1) * acquisitionParameters.MeaSettings.NumberOfUsedEnergyLevels).ToList();
 
                 var cutPlanes = processedPlanesList.Except(processedPlanes);
 
@@ -105,33 +105,33 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
 
                 // Deleted planes are taken from the processing parameters, not from this layer,
                 // and each removes one plane spacing from the span.
-                var deletedPlanes = acq.ProcessingParameters.PlaneInfos!.Values.ToList().Where(x => x.IsDeleted).Count();
+                var deletedPlanes = acquisitionParameters.ProcessingParameters.PlaneInfos!.Values.ToList().Where(x => x.IsDeleted).Count();
                 Length thicknessOfAlreadyCutAmiraSlices = lastIndexZ - currIndexZ - deletedPlanes * tilelayer.PlaneSpacing.ToBaseType();
 
                 // Integer division turns the plane index span into cuts. For example, indices 0..7
                 // with 2 levels give 4 cuts; a partial stack is rounded up below. Zero energy
                 // levels would throw here.
-                currentNumberOfCuts += (processedPlanesMaxIndex - processedPlanesMinIndex - deletedPlanes + 1) / acq.MeaSettings.NumberOfUsedEnergyLevels;
+                currentNumberOfCuts += (processedPlanesMaxIndex - processedPlanesMinIndex - deletedPlanes + 1) / acquisitionParameters.MeaSettings.NumberOfUsedEnergyLevels;
 
                 // The remainder is tested on the span without deletions, so deleted planes can
                 // change the division above but not this round-up.
-                if ((processedPlanesMaxIndex - processedPlanesMinIndex + 1) % acq.MeaSettings.NumberOfUsedEnergyLevels > 0)
+                if ((processedPlanesMaxIndex - processedPlanesMinIndex + 1) % acquisitionParameters.MeaSettings.NumberOfUsedEnergyLevels > 0)
                 {
                     currentNumberOfCuts++;
                 }
 
-                if (acq.IsSelectedForAcquisition)
+                if (acquisitionParameters.IsSelectedForAcquisition)
                 {
                     previouslyCutSlicesThickness += thicknessOfAlreadyCutAmiraSlices;
-                    if (acquisitionCompleted)
+                    if (cutsExpected)
                     {
                         // This is the energy stack depth minus one slice thickness; it is added to
                         // join processed planes with the pending stack.
-                        double ThicknessForOptStackOffset = (acq.MeaSettings.UsedEnergyLevels.First().Depth.RawValue - (acq.MeaSettings.UsedEnergyLevels.Last().Depth.RawValue - jobSettings.SliceThickness));
+                        double thicknessForOptStackOffset = (acquisitionParameters.MeaSettings.UsedEnergyLevels.First().Depth.RawValue - (acquisitionParameters.MeaSettings.UsedEnergyLevels.Last().Depth.RawValue - jobSettings.SliceThickness));
                         // Rounding to 12 decimals (picometres in metres) removes floating-point
                         // noise from the depth subtraction.
-                        ThicknessForOptStackOffset = Math.Round(ThicknessForOptStackOffset, 12);
-                        previouslyCutSlicesThickness += new Length(ThicknessForOptStackOffset, Length.LengthUnit.meter);
+                        thicknessForOptStackOffset = Math.Round(thicknessForOptStackOffset, 12);
+                        previouslyCutSlicesThickness += new Length(thicknessForOptStackOffset, Length.LengthUnit.meter);
                     }
                     currentZ = currIndexZ + previouslyCutSlicesThickness / 2;
                 }
@@ -151,12 +151,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             };
             // A reduced area scales the box by the fractional width and height of its location, so
             // Location is taken as relative to the full field.
-            if (acq.ReducedAreaParameters.IsUsed)
+            if (acquisitionParameters.ReducedAreaParameters.IsUsed)
             {
                 dataset.BoxSize = new BoxSize()
                 {
-                    SizeX = tilelayer.TotalHfw.Meters * acq.ReducedAreaParameters.Location.Width,
-                    SizeY = tilelayer.TotalVfw.Meters * acq.ReducedAreaParameters.Location.Height,
+                    SizeX = tilelayer.TotalHfw.Meters * acquisitionParameters.ReducedAreaParameters.Location.Width,
+                    SizeY = tilelayer.TotalVfw.Meters * acquisitionParameters.ReducedAreaParameters.Location.Height,
                     SizeZ = Math.Round(previouslyCutSlicesThickness.Meters, 12)
                 };
             }
@@ -178,19 +178,19 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
             dataset.OverlapX = tilelayer.HorizontalOverlap * 100.0;
             dataset.NumberOfCuts = (uint)currentNumberOfCuts;
             // The casts to uint assume non-negative counts; a negative value would wrap.
-            dataset.EnergyLevels = (uint)acq.MeaSettings.NumberOfUsedEnergyLevels;
+            dataset.EnergyLevels = (uint)acquisitionParameters.MeaSettings.NumberOfUsedEnergyLevels;
 
             dataset.LiveAcquisition = new LiveAcquisition()
             {
-                DisplayedEnergyLevel = (uint)acq.MeaSettings.ReferenceEnergyIndex,
+                DisplayedEnergyLevel = (uint)acquisitionParameters.MeaSettings.ReferenceEnergyIndex,
                 ImagesPath = dataStorage.GetTilesetRelativePath(tilelayer, TilesetSubDirs.Raws),
-                TileColumn = (uint)0,
-                TileRow = (uint)0,
+                TileColumn = 0,
+                TileRow = 0,
             };
 
             var tileLayerProcessingInfo = processingManager.GetTaskGroupInfo(tilelayer.ToInfo());
 
-            dataset.Status = GetTilelayerStatus(tilelayer, acq, tileLayerProcessingInfo);
+            dataset.Status = GetTilelayerStatus(tilelayer, acquisitionParameters, tileLayerProcessingInfo);
 
 
             dataset.FinalImages = string.Empty;
@@ -273,11 +273,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
         /// Order matters: suspended precompute wins outright, then acquired tiles give Ready or
         /// Error, then a running job overrides both. A layer with no tiles and no job stays Stop.
         /// </summary>
-        private static DatasetStatus GetTilelayerStatus(this ITileLayer tilelayer, ISemAcquisitionParameters acq, Maps.Plugins.Interfaces.Services.ITaskGroupInfo tileLayerProcessingInfo)
+        private static DatasetStatus GetTilelayerStatus(this ITileLayer tilelayer, ISemAcquisitionParameters acquisitionParameters, Maps.Plugins.Interfaces.Services.ITaskGroupInfo tileLayerProcessingInfo)
         {
             DatasetStatus status = DatasetStatus.Stop;
 
-            if (acq.ProcessingParameters.AmiraPrecomputeSuspended)
+            if (acquisitionParameters.ProcessingParameters.AmiraPrecomputeSuspended)
             {
                 status = DatasetStatus.Stop;
 
@@ -297,7 +297,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                 }
             }
 
-            if (PublicStates.S.SBFIJob_IsRunning.Value && acq.IsSelectedForAcquisition)
+            if (PublicStates.S.SBFIJob_IsRunning.Value && acquisitionParameters.IsSelectedForAcquisition)
             {
                 status = DatasetStatus.Run;
 
