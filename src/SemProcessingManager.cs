@@ -409,10 +409,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.Manager
                                 $"Updating {tasks.Count} task parameters in local cache - NumberOfSlices={numberOfSlices}.");
                         }
 
-                        foreach (var task in tasks)
-                        {
-                            UpdateAllTasksForApplicationIdTag(tasks, taskParametersNames, data);
-                        }
+                        UpdateAllTasksForApplicationIdTag(tasks, taskParametersNames, data);
                     }
                     finally
                     {
